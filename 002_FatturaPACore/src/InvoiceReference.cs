@@ -1,0 +1,2 @@
+using System;
+namespace FatturaPA.Core { public sealed record InvoiceReference(string Number, DateTime Date); }

@@ -1,0 +1,12 @@
+namespace FatturaPA.Core;
+
+public enum StampMode
+{
+    /// <summary>
+    /// Listed first, so it is the default value, zero.
+    /// </summary>
+    Unspecified,
+    Automatic,
+    Apply,
+    Exempt
+}

@@ -1,0 +1,341 @@
+using FatturaPA.Core;
+
+namespace FatturaPA.App;
+
+partial class MainForm {
+    private void BuildLayout(bool finalePerTest) {
+        FormButtonsContext context = new() { Owner = this };
+        SuspendLayout();
+        Control summaryHost = Controls.Find(StringDecoder.Get(624452983), true).Single();
+        List<Control> previousControls = Controls.Cast<Control>().ToList();
+        Controls.Clear();
+        Font = new("Segoe UI", 10F);
+        ForeColor = InactiveNavColor;
+        BackColor = Color.FromArgb(243, 246, 250);
+        Text = "FatturaPA PEC";
+        MinimumSize = new(1080, 740);
+        Size = new(1360, 900);
+
+        TableLayoutPanel root = new() { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, Padding = Padding.Empty };
+        root.RowStyles.Add(new(SizeType.Absolute, 54F));
+        root.RowStyles.Add(new(SizeType.Percent, 100F));
+        Control statusHeader = CreateCompanyPanel(finalePerTest);
+        root.Controls.Add(statusHeader, 0, 0);
+        root.SetColumnSpan(statusHeader, 2);
+        root.ColumnStyles.Add(new(SizeType.Absolute, 190F));
+        root.ColumnStyles.Add(new(SizeType.Percent, 100F));
+        Controls.Add(root);
+
+        Label marchioDescrizione = new() {
+            Text = "Gestione partite IVA,\ncontatori e invio fatture",
+            Font = new("Segoe UI", 8F),
+            ForeColor = Color.LightSteelBlue,
+            Size = new(155, 36)
+        };
+        FlowLayoutPanel sideMenu = new() {
+            Dock = DockStyle.Fill,
+            FlowDirection = FlowDirection.TopDown,
+            WrapContents = false,
+            AutoScroll = true,
+            BackColor = InactiveNavColor,
+            Padding = new(18, 24, 12, 12)
+        };
+        sideMenu.Controls.Add(new Label { Name = StringDecoder.Get(624452922), Text = "FatturaPA\nPEC", Font = new("Segoe UI", 12F, FontStyle.Bold), ForeColor = Color.White, Size = new(155, 64) });
+        sideMenu.Controls.Add(marchioDescrizione);
+        root.Controls.Add(sideMenu, 0, 1);
+
+        TableLayoutPanel content = new() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4, Padding = new(26, 16, 26, 20) };
+        content.RowStyles.Add(new(SizeType.Absolute, 84F));
+        content.RowStyles.Add(new(SizeType.Percent, 100F));
+        root.Controls.Add(content, 1, 1);
+
+        Panel header = new() { Dock = DockStyle.Fill };
+        TitleLabel.Dock = DockStyle.Top;
+        TitleLabel.Height = 40;
+        TitleLabel.Font = new("Segoe UI", 23F, FontStyle.Bold);
+        statusLabel2.Dock = DockStyle.Bottom;
+        statusLabel2.Height = 30;
+        statusLabel2.ForeColor = Color.FromArgb(100, 115, 135);
+        header.Controls.Add(TitleLabel);
+        header.Controls.Add(statusLabel2);
+        content.Controls.Add(header, 0, 0);
+
+        Panel pagina = new() { Dock = DockStyle.Fill };
+        content.Controls.Add(pagina, 0, 1);
+
+        content.RowStyles.Add(new(SizeType.Absolute, 44F));
+        content.Controls.Add(errorLabel, 0, 2);
+        WireEventHandlers();
+        content.RowStyles.Add(new() { SizeType = SizeType.AutoSize });
+        TableLayoutPanel path = new() { Name = "pPercorsoDati", ColumnCount = 1, RowCount = 1, AutoSize = true, Dock = DockStyle.Fill, Margin = Padding.Empty };
+        path.ColumnStyles.Add(new() { SizeType = SizeType.Percent, Width = 100F });
+        path.Controls.Add(hintLabel, 0, 0);
+        content.Controls.Add(path, 0, 3);
+
+        (string v, string t)[] quelleConIngresso = [
+            (StringDecoder.Get(624627011), StringDecoder.Get(624621853)),
+            (StringDecoder.Get(624453343), StringDecoder.Get(624472262)),
+            (StringDecoder.Get(624474070), StringDecoder.Get(624463835)),
+            (StringDecoder.Get(624473636), StringDecoder.Get(624453295)),
+            (StringDecoder.Get(624473689), StringDecoder.Get(624453253)),
+            (StringDecoder.Get(624473710), StringDecoder.Get(624453274)),
+            (StringDecoder.Get(624473651), StringDecoder.Get(624453224)),
+            (StringDecoder.Get(624574662), StringDecoder.Get(624453239)),
+            (StringDecoder.Get(624473759), StringDecoder.Get(624453194))
+        ];
+        foreach ((string v, string t) in quelleConIngresso) {
+            ButtonBinding binding = new() { Context = context, Path = v };
+            Panel pagePanel = new() { Name = "page-" + v, Dock = DockStyle.Fill, Visible = false };
+            panelsByKey[v] = pagePanel;
+            pagina.Controls.Add(pagePanel);
+            Button navButton = new() {
+                Text = t,
+                Width = 152,
+                Height = 45,
+                FlatStyle = FlatStyle.Flat,
+                TextAlign = ContentAlignment.MiddleLeft,
+                ForeColor = Color.White,
+                BackColor = InactiveNavColor,
+                Margin = new(0, 4, 0, 4),
+                Padding = new(10, 0, 0, 0)
+            };
+            navButton.FlatAppearance.BorderSize = 0;
+            navButton.Name = StringDecoder.Get(624453161) + v;
+            navButton.Click += binding.OnNavClick;
+            NavButtons[v] = navButton;
+            sideMenu.Controls.Add(navButton);
+        }
+
+        SetupLicenseControls(sideMenu, finalePerTest);
+        AddMessageToast(sideMenu, finalePerTest);
+        BuildInvoicePage();
+        BuildLayout();
+        TableLayoutPanel main = new() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5 };
+        main.ColumnStyles.Add(new(SizeType.Percent, 100F));
+        main.RowStyles.Add(new(SizeType.Absolute, 100F));
+        main.RowStyles.Add(new(SizeType.Absolute, 130F));
+        main.RowStyles.Add(new(SizeType.Percent, 100F));
+        main.RowStyles.Add(new(SizeType.Absolute, 100F));
+        main.RowStyles.Add(new() { SizeType = SizeType.AutoSize });
+        panelsByKey[StringDecoder.Get(624474070)].Controls.Add(main);
+
+        TableLayoutPanel action = CreateColumnLayout(5);
+        action.RowCount = 1;
+        action.RowStyles.Add(new(SizeType.Percent, 100F));
+        Panel fileOpen = new();
+        Button browse = new() { Text = "Sfoglia...", Dock = DockStyle.Right, Width = 65, FlatStyle = FlatStyle.Flat };
+        browse.Click += context.OnBrowseClick;
+        invoiceNumberBox.Dock = DockStyle.Fill;
+        fileOpen.Controls.Add(invoiceNumberBox);
+        fileOpen.Controls.Add(browse);
+        AddLabeledField(action, "File JSON", fileOpen, 0, 0);
+        AddLabeledField(action, "Data invio (facoltativo)", issueDatePicker, 1, 0);
+        issueDatePicker.Format = DateTimePickerFormat.Short;
+        AddLabeledField(action, "Ora invio (facoltativo)", currencyPicker, 2, 0);
+        AddLabeledField(action, "Tipo fattura", paymentComboBox, 3, 0);
+        AddLabeledField(action, "Stato", installmentComboBox, 4, 0);
+        main.Controls.Add(action, 0, 0);
+
+        TableLayoutPanel reference = CreateColumnLayout(3);
+        reference.RowCount = 1;
+        reference.RowStyles.Add(new(SizeType.Percent, 100F));
+        reference.ColumnStyles.Clear();
+        reference.ColumnStyles.Add(new(SizeType.Percent, 45F));
+        reference.ColumnStyles.Add(new(SizeType.Percent, 30F));
+        reference.ColumnStyles.Add(new(SizeType.Percent, 25F));
+        AddLabeledField(reference, "File legato", clientPicker, 0, 0);
+        ClientSummaryLabel.Dock = DockStyle.Fill;
+        ClientSummaryLabel.TextAlign = ContentAlignment.MiddleLeft;
+        ClientSummaryLabel.AutoEllipsis = true;
+        reference.Controls.Add(ClientSummaryLabel, 1, 0);
+        FlowLayoutPanel refActions = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+        exportButton.Text = "Salta alla chiave mancante";
+        StyleButton(exportButton, false);
+        Button deleteButton = CreateActionButton("Elimina", context.RunReferenceAction, false);
+        foreach (Button b in new[] { exportButton, deleteButton }) {
+            b.AutoSize = false;
+            b.Size = new(150, 38);
+        }
+
+        refActions.Controls.Add(exportButton);
+        refActions.Controls.Add(deleteButton);
+        reference.Controls.Add(refActions, 2, 0);
+        main.Controls.Add(reference, 0, 1);
+
+        linesGrid.Dock = DockStyle.Fill;
+        linesGrid.Margin = new(0, 0, 0, 12);
+        StyleGrid(linesGrid);
+        linesGrid.Columns["Descrizione"]!.FillWeight = 300;
+        WireGridEvents();
+        linesGrid.Columns["Um"]!.ToolTipText = "";
+
+        TableLayoutPanel lineColumn = new() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };
+        lineColumn.ColumnStyles.Add(new(SizeType.Percent, 100F));
+        lineColumn.RowStyles.Add(new() { SizeType = SizeType.AutoSize });
+        lineColumn.RowStyles.Add(new(SizeType.Percent, 100F));
+        FlowLayoutPanel lineCommands = new() { Name = StringDecoder.Get(624453377), Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true, Padding = new(0, 0, 0, 8) };
+        lineCommands.Controls.Add(CreateActionButton(StringDecoder.Get(624453403), AddCatalogProduct, false));
+        lineCommands.Controls.Add(CreateActionButton(StringDecoder.Get(624451837), PickInvoiceFile, false));
+        Button thirdCommandButton = CreateActionButton(StringDecoder.Get(624451806), context.RunThirdCommand, false);
+        thirdCommandButton.Name = StringDecoder.Get(624451773);
+        lineCommands.Controls.Add(thirdCommandButton);
+        Button fourthCommandButton = CreateActionButton(StringDecoder.Get(624451729), context.RunFourthCommand, false);
+        fourthCommandButton.Name = StringDecoder.Get(624451656);
+        lineCommands.Controls.Add(fourthCommandButton);
+        Button grossTotalButton = CreateActionButton(StringDecoder.Get(624639302), ShowGrossTotalDialog, false);
+        grossTotalButton.Name = StringDecoder.Get(624451617);
+        lineCommands.Controls.Add(grossTotalButton);
+        Button advancesButton = CreateActionButton(StringDecoder.Get(624451586), AllocateAdvances, false);
+        advancesButton.Name = StringDecoder.Get(624452093);
+        lineCommands.Controls.Add(advancesButton);
+        context.FirstButton = CreateActionButton(StringDecoder.Get(624452055), ShowDateCorrectionDialog, false);
+        context.FirstButton.Name = StringDecoder.Get(624451970);
+        currencyPicker.SelectedIndexChanged += context.OnCurrencyChangedForFirst;
+        context.UpdateFirstButton();
+        lineCommands.Controls.Add(context.FirstButton);
+        context.SecondButton = CreateActionButton(StringDecoder.Get(624451996), ShowPercentageAdjustment, false);
+        context.SecondButton.Name = StringDecoder.Get(624451915);
+        lineCommands.Controls.Add(context.SecondButton);
+        currencyPicker.SelectedIndexChanged += context.OnCurrencyChangedForSecond;
+        context.UpdateSecondButton();
+        context.ThirdButton = CreateActionButton(StringDecoder.Get(624451879), context.RunThirdButtonAction, false);
+        context.ThirdButton.Name = StringDecoder.Get(624451844);
+        context.ThirdButton.Visible = installmentComboBox.SelectedValue as string == StringDecoder.Get(624683379);
+        installmentComboBox.SelectedValueChanged += context.OnInstallmentChangedForThird;
+        lineCommands.Controls.Add(context.ThirdButton);
+        context.FourthButton = CreateActionButton(StringDecoder.Get(624451863), context.RunFourthButtonAction, false);
+        context.FourthButton.Name = StringDecoder.Get(624452336);
+        context.FourthButton.Visible = installmentComboBox.SelectedValue as string == StringDecoder.Get(624683390);
+        installmentComboBox.SelectedValueChanged += context.OnInstallmentChangedForFourth;
+        lineCommands.Controls.Add(context.FourthButton);
+        context.FifthButton = CreateActionButton(StringDecoder.Get(624452290), RemoveSelectedRow, false);
+        context.FifthButton.Name = StringDecoder.Get(624452309);
+        context.FifthButton.CausesValidation = false;
+        lineCommands.Controls.Add(context.FifthButton);
+        linesGrid.SelectionChanged += context.OnLinesSelectionChanged;
+        linesGrid.RowsRemoved += context.OnLinesEdited;
+        linesGrid.RowsAdded += context.OnLinesEdited;
+        linesGrid.CellBeginEdit += context.OnLinesEdited;
+        context.UpdateFifthButton();
+        lineColumn.Controls.Add(lineCommands, 0, 0);
+        lineColumn.Controls.Add(linesGrid, 0, 1);
+        main.Controls.Add(lineColumn, 0, 2);
+
+        summaryHost.Dock = DockStyle.Fill;
+        summaryHost.Margin = new(0, 0, 0, 10);
+        summaryHost.BackColor = Color.White;
+        hintLabel2.Font = new("Segoe UI", 11F, FontStyle.Bold);
+        main.Controls.Add(summaryHost, 0, 3);
+
+        FlowLayoutPanel commands = new() { Name = StringDecoder.Get(624452266), Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true, Padding = new(0, 0, 0, 8), AutoScroll = false };
+        actionButton.Text = StringDecoder.Get(624464571);
+        DeleteButton.Text = StringDecoder.Get(624463244);
+        LastButton.Text = StringDecoder.Get(624560255);
+        FirstButton.Text = StringDecoder.Get(624464655);
+        foreach (Button button in new[] { actionButton, LastButton, FirstButton, DeleteButton }) {
+            StyleButton(button, button == actionButton);
+            commands.Controls.Add(button);
+        }
+
+        importButton.Click -= OnDeliveryDateChanged;
+        importButton.Text = "Ricalcola\nquantità";
+        StyleButton(importButton, false);
+        commands.Controls.Add(importButton);
+        Button chargesButton = CreateActionButton(StringDecoder.Get(624452245), EditInvoiceCharges, false);
+        chargesButton.Name = StringDecoder.Get(624452168);
+        commands.Controls.Add(chargesButton);
+        Button stampDutyButton = CreateActionButton(StringDecoder.Get(624452132), ShowStampDutyDialog, false);
+        stampDutyButton.Name = StringDecoder.Get(624452151);
+        commands.Controls.Add(stampDutyButton);
+        Button taxDefaultsButton = CreateActionButton(StringDecoder.Get(624452102), ResetTaxDefaults, false);
+        taxDefaultsButton.Name = StringDecoder.Get(624456271);
+        taxDefaultsButton.Visible = false;
+        includeStampCheckBox.CheckedChanged += context.OnStampChanged;
+        commands.Controls.Add(taxDefaultsButton);
+        Button vatPaymentButton = CreateActionButton(StringDecoder.Get(624452580), ShowVatPaymentDialog, false);
+        vatPaymentButton.Name = StringDecoder.Get(624452555);
+        commands.Controls.Add(vatPaymentButton);
+        Button documentsButton = CreateActionButton(StringDecoder.Get(624452515), EditDocumentReferences, false);
+        documentsButton.Name = StringDecoder.Get(624452496);
+        commands.Controls.Add(documentsButton);
+        Button extraCommandButton = CreateActionButton(StringDecoder.Get(624452462), context.RunExtraCommand, false);
+        extraCommandButton.Name = StringDecoder.Get(624452423);
+        commands.Controls.Add(extraCommandButton);
+        Button deliveryButton = CreateActionButton(StringDecoder.Get(624452440), EditDeliveryReferences, false);
+        deliveryButton.Name = StringDecoder.Get(624452363);
+        commands.Controls.Add(deliveryButton);
+        main.Controls.Add(commands, 0, 4);
+
+        TextBox pivaSolo = new() { Name = "tPIVA", CharacterCasing = CharacterCasing.Upper, PlaceholderText = "Partita IVA italiana" };
+        changeTracker = new(this, TaxCodeBox, pivaSolo, customerCityTextBox);
+        pivaSolo.TextChanged += context.OnVatNumberChanged;
+        TextBox cognome = new() { Name = "tCognome" };
+        TextBox nome = new() { Name = "tNome" };
+        foreach (TextBox textBox in new[] { cognome, nome })
+            textBox.TextChanged += context.OnNameChanged;
+
+        publicAdministrationCheck.CheckedChanged += context.OnPublicAdministrationChanged;
+        BuildSectionPanel(panelsByKey[StringDecoder.Get(624473710)], [
+            ("Nome", nome),
+            ("Cognome", cognome),
+            (StringDecoder.Get(624573856), CompanyNameBox),
+            (StringDecoder.Get(624450753), LookupTable.Attach(descriptionTextBox)),
+            (StringDecoder.Get(624573797), TaxCodeBox),
+            (StringDecoder.Get(624573818), pivaSolo),
+            (StringDecoder.Get(624575761), supplierTaxCodeTextBox),
+            (StringDecoder.Get(624575786), customerNameTextBox),
+            (StringDecoder.Get(624575796), ExtraInfoBox),
+            (StringDecoder.Get(624575745), customerAddressTextBox),
+            (StringDecoder.Get(624601095), DialogCaptures.Attach(customerCityTextBox)),
+            (StringDecoder.Get(624573772), customerPostalCodeTextBox),
+            (StringDecoder.Get(624573782), customerProvinceTextBox),
+            (StringDecoder.Get(624573744), customerCountryTextBox),
+            ("In base ad una ditta", publicAdministrationCheck)
+        ], clearButton, false);
+
+        TextBox referenceBox = new() { Name = StringDecoder.Get(624460220), PlaceholderText = StringDecoder.Get(624450688) };
+        TextBox shortCodeBox = new() { Name = StringDecoder.Get(624460172), PlaceholderText = StringDecoder.Get(624450710), Text = StringDecoder.Get(624583492), CharacterCasing = CharacterCasing.Upper };
+        shortCodeBox.MaxLength = 7;
+        referenceBox.TextChanged += context.OnReferenceTextChanged;
+        shortCodeBox.TextChanged += context.OnShortCodeChanged;
+        PopulateRegimes();
+        BuildSectionPanel(panelsByKey[StringDecoder.Get(624473759)], [
+            (StringDecoder.Get(624601178), quantityTextBox),
+            (StringDecoder.Get(624573818), unitPriceTextBox),
+            (StringDecoder.Get(624573797), codeTextBox),
+            (StringDecoder.Get(624575761), vatRateTextBox),
+            (StringDecoder.Get(624575786), discountTextBox),
+            (StringDecoder.Get(624575796), totalTextBox),
+            (StringDecoder.Get(624575745), notesTextBox),
+            (StringDecoder.Get(624601095), DialogCaptures.Attach(paymentTermsTextBox)),
+            (StringDecoder.Get(624683264), bankNameTextBox),
+            (StringDecoder.Get(624573744), ibanTextBox),
+            (StringDecoder.Get(624450688), referenceBox),
+            (StringDecoder.Get(624450676), LookupTable.Attach(shortCodeBox)),
+            (StringDecoder.Get(624450654), includeStampCheckBox),
+            (StringDecoder.Get(624450604), modeCombo),
+            (StringDecoder.Get(624450561), includeVatCheckBox)
+        ], searchButton, true);
+
+        foreach (Control field in new Control[] { CompanyNameBox, TaxCodeBox, ExtraInfoBox, supplierTaxCodeTextBox, customerNameTextBox, customerAddressTextBox, customerCityTextBox, customerProvinceTextBox, customerPostalCodeTextBox, customerCountryTextBox, descriptionTextBox })
+            field.TextChanged += context.OnPartyFieldChanged;
+        foreach (TextBox textBox in previousControls.OfType<TextBox>())
+            textBox.TextChanged += context.OnPreviousTextChanged;
+        foreach (ComboBox combo in new ComboBox[] { currencyPicker, paymentComboBox, installmentComboBox })
+            combo.SelectedIndexChanged += context.OnComboChanged;
+        issueDatePicker.ValueChanged += context.OnIssueDateValueChanged;
+        linesGrid.CellValueChanged += context.OnLinesModified;
+        linesGrid.RowsRemoved += context.OnLinesModified;
+        linesGrid.RowsAdded += context.OnLinesModified;
+        RefreshClientSummary();
+        ClearSelection();
+        ShowPage(StringDecoder.Get(624627011));
+
+        base.ResumeLayout(true);
+        if (finalePerTest)
+            Shown += context.OnShownForTest;
+        FormClosed += context.OnFormClosed;
+        Disposed += context.OnDisposed;
+        SummaryLabel.Click += context.OnSummaryClick;
+    }
+}

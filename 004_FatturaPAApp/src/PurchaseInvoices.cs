@@ -1,0 +1,9 @@
+using FatturaPA.Core; using System.IO.Compression; using System.Security.Cryptography.Pkcs; using System.Security.Cryptography.X509Certificates; using System.Net.Mail; using MimeKit; using MailKit.Net.Imap; using MailKit.Net.Pop3; using MailKit.Search; using MailKit.Security; namespace FatturaPA.App;
+/// <summary>
+/// One valid signature is enough for "verificata", even when other signatures fail.
+/// </summary>
+public sealed class PurchaseInvoice{public string Key{get;init;}=string.Empty;public string Fingerprint{get;init;}=string.Empty;public string XmlPath{get;set;}=string.Empty;public string Supplier{get;init;}=string.Empty;public string SupplierId{get;init;}=string.Empty;public string Number{get;init;}=string.Empty;public string Type{get;init;}=string.Empty;public DateTime Date{get;init;}public string Currency{get;init;}=string.Empty;public decimal? Total{get;init;} public string DisplayTotal=>Total?.ToString("0.00")+(Total.HasValue?" "+Currency:"");public string Details{get;init;}=string.Empty; public List<PurchaseSignature> Signatures{get;set;}=[]; public string SignatureSummary=>Signatures.Count==0?"non indicata":Signatures.Any(s=>s.Valid)?"verificata":Signatures.All(s=>!s.Valid)?"non valida":"da verificare";public string DisplayType=>Type=="TD01"?"Acquisto":Type=="TD04"?"Nota di credito":Type;}
+/// <summary>
+/// The note about older messages appears only when more than 500 purchase XML files are available.
+/// </summary>
+public sealed class PurchaseMailReport{public int Messages;public int Available;public int Imported;public int Duplicates;public int Ignored;public int Rejected;public List<string> Details{get;}=[];public override string ToString()=>$"Messaggi: {Messages}; XML acquisto disponibili: {Available}; importate {Imported}; già presenti {Duplicates}; ignorati {Ignored}; non accettati {Rejected}."+(Available>500?" Le più vecchie sono lasciate sul server per un controllo successivo.":"")+"\n"+string.Join("\n",Details);}
