@@ -157,7 +157,8 @@ namespace FatturaPA.Storage
     public void AppendInvoice(InvoiceLog inv)
     {
       Paths.Ensure();
-      var json = JsonSerializer.Serialize(inv, JsonOptions);
+      // One entry per line: LoadInvoices reads the log line by line.
+      var json = JsonSerializer.Serialize(inv, new JsonSerializerOptions(JsonOptions) { WriteIndented = false });
       File.AppendAllText(Paths.InvoiceLog, json + Environment.NewLine, System.Text.Encoding.UTF8);
     }
     public string GetXmlOutputPath(string numero, DateTime data)
@@ -328,7 +329,7 @@ namespace FatturaPA.Storage
         var existing = !Directory.Exists(outputRoot)
             ? new HashSet<String>(StringComparer.OrdinalIgnoreCase)
             : Directory.EnumerateFiles(outputRoot, "*.xml", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint })
-                .Select(Path.GetFileNameWithoutExtension).Select(x => x!).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                .Select(Path.GetFileNameWithoutExtension).Select(x => x!.Substring(x.LastIndexOf('_') + 1)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         if (legacy)
         {
           // Guard files whose names are not five base-36 digits count as 0 and drop out of the

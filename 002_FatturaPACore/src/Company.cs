@@ -140,12 +140,18 @@ public sealed class CompanyValidator : IValidator<Company>
         if (string.IsNullOrWhiteSpace(company.Nazione)) issues.Add("Cedente/Prestatore: nazione obbligatoria.");
         // TryCreate also accepts display-name forms and surrounding spaces. Requiring the parsed
         // address to equal the input leaves only a bare address.
-        if (!string.IsNullOrWhiteSpace(company.Pec) && (!MailAddress.TryCreate(company.Pec, out var mailAddress) || mailAddress.Address != company.Pec))
+        if (!string.IsNullOrWhiteSpace(company.Pec) && (!TryCreate(company.Pec, out var mailAddress) || mailAddress.Address != company.Pec))
             issues.Add("Cedente/Prestatore: PEC non valida.");
         // A blank code is allowed. Otherwise it must be seven uppercase letters or digits, checked
         // case-sensitively and without trimming.
         if (!string.IsNullOrWhiteSpace(company.CodiceDestinatario) && !Regex.IsMatch(company.CodiceDestinatario, "^(?:[A-Z0-9]{7}|XXXXXXX)$"))
             issues.Add("Cedente/Prestatore: codice destinatario non valido.");
         return issues;
+    }
+
+    static bool TryCreate(string address, out MailAddress? result)
+    {
+        try { result = new MailAddress(address); return true; }
+        catch (FormatException) { result = null; return false; }
     }
 }

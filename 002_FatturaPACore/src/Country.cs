@@ -10,5 +10,5 @@ public sealed record Country(string Code, string Name)
     /// <summary>
     /// Display text leads with the name, followed by the code.
     /// </summary>
-    public override string ToString() => $"{Name} ({Code}";
+    public override string ToString() => $"{Name} ({Code})";
 }

@@ -97,6 +97,7 @@ public sealed class PensionContribution
 }
 public sealed class PriceAdjustment
 {
+    public const string Discount = "SC";
     public string Type { get; set; } = "SC"; public bool IsPercent { get; set; } = true; public decimal Value { get; set; }
     public PriceAdjustment Copy() => (PriceAdjustment)MemberwiseClone();
     /// <summary>
@@ -121,6 +122,7 @@ public sealed class ServiceEvidenceReference
     public string Number { get; set; } = string.Empty;
     public DateTime DocumentDate { get; set; }
     public DateTime OperationDate { get; set; }
+    public string VatReason { get; set; } = string.Empty;
     /// <summary>
     /// In the format string, "/" becomes the current culture's date separator.
     /// </summary>

@@ -26,19 +26,21 @@ public partial class FatturaData
     }
     if (this.StampCharged > 0m)
     {
-      Linea line = new Linea();
-      // Numbering continues after the deductions: with 3 Linee, 1 adjustment line and 2
-      // deductions, the stamp line is 7. The deductions are enumerated again just to count them.
-      line.Numero = this.Linee.Count + this.DocumentAdjustmentLines().Count + this.AdvanceDeductionLines().Count() + 1;
-      line.Descrizione = "[t]Imposta di bollo[/t]";
-      line.Quantita = 1m;
-      // The price is always 2; StampCharged only decides whether the line appears.
-      line.PrezzoUnitario = 2m;
-      line.AliquotaIva = this.Stamp.ChargeVatRate;
-      line.Natura = this.Stamp.ChargeNature;
-      line.Riferimento = (this.IsSmallBusinessExempt && this.Stamp.ChargeNature == "N1") ? this.SmallBusinessReference : this.Stamp.ChargeReference;
-      line.Withholding = this.Stamp.SubjectToWithholding;
-      line.IsStampCharge = true;
+      Linea line = new Linea
+      {
+        // Numbering continues after the deductions: with 3 Linee, 1 adjustment line and 2
+        // deductions, the stamp line is 7. The deductions are enumerated again just to count them.
+        Numero = this.Linee.Count + this.DocumentAdjustmentLines().Count + this.AdvanceDeductionLines().Count() + 1,
+        Descrizione = "[t]Imposta di bollo[/t]",
+        Quantita = 1m,
+        // The price is always 2; StampCharged only decides whether the line appears.
+        PrezzoUnitario = 2m,
+        AliquotaIva = this.Stamp.ChargeVatRate,
+        Natura = this.Stamp.ChargeNature,
+        Riferimento = (this.IsSmallBusinessExempt && this.Stamp.ChargeNature == "N1") ? this.SmallBusinessReference : this.Stamp.ChargeReference,
+        Withholding = this.Stamp.SubjectToWithholding,
+        IsStampCharge = true
+      };
       yield return line;
     }
   }

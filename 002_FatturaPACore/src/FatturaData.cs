@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace FatturaPA.Core
 {
-    public class FatturaData
+    public partial class FatturaData
     {
         private AllocationNote allocationNote;
         private List<DeliveryAllocation> deliveryAllocations;
@@ -21,6 +21,7 @@ namespace FatturaPA.Core
         public const string MinimumDeclaration = "Operazione senza applicazione IVA: art. 1, comma 100, L. 244/2007 e art. 27, commi 1 e 2, D.L. 98/2011 (regime di vantaggio).";
         public const string MinimumNoWithholdingDeclaration = "Ricavi e compensi soggetti a imposta sostitutiva, senza ritenuta d'acconto: punto 5.2 del provvedimento AdE n. 185820 del 22/12/2011.";
         public const string StampDescription = "Riaddebito imposta di bollo";
+        public const string VatPaymentOrdinary = "I";
 
         public List<DeliveryNoteReference> DeliveryNotes { get; set; } = new List<DeliveryNoteReference>();
         public List<int> WorkProgressPhases { get; set; } = new List<int>();
@@ -51,7 +52,7 @@ namespace FatturaPA.Core
         /// Advance taxable amounts already invoiced are subtracted from the rounding, so each
         /// deducted advance lowers the document total.
         /// </summary>
-        public decimal EffectiveRounding => DocumentRounding - InvoicedAdvances.Sum(a => a.Taxable);
+        public decimal EffectiveRounding => DocumentRounding - InvoicedAdvances.Sum(a => a.Net);
 
         /// <summary>
         /// Rounds to cents with halves away from zero, so 2.345 becomes 2.35 and -2.345 becomes
@@ -75,7 +76,7 @@ namespace FatturaPA.Core
 
             var bases = Linee
                 .GroupBy(l => (l.AliquotaIva, l.Natura, l.Withholding))
-                .Select(g => (g.Key, Total: g.Sum(l => l.Tax)))
+                .Select(g => (g.Key, Total: g.Sum(l => l.NetAmount)))
                 .ToArray();
             // A negative group total would flip the sign of its share, so any negative group
             // rejects the whole document.
@@ -164,10 +165,10 @@ namespace FatturaPA.Core
         public List<WorkAllocation> WorkAllocations { get; set; }
 
         public decimal TotaleImponibile =>
-            EffectiveLines().Sum(l => l.Tax) + TotalContributions;
+            EffectiveLines().Sum(l => l.NetAmount) + TotalContributions;
 
         public decimal TotaleIva =>
-            VatSummaries().Sum(s => s.VatAmount);
+            VatSummaries().Sum(s => s.Tax);
 
         /// <summary>
         /// Withholdings and split VAT are not part of this total; they only reduce NetPayable.
@@ -195,22 +196,21 @@ namespace FatturaPA.Core
 
         /// <summary>
         /// Contributions join the line groups as extra taxable rows with the rate and nature of
-        /// their VAT profile; a null percent counts as 0.
+        /// their VAT profile.
         /// </summary>
         public List<VatSummary> VatSummaries(bool includeAutomaticReferences = true)
         {
             var synthetic = Contributions.Select(c =>
             {
-                var p = c.VatProfile(this);
-                return (AliquotaIva: p.Percent ?? 0m, Natura: p.Code, Imponibile: c.Amount(this), Riferimento: p.Reference);
+                return (AliquotaIva: c.VatRate, Natura: c.Nature, Imponibile: c.Amount(this), Riferimento: c.Reference);
             });
-            var lines = EffectiveLines().Select(l => (AliquotaIva: l.AliquotaIva, Natura: l.Natura, Imponibile: l.Tax, Riferimento: l.Riferimento));
+            var lines = EffectiveLines().Select(l => (AliquotaIva: l.AliquotaIva, Natura: l.Natura, Imponibile: l.NetAmount, Riferimento: l.Riferimento));
             return lines.Concat(synthetic)
                 .GroupBy(x => (x.AliquotaIva, x.Natura))
                 .Select(g => new VatSummary(
                     g.Key.AliquotaIva, g.Key.Natura,
-                    g.Sum(x => RoundAmount(x.AliquotaIva * x.Imponibile / 100)),
                     g.Sum(x => x.Imponibile),
+                    g.Sum(x => RoundAmount(x.AliquotaIva * x.Imponibile / 100)),
                     g.Key.Natura == "N2.2" && includeAutomaticReferences
                         ? FatturaData.ForfaitReference
                         : g.Select(x => x.Riferimento).FirstOrDefault(reference => !string.IsNullOrWhiteSpace(reference))
@@ -220,57 +220,6 @@ namespace FatturaPA.Core
 
         public List<InvoicedAdvance> InvoicedAdvances { get; set; } = new List<InvoicedAdvance>();
 
-        /// <summary>
-        /// This is a lazy iterator, so its checks throw only when the result is enumerated.
-        /// </summary>
-        public IEnumerable<Linea> AdvanceDeductionLines()
-        {
-            // Numbering starts after the caller lines plus one slot per document adjustment.
-            int n = Linee.Count + DocumentAdjustments.Count;
-            foreach (var adv in InvoicedAdvances)
-            {
-                if (adv.VatCode is not ("4" or "FC" or "Split"))
-                    throw new InvalidOperationException("le righe residue di anticipo sono ammesse soltanto in fattura immediata; in fattura differita lasciare il riquadro anticipi");
-                // At most 10 withholdings per advance.
-                if (adv.Withholdings.Count > 10)
-                    throw new InvalidOperationException("occorrono più righe di detrazione per riportare fedelmente tutte le ritenute dell'anticipo");
-                string withholdingType = "";
-                foreach (var withholding in adv.Withholdings)
-                {
-                    // LineNumber is 1-based and must point into Linee.
-                    if (withholding.LineNumber < 1 || withholding.LineNumber > Linee.Count)
-                        throw new InvalidOperationException("la ritenuta dell'anticipo deve richiamare una riga di imponibile detraibile dell'anticipo");
-                    var candidate = withholding.Line(Linee[withholding.LineNumber - 1], adv.VatType);
-                    // Every advance withholding must resolve to RT02, so the single-cause check
-                    // below can only pass.
-                    if (candidate.WithholdingType != "RT02")
-                        throw new InvalidOperationException("per FPR12 documento e anticipi hanno una sola ritenuta complessiva RT02 INPS");
-                    if (withholdingType == "") withholdingType = candidate.WithholdingType;
-                    else if (withholdingType != candidate.WithholdingType)
-                        throw new InvalidOperationException("le ritenute dell'anticipo devono avere un'unica causale nel documento");
-                }
-                // FC advances deduct under N3.6, all others under N6.9.
-                var nature = adv.VatCode == "FC" ? "N3.6" : "N6.9";
-                // A zero taxable or zero tax amount produces no deduction line.
-                foreach (var imponibile in new[] { adv.Taxable }.Where(x => x != 0))
-                    yield return new Linea
-                    {
-                        Numero = ++n,
-                        Descrizione = $"Importo anticipo ft. {adv.InvoiceNumber} del {adv.InvoiceDate:yyyy-MM-dd} (art. 26, c. 3, DPR 633/72)",
-                        Quantita = 1, PrezzoUnitario = -imponibile,
-                        AliquotaIva = 0, Natura = nature,
-                    };
-                foreach (var imposta in new[] { adv.Tax }.Where(x => x != 0))
-                    yield return new Linea
-                    {
-                        Numero = ++n,
-                        Descrizione = $"IVA anticipo ft. {adv.InvoiceNumber} del {adv.InvoiceDate:yyyy-MM-dd} (art. 26, c. 3, DPR 633/72)",
-                        Quantita = 1, PrezzoUnitario = -imposta,
-                        AliquotaIva = 0, Natura = nature,
-                        Withholding = true
-                    };
-            }
-        }
         public decimal AdvancesNet => InvoicedAdvances.Sum(a => a.Net);
         public decimal AdvancesTax => InvoicedAdvances.Sum(a => a.Tax);
 
@@ -303,8 +252,8 @@ namespace FatturaPA.Core
         /// the sum of all commercial lines.
         /// </summary>
         public decimal StampThresholdBase =>
-            CommercialLines().Concat(AdvanceDeductionLines()).Where(l => !StampNature(l.Natura)).Sum(l => l.Tax)
-            + Contributions.Where(c => !StampNature(c.Profile(this).Nature)).Sum(c => RoundAmount((c.ManualBase ?? CommercialLines().Sum(l => l.Tax)) * c.Rate / 100));
+            CommercialLines().Concat(AdvanceDeductionLines()).Where(l => !StampNature(l.Natura)).Sum(l => l.NetAmount)
+            + Contributions.Where(c => !StampNature(c.Nature)).Sum(c => RoundAmount((c.ManualBase ?? CommercialLines().Sum(l => l.NetAmount)) * c.Rate / 100));
 
         /// <summary>
         /// Apply always charges the stamp; Automatic charges it only for the listed document types,

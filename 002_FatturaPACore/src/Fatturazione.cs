@@ -33,6 +33,8 @@ public sealed class ForeignIntegration
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public ForeignCorrection? Correction { get; set; }
 
+    public static class VariationKind { public const string Discount = "18.3"; }
+
     public static bool Supported(string type) => type is "TD17" or "TD18" or "TD19";
 
     /// <summary>
@@ -135,7 +137,7 @@ public sealed class ForeignIntegration
 /// Any Kind other than "18.3" gets sign +1 and the "in aumento" label. However, Validate accepts
 /// only 18.3 and 18.4.
 /// </summary>
-public sealed class ForeignVariation
+public sealed partial class ForeignVariation
 {
     public string Kind { get; set; } = "18.3";
     [JsonIgnore] public int Sign => Kind == "18.3" ? -1 : 1;
@@ -215,24 +217,6 @@ public sealed class ForeignVariation
     /// </summary>
     static string Natura(string? value) => value is "N2" ? "N2.2" : value ?? "";
 
-    /// <summary>
-    /// Notes come in a fixed order: integration reference, optional SdI id, target reference,
-    /// currency summary, line notes, and the reason last. 18.3 is tagged TD17; any other kind is
-    /// tagged TD18.
-    /// </summary>
-    public IEnumerable<string> Notes(string currency = "EUR")
-    {
-        yield return $"TD{(Kind == "18.3" ? "17" : "18")}{Verterr.Chars[37]}{IntegrationNumber.Trim()}{Verterr.Chars[33]}{IntegrationDate:yyyyMMdd}";
-        if (Regex.IsMatch(IntegrationSdiId, @"^\d{16}$")) yield return $"TD{(Kind == "18.3" ? "17" : "18")}{Verterr.Chars[34]}{IntegrationSdiId}";
-        yield return $"Riferimento a n. {InvoiceNumber.Trim()} del {InvoiceDate:yyyyMMdd}{Verterr.Chars[21]}{TargetHash.ToUpperInvariant()}";
-        yield return $"Originale: importo in {currency}, {Natura("N2.2")}, {OriginalRateBasisDate:yyyy-MM-dd}";
-        // Lines failing the filter are left out, but n keeps each line's original position, so
-        // gaps show what was dropped. The rate is written invariantly, so 0.22 becomes "0.22".
-        var validLines = OriginalLines.Select((l,i)=>new{l,n=i+1}).Where(x=>x.l.Description.Length <= 1000 && decimal.Round(x.l.Quantity,8)==x.l.Quantity && (x.l.Unit is null || (HasNoControlChars(x.l.Unit) && x.l.Unit.Length<=100)) && (x.l.Code is null || HasNoControlChars(x.l.Code)) && FiscalIdentifierValidator.CustomsError(x.l.Customs) is null).Select(x=>$"{x.n}{Verterr.Chars[37]}{x.l.Description}{Verterr.Chars[33]}{x.l.Quantity.ToString(CultureInfo.InvariantCulture)}{Verterr.Chars[33]}{x.l.UnitPrice:0.00000000}{(x.l.Unit is null?"":Verterr.Chars[33]+x.l.Unit)}{Verterr.Chars[33]}{x.l.Code}{Verterr.Chars[33]}{x.l.VatRate.ToString("0.00",CultureInfo.InvariantCulture)}{Verterr.Chars[33]}{Natura(x.l.Code)}{(x.l.Customs is null ?"":Verterr.Chars[33]+x.l.Customs)}");
-        foreach (var notes in Linea.NoteFor(validLines)) yield return notes;
-        yield return Reason.Trim();
-    }
-
     static bool HasNoControlChars(string? s)=>s?.Any(char.IsControl)==false;
     /// <summary>
     /// Rates are fractions, so 22% is 0.22m. Decimal equality means 0.220m also matches.
@@ -270,7 +254,7 @@ public static class GeographyCatalog
         // have 4-character codes. Code L219 under province EE is offered only for birth dates from
         // the cutoff onward. Results are deduplicated, sorted by key and capped at 100.
         return places.Value.Where(p => p.Search.Contains(key) && (foreign ? p.Code.Length == 5 && p.Nation != "ITALIA"
-                : p.Code.Length == 4 && (p.Province != "EE" || p.Code != "L219" || birthDate >= new DateOnly(2017, 8, 31).ToDateTime(TimeOnly.MinValue))))
+                : p.Code.Length == 4 && (p.Province != "EE" || p.Code != "L219" || birthDate >= new DateTime(2017, 8, 31))))
             .DistinctBy(p => (p.Name, p.Province, p.Code)).OrderBy(p => p.Search).Take(100).ToList();
     }
 }

@@ -111,6 +111,8 @@ public static class FiscalIdentifierValidator
         int total = 0; for (int i = 0; i < 15; i++) { int v = cf[i] is >= '0' and <= '9' ? cf[i] - '0' : cf[i] - 'A'; total += i % 2 == 0 ? _odd[v] : v; }
         return cf[15] == 'A' + (total % 26) ? null : "Codice Fiscale control letter is invalid.";
     }
+    /// <summary>Customs tariff code of a line: absent, or 8 (CN) or 10 (TARIC) digits.</summary>
+    public static string? CustomsError(string? value) => string.IsNullOrEmpty(value) || Regex.IsMatch(value, @"^\d{8}(\d{2})?$") ? null : "Customs code must contain 8 or 10 digits.";
     private static bool HasValidVatChecksum(string v)
     {
         int sum = 0;
@@ -129,7 +131,7 @@ public static class FiscalIdentifierValidator
 }
 
 /// <summary>Foreign correction workflow state.</summary>
-public sealed class ForeignCorrection
+public sealed partial class ForeignCorrection
 {
     public string Phase { get; set; } = "Original";
     public ForeignVariation Original { get; set; } = new();
@@ -164,12 +166,6 @@ public sealed class ForeignCorrection
             throw new InvalidOperationException("The approved reversal must be saved before a new foreign XML, and its TD04 fingerprint is required.");
     }
 
-    public IEnumerable<string> Notes()
-    {
-        yield return $"Reviewed by a human for TD04 reversal: original {Original.IntegrationNumber} of {Original.IntegrationDate:yyyy-MM-dd}, SdI {Original.IntegrationSdiId}, invoice {Original.InvoiceNumber} of {Original.InvoiceDate:yyyy-MM-dd}, XML SHA-256 {Original.TargetHash}.";
-        yield return $"Stored reason: [{Reason}].";
-        if (Phase != "Original") yield return $"Approved reversal provisionally assigned to File SDI {ReversalSdiId ?? "—"}, numbered {ReversalNumber ?? "—"} and dated {ReversalDate:yyyy-MM-dd}; SdI is not contacted in v0.8.";
-    }
     /// <summary>
     /// Accepts only a lowercase 64-character hex digest; uppercase hex fails.
     /// </summary>
@@ -178,7 +174,7 @@ public sealed class ForeignCorrection
 }
 
 /// <summary>Foreign-currency invoice totals and lines converted by the required SdI Euro contract.</summary>
-public sealed class ForeignCurrencyConversion
+public sealed partial class ForeignCurrencyConversion
 {
     /// <summary>
     /// Split on single spaces, so the list must keep exactly one space between codes.
@@ -205,7 +201,7 @@ public sealed class ForeignCurrencyConversion
         // Every line except the last is rounded to cents. The last keeps 8 decimals to absorb the
         // difference. At 1.1 units per euro, 100 becomes 90.91 on an earlier line but 90.90909091
         // on the last. The sign is applied to both quantity and price.
-        return Lines.Select((l, n) => new Linea { Descrizione = l.Description, Quantita = sign * l.Quantity, PrezzoUnitario = sign * decimal.Round(l.UnitPrice / UnitsPerEuro, n == Lines.Count - 1 ? 8 : 2, MidpointRounding.AwayFromZero), AliquotaIVA = l.VatRate }).ToList();
+        return Lines.Select((l, n) => new Linea { Descrizione = l.Description, Quantita = sign * l.Quantity, PrezzoUnitario = sign * decimal.Round(l.UnitPrice / UnitsPerEuro, n == Lines.Count - 1 ? 8 : 2, MidpointRounding.AwayFromZero), AliquotaIva = l.VatRate }).ToList();
     }
     public void Validate(FatturaData invoice, DateTime today)
     {
@@ -228,7 +224,7 @@ public sealed class ForeignCurrencyConversion
         var converted = ConvertLines(f.Variation?.Sign ?? 1);
         // Lines are compared by position, so both lists must keep the same order. The tolerance is
         // 0.000001 euro.
-        if (converted.Count != invoice.Linee.Count || converted.Where((l, n) => Math.Abs(l.TotaleLinea - invoice.Linee[n].TotaleLinea) > .000001m).Any()) throw new InvalidOperationException("Converted line totals do not match the discount adjusted invoice amounts.");
+        if (converted.Count != invoice.Linee.Count || converted.Where((l, n) => Math.Abs(l.NetAmount - invoice.Linee[n].NetAmount) > .000001m).Any()) throw new InvalidOperationException("Converted line totals do not match the discount adjusted invoice amounts.");
     }
     /// <summary>
     /// Gives up to 8 decimals with trailing zeros dropped and an invariant dot: 1.50 gives "1.5".
@@ -237,4 +233,4 @@ public sealed class ForeignCurrencyConversion
 }
 
 /// <summary>One line in the foreign currency of the original invoice.</summary>
-public sealed class ForeignCurrencyLine { public string Description { get; set; } = string.Empty; public decimal Quantity { get; set; } = 1; public decimal UnitPrice { get; set; } public decimal VatRate { get; set; } [JsonIgnore] public decimal OriginalNet => decimal.Round(Quantity * UnitPrice, 8, MidpointRounding.AwayFromZero); }
+public sealed class ForeignCurrencyLine { public string Description { get; set; } = string.Empty; public decimal Quantity { get; set; } = 1; public decimal UnitPrice { get; set; } public decimal VatRate { get; set; } public string? Unit { get; set; } public string? Code { get; set; } public string? Customs { get; set; } [JsonIgnore] public decimal OriginalNet => decimal.Round(Quantity * UnitPrice, 8, MidpointRounding.AwayFromZero); }

@@ -17,7 +17,7 @@ public static class GrossTotalCalculator
             throw new InvalidOperationException("Conversione automatica disponibile solo per documenti attivi in euro");
         if (source.Linee.Count == 0 || source.Linee.Any(l => l.PrezzoUnitario <= 0))
             throw new InvalidOperationException("Inserire prima righe con prezzo unitario positivo");
-        if (source.DocumentAdjustments.Count > 0 || source.Linee.Any(l => l.Withholding is not null) || source.InvoicedAdvances.Count > 0)
+        if (source.DocumentAdjustments.Count > 0 || source.Linee.Any(l => l.Withholding) || source.InvoicedAdvances.Count > 0)
             throw new InvalidOperationException("Conversione automatica non applicabile con ritenute, acconti o rettifiche");
 
         // Serialised once. Each Scale deserialises a fresh copy, so candidates share no state with

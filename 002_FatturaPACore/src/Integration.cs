@@ -25,8 +25,8 @@ public sealed partial class ForeignCurrencyConversion
   public IEnumerable<string> Notes(FatturaData document)
   {
     string currency = document.ForeignIntegration.SourceCurrency;
-    yield return "[t]Cambio " + currency + " " + Amount(this.OriginalNet) + (this.OriginalTotal.HasValue ? "[t] (imponibile), [/t]" + Amount(this.OriginalTotal.Value) : string.Empty) + "[t]Pari a Eur 1 [/t]";
-    yield return Amount(this.UnitsPerEuro) + "[t] [/t]" + currency + "[t] per Eur 1 alla data del [/t]" + this.RateDate.ToString("d/M/yyyy") + (this.DateBasis == "operazione" ? "[t] di effettuazione dell'operazione [/t]" : this.DateBasis == "fattura" ? "[t] di emissione della fattura soggetta a registrazione [/t]" : "[t] per il [/t]") + "[t].[/t]";
+    yield return "[t]Cambio " + currency + " " + F8(this.OriginalNet) + (this.OriginalTotal.HasValue ? "[t] (imponibile), [/t]" + F8(this.OriginalTotal.Value) : string.Empty) + "[t]Pari a Eur 1 [/t]";
+    yield return F8(this.UnitsPerEuro) + "[t] [/t]" + currency + "[t] per Eur 1 alla data del [/t]" + this.RateDate.ToString("d/M/yyyy") + (this.DateBasis == "operazione" ? "[t] di effettuazione dell'operazione [/t]" : this.DateBasis == "fattura" ? "[t] di emissione della fattura soggetta a registrazione [/t]" : "[t] per il [/t]") + "[t].[/t]";
     yield return "[t]Tasso di cambio del giorno rilevato [/t]" + this.RateSource + "[t].[/t]";
     // PreviousDateReason is read through Length, so it must be non-null; an empty reason skips the
     // note.
@@ -40,7 +40,7 @@ public sealed partial class ForeignCurrencyConversion
     decimal euro = (document.ForeignIntegration.Variation?.Sign ?? 1) * FatturaData.RoundAmount(Math.Abs(this.OriginalNet) / this.UnitsPerEuro);
     // The third amount is the rounding remainder: TotaleImponibile 800.01 against 800 converted
     // leaves 0.01.
-    yield return "[t]Imponibile della fattura in Euro: [/t]" + Amount(document.TotaleImponibile) + "[t] = [/t]" + Amount(euro) + "[t] [/t]" + Amount(document.TotaleImponibile - euro) + "[t] in arrotondamento residuale da trattarsi come previsto dall’articolo 26 del D.P.R. n. 633 del 1972.[/t]";
+    yield return "[t]Imponibile della fattura in Euro: [/t]" + F8(document.TotaleImponibile) + "[t] = [/t]" + F8(euro) + "[t] [/t]" + F8(document.TotaleImponibile - euro) + "[t] in arrotondamento residuale da trattarsi come previsto dall’articolo 26 del D.P.R. n. 633 del 1972.[/t]";
   }
 }
 

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
 namespace FatturaPA.Core {
-    public sealed class InternalRcAdjustment {
+    public sealed partial class InternalRcAdjustment {
         [JsonPropertyName("Kind")] public string Kind { get; set; } = "creditNote";
         /// <summary>Provenienza documentale del record referente della nota.</summary>
         [JsonPropertyName("Original")] public InternalRcLink Original { get; set; } = new();
@@ -32,11 +32,6 @@ namespace FatturaPA.Core {
             else if (Reversal != null) throw new System.InvalidOperationException("Una nota senza reversal visibile non puo' avere reversal.");
         }
 
-        public IEnumerable<string> Notes() {
-            // Yields a note only for a reversal whose link has a non-empty path.
-            if (Kind == "reversal" && Reversal?.Path.Length > 0) yield return "Le note interne non vengono inviate allo SdI.";
-        }
-
         internal static void ValidateLink(InternalRcLink? link) {
             // Hash is "sha256:" plus 64 lowercase hex digits. Number is 1 to 20 characters, Date
             // is set, and SdiId is one or more digits.
@@ -57,7 +52,7 @@ namespace FatturaPA.Core {
         [JsonPropertyName("SourceDate")] public System.DateTime SourceDate { get; set; }
         [JsonPropertyName("SourceSdiId")] public string SourceSdiId { get; set; } = "";
     }
-    public sealed class InternalReverseCharge {
+    public sealed partial class InternalReverseCharge {
         /// <summary>Rettifica opzionale; se assente il record e' solo un'acquisizione RC.</summary>
         [JsonPropertyName("Adjustment")] [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public InternalRcAdjustment? Adjustment { get; set; }
@@ -76,9 +71,6 @@ namespace FatturaPA.Core {
         public bool Reviewed { get; set; }
         public bool HasExcludedRows { get; set; }
         public List<InternalReverseChargeRow> Rows { get; set; } = [];
-
-        public System.Collections.Generic.IEnumerable<string> Notes() =>
-            HasExcludedRows ? ["Righe non soggette escluse dalla rettifica."] : [];
 
         public static void Validate(FatturaData f, System.DateTime? today = null) {
             // Non-TD19 documents must carry no RC data and skip every other check.

@@ -113,14 +113,15 @@ public sealed class PecRouting {
         return recipient;
     }
 
-    /// <summary>Elenca le parti MIME finali, scendendo nei multipart e nei messaggi incapsulati.</summary>
-    internal static IEnumerable<MimeEntity> EnumerateEntities(MimeEntity entity, int depth = 0)
+    /// <summary>Elenca le parti MIME finali, scendendo nei multipart; i messaggi incapsulati restano parti.</summary>
+    internal static IEnumerable<MimeEntity> EnumerateEntities(MimeEntity? entity, int depth = 0)
     {
+        // Branches nested deeper than 8 levels are dropped silently rather than failing.
         if (depth > 8) yield break;
-        if (entity is Multipart mp)
-            foreach (var child in mp) foreach (var x in EnumerateEntities(child, depth + 1)) yield return x;
-        else if (entity is MessagePart { Message: { } nested })
-            foreach (var x in EnumerateEntities(nested.Body, depth + 1)) yield return x;
+        if (entity is Multipart parts)
+            foreach (var child in parts)
+                foreach (var nested in EnumerateEntities(child, depth + 1))
+                    yield return nested;
         else yield return entity;
     }
 

@@ -1,3 +1,5 @@
+using System.Text;
+using Cfg = FatturaPA.App.CommandLine.AppConfiguration;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -188,5 +190,22 @@ public static partial class InvoicedAdvanceRules
         // Chunks are joined in document order. A JSON null is treated as corrupt data.
         try { return JsonSerializer.Deserialize<List<InvoicedAdvance>>(Convert.FromBase64String(string.Concat(chunks))) ?? throw new JsonException(); }
         catch (Exception e) when (e is JsonException or FormatException) { throw new UserActionException("I metadati di anticipazioni sono corrotti o incompatibili con la versione corrente."); }
+    }
+
+    /// <summary>
+    /// Encodes all advances as Base64 of UTF-8 JSON, one element per 60-character chunk; for
+    /// example, 130 characters give chunks of 60, 60 and 10.
+    /// </summary>
+    private static IEnumerable<XElement> AdvanceChildren(FatturaData data)
+    {
+        var encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(
+            data.InvoicedAdvances)));
+        // Chunks follow string order, so joining them in sequence restores the encoded text.
+        for (var index = 0; index < encoded.Length; index += 60)
+        {
+            yield return new XElement(Cfg.__N(624593330),
+                new XElement(Cfg.__N(624595898), Cfg.__S(624687482)),
+                new XElement(Cfg.__N(624595849), encoded.Substring(index, Math.Min(60, encoded.Length - index))));
+        }
     }
 }

@@ -415,11 +415,5 @@ namespace FatturaPA.App
             public TextBox ReportTextBox = null!;
             public Button CloseButton = null!;
         }
-
-        private sealed partial class CellClickClosure
-        {
-            public MainForm Owner = null!;
-            public DataGridViewCellEventArgs CellArgs = null!;
-        }
     }
 }

@@ -241,10 +241,10 @@ public sealed class PurchaseMailboxReader(PurchasesArchive archive, Company comp
             if (Length + count > Limit) throw new InvalidDataException("Allegato oltre il limite consentito.");
             base.Write(buffer, offset, count);
         }
-        public override void Write(ReadOnlySpan<byte> buffer)
+        public void Write(ReadOnlySpan<byte> buffer)
         {
             if (Length + buffer.Length > Limit) throw new InvalidDataException("Allegato oltre il limite consentito.");
-            base.Write(buffer);
+            base.Write(buffer.ToArray(), 0, buffer.Length);
         }
         public override void WriteByte(byte value)
         {

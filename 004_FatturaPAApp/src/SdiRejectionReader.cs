@@ -1,3 +1,4 @@
+using MimeKit;
 using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
@@ -128,13 +129,21 @@ public sealed class SdiRejectionReader
         return false;
     }
 
-    internal static IEnumerable<MimeKit.MimePart> EnumerateParts(MimeKit.MimeEntity entity, int depth = 0)
+    /// <summary>
+    /// Unlike EnumerateLeafParts, this descends into attached messages. Branches deeper than 8
+    /// levels are dropped silently.
+    /// </summary>
+    internal static IEnumerable<MimePart> EnumerateParts(MimeEntity? entity, int depth = 0)
     {
-        // Throws rather than silently skipping deeper parts; only Multipart children are descended
-        // into.
-        if (depth > MimeKit.MimeMessage.MaxDepth) throw new InvalidOperationException("The received message is nested too deeply");
-        if (entity is MimeKit.MimePart part && (part.FileName?.EndsWith(".p7m", StringComparison.OrdinalIgnoreCase) ?? false)) yield return part;
-        if (entity is MimeKit.Multipart multipart) for (var index = 0; index < multipart.Count; index++) foreach (var child in EnumerateParts(multipart[index], depth + 1)) yield return child;
+        if (depth > 8) yield break;
+        if (entity is Multipart parts)
+            foreach (var child in parts)
+                foreach (var part in EnumerateParts(child, depth + 1))
+                    yield return part;
+        else if (entity is MessagePart message && message.Message?.Body is not null)
+            foreach (var part in EnumerateParts(message.Message.Body, depth + 1))
+                yield return part;
+        else if (entity is MimePart part) yield return part;
     }
     /// <summary>
     /// Direct children only, namespace ignored; a missing element gives an empty string, a repeated

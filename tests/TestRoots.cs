@@ -1,0 +1,24 @@
+using FatturaPA.Storage;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FatturaPA.Tests;
+
+/// <summary>
+/// Points the program's data folders at a fresh temporary folder once per test run, before any
+/// company is initialised, as Paths requires.
+/// </summary>
+internal static class TestRoots
+{
+    private static readonly string root = Setup();
+
+    public static string Root => root;
+
+    private static string Setup()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "fatturapa-tests-" + Guid.NewGuid().ToString("N"));
+        Paths.ConfigureTestRoots(Path.Combine(folder, "global"), Path.Combine(folder, "documents"));
+        Paths.InitializeCompany("default");
+        return folder;
+    }
+}
