@@ -1,4 +1,4 @@
-// Stand-in for the program's hidden-string tables (StringTable, StringDecoder, Localization and the
+// Stand-in for the program's hidden-string tables (StringTable, StringDecoder, FatturaPA.Core.Localization and the
 // Cfg alias FatturaPA.App.CommandLine.AppConfiguration). The real tables hide the program's own texts
 // and are not part of the source; this stand-in decodes nothing. Every numeric id gives the same
 // placeholder "s" + id in every helper, so keys, comparisons and XML names stay consistent; a hidden
@@ -20,6 +20,10 @@ namespace FatturaPA.App
         public static string Format(int id) => StringTable.aph(id);
     }
 
+}
+
+namespace FatturaPA.Core
+{
     public static class Localization
     {
         public static string Text(string key) => key;

@@ -233,6 +233,7 @@ namespace FatturaPA.Storage
     public static String ClientsJson => Path.Combine(StateDir, "clients.json");
     public static String PecJson => Path.Combine(StateDir, "pec.json");
     public static String InvoiceLog => Path.Combine(StateDir, "invoices.jsonl");
+    public static String LocalVersions => Directory.CreateDirectory(Path.Combine(BaseDir, "versioni")).FullName;
     public static void Ensure() { Directory.CreateDirectory(BaseDir); Directory.CreateDirectory(Path.Combine(BaseDir, "xml")); Directory.CreateDirectory(StateDir); }
   }
   public static class ProgressivoInvioManager

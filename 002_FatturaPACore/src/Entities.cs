@@ -42,6 +42,14 @@ public class Linea
     public decimal AliquotaIva { get; init; }
     public string? Natura { get; init; }
     public string? Riferimento { get; init; }
+    public decimal Sconto { get; init; }
+    public string? CodiceMaterialeIncorporato { get; init; }
+    public string? CodiceTrattamentoFiscale { get; init; }
+    public List<int> RiferimentoNumeroLinea { get; init; } = new List<int>();
+    /// <summary>
+    /// The line is subject to the pension contribution.
+    /// </summary>
+    public bool Pension { get; set; }
     public List<PriceAdjustment> Adjustments { get; set; } = new List<PriceAdjustment>();
     public bool IsDocumentAdjustment { get; set; }
     [JsonIgnore]
@@ -77,6 +85,7 @@ public sealed class PaymentInstallment
 {
     public DateTime DueDate { get; set; }
     public decimal Amount { get; set; }
+    public int OffsetDays { get; set; }
 }
 public sealed class PensionContribution
 {
@@ -98,7 +107,19 @@ public sealed class PensionContribution
 public sealed class PriceAdjustment
 {
     public const string Discount = "SC";
+    public const string DocumentDiscount = Discount, LineDiscount = Discount;
+    public PriceAdjustment() { }
+    public PriceAdjustment(string type, bool isPercent, decimal value) { Type = type; IsPercent = isPercent; Value = value; }
     public string Type { get; set; } = "SC"; public bool IsPercent { get; set; } = true; public decimal Value { get; set; }
+    /// <summary>
+    /// Applies the same rules as Validate; an unset percent flag is not valid.
+    /// </summary>
+    public static bool IsValid(string type, bool? percent, decimal value)
+    {
+        if (percent is not bool isPercent) return false;
+        try { new PriceAdjustment(type, isPercent, value).Validate(); return true; }
+        catch (InvalidOperationException) { return false; }
+    }
     public PriceAdjustment Copy() => (PriceAdjustment)MemberwiseClone();
     /// <summary>
     /// Uses Italian formatting with at most two decimals, so 12.5 percent reads "Sconto 12,5%".
@@ -147,6 +168,15 @@ public sealed class VatPayment
     public const string DeferredPrefix = "IVA ad esigibilità differita - ";
     public const string CashAccountingReference = "IVA per cassa - art. 32-bis D.L. 83/2012";
     public const string SplitDeclaration = "Scissione dei pagamenti - art. 17-ter del D.P.R. 633/1972. IVA versata dal cliente all'Erario.";
+    /// <summary>
+    /// EsigibilitaIVA codes. Cash accounting is written as deferred ("D"), with CashAccountingReference as its reference.
+    /// </summary>
+    public const string Immediate = FatturaData.VatPaymentOrdinary, Deferred = "D", Cash = Deferred, Split = "S";
+    public const string InternalReverseChargeReference = "Inversione contabile - art. 17, comma 6, D.P.R. 633/1972";
+    public static class DocumentTypes
+    {
+        public const string Invoice = "TD01", SelfReceiptDocument = "TD02", SelfInvoice = "TD03", CreditNote = "TD04", DebitNote = "TD05", SelfPartitaInvoice = "TD06", ClosingInvoice = "TD24", PurchaseReceipt = "TD25";
+    }
     public string Code { get; set; } = FatturaData.VatPaymentOrdinary;
     public string DeferredReference { get; set; } = string.Empty;
     /// <summary>

@@ -22,6 +22,14 @@ namespace FatturaPA.Core
         public const string MinimumNoWithholdingDeclaration = "Ricavi e compensi soggetti a imposta sostitutiva, senza ritenuta d'acconto: punto 5.2 del provvedimento AdE n. 185820 del 22/12/2011.";
         public const string StampDescription = "Riaddebito imposta di bollo";
         public const string VatPaymentOrdinary = "I";
+        /// <summary>
+        /// Maximum length of a line description (Descrizione, 1000 characters).
+        /// </summary>
+        public const int MaxDesc = 1000;
+        /// <summary>
+        /// A JSON round trip, so the copy shares no list with the source.
+        /// </summary>
+        public FatturaData Clone() => System.Text.Json.JsonSerializer.Deserialize<FatturaData>(System.Text.Json.JsonSerializer.Serialize(this))!;
 
         public List<DeliveryNoteReference> DeliveryNotes { get; set; } = new List<DeliveryNoteReference>();
         public List<int> WorkProgressPhases { get; set; } = new List<int>();
@@ -233,9 +241,9 @@ namespace FatturaPA.Core
 
         public bool IsForfait => Cedente.RegimeFiscale == "RF19";
         /// <summary>
-        /// RF01 counts as the minimum regime only for documents dated 2012 or later.
+        /// RF02 counts as the minimum regime only for documents dated 2012 or later.
         /// </summary>
-        public bool IsMinimum => Cedente.RegimeFiscale == "RF01" && Documento.Data.Year >= 2012;
+        public bool IsMinimum => Cedente.RegimeFiscale == "RF02" && Documento.Data.Year >= 2012;
         public bool IsSmallBusinessExempt => IsForfait || IsMinimum;
         public string SmallBusinessReference => IsMinimum ? MinimumReference : ForfaitReference;
 
@@ -270,7 +278,7 @@ namespace FatturaPA.Core
 
         public IEnumerable<Linea> EffectiveLines()
         {
-            foreach (var l in Linee)
+            foreach (var l in Lines())
                 yield return l;
         }
 

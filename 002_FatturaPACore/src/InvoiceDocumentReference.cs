@@ -4,7 +4,9 @@ using System.Linq;
 
 namespace FatturaPA.Core {
     /// <summary>Riferimento documentale per linea con i campi del DatiDocumentoCorrelato usati dall'app.</summary>
-    public sealed class InvoiceDocumentReference {
+    public sealed record InvoiceDocumentReference {
+        public InvoiceDocumentReference() { }
+        public InvoiceDocumentReference(string kind, string id, DateTime? date, string item, string project, string cig, string cup, List<int> lineNumbers) { Kind = kind; Id = id; Date = date; Item = item; Project = project; Cig = cig; Cup = cup; LineNumbers = lineNumbers; }
         public string Kind { get; set; } = "DatiOrdineAcquisto";
         public string Id { get; set; } = string.Empty;
         public DateTime? Date { get; set; }

@@ -8,5 +8,10 @@ public enum StampMode
     Unspecified,
     Automatic,
     Apply,
-    Exempt
+    Exempt,
+    None = Unspecified,
+    Internal = Apply,
+    Separate = Apply,
+    External = Exempt,
+    Included = Automatic
 }

@@ -1,4 +1,4 @@
 /// <summary>
 /// Value equality: two instances are equal only when all four values match.
 /// </summary>
-internal sealed record ActivationCredentials(string Id, string Secret, string Hwid, string OldToken);
+internal sealed record PendingPurchase(string Id, string Secret, string Hwid, string OldToken);

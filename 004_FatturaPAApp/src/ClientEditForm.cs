@@ -34,9 +34,9 @@ public sealed partial class ClientEditForm : Form
         // Each Property must match a Client property exactly, because the box text is read by
         // reflection and a wrong name throws on the null PropertyInfo.
         var fields = new (string Property, string Label)[] {
-            ("NomeCognome","NomeCognome"),("Indirizzo","Indirizzo"),("RagioneSociale","Ragione sociale"),
-            ("EmailPec","E-mail PEC"),("CodiceFiscale","Codice fiscale"),("PartitaIva","Partita IVA"),
-            ("TelefonoFisso","TelefonoFisso"),("CellulareAziendale","CellulareAziendale"),("Email","Email"),("Comune","Comune"),
+            ("NomeCognome","NomeCognome"),("Indirizzo","Indirizzo"),("Denominazione","Ragione sociale"),
+            ("Pec","E-mail PEC"),("CodiceFiscale","Codice fiscale"),("PartitaIva","Partita IVA"),
+            ("Telefono","TelefonoFisso"),("CellulareAziendale","CellulareAziendale"),("Email","Email"),("Comune","Comune"),
             ("NomeFile","NomeFile"),("CodiceDestinatario","Codice destinatario"),("CodiceCatastale","CodiceCatastale"),("AliasCliente","Alias cliente")};
         // 14 fields at two per row fill rows 1 to 7; row 0 is the title and row 8 the button
         // panel, giving RowCount 9.
@@ -46,21 +46,21 @@ public sealed partial class ClientEditForm : Form
             var (name, text) = fields[i];
             var panel = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0,0,16,6) };
             panel.Controls.Add(new Label { Text = text, Dock = DockStyle.Top, Height = 24 });
-            var box = new TextBox { Name = "txt" + name, Dock = DockStyle.Bottom, Text = client is null ? "" : Convert.ToString(typeof(Client).GetProperty(name)!.GetValue(client)) ?? "" };
+            var box = new TextBox { Name = "txt" + name, Dock = DockStyle.Bottom, Text = client is null ? "" : Convert.ToString(typeof(Client).GetProperty(name)?.GetValue(client)) ?? "" };
             // Overrides the reflected CodiceFiscale value with EffectiveCodiceFiscale.
             if (client is not null && name == nameof(Client.CodiceFiscale)) box.Text = client.EffectiveCodiceFiscale;
             boxes[name] = box;
             // The wrapper goes into the layout, but boxes keeps the inner TextBox so reads and
             // writes still reach its Text.
-            Control control = name == nameof(Client.EmailPec) ? LookupTable.WithCopy(box) : name == nameof(Client.NomeFile) ? DialogCaptures.With(box) : box;
+            Control control = name == nameof(Client.Pec) ? LookupTable.WithCopy(box) : name == "NomeFile" ? DialogCaptures.With(box) : box;
             control.Dock = DockStyle.Bottom; panel.Controls.Add(control);
             // Column alternates and row advances every two fields: i = 13 gives column 1, row 7.
             root.Controls.Add(panel, i % 2, i / 2 + 1);
         }
         // Only new clients get these defaults; NomeFile is one of the two lookup inputs.
-        if (client is null) { boxes[nameof(Client.NomeFile)].Text = "dati-cliente.xlsx"; boxes[nameof(Client.EmailPec)].Text = "cliente@pec.example"; }
+        if (client is null) { boxes["NomeFile"].Text = "dati-cliente.xlsx"; boxes[nameof(Client.Pec)].Text = "cliente@pec.example"; }
         // Created after the defaults are set, so it sees the initial text.
-        validation = new TextBoxHighlighter(this, boxes[nameof(Client.CodiceFiscale)], boxes[nameof(Client.PartitaIva)], boxes[nameof(Client.NomeFile)]);
+        validation = new TextBoxHighlighter(this, boxes[nameof(Client.CodiceFiscale)], boxes[nameof(Client.PartitaIva)], boxes["NomeFile"]);
         var autofillPanel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight };
         CheckBox pa = new() { Name = "chkPA", Text = "Pubblica Amministrazione", AutoSize = true, Checked = client?.IsPublicAdministration == true };
         autofillPanel.Controls.Add(pa);

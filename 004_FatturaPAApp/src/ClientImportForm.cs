@@ -30,7 +30,7 @@ public sealed class ClientImportForm : Form
         grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "colValue", HeaderText = "Trovato online" });
         // Names not listed here are shown as the raw property name.
         static string Label(string name) => name switch { nameof(Client.PartitaIva) => "Partita IVA", nameof(Client.CodiceFiscale) => "Codice fiscale",
-            nameof(Client.EmailPec) => "E-mail PEC", nameof(Client.RagioneSociale) => "RagioneSociale", nameof(Client.CodiceDestinatario) => "Codice destinatario", _ => name };
+            nameof(Client.Pec) => "E-mail PEC", nameof(Client.Denominazione) => "RagioneSociale", nameof(Client.CodiceDestinatario) => "Codice destinatario", _ => name };
         // Every row starts checked. Cell order follows the columns: select, field label, current
         // value, found value. Tag keeps the property name because the label can differ from it.
         foreach (var item in result.Fields) { int row = grid.Rows.Add(true, Label(item.Key), current(item.Key), item.Value); grid.Rows[row].Tag = item.Key; }
@@ -52,5 +52,5 @@ public sealed class ClientImportForm : Form
 
     /// <summary>Returns the display label for a client property name.</summary>
     internal static string GetFieldLabel(string name) => name switch { nameof(Client.PartitaIva) => "Partita IVA", nameof(Client.CodiceFiscale) => "Codice fiscale",
-        nameof(Client.EmailPec) => "E-mail PEC", nameof(Client.RagioneSociale) => "RagioneSociale", nameof(Client.CodiceDestinatario) => "Codice destinatario", _ => name };
+        nameof(Client.Pec) => "E-mail PEC", nameof(Client.Denominazione) => "RagioneSociale", nameof(Client.CodiceDestinatario) => "Codice destinatario", _ => name };
 }

@@ -65,7 +65,7 @@ public static partial class ClientLookupActions
                 MessageBox.Show("Il regime fiscale RF19 non è previsto nel flusso con cedente od aggiuntivo; invio annullato.", "Già accettata", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             else if (local == "FatturaPA.SendToAdditionalRecipientOnly" && get("RegimeFiscale") == "RF19")
                 MessageBox.Show("RF19 non è ammesso per la trasmissione diretta ad SDI senza FatturaPA.", "Già accettata", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            else if(Invoice.Show(local==LocalIntegration.SendToAdditionalRecipient?"FatturaPA.SendToAdditionalRecipient":"FatturaPA.SendToAdditionalRecipientOnly", owner, 0, Invoice.Recipient(get("RagioneSociale"),get("NomeCognome"),get("CodiceFiscale"),get("PartitaIva"),get("CodiceDestinatario"),get("Email"),get("EmailPec"))) is { DialogResult: DialogResult.OK } invoiceForm)
+            else if(Invoice.Show(local==LocalIntegration.SendToAdditionalRecipient?"FatturaPA.SendToAdditionalRecipient":"FatturaPA.SendToAdditionalRecipientOnly", owner, 0, Invoice.Recipient(get("Denominazione"),get("NomeCognome"),get("CodiceFiscale"),get("PartitaIva"),get("CodiceDestinatario"),get("Email"),get("Pec"))) is { DialogResult: DialogResult.OK } invoiceForm)
                 invoiceForm.Dispose();
         }
         void Show(ClientLookupResult result)

@@ -3,8 +3,11 @@ namespace FatturaPA.App;
 public sealed partial class ForeignCorrectionForm : Form
 {
     readonly TextBox reasonBox; readonly CheckBox noVatConfirmBox; readonly TextBox registerPreviewBox;
+    readonly InvoiceArchive archive; readonly string originalPath; readonly string output; readonly Func<bool> allowed; readonly EditableInvoice? rejectedEdit;
+    FatturaData? previewed;
     public ForeignCorrectionForm(InvoiceArchive archive,string originalPath,string output,Func<bool> allowed,EditableInvoice? rejectedEdit=null)
     {
+        this.archive=archive;this.originalPath=originalPath;this.output=output;this.allowed=allowed;this.rejectedEdit=rejectedEdit;
         reasonBox=new(){Name="foreignCorrectionReason",MaxLength=180,Dock=DockStyle.Fill}; noVatConfirmBox=new(){Name="confirmsNoVatCorrection",Text="Confermo che la correzione non comporta alcun aggiornamento IVA.",Dock=DockStyle.Fill}; registerPreviewBox=new(){Name="foreignRegisterPreview",ReadOnly=true,Multiline=true,Dock=DockStyle.Fill,ScrollBars=ScrollBars.Vertical};
         // A rejected edit supplies its own data. Otherwise the reversal of the archived original
         // is rebuilt with an empty reason.
@@ -26,4 +29,48 @@ public sealed partial class ForeignCorrectionForm : Form
         preview.Click+=(_,_)=>Preview();
     }
     public string? GeneratedPath{get;private set;}
+    void ClearPreview(){previewed=null;registerPreviewBox.Clear();}
+    /// <summary>
+    /// Builds the reversal with the typed reason and the confirmation, validates it against the
+    /// ledger and shows its notes; on failure the message is shown instead.
+    /// </summary>
+    bool Preview()
+    {
+        try
+        {
+            var data=rejectedEdit?.Data??ForeignCorrectionLedger.Reversal(archive,originalPath,reasonBox.Text.Trim());
+            data.ForeignIntegration.Correction!.Reason=reasonBox.Text.Trim();data.ForeignIntegration.Correction.Reviewed=noVatConfirmBox.Checked;
+            FatturaPA.Core.ForeignIntegration.Validate(data);ForeignCorrectionLedger.Validate(archive,data,rejectedEdit?.Path);
+            registerPreviewBox.Text=string.Join(Environment.NewLine,data.ForeignIntegration.Correction.Notes())+Environment.NewLine+$"Imponibile {data.TotaleImponibile:0.00}; imposta {data.TotaleIva:0.00}; totale {data.Totale:0.00}";
+            previewed=data;return true;
+        }
+        catch(Exception exception){previewed=null;registerPreviewBox.Text=exception.Message;return false;}
+    }
+    /// <summary>
+    /// Saves the previewed reversal under the chosen output folder.
+    /// </summary>
+    void GenerateFolder()
+    {
+        using var dialog=new FolderBrowserDialog{SelectedPath=output};
+        if(dialog.ShowDialog(this)==DialogResult.OK)Generate(dialog.SelectedPath,null);
+    }
+    /// <summary>
+    /// Saves the previewed reversal in the output folder and copies its XML to the chosen file.
+    /// </summary>
+    void GenerateFile()
+    {
+        using var dialog=new SaveFileDialog{Filter="XML FatturaPA (*.xml)|*.xml",InitialDirectory=output};
+        if(dialog.ShowDialog(this)==DialogResult.OK)Generate(output,dialog.FileName);
+    }
+    void Generate(string folder,string? copy)
+    {
+        if(!allowed()||!Preview())return;
+        try
+        {
+            GeneratedPath=ForeignIntegrationDocuments.Save(archive,previewed!,folder,rejectedEdit,rejectedEdit!=null);
+            if(copy!=null)File.Copy(GeneratedPath,copy,true);
+            DialogResult=DialogResult.OK;
+        }
+        catch(Exception exception){registerPreviewBox.Text=exception.Message;}
+    }
 }

@@ -167,11 +167,94 @@ public static partial class ForeignCorrectionLedger
 		}
 		// Hash, numbers, dates and SdI id must all still match the ledger, so any edit to the
 		// original file invalidates the correction.
-		if (InvoiceArchive.FileHash(original.TargetPath) != original.TargetHash || old.Documento.Numero != original.IntegrationNumber || old.Documento.Data != original.IntegrationDate || originalSdiId != original.IntegrationSdiId || old.ForeignIntegration.OriginalNumber != original.InvoiceNumber || old.ForeignIntegration.OriginalDate != original.InvoiceDate)
+		if (!InvoiceArchive.FileHash(original.TargetPath).Equals(original.TargetHash, StringComparison.OrdinalIgnoreCase) || old.Documento.Numero != original.IntegrationNumber || old.Documento.Data != original.IntegrationDate || originalSdiId != original.IntegrationSdiId || old.ForeignIntegration.OriginalNumber != original.InvoiceNumber || old.ForeignIntegration.OriginalDate != original.InvoiceDate)
 		{
 			throw new UserActionException("Context integrazione originale incoerente: metadati o hash non coincidono con ledger/SdI.");
 		}
 		return old;
+	}
+
+	/// <summary>
+	/// The reversal of an accepted original integration: same parties and document type, lines with
+	/// the opposite sign, a new number and today's date, in the "Original" phase.
+	/// </summary>
+	public static FatturaData Reversal(InvoiceArchive archive, string path, string reason)
+	{
+		RequireNotCorrected(archive, path);
+		ForeignVariation original = ForeignVariationLedger.Link(archive, path, true);
+		original.IntegrationSdiId = Accepted(archive, path);
+		var correction = new ForeignCorrection { Phase = "Original", Original = original, Reason = reason };
+		FatturaData old = ReadVerifiedOriginal(archive, correction);
+		FatturaData data = DeepCopy(old);
+		ForeignVariation variation = DeepCopy(original);
+		variation.Kind = "VariazioneScritture"; variation.Reason = reason;
+		data.ForeignIntegration.Variation = variation;
+		data.ForeignIntegration.Correction = correction;
+		data.Linee.Clear(); data.Linee.AddRange(old.Linee.Select((line, i) => new Linea { Numero = i + 1, Descrizione = line.Descrizione, Quantita = line.Quantita, UnitaMisura = line.UnitaMisura, PrezzoUnitario = -line.PrezzoUnitario, AliquotaIva = line.AliquotaIva, Natura = line.Natura, Riferimento = line.Riferimento }));
+		data.Documento.Numero = ForeignIntegrationDocuments.NextNumber(archive, DateTime.Today.Year);
+		data.Documento.Data = DateTime.Today;
+		return data;
+	}
+
+	/// <summary>
+	/// After the reversal at path is accepted, the replacement starts again from the original data
+	/// in the "Approved" phase, pointing at the reversal.
+	/// </summary>
+	public static FatturaData Replacement(InvoiceArchive archive, string path)
+	{
+		FatturaData reversal = ForeignIntegrationDocuments.Read(path);
+		ForeignCorrection correction = DeepCopy(reversal.ForeignIntegration.Correction ?? throw new UserActionException("Storno dell'integrazione estera non trovato."));
+		FatturaData data = DeepCopy(ReadVerifiedOriginal(archive, correction));
+		correction.Phase = "Approved";
+		correction.ReversalPath = path;
+		correction.ReversalHash = InvoiceArchive.FileHash(path).ToLowerInvariant();
+		correction.ReversalNumber = reversal.Documento.Numero;
+		correction.ReversalDate = reversal.Documento.Data;
+		correction.ReversalSdiId = Accepted(archive, path);
+		correction.Reviewed = false;
+		data.ForeignIntegration.Variation = null;
+		data.ForeignIntegration.Correction = correction;
+		data.Documento.Numero = string.Empty;
+		data.Documento.Data = DateTime.Today;
+		return data;
+	}
+
+	/// <summary>
+	/// Checks a correction against the ledger: the original is still the accepted, unchanged file,
+	/// no other correction of the same phase targets it, and an approved reversal is the accepted,
+	/// unchanged file it names. excludePath is the document being revalidated.
+	/// </summary>
+	public static void Validate(InvoiceArchive archive, FatturaData f, string? excludePath = null)
+	{
+		ForeignCorrection correction = f.ForeignIntegration.Correction!;
+		ReadVerifiedOriginal(archive, correction);
+		if (Managed(archive).Any(value => (excludePath == null || !SameIdentity(value.Invoice.XmlPath, excludePath)) && value.Data.ForeignIntegration.Correction!.Original.TargetPath == correction.Original.TargetPath && value.Data.ForeignIntegration.Correction.Phase == correction.Phase))
+		{
+			throw new UserActionException("Correzione già presente nell'archivio per la stessa integrazione originale.");
+		}
+		if (correction.ReversalPath.Length > 0 && (!InvoiceArchive.FileHash(correction.ReversalPath).Equals(correction.ReversalHash, StringComparison.OrdinalIgnoreCase) || Accepted(archive, correction.ReversalPath) != correction.ReversalSdiId))
+		{
+			throw new UserActionException("Storno collegato modificato o non accettato dallo SdI.");
+		}
+	}
+
+	public sealed record CorrectionOutcome(string Id, string Phase);
+
+	/// <summary>
+	/// The archive identity and phase of the foreign correction stored at path; null when the file
+	/// is not a managed correction.
+	/// </summary>
+	public static CorrectionOutcome? Outcome(string path)
+	{
+		try
+		{
+			ForeignCorrection? correction = ForeignIntegrationDocuments.Read(path).ForeignIntegration.Correction;
+			return correction == null ? null : new CorrectionOutcome(InvoiceArchive.Identity(path), correction.Phase);
+		}
+		catch (Exception exception) when (exception is UserActionException or IOException or JsonException)
+		{
+			return null;
+		}
 	}
 
     /// <summary>

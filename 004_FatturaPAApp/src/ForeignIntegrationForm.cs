@@ -521,8 +521,8 @@ public sealed partial class ForeignIntegrationForm : Form
          .Currencies.Cast<object>().ToArray());
       currency.SelectedItem = "EUR";
 
-      // Item order maps to "services", "due" and "document" in BuildConversion and back in
-      // LoadConversion.
+      // Item order maps to "OperationDate", "OriginalInvoiceDate" and "InvoiceDate" in
+      // BuildConversion and back in LoadConversion.
       dateBasis.Items.AddRange(["data della consegna al cedente",
          "data della scadenza della fattura", "data del documento"]);
       dateBasis.SelectedIndex = 0;
@@ -581,8 +581,8 @@ public sealed partial class ForeignIntegrationForm : Form
    private ForeignCurrencyConversion BuildConversion
       (List<Linea> a) => new ForeignCurrencyConversion {
          UnitsPerEuro = rate.Value, RateDate = rateDate.Value.Date,
-         DateBasis = dateBasis.SelectedIndex == 2 ? "document" : dateBasis.
-            SelectedIndex == 1 ? "due" : "services",
+         DateBasis = dateBasis.SelectedIndex == 2 ? "InvoiceDate" : dateBasis.
+            SelectedIndex == 1 ? "OriginalInvoiceDate" : "OperationDate",
          RateSource = rateSource.Text.Trim(), PreviousDateReason =
             previousDateReason.Text.Trim(),
          Reviewed = conversionReviewed.Checked, OriginalTotal = ParseOriginalTotal(),
@@ -598,8 +598,8 @@ public sealed partial class ForeignIntegrationForm : Form
       // A default RateDate leaves the picker as is, since setting a date below its minimum would
       // throw.
       if ( c.RateDate != default ) rateDate.Value = c.RateDate;
-      dateBasis.SelectedIndex = c.DateBasis == "document" ? 2 : c.DateBasis ==
-         "due" ? 1 : 0;
+      dateBasis.SelectedIndex = c.DateBasis == "InvoiceDate" ? 2 : c.DateBasis ==
+         "OriginalInvoiceDate" ? 1 : 0;
       rateSource.Text = c.RateSource; previousDateReason.Text = c.PreviousDateReason;
       originalTotal.Text = c.OriginalTotal?.ToString(CultureInfo.CurrentCulture) ??
          string.Empty;
@@ -948,7 +948,7 @@ public sealed partial class ForeignIntegrationForm : Form
          currency.SelectedItem = numerica.ForeignIntegration.SourceCurrency;
       var c = numerica.ForeignIntegration.CurrencyConversion;
       // The linked rate is copied only for the same currency and while no rate has been entered;
-      // the date basis then becomes "document".
+      // the date basis then becomes "InvoiceDate".
       if ( c is not null && currency.Text == numerica.ForeignIntegration.SourceCurrency
          && rate.Value == 0 )
       { rate.Value = c.UnitsPerEuro; rateDate.Value = c.RateDate;

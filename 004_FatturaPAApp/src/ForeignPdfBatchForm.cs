@@ -40,7 +40,7 @@ public sealed partial class ForeignPdfBatchForm : Form
         // 360 through the Max.
         Shown += (_, _) => split.SplitterDistance = Math.Max(360, split.Height - 360); root.SizeChanged += (_, _) => safe(() => split.SplitterDistance = Math.Max(360, split.Height - 360));
         var upper = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 }; upper.ColumnStyles.Add(new(SizeType.Percent, 100)); upper.RowStyles.Add(new(SizeType.Percent, 55)); upper.RowStyles.Add(new(SizeType.Percent, 45)); split.Panel1.Controls.Add(upper); upper.Controls.Add(grid, 0, 0); upper.Controls.Add(details, 0, 1);
-        foreach (var (p,h,w) in new (string,string,int)[] { (nameof(ForeignPdfDraft.FileName),"File",140),(nameof(ForeignPdfDraft.State),"Esito",150),(nameof(ForeignPdfDraft.Documento),"Documento",105),(nameof(ForeignPdfDraft.Totale),"Totale",90),(nameof(ForeignPdfDraft.Data),"Data",95),(nameof(ForeignPdfDraft.CedenteDesc),"Controparte",105),(nameof(ForeignPdfDraft.Confidence),"Affidab.",90) }) grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName=p,HeaderText=h,AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill,FillWeight=w,SortMode=DataGridViewColumnSortMode.NotSortable });
+        foreach (var (p,h,w) in new (string,string,int)[] { (nameof(ForeignPdfDraft.FileName),"File",140),(nameof(ForeignPdfDraft.State),"Esito",150),(nameof(ForeignPdfDraft.Number),"Documento",105),(nameof(ForeignPdfDraft.DisplayNet),"Totale",90),(nameof(ForeignPdfDraft.OriginalDate),"Data",95),(nameof(ForeignPdfDraft.Supplier),"Controparte",105),(nameof(ForeignPdfDraft.Reading),"Affidab.",90) }) grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName=p,HeaderText=h,AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill,FillWeight=w,SortMode=DataGridViewColumnSortMode.NotSortable });
         preview = new(Path.Combine(draftRoot, "anteprime-pdf")) { Dock = DockStyle.Fill }; split.Panel2.Controls.Add(preview);
         // These async handlers catch everything and show it in the status bar, because an
         // exception escaping an event handler would not be observed. A double-click on the header
@@ -57,7 +57,7 @@ public sealed partial class ForeignPdfBatchForm : Form
         values = drafts.Load();
         // Duplicate hints are recomputed against the whole list, and only for drafts not yet
         // imported.
-        foreach (var item in values.Where(x => !x.Imported)) item.DuplicateHint = drafts.DuplicateReason(item, values);
+        foreach (var item in values.Where(x => x.GeneratedPath.Length == 0)) item.DuplicateHint = drafts.DuplicateReason(item, values);
         // Clearing the source first makes the grid rebuild its rows from the new list.
         grid.DataSource = null; grid.DataSource = values;
         // The reload creates new draft objects, so the selection is restored by Id rather than by
@@ -217,5 +217,11 @@ public sealed partial class ForeignPdfBatchForm : Form
     {
         using var form = new ForeignPdfFormatMemoryForm(drafts); form.ShowDialog(this);
     }
+    /// <summary>
+    /// Approved drafts not yet generated, excluded or blocked.
+    /// </summary>
+    private static bool IsPendingDraft(ForeignPdfDraft d) => d.GeneratedPath.Length == 0 && !d.Excluded && d.Proposal.Block.Length == 0 && d.Approved;
+    private static bool NeedsReview(ForeignPdfDraft d) => d.Proposal.Warnings.Count > 0 || d.DuplicateHint.Length > 0;
+    private string GenerateDraftXml(ForeignPdfDraft d) => drafts.Generate(d, output);
     private static void safe(Action a) => a();
 }

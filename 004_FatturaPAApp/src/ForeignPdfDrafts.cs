@@ -27,6 +27,9 @@ public sealed class ForeignPdfDraft
     /// This is not persisted, so it has to be recomputed after every Load.
     /// </summary>
     [JsonIgnore] public string DuplicateHint { get; set; } = string.Empty;
+    public const string FormatInvoice = "invoice";
+    [JsonIgnore] public byte[] FileBytes => File.ReadAllBytes(SourcePath);
+    public DateTime? OriginalDate => Proposal.Data.ForeignIntegration?.OriginalDate;
     public string Supplier => Proposal.Data.Cedente.Denominazione;
     public string DocumentKind => Proposal.Data.ForeignIntegration?.Variation?.Label ?? "Fattura";
     public string Number => Proposal.Data.ForeignIntegration?.OriginalNumber ?? string.Empty;
@@ -72,6 +75,7 @@ public sealed class ForeignPdfDrafts
     public string OwnerLabel => company.Denominazione + " · " + company.PartitaIva;
     public ForeignSupplierMemory Suppliers => new(Root, company);
     public ForeignPdfFormatMemory Formats => new(Root, company);
+    private List<ForeignPdfFormatProfile> Profiles => Formats.Load();
     public List<ForeignPdfDraft> Load()
     {
         var result = new List<ForeignPdfDraft>();
@@ -297,6 +301,11 @@ public sealed class ForeignPdfDrafts
             Save(d);
         }
     }
+    /// <summary>
+    /// Approves the reviewed data on the queued draft whose source PDF has the given fingerprint.
+    /// </summary>
+    public void LearnApproved(FatturaData reviewed, FatturaData proposed, string sourceFingerprint)
+        => Approve(Load().Single(f => f.SourceHash.Equals(sourceFingerprint, StringComparison.OrdinalIgnoreCase)), reviewed);
     public string Generate(ForeignPdfDraft d, string outputRoot)
     {
         // Reload from disk so the generated, excluded and approved checks use the persisted state,

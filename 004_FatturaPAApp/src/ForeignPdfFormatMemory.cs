@@ -310,7 +310,7 @@ public sealed class ForeignPdfFormatMemory
         // original lines, else from the taxable total. Values are compared after rounding to 2
         // places away from zero, so 10.005 matches 10.01.
         decimal expectedNet = f.CurrencyConversion?.OriginalNet ??
-            f.Variation?.OriginalLines.Sum(l => l.Net) ?? reviewed.TotaleImponibile;
+            f.Variation?.OriginalLines.Sum(l => l.OriginalNet) ?? reviewed.TotaleImponibile;
         decimal? expectedTotal = f.CurrencyConversion?.OriginalTotal ?? f.Variation?.OriginalTotal;
         profile.Rules.AddRange(ExtractRules(fieldNumber, lines, v => decimal.TryParse(v, System.Globalization.CultureInfo.InvariantCulture, out var n) && Math.Round(n, 2, MidpointRounding.AwayFromZero) == Math.Round(expectedNet, 2, MidpointRounding.AwayFromZero), default));
         if (expectedTotal is not null)
@@ -446,7 +446,7 @@ public sealed class ForeignPdfFormatMemory
     /// Two modes. A non-empty PreviousLabel returns each word that follows that label, ignoring
     /// case. Otherwise each word is matched against a Prefix/Suffix pattern.
     /// </summary>
-    private static IEnumerable<string> Values(Profile profile, string[] words)
+    private static IEnumerable<string> Values(ForeignPdfFieldRule profile, string[] words)
     {
         for (var index = 0; index < words.Length; index++)
         {

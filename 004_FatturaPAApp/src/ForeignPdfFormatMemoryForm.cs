@@ -42,7 +42,7 @@ public sealed class ForeignPdfFormatMemoryForm : Form
         actions.Controls.AddRange(new Control[] { remove, block, close });
         CancelButton = close;
         // The switch is saved the moment it changes; the form has no separate save step.
-        enabled.CheckedChanged += (_, _) => { store.Formats.Enabled = enabled.Checked; store.Save(); };
+        enabled.CheckedChanged += (_, _) => { store.Formats.SetEnabled(enabled.Checked); };
         list.SelectedIndexChanged += (_, _) =>
         {
             var profile = list.SelectedItem as ForeignPdfFormatProfile;
@@ -54,8 +54,8 @@ public sealed class ForeignPdfFormatMemoryForm : Form
         };
         // After removing or blocking, the list is rebuilt from the store so it shows the stored
         // state.
-        remove.Click += (_, _) => { if (list.SelectedItem is ForeignPdfFormatProfile profile) { store.RemoveFormat(profile); Fill(); } };
-        block.Click += (_, _) => { if (list.SelectedItem is ForeignPdfFormatProfile profile) { store.DisableFormat(profile); Fill(); } };
+        remove.Click += (_, _) => { if (list.SelectedItem is ForeignPdfFormatProfile profile) { store.Formats.Forget(profile); Fill(); } };
+        block.Click += (_, _) => { if (list.SelectedItem is ForeignPdfFormatProfile profile) { store.Formats.SetDisabled(profile, true); Fill(); } };
         string Detail(ForeignPdfFormatProfile profile) => string.Join(Environment.NewLine, new[]
         {
             "Soggetto: " + profile.Name, "Paese: " + profile.Country, "TaxID: " + profile.TaxId, "Tipo documento: " + profile.Kind,

@@ -43,7 +43,7 @@ public sealed class ForeignPdfOcr : IDisposable
             var height = fpdfview.FPDF_GetPageHeightF(page);
             // Rejects page sizes that are not finite, are zero or negative, or exceed 50,000
             // points.
-            if (!double.IsFinite(width) || !double.IsFinite(height) || width <= 0 || height <= 0 || width > 50_000 || height > 50_000) throw new InvalidDataException("Una pagina PDF contiene dimensioni non valide per il motore OCR.");
+            if (double.IsNaN(width) || double.IsInfinity(width) || double.IsNaN(height) || double.IsInfinity(height) || width <= 0 || height <= 0 || width > 50_000 || height > 50_000) throw new InvalidDataException("Una pagina PDF contiene dimensioni non valide per il motore OCR.");
             const double resolution = 240d / 72d;
             // Renders at 240 dpi but keeps the longest side at most 3000 px. An A4 page (595×842
             // pt) gives 1984×2807 px; an A3 page (842×1191 pt) is scaled down to 2121×3000 px.

@@ -109,11 +109,12 @@ public sealed class ForeignSupplierMemoryForm:Form {
     var apply=new Button{Name="ApplySupplier",Text="Applica al documento aperto",AutoSize=true,Enabled=false};var forget=new Button{Name="ForgetSupplier",Text="Elimina profilo",AutoSize=true,Enabled=false};
     var close=new Button{Text="Chiudi",AutoSize=true,DialogResult=DialogResult.Cancel};buttons.Controls.AddRange([apply,forget,close]);CancelButton=close;root.Controls.Add(header,0,0);root.Controls.Add(list,0,1);root.Controls.Add(details,0,2);root.Controls.Add(buttons,0,3);list.SelectedIndexChanged+=(_,_)=>{var p=list.SelectedItem as ForeignSupplierProfile;apply.Enabled=p!=null;forget.Enabled=p!=null;details.Text=p==null?string.Empty:$"Fornitore: {p.Name}\r\nIndirizzo: {p.Address}, {p.PostalCode} {p.City}\r\nPaese: {p.Country}\r\nIdentificativo: {p.TaxId}\r\nSissuale: {p.UsualDocumentType}, imposta {(p.UsualVatRate is{}rr?rr.ToString("0.##")+"%":"da verificare")}.\r\nUltimo aggiornamento: {p.UpdatedAtUtc.ToLocalTime():g}.\r\nModificare l'Identificativo separa il profilo e non esegue applicazioni automatiche.";};
     // Setting DialogResult closes the dialog; Applied tells the caller the draft was changed.
-    apply.Click+=(_,_)=>{var p=(ForeignSupplierProfile)list.SelectedItem!;store.ApplySupplier(draft,p);Applied=true;DialogResult=DialogResult.OK;};
-    forget.Click+=(_,_)=>{var p=list.SelectedItem as ForeignSupplierProfile;if(p!=null&&MessageBox.Show(this,"Questo profilo non verrà più riproposto.","Memoria fornitori esteri",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)==DialogResult.OK)store.ForgetSupplyerProfile(p);};
+    apply.Click+=(_,_)=>{var p=(ForeignSupplierProfile)list.SelectedItem!;store.UseSupplier(draft,p);Applied=true;DialogResult=DialogResult.OK;};
+    forget.Click+=(_,_)=>{var p=list.SelectedItem as ForeignSupplierProfile;if(p!=null&&MessageBox.Show(this,"Questo profilo non verrà più riproposto.","Memoria fornitori esteri",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)==DialogResult.OK)store.Suppliers.Forget(p);};
     // Keeps the content reachable by scrolling when the window is smaller than the laid-out
     // controls.
     void Fit()=>AutoScrollMinSize=new System.Drawing.Size(root.Width+28,root.GetPreferredSize(new System.Drawing.Size(root.Width,0)).Height+46);
+    list.Items.AddRange(store.Suppliers.Load().ToArray());
     root.SizeChanged+=(_,_)=>Fit();
     Fit();
   }

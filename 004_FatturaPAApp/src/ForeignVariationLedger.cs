@@ -16,10 +16,10 @@ public static class ForeignVariationLedger {
     // variation may not.
     if(!communicationCorrection)ForeignCorrectionLedger.RequireNotCorrected(archive,path);
     var data=ForeignIntegrationDocuments.Read(original!.XmlPath);var integration=data.ForeignIntegration!;if(integration.Variation!=null||data.TotaleImponibile<=0)throw new UserActionException("Originale scelta non idonea.");
-    // With conversion date basis "F" the original invoice date is used for rates; otherwise,
+    // With conversion date basis "InvoiceDate" the original invoice date is used for rates; otherwise,
     // including when there is no conversion, the operation date is used.
-    var date=integration.CurrencyConversion?.DateBasis=="F"?integration.OriginalDate:integration.OperationAt;
-    return new ForeignVariation{TargetPath=original.XmlPath,TargetHash=InvoiceArchive.FileHash(original!.XmlPath),IntegrationNumber=data.Documento.Numero,IntegrationDate=data.Documento.Data,InvoiceNumber=integration.OriginalNumber,InvoiceDate=integration.OriginalDate,OriginalRateBasisDate=date,IntegrationSdiId=archive.Events().LastOrDefault(pec=>pec.Kind==FatturaPA.Storage.PecKind.InvoiceReceived)?.SdiId??string.Empty};
+    var date=integration.CurrencyConversion?.DateBasis=="InvoiceDate"?integration.OriginalDate:integration.OperationAt;
+    return new ForeignVariation{TargetPath=original.XmlPath,TargetHash=InvoiceArchive.FileHash(original!.XmlPath).ToLowerInvariant(),IntegrationNumber=data.Documento.Numero,IntegrationDate=data.Documento.Data,InvoiceNumber=integration.OriginalNumber,InvoiceDate=integration.OriginalDate,OriginalRateBasisDate=date,IntegrationSdiId=archive.Events().LastOrDefault(pec=>pec.InvoiceId==original.Id&&pec.Kind==FatturaPA.Storage.PecKind.InvoiceReceived)?.SdiId??string.Empty};
   }
   public static void Validate(InvoiceArchive archive,FatturaData f,string? excludePath=null){
     if(f.ForeignIntegration?.Correction!=null){ForeignCorrectionLedger.Validate(archive,f,excludePath);return;}

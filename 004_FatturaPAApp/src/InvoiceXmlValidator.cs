@@ -44,6 +44,98 @@ public static partial class InvoiceXmlValidator
         }
     }
 
+    /// <summary>
+    /// Checks the FatturaPA 1.2 structure, rates and natures, and the amounts against the SdI
+    /// tolerances. The generated profile also requires the document total to match. Any of the
+    /// others that is the same invoice is reported as a duplicate.
+    /// </summary>
+    public static XmlValidationReport Validate(XDocument document, bool generatedProfile = false,
+        DateTime? today = null, IEnumerable<XDocument>? others = null)
+    {
+        var report = new XmlValidationReport();
+        XElement? root = document.Root;
+        if (root is null || root.Name.LocalName != "FatturaElettronica")
+        {
+            report.Issues.Add(new XmlIssue("FatturaElettronica", ElementPath(root), "Elemento radice FatturaElettronica assente.", true));
+            return report;
+        }
+        XElement? header = root.Element("FatturaElettronicaHeader");
+        foreach (string path in new[] { "DatiTrasmissione/IdTrasmittente/IdPaese", "DatiTrasmissione/IdTrasmittente/IdCodice", "DatiTrasmissione/ProgressivoInvio", "DatiTrasmissione/FormatoTrasmissione", "DatiTrasmissione/CodiceDestinatario", "CedentePrestatore/DatiAnagrafici/IdFiscaleIVA/IdCodice", "CedentePrestatore/DatiAnagrafici/Anagrafica", "CedentePrestatore/DatiAnagrafici/RegimeFiscale", "CedentePrestatore/Sede/Indirizzo", "CedentePrestatore/Sede/CAP", "CedentePrestatore/Sede/Comune", "CedentePrestatore/Sede/Nazione", "CessionarioCommittente/DatiAnagrafici/Anagrafica", "CessionarioCommittente/Sede/Indirizzo", "CessionarioCommittente/Sede/CAP", "CessionarioCommittente/Sede/Comune", "CessionarioCommittente/Sede/Nazione" })
+            Require(report, header, root, "FatturaElettronicaHeader", path);
+        string format = Str(header?.Element("DatiTrasmissione"), "FormatoTrasmissione");
+        if (header is not null && format != (string?)root.Attribute("versione"))
+            AddIssue(report, "00428", root, "Il formato trasmissione non corrisponde alla versione del documento.");
+        XElement? buyer = header?.Element("CessionarioCommittente")?.Element("DatiAnagrafici");
+        if (buyer is not null && buyer.Element("IdFiscaleIVA") is null && buyer.Element("CodiceFiscale") is null)
+            AddIssue(report, "00417", buyer, "Il cessionario deve avere partita IVA o codice fiscale.");
+        var bodies = root.Elements("FatturaElettronicaBody").ToList();
+        if (bodies.Count == 0) AddIssue(report, "FatturaElettronicaBody", root, "Corpo fattura assente.");
+        foreach (XElement body in bodies)
+        {
+            try
+            {
+                XElement? general = body.Element("DatiGenerali")?.Element("DatiGeneraliDocumento");
+                foreach (string path in new[] { "DatiGenerali/DatiGeneraliDocumento/TipoDocumento", "DatiGenerali/DatiGeneraliDocumento/Divisa", "DatiGenerali/DatiGeneraliDocumento/Data", "DatiGenerali/DatiGeneraliDocumento/Numero", "DatiBeniServizi/DettaglioLinee", "DatiBeniServizi/DatiRiepilogo" })
+                    Require(report, body, body, "FatturaElettronicaBody", path);
+                if (general is null) continue;
+                string documentType = Str(general, "TipoDocumento");
+                if (!DateTime.TryParseExact(Str(general, "Data"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
+                    AddIssue(report, "Data", general, "Data documento non valida.");
+                else if (date.Date > (today ?? DateTime.Today).Date)
+                    AddIssue(report, "00403", general, "La data del documento è successiva alla data odierna.");
+                XElement? goods = body.Element("DatiBeniServizi");
+                if (goods is null) continue;
+                var lines = goods.Elements("DettaglioLinee").ToList();
+                foreach (XElement line in lines)
+                {
+                    CheckRateAndNature(report, line, documentType, "00400", "00401");
+                    // Lines with discounts or surcharges are left out of the quantity check.
+                    if (line.Element("ScontoMaggiorazione") is null)
+                        CheckTolerance(report, "00423", line, RoundAmount(DecimalValue(line, "Quantita", 1m) * DecimalValue(line, "PrezzoUnitario")), DecimalValue(line, "PrezzoTotale"), 0.01m);
+                }
+                var funds = general.Elements("DatiCassaPrevidenziale").ToList();
+                foreach (XElement fund in funds) CheckRateAndNature(report, fund, documentType, "00413", "00414");
+                decimal taxable = 0m, tax = 0m;
+                foreach (XElement summary in goods.Elements("DatiRiepilogo"))
+                {
+                    CheckRateAndNature(report, summary, documentType, "00429", "00430");
+                    decimal rate = DecimalValue(summary, "AliquotaIVA");
+                    string nature = Str(summary, "Natura");
+                    decimal net = DecimalValue(summary, "ImponibileImporto");
+                    decimal vat = DecimalValue(summary, "Imposta");
+                    CheckTolerance(report, "00421", summary, RoundAmount(net * rate / 100m), vat, 0.01m);
+                    // The summary may differ from its lines by the rounding it declares, and by
+                    // one euro at most.
+                    decimal computed = lines.Where(l => DecimalValue(l, "AliquotaIVA") == rate && Str(l, "Natura") == nature).Sum(l => DecimalValue(l, "PrezzoTotale"))
+                        + funds.Where(c => DecimalValue(c, "AliquotaIVA") == rate && Str(c, "Natura") == nature).Sum(c => DecimalValue(c, "ImportoContributoCassa"))
+                        + DecimalValue(summary, "Arrotondamento", 0m);
+                    CheckTolerance(report, "00422", summary, computed, net, 1m);
+                    taxable += net; tax += vat;
+                }
+                XElement? total = general.Element("ImportoTotaleDocumento");
+                if (total is null && generatedProfile)
+                    AddIssue(report, "ImportoTotaleDocumento", general, "Importo totale documento assente.");
+                else if (total is not null && Math.Abs(taxable + tax + DecimalValue(general, "Arrotondamento", 0m) - DecimalValue(general, "ImportoTotaleDocumento")) > 0.01m)
+                    AddIssue(report, "ImportoTotaleDocumento", total, "Il totale documento non corrisponde a imponibile più imposta.", generatedProfile);
+            }
+            catch (Exception ex) when (ex is FormatException or OverflowException or InvalidOperationException)
+            {
+                AddIssue(report, "Formato", body, ex.Message);
+            }
+        }
+        foreach (XDocument other in others ?? Enumerable.Empty<XDocument>())
+            if (other.Root is not null && IsSameInvoice(root, other.Root))
+                AddIssue(report, "00404", root, "Fattura duplicata.");
+        return report;
+    }
+
+    private static void Require(XmlValidationReport report, XElement? parent, XElement fallback, string parentName, string path)
+    {
+        XElement? e = parent;
+        foreach (string name in path.Split('/')) e = e?.Element(name);
+        if (e is null) AddIssue(report, path.Split('/').Last(), parent ?? fallback, "Elemento obbligatorio assente: " + parentName + "/" + path);
+    }
+
     private static bool IsSameInvoice(XElement a, XElement b)
     {
         XElement? fa = a.Element(StringTable.aph(624674520));

@@ -103,4 +103,8 @@ internal static class MailSender {
             DiagnosticLogger.Append("SMTP disconnect warning: " + ex.Message);
         }
     }
+
+    /// <summary>Sends a file as attachment through the same SMTP channel.</summary>
+    public static Task SendMessageAsync(SdiConfig cfg, string filePath, string senderEmail, string recipientEmail, string subject, string bodyText, string messageId) =>
+        SendAsync(cfg, null, filePath, senderEmail, recipientEmail, subject, messageId, bodyText, Path.GetFileName(filePath));
 }

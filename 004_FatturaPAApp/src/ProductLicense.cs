@@ -60,7 +60,7 @@ internal sealed class ProductLicense
 		var hwid = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("VelmoraLicense:" + normalizedGuid)));
 		using var keyStream = typeof(ProductLicense).Assembly.GetManifestResourceStream("FatturaPA.license.public.pem");
 		using var keyReader = new StreamReader(keyStream!);
-		return new ProductLicense(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Product, "license.bin"), hwid, keyReader.ReadToEnd(), LicenseConnection.Create(Product));
+		return new ProductLicense(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Product, "license.bin"), hwid, keyReader.ReadToEnd(), LicenseConnection.Create());
 	}
 	internal static LicenseClaims Validate(string token, string pem, string hwid, DateTimeOffset now)
 	{
@@ -189,7 +189,7 @@ internal sealed class ProductLicense
 	{
 		var text = await response.Content.ReadAsStringAsync(cancellationToken);
 		// The body is read before the status check. 429 gets its own message.
-		if (!response.IsSuccessStatusCode) throw new InvalidOperationException(response.StatusCode == HttpStatusCode.TooManyRequests ? "Troppe richieste. Riprova fra un minuto." : "Operazione non riuscita.");
+		if (!response.IsSuccessStatusCode) throw new InvalidOperationException(response.StatusCode == (HttpStatusCode)429 ? "Troppe richieste. Riprova fra un minuto." : "Operazione non riuscita.");
 		var document = JsonDocument.Parse(text);
 		// "ok" must be the JSON string "true". A JSON boolean makes GetString throw. The document
 		// is disposed here because the caller never receives it.

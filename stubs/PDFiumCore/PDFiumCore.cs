@@ -82,10 +82,10 @@ namespace PDFiumCore
             if (page_index < 0 || page_index >= document.Pages) return null;
             var number = page_index + 1;
             var info = Run("pdfinfo", $"{document.Options}-f {number} -l {number} {Quote(document.Path)}");
-            var size = Regex.Match(info, $@"^Page\s+{number} size:\s+([\d.]+) x ([\d.]+)", RegexOptions.Multiline);
+            var size = Regex.Match(info, $@"^Page\s+{number} size:\s+([\d.e+]+) x ([\d.e+]+)", RegexOptions.Multiline);
             var rotation = Regex.Match(info, $@"^Page\s+{number} rot:\s+(\d+)", RegexOptions.Multiline);
-            var width = float.Parse(size.Groups[1].Value, CultureInfo.InvariantCulture);
-            var height = float.Parse(size.Groups[2].Value, CultureInfo.InvariantCulture);
+            var width = float.Parse(size.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture);
+            var height = float.Parse(size.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture);
             if (rotation.Success && int.Parse(rotation.Groups[1].Value, CultureInfo.InvariantCulture) % 180 == 90) (width, height) = (height, width);
             return new FpdfPageT(NewHandle(), document, number, width, height);
         }
