@@ -107,8 +107,8 @@ public class CoreRuleTests
         };
 
         var summaries = invoice.VatSummaries();
-        Assert.Equal(new VatSummary(22m, null!, 200m, 44m, null!), summaries[0]);
-        Assert.Equal(new VatSummary(4m, null!, 30.02m, 1.20m, null!), summaries[1]);
+        Assert.Equal(new VatSummary(22m, "", 200m, 44m, ""), summaries[0]);
+        Assert.Equal(new VatSummary(4m, "", 30.02m, 1.20m, ""), summaries[1]);
         Assert.Equal(230.02m, invoice.TotaleImponibile);
         Assert.Equal(45.20m, invoice.TotaleIva);
         Assert.Equal(275.22m, invoice.Totale);

@@ -38,6 +38,8 @@ public sealed class AllocationNote
     public List<string>? CreditContributionReferences { get; set; }
     public List<CumulativeCreditTotal>? CreditTotals { get; set; }
     public decimal PartialCashImputation { get; set; }
+    [JsonIgnore] public List<WorkAllocation> Allocations => Work;
+    [JsonIgnore] public InvoiceReference Reference => new(SourceNumber, SourceDate, SourceHash);
 
     /// <summary>
     /// Lowercase SHA-256 of the note's JSON, so two notes with the same content share one identity.
@@ -61,6 +63,13 @@ public sealed class AllocationNoteRow
     public decimal Net { get; set; }
     public decimal Quantity { get; set; }
     [JsonIgnore] public string Target => Id;
+    public bool Included { get; set; }
+    public AllocationNoteComponent? Component { get; set; }
+    public List<int>? RemovedLines { get; set; }
+    public string Fingerprint { get; set; } = string.Empty;
+    public string StateKey { get; set; } = string.Empty;
+    public string Reason { get; set; } = string.Empty;
+    public int No { get; set; }
 }
 
 /// <summary>Printable snapshot of a source row, kept with the note.</summary>
@@ -74,6 +83,7 @@ public sealed class AllocationNoteRowDescription
     public string Reference { get; set; } = string.Empty;
     public bool Withholding { get; set; }
     public int? FiscalSign { get; set; }
+    [JsonIgnore] public string RowId => Id;
 }
 
 /// <summary>A rounding, adjustment or stamp component of the source: absolute amount and sign.</summary>
@@ -82,4 +92,9 @@ public sealed class AllocationNoteComponent
     public string Id { get; set; } = string.Empty;
     public decimal Amount { get; set; }
     public int Direction { get; set; }
+    public string Kind { get; set; } = string.Empty;
+    public string Main { get; set; } = string.Empty;
+    public string Role { get; set; } = string.Empty;
+    public decimal Taxable { get; set; }
+    public decimal Pretax { get; set; }
 }

@@ -119,6 +119,8 @@ public class Company
         get => _regimeFiscale;
         set => _regimeFiscale = value;
     }
+
+    public string ClientRegime { get; set; } = string.Empty;
 }
 
 

@@ -36,7 +36,7 @@ public class DatiDocumento
     public DateTime Data
     {
         get => _data;
-        init => _data = value;
+        set => _data = value;
     }
 
     public string Numero

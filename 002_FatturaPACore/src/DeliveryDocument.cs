@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace FatturaPA.Core;
 
-public sealed class DeliveryDocument
+public sealed record DeliveryDocument
 {
     [JsonPropertyName("Id")] public string Id { get; set; } = Guid.NewGuid().ToString("D");
     [JsonPropertyName("Number")] public string Number { get; set; } = string.Empty;

@@ -22,12 +22,29 @@ public sealed class InvoicedAdvance
     public List<AdvanceTaxAmount> Amounts { get; set; } = new List<AdvanceTaxAmount>();
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] public List<AdvancePension>? Pensions { get; set; }
     public List<AdvanceWithholding> Withholdings { get; set; } = new List<AdvanceWithholding>();
+    public string PensionFunction { get; set; } = string.Empty;
+    public string AdvanceProvider { get; set; } = string.Empty;
     /// <summary>
     /// The JSON round trip copies the nested lists too, so the copy shares no list with the source.
     /// </summary>
     public InvoicedAdvance Copy() => System.Text.Json.JsonSerializer.Deserialize<InvoicedAdvance>(System.Text.Json.JsonSerializer.Serialize(this))!;
     public decimal Net => Amounts.Sum(a => a.Net);
     public decimal Tax => Amounts.GroupBy(a => (a.Rate, a.Nature)).Sum(g => g.Sum(a => a.Tax));
+    public string SellerCountry { get; set; } = string.Empty;
+    public string SellerVatCountry { get; set; } = string.Empty;
+    public string TaxRepresentativeVatCountry { get; set; } = string.Empty;
+    [JsonIgnore] public string Key => SourceHash;
+    [JsonIgnore] public List<AdvanceTaxAmount> TaxItems => Amounts;
+    [JsonIgnore] public List<AdvanceWithholding> WithholdingItems => Withholdings;
+    [JsonIgnore] public string RelatedDocumentNumber => Number;
+    [JsonIgnore] public DateTime RelatedDocumentDate => Date;
+    [JsonIgnore] public string RelatedDocumentId => SourceHash;
+    [JsonIgnore] public decimal TaxableAmount => Net;
+    [JsonIgnore] public decimal TaxAmount => Tax;
+    [JsonIgnore] public decimal AmountDue => Net + Tax - Withholdings.Sum(w => w.Amount);
+    [JsonIgnore] public string No => Number;
+    [JsonIgnore] public string Reason => Date.ToString("dd/MM/yyyy");
+    [JsonIgnore] public decimal Percent => IsPartial && OriginalNet > 0m ? Net * 100m / OriginalNet : 100m;
 }
 public class Linea
 {
@@ -207,4 +224,6 @@ public sealed class Withholding
     public decimal Amount(FatturaData f) =>
         FatturaData.RoundAmount(Base(f) * Rate / 100m) - f.DeductedWithholding(Type, Reason, Rate);
     public Withholding Copy() => (Withholding)MemberwiseClone();
+    [JsonIgnore] public string Nature => Type;
+    [JsonIgnore] public string Reference => Reason;
 }

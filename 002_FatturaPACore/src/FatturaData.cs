@@ -212,7 +212,7 @@ namespace FatturaPA.Core
             {
                 return (AliquotaIva: c.VatRate, Natura: c.Nature, Imponibile: c.Amount(this), Riferimento: c.Reference);
             });
-            var lines = EffectiveLines().Select(l => (AliquotaIva: l.AliquotaIva, Natura: l.Natura, Imponibile: l.NetAmount, Riferimento: l.Riferimento));
+            var lines = EffectiveLines().Select(l => (AliquotaIva: l.AliquotaIva, Natura: l.Natura ?? string.Empty, Imponibile: l.NetAmount, Riferimento: l.Riferimento));
             return lines.Concat(synthetic)
                 .GroupBy(x => (x.AliquotaIva, x.Natura))
                 .Select(g => new VatSummary(
@@ -221,7 +221,7 @@ namespace FatturaPA.Core
                     g.Sum(x => RoundAmount(x.AliquotaIva * x.Imponibile / 100)),
                     g.Key.Natura == "N2.2" && includeAutomaticReferences
                         ? FatturaData.ForfaitReference
-                        : g.Select(x => x.Riferimento).FirstOrDefault(reference => !string.IsNullOrWhiteSpace(reference))
+                        : g.Select(x => x.Riferimento).FirstOrDefault(reference => !string.IsNullOrWhiteSpace(reference)) ?? string.Empty
                     ))
                 .ToList();
         }

@@ -10,6 +10,7 @@ public enum StampMode
     Apply,
     Exempt,
     None = Unspecified,
+    Unrecoverable = Unspecified,
     Internal = Apply,
     Separate = Apply,
     External = Exempt,

@@ -40,6 +40,8 @@ public sealed class WorkAllocation
     [JsonPropertyName("Phase")] public int Phase { get => phase; set => phase = value; }
     [JsonPropertyName("InvoiceLine")] public int InvoiceLine { get => invoiceLine; set => invoiceLine = value; }
     [JsonPropertyName("Net")] public decimal Net { get => net; set => net = value; }
+    [JsonIgnore] public decimal Amount => Net;
+    [JsonIgnore] public decimal ImportoComplessivo => Net;
 
     /// <summary>
     /// Editing the copy never touches the original, because strings are immutable and the rest are
@@ -81,6 +83,7 @@ public sealed class WorkContract
     [JsonPropertyName("Cig")] public string Cig { get => cig; set => cig = value; }
     [JsonPropertyName("Cup")] public string Cup { get => cup; set => cup = value; }
     [JsonPropertyName("Rows")] public List<WorkContractRow> Rows { get => rows; set => rows = value; }
+    [JsonPropertyName("EndDate")] public DateTime? EndDate { get; set; }
     /// <summary>
     /// Not serialized, so variant data does not survive a JSON round-trip.
     /// </summary>
@@ -163,9 +166,11 @@ public sealed class WorkContractRow
     [JsonPropertyName("Rate")] public decimal Rate { get => rate; set => rate = value; }
     [JsonPropertyName("Nature")] public string Nature { get => nature; set => nature = value; }
     [JsonPropertyName("Reference")] public string Reference { get => reference; set => reference = value; }
+    [JsonIgnore] public string Code => Id;
+    [JsonIgnore] public decimal NetTotal => Net;
 }
 
-public sealed class WorkSal
+public sealed record WorkSal
 {
     public WorkSal() { }
     string? contractRevisionHash;
@@ -195,6 +200,10 @@ public sealed class WorkSal
     [JsonPropertyName("Reviewed")] public bool Reviewed { get => reviewed; set => reviewed = value; }
     [JsonPropertyName("Cancelled")] public bool Cancelled { get => cancelled; set => cancelled = value; }
     [JsonPropertyName("Rows")] public List<WorkSalRow> Rows { get => rows; set => rows = value; }
+    [JsonPropertyName("Revision")] public int Revision { get; set; }
+    [JsonPropertyName("PreviousHash")] public string PreviousHash { get; set; } = string.Empty;
+    [JsonPropertyName("EndDate")] public DateTime? EndDate { get; set; }
+    [JsonIgnore] public int Sequence => Phase;
     /// <summary>
     /// Sums every row whether or not the statement is reviewed or cancelled.
     /// </summary>
@@ -209,4 +218,7 @@ public sealed class WorkSalRow
 
     [JsonPropertyName("RowId")] public string RowId { get => rowId; set => rowId = value; }
     [JsonPropertyName("Net")] public decimal Net { get => net; set => net = value; }
+    [JsonIgnore] public string Id => RowId;
+    [JsonIgnore] public string WorkContractRowId => RowId;
+    [JsonIgnore] public string Code => RowId;
 }

@@ -34,7 +34,7 @@ public static class AdePurchaseImport
             PurchaseFiles.Include(archive, company, name, value);
             PurchaseSdiMetadata.Read(active, name, value);
             IntelligentImportService.Observe(archive, company, IntelligentImportService.Source.Ade, name, value);
-            ++result.Added;
+            ++result.Imported;
         }
         try
         {

@@ -199,9 +199,8 @@ public sealed class AdePurchasesForm :Form
         try
         {
             var partitaIva = company.PartitaIva.Trim();
-            // SelectedIndex 0 is the issue-date basis, so it passes true; the receipt-date entry
-            // passes false.
-            var plan = new AdeDownloadPlan(partitaIva, periodStart.Value.Date, periodEnd.Value.Date, reportBasis.SelectedIndex == 0);
+            // SelectedIndex 1 is the receipt-date basis, so only it passes ByReceipt true.
+            var plan = new AdeDownloadPlan(partitaIva, periodStart.Value.Date, periodEnd.Value.Date, reportBasis.SelectedIndex == 1);
             plan.Validate(DateTime.Today);
             // Unreadable earlier requests are reported but do not block preparing new ones.
             var existing = AdePreparedRequestHistory.Find(rootDirectory, plan);
@@ -212,7 +211,7 @@ public sealed class AdePurchasesForm :Form
                 if (history.ShowDialog(this) != DialogResult.OK || history.Choice == HistoryChoice.Cancel) { Log("Nessuna nuova richiesta preparata."); return; }
                 // Reusing a prepared request sets only the plan and directory; no files are
                 // written.
-                if (history.Choice == HistoryChoice.UseExisting && history.Selection is not null)
+                if (history.Choice == HistoryChoice.OpenExisting && history.Selection is not null)
                 {
                     downloadPlan = plan; preparedDirectory = history.Selection.Directory; Log("Una richiesta già preparata verrà riutilizzata: nessun nuovo duplicato è stato creato."); return;
                 }
@@ -436,7 +435,7 @@ public sealed class AdePurchasesForm :Form
         importCancellation?.Dispose(); importCancellation = new CancellationTokenSource();
         try
         {
-            var result = await Task.Run(() => archive.ImportAdeDeliveries(path, requested, importCancellation!.Token));
+            var result = await Task.Run(() => AdePurchaseImport.Import(path, archive, company, requested, importCancellation!.Token));
             // A random file name, so a repeated import never overwrites an earlier verification
             // receipt.
             var receipt = Path.Combine(directory!, $"import-verifica-{Guid.NewGuid():N}.txt");

@@ -74,6 +74,10 @@ public static partial class AdeResponseTracking
         plan.Validate(DateTime.Today);
         return plan;
     }
+    /// <summary>Only the id list, the summary and the consent flag may stand in the package.</summary>
+    private static bool IsUnexpectedPackageElement(XElement element) =>
+        element.Name.NamespaceName != "http://www.fatturapa.gov.it/eqi/abilitazione_ricezione_file/request/15" ||
+        element.Name.LocalName is not ("ElencoIdFiscali" or "RiepilogoRicevuti" or "AbilitazioneTrattamentoDati");
     private static string Path(string root, string vat, string id)
     {
         if (!SafeId(id)) { throw new InvalidDataException("Identificativo non valido."); }

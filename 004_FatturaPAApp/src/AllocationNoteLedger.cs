@@ -25,26 +25,26 @@ public static partial class AllocationNoteLedger
         }
         foreach (var group in invoices.Select(i => i.AllocationNote!)
             .Where(a => a is not null && a.Kind == AllocationNoteKind.Partial).SelectMany(a => a.Advances!)
-            .GroupBy(a => a.OriginalHash))
+            .GroupBy(a => a.SourceHash))
         {
             var baseAdvance = ResolveInvoicedAdvance(archive, group.First());
             var remaining = PartialAdvanceLedger.Remaining(archive, baseAdvance, excludeHash);
-            var advances = group.Select(a => a with { IssuedHashes = [..a.IssuedHashes] }).ToList();
+            var advances = group.Select(a => a.Copy()).ToList();
             // Single throws if no remaining amount matches the rate, nature, tax nature and
             // cumulative flag, or if more than one does. A tax line must therefore match exactly
             // one line of the base advance.
-            foreach (var byTax in advances.SelectMany(a => a.Taxes).GroupBy(AdvanceTaxAmountKey))
+            foreach (var byTax in advances.SelectMany(a => a.Amounts).GroupBy(AdvanceTaxAmountKey))
                 Require(byTax.Sum(t => t.Net) <= remaining.Amounts
                     .Single(r => FatturaPA.Core.AllocationNote.Same(r.Rate, byTax.Key.Item1) && FatturaPA.Core.AllocationNote.Same(r.Nature, byTax.Key.Item2) &&
-                        FatturaPA.Core.AllocationNote.Same(r.TaxNature, byTax.Key.Item3) && r.Cumulative == byTax.Key.Item4).Net, StringTable.aph(624591998));
+                        FatturaPA.Core.AllocationNote.Same(r.Reference, byTax.Key.Item3) && r.Withholding == byTax.Key.Item4).Net, StringTable.aph(624591998));
             foreach (var byWithholding in advances.SelectMany(a => a.Withholdings).GroupBy(ToWithholdingTuple))
                 Require(byWithholding.Sum(w => w.Amount) <= remaining.Withholdings
-                    .Single(r => FatturaPA.Core.AllocationNote.Same(r.Category, byWithholding.Key.Item1) && FatturaPA.Core.AllocationNote.Same(r.Reason, byWithholding.Key.Item2)
+                    .Single(r => FatturaPA.Core.AllocationNote.Same(r.Type, byWithholding.Key.Item1) && FatturaPA.Core.AllocationNote.Same(r.Reason, byWithholding.Key.Item2)
                         && FatturaPA.Core.AllocationNote.Same(r.Rate, byWithholding.Key.Item3)).Amount, StringTable.aph(624591898));
             // A pension type with nothing remaining counts as zero, so any positive indicator for
             // it fails.
-            foreach (var byType in advances.SelectMany(a => a.Pensions).GroupBy(p => p.Type))
-                Require(byType.Sum(p => p.Indicator) <=
+            foreach (var byType in advances.SelectMany(a => a.Pensions ?? []).GroupBy(p => p.Type))
+                Require(byType.Sum(p => p.Amount) <=
                     (remaining.Pensions?.SingleOrDefault(p => p.Type == byType.Key)?.Amount ?? 0m), StringTable.aph(624592351));
             // Rounding can have either sign, so only the magnitudes are compared.
             Require(Math.Abs(advances.Sum(a => a.Rounding)) <= Math.Abs(remaining.Rounding), StringTable.aph(624592229));
@@ -75,7 +75,7 @@ public static partial class AllocationNoteLedger
             Require(invoice.AllocationNote!.BaseHash == baseHash, StringTable.aph(624592492));
             return invoice;
         }
-        var restores = ExpandCumulativeCredits(archive, invoice).Where(m => m.Grouped.Contains(baseHash)).ToList();
+        var restores = ExpandCumulativeCredits(archive, invoice).Where(m => m.AllocationNote?.BaseHash == baseHash).ToList();
         Require(restores.Count == 1, StringTable.aph(624592544));
         return restores[0];
     }
@@ -105,16 +105,16 @@ public static partial class AllocationNoteLedger
         // Allows 1 to 50 restores. Each must match the credit's shape and amount and must not
         // carry a note yet.
         Require(count is >= 1 and <= 50 && restores.All(
-            r => SameShape(credit.Documento, r.Documento) && credit.Documento.Importo == r.Documento.Importo && r.AllocationNote is null), StringTable.aph(624592799));
+            r => SameShape(credit.Documento, r.Documento) && credit.Totale == r.Totale && r.AllocationNote is null), StringTable.aph(624592799));
         foreach (var restore in restores) CheckShape(archive, restore, true);
         var note = new FatturaPA.Core.AllocationNote
             {
                 Kind = StringTable.aph(624595545), SourceHash = creditHash,
                 SourceNumber = credit.Documento.Numero, SourceDate = credit.Documento.Data,
                 Credits = [.. restores.Select(r => r.AllocationNote)], Reason = reason.Trim(), ReviewedDate = date.Date,
-                NoteStamp = (stamp ?? new() { Mode = FatturaPA.Core.StampMode.AutoVirtual }).Copy(),
+                NoteStamp = (stamp ?? new() { Mode = FatturaPA.Core.StampMode.Automatic }).Copy(),
                 CumulativeOriginals = [.. restores.Select(r => new FatturaPA.Core.InvoiceReference(
-                    r.Documento.Numero, r.Documento.Data, InvoiceArchive.FileHash(r.Documento.Numero, r.Documento.Data)!))]
+                    r.Documento.Numero, r.Documento.Data, ArchivedHash(archive, r.Documento.Numero, r.Documento.Data)!))]
             };
         var result = Prepare(restores, note, number, date.Date);
         ValidateAllocationNote(archive, result, false);
@@ -122,14 +122,14 @@ public static partial class AllocationNoteLedger
     }
 
     /// <summary>
-    /// The `with { }` call copies each adjustment record, so the clone's list holds new instances.
+    /// Copy() copies each adjustment, so the clone's list holds new instances.
     /// </summary>
     static FatturaPA.Core.Linea CloneLineWithReference(FatturaPA.Core.Linea x, int n, string description, string reference) => new()
     {
         Numero = n, Descrizione = description, Quantita = x.Quantita, UnitaMisura = x.UnitaMisura,
         PrezzoUnitario = x.PrezzoUnitario, AliquotaIva = x.AliquotaIva, Natura = x.Natura,
         Riferimento = reference, Withholding = x.Withholding, IsStampCharge = x.IsStampCharge,
-        Adjustments = [.. x.Adjustments.Select(a => a with { })]
+        Adjustments = [.. x.Adjustments.Select(a => a.Copy())]
     };
 
     /// <summary>
@@ -177,7 +177,7 @@ public static partial class AllocationNoteLedger
                 Credits = [.. credits.Select(c => c.AllocationNote)],
                 Kind = StringTable.aph(624595495), Reason = reason.Trim(),
                 ReviewedDate = date.Date,
-                NoteStamp = (stamp ?? new() { Mode = FatturaPA.Core.StampMode.AutoVirtual }).Copy()
+                NoteStamp = (stamp ?? new() { Mode = FatturaPA.Core.StampMode.Automatic }).Copy()
             };
         var memoStamp = note.NoteStamp;
         // The memo's stamp may not be charged to the customer or enter withholding or contribution

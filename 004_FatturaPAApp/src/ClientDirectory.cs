@@ -52,7 +52,7 @@ public sealed class ClientDirectory
         if (index < 0 || index >= Clients.Count) throw new InvalidOperationException(FatturaPA.App.StringTable.aph(624575470));
         // Names must be unique regardless of case. The entry being replaced is excluded, and an
         // insert is compared against all entries.
-        if (Clients.Where((c, i) => i != index && string.Equals(c.Name, client.Name, StringComparison.OrdinalIgnoreCase)).Any())
+        if (Clients.Where((c, i) => i != index && string.Equals(c.DisplayName, client.DisplayName, StringComparison.OrdinalIgnoreCase)).Any())
             throw new InvalidOperationException(FatturaPA.App.StringTable.aph(624575398));
         // The changes go into a clone, so a failed write leaves rawClients untouched.
         var array = (JsonArray)rawClients.DeepClone();
@@ -71,7 +71,7 @@ public sealed class ClientDirectory
     public void SaveByTaxIdentity(Client client)
     {
         EnsureLoaded();
-        var matches = Clients.Select((item, index) => (item, index)).Where(item => FiscalIdentifierValidator.SameTaxIdentity(item.item, client)).ToList();
+        var matches = Clients.Select((item, index) => (item, index)).Where(item => item.item.MatchesTaxIdentity(client)).ToList();
         // A single match is replaced and no match means insert. More than one match is refused.
         if (matches.Count > 1) throw new InvalidOperationException(FatturaPA.App.StringTable.aph(624575339));
         Save(matches.Count == 0 ? null : matches[0].index, client);

@@ -31,8 +31,8 @@ public sealed partial class ClientEditForm : Form
         root.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
         root.Controls.Add(new Label { Text = "Dati cliente", Font = new Font("Segoe UI", 18, FontStyle.Bold), Dock = DockStyle.Fill }, 0, 0);
         root.SetColumnSpan(root.GetControlFromPosition(0,0) ?? new Label(), 2);
-        // Each Property must match a Client property exactly, because the box text is read by
-        // reflection and a wrong name throws on the null PropertyInfo.
+        // The box text is read and written by reflection on Client; a name that is not a Client
+        // property starts blank and is not saved.
         var fields = new (string Property, string Label)[] {
             ("NomeCognome","NomeCognome"),("Indirizzo","Indirizzo"),("Denominazione","Ragione sociale"),
             ("Pec","E-mail PEC"),("CodiceFiscale","Codice fiscale"),("PartitaIva","Partita IVA"),
@@ -70,11 +70,40 @@ public sealed partial class ClientEditForm : Form
         search.Click += async (_, _) => await AutofillAsync();
         paLookup.Name = "btnPaLookup";
         paLookup.Click += async (_, _) => await PaLookupAsync();
-        autofillPanel.Controls.Add(search); autofillPanel.Controls.Add(paLookup); autofillPanel.Controls.Add(cancel);
+        Button saveButton = ClientSearchForm.CreateButton("Salva", false); saveButton.Name = "btnSaveClient";
+        saveButton.Click += (_, _) => Save(client, pa.Checked, save);
+        autofillPanel.Controls.Add(search); autofillPanel.Controls.Add(paLookup); autofillPanel.Controls.Add(saveButton); autofillPanel.Controls.Add(cancel);
         // Lookup results are written straight into the boxes by property name.
         ClientLookupActions.Add(autofillPanel, this, n => boxes[n].Text, (n, v) => boxes[n].Text = v);
         root.Controls.Add(autofillPanel, 0, 8); root.SetColumnSpan(autofillPanel, 2);
         // Enter starts the online search.
         Controls.Add(root); AcceptButton = search; CancelButton = cancel;
     }
+
+    /// <summary>Copies the boxes onto a copy of the client and hands it to save; the form closes only if save succeeds.</summary>
+    private void Save(Client? original, bool publicAdministration, Action<Client> save)
+    {
+        var client = original is null ? new Client() : System.Text.Json.JsonSerializer.Deserialize<Client>(System.Text.Json.JsonSerializer.Serialize(original))!;
+        foreach (var item in boxes) if (typeof(Client).GetProperty(item.Key) is { CanWrite: true } property) property.SetValue(client, item.Value.Text.Trim());
+        client.IsPublicAdministration = publicAdministration;
+        try { save(client); DialogResult = DialogResult.OK; }
+        catch (Exception error) { MessageBox.Show(this, error.Message, "Cliente non salvato", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+    }
+
+    /// <summary>Looks the VAT number up online and fills the fields chosen in the import form.</summary>
+    private async Task AutofillAsync()
+    {
+        try
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(25));
+            var result = await ClientDataSources.LookupAsync(boxes["NomeFile"].Text, boxes[nameof(Client.PartitaIva)].Text, timeout.Token);
+            if (IsDisposed) return;
+            using var dialog = new ClientImportForm(result, name => boxes.TryGetValue(name, out var box) ? box.Text : string.Empty);
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            foreach (var item in dialog.SelectedFields) if (boxes.TryGetValue(item.Key, out var box)) box.Text = item.Value;
+        }
+        catch (Exception error) when (!IsDisposed) { ClientModuleOperation.Fail(this, new[] { "Verifica la connessione internet." }, error); }
+    }
+
+    private Task PaLookupAsync() => throw new NotImplementedException();
 }

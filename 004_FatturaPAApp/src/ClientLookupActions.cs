@@ -78,4 +78,6 @@ public static partial class ClientLookupActions
         }
         void ShowError(Exception error) => ClientModuleOperation.Fail(owner, new[]{"Configura i certificati e il PIN di firma digitale.","Verifica che la smart card sia inserita.","Verifica la connessione internet."}, error);
     }
+
+    private static void SdiPublicLookup(Form owner, Func<string,string> get) => throw new NotImplementedException();
 }

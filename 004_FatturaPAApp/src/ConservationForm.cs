@@ -33,7 +33,7 @@ namespace FatturaPA.App
             service.SelectedItem = info.Service; if (service.SelectedIndex < 0) service.SelectedIndex = 0;
             panel.Controls.Add(service, 0, 3);
             panel.Controls.Add(new Label { Dock = DockStyle.Fill, Text = info.CheckedAt == null ? "Controllo non ancora registrato." : $"Ultima verifica manuale: {info.CheckedAt.Value:dd/MM/yyyy HH:mm}." }, 0, 4);
-            var note = new TextBox { Name = "conservationNote", Multiline = true, Dock = DockStyle.Fill, Text = info.Note, MaxLength = 1000, PlaceholderText = "Appunti su periodo, referente e contratto" };
+            var note = new TextBox { Name = "conservationNote", Multiline = true, Dock = DockStyle.Fill, Text = info.Note, MaxLength = 1000, AccessibleDescription = "Appunti su periodo, referente e contratto" };
             panel.Controls.Add(note, 0, 5);
             var save = new Button { Text = "Salva promemoria", AutoSize = true, Dock = DockStyle.Left };
             save.Click += (_, _) => {

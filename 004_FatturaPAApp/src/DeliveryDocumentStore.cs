@@ -16,10 +16,10 @@ public sealed class DeliveryDocumentStore(InvoiceArchive archive)
     /// </summary>
     private static bool Same(string? a, string? b) => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
     /// <summary>
-    /// Ids become file names, so they must match four digits, an underscore and digits before any
-    /// path is built. "2024_7" passes; "../x" and "2024-7" throw.
+    /// Ids become file names, so they must be hyphenated GUIDs, as DeliveryDocument creates them,
+    /// before any path is built. "../x" throws.
     /// </summary>
-    private static string SafeId(string id) => System.Text.RegularExpressions.Regex.IsMatch(id, @"^\d{4}_\d+$") ? id : throw new UserActionException("Identificativo bolla non valido.");
+    private static string SafeId(string id) => System.Text.RegularExpressions.Regex.IsMatch(id, @"^[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}$") ? id : throw new UserActionException("Identificativo bolla non valido.");
     public string JsonPath(string id) => Path.Combine(Root, SafeId(id) + ".json");
     public string PdfPath(string id) => Path.Combine(Root, SafeId(id) + ".pdf");
     public DeliveryDocument Read(string id) => JsonSerializer.Deserialize<DeliveryDocument>(File.ReadAllText(JsonPath(id))) ?? throw new UserActionException("Bolla non leggibile.");
@@ -60,9 +60,9 @@ public sealed class DeliveryDocumentStore(InvoiceArchive archive)
         document.Validate();
         Directory.CreateDirectory(Root);
         var existing = Load(document.Seller);
-        // The duplicate-number rule applies only when the other note's customer has KindCode 1 and
-        // the same tax identifier.
-        if (existing.Any(other => other.Id != document.Id && other.Customer.KindCode == 1 && other.Customer.TaxIdentifier == document.Customer.TaxIdentifier && other.Number == document.Number)) throw new UserActionException("Identificativo e numero bolla devono coincidere per la stessa cessionaria.");
+        // The duplicate-number rule applies only when the other note's customer has the same tax
+        // identity.
+        if (existing.Any(other => other.Id != document.Id && other.Customer.MatchesTaxIdentity(document.Customer) && other.Number == document.Number)) throw new UserActionException("Identificativo e numero bolla devono coincidere per la stessa cessionaria.");
         var target = JsonPath(document.Id);
         var current = existing.SingleOrDefault(other => other.Id == document.Id);
         if (File.Exists(target))

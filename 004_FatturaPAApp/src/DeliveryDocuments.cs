@@ -28,7 +28,9 @@ public sealed partial class DeliveryDocumentEditor : Form
             Seller = owner,
             Number = store.NextNumber(owner, DateTime.Today.Year)
         } : JsonSerializer.Deserialize<DeliveryDocument>(JsonSerializer.Serialize(existing))!;
-        originalHash = existing is null ? null : store.Hash(existing.Id);
+        // An empty Id marks a duplicate: it is saved as a new note with the next number.
+        if (document.Id.Length == 0) { document.Id = Guid.NewGuid().ToString(); document.Number = store.NextNumber(owner, DateTime.Today.Year); document.Date = DateTime.Today; document.Cancelled = false; }
+        originalHash = existing is null || existing.Id.Length == 0 ? null : store.Hash(existing.Id);
         Text = locked ? "Consultazione DDT" : "DDT";
         Size = new Size(1160, 820); MinimumSize = new Size(900, 700); StartPosition = FormStartPosition.CenterParent; Font = new Font("Segoe UI", 10);
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(16), ColumnCount = 1, RowCount = 5 };
@@ -86,9 +88,27 @@ public sealed partial class DeliveryDocumentEditor : Form
             // Skips the grid's placeholder row for new entries.
             if (row.IsNewRow) continue;
             // Nature is upper-cased, so "n4" is stored as "N4".
-            result.Rows.Add(new DeliveryDocumentRow { Id = row.Tag as string ?? Guid.NewGuid().ToString("N"), Description = CellText(row, "description"), Quantity = Money(row, "quantity"), Unit = CellText(row, "unit"), UnitPrice = Money(row, "price"), VatRate = Money(row, "vat"), Nature = CellText(row, "nature").ToUpperInvariant(), Reference = CellText(row, "reference") });
+            result.Rows.Add(new DeliveryDocumentRow { Id = row.Tag as string ?? Guid.NewGuid().ToString(), Description = CellText(row, "description"), Quantity = Money(row, "quantity"), Unit = CellText(row, "unit"), UnitPrice = Money(row, "price"), VatRate = Money(row, "vat"), Nature = CellText(row, "nature").ToUpperInvariant(), Reference = CellText(row, "reference") });
         }
         result.Validate(); return result;
+    }
+
+    /// <summary>
+    /// The destination follows the picked customer's address.
+    /// </summary>
+    void LoadCustomer(object? sender, EventArgs e)
+    {
+        if (customer.SelectedItem is Client client) destination.Text = $"{client.Indirizzo}, {client.CAP} {client.Comune} ({client.Provincia})";
+    }
+
+    /// <summary>
+    /// Saving writes the JSON and its PDF together; a refused note keeps the editor open.
+    /// </summary>
+    void GeneratePdf(object? sender, EventArgs e)
+    {
+        if (!license()) return;
+        try { store.Save(Build(), originalHash); DialogResult = DialogResult.OK; }
+        catch (Exception exception) { MessageBox.Show(this, exception.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     }
 
     static string CellText(DataGridViewRow row, string name) => Convert.ToString(row.Cells[name].Value)?.Trim() ?? string.Empty;

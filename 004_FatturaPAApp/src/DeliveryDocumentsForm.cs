@@ -14,7 +14,7 @@ public sealed class DeliveryDocumentsForm : Form
     private readonly DeliveryDocumentStore _store;
     private readonly Func<bool> _license;
     private readonly DataGridView _grid = new() { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = true, AutoGenerateColumns = false, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill };
-    private readonly TextBox _search = new() { Width = 320, PlaceholderText = "Cerca bolla o cessionaria" };
+    private readonly TextBox _search = new() { Width = 320, AccessibleDescription = "Cerca bolla o cessionaria" };
     private readonly TextBox _details = new() { Dock = DockStyle.Fill, ReadOnly = true, Multiline = true, ScrollBars = ScrollBars.Vertical };
     private List<DeliveryDocument> _documents = [];
     public DeliveryDocumentsForm(InvoiceArchive archive, Company owner, List<Client> clients, Func<bool> license)
@@ -70,7 +70,7 @@ public sealed class DeliveryDocumentsForm : Form
             // Remaining is indexed by row id. A missing id throws and the message appears in the
             // panel instead of breaking selection.
             var remaining = DeliveryBillingLedger.Remaining(_archive, document);
-            _details.Text = string.Join(Environment.NewLine, document.Rows.Select(row => $"{row.Code} {row.Description} - {row.Quantity:N2} {row.UnitOfMeasure}  ord. {row.OrderReference}  resid. {remaining[row.Id]:N2}"));
+            _details.Text = string.Join(Environment.NewLine, document.Rows.Select(row => $"{row.Description} - {row.Quantity:N2} {row.Unit}  ord. {row.Reference}  resid. {remaining[row.Id]:N2}"));
         }
         catch (Exception exception) { _details.Text = "Residuo non disponibile: " + exception.Message; }
     }

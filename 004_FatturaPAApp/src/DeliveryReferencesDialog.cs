@@ -108,9 +108,9 @@ public sealed partial class DeliveryReferencesDialog : Form
         {
             try
             {
-                DeliveryNotes = [.. deliveryGrid.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow).Select(row => new DeliveryNoteReference(Cell(StringTable.aph(624560182), ref row), ParseDate(Cell(StringTable.aph(624559269), ref row)), Cell(StringTable.aph(624559253), ref row).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList()))];
-                ServiceEvidence = [.. evidenceGrid.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow).Select(row => new ServiceEvidenceReference(Cell(StringTable.aph(624559307), ref row), ParseDate(Cell(StringTable.aph(624559261), ref row)), ParseDate(Cell(StringTable.aph(624559234), ref row))))];
-                var phaseValues = phaseBox.Text.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+                DeliveryNotes = [.. deliveryGrid.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow).Select(row => new DeliveryNoteReference { Number = Cell(StringTable.aph(624560182), ref row), Date = ParseDate(Cell(StringTable.aph(624559269), ref row)), LineNumbers = Cell(StringTable.aph(624559253), ref row).Split(',').Select(value => value.Trim()).Where(value => value.Length > 0).Select(int.Parse).ToList() })];
+                ServiceEvidence = [.. evidenceGrid.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow).Select(row => new ServiceEvidenceReference { Number = Cell(StringTable.aph(624559307), ref row), DocumentDate = ParseDate(Cell(StringTable.aph(624559261), ref row)), OperationDate = ParseDate(Cell(StringTable.aph(624559234), ref row)) })];
+                var phaseValues = phaseBox.Text.Split(',').Select(value => value.Trim()).Where(value => value.Length > 0).ToArray();
                 // NumberStyles.None admits only digits, so signs, spaces and separators are
                 // rejected here, as is any value too large for int; zero passes.
                 if (phaseValues.Any(value => !int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out _))) throw new UserActionException(StringTable.aph(624559198));
@@ -145,4 +145,20 @@ public sealed partial class DeliveryReferencesDialog : Form
     /// A null cell value becomes an empty string before trimming.
     /// </summary>
     private static string Cell(string column, ref DataGridViewRow row) { return (Convert.ToString(row.Cells[column].Value) ?? string.Empty).Trim(); }
+
+    /// <summary>
+    /// An empty kind confirms the dialog. "DDT" and "Prospetto" date the deferred invoice at the
+    /// end of the month of the latest delivery or operation date read by the last update, but not
+    /// after today.
+    /// </summary>
+    private void Prepare(string kind)
+    {
+        if (kind.Length == 0) { DialogResult = DialogResult.OK; return; }
+        var dates = kind == "DDT" ? DeliveryNotes.Select(reference => reference.Date).ToList() : ServiceEvidence.Select(reference => reference.OperationDate).ToList();
+        if (dates.Count == 0) return;
+        var last = dates.Max();
+        var end = new DateTime(last.Year, last.Month, DateTime.DaysInMonth(last.Year, last.Month));
+        if (end > DateTime.Today) end = DateTime.Today;
+        if (PreparedDeferredDate is null || end > PreparedDeferredDate) PreparedDeferredDate = end;
+    }
 }

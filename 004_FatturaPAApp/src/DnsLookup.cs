@@ -19,6 +19,25 @@ internal static partial class DnsLookup {
     }
 
     /// <summary>
+    /// Mail exchanges (MX records) of the host; a name with no records gives an empty list.
+    /// </summary>
+    static string[] QueryNames(string hostName) {
+        const ushort mx = 15;
+        if (DnsQuery(hostName, mx, 0, 0, out var results, 0) != 0) return [];
+        try {
+            var names = new System.Collections.Generic.List<string>();
+            for (var record = results; record != 0;) {
+                var header = Marshal.PtrToStructure<DnsRecordHeader>(record);
+                // The MX data (name pointer first) follows the header.
+                if (header.Type == mx) names.Add(Marshal.PtrToStringUni(Marshal.ReadIntPtr(record, Marshal.SizeOf<DnsRecordHeader>())) ?? string.Empty);
+                record = header.Next;
+            }
+            return names.ToArray();
+        }
+        finally { DnsRecordListFree(results, 1); }
+    }
+
+    /// <summary>
     /// Fields are laid out in declaration order, so keep their order and types unchanged.
     /// </summary>
     struct DnsRecordHeader {

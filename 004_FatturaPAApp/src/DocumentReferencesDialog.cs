@@ -17,7 +17,7 @@ public sealed partial class DocumentReferencesDialog : Form
         root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); root.RowStyles.Add(new RowStyle(SizeType.Absolute,66)); root.RowStyles.Add(new RowStyle(SizeType.Percent,100)); root.RowStyles.Add(new RowStyle(SizeType.Absolute,44)); root.RowStyles.Add(new RowStyle(SizeType.Absolute,50)); Controls.Add(root);
         root.Controls.Add(new Label{Text="Riferimenti nazionali Art.1 c.2-sexies, lett.a-d CAD: normali o variazione interna. Le righe 2.1 obbligatorie nel file restano fisse.",Dock=DockStyle.Fill},0,0);
         var Grid = new DataGridView{Name="grid",Dock=DockStyle.Fill,AllowUserToAddRows=true,AllowUserToDeleteRows=true,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,RowHeadersVisible=true,BackgroundColor=Color.White};
-        var col=new DataGridViewComboBoxColumn{Name="kind",HeaderText="Tipo",DataSource=DocumentReferenceRules.Kinds.Select(k=>new CodeLabelPair<string,string>(k.tipo,k.tipo+" - "+k.descrizione)).ToArray(),DisplayMember="label",ValueMember="tipo",FillWeight=130}; Grid.Columns.Add(col);
+        var col=new DataGridViewComboBoxColumn{Name="kind",HeaderText="Tipo",DataSource=DocumentReferenceRules.Kinds.Select(k=>new CodeLabelPair<string,string>(k.tipo,k.tipo+" - "+k.descrizione)).ToArray(),DisplayMember="Label",ValueMember="Code",FillWeight=130}; Grid.Columns.Add(col);
         foreach(var x in new[]{("id","Identificativo",115),("data","Data",100),("item","Codice articolo",60),("project","Progetto",100),("cig","CIG",105),("cup","CUP",130),("righe","Righe",65)}) Grid.Columns.Add(new DataGridViewTextBoxColumn{Name=x.Item1,HeaderText=x.Item2,FillWeight=x.Item3});
         // New rows start with the ODA kind, so the combo cell is never empty.
         Grid.DefaultValuesNeeded += (_,e)=> e.Row.Cells["kind"].Value="ODA";
@@ -41,5 +41,9 @@ public sealed partial class DocumentReferencesDialog : Form
     /// <summary>
     /// A null cell reads as "", so optional columns parse as empty.
     /// </summary>
+    private void Extra_Click(object? sender, EventArgs e)
+    {
+        throw new NotImplementedException();
+    }
     private static string Cell(string name, DataGridViewRow row) => (Convert.ToString(row.Cells[name].Value) ?? "").Trim();
 }

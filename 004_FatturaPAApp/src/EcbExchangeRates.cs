@@ -51,7 +51,7 @@ public static class EcbExchangeRates
         try{
             if(Cached is null||DateTime.UtcNow-CachedUtc>TimeSpan.FromHours(1))
             {
-                using var response=await Http.GetAsync(SourceUrl,HttpCompletionOption.ResponseHeadersRead,token);
+                using var response=await Http.GetAsync(Environment.GetEnvironmentVariable("FATTURAPEC_ECB_URL")??SourceUrl,HttpCompletionOption.ResponseHeadersRead,token);
                 response.EnsureSuccessStatusCode(); if(response.Content.Headers.ContentLength>20_000_000) throw new InvalidDataException("Oversized ECB XML.");
                 using var source=await response.Content.ReadAsStreamAsync(token); using var buffer=new MemoryStream(); byte[] chunk=new byte[32768]; int read;
                 // The limit is checked before each write, so the buffer stays within 20,000,000

@@ -14,16 +14,16 @@ public static partial class PartialVariation
         // The JSON round trip gives independent copies, so the withholdings, contributions and
         // stamp edited below never change the source invoice.
         var clone = System.Text.Json.JsonSerializer.Deserialize<FatturaData>(System.Text.Json.JsonSerializer.Serialize(source))!;
-        var lines = source.Linee.Select(l => Scale(l, percent)).Where(l => l.PrezzoTotale != 0).ToList();
-        // With document-level adjustments, one scaled line is made per (AliquotaIVA, Natura,
-        // BloccaRitenuta) group, numbered from 1. This replaces the per-line scaling.
+        var lines = source.Linee.Select(l => Scale(l, percent)).Where(l => l.NetAmount != 0).ToList();
+        // With document-level adjustments, one scaled line is made per (AliquotaIva, Natura,
+        // Withholding) group, numbered from 1. This replaces the per-line scaling.
         if (source.DocumentAdjustments.Count > 0)
-            lines = source.CommercialLines().GroupBy(l => (l.AliquotaIVA, l.Natura, l.BloccaRitenuta)).Select((g, i) => Scale(g.ToList(), percent, i + 1)).Where(l => l.PrezzoTotale != 0).ToList();
+            lines = source.CommercialLines().GroupBy(l => (l.AliquotaIva, l.Natura, l.Withholding)).Select((g, i) => Scale(g.ToList(), percent, i + 1)).Where(l => l.NetAmount != 0).ToList();
         // Invoiced advances take precedence: each VAT summary becomes one advance line.
         // Contributions and advances are then cleared so they are not carried into the note.
         if (source.InvoicedAdvances.Count > 0)
         {
-            lines = source.VatSummaries(true).Select((v, index) => new Linea { Descrizione = "Acconto fattura originale", Quantita = 1, PrezzoUnitario = v.ImponibileUnitarioCalcolato, AliquotaIVA = v.AliquotaIVA, Natura = v.Natura, Imponibile = v.ImponibileUnitarioCalcolato, DatiOrdineAcquisto = source.Linee.FirstOrDefault(l => !l.Error)?.DatiOrdineAcquisto, NumeroLinea = index + 1 }).Where(l => l.PrezzoTotale != 0).ToList();
+            lines = source.VatSummaries(true).Select((v, index) => new Linea { Descrizione = "Acconto fattura originale", Quantita = 1, PrezzoUnitario = v.Net, AliquotaIva = v.Rate, Natura = v.Nature, Riferimento = v.Reference, Numero = index + 1 }).Where(l => l.NetAmount != 0).ToList();
             clone.Contributions.Clear(); clone.InvoicedAdvances.Clear();
         }
         else foreach (var item in clone.Contributions) item.ManualBase = FatturaData.RoundAmount(item.Base(source) * percent / 100);
@@ -53,6 +53,20 @@ public static partial class PartialVariation
         // line to zero.
         if (result.Linee.Count == 0) throw new UserActionException("La percentuale scelta non genera righe imponibili.");
         return result;
+    }
+
+    /// <summary>
+    /// The line with its adjusted unit price scaled by percent; the quantity is kept.
+    /// </summary>
+    static Linea Scale(Linea l, decimal percent) => new Linea { Numero = l.Numero, Descrizione = l.Descrizione, Quantita = l.Quantita, UnitaMisura = l.UnitaMisura, PrezzoUnitario = l.AdjustedUnitPrice * percent / 100, AliquotaIva = l.AliquotaIva, Natura = l.Natura, Riferimento = l.Riferimento, Withholding = l.Withholding, Pension = l.Pension };
+
+    /// <summary>
+    /// One line for a whole group, worth percent of the group's rounded total.
+    /// </summary>
+    static Linea Scale(List<Linea> group, decimal percent, int number)
+    {
+        var description = string.Join("; ", group.Select(l => l.Descrizione));
+        return new Linea { Numero = number, Descrizione = description.Length > FatturaData.MaxDesc ? description.Substring(0, FatturaData.MaxDesc) : description, Quantita = 1, PrezzoUnitario = FatturaData.RoundAmount(group.Sum(l => l.NetAmount) * percent / 100), AliquotaIva = group[0].AliquotaIva, Natura = group[0].Natura, Riferimento = group[0].Riferimento, Withholding = group[0].Withholding };
     }
 }
 

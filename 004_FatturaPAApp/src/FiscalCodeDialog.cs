@@ -12,7 +12,7 @@ public sealed class FiscalCodeDialog : Form
     public FiscalCodeDialog(string firstName,string surname)
     {
         firstNameBox=new() { Name="firstName" }; surnameBox=new() { Name="surname" };
-        placeSearchBox = new() { Name = "placeSearch", PlaceholderText = "Comune, provincia o codice catastale" };
+        placeSearchBox = new() { Name = "placeSearch", AccessibleDescription = "Comune, provincia o codice catastale" };
         foreignPlaceBox=new() { Name="foreignBirthPlace", CharacterCasing=CharacterCasing.Upper, MaxLength=4 };
         fiscalCodeBox = new() { Name = "fiscalCode", ReadOnly = true };
         genderBox = new() { Name = "gender", DropDownStyle = ComboBoxStyle.DropDownList };
@@ -35,7 +35,7 @@ public sealed class FiscalCodeDialog : Form
         var title=new Label{Text="Codice fiscale valido in Italia",Font=new("Segoe UI",20F,FontStyle.Bold),Dock=DockStyle.Fill}; root.Controls.Add(title,0,0); root.SetColumnSpan(title,2);
         Field("Cognome",surnameBox,0,1,root); Field("Nome",firstNameBox,1,1,root); Field("Genere",genderBox,0,2,root); Field("Data di nascita",birthDatePicker,1,2,root); Field("Scope geografico",searchAreaBox,0,3,root); Field("Ricerca comune o provincia",placeSearchBox,1,3,root);
         foreach(var (p,h) in new[]{("DescrizioneComune","Comune"),("Provincia","Codice provincia"),("CodiceCatastale","Catastale")}) placesGrid.Columns.Add(new DataGridViewTextBoxColumn{DataPropertyName=p,HeaderText=h,FillWeight=p=="DescrizioneComune"?220:65});
-        root.Controls.Add(placesGrid,0,4); root.SetColumnSpan(placesGrid,2); root.Controls.Add(foreignCheckBox,0,5); root.SetColumnSpan(foreignCheckBox,2); foreignPlaceBox.Enabled=false; foreignPlaceBox.PlaceholderText="Catastale, 4 caratteri"; root.Controls.Add(foreignPlaceBox,0,6);
+        root.Controls.Add(placesGrid,0,4); root.SetColumnSpan(placesGrid,2); root.Controls.Add(foreignCheckBox,0,5); root.SetColumnSpan(foreignCheckBox,2); foreignPlaceBox.Enabled=false; foreignPlaceBox.AccessibleDescription="Catastale, 4 caratteri"; root.Controls.Add(foreignPlaceBox,0,6);
         var guide=new LinkLabel{Text="Codici catastali ufficiali AgenziaEntrate",AutoSize=true}; guide.LinkClicked+=(_,_)=>ClientSearchForm.Open("https://www1.agenziaentrate.gov.it/servizi/codiciluoghinascit/ricerca.php");root.Controls.Add(guide,1,6);
         var calculate=ClientSearchForm.CreateButton("Verifica codice fiscale",false); calculate.Name="calculateFiscalCode"; root.Controls.Add(calculate,0,7);
         fiscalCodeBox.Dock=DockStyle.Top;root.Controls.Add(fiscalCodeBox,1,7);root.Controls.Add(statusLabel,0,8);root.SetColumnSpan(statusLabel,2);

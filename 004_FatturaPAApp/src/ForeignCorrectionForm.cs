@@ -4,7 +4,7 @@ public sealed partial class ForeignCorrectionForm : Form
 {
     readonly TextBox reasonBox; readonly CheckBox noVatConfirmBox; readonly TextBox registerPreviewBox;
     readonly InvoiceArchive archive; readonly string originalPath; readonly string output; readonly Func<bool> allowed; readonly EditableInvoice? rejectedEdit;
-    FatturaData? previewed;
+    FatturaPA.Core.FatturaData? previewed;
     public ForeignCorrectionForm(InvoiceArchive archive,string originalPath,string output,Func<bool> allowed,EditableInvoice? rejectedEdit=null)
     {
         this.archive=archive;this.originalPath=originalPath;this.output=output;this.allowed=allowed;this.rejectedEdit=rejectedEdit;

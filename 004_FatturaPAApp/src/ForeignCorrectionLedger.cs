@@ -48,7 +48,7 @@ public static partial class ForeignCorrectionLedger
 	public static string Accepted(InvoiceArchive archive, string path)
 	{
 		// Throws if the path appears more than once in the archive.
-		ArchivedInvoice invoice = LoadOrThrow(archive).SingleOrDefault(value => value.Path == path) ?? throw new UserActionException("Correzione non trovata nell'archivio.");
+		ArchivedInvoice invoice = LoadOrThrow(archive).SingleOrDefault(value => value.XmlPath == path) ?? throw new UserActionException("Correzione non trovata nell'archivio.");
 		string hash = InvoiceArchive.FileHash(path);
 		if (invoice.Status == FatturaPaStatus.Problematic)
 		{
@@ -77,7 +77,7 @@ public static partial class ForeignCorrectionLedger
 			FatturaData data;
 			try
 			{
-				data = ForeignIntegrationDocuments.Read(invoice.Path);
+				data = ForeignIntegrationDocuments.Read(invoice.XmlPath);
 			}
 			catch (UserActionException exception) when (invoice.Status == FatturaPaStatus.Problematic && invoice.Warning.StartsWith("Compatibilità SdI: Variazione FX estera ", StringComparison.Ordinal))
 			{
@@ -102,7 +102,7 @@ public static partial class ForeignCorrectionLedger
 	{
 		// The file itself is excluded, so only other corrections pointing at this path block
 		// deletion.
-		if (Managed(archive).Any(value => value.Invoice.Path != path && value.Data.ForeignIntegration.Correction!.Original.TargetPath == path))
+		if (Managed(archive).Any(value => value.Invoice.XmlPath != path && value.Data.ForeignIntegration.Correction!.Original.TargetPath == path))
 		{
 			throw new UserActionException("Integrazione originale già riferita da un'altra correzione accettata. Cancellare questo file renderebbe il ledger non verificabile.");
 		}
@@ -144,7 +144,7 @@ public static partial class ForeignCorrectionLedger
 		// integration that must not already be corrected.
 		if (document.Descendants("DatiFatturaBodyEstero").Any(node => node.Descendants("ImponibileValuta").Any() || node.Descendants("Imposta").Any(value => value.Elements("Natura").Any() || value.Elements("AliquotaIva").Any() || value.Elements("Ritenuta").Any() || value.Elements("RiferimentoAmministrazione").Any())))
 		{
-			if (LoadOrThrow(archive).SingleOrDefault(value => value.Path == path)?.Status == FatturaPaStatus.Problematic)
+			if (LoadOrThrow(archive).SingleOrDefault(value => value.XmlPath == path)?.Status == FatturaPaStatus.Problematic)
 			{
 				throw new UserActionException("SdI ha rifiutato definitivamente questa correzione: usare “Annulla rifiuto” per ricominciare dal modello originale, non tentare il reinoltro diretto.");
 			}
@@ -185,15 +185,13 @@ public static partial class ForeignCorrectionLedger
 		original.IntegrationSdiId = Accepted(archive, path);
 		var correction = new ForeignCorrection { Phase = "Original", Original = original, Reason = reason };
 		FatturaData old = ReadVerifiedOriginal(archive, correction);
-		FatturaData data = DeepCopy(old);
+		ForeignIntegration integration = DeepCopy(old.ForeignIntegration);
 		ForeignVariation variation = DeepCopy(original);
 		variation.Kind = "VariazioneScritture"; variation.Reason = reason;
-		data.ForeignIntegration.Variation = variation;
-		data.ForeignIntegration.Correction = correction;
-		data.Linee.Clear(); data.Linee.AddRange(old.Linee.Select((line, i) => new Linea { Numero = i + 1, Descrizione = line.Descrizione, Quantita = line.Quantita, UnitaMisura = line.UnitaMisura, PrezzoUnitario = -line.PrezzoUnitario, AliquotaIva = line.AliquotaIva, Natura = line.Natura, Riferimento = line.Riferimento }));
-		data.Documento.Numero = ForeignIntegrationDocuments.NextNumber(archive, DateTime.Today.Year);
-		data.Documento.Data = DateTime.Today;
-		return data;
+		integration.Variation = variation;
+		integration.Correction = correction;
+		return ForeignIntegrationDocuments.Create(integration.Issuer, old.Cedente, old.Documento.TipoDocumento, ForeignIntegrationDocuments.NextNumber(archive, DateTime.Today.Year), DateTime.Today, integration,
+			old.Linee.Select((line, i) => new Linea { Numero = i + 1, Descrizione = line.Descrizione, Quantita = line.Quantita, UnitaMisura = line.UnitaMisura, PrezzoUnitario = -line.PrezzoUnitario, AliquotaIva = line.AliquotaIva, Natura = line.Natura, Riferimento = line.Riferimento }).ToList());
 	}
 
 	/// <summary>
@@ -204,7 +202,8 @@ public static partial class ForeignCorrectionLedger
 	{
 		FatturaData reversal = ForeignIntegrationDocuments.Read(path);
 		ForeignCorrection correction = DeepCopy(reversal.ForeignIntegration.Correction ?? throw new UserActionException("Storno dell'integrazione estera non trovato."));
-		FatturaData data = DeepCopy(ReadVerifiedOriginal(archive, correction));
+		FatturaData old = ReadVerifiedOriginal(archive, correction);
+		ForeignIntegration integration = DeepCopy(old.ForeignIntegration);
 		correction.Phase = "Approved";
 		correction.ReversalPath = path;
 		correction.ReversalHash = InvoiceArchive.FileHash(path).ToLowerInvariant();
@@ -212,11 +211,9 @@ public static partial class ForeignCorrectionLedger
 		correction.ReversalDate = reversal.Documento.Data;
 		correction.ReversalSdiId = Accepted(archive, path);
 		correction.Reviewed = false;
-		data.ForeignIntegration.Variation = null;
-		data.ForeignIntegration.Correction = correction;
-		data.Documento.Numero = string.Empty;
-		data.Documento.Data = DateTime.Today;
-		return data;
+		integration.Variation = null;
+		integration.Correction = correction;
+		return ForeignIntegrationDocuments.Create(integration.Issuer, old.Cedente, old.Documento.TipoDocumento, string.Empty, DateTime.Today, integration, CloneLines(old.Linee));
 	}
 
 	/// <summary>

@@ -37,7 +37,7 @@ using System.Text.RegularExpressions;
 			var integration=new ForeignIntegration{OriginalNumber=item.Number,OriginalDate=item.Date,ReceivedAt=DateTime.Today,OperationAt=item.Date,SourcePath=item.XmlPath,SourceHash=InvoiceArchive.FileHash(item.XmlPath)};
 			// Lines are renumbered from 1 in document order. A missing numeric field throws from
 			// FirstElementDecimal.
-			var lines=body.Descendants("DettaglioLinee").Select((l,n)=>new Linea{NumeroLinea=n+1,Descrizione=FirstElementValue(l,"Descrizione"),Quantita=FirstElementDecimal(l,"Quantita"),PrezzoUnitario=FirstElementDecimal(l,"PrezzoUnitario"),AliquotaIva=FirstElementDecimal(l,"AliquotaIVA"),Unita=FirstElementValue(l,"UnitaMisura"),Natura=string.Empty}).ToList();
+			var lines=body.Descendants("DettaglioLinee").Select((l,n)=>new Linea{Numero=n+1,Descrizione=FirstElementValue(l,"Descrizione"),Quantita=FirstElementDecimal(l,"Quantita"),PrezzoUnitario=FirstElementDecimal(l,"PrezzoUnitario"),AliquotaIva=FirstElementDecimal(l,"AliquotaIVA"),UnitaMisura=FirstElementValue(l,"UnitaMisura"),Natura=string.Empty}).ToList();
 			return Create(issuer,supplier,"TD27",string.Empty,DateTime.Today,integration,lines);
 		}
 		public static string NextNumber(InvoiceArchive archive,int year)

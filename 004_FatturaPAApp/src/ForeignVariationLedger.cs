@@ -10,7 +10,7 @@ public static class ForeignVariationLedger {
   /// </summary>
   public static ForeignVariation Link(InvoiceArchive archive,string path,bool communicationCorrection=false){var invoices=archive.Load(false);if(archive.Warnings.Count>0)throw new UserActionException("Registro insoluto: non posso collegare una variazione estera.");
     // Signed copies are skipped, and the match is by file identity, not by path text.
-    var original=invoices.SingleOrDefault(invoice=>!invoice.Status.EndsWith(".signed",StringComparison.Ordinal)&&InvoiceArchive.SameIdentity(invoice.XmlPath,path))??throw new UserActionException("Originale estero tra i documenti consegnati non trovato: impossibile variare.");
+    var original=invoices.SingleOrDefault(invoice=>!invoice.Status.EndsWith(".signed",StringComparison.Ordinal)&&InvoiceArchive.Identity(invoice.XmlPath)==InvoiceArchive.Identity(path))??throw new UserActionException("Originale estero tra i documenti consegnati non trovato: impossibile variare.");
     if(original.Status.EndsWith(".variation"))throw new UserActionException("Scegli un'originale e non una variazione.");
     // A communication correction may link an original that a correction already touches; any other
     // variation may not.
@@ -39,7 +39,7 @@ public static class ForeignVariationLedger {
     var all=archive.Load(false);if(archive.Warnings.Count>0)throw new UserActionException("Registro insoluto: variazioni estere non valide.");
     // Documents without RiferimentoTesto are skipped. One that has it but carries no variation
     // data stops the check.
-    foreach(var l in all.Where(l=>excludePath==null||!InvoiceArchive.SameIdentity(l.XmlPath,excludePath))){if(!System.IO.File.Exists(l.XmlPath))throw new UserActionException("Variazione embedded precedente non trovata.");var candidate=InvoiceXmlValidator.Read(l.XmlPath);if(!candidate.Descendants("FatturaPA").Any(e=>e.Element("FatturaElettronicaBody")?.Element("AltriDatiGestionali")?.Element("RiferimentoTesto")!=null))continue;var o=ForeignIntegrationDocuments.Read(l.XmlPath);var prior=o.ForeignIntegration!.Variation??throw new UserActionException("Identità originale incorrotta nella variazione precedente.");
+    foreach(var l in all.Where(l=>excludePath==null||InvoiceArchive.Identity(l.XmlPath)!=InvoiceArchive.Identity(excludePath))){if(!System.IO.File.Exists(l.XmlPath))throw new UserActionException("Variazione embedded precedente non trovata.");var candidate=InvoiceXmlValidator.Read(l.XmlPath);if(!candidate.Descendants("FatturaPA").Any(e=>e.Element("FatturaElettronicaBody")?.Element("AltriDatiGestionali")?.Element("RiferimentoTesto")!=null))continue;var o=ForeignIntegrationDocuments.Read(l.XmlPath);var prior=o.ForeignIntegration!.Variation??throw new UserActionException("Identità originale incorrotta nella variazione precedente.");
       if(InvoiceArchive.Identity(prior.TargetPath)!=InvoiceArchive.Identity(v.TargetPath))continue;
       if(prior.TargetHash!=v.TargetHash)throw new UserActionException("Originale precedente collegata a un documento diverso.");
       foreach(var s in o.VatSummaries(true)){originalVat.TryGetValue(s.Rate,out var value);originalVat[s.Rate]=(value.Net+s.Net,value.Tax+s.Tax);}

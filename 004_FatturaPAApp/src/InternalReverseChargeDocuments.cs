@@ -48,7 +48,7 @@ namespace FatturaPA.App
         }
         public static void RequireNotReversed(InvoiceArchive archive, string path)
         {
-            if (ArchiveEntries(archive).Any(v => SameInvoiceIdentity(v.Data.InternalReverseCharge.OriginalFattura.Path, path)))
+            if (ArchiveEntries(archive).Any(v => v.Data.InternalReverseCharge.Adjustment is { } a && SameInvoiceIdentity(a.Original.Path, path)))
                 throw new UserActionException("Correggi prima la nota collegata a questo documento");
         }
         public static InternalRcLink Link(InvoiceArchive archive, string path)
@@ -133,7 +133,7 @@ namespace FatturaPA.App
             return string.Join(StringTable.aph(624621018), residuals.OrderBy(v => v.Key.Key).ThenBy(v => v.Key.Aliquota)
                 .Select(v => v.Key.Key + " " + v.Key.Aliquota.ToString(CultureInfo.InvariantCulture) + " " + v.Value.Imponibile.ToString(CultureInfo.InvariantCulture) + " " + v.Value.Iva.ToString(CultureInfo.InvariantCulture)));
         }
-        private static Dictionary<(string Key, decimal Aliquota), (decimal Imponibile, decimal Iva)> GroupTotals(FatturaData data) => data.Linee.GroupBy(v => (NormalizeKey(v.DatiBeniServizi.CodiceArticolo.FirstOrDefault()?.CodiceValore), v.AliquotaIVA)).ToDictionary(v => v.Key, v => (v.Sum(r => r.PrezzoTotale), v.Sum(r => r.ImportoIVA)));
+        private static Dictionary<(string Key, decimal Aliquota), (decimal Imponibile, decimal Iva)> GroupTotals(FatturaData data) => data.Linee.GroupBy(v => (NormalizeKey(v.Natura), v.AliquotaIva)).ToDictionary(v => v.Key, v => (v.Sum(r => r.NetAmount), v.Sum(r => FatturaData.RoundAmount(r.NetAmount * r.AliquotaIva / 100))));
         private static Dictionary<(string Key, decimal Aliquota), (decimal Imponibile, decimal Iva)> AccumulateResiduals(InvoiceArchive archive, FatturaData original, string originalPath, string? sdiId)
         {
             var result = GroupTotals(original); var records = LoadArchiveChecked(archive); var ids = CorrectionChainIds(records, sdiId);
@@ -299,6 +299,51 @@ namespace FatturaPA.App
             RequireNotReversed(archive, path); if (Read(path).InternalReverseCharge?.Adjustment?.Kind == "correction" && ArchiveEntries(archive).Any(v => v.Data.InternalReverseCharge.Adjustment?.Kind is "ordinary" or "correction")) throw new UserActionException("Sostituisci e poi correggi la nota collegata");
             if (archive.Load().Any(v => InvoiceArchive.Identity(v.XmlPath) == InvoiceArchive.Identity(path))) throw new UserActionException("Questa SdI è già presente nell'archivio");
             Validate(archive, Read(path), path);
+        }
+
+        private static string NormalizeKey(string? value) => Regex.Replace(value ?? string.Empty, @"\s+", string.Empty).ToUpperInvariant();
+        /// <summary>
+        /// An adjustment must still point at the unchanged linked document, and a note may not take
+        /// more than what remains of it per key and rate.
+        /// </summary>
+        private static void RequireCoherentCorrection(InvoiceArchive archive, FatturaData f, string? exclude)
+        {
+            if (f.InternalReverseCharge.Adjustment is not { } adjustment) return;
+            var original = VerifyLinkedDocument(archive, adjustment.Original);
+            if (!adjustment.IsNote || exclude != null) return;
+            var residuals = AccumulateResiduals(archive, original, adjustment.Original.Path, null);
+            foreach (var t in GroupTotals(f))
+            {
+                residuals.TryGetValue(t.Key, out var r);
+                if (r.Imponibile + t.Value.Imponibile < 0 || r.Iva + t.Value.Iva < 0) throw new UserActionException("La nota supera il residuo del documento originale");
+            }
+        }
+        /// <summary>
+        /// Builds the self-invoice proposal from the received document at path: its seller, the
+        /// owner as buyer, and one line per reverse-charge (N6) summary of the body numbered
+        /// number. Summaries of other natures are left out and flagged in HasExcludedRows.
+        /// </summary>
+        private static FatturaData BuildFromSource(string path, Company owner, string number, DateTime date, string type, bool note)
+        {
+            var doc = InvoiceXmlValidator.Read(path);
+            var seller = doc.Root!.Element("FatturaElettronicaHeader")!.Element("CedentePrestatore")!;
+            var body = doc.Root.Elements("FatturaElettronicaBody").Single(b => ElementText(b.Element("DatiGenerali")!, "Numero") == number);
+            var summaries = body.Descendants("DatiRiepilogo").ToList();
+            var rows = summaries.Where(r => ElementText(r, "Natura").StartsWith("N6", StringComparison.Ordinal))
+                .Select(r => new InternalReverseChargeRow { Nature = ElementText(r, "Natura"), Net = Math.Abs(ElementDecimal(r, "ImponibileImporto")), Reference = ElementText(r, "RiferimentoNormativo") }).ToList();
+            var name = ElementText(seller, "Denominazione");
+            var supplier = new Company { Denominazione = name.Length > 0 ? name : (ElementText(seller, "Nome") + " " + ElementText(seller, "Cognome")).Trim(),
+                PartitaIva = ElementText(seller.Element("DatiAnagrafici")!.Element("IdFiscaleIVA")!, "IdCodice"), CodiceFiscale = ElementText(seller, "CodiceFiscale"),
+                RegimeFiscale = ElementText(seller, "RegimeFiscale"), Indirizzo = ElementText(seller.Element("Sede")!, "Indirizzo"), CAP = ElementText(seller.Element("Sede")!, "CAP"),
+                Comune = ElementText(seller.Element("Sede")!, "Comune"), Provincia = ElementText(seller.Element("Sede")!, "Provincia"), Nazione = ElementText(seller.Element("Sede")!, "Nazione"), CodiceDestinatario = string.Empty };
+            var data = new FatturaData { Cedente = supplier, Cessionario = new Client { Denominazione = owner.Denominazione, PartitaIva = owner.PartitaIva, CodiceFiscale = owner.CodiceFiscale ?? string.Empty,
+                    Indirizzo = owner.Indirizzo, CAP = owner.CAP, Comune = owner.Comune, Provincia = owner.Provincia, Nazione = owner.Nazione, Pec = owner.Pec, CodiceDestinatario = owner.CodiceDestinatario },
+                Documento = new DatiDocumento { TipoDocumento = "TD27", Numero = string.Empty, Data = DateTime.Today, Divisa = "EUR" },
+                Linee = rows.Select((r, i) => new Linea { Numero = i + 1, Descrizione = "Reverse charge / intra convertito da " + r.Nature, Quantita = 1, PrezzoUnitario = r.Net, Natura = r.Nature }).ToList() };
+            data.InternalReverseCharge = new InternalReverseCharge { Issuer = DeepClone(owner), SourcePath = path, SourceHash = InvoiceArchive.FileHash(path),
+                SourceKey = string.Join("|", supplier.PartitaIva, date.Year, number.Trim().ToUpperInvariant(), type, note ? "note" : "document"), OriginalNumber = number, OriginalType = type,
+                OriginalDate = date, ReceivedAt = date, HasExcludedRows = rows.Count < summaries.Count, Rows = rows };
+            return data;
         }
 
         internal static bool MatchesNumberPattern(string location)

@@ -31,6 +31,19 @@ public sealed partial class InvoiceArchive {
     public void SaveInvoice(ArchivedInvoice item)=>Write(Path.Combine(Root,"Invoices",item.Id+".json"),item,true);
     public void AddEvent(PecEvent item)=>Write(Path.Combine(Root,"Events",item.Id+".json"),item,false);
     /// <summary>
+    /// Records marked as removed simulations are left out unless includeRemoved is set.
+    /// </summary>
+    public List<ArchivedInvoice> Load(bool includeRemoved=false)=>List<ArchivedInvoice>(Path.Combine(Root,"Invoices")).Where(x=>includeRemoved||!x.SimulationRemoved).OrderBy(x=>x.Date).ThenBy(x=>x.Number,StringComparer.Ordinal).ToList();
+    /// <summary>
+    /// All events, oldest first.
+    /// </summary>
+    public List<PecEvent> Events()=>List<PecEvent>(Path.Combine(Root,"Events")).OrderBy(x=>x.At).ToList();
+    public const int MaxSeriesLength=10;
+    /// <summary>
+    /// A series is 1 to MaxSeriesLength letters, digits, '_' or '-', as InvoiceNumberSeries accepts them.
+    /// </summary>
+    public static bool IsValidSeries(string? value)=>value is not null&&Regex.IsMatch(value.Trim().ToUpperInvariant(),"^[A-Z0-9_-]{1,"+MaxSeriesLength+"}$");
+    /// <summary>
     /// Writes to a unique temporary file, flushes it to disk and then moves it into place, so
     /// readers never see a half-written record. Invoices replace their record; events do not, so
     /// the move throws if an event with that Id already exists. The finally block removes the

@@ -44,7 +44,7 @@ public static class InvoiceNumberUniqueness
             && !visitedIds.Contains(x.Identity)
             && x.Date.Year == data.Documento.Data.Year
             && (
-                (x.Number == data.Documento.Numero && x.ClientTaxId == data.Cliente.PartitaIva)
+                (x.Number == data.Documento.Numero && x.ClientTaxId == data.Cessionario.PartitaIva)
                 // Issuing-regime duplicate: only when the invoice being saved is
                 // a TD24/TD25, matched to the other stored invoices by issuer.
                 || ((data.Documento.TipoDocumento == "TD24" || data.Documento.TipoDocumento == "TD25")

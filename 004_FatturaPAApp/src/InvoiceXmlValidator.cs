@@ -78,7 +78,6 @@ public static partial class InvoiceXmlValidator
                 foreach (string path in new[] { "DatiGenerali/DatiGeneraliDocumento/TipoDocumento", "DatiGenerali/DatiGeneraliDocumento/Divisa", "DatiGenerali/DatiGeneraliDocumento/Data", "DatiGenerali/DatiGeneraliDocumento/Numero", "DatiBeniServizi/DettaglioLinee", "DatiBeniServizi/DatiRiepilogo" })
                     Require(report, body, body, "FatturaElettronicaBody", path);
                 if (general is null) continue;
-                string documentType = Str(general, "TipoDocumento");
                 if (!DateTime.TryParseExact(Str(general, "Data"), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
                     AddIssue(report, "Data", general, "Data documento non valida.");
                 else if (date.Date > (today ?? DateTime.Today).Date)
@@ -88,17 +87,17 @@ public static partial class InvoiceXmlValidator
                 var lines = goods.Elements("DettaglioLinee").ToList();
                 foreach (XElement line in lines)
                 {
-                    CheckRateAndNature(report, line, documentType, "00400", "00401");
+                    CheckRate(report, line, "00400", "00401");
                     // Lines with discounts or surcharges are left out of the quantity check.
                     if (line.Element("ScontoMaggiorazione") is null)
                         CheckTolerance(report, "00423", line, RoundAmount(DecimalValue(line, "Quantita", 1m) * DecimalValue(line, "PrezzoUnitario")), DecimalValue(line, "PrezzoTotale"), 0.01m);
                 }
                 var funds = general.Elements("DatiCassaPrevidenziale").ToList();
-                foreach (XElement fund in funds) CheckRateAndNature(report, fund, documentType, "00413", "00414");
+                foreach (XElement fund in funds) CheckRate(report, fund, "00413", "00414");
                 decimal taxable = 0m, tax = 0m;
                 foreach (XElement summary in goods.Elements("DatiRiepilogo"))
                 {
-                    CheckRateAndNature(report, summary, documentType, "00429", "00430");
+                    CheckRate(report, summary, "00429", "00430");
                     decimal rate = DecimalValue(summary, "AliquotaIVA");
                     string nature = Str(summary, "Natura");
                     decimal net = DecimalValue(summary, "ImponibileImporto");
@@ -127,6 +126,18 @@ public static partial class InvoiceXmlValidator
             if (other.Root is not null && IsSameInvoice(root, other.Root))
                 AddIssue(report, "00404", root, "Fattura duplicata.");
         return report;
+    }
+
+    /// <summary>
+    /// A zero rate needs a nature and a non-zero rate, between 1 and 100, must not have one.
+    /// </summary>
+    private static void CheckRate(XmlValidationReport report, XElement e, string zeroRateRule, string nonZeroRateRule)
+    {
+        decimal rate = DecimalValue(e, "AliquotaIVA");
+        string nature = Str(e, "Natura");
+        if (rate == 0 && nature.Length == 0) AddIssue(report, zeroRateRule, e, "Aliquota IVA zero senza natura.");
+        if (rate != 0 && nature.Length > 0) AddIssue(report, nonZeroRateRule, e, "Natura indicata con aliquota IVA diversa da zero.");
+        if (rate != 0 && (rate < 1 || rate > 100)) AddIssue(report, "00424", e, "Aliquota IVA fuori dall'intervallo 1-100.");
     }
 
     private static void Require(XmlValidationReport report, XElement? parent, XElement fallback, string parentName, string path)

@@ -14,11 +14,12 @@ public partial class MainForm : Form
             var mailbox = ReceiptMailbox.Load();
             if (PecSetup.Needed(config, mailbox))
             {
-                await SaveAsync();
+                using var wizard = new PecSetupWizard(config, mailbox);
+                wizard.ShowDialog(this);
             }
             else
             {
-                await SendToSdiAsync(null, null, null);
+                await SendToSdiAsync(mailbox, config, (box, cfg, token) => new PecReceiptReader(archive).ReadMailboxAsync(box, cfg, DateTime.Today.AddDays(-30), token));
             }
         }
         catch (Exception ex)
@@ -293,6 +294,8 @@ public partial class MainForm : Form
     {
         public string Path = null!;
         public FormButtonsContext Context = null!;
+
+        internal void OnNavClick(object? sender, EventArgs e) => Context.Owner.RunSafely(() => Context.Owner.ShowPage(Path));
     }
 
     private sealed class ImportSelectionHolder

@@ -148,7 +148,7 @@ public partial class MainForm : Form
     private void ValidateAndPreviewInvoice()
     {
         var fatturaData = BuildFatturaData();
-        var businessErrors = FatturaBusinessValidator.Validate(fatturaData);
+        var businessErrors = new FatturaValidator().Validate(fatturaData);
         // XSD validation runs only once the business checks pass.
         if (businessErrors.Count > 0)
         {
@@ -199,7 +199,7 @@ public partial class MainForm : Form
 
     private void SaveClient()
     {
-        changeTracker?.Cancel();
+        changeTracker?.Refresh();
         var client = new FatturaPA.Core.Client
         {
             Denominazione = GetTextValue("txtDenominazioneCessionario"),
@@ -309,7 +309,7 @@ public partial class MainForm : Form
     {
         try
         {
-            bool hasUsefulContent = linesGrid.Rows.Cast<DataGridViewRow>().Any(r => !r.IsNewRow && !string.IsNullOrWhiteSpace(Convert.ToString(r.Cells["colDescrizione"].Value)));
+            bool hasUsefulContent = linesGrid.Rows.Cast<DataGridViewRow>().Any(r => !r.IsNewRow && !string.IsNullOrWhiteSpace(Convert.ToString(r.Cells[StringDecoder.Get(624474632)].Value)));
             // Confirmation is asked only when some row has a description. The default answer is
             // No.
             if (hasUsefulContent && MessageBox.Show(this, "Pulire la fattura corrente?", "Nuova fattura", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
@@ -320,7 +320,7 @@ public partial class MainForm : Form
             EnterInvoiceMode();
             ClearInvoiceFields();
             ClearSelection();
-            ShowPage("Manuale · nuova fattura per la struttura corrente");
+            ShowPage(StringDecoder.Get(624474070));
             if (issueDatePicker != null)
             {
                 issueDatePicker.Value = DateTime.Today;
@@ -442,10 +442,10 @@ public partial class MainForm : Form
             var row = linesGrid.Rows[allocation.InvoiceLine - 1];
             // The tag holds a copy, so editing or collecting the rows never changes the allocation
             // objects inside data.
-            row.Cells["colDescrizione"].Tag = allocation.Copy();
-            row.Cells["colQuantita"].ReadOnly = true;
-            row.Cells["colUnitaMisura"].ReadOnly = true;
-            row.Cells["colDescrizione"].Style.BackColor = Color.LightYellow;
+            row.Cells[StringDecoder.Get(624474632)].Tag = allocation.Copy();
+            row.Cells[StringDecoder.Get(624467084)].ReadOnly = true;
+            row.Cells[StringDecoder.Get(624467097)].ReadOnly = true;
+            row.Cells[StringDecoder.Get(624474632)].Style.BackColor = Color.LightYellow;
         }
     }
 
@@ -461,7 +461,7 @@ public partial class MainForm : Form
         for (var index = 0; index < rows.Count; index++)
         {
             // A row without an allocation, such as one added by hand, stops the whole collection.
-            if (rows[index].Cells["colDescrizione"].Tag is not DeliveryAllocation source)
+            if (rows[index].Cells[StringDecoder.Get(624474632)].Tag is not DeliveryAllocation source)
             {
                 throw new UserActionException("Ogni riga deve restare collegata al proprio documento di consegna.");
             }

@@ -79,7 +79,7 @@ namespace FatturaPA.App {
       // file.
       vatPayment = data.VatPayment.Copy(); stampDuty = data.Stamp.Copy();
       // An automatic stamp from the source becomes Irregular on the variation.
-      if (stampDuty.Mode == FatturaPA.Core.StampMode.Auto) stampDuty.Mode = FatturaPA.Core.StampMode.Irregular;
+      if (stampDuty.Mode == FatturaPA.Core.StampMode.Automatic) stampDuty.Mode = FatturaPA.Core.StampMode.Unrecoverable;
       withholdings = data.Withholdings.Select(item => item.Copy()).ToList(); pensionContributions = data.Contributions.Select(item => item.Copy()).ToList();
       // Manual bases are cleared on withholdings and contributions so they follow the new lines
       // instead of the source amounts.

@@ -121,12 +121,12 @@ public partial class MainForm : Form
         foreach (var btn in NavButtons) btn.Value.BackColor = btn.Key == view ? accentColor : InactiveNavColor;
 
         // Any view not listed falls back to the generic title and status text.
-        TitleLabel.Text = view == "scadenze" ? "Scadenzario eventi CUR" : view == "statistiche" ? "Statistiche e analisi" : view == "dovuto" ? "Documenti da pagare" : view == "console" ? "Console operativa" : "Famiglia FatturaPA";
-        statusLabel2.Text = view == "scadenze" ? "Solo notifiche e date entro trenta giorni dalla data di pagamento associata." : view == "statistiche" ? "Numeri, valori e grafici estratti dagli XML gia' in archivio." : view == "dovuto" ? "Lista delle fatture da pagare" : view == "console" ? "Trasmissione, anteprima, pulizia e operazioni principali." : "Menu operativo e archivio documenti locale dentro l'applicazione.";
+        TitleLabel.Text = view == StringDecoder.Decode(624453343) ? "Scadenzario eventi CUR" : view == StringDecoder.Decode(624627011) ? "Statistiche e analisi" : view == "dovuto" ? "Documenti da pagare" : view == "console" ? "Console operativa" : "Famiglia FatturaPA";
+        statusLabel2.Text = view == StringDecoder.Decode(624453343) ? "Solo notifiche e date entro trenta giorni dalla data di pagamento associata." : view == StringDecoder.Decode(624627011) ? "Numeri, valori e grafici estratti dagli XML gia' in archivio." : view == "dovuto" ? "Lista delle fatture da pagare" : view == "console" ? "Trasmissione, anteprima, pulizia e operazioni principali." : "Menu operativo e archivio documenti locale dentro l'applicazione.";
 
         // The archive reloads on every visit to this page, not only the first.
-        if (view == "statistiche") ReloadInvoices();
-        if (view == "scadenze") RunSafely(LoadPurchases);
+        if (view == StringDecoder.Decode(624627011)) ReloadInvoices();
+        if (view == StringDecoder.Decode(624453343)) RunSafely(LoadPurchases);
     }
 
     private void RefreshClientSummary()
@@ -175,7 +175,7 @@ public partial class MainForm : Form
         page.RootLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         page.RootLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         page.RootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 142));
-        panelsByKey["statistiche"].Controls.Add(page.RootLayout);
+        panelsByKey[StringDecoder.Decode(624627011)].Controls.Add(page.RootLayout);
 
         var filterBar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = true };
         SearchBox.Width = 255;
@@ -193,10 +193,10 @@ public partial class MainForm : Form
         // The action passed here does nothing. The behaviour comes from the Click handler attached
         // next. The same holds for the second filter button and the primary button.
         var firstFilterButton = CreateActionButton(StringDecoder.Decode(624573300), () => { }, false);
-        firstFilterButton.Click += page.OnFirstFilterClick;
+        firstFilterButton.Click += page.OnReload;
         filterBar.Controls.Add(firstFilterButton);
         var secondFilterButton = CreateActionButton(StringDecoder.Decode(624449779), () => { }, false);
-        secondFilterButton.Click += page.OnSecondFilterClick;
+        secondFilterButton.Click += page.OnBrowseFolder;
         filterBar.Controls.Add(secondFilterButton);
         filterBar.Controls.Add(CreateActionButton(StringDecoder.Decode(624463835), page.ApplySearch, true));
         page.RootLayout.Controls.Add(filterBar, 0, 0);
@@ -270,7 +270,7 @@ public partial class MainForm : Form
         page.RootLayout.SizeChanged += page.OnRootLayoutSizeChanged;
         var primaryButton = CreateActionButton(StringDecoder.Decode(624463244), () => { }, true);
         primaryButton.Name = StringDecoder.Decode(624449609);
-        primaryButton.Click += page.OnPrimaryButtonClick;
+        primaryButton.Click += page.OnProcessCopy;
         page.ButtonLayout.Controls.Add(primaryButton);
         var creditButton = CreateActionButton(StringDecoder.Decode(624449571), ModifyCumulativeCredit, false);
         creditButton.Name = StringDecoder.Decode(624450022);

@@ -24,7 +24,7 @@ public partial class MainForm
 
         // Newest events are listed first.
         var events = archive.Events()
-            .Where(e => e.ArchivedInvoiceId == invoice.Id)
+            .Where(e => e.InvoiceId == invoice.Id)
             .OrderByDescending(e => e.At)
             .ToList();
         DetailBox.Text = (invoice.IsSimulation ? StringDecoder.aph(624450489) : string.Empty) +
@@ -76,7 +76,7 @@ public partial class MainForm
         var invoice = SelectedInvoice ?? throw new InvalidOperationException("Nessuna fattura selezionata.");
         // Events without a message id are left out of the list.
         var events = archive.Events()
-            .Where(e => e.ArchivedInvoiceId == invoice.Id && !string.IsNullOrWhiteSpace(e.MessageId))
+            .Where(e => e.InvoiceId == invoice.Id && !string.IsNullOrWhiteSpace(e.MessageId))
             .OrderByDescending(e => e.At)
             .ToList();
         if (events.Count == 0) throw new InvalidOperationException("Nessuna notifica PEC disponibile.");

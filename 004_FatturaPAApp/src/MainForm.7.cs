@@ -17,7 +17,7 @@ public partial class MainForm : Form
                 Cedente = editableInvoice?.Data.Cedente ?? new Company { RegimeFiscale = Convert.ToString(modeCombo.SelectedItem) ?? "RF01" },
                 Cessionario = new Client
                 {
-                    Nazione = ((NationComboItem)nationComboBox.SelectedItem!).Code
+                    Nazione = GetTextValue("txtNazioneCessionario")
                 },
                 Documento = new DatiDocumento { Data = issueDatePicker.Value.Date, TipoDocumento = (currencyPicker.SelectedItem?.ToString() ?? "TD01").Split(' ')[0] },
                 InvoicedAdvances = invoicedAdvances,
@@ -32,15 +32,15 @@ public partial class MainForm : Form
             {
                 // A row with a blank description is left out of every total, even if it has a
                 // quantity and a price.
-                if (row.IsNewRow || string.IsNullOrWhiteSpace(Convert.ToString(row.Cells["DescriptionColumn"].Value))) continue;
+                if (row.IsNewRow || string.IsNullOrWhiteSpace(Convert.ToString(row.Cells[StringDecoder.Get(624474632)].Value))) continue;
                 data.Linee.Add(new Linea
                 {
                     Withholding = row.Tag is true,
                     Adjustments = GetRowAdjustments(row),
-                    Quantita = ParseCellDecimal(row, "QuantityColumn"),
-                    PrezzoUnitario = ParseCellDecimal(row, "PriceColumn"),
-                    AliquotaIva = ParseCellDecimal(row, "VatRateColumn"),
-                    Natura = Convert.ToString(row.Cells["NatureColumn"].Value)
+                    Quantita = ParseCellDecimal(row, StringDecoder.Get(624467084)),
+                    PrezzoUnitario = ParseCellDecimal(row, StringDecoder.Get(624467045)),
+                    AliquotaIva = ParseCellDecimal(row, StringDecoder.Get(624467061)),
+                    Natura = Convert.ToString(row.Cells[StringDecoder.Get(624467010)].Value)
                 });
             }
             // The computed difference is added on top of the stored rounding on this local copy,
@@ -215,7 +215,7 @@ public partial class MainForm : Form
         stampDuty = source.Stamp.Copy();
         // A manually set stamp becomes automatic on the new note. Other stamp modes are kept as in
         // the source.
-        if (stampDuty.Mode == StampMode.Manual) stampDuty.Mode = StampMode.Automatic;
+        if (stampDuty.Mode == StampMode.Apply) stampDuty.Mode = StampMode.Automatic;
         vatPayment = source.VatPayment.Copy();
         documentReferences = source.DocumentReferences.Select(item => item.Copy()).ToList();
         deliveryNoteReferences = source.DeliveryNotes.Select(item => item.Copy()).ToList();
@@ -285,11 +285,11 @@ public partial class MainForm : Form
             DataGridViewRow row = linesGrid.Rows[allocation.InvoiceLine - 1];
             // The quantity cell's Tag carries a copy of the allocation. Quantity, description and
             // unit are locked, while the price is only highlighted and stays editable.
-            row.Cells["QuantityColumn"].Tag = allocation.Copy();
-            row.Cells["QuantityColumn"].ReadOnly = true;
-            row.Cells["DescriptionColumn"].ReadOnly = true;
-            row.Cells["UnitColumn"].ReadOnly = true;
-            row.Cells["PriceColumn"].Style.BackColor = Color.LightYellow;
+            row.Cells[StringDecoder.Get(624467084)].Tag = allocation.Copy();
+            row.Cells[StringDecoder.Get(624467084)].ReadOnly = true;
+            row.Cells[StringDecoder.Get(624474632)].ReadOnly = true;
+            row.Cells[StringDecoder.Get(624467097)].ReadOnly = true;
+            row.Cells[StringDecoder.Get(624467045)].Style.BackColor = Color.LightYellow;
         }
     }
 }

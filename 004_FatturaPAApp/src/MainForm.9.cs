@@ -88,6 +88,7 @@ public partial class MainForm : Form
             // exception aborts the whole load and reaches the outer catch.
             var loaded = await Task.Run(() =>
             {
+                if (folder == null) return (archive.Load(false), new List<string>());
                 var files = PurchaseFiles.InFolder(folder);
                 var parsed = new List<ArchivedInvoice>(files.Length);
                 var failed = new List<string>();
@@ -96,7 +97,7 @@ public partial class MainForm : Form
                     try
                     {
                         var xml = FatturaXml.Prepare(File.ReadAllBytes(path));
-                        parsed.Add(new ArchivedInvoice(path, FatturaReader.Read(xml), File.GetLastWriteTime(path)));
+                        parsed.Add(archive.Register(path));
                     }
                     catch (Exception exception) when (exception is IOException or InvalidDataException or FormatException or System.Xml.XmlException or ArgumentException)
                     {
@@ -124,7 +125,7 @@ public partial class MainForm : Form
                 SearchFieldCombo.Items.Clear();
                 SearchFieldCombo.Items.Add(StringDecoder.Format(624469530));
                 // Each year appears once, newest first, after the fixed first entry.
-                foreach (var year in archivedInvoices.Select(x => x.Gestione.Year).Distinct().OrderByDescending(x => x))
+                foreach (var year in archivedInvoices.Select(x => x.Date.Year).Distinct().OrderByDescending(x => x))
                 {
                     SearchFieldCombo.Items.Add(year.ToString());
                 }

@@ -137,7 +137,7 @@ namespace FatturaPA.App
         private bool hasUnsavedLines;
         private readonly Color InactiveNavColor;
         private readonly Color accentColor;
-        private PendingChange changeTracker;
+        private TextBoxHighlighter changeTracker;
         private readonly CheckBox publicAdministrationCheck;
         private List<InvoiceDocumentReference> documentReferences;
         private List<PriceAdjustment> documentAdjustments;
@@ -267,7 +267,7 @@ namespace FatturaPA.App
             statusLabel2 = new Label();
             ClientSummaryLabel = new Label();
             CountLabel = new Label();
-            SearchBox = new TextBox { PlaceholderText = StringDecoder.Decode(624562098) };
+            SearchBox = new TextBox();
             SearchFieldCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
             archiveGrid = new DataGridView();
             DetailBox = new TextBox
@@ -294,8 +294,7 @@ namespace FatturaPA.App
             purchasesGrid = new DataGridView();
             purchaseSearchTextBox = new TextBox
             {
-                Width = 280,
-                PlaceholderText = StringDecoder.Decode(624467178)
+                Width = 280
             };
             notesBox = new TextBox
             {

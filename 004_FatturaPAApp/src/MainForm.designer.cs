@@ -165,9 +165,9 @@ partial class MainForm {
         linesGrid.Dock = DockStyle.Fill;
         linesGrid.Margin = new(0, 0, 0, 12);
         StyleGrid(linesGrid);
-        linesGrid.Columns["Descrizione"]!.FillWeight = 300;
+        linesGrid.Columns[StringDecoder.Get(624474632)]!.FillWeight = 300;
         WireGridEvents();
-        linesGrid.Columns["Um"]!.ToolTipText = "";
+        linesGrid.Columns[StringDecoder.Get(624467097)]!.ToolTipText = "";
 
         TableLayoutPanel lineColumn = new() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };
         lineColumn.ColumnStyles.Add(new(SizeType.Percent, 100F));
@@ -266,11 +266,11 @@ partial class MainForm {
         commands.Controls.Add(deliveryButton);
         main.Controls.Add(commands, 0, 4);
 
-        TextBox pivaSolo = new() { Name = "tPIVA", CharacterCasing = CharacterCasing.Upper, PlaceholderText = "Partita IVA italiana" };
+        TextBox pivaSolo = new() { Name = StringDecoder.Get(624464485), CharacterCasing = CharacterCasing.Upper };
         changeTracker = new(this, TaxCodeBox, pivaSolo, customerCityTextBox);
         pivaSolo.TextChanged += context.OnVatNumberChanged;
-        TextBox cognome = new() { Name = "tCognome" };
-        TextBox nome = new() { Name = "tNome" };
+        TextBox cognome = new() { Name = StringDecoder.Get(624464461) };
+        TextBox nome = new() { Name = StringDecoder.Get(624464508) };
         foreach (TextBox textBox in new[] { cognome, nome })
             textBox.TextChanged += context.OnNameChanged;
 
@@ -279,22 +279,22 @@ partial class MainForm {
             ("Nome", nome),
             ("Cognome", cognome),
             (StringDecoder.Get(624573856), CompanyNameBox),
-            (StringDecoder.Get(624450753), LookupTable.Attach(descriptionTextBox)),
+            (StringDecoder.Get(624450753), LookupTable.WithCopy(descriptionTextBox)),
             (StringDecoder.Get(624573797), TaxCodeBox),
             (StringDecoder.Get(624573818), pivaSolo),
             (StringDecoder.Get(624575761), supplierTaxCodeTextBox),
             (StringDecoder.Get(624575786), customerNameTextBox),
             (StringDecoder.Get(624575796), ExtraInfoBox),
             (StringDecoder.Get(624575745), customerAddressTextBox),
-            (StringDecoder.Get(624601095), DialogCaptures.Attach(customerCityTextBox)),
+            (StringDecoder.Get(624601095), DialogCaptures.With(customerCityTextBox)),
             (StringDecoder.Get(624573772), customerPostalCodeTextBox),
             (StringDecoder.Get(624573782), customerProvinceTextBox),
             (StringDecoder.Get(624573744), customerCountryTextBox),
             ("In base ad una ditta", publicAdministrationCheck)
         ], clearButton, false);
 
-        TextBox referenceBox = new() { Name = StringDecoder.Get(624460220), PlaceholderText = StringDecoder.Get(624450688) };
-        TextBox shortCodeBox = new() { Name = StringDecoder.Get(624460172), PlaceholderText = StringDecoder.Get(624450710), Text = StringDecoder.Get(624583492), CharacterCasing = CharacterCasing.Upper };
+        TextBox referenceBox = new() { Name = StringDecoder.Get(624460220) };
+        TextBox shortCodeBox = new() { Name = StringDecoder.Get(624460172), Text = StringDecoder.Get(624583492), CharacterCasing = CharacterCasing.Upper };
         shortCodeBox.MaxLength = 7;
         referenceBox.TextChanged += context.OnReferenceTextChanged;
         shortCodeBox.TextChanged += context.OnShortCodeChanged;
@@ -307,11 +307,11 @@ partial class MainForm {
             (StringDecoder.Get(624575786), discountTextBox),
             (StringDecoder.Get(624575796), totalTextBox),
             (StringDecoder.Get(624575745), notesTextBox),
-            (StringDecoder.Get(624601095), DialogCaptures.Attach(paymentTermsTextBox)),
+            (StringDecoder.Get(624601095), DialogCaptures.With(paymentTermsTextBox)),
             (StringDecoder.Get(624683264), bankNameTextBox),
             (StringDecoder.Get(624573744), ibanTextBox),
             (StringDecoder.Get(624450688), referenceBox),
-            (StringDecoder.Get(624450676), LookupTable.Attach(shortCodeBox)),
+            (StringDecoder.Get(624450676), LookupTable.WithCopy(shortCodeBox)),
             (StringDecoder.Get(624450654), includeStampCheckBox),
             (StringDecoder.Get(624450604), modeCombo),
             (StringDecoder.Get(624450561), includeVatCheckBox)
@@ -337,5 +337,116 @@ partial class MainForm {
         FormClosed += context.OnFormClosed;
         Disposed += context.OnDisposed;
         SummaryLabel.Click += context.OnSummaryClick;
+    }
+    private void InitializeComponent() {
+        components = new System.ComponentModel.Container();
+        clientPicker = new() { Name = "clientPicker", DropDownStyle = ComboBoxStyle.DropDownList };
+        exportButton = new() { Name = "exportButton" };
+        importButton = new() { Name = "importButton" };
+        clearButton = new() { Name = "clearButton", Text = "Salva cliente" };
+        searchButton = new() { Name = "searchButton", Text = "Salva azienda" };
+        CompanyNameBox = new() { Name = StringDecoder.Get(624464417) };
+        TaxCodeBox = new() { Name = StringDecoder.Get(624464443), CharacterCasing = CharacterCasing.Upper };
+        supplierTaxCodeTextBox = new() { Name = StringDecoder.Get(624464401) };
+        customerNameTextBox = new() { Name = StringDecoder.Get(624464871) };
+        ExtraInfoBox = new() { Name = StringDecoder.Get(624464887) };
+        customerAddressTextBox = new() { Name = StringDecoder.Get(624464842) };
+        customerCityTextBox = new() { Name = StringDecoder.Get(624464800) };
+        customerPostalCodeTextBox = new() { Name = StringDecoder.Get(624464772) };
+        customerProvinceTextBox = new() { Name = StringDecoder.Get(624464820) };
+        customerCountryTextBox = new() { Name = StringDecoder.Get(624464793) };
+        descriptionTextBox = new() { Name = StringDecoder.Get(624464746) };
+        quantityTextBox = new();
+        unitPriceTextBox = new();
+        codeTextBox = new();
+        vatRateTextBox = new();
+        discountTextBox = new();
+        totalTextBox = new();
+        notesTextBox = new();
+        paymentTermsTextBox = new();
+        bankNameTextBox = new();
+        ibanTextBox = new();
+        invoiceNumberBox = new() { Name = "invoiceNumberBox" };
+        issueDatePicker = new() { Name = "issueDatePicker" };
+        currencyPicker = new() { Name = "currencyPicker", DropDownStyle = ComboBoxStyle.DropDownList };
+        paymentComboBox = new() { Name = "paymentComboBox", DropDownStyle = ComboBoxStyle.DropDownList };
+        actionButton = new() { Name = "actionButton" };
+        editInvoiceButton = new() { Name = "editInvoiceButton" };
+        FirstButton = new() { Name = "FirstButton" };
+        LastButton = new() { Name = "LastButton" };
+        DeleteButton = new() { Name = "DeleteButton" };
+        ResetButton = new() { Name = "ResetButton" };
+        linesGrid = new() { Name = "linesGrid", Location = new(20, 200), Size = new(900, 300) };
+        importButton.Click += OnDeliveryDateChanged;
+        SuspendLayout();
+        Controls.AddRange(new Control[] { invoiceNumberBox, issueDatePicker, currencyPicker, paymentComboBox, clientPicker, linesGrid });
+        ClientSize = new(1344, 861);
+        ResumeLayout(false);
+    }
+
+    private void InitializeProductGridColumns() {
+        linesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Descrizione" });
+        linesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Quantità" });
+        linesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "U.M." });
+        linesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Prezzo unitario" });
+        linesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "IVA %" });
+        linesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Natura" });
+        linesGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Riferimento" });
+    }
+    private sealed class FormButtonsContext {
+        public MainForm Owner = null!;
+        public Button FirstButton = null!;
+        public Button SecondButton = null!;
+        public Button ThirdButton = null!;
+        public Button FourthButton = null!;
+        public Button FifthButton = null!;
+
+        internal void UpdateFirstButton() => FirstButton.Enabled = Owner.allocationNote == null;
+        internal void UpdateSecondButton() => SecondButton.Enabled = Owner.allocationNote == null;
+        internal void UpdateFifthButton() => FifthButton.Enabled = Owner.linesGrid.CurrentRow is { IsNewRow: false };
+        internal void OnCurrencyChangedForFirst(object? sender, EventArgs e) => UpdateFirstButton();
+        internal void OnCurrencyChangedForSecond(object? sender, EventArgs e) => UpdateSecondButton();
+        internal void OnInstallmentChangedForThird(object? sender, EventArgs e) => ThirdButton.Visible = Owner.installmentComboBox.SelectedValue as string == StringDecoder.Get(624683379);
+        internal void OnInstallmentChangedForFourth(object? sender, EventArgs e) => FourthButton.Visible = Owner.installmentComboBox.SelectedValue as string == StringDecoder.Get(624683390);
+        internal void OnLinesSelectionChanged(object? sender, EventArgs e) => UpdateFifthButton();
+        internal void OnLinesEdited(object? sender, EventArgs e) => UpdateFifthButton();
+        internal void OnBrowseClick(object? sender, EventArgs e) => Owner.RunSafely(Owner.ConfigureInvoiceSeries);
+        internal void RunReferenceAction() => Owner.FillClientFields(new Client());
+        internal void RunThirdCommand() => Owner.OpenWorkContracts();
+        internal void RunFourthCommand() => Owner.LoadDeliveryDocument();
+        internal void RunExtraCommand() => Owner.EditPriceAdjustments(true);
+        internal void RunThirdButtonAction() => throw new NotImplementedException();
+        internal void RunFourthButtonAction() {
+            using var dialog = new AdvancePaymentDialog(Owner.EffectiveInvoiceData().NetPayable, Owner.discountOverride);
+            if (dialog.ShowDialog(Owner) != DialogResult.OK) return;
+            Owner.discountOverride = dialog.Amount;
+            Owner.UpdateTotals();
+            Owner.ClearSelection();
+        }
+        internal void OnStampChanged(object? sender, EventArgs e) => Owner.OnSimulationCheckChanged(sender, e);
+        internal void OnVatNumberChanged(object? sender, EventArgs e) => OnPartyFieldChanged(sender, e);
+        internal void OnNameChanged(object? sender, EventArgs e) => OnPartyFieldChanged(sender, e);
+        internal void OnPublicAdministrationChanged(object? sender, EventArgs e) => OnPartyFieldChanged(sender, e);
+        internal void OnPartyFieldChanged(object? sender, EventArgs e) {
+            if (!Owner.isLoadingInvoices) Owner.RefreshClientSummary();
+        }
+        internal void OnReferenceTextChanged(object? sender, EventArgs e) => Owner.RefreshCompanyLabel();
+        internal void OnShortCodeChanged(object? sender, EventArgs e) => Owner.RefreshCompanyLabel();
+        internal void OnPreviousTextChanged(object? sender, EventArgs e) => Owner.ClearSelection();
+        internal void OnComboChanged(object? sender, EventArgs e) {
+            Owner.UpdateTotals();
+            Owner.ClearSelection();
+        }
+        internal void OnIssueDateValueChanged(object? sender, EventArgs e) {
+            Owner.RefreshInvoiceNumberPreview(Owner.issueDatePicker.Value.Date);
+            OnComboChanged(sender, e);
+        }
+        internal void OnLinesModified(object? sender, EventArgs e) => Owner.ClearSelection();
+        internal void OnShownForTest(object? sender, EventArgs e) => Owner.RunSafely(Owner.ShowStartupDialog);
+        internal void OnFormClosed(object? sender, FormClosedEventArgs e) => Owner.cancellationSource?.Cancel();
+        internal void OnDisposed(object? sender, EventArgs e) => Owner.SummaryLabel.Click -= OnSummaryClick;
+        internal void OnSummaryClick(object? sender, EventArgs e) {
+            if (!string.IsNullOrWhiteSpace(Owner.searchText)) MessageBox.Show(Owner, Owner.searchText, Owner.SummaryLabel.Text);
+        }
     }
 }

@@ -48,6 +48,20 @@ public static partial class OutgoingSignedInvoice
         return new PreparedInvoiceAttachment(Path.GetFileName(path), xmlHash, signed);
     }
     /// <summary>
+    /// Checks that the signed file is a CAdES envelope whose signatures hold and whose content is
+    /// exactly the current XML; returns both hashes and the signer names.
+    /// </summary>
+    public static OutgoingSignatureCheck Inspect(string xmlPath, byte[] signed)
+    {
+        var xml = File.ReadAllBytes(xmlPath);
+        var cms = new System.Security.Cryptography.Pkcs.SignedCms();
+        try { cms.Decode(signed); cms.CheckSignature(true); }
+        catch (CryptographicException) { throw new UserActionException("Il file firmato non è una firma CAdES valida."); }
+        if (cms.Detached || cms.SignerInfos.Count == 0 || !cms.ContentInfo.Content.SequenceEqual(xml)) throw new UserActionException("Il file firmato non contiene la fattura XML corrente.");
+        var signers = string.Join("; ", cms.SignerInfos.Cast<System.Security.Cryptography.Pkcs.SignerInfo>().Select(signer => signer.Certificate?.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false) ?? string.Empty));
+        return new OutgoingSignatureCheck(InvoiceArchive.Hash(xml), InvoiceArchive.Hash(signed), signers, cms.SignerInfos.Count + " firme integre");
+    }
+    /// <summary>
     /// Existing attestation files store SignedAt under "At".
     /// </summary>
     private sealed record SignatureRecord(string XmlHash, string PayloadHash, bool QualifiedSignatureChecked, [property: JsonPropertyName("At")] DateTimeOffset SignedAt, string Signers);

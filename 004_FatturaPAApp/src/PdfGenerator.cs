@@ -47,6 +47,7 @@ public static class PdfGenerator
             : f.Documento.TipoDocumento is Tipi.TD04 ? Ui.NotaCredito : f.Documento.TipoDocumento is Tipi.TD08 ? Ui.NotaCreditoFinanziaria : Ui.Fattura;
         doc.Info.Title = $"{invoiceLabel} {f.Documento.Numero}";
 
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new InstalledFontResolver();
         XFont font = new("Arial", 9);
         XFont boldFont = new("Arial", 9, XFontStyleEx.Bold);
         XFont titleFont = new("Arial", 13, XFontStyleEx.Bold);
@@ -257,7 +258,7 @@ public static class PdfGenerator
                 {
                     // Single throws InvalidOperationException unless exactly one entry in Kinds
                     // matches the reference kind.
-                    WrapText($"{DocumentReferenceRules.Kinds.Single(k => k.Kind == reference.Kind).File}{Ui.N}{reference.Id}{(reference.Date is { } date ? $"{Ui.Del}{date:dd/MM/yyyy}" : string.Empty)}"
+                    WrapText($"{DocumentReferenceRules.Kinds.Single(k => k.tipo == reference.Kind).descrizione}{Ui.N}{reference.Id}{(reference.Date is { } date ? $"{Ui.Del}{date:dd/MM/yyyy}" : string.Empty)}"
                         + (reference.Project.Length > 0 && reference.Project != reference.Id ? $"{Ui.ProgettoScorp}{reference.Project}" : string.Empty)
                         + (reference.LineNumbers.Count > 0 ? $"{Ui.LineaPerLinea}{string.Join(Ui.Virgola, reference.LineNumbers)}" : string.Empty),
                         boldFont);
@@ -275,7 +276,7 @@ public static class PdfGenerator
                     }
                     continue;
                 }
-                string kind = DocumentReferenceRules.Kinds.Single(k => k.Kind == reference.Kind).File;
+                string kind = DocumentReferenceRules.Kinds.Single(k => k.tipo == reference.Kind).descrizione;
                 WrapText($"{kind}{Ui.N}{reference.Id}{(reference.Date is { } reDate ? $"{Ui.Del}{reDate:dd/MM/yyyy}" : string.Empty)}", boldFont);
                 if (reference.Cig.Length > 0 || reference.Cup.Length > 0)
                 {
@@ -296,7 +297,7 @@ public static class PdfGenerator
                 foreach (var sal in f.WorkAllocations!.GroupBy(a => a.SalNumber))
                 {
                     WorkAllocation first = sal.First();
-                    WrapText($"{Ui.Sal}{first.SalNumber}{Ui.Del}{first.SalDate:dd/MM/yyyy}{Ui.PhaseSal}{first.Phase}{Ui.SuImponibileDi}{Money((decimal)sal.Sum(a => a.Amount))}{Ui.Detratti}", boldFont);
+                    WrapText($"{Ui.Sal}{first.SalNumber}{Ui.Del}{first.SalDate:dd/MM/yyyy}{Ui.PhaseSal}{first.Phase}{Ui.SuImponibileDi}{Money((decimal)sal.Sum(a => a.Net))}{Ui.Detratti}", boldFont);
                 }
             }
             else
@@ -367,7 +368,7 @@ public static class PdfGenerator
             foreach (Linea riga in f.EffectiveLines().OrderBy(l => l.Numero))
             {
                 string description = riga.Descrizione +
-                    (riga.Adjustments.Count > 0 ? $"{Ui.Sep}" + string.Join(Ui.CapoPunto, riga.Adjustments.Select(a => a.Sign == PriceAdjustmentSign.Discount ? $"{Ui.Sgr}{Money((decimal)a.Percentage)}{Ui.Percent}" : $"{Ui.Mag}{Money((decimal)a.Percentage)}{Ui.Percent}")) : string.Empty) +
+                    (riga.Adjustments.Count > 0 ? $"{Ui.Sep}" + string.Join(Ui.CapoPunto, riga.Adjustments.Select(a => a.Type == PriceAdjustmentSign.Discount ? $"{Ui.Sgr}{Money((decimal)a.Value)}{Ui.Percent}" : $"{Ui.Mag}{Money((decimal)a.Value)}{Ui.Percent}")) : string.Empty) +
                     (riga.Withholding ? Ui.SpSogg : string.Empty);
                 if (!string.IsNullOrWhiteSpace(riga.Natura)) { description += $"{Ui.AEsenteIva}{riga.Natura}{Ui.F}"; }
                 if (!string.IsNullOrWhiteSpace(riga.Riferimento)) { description += $"{Ui.Cfr}{riga.Riferimento}"; }
@@ -426,7 +427,7 @@ public static class PdfGenerator
             }
             if (f.InvoicedAdvances.Count > 0 && f.Withholdings.Count > 0)
             {
-                WrapText(Ui.RecuperoSul + Money((decimal)f.InvoicedAdvances.SelectMany(advance => advance.Withholdings()).Sum(withholding => withholding.Amount)) + Ui.CheEsclusoDal);
+                WrapText(Ui.RecuperoSul + Money((decimal)f.InvoicedAdvances.SelectMany(advance => advance.Withholdings).Sum(withholding => withholding.Amount)) + Ui.CheEsclusoDal);
             }
             foreach (InvoicedAdvance advance in f.InvoicedAdvances)
             {
@@ -558,5 +559,32 @@ public static class PdfGenerator
             return lines;
         }
     }
+}
 
+/// <summary>
+/// PDFsharp finds no fonts by itself outside Windows: every family resolves to Arial from the
+/// installed font files, or to its metric twin Liberation Sans, or to DejaVu Sans.
+/// </summary>
+internal sealed class InstalledFontResolver : PdfSharp.Fonts.IFontResolver
+{
+    static readonly string[] Folders = { Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "/usr/share/fonts", "/usr/local/share/fonts" };
+
+    public PdfSharp.Fonts.FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic) =>
+        new(bold ? italic ? "BoldItalic" : "Bold" : italic ? "Italic" : "Regular");
+
+    public byte[]? GetFont(string faceName)
+    {
+        string[] names = faceName switch
+        {
+            "Bold" => new[] { "arialbd.ttf", "LiberationSans-Bold.ttf", "DejaVuSans-Bold.ttf" },
+            "Italic" => new[] { "ariali.ttf", "LiberationSans-Italic.ttf", "DejaVuSans-Oblique.ttf" },
+            "BoldItalic" => new[] { "arialbi.ttf", "LiberationSans-BoldItalic.ttf", "DejaVuSans-BoldOblique.ttf" },
+            _ => new[] { "arial.ttf", "LiberationSans-Regular.ttf", "DejaVuSans.ttf" }
+        };
+        foreach (string name in names)
+            foreach (string folder in Folders.Where(System.IO.Directory.Exists))
+                if (System.IO.Directory.EnumerateFiles(folder, name, System.IO.SearchOption.AllDirectories).FirstOrDefault() is { } path)
+                    return System.IO.File.ReadAllBytes(path);
+        return null;
+    }
 }

@@ -9,4 +9,7 @@ public static class PecCorrespondence
 	public static bool IsSdiAddress(string address) => System.Text.RegularExpressions.Regex.IsMatch(address.Trim(),
 		@"^(sdicoop|sdi0[1-9]|sdi[1-9][0-9])@pec\.", System.Text.RegularExpressions.RegexOptions.IgnoreCase
 		| System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+
+	/// <summary>A message sent by an SdI mailbox.</summary>
+	public static bool IsSdi(MimeKit.MimeMessage message) => message.From.Mailboxes.Any(mailbox => IsSdiAddress(mailbox.Address));
 }

@@ -83,4 +83,14 @@ public sealed class PecMessageCache
 
 /// <summary>Envelope facts of a cached message.</summary>
 public sealed record PecMessageItem(string Key, string Folder, DateTimeOffset Date, string Sender,
-	string Subject, bool Sdi, string Note);
+	string Subject, bool Sdi, string Note)
+{
+	[System.Text.Json.Serialization.JsonIgnore] public string Id => Key;
+	[System.Text.Json.Serialization.JsonIgnore] public DateTime LocalDate => Date.LocalDateTime;
+	[System.Text.Json.Serialization.JsonIgnore] public DateTime DateText => LocalDate;
+	[System.Text.Json.Serialization.JsonIgnore] public string From => Sender;
+	/// <summary>A receipt of the PEC provider (acceptance, delivery and their notices), told by its standard subject.</summary>
+	[System.Text.Json.Serialization.JsonIgnore] public bool PecEvent => System.Text.RegularExpressions.Regex.IsMatch(Subject ?? string.Empty,
+		@"^\s*(ACCETTAZIONE|CONSEGNA|AVVENUTA CONSEGNA|PRESA IN CARICO|AVVISO DI NON ACCETTAZIONE|AVVISO DI MANCATA CONSEGNA|ERRORE DI CONSEGNA)\s*:", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+	[System.Text.Json.Serialization.JsonIgnore] public string Search => Sender + " " + Subject + " " + Note;
+}

@@ -7,10 +7,10 @@ namespace FatturaPA.App;
 /// </summary>
 public static class PecProviders {
   public static readonly PecServerProfile[] All={
-    new PecServerProfile("Aruba PEC","imaps.pec.aruba.it","smtps.pec.aruba.it",465,993,false,false),
-    new PecServerProfile("Posta Elettronica Certificata","imaps.postacert.it","smtps.postacert.it",465,993,false,false),
-    new PecServerProfile("Poste PEC","imaps.poste.it","smtps.poste.it",465,993,false,false),
-    new PecServerProfile("Legalmail","imap.legalmail.it","smtps.legalmail.it",465,993,false,false),
+    new PecServerProfile("Aruba PEC","smtps.pec.aruba.it","imaps.pec.aruba.it",465,993,false,false),
+    new PecServerProfile("Posta Elettronica Certificata","smtps.postacert.it","imaps.postacert.it",465,993,false,false),
+    new PecServerProfile("Poste PEC","smtps.poste.it","imaps.poste.it",465,993,false,false),
+    new PecServerProfile("Legalmail","smtps.legalmail.it","imap.legalmail.it",465,993,false,false),
     new PecServerProfile("Arubapec","imap.arubapec.it","imap.arubapec.it",465,993,false,false),
     new PecServerProfile("Pec.it","imap.pec.it","imap.pec.it",465,993,false,false),
     new PecServerProfile("Pec Actalis","imaps.pec.actalis.it","imaps.pec.actalis.it",465,993,false,false)

@@ -1,4 +1,5 @@
 using FatturaPA.Core;
+using MailKit;
 using System.Xml;
 using System.Xml.Linq;
 

@@ -26,12 +26,7 @@ public sealed class PecSetupWizard : Form
         Func<string, CancellationToken, Task<PecServerProfile>>? detector = null, Action<PecSetup>? persistence = null)
     {
         sdiConfig = config; pecSetup = service ?? new PecSetup(null);
-        detectProfile = detector ?? ((provider, cancellation) => PecConnectionTest.DetectAsync(provider,
-            Http: null,
-            MxResolver: null,
-            OpenSocket: HostProbe.ConnectTlsAsync,
-            ReadLine: stream => HostProbe.ReadLineAsync(stream, 1024),
-            Cancellation: cancellation));
+        detectProfile = detector ?? ((provider, cancellation) => PecProviders.DetectAsync(provider, cancellation));
         saveSetup = persistence ?? (setup => setup.Save());
         addressBox = new() { Name = "PecSetupWizard.AddressTextBox" };
         passwordBox = new() { Name = "PecSetupWizard.PasswordTextBox", UseSystemPasswordChar = true };

@@ -135,7 +135,7 @@ public sealed class PriceAdjustmentsDialog : Form
         // Rows are copied from the invoice's list or the line's list. The dialog never writes them
         // back; changes reach the caller only through Result. lineIndex has a value whenever
         // document is false.
-        foreach (var row in (document ? invoice.DocumentAdjustments : invoice.Linee[lineIndex!.Value].Adjustments).Select(item => item.Clone()).ToList())
+        foreach (var row in (document ? invoice.DocumentAdjustments : invoice.Linee[lineIndex!.Value].Adjustments).Select(item => item.Copy()).ToList())
         {
             _grid.Rows.Add(row.Type, row.IsPercent,
                 row.Value.ToString(System.Globalization.CultureInfo.CurrentCulture));

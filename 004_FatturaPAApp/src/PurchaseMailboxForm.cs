@@ -63,8 +63,8 @@ public sealed class PurchaseMailboxForm : Form
             log.Text = "Connessione alla casella in corso…";
             try
             {
-                await Task.Run(() => EmailInvoiceImporter.ImportAsync(archive, options, credentials,
-                    fromDay.Date, toDay.Date.AddDays(1), null, report, cts.Token));
+                await Task.Run(() => new PurchaseMailboxReader(archive, company).ReadAsync(options, credentials,
+                    fromDay.Date, toDay.Date, report, cts.Token));
                 log.Text = report.ToString();
             }
             catch (OperationCanceledException)

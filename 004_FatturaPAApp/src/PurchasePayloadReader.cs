@@ -6,6 +6,10 @@ internal sealed class PurchaseBatchResult{internal int Imported,Duplicates,Other
 /// same order.
 /// </summary>
 public static class PurchaseFiles{public const int MaxBytes=20_000_000;public const int MaxEntries=5_000;public static bool Supported(string name)=>(new[]{".xml",".p7m",".zip"}).Contains(Path.GetExtension(name).ToLowerInvariant());public static string[] InFolder(string folder)=>Directory.EnumerateFiles(folder).Where(Supported).OrderBy(p=>p,StringComparer.OrdinalIgnoreCase).ToArray();
+/// <summary>SdI file name (country, sender id, progressive) whatever its extension.</summary>
+public static bool SupportedName(string name)=>System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(name),@"^[A-Za-z]{2}[A-Za-z0-9]{2,28}_[A-Za-z0-9]{1,5}(\.|$)");
+/// <summary>Archives the invoices of one downloaded file and keeps its signed or zipped container; other XML (such as SdI metadata) is left to the metadata batch.</summary>
+public static void Include(PurchasesArchive archive,Company company,string name,byte[] bytes){foreach(var p in Extract(name,bytes)){if(p.Error!=null)throw new InvalidDataException(p.Error);using var input=new MemoryStream(p.Xml);using var reader=System.Xml.XmlReader.Create(input,new System.Xml.XmlReaderSettings{DtdProcessing=System.Xml.DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=20_000_000});reader.MoveToContent();if(reader.LocalName=="FatturaElettronica")archive.ImportBytes(p.Xml,company);}PreserveContainer(archive,name,bytes);}
 /// <summary>
 /// A stream of exactly MaxBytes passes. The chunk that would go past it throws before it is
 /// written.

@@ -50,6 +50,12 @@ public static class PurchaseSdiMetadata
         batch.Commit(); return Lookup(archive, invoice);
     }
 
+    /// <summary>Hands every payload of one downloaded file to the batch.</summary>
+    public static void Read(Batch batch, string name, byte[] bytes)
+    {
+        foreach (var payload in PurchaseFiles.Extract(name, bytes)) batch.Observe(payload);
+    }
+
     public static void ObserveSiblings(Batch batch, string path)
     {
         var directory = Path.GetDirectoryName(Path.GetFullPath(path))!;

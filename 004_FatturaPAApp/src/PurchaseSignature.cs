@@ -13,6 +13,8 @@ public sealed record PurchaseSignature(string Integrity, string Certificate, str
     System.DateTimeOffset CheckedAt, string Detail)
 {
     public string Summary => Integrity == "valido" ? "Firma digitale valida · certificato " + Certificate : Integrity;
+
+    public bool Valid => Integrity == "valido";
 }
 
 /// <summary>Cryptographic CAdES verification and durable storage of its verdicts. CMS integrity
@@ -56,9 +58,7 @@ public static class PurchaseSignatures
             chain.ChainPolicy.ExtraStore.AddRange(cms.Certificates);
             chain.ChainPolicy.RevocationMode = online ? X509RevocationMode.Online : X509RevocationMode.Offline;
             chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
-            // Offline, neither certificates nor revocation data are fetched, so revocation is
-            // judged only from data already available locally.
-            chain.ChainPolicy.DisableCertificateDownloads = !online;
+            // Offline, revocation is judged only from data already available locally.
             chain.ChainPolicy.UrlRetrievalTimeout = System.TimeSpan.FromSeconds(5);
             chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
             X509KeyUsageExtension? keyUsage = certificate.Extensions.OfType<X509KeyUsageExtension>().FirstOrDefault();

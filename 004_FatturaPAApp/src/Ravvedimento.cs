@@ -18,6 +18,8 @@ namespace FatturaPA.App;
 
 public sealed record RavvedimentoDraft(string FiscalCode, DateTime Deadline, DateTime PaymentDate, int TaxYear, decimal Amount, string Basis, F24Taxpayer? Taxpayer = null);
 
+public sealed record RavvedimentoInstance(XDocument Document, string FileName, int Number, int InstanceCount);
+
 public static class RavvedimentoDossier
 {
     public static bool IsOrdinaryTaxable(ArchivedInvoice invoice)
@@ -27,6 +29,21 @@ public static class RavvedimentoDossier
         // An invoice with no DatiBeniServizi is never treated as ordinary taxable. Any Natura
         // element makes it not ordinary.
         return lines.Count > 0 && lines.All(l => !l.Descendants().Any(e => e.Name.LocalName == "Natura"));
+    }
+
+    /// <summary>
+    /// The VAT of the invoice still to be paid: the sum of its summary taxes.
+    /// </summary>
+    public static decimal ResidualTaxes(ArchivedInvoice invoice, DateTime submission, DateTime payment, int taxYear, bool withinSixtyDays, bool linkedVat)
+    {
+        using var reader = XmlReader.Create(invoice.XmlPath, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+        return XDocument.Load(reader).Descendants().Where(e => e.Name.LocalName == "DatiRiepilogo").SelectMany(e => e.Elements().Where(i => i.Name.LocalName == "Imposta"))
+            .Sum(i => decimal.Parse(i.Value, CultureInfo.InvariantCulture));
+    }
+
+    public static RavvedimentoInstance Create(InvoiceArchive archive, ArchivedInvoice invoice, string fiscalCode, int taxYear, DateTime submission, DateTime payment, bool withinSixtyDays, bool linkedVat, int amount, string note)
+    {
+        throw new NotImplementedException();
     }
 
     public static decimal Estimate(DateTime deadline, DateTime payment, bool noVatEffects, bool noActs)
@@ -104,7 +121,7 @@ public static class RavvedimentoDossier
                 output.Write(bytes);
             }
             Add("ravvedimento.pdf", pdf);
-            Add("f24-ufficiale-da-compilare.txt", OfficialF24.Create(draft));
+            Add("f24-ufficiale-da-compilare.pdf", OfficialF24.Create(draft));
             Add("xml-fatturapa-originale.xml", File.ReadAllBytes(invoice.XmlPath));
             var manifest = new StringBuilder("Servizio non ufficiale. Nessuna dichiarazione automatica verso enti pubblici.\r\n");
             manifest.AppendLine($"Documento: {invoice.Number}\r\nSHA-256 XML: {originalHash}");

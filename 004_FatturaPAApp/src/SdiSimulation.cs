@@ -34,7 +34,7 @@ public static class SdiSimulation
         var pdfPath = Path.ChangeExtension(signedPath, ".pdf");
         PdfGenerator.Generate(data, pdfPath);
         EditableInvoice.WriteSnapshot(signedPath, data);
-        var invoice = archive.Register(signedPath, pdfPath, submit: true);
+        var invoice = archive.Register(signedPath, pdfPath, isSimulation: true);
         // HashFile below repeats this hash and Riferimento the message id, so the reader's hash
         // and reference checks match this submission.
         var signedHash = InvoiceArchive.FileHash(signedPath);
@@ -64,7 +64,7 @@ public static class SdiSimulation
     public static void RequireSendable(InvoiceArchive archive, string path)
     {
         // Paths are compared without regard to case.
-        if (archive.Load(true).Any(item => item.Path.Equals(path, StringComparison.OrdinalIgnoreCase))) throw new UserActionException("This invoice has already been sent through PEC. Select the next invoice.");
+        if (archive.Load(true).Any(item => item.XmlPath.Equals(path, StringComparison.OrdinalIgnoreCase))) throw new UserActionException("This invoice has already been sent through PEC. Select the next invoice.");
     }
 }
 

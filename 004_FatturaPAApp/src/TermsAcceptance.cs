@@ -26,7 +26,14 @@ internal sealed partial class TermsAcceptanceStore
     /// <summary>
     /// Stores the SHA-256 of the Windows SID as 64 uppercase hex chars rather than the SID itself.
     /// </summary>
-    internal static string UserReference => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value)));
+    internal static string UserReference => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(CurrentUserSid())));
+
+    /// <summary>Mono has no Windows SID (User throws NotImplementedException): the user name stands in there.</summary>
+    private static string CurrentUserSid()
+    {
+        try { return System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value; }
+        catch (NotImplementedException) { return Environment.UserName; }
+    }
 
     /// <summary>
     /// Any other area throws ArgumentException.
@@ -61,7 +68,7 @@ internal sealed partial class TermsAcceptanceStore
 
         // Empty when the assembly has no informational version.
         string version = typeof(TermsAcceptanceStore).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? string.Empty;
-        LegalReceipt receipt = new(1, "FatturaPEC", now(), version, UserReference, "desktop", missing.Select(document => new LegalAction(document.Id, document.Version, document.ContentSchema, document.Scope, document.Label)).ToArray());
+        LegalReceipt receipt = new(1, "FatturaPEC", now(), version, UserReference, "desktop", missing.Select(document => new LegalAction(document.Id, document.Version, document.Hash, "Confermato")).ToArray());
         // CurrentUser scope means only the same Windows user can decrypt the receipt.
         byte[] data = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(receipt), receiptEntropy, DataProtectionScope.CurrentUser);
         Directory.CreateDirectory(directory);
@@ -92,6 +99,26 @@ internal sealed partial class TermsAcceptanceStore
         }
     }
 
+    /// <summary>Documents in force whose id, version and hash no readable receipt of this user confirms</summary>
+    internal LegalDocument[] Missing()
+    {
+        List<LegalAction> confirmed = new();
+        if (Directory.Exists(directory))
+        {
+            foreach (string file in Directory.EnumerateFiles(directory, "*.receipt"))
+            {
+                try
+                {
+                    LegalReceipt? receipt = JsonSerializer.Deserialize<LegalReceipt>(ProtectedData.Unprotect(File.ReadAllBytes(file), receiptEntropy, DataProtectionScope.CurrentUser));
+                    if (receipt != null && receipt.UserReference == UserReference) confirmed.AddRange(receipt.Actions);
+                }
+                catch (Exception error) when (error is IOException or CryptographicException or JsonException or UnauthorizedAccessException)
+                {
+                }
+            }
+        }
+        return documents().Where(document => !confirmed.Any(action => action.DocumentId == document.Id && action.Version == document.Version && action.Hash == document.Hash)).ToArray();
+    }
 }
 
 /// <summary>Verifica e raccolta della conferma dei documenti legali</summary>

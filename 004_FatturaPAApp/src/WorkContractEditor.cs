@@ -94,13 +94,23 @@ public sealed partial class WorkContractEditor : Form
         {
             // Skips the empty placeholder row used for adding new lines.
             if (r.IsNewRow) continue;
-            result.Rows.Add(new() { Id = r.Tag as string ?? Guid.NewGuid().ToString("N"),
+            result.Rows.Add(new() { Id = r.Tag as string ?? Guid.NewGuid().ToString(),
                 Description = Text(r, "Descrizione"), Net = DisplayClosure.Dec(r, "Netto"),
                 Rate = DisplayClosure.Dec(r, "Aliquota"), Nature = Text(r, "Nature").ToUpperInvariant(),
                 Reference = Text(r, "Riferimento") });
         }
         result.Validate();
         return result;
+    }
+
+    /// <summary>
+    /// Stores the contract against the hash read when the form opened, then closes with OK.
+    /// </summary>
+    void Save(Func<bool>? canSave)
+    {
+        if (canSave != null && !canSave()) return;
+        store.SaveJob(Build(), originalHash);
+        DialogResult = DialogResult.OK;
     }
 
     /// <summary>

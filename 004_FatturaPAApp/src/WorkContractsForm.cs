@@ -26,7 +26,7 @@ public sealed class WorkContractsForm : Form
         contracts = DisplayClosure.afk(("Numero", "Numero"), ("Data", "Data"), ("Committente", "Committente"), ("Oggetto", "Oggetto"), ("Imponibile finale", "Importo"));
         sals = DisplayClosure.afk(("Fase", "Fase"), ("Numero", "Numero"), ("Data", "Data"), ("Imponibile finale", "Maturato"), ("Stato", "Stato"));
         detail = new TextBox { Dock = DockStyle.Fill, ReadOnly = true, Multiline = true, ScrollBars = ScrollBars.Vertical };
-        filter = new TextBox { Width = 260, PlaceholderText = "Cerca per numero, oggetto o committente" };
+        filter = new TextBox { Width = 260, AccessibleDescription = "Cerca per numero, oggetto o committente" };
 
         var layout = DisplayClosure.afk(this, "Cantieri", 1200, 840);
         layout.RowCount = 7;
@@ -62,14 +62,14 @@ public sealed class WorkContractsForm : Form
         contracts.ReadOnly = true;
         contracts.MultiSelect = false;
         contracts.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        contracts.Columns["Data"]!.DefaultCellStyle.Format = "0.00";
+        contracts.Columns["Data"]!.DefaultCellStyle.Format = "d";
         contracts.Columns["Oggetto"]!.FillWeight = 180;
         layout.Controls.Add(contracts);
         layout.Controls.Add(new Label { Dock = DockStyle.Fill, Text = "Registro sal", Font = new Font(Font, FontStyle.Bold) });
         sals.ReadOnly = true;
         sals.MultiSelect = true;
         sals.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-        sals.Columns["Data"]!.DefaultCellStyle.Format = "0.00";
+        sals.Columns["Data"]!.DefaultCellStyle.Format = "d";
         layout.Controls.Add(sals);
         layout.Controls.Add(detail);
         contracts.SelectionChanged += (_, _) => RefreshSals();
@@ -84,7 +84,7 @@ public sealed class WorkContractsForm : Form
         {
             // Only creating a contract needs the licence; editing an existing header does not.
             if (original is null && !license()) return;
-            using var form = new WorkContractForm(store, original, owner, clients, license);
+            using var form = new WorkContractEditor(store, owner, clients, original, false, license);
             if (form.ShowDialog(this) == DialogResult.OK) RefreshList();
         }
         void Corrective()
@@ -96,7 +96,7 @@ public sealed class WorkContractsForm : Form
             // sal selected, SelectedSal throws before anything opens.
             EditSal(original with
             {
-                Id = Guid.NewGuid().ToString("N"),
+                Id = Guid.NewGuid().ToString(),
                 Revision = original.Revision + 1,
                 Date = original.Date,
                 Notes = string.Empty,
@@ -107,46 +107,46 @@ public sealed class WorkContractsForm : Form
         {
             var selected = contracts.CurrentRow?.Tag as WorkContract
                            ?? throw new UserActionException("Selezionare prima la commessa.");
-            new PaymentScheduleForm(archive, selected.Data).ShowDialog(this);
+            new WorkHistoryForm(archive, selected, license).ShowDialog(this);
         }
         void Coverage()
         {
             if (!license()) return;
             var selected = contracts.CurrentRow?.Tag as WorkContract;
-            var lines = sals.SelectedRows.Cast<DataGridViewRow>()
-                .Select(row => row.Tag).OfType<WorkSal>()
-                .SelectMany(sal => sal.Allocation?.Invoices ?? new FatturaData().RigheFatturaPA)
-                .DistinctBy(line => (line.Invoice!.Id, line.NumeroLinea)).ToList();
-            // With no lines from the selected sals, this falls back to the lines of every active
-            // coverage entry in the archive.
-            if (lines.Count == 0 && selected is not null)
-                lines = WorkCoverageLedger.Active(archive).SelectMany(entry => entry.Data.RigheFatturaPA).ToList();
-            if (lines.Count == 0) throw new UserActionException("Selezionare un sal con fattura collegata o un cantiere con compensazioni.");
-            using var form = new WorkCoverageDialog(archive, lines, license);
-            if (form.ShowDialog(this) == DialogResult.OK) RefreshSals();
+            var ids = sals.SelectedRows.Cast<DataGridViewRow>()
+                .Select(row => row.Tag).OfType<WorkSal>().Select(sal => sal.Id).ToList();
+            var entries = WorkCoverageLedger.Active(archive)
+                .Where(entry => entry.Data.WorkAllocations.Any(a => ids.Contains(a.SalId))).ToList();
+            // With no coverage of the selected sals, this falls back to every active coverage of
+            // the selected contract.
+            if (entries.Count == 0 && selected is not null)
+                entries = WorkCoverageLedger.Active(archive).Where(entry => entry.Data.WorkAllocations.Any(a => a.JobId == selected.Id)).ToList();
+            if (entries.Count == 0) throw new UserActionException("Selezionare un sal con fattura collegata o un cantiere con compensazioni.");
+            using var form = new WorkCoverageCancelDialog();
+            if (form.ShowDialog(this) != DialogResult.OK) return;
+            foreach (var entry in entries)
+                WorkCoverageLedger.Cancel(archive, entry.Id, form.Reason, true, WorkCoverageLedger.Journal(archive).Hash());
+            RefreshSals();
         }
         void Variant()
         {
             if (!license())
                 return;
             var job = SelectedContract();
-            using var dialog = new WorkContractVariantDialog(store, job);
-            if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Contract is null)
+            // The editor stores the variation itself on Applica.
+            using var dialog = new WorkVariantEditor(store, job, license);
+            if (dialog.ShowDialog(this) != DialogResult.OK)
                 return;
-            store.RecordVariant(job.Id, dialog.Contract);
             RefreshSals();
         }
         void Evidence()
         {
             // The sal is resolved before the licence check, so a missing selection is reported
-            // even without a licence. With no allocated invoice, the sal's own number and date are
-            // used.
+            // even without a licence. The contract's history lists the coverages of its sals.
             var sal = SelectedSal();
-            var supporting = sal.Allocation?.Invoices.FirstOrDefault();
             if (!license())
                 return;
-            using var evidence = new EvidenceForm(archive, store, supporting,
-                supporting?.NumeroFattura ?? sal.Number, supporting?.DataFattura ?? sal.Date);
+            using var evidence = new WorkHistoryForm(archive, SelectedContract(), license);
             evidence.ShowDialog(this);
         }
     }
@@ -227,12 +227,11 @@ public sealed class WorkContractsForm : Form
         var sal = sals.CurrentRow?.Tag as WorkSal;
         if (sal is not null)
         {
-            // Only coverage lines whose WorkAllocation is the very same object as the sal's
-            // Allocation are counted. An equal copy would not match. For example, maturato 10,000,
+            // Only coverage allocations of this sal are counted. For example, maturato 10,000,
             // seguente 2,000 and fatturato 3,000 give residuo 5,000.
             var saldo = WorkProgressLedger.Remaining(archive, job, sal).Values.Sum();
             var moves = WorkCoverageLedger.Active(archive).Sum(entry =>
-                entry.Data.RigheFatturaPA.Where(line => ReferenceEquals(line.WorkAllocation, sal.Allocation)).Sum(line => line.PrezzoTotale));
+                entry.Data.WorkAllocations.Where(allocation => allocation.SalId == sal.Id).Sum(allocation => allocation.Net));
             detail.AppendText($"Sal {sal.Number} {sal.Phase}: maturato {sal.Net:N2}, residuo {sal.Net - saldo - moves:N2}, fatturato {moves:N2}, seguente {saldo:N2}." + Environment.NewLine);
         }
     }
@@ -306,6 +305,14 @@ public sealed class WorkCoverage : IWorkJournalEntry
     public bool Reviewed { get; set; }
     public string Cancels { get; set; } = string.Empty;
     public FatturaData Data { get; set; } = null!;
+    /// <summary>
+    /// The contract of the covered sals; empty for a cancellation.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore] public string JobId => Data?.WorkAllocations?.FirstOrDefault()?.JobId ?? string.Empty;
+    /// <summary>
+    /// A cancellation is the child of the coverage it cancels.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore] public string ParentId => Cancels;
 }
 
 /// <summary>Explicit, required statement for cancelling active sal coverage.</summary>

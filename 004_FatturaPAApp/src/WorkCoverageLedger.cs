@@ -55,7 +55,7 @@ public static class WorkCoverageLedger
 		// Requires at least one SAL allocation and at least one advance, and no Gross or Pension
 		// withholdings. It also requires no claimed VAT on any advance, plus zero stamp, rounding,
 		// net payable, taxable total and VAT total.
-		if(!(f.WorkAllocations?.Count>0)||f.InvoicedAdvances.Count==0||f.Withholdings.Any(w=>w.Category is WithholdingCategory.Gross or WithholdingCategory.Pension)||f.StampCharged!=0||f.DocumentRounding!=0||f.NetPayable!=0||f.TotaleImponibile!=0||f.TotaleIva!=0||f.InvoicedAdvances.Any(a=>a.HasClaimedVat))throw new UserActionException("Una variante di SAL deve riportare tutto l'IVA dell'acconto ed essere un'operazione interamente imponibile, oppure un documento senza variazioni");
+		if(!(f.WorkAllocations?.Count>0)||f.InvoicedAdvances.Count==0||f.Withholdings.Any(w=>w.Type is WithholdingCategory.Gross or WithholdingCategory.Pension)||f.StampCharged!=0||f.DocumentRounding!=0||f.NetPayable!=0||f.TotaleImponibile!=0||f.TotaleIva!=0||f.InvoicedAdvances.Any(a=>a.HasClaimedVat))throw new UserActionException("Una variante di SAL deve riportare tutto l'IVA dell'acconto ed essere un'operazione interamente imponibile, oppure un documento senza variazioni");
 	}
 	public static WorkCoverage Save(InvoiceArchive a,FatturaData data,string reason,bool reviewed,string expectedHead)
 	{
@@ -72,7 +72,7 @@ public static class WorkCoverageLedger
 			ValidateShape(f);ProfessionalWorkRules.ValidateSources(a,f);WorkProgressLedger.Validate(a,f,null,true);
 			// Each portion is reread from its source invoice and checked against what earlier
 			// allocations left available.
-			foreach(InvoicedAdvance portion in f.InvoicedAdvances)PartialAdvanceLedger.RequireAvailable(a,Source(a,portion),portion);
+			foreach(InvoicedAdvance portion in f.InvoicedAdvances)PartialAdvanceLedger.RequireAvailable(a,Source(a,portion),portion,null);
 			WorkCoverage c=new(){Data=f,Reason=reason.Trim(),Reviewed=true};Journal(a).Append(c,expectedHead);return c;
 		}
 		finally{inventory.Dispose();}

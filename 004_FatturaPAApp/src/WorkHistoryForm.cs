@@ -107,8 +107,8 @@ public sealed partial class WorkHistoryForm : Form
         {
             AllocationNoteLedger.Entry entry => string.Join(Environment.NewLine, AllocationNoteLedger.Notes(entry.Data)) + Environment.NewLine + entry.Item.Status,
             WorkContract data => "Documento principale" + Environment.NewLine + string.Join(Environment.NewLine, data.Rows.Select(WorkContractStore.Format)),
-            WorkVariant variant => "Variante " + variant.Sequence + " del " + variant.Date.ToString("dd/MM/yyyy") + Environment.NewLine + variant.Reason + Environment.NewLine + string.Join(Environment.NewLine, variant.Rows.Select(row => row.Description + " Valore " + row.UnitPrice + " Q " + row.Quantity + " %" + row.DiscountPercent + " Importo " + row.NetTotal)),
-            WorkCoverage coverage when coverage.Data is not null => "Copertura" + Environment.NewLine + string.Join(Environment.NewLine, WorkProgressLedger.Notes(coverage.Data)) + Environment.NewLine + string.Join(Environment.NewLine, coverage.Data.InvoicedAdvances.Select(advance => advance.DocumentNumber + " del " + advance.DocumentDate.ToString("dd/MM/yyyy") + " Quantità " + advance.Quantity + " Importo " + advance.Net)),
+            WorkVariant variant => "Variante " + variant.Sequence + " del " + variant.Date.ToString("dd/MM/yyyy") + Environment.NewLine + variant.Reason + Environment.NewLine + string.Join(Environment.NewLine, variant.Rows.Select(row => row.Description + " Valore " + row.Net + " %" + row.Rate + " Importo " + row.NetTotal)),
+            WorkCoverage coverage when coverage.Data is not null => "Copertura" + Environment.NewLine + string.Join(Environment.NewLine, WorkProgressLedger.Notes(coverage.Data)) + Environment.NewLine + string.Join(Environment.NewLine, coverage.Data.InvoicedAdvances.Select(advance => advance.Number + " del " + advance.Date.ToString("dd/MM/yyyy") + " Quantità " + advance.Percent.ToString("0.##") + "% Importo " + advance.Net)),
             WorkCoverage coverage => "Sostituzione" + Environment.NewLine + coverage.Reason,
             _ => string.Empty
         };
@@ -119,5 +119,14 @@ public sealed partial class WorkHistoryForm : Form
     /// </summary>
     private bool Covers(WorkCoverage coverage) => coverage.Data?.WorkAllocations?.Any(Covers) == true;
     private bool Covers(WorkAllocation allocation) => allocation.JobId == job.Id;
+    /// <summary>
+    /// Writes the coverage's PDF record beside the journal and shows where it went.
+    /// </summary>
+    private void Add(WorkCoverage coverage, bool licensed)
+    {
+        if (!licensed) return;
+        WorkCoverageLedger.GeneratePdf(archive, coverage);
+        detail.AppendText(Environment.NewLine + WorkCoverageLedger.PdfPath(archive, coverage));
+    }
     private bool RefersJob(AllocationNoteLedger.Entry entry) => AllocationNoteLedger.RefersJob(archive, entry, job.Id);
 }

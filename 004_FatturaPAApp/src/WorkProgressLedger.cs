@@ -83,7 +83,7 @@ public static class WorkProgressLedger
         // Keys are contract-row ids. Example: net 1000, invoiced 400, covered 250, so 350 remains.
         var remaining = s.Rows.ToDictionary(r => r.WorkContractRowId, r => r.Net); var all = LoadInvoicesStrict(archive);
         var seen = new HashSet<string>(); var currentId = exclude == null ? string.Empty : InvoiceArchive.Identity(exclude);
-        while (currentId.Length > 0 && seen.Add(currentId)) currentId = all.FirstOrDefault(a => a.Identity == currentId)?.CorrectionOfId ?? string.Empty;
+        while (currentId.Length > 0 && seen.Add(currentId)) currentId = all.FirstOrDefault(a => a.Id == currentId)?.CorrectionOfId ?? string.Empty;
         foreach (var reference in all.Where(a => a.Status == StringTable.aph(624594029) || a.Status == StringTable.aph(624597841)))
         {
             if (!File.Exists(reference.XmlPath)) throw new UserActionException(StringTable.aph(624507858));
@@ -92,7 +92,7 @@ public static class WorkProgressLedger
             // whole computation and is reused as its message.
             if (reference.Status == StringTable.aph(624595912))
             {
-                var lastEvent = archive.Events().LastOrDefault(e => e.Identity == reference.Identity);
+                var lastEvent = archive.Events().LastOrDefault(e => e.Identity == reference.Id);
                 if (lastEvent != null && lastEvent.SdiErrors.Any(e => e.Code == StringTable.aph(624507799))) throw new UserActionException(StringTable.aph(624507799));
                 continue;
             }
@@ -236,7 +236,7 @@ public static class WorkProgressLedger
     /// Amounts use invariant culture with up to eight decimals and no trailing zeros; for example,
     /// 1250.50 becomes "1250.5".
     /// </summary>
-    public static IEnumerable<XElement> Metadata(FatturaData f, int line) => f.WorkAllocations!.Where(a => a.InvoiceLine == line).Select(a => new XElement(StringTable.aph(624595898),
+    public static IEnumerable<XElement> Metadata(FatturaData f, int line) => (f.WorkAllocations ?? new List<WorkAllocation>()).Where(a => a.InvoiceLine == line).Select(a => new XElement(StringTable.aph(624595898),
         new XElement(StringTable.aph(624694603), StringTable.aph(624694550), StringTable.aph(624593121), a.JobId),
         new XElement(StringTable.aph(624694603), StringTable.aph(624694550), StringTable.aph(624571262), a.SalId),
         new XElement(StringTable.aph(624694603), StringTable.aph(624694550), StringTable.aph(624571292), a.RowId),
@@ -250,7 +250,7 @@ public static class WorkProgressLedger
         var reference = LoadInvoicesStrict(archive).SingleOrDefault(r => r.XmlPath == path);
         if (reference?.Status == StringTable.aph(624595912))
         {
-            var lastEvent = archive.Events().LastOrDefault(e => e.Identity == reference.Identity);
+            var lastEvent = archive.Events().LastOrDefault(e => e.Identity == reference.Id);
             if (lastEvent != null && lastEvent.SdiErrors.Any(e => e.Code == StringTable.aph(624507799))) throw new UserActionException(StringTable.aph(624505149));
         }
         // The file's own path is passed as exclude.
@@ -259,9 +259,9 @@ public static class WorkProgressLedger
 
     private static IEnumerable<XElement> LinkChildren(FatturaData data, int rowIndex, bool reversal)
     {
-        // SingleOrDefault throws when two work allocations share this row id; a missing list or no
+        // SingleOrDefault throws when two work allocations share this line; a missing list or no
         // match yields no link elements.
-        var allocation = data.WorkAllocations?.SingleOrDefault(allocation => allocation.RowId == rowIndex);
+        var allocation = data.WorkAllocations?.SingleOrDefault(allocation => allocation.InvoiceLine == rowIndex);
         if (allocation is not null)
         {
             // The SalId element precedes the row id element, and both come from the same

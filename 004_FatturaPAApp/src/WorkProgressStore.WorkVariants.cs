@@ -38,6 +38,35 @@ public sealed partial class WorkProgressStore
         return all;
     }
 
+    /// <summary>
+    /// The contract with its variations applied in order: all of them for a null revision, none
+    /// for an empty one, otherwise up to the variation whose journal file has that hash.
+    /// </summary>
+    public WorkContract EffectiveJob(WorkContract j, string? revision = null)
+    {
+        WorkContract result = DeepCopy(j);
+        if (revision == string.Empty) return result;
+        var journal = VariantJournal(j.Id);
+        foreach (WorkVariant v in Variants(j))
+        {
+            result.Rows = DeepCopy(v.Rows); result.VariantNumber = v.Sequence; result.VariantDate = v.Date;
+            if (revision != null && InvoiceArchive.FileHash(journal.PathFor(v.Sequence)) == revision) return result;
+        }
+        if (revision != null) throw new UserActionException("Revisione del contratto non trovata tra le variazioni.");
+        return result;
+    }
+
+    /// <summary>
+    /// A variation keeps every row before it, each once, and its rows pass the contract checks.
+    /// </summary>
+    private static void RequireVariantRows(WorkContract j, List<WorkContractRow> previous, List<WorkContractRow> rows)
+    {
+        WorkContract copy = DeepCopy(j);
+        copy.Rows = rows;
+        copy.Validate();
+        if (previous.Any(p => rows.Count(r => r.Id == p.Id) != 1)) throw new UserActionException("La variazione deve riportare ogni riga del contratto.");
+    }
+
     // Il SAL vale sul contratto effettivo alla revisione delle variazioni che ha registrato.
     public WorkContract JobForSal(WorkSal s) => EffectiveJob(Job(s.JobId), s.ContractRevisionHash ?? string.Empty);
 

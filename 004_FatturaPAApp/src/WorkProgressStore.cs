@@ -20,12 +20,12 @@ public sealed partial class WorkProgressStore
     public string Root => Path.Combine(archive.Root, "work");
 
     /// <summary>
-    /// The id must be 32 lowercase hex characters, the form Guid "N" produces. Because it cannot
-    /// hold separators or "..", every path built from it stays under Root.
+    /// The id must be a hyphenated GUID, the form the contracts and SALs are created with. Because
+    /// it cannot hold separators or "..", every path built from it stays under Root.
     /// </summary>
     private static string ValidateId(string id)
     {
-        if (!Regex.IsMatch(id, "^[a-f0-9]{32}$"))
+        if (!Regex.IsMatch(id, "^[a-fA-F0-9]{8}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{12}$"))
             throw new UserActionException("Id avanzamento non valido.");
         return id;
     }
@@ -146,7 +146,7 @@ public sealed partial class WorkProgressStore
         List<WorkSal> others = Sals(owner.Id);
         // Limits: Number 1 to 20 characters with no control characters, Phase 1 to 999, date from
         // the contract date to today, notes up to 500 characters, and reviewed.
-        bool bad = !Regex.IsMatch(s.Id, "^[a-f0-9]{32}$") || s.JobHash != JobHash(owner.Id) || (s.Number.Length is < 1 or > 20) || s.Number.Any(char.IsControl) || s.Phase is < 1 or > 999 || s.Date.Date < owner.Date.Date || s.Date.Date > DateTime.Today || !s.Reviewed || s.Notes.Length > 500;
+        bool bad = !Regex.IsMatch(s.Id, "^[a-fA-F0-9]{8}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{12}$") || s.JobHash != JobHash(owner.Id) || (s.Number.Length is < 1 or > 20) || s.Number.Any(char.IsControl) || s.Phase is < 1 or > 999 || s.Date.Date < owner.Date.Date || s.Date.Date > DateTime.Today || !s.Reviewed || s.Notes.Length > 500;
         if (bad) throw new UserActionException("Dati SAL non validi.");
         if (others.Any(x => x.Id != s.Id && x.Number == s.Number)) throw new UserActionException("Esiste già un SAL con questo numero.");
         if (s.Rows.Count == 0 || s.Rows.Select(r => r.RowId).Distinct().Count() != s.Rows.Count || s.Rows.Any(r => r.Net <= 0)) throw new UserActionException("Righe SAL non valide.");

@@ -85,7 +85,7 @@ public sealed class WorkSalEditor : Form
         date.ValueChanged += (_, _) => sal.Reviewed = false;
         phase.ValueChanged += (_, _) => sal.Reviewed = false;
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
-        DisplayClosure.Button(buttons, "Salva", () => DialogResult = DialogResult.OK);
+        DisplayClosure.Button(buttons, "Salva", () => { if (canSave != null && !canSave()) return; store.SaveSal(Build(), originalHash); DialogResult = DialogResult.OK; });
         var cancel = new Button { Text = "Chiudi", AutoSize = true, DialogResult = DialogResult.Cancel };
         buttons.Controls.Add(cancel);
         CancelButton = cancel;
@@ -139,6 +139,7 @@ public sealed class WorkVariant : IWorkJournalEntry
     public DateTime Date { get; set; } = DateTime.Today;
     public string Reason { get; set; } = string.Empty;
     public bool Reviewed { get; set; }
+    public bool Tax { get; set; }
     public List<WorkContractRow> Rows { get; set; } = new();
 }
 
@@ -194,7 +195,7 @@ public sealed partial class WorkVariantEditor : Form
         reason.TextChanged += (_, _) => reviewed.Checked = false;
         date.ValueChanged += (_, _) => reviewed.Checked = false;
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
-        DisplayClosure.Button(buttons, "Applica", () => DialogResult = DialogResult.OK);
+        DisplayClosure.Button(buttons, "Applica", () => { if (license != null && !license()) return; store.SaveVariant(master, Build(), baseHash); DialogResult = DialogResult.OK; });
         DisplayClosure.Button(buttons, "Esporta estratto", ExportExtract);
         var cancel = new Button { Text = "Annulla", AutoSize = true, DialogResult = DialogResult.Cancel };
         buttons.Controls.Add(cancel);
@@ -207,11 +208,25 @@ public sealed partial class WorkVariantEditor : Form
         rows.EndEdit();
         if (!reviewed.Checked) throw new UserActionException("Verificare tutte le righe della variazione.");
         var result = new WorkVariant { JobId = master.Id, JobHash = store.JobHash(master.Id), Date = date.Value.Date, Reason = reason.Text.Trim(), Reviewed = true };
-        // The placeholder row is skipped. Rows without a Tag are new and get a 32-character hex
-        // id. Nature is upper-cased.
+        // The placeholder row is skipped. Rows without a Tag are new and get a fresh hyphenated
+        // GUID. Nature is upper-cased.
         foreach (DataGridViewRow row in rows.Rows)
-            if (!row.IsNewRow) result.Rows.Add(new WorkContractRow { Id = row.Tag as string ?? Guid.NewGuid().ToString("N"), Description = Cell(row, nameof(WorkContractRow.Description)), Net = DisplayClosure.Cell<decimal>(row, nameof(WorkContractRow.Net)), Rate = DisplayClosure.Cell<decimal>(row, nameof(WorkContractRow.Rate)), Nature = Cell(row, nameof(WorkContractRow.Nature)).ToUpperInvariant(), Reference = Cell(row, nameof(WorkContractRow.Reference)) });
+            if (!row.IsNewRow) result.Rows.Add(new WorkContractRow { Id = row.Tag as string ?? Guid.NewGuid().ToString(), Description = Cell(row, nameof(WorkContractRow.Description)), Net = DisplayClosure.Cell<decimal>(row, nameof(WorkContractRow.Net)), Rate = DisplayClosure.Cell<decimal>(row, nameof(WorkContractRow.Rate)), Nature = Cell(row, nameof(WorkContractRow.Nature)).ToUpperInvariant(), Reference = Cell(row, nameof(WorkContractRow.Reference)) });
         return result;
+    }
+
+    /// <summary>
+    /// Writes the rows as edited, against the effective contract, to a PDF the user picks.
+    /// </summary>
+    private void ExportExtract()
+    {
+        var variant = Build();
+        using var dialog = new SaveFileDialog { Filter = "PDF|*.pdf", FileName = "estratto-variazione.pdf" };
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        var lines = new List<string> { "ESTRATTO VARIAZIONE CONTRATTUALE", $"Contratto {current.Number} del {current.Date:dd/MM/yyyy} - variazione del {variant.Date:dd/MM/yyyy}", "Motivo: " + variant.Reason, "" };
+        foreach (WorkContractRow r in variant.Rows)
+            lines.Add($"{r.Description}: da {current.Rows.SingleOrDefault(x => x.Id == r.Id)?.Net ?? 0m:N2} a {r.Net:N2}, IVA {r.Rate:0.##}% {r.Nature} - rif. {r.Reference}");
+        WorkReportPdf.Generate(lines, dialog.FileName);
     }
 
     /// <summary>

@@ -1,7 +1,11 @@
 using System.Security.Cryptography;
 
 namespace FatturaPA.App;
-internal sealed record LegalDocument(string Id, string Title, string Version, string Text, string Hash);
+internal sealed record LegalDocument(string Id, string Title, string Version, string Text, string Hash)
+{
+   internal bool RequiresTermsConsent => Id == "eula";
+   internal bool RequiresPrivacyConsent => Id == "privacy";
+}
 internal static class LegalDocuments
 {
    /// <summary>

@@ -21,7 +21,7 @@ internal sealed class LicenseActivationForm : Form
       Label status = new() { Text = entitlement.Status, Dock = DockStyle.Fill, ForeColor = Color.DarkBlue };
       panel.Controls.Add(status, 0, 1);
       // Input is uppercased as typed and passed to ActivateAsync without trimming.
-      TextBox value = new() { Name = "license-code", PlaceholderText = "XXXX-XXXX-XXXX-XXXX", Dock = DockStyle.Fill, MaxLength = 20, CharacterCasing = CharacterCasing.Upper };
+      TextBox value = new() { Name = "license-code", AccessibleDescription = "XXXX-XXXX-XXXX-XXXX", Dock = DockStyle.Fill, MaxLength = 20, CharacterCasing = CharacterCasing.Upper };
       panel.Controls.Add(value, 0, 2);
       var details = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3 };
       details.RowStyles.Add(new RowStyle(SizeType.Percent, 100));

@@ -26,7 +26,7 @@ namespace PDFiumCore
 
     public sealed class FpdfPageT
     {
-        internal FpdfPageT(IntPtr instance, FpdfDocumentT document, int number, float width, float height) { __Instance = instance; Document = document; Number = number; Width = width; Height = height; }
+        internal FpdfPageT(IntPtr instance, FpdfDocumentT document, int number, float width, float height, bool turned) { __Instance = instance; Document = document; Number = number; Width = width; Height = height; Turned = turned; }
 
         public IntPtr __Instance { get; }
 
@@ -38,6 +38,9 @@ namespace PDFiumCore
         internal float Width { get; }
 
         internal float Height { get; }
+
+        /// <summary>The page is rotated by 90 or 270 degrees; poppler's -scale-to sizes then apply before the turn.</summary>
+        internal bool Turned { get; }
     }
 
     public sealed class FpdfBitmapT
@@ -86,8 +89,8 @@ namespace PDFiumCore
             var rotation = Regex.Match(info, $@"^Page\s+{number} rot:\s+(\d+)", RegexOptions.Multiline);
             var width = float.Parse(size.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture);
             var height = float.Parse(size.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture);
-            if (rotation.Success && int.Parse(rotation.Groups[1].Value, CultureInfo.InvariantCulture) % 180 == 90) (width, height) = (height, width);
-            return new FpdfPageT(NewHandle(), document, number, width, height);
+            var turned = rotation.Success && int.Parse(rotation.Groups[1].Value, CultureInfo.InvariantCulture) % 180 == 90;
+            return turned ? new FpdfPageT(NewHandle(), document, number, height, width, true) : new FpdfPageT(NewHandle(), document, number, width, height, false);
         }
 
         public static void FPDF_ClosePage(FpdfPageT page) { }
@@ -121,7 +124,7 @@ namespace PDFiumCore
             try
             {
                 var output = Path.Combine(folder, "page");
-                Run("pdftoppm", $"{page.Document.Options}-cropbox -f {page.Number} -l {page.Number} -singlefile -scale-to-x {size_x} -scale-to-y {size_y} {Quote(page.Document.Path)} {Quote(output)}");
+                Run("pdftoppm", $"{page.Document.Options}-cropbox -f {page.Number} -l {page.Number} -singlefile -scale-to-x {(page.Turned ? size_y : size_x)} -scale-to-y {(page.Turned ? size_x : size_y)} {Quote(page.Document.Path)} {Quote(output)}");
                 // Binary PPM: "P6", width, height, maximum value (255), one whitespace byte, then R G B bytes.
                 var ppm = File.ReadAllBytes(output + ".ppm");
                 var header = new int[3];

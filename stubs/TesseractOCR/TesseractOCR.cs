@@ -1,7 +1,7 @@
 // Stand-in for the TesseractOCR package (a .NET wrapper around the native Tesseract library), which
 // is not served here. It holds only the members FatturaPA.App calls and hands the work on to Debian's
 // `tesseract` command (packages tesseract-ocr, tesseract-ocr-ita, -deu, -fra, -spa): Process runs it
-// on the image with the "txt" and "tsv" outputs and reads the TSV into blocks, paragraphs, lines and
+// on the image writing its text and TSV outputs, and reads the TSV into blocks, paragraphs, lines and
 // words with their boxes and confidences.
 using System.Diagnostics;
 using System.Globalization;
@@ -97,7 +97,7 @@ namespace TesseractOCR
             try
             {
                 var output = Path.Combine(folder, "page");
-                var start = new ProcessStartInfo("tesseract", $"{Quote(image.Path)} {Quote(output)} --psm {(int)pageSegMode} {options} txt tsv") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
+                var start = new ProcessStartInfo("tesseract", $"{Quote(image.Path)} {Quote(output)} --psm {(int)pageSegMode} -c tessedit_create_txt=1 -c tessedit_create_tsv=1 {options}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
                 using (var process = System.Diagnostics.Process.Start(start)!)
                 {
                     var error = process.StandardError.ReadToEndAsync();
