@@ -30,6 +30,8 @@ public sealed class InvoicedAdvance
     public InvoicedAdvance Copy() => System.Text.Json.JsonSerializer.Deserialize<InvoicedAdvance>(System.Text.Json.JsonSerializer.Serialize(this))!;
     public decimal Net => Amounts.Sum(a => a.Net);
     public decimal Tax => Amounts.GroupBy(a => (a.Rate, a.Nature)).Sum(g => g.Sum(a => a.Tax));
+    /// <summary>The advance charged VAT of its own.</summary>
+    [JsonIgnore] public bool HasClaimedVat => Tax != 0m;
     public string SellerCountry { get; set; } = string.Empty;
     public string SellerVatCountry { get; set; } = string.Empty;
     public string TaxRepresentativeVatCountry { get; set; } = string.Empty;
@@ -97,6 +99,7 @@ public class Linea
     /// Only the line total is rounded. The adjusted unit price keeps all its decimals.
     /// </summary>
     [JsonIgnore] public decimal NetAmount => FatturaData.RoundAmount(Quantita * AdjustedUnitPrice);
+    [JsonIgnore] public AdvanceTaxAmount Tax => new() { Net = NetAmount, Rate = AliquotaIva, Nature = Natura ?? string.Empty, Reference = Riferimento ?? string.Empty, Withholding = Withholding };
 }
 public sealed class PaymentInstallment
 {

@@ -17,5 +17,5 @@ public sealed class AdvanceComponentsDialog : Form
     /// EndEdit commits a pending edit, which raises CellValueChanged and unticks the checkbox. So
     /// if OK is pressed mid-edit, it is refused until the box is ticked again.
     /// </summary>
-    public InvoicedAdvance Build(){grid.EndEdit();if(!copy.Checked)throw new UserActionException("Spuntare la conferma delle voci immodificate del documento originale.");return PartialAdvanceLedger.SelectAmounts(source,available,grid.Rows.Cast<DataGridViewRow>().Select(r=>(decimal)r.Cells["Net"].Value!).ToArray());}
+    public InvoicedAdvance Build(){grid.EndEdit();if(!copy.Checked)throw new UserActionException("Spuntare la conferma delle voci immodificate del documento originale.");return PartialAdvanceLedger.SelectAmounts(source,available,grid.Rows.Cast<DataGridViewRow>().Select(r=>Dec(r,"Net")).ToArray());}
 }

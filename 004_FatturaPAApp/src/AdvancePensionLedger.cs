@@ -3,6 +3,7 @@ using System.Text.Json;
 namespace FatturaPA.App;
 public static class AdvancePensionLedger
 {
+    public const string Id = "Advance:pension";
     public static(decimal Rate,string Nature,string Reference,bool Withholding)Key(AdvancePension c)=>(c.VatRate,c.Nature,c.Reference,c.Withholding);
     private static(decimal Rate,string Nature,string Reference,bool Withholding)Key(AdvanceTaxAmount a)=>(a.Rate,a.Nature,a.Reference,a.Withholding);
     /// <summary>
@@ -38,7 +39,7 @@ public static class AdvancePensionLedger
         // Pensions already on the portion are kept; they are derived only when missing.
         var r=portion.Copy();r.Pensions??=Select(source,portion);
         // Single throws unless exactly one source withholding matches.
-        foreach(var w in r.Withholdings)w.IncludePensions??=source.Withholdings.Single(x=>x.VatRate==w.VatRate&&x.Nature==w.Nature&&x.Reference==w.Reference).IncludePensions;
+        foreach(var w in r.Withholdings)w.IncludePensions??=source.Withholdings.Single(x=>x.Type==w.Type&&x.Reason==w.Reason).IncludePensions;
         return r;
     }
     public static void Validate(InvoicedAdvance source,InvoicedAdvance portion)

@@ -74,7 +74,7 @@ public sealed partial class AllocationNoteDialog : Form
             // under it-IT "1.234,50" reads as 1234.50. Blank, unparsable or negative amounts stop
             // the preview, and zero amounts leave that line out. Each row's Tag must hold an
             // invariant-culture key that matches exactly one entry in biq, or Single throws.
-            var rows=new List<AllocationNoteRow>();foreach(DataGridViewRow row in bip.Rows){if(!decimal.TryParse(Convert.ToString(row.Cells[StringTable.aph(624596870)].Value),NumberStyles.Number,CultureInfo.CurrentCulture,out var amount)||amount<0)throw new UserActionException(StringTable.aph(624595189));if(amount==0)continue;var option=biq.Single(item=>item.Chargeable.Key==long.Parse((string)row.Tag!,CultureInfo.InvariantCulture));string source=Convert.ToString(row.Cells[StringTable.aph(624596951)].Value)==StringTable.aph(624596918)?StringTable.aph(624595083):StringTable.aph(624595134);rows.Add(AllocationNoteLedger.SelectRow(option,source,amount));}
+            var rows=new List<AllocationNoteRow>();foreach(DataGridViewRow row in bip.Rows){if(!decimal.TryParse(Convert.ToString(row.Cells[StringTable.aph(624596870)].Value),NumberStyles.Number,CultureInfo.CurrentCulture,out var amount)||amount<0)throw new UserActionException(StringTable.aph(624595189));if(amount==0)continue;var option=biq.Single(item=>biq.IndexOf(item)==long.Parse((string)row.Tag!,CultureInfo.InvariantCulture));string source=Convert.ToString(row.Cells[StringTable.aph(624596951)].Value)==StringTable.aph(624596918)?StringTable.aph(624595083):StringTable.aph(624595134);rows.Add(AllocationNoteLedger.SelectRow(option,source,amount));}
             bim=AllocationNoteLedger.PrepareRows(bic,bid,bie,rows,bii.Text,StringTable.aph(624595098),bij.Value.Date,big);
         } else bim=AllocationNoteLedger.Prepare(bic,bid,bie,bih.Value,bii.Text,StringTable.aph(624595098),bij.Value.Date,big);
         if(bin!=null)bim=AllocationNoteLedger.WithNoteStamp(bic,bim,bin);
@@ -94,4 +94,19 @@ public sealed partial class AllocationNoteDialog : Form
         // cumulative part uses its own validation.
         bim.AllocationNote.Reviewed=true;if(big!=null)AllocationNoteLedger.ValidateRestoreReviewPart(bic,bim);else AllocationNoteLedger.Validate(bic,bim,null);return bim;
     }
+    /// <summary>Confirms the reviewed preview as the dialog's result.</summary>
+    public void Add(){Result=Build();DialogResult=DialogResult.OK;}
+    /// <summary>
+    /// A resize keeps the review text wrapped inside the form; a changed grid value discards the
+    /// preview.
+    /// </summary>
+    private void Add(object? sender,EventArgs e){bik.MaximumSize=new Size(ClientSize.Width-40,0);if(sender==bip)Clear(sender,e);}
+    /// <summary>Discards the preview and reloads the rows still available on the source.</summary>
+    public void Clear()
+    {
+        Clear(this,EventArgs.Empty);biq=AllocationNoteLedger.AvailableRows(bic,bid,bie,null,big);bip.Rows.Clear();
+        for(int i=0;i<biq.Count;i++){var option=biq[i];var index=bip.Rows.Add(option.Description,option.Unit,option.Nature.Length>0?option.Nature:option.Rate.ToString("0.##",CultureInfo.CurrentCulture)+"%",option.Effect,option.Quantity,option.Net,StringTable.aph(624597249),0m.ToString(CultureInfo.CurrentCulture));bip.Rows[index].Tag=i.ToString(CultureInfo.InvariantCulture);}
+    }
+    /// <summary>A changed percentage, reason, date or row discards the preview and its review.</summary>
+    private void Clear(object? sender,EventArgs e){bim=null;bik.Checked=false;bil.Text=string.Empty;}
 }

@@ -13,7 +13,7 @@ namespace FatturaPA.App;
 public static partial class AllocationNoteLedger
 {
 	public static bool RefersJob(InvoiceArchive archive, Entry entry, string job) =>
-		entry.Data.AllocationNote.Work.Any(w => w.JobCode == job) ||
+		entry.Data.AllocationNote.Work.Any(w => w.JobId == job) ||
 			(UsesWorkSource(entry.Data.AllocationNote) && Base(archive, entry.Data.AllocationNote.BaseHash).WorkAllocations.Any(r => r.RowId == "J:" + job));
 
 	/// <summary>
@@ -94,7 +94,7 @@ public static partial class AllocationNoteLedger
 			{
 				// This is the part of the invoice subject to withholding: commercial lines marked
 				// for withholding, plus the stamp when it is subject.
-				var commercial = data.CommercialLines().Where(l => l.Withholding).Sum(l => l.TaxableAmount) + (data.Stamp.SubjectToWithholding ? data.StampCharged : 0m);
+				var commercial = data.CommercialLines().Where(l => l.Withholding).Sum(l => l.NetAmount) + (data.Stamp.SubjectToWithholding ? data.StampCharged : 0m);
 				var contributions = actual.IncludeContributions
 					? data.Contributions.Where(c => c.SubjectToWithholding).Sum(c => SalLedger.PensionContributionBase(data, c))
 					: 0m;
@@ -135,7 +135,7 @@ public static partial class AllocationNoteLedger
 			foreach (var line in result.Linee) line.Withholding = false;
 			foreach (var contribution in result.Contributions) contribution.SubjectToWithholding = false;
 		}
-		Require(result.VatSummaries(true).All(v => v.Validate()) && result.NetPayable > 0, "Positive non-negative final invoice");
+		Require(result.VatSummaries(true).All(v => v.Net >= 0 && v.Tax >= 0) && result.NetPayable > 0, "Positive non-negative final invoice");
 	}
 
 	public static IEnumerable<string> PdfNotes(FatturaData f)
@@ -158,7 +158,7 @@ public static partial class AllocationNoteLedger
 					// change the printed share.
 					var rowBase = selected.Sum(r => Math.Abs(SalLedger.TaxBase(note, r)));
 					value = totalAllocated == 0 ? 0 : FatturaData.RoundAmount(totalBase * rowBase / totalAllocated);
-					value -= note.Advances.SelectMany(a => a.WithholdingItems).Where(x => IncludeAdvanceWithholding(w, x)).Sum(x => VatSummary.RelatedAdvanceWithholdingBase(note.Rows, x));
+					value -= note.Advances.SelectMany(a => a.WithholdingItems).Where(x => IncludeAdvanceWithholding(w, x)).Sum(x => x.TaxBase);
 				}
 				else
 				{
@@ -173,8 +173,8 @@ public static partial class AllocationNoteLedger
 			for (var i = 0; i < f.VatSummaries().Count; i++)
 			{
 				var summary = f.VatSummaries()[i];
-				yield return $"VAT {i + 1}: imponibile rettificato EUR {FormatMoney(summary.Generated?.Taxable ?? 0)}";
-				yield return $"VAT {i + 1}: IVA rettificata EUR {FormatMoney(summary.Generated?.Tax ?? 0)}";
+				yield return $"VAT {i + 1}: imponibile rettificato EUR {FormatMoney(summary.Net)}";
+				yield return $"VAT {i + 1}: IVA rettificata EUR {FormatMoney(summary.Tax)}";
 			}
 			yield return $"Netto da pagare: EUR {FormatMoney(f.NetPayable)}";
 		}
@@ -194,7 +194,7 @@ public static partial class AllocationNoteLedger
 				foreach (var row in note.Rows) yield return $"{row.No}: - [{row.Reason}]: {FormatMoney(row.Net)}";
 				yield break;
 			}
-			foreach (var work in note.Work) yield return $"{work.No}: {work.WorkDate:yyyy-MM-dd} - [{work.ActivityCode}]: {FormatMoney(work.Total)}";
+			foreach (var work in note.Work) yield return $"{work.SalNumber}: {work.SalDate:yyyy-MM-dd} - [{work.JobNumber}]: {FormatMoney(work.Net)}";
 			foreach (var advance in note.Advances) yield return $"{advance.No}: - [{advance.Reason}], {advance.Percent.ToString("0.#####", CultureInfo.InvariantCulture)}%{AgentCommonData.GeneratedPercent(f)}: {FormatMoney(advance.Net)}";
 		}
 	}
@@ -254,13 +254,8 @@ public static partial class AllocationNoteLedger
 
 	public static bool Issued(InvoiceArchive archive, ArchivedInvoice invoice)
 	{
-		var r_ = InvoiceArchive.FileHash(invoice.XmlPath);
-		// The invoice counts as issued when an event lists its XML, its signed .p7m sibling with
-		// the same hash, or a catalogued path for it.
-		return invoice.Status != "EDITING" && archive.Events().Any(e =>
-			e.ArchiveFiles.Contains(invoice.XmlPath) ||
-			e.ArchiveFiles.Contains(invoice.XmlPath.Replace(r_ + ".xml", r_ + ".p7m", StringComparison.OrdinalIgnoreCase)) ||
-			e.ArchiveFiles.AnyPrincipal(i => i == invoice.XmlPath || IsCatalogedInvoicePath(invoice, i)));
+		// The invoice counts as issued when an event was recorded for it.
+		return invoice.Status != "EDITING" && archive.Events().Any(e => e.InvoiceId == invoice.Id);
 	}
 
 	private static void RejectIfSdiErrors(InvoiceArchive archive, ArchivedInvoice invoice)
@@ -269,7 +264,7 @@ public static partial class AllocationNoteLedger
 		// on the latest event that lists the file.
 		if (invoice.Status == "EDITING")
 		{
-			var last = archive.Events().LastOrDefault(e => e.ArchiveFiles.Contains(invoice.XmlPath));
+			var last = archive.Events().LastOrDefault(e => e.InvoiceId == invoice.Id);
 			if (last?.SdiErrors.Any(e => e.Retryable) == true)
 				throw new UserActionException("Ristampare la notifica errore rilevante dopo un tentativo centrale");
 		}
@@ -277,8 +272,8 @@ public static partial class AllocationNoteLedger
 
 	private static ArchivedInvoice FindByHash(InvoiceArchive archive, string baseHash)
 	{
-		// Exactly 64 lowercase hex characters are accepted; uppercase is refused.
-		Require(Regex.IsMatch(baseHash, "^[0-9a-f]{64}$"), "Hash della fattura di origine");
+		// Exactly 64 uppercase hex characters are accepted, as InvoiceArchive.FileHash writes them.
+		Require(Regex.IsMatch(baseHash, "^[0-9A-F]{64}$"), "Hash della fattura di origine");
 		var matches = LoadWarningFree(archive).Where(i => InvoiceArchive.FileHash(i.XmlPath) == baseHash).ToList();
 		// No match or a duplicate match is refused.
 		Require(matches.Count == 1, "Unica fattura corrente");

@@ -31,13 +31,13 @@ public static partial class AllocationNoteLedger {
             // advance whose Line equals Main. If no such advance exists, only the component amount
             // changes.
             if (cc.Id.StartsWith("Advance:") && cc.Id != AdvancePensionLedger.Id) {
-                var a = f.Advances.SingleOrDefault(i => i.Line == cc.Main);
+                var a = f.Advances.SingleOrDefault(i => i.SourceHash == cc.Main);
                 if (a != null)
                     a.Rounding += sign * cc.Direction * cc.Amount;
             }
         }
         foreach (var ca in c.Work) {
-            var p = f.Work.SingleOrDefault(x => x.Reference == ca.Reference);
+            var p = f.Work.SingleOrDefault(x => WorkAllocationKey(x) == WorkAllocationKey(ca));
             Require(p != null, "ambito lavori estraneo alla nota");
             p.Net += sign * ca.Net;
         }
@@ -76,7 +76,7 @@ public static partial class AllocationNoteLedger {
             && c.Advances.Select(x => x.Number).Distinct().Count()
             == c.Advances.Count, "ambito o anticipo ripetuto");
         foreach (var cc in c.Work) {
-            var p = o.Work.SingleOrDefault(x => x.Reference == cc.Reference);
+            var p = o.Work.SingleOrDefault(x => WorkAllocationKey(x) == WorkAllocationKey(cc));
             Require(p != null && cc.Net > 0 && cc.Net
                 == FatturaData.RoundAmount(cc.Net) && cc.Net <= p.Net,
                 "ambito di nota non valido o eccedente");
@@ -119,7 +119,7 @@ public static partial class AllocationNoteLedger {
         // Stops on an empty link or on a hash already in the chain, so a cycle of corrections
         // cannot loop. A null original gives an empty set.
         while (cur.Length > 0 && chain.Add(cur))
-            cur = seen.FirstOrDefault(f => f.FileHash == cur)
+            cur = seen.FirstOrDefault(f => f.Id == cur)
                 ?.CorrectionOfId ?? string.Empty;
         return chain;
     }
@@ -138,13 +138,13 @@ public static partial class AllocationNoteLedger {
         if (n.Rows != null) return BuildLineItems(f, n);
         var amounts = new Dictionary<(decimal Rate, string Nature), decimal>();
         var labels = f.VatSummaries(true)
-            .GroupBy(v => (v.AliquotaIva, v.Natura ?? string.Empty))
+            .GroupBy(v => (v.Rate, v.Nature ?? string.Empty))
             .ToDictionary(g => g.Key, g => g.Key.Item2.Length > 0 ? g.Key.Item2
                 : g.Key.Item1.ToString("0.00", CultureInfo.InvariantCulture) + "%");
         void Add(decimal rate, string nature, decimal amount) =>
             amounts[(rate, nature)] = amounts.GetValueOrDefault((rate, nature)) + amount;
         foreach (var w in n.Work) {
-            var line = f.Linee.Single(l => l.Riferimento == w.Reference);
+            var line = f.Linee.Single(l => l.Numero == w.InvoiceLine);
             Add(line.AliquotaIva, line.Natura ?? string.Empty, w.Net);
         }
         foreach (var ad in n.Advances)

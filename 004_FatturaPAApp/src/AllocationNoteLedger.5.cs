@@ -24,11 +24,11 @@ public static partial class AllocationNoteLedger
             exclude, n.BaseHash);
         // The note is checked against the budget still open before it is subtracted; the remainder
         // is then checked on its own and against the base invoice.
-        ValidateAgainst(op, Signed(n));
+        ValidateAgainst(op, NoteBudget(n));
         CheckAvailableRows(a, source.XmlPath, d, exclude);
-        ApplyScaled(op, Signed(n), -1);
+        ApplyScaled(op, NoteBudget(n), -1);
         ValidateBudget(op);
-        ValidateAgainst(Base(a, n.BaseHash), op);
+        ValidateAgainst(CreateBudget(Base(a, n.BaseHash), n.BaseHash), op);
         List<Entry> existing = Entries(a, exclude)
             .Where(e => e.Data.AllocationNote.SourceHash == n.SourceHash
                      && e.Data.AllocationNote.Kind == n.Kind).ToList();
@@ -143,16 +143,14 @@ public static partial class AllocationNoteLedger
             decimal factor = increase ? 1m : -1m;
             foreach (InvoicedAdvance use in n.Advances.Where(x => x.Key == source.Key))
                 foreach (AdvanceTaxAmount amount in use.Amounts)
-                    available.Amounts.Single(x => x.Kind == amount.Kind
-                        && x.Code == amount.Code && x.Rate == amount.Rate
-                        && x.Nature == amount.Nature
-                        && x.Rows.SequenceEqual(amount.Rows)).Net
+                    available.Amounts.Single(x => AdvanceTaxAmountKey(x)
+                        == AdvanceTaxAmountKey(amount)).Net
                         += factor * amount.Net;
             foreach (InvoicedAdvance use in n.Advances.Where(x => x.Key == source.Key))
                 foreach (AdvanceWithholding w in use.Withholdings)
-                    available.Withholdings.Single(x => x.TaxType == w.TaxType
-                        && x.CausalCode == w.CausalCode
-                        && x.Rows.SequenceEqual(w.Rows)).Amount += factor * w.Amount;
+                    available.Withholdings.Single(x => x.Type == w.Type
+                        && x.Reason == w.Reason
+                        && x.IncludePensions == w.IncludePensions).Amount += factor * w.Amount;
             foreach (InvoicedAdvance b in n.Advances.Where(x => x.Key == source.Key))
                 AdvancePensionLedger.Shift(available,
                     AdvancePensionLedger.Normalize(source, b), factor);
@@ -173,6 +171,7 @@ public static partial class AllocationNoteLedger
 
     public static IEnumerable<XElement> Metadata(FatturaPA.Core.FatturaData d, int line)
     {
+        if (d.AllocationNote is null || line != 1) yield break;
         if (d.AllocationNote is null || line != 1) yield break;
         const int max = 200000;
         string json = DocumentAccounting.JsonValue(d);

@@ -13,7 +13,7 @@ public static partial class AllocationNoteLedger
         var options = new List<RowOption>();
         var budget = CreateBudget(invoice, prefix);
         foreach (var row in budget.Work) {
-            var line = invoice.Linee.Single(i => i.Numero == row.Line);
+            var line = invoice.Linee.Single(i => i.Numero == row.InvoiceLine);
             Require(line.NetAmount > 0 && line.Quantita > 0, "La voce di avanzamento non può variare.");
             options.Add(new()
             {
@@ -82,7 +82,7 @@ public static partial class AllocationNoteLedger
                 Require(local.Count > 0, "Riga anticipo non trovata nell'archivio.");
                 var alternatives = new decimal[local.Count];
                 for (int i = 0; i < local.Count; i++)
-                if (local[i].ContributionIndex >= 0) alternatives[i] = action.Pensions?.SingleOrDefault(p => p.Type == prior.Contributions[local[i].ContributionIndex].Type && p.Rate == prior.Contributions[local[i].ContributionIndex].Rate)?.Amount ?? 0;
+                if (local[i].ContributionIndex >= 0) alternatives[i] = action.Pensions?.SingleOrDefault(p => p.Type == prior.Contributions[local[i].ContributionIndex].Type && p.Rate == prior.Contributions[local[i].ContributionIndex].VatRate)?.Amount ?? 0;
                 // The target is what remains of this tax bucket after the contribution amounts
                 // already recorded for the advance.
                 var target = tax.Net - alternatives.Sum();
@@ -148,10 +148,10 @@ public static partial class AllocationNoteLedger
         foreach (var row in rows)
         {
             var option = options.SingleOrDefault(o => o.Id == row.Target);
-            // Net must be positive, already rounded, and within the remaining net. For FullRemove,
+            // Net must be positive, already rounded, and within the remaining net. For QuantitaPartita,
             // quantity may have at most 8 decimals. Quantity may exceed the remainder by at most
             // 1e-8.
-            Require(option != null && (row.Mode == "Exact" || row.Mode == "FullRemove") && row.Net > 0 && row.Net == FatturaData.RoundAmount(row.Net) && row.Quantity > 0 && (row.Mode != "FullRemove" || decimal.Round(row.Quantity, 8) == row.Quantity) && row.Net <= option.Net && row.Quantity <= option.Quantity + .00000001m, "Riga variazione non valida.");
+            Require(option != null && (row.Mode == "ImportoPartita" || row.Mode == "QuantitaPartita") && row.Net > 0 && row.Net == FatturaData.RoundAmount(row.Net) && row.Quantity > 0 && (row.Mode != "QuantitaPartita" || decimal.Round(row.Quantity, 8) == row.Quantity) && row.Net <= option.Net && row.Quantity <= option.Quantity + .00000001m, "Riga variazione non valida.");
             // For example, FullNet 100, FullQuantity 3 and quantity 1 imply 33.333…, so 33.33
             // passes.
             Require(Math.Abs(row.Quantity * option.FullNet / option.FullQuantity - row.Net) <= .01000001m, "Quantità e importo non sono proporzionali.");
@@ -180,7 +180,7 @@ public static partial class AllocationNoteLedger
             var fullTaxTotal = old.Amounts.Where(a => a.Withholding).Sum(a => a.Net);
             for (int i = 0; i < advance.Withholdings.Count; i++)
             {
-                var original = old.Withholdings.Single(w => w.Reference == advance.Withholdings[i].Reference && w.Type == advance.Withholdings[i].Type);
+                var original = old.Withholdings.Single(w => w.Reason == advance.Withholdings[i].Reason && w.Type == advance.Withholdings[i].Type);
                 // The withholding base leaves out VAT-subject pensions when IncludePensions is
                 // false.
                 var oldBase = fullTaxTotal - (advance.Withholdings[i].IncludePensions == false ? old.Pensions?.Where(p => p.SubjectToVat).Sum(p => p.Amount) ?? 0m : 0m);

@@ -19,7 +19,7 @@ public static partial class AllocationNoteLedger
 		ValidateRowsAgainstNotes(rows, note.Rows!);
 		var budget = BuildBudget(archive, data, note.BaseHash, rows, note.Rows!);
 		Require(JsonSerializer.Serialize(note.RowDescriptions) == JsonSerializer.Serialize(BuildRowDescriptions(rows, note.Rows!)), "Row descriptions do not match the available rows.");
-		Require(SerializeBudget(budget) == SerializeBudget(BudgetFromNote(note)), "Budget does not match the allocation note.");
+		Require(SerializeBudget(budget) == SerializeBudget(NoteBudget(note)), "Budget does not match the allocation note.");
 	}
 
 	/// <summary>Returns a row that takes the given part of the option, by amount or by quantity.</summary>
@@ -55,14 +55,14 @@ public static partial class AllocationNoteLedger
 		var baseHash = kind == "Advance" ? InvoiceArchive.FileHash(path) : checkedInvoice.AllocationNote?.BaseHash;
 		// No note data is built when the base needs no advance match, has no adjustments or
 		// advances, has no row already allocated and is referenced by no other note.
-		if (!RequiresAdvanceMatch(Base(archive, baseHash ?? "")) && !HasAdjustmentsOrAdvances(Base(archive, baseHash ?? "")) && !BuildAllocationRows(archive, Base(archive, baseHash ?? ""), baseHash ?? "").Any(r => r.AlreadyAllocated) && !Entries(archive, null).Any(e => e.Advance.AllocationNote?.BaseHash == baseHash)) return null;
+		if (!RequiresAdvanceMatch(Base(archive, baseHash ?? "")) && !HasAdjustmentsOrAdvances(Base(archive, baseHash ?? "")) && !BuildAllocationRows(archive, Base(archive, baseHash ?? ""), baseHash ?? "").Any(r => r.AlreadyAllocated) && !Entries(archive, null).Any(e => e.Data.AllocationNote?.BaseHash == baseHash)) return null;
 		// Zero amounts are dropped before SelectRow, which rejects values that are not positive.
 		var rows = AvailableRows(archive, path, kind, null, sourceHash).Where(r => !r.Id.StartsWith("advance:")).Select(r => (r, amount: r.Quantity == amount ? r.Net : FatturaData.RoundAmount(r.Net * amount / r.Quantity))).Where(x => x.amount > 0).Select(x => SelectRow(x.r, "ImportoPartita", x.amount)).ToList();
 		return PrepareRows(archive, path, kind, rows, edit, excluded, date, sourceHash);
 	}
 
 	private static List<AllocationNoteRowDescription> BuildRowDescriptions(List<RowOption> options, IReadOnlyList<AllocationNoteRow> rows)
-	=> rows.Select(r => options.First(o => o.Id == r.Id).Description).ToList();
+	=> rows.Select(r => options.First(o => o.Id == r.Id)).Select(o => new AllocationNoteRowDescription { Id = o.Id, Description = o.Description, Unit = o.Unit, Rate = o.Rate, Nature = o.Nature, Reference = o.Reference, Withholding = o.Withholding, FiscalSign = o.FiscalSign }).ToList();
 
 	/// <summary>Checks the note's rows against the rows still available for its base.</summary>
 	private static void CheckAvailableRows(InvoiceArchive archive, string path, FatturaData data, string excluded)
@@ -70,7 +70,7 @@ public static partial class AllocationNoteLedger
 		var note = data.AllocationNote!;
 		var rows = BuildAllocationRows(archive, Base(archive, note.BaseHash), note.BaseHash);
 		var kinds = Entries(archive, excluded);
-		if (note.Rows == null && !kinds.Any(e => e.Advance.AllocationNote?.BaseHash == note.BaseHash)) return;
+		if (note.Rows == null && !kinds.Any(e => e.Data.AllocationNote?.BaseHash == note.BaseHash)) return;
 		ValidateRowsAgainstNotes(AvailableRows(archive, path, data.Documento.TipoDocumento, excluded, note.BaseHash), MatchNoteRows(note, rows));
 	}
 
@@ -120,7 +120,7 @@ public static partial class AllocationNoteLedger
 	/// <summary>
 	/// Zero values add no component; the sign is kept apart from the absolute amount.
 	/// </summary>
-	private static void AddComponent(string id, decimal v, ref ComponentBuffer c) { if (v != 0) c.components.Add(new AllocationNoteComponent { Id = id, Amount = Math.Abs(v), Direction = Math.Sign(v) }); }
+	private static void AddComponent(string id, decimal v, ComponentBuffer c) { if (v != 0) c.components.Add(new AllocationNoteComponent { Id = id, Amount = Math.Abs(v), Direction = Math.Sign(v) }); }
 
 	/// <summary>
 	/// Ticks of the date part only, so time of day is ignored.
@@ -136,8 +136,8 @@ public static partial class AllocationNoteLedger
 	/// </summary>
 	internal static string SerializeBudget(Budget b) => JsonSerializer.Serialize(new
 	{
-		Work = b.Work.OrderBy(w => w.WbsElementUuid).ThenBy(w => w.WbsElementIndex),
-		Advances = b.Advances.OrderBy(a => a.Invoice.Id),
+		Work = b.Work.OrderBy(w => w.SalId).ThenBy(w => w.RowId),
+		Advances = b.Advances.OrderBy(a => a.SourceHash),
 		Components = b.Components.OrderBy(c => c.Id)
 	});
 }

@@ -171,7 +171,7 @@ public static partial class AllocationNoteLedger
     {
         // Amounts and rate are rounded to two decimals before hashing, so values that differ only
         // past the cents give the same digest. Field order and separators are part of the digest.
-        var hash = SHA256.HashData(Encoding.UTF8.GetBytes($"{line.Descrizione}\n{decimal.Round(line.PrezzoTotale, 2):0.00}\n{decimal.Round(line.Tax.Rate, 2):0.00}\n{line.Tax.Nature}\n{line.Tax.Treatment}\n{line.Tax.RiferimentoNormativo}\n{line.Ordering?.IdDocumento}"));
+        var hash = SHA256.HashData(Encoding.UTF8.GetBytes($"{line.Descrizione}\n{decimal.Round(line.NetAmount, 2):0.00}\n{decimal.Round(line.Tax.Rate, 2):0.00}\n{line.Tax.Nature}\n{line.Tax.Withholding}\n{line.Tax.Reference}\n{string.Join(",", line.RiferimentoNumeroLinea)}"));
         // The first digest is written as a 256-character string of '0'/'1' bits and hashed again.
         // Only that second digest is emitted.
         var manifest = SHA256.HashData(Encoding.UTF8.GetBytes(hash.Select(x => Convert.ToString(x, 2).PadLeft(8, '0')).Aggregate((a, b) => a + b)));

@@ -21,7 +21,7 @@ public static partial class AllocationNoteLedger
             // The combined quantity for a progress row must not exceed what remains on that row.
             // For example, with 10 remaining, notes of 6 and 5 fail together even though each
             // passes alone.
-            Require(group.Sum(a => a.Quantity) <= limits[first.RowId], StringTable.aph(624592035));
+            Require(group.Sum(a => a.Net) <= limits[first.RowId], StringTable.aph(624592035));
         }
         foreach (var group in invoices.Select(i => i.AllocationNote!)
             .Where(a => a is not null && a.Kind == AllocationNoteKind.Partial).SelectMany(a => a.Advances!)

@@ -19,10 +19,10 @@ public static class DuplicateFileCorrection
         if(archive.Warnings.Count>0)throw new UserActionException("Registro incompatibile o corrotto.");
         if(item.Id!=InvoiceArchive.Identity(item.XmlPath)||!sentList.Any(x=>x.Id==item.Id)||!File.Exists(item.XmlPath))throw new UserActionException("File corrente non riconosciuto.");
         var hash=InvoiceArchive.FileHash(item.XmlPath);
-        var e=events.LastOrDefault(x=>x.TransmissionId==item.Id&&x.FileHash==hash);
+        var e=events.LastOrDefault(x=>x.InvoiceId==item.Id&&x.XmlHash==hash);
         if(e==null||!IsNameCollision(e))throw new UserActionException("La correzione duplicati è disponibile solo dopo la scarto per nome del file corrente.");
         if(!File.Exists(e.EvidencePath))throw new UserActionException("Ricevuta PEC registrata non disponibile.");
-        if(events.Any(x=>x.FileHash==hash && x.Kind!="Scartata"))throw new UserActionException("Il file corrente ha ricevuto esiti PEC successivi: correzione non consentita.");
+        if(events.Any(x=>x.XmlHash==hash && x.At>e.At && x.Kind!="Scartata"))throw new UserActionException("Il file corrente ha ricevuto esiti PEC successivi: correzione non consentita.");
         if(sentList.Any(x=>x.XmlPath!=item.XmlPath&&InvoiceArchive.FileHash(x.XmlPath)==hash))throw new UserActionException("Esiste già l'identico XML in un'altra trasmissione: correzione vietata.");
         return e;
     }

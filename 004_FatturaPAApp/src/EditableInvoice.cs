@@ -21,7 +21,7 @@ public sealed class EditableInvoice
     public static void WriteSnapshot(string path,FatturaData data)=>File.WriteAllText(path+".data",JsonSerializer.Serialize(new Snapshot(InvoiceArchive.FileHash(path),data)));
     public static void RequireUnsent(InvoiceArchive archive,string path)
     {
-        var hash=InvoiceArchive.FileHash(path);var identity=InvoiceArchive.Identity(path);var current=archive.Load().FirstOrDefault(i=>i.TargetFile!=null&&InvoiceArchive.FileHash(i.TargetFile)==hash);var invalidations=archive.Load().Where(i=>i.CorrectionOfId!=null).Select(i=>i.CorrectionOfId!).ToHashSet();
+        var hash=InvoiceArchive.FileHash(path);var identity=InvoiceArchive.Identity(path);var current=archive.Load().FirstOrDefault(i=>i.TargetFile!=null&&InvoiceArchive.FileHash(i.TargetFile)==hash);var invalidations=archive.Load().Where(i=>i.CorrectionOfId.Length>0).Select(i=>i.CorrectionOfId!).ToHashSet();
         var events=archive.Events();var previous=current?.CorrectionOfId;var seen=new HashSet<string>();
         // Walks back along CorrectionOfId from the matching entry, clearing each predecessor that
         // already has events. It stops on an empty id, on a predecessor without events, or on an
@@ -49,9 +49,9 @@ public sealed class EditableInvoice
         // A rejection counts only if it carries this identity and matches this exact file: by its
         // recorded target hash or, when none is recorded, by the hash of its attachment. The last
         // match in event order wins.
-        var rejected=events.LastOrDefault(e=>e.Family=="SDIRC"&&e.Code=="MC"&&e.InvoiceId==identity&&(e.TargetHash==hash||(e.TargetHash==null&&InvoiceArchive.FileHash(e.AttachmentPath??"")==hash)));
+        var rejected=events.LastOrDefault(e=>e.Kind==PecProtocol.Scarto&&e.InvoiceId==identity&&(e.XmlHash==hash||(e.XmlHash.Length==0&&InvoiceArchive.FileHash(e.PayloadPath)==hash)));
         if(rejected==null)throw new UserActionException("Questa fattura non risulta scartata SDI. Aggiorna lo stato e riapri la notifica.");
-        if(events.Any(e=>e.InvoiceId==identity&&(e.Code is "DT"or"RC"or"NE-EG")))throw new UserActionException("La fattura ha anche una notifica di mancata consegna/accettazione. Correggi la problematica indicata dalla notifica prima di creare una nuova versione.");
+        if(events.Any(e=>e.InvoiceId==identity&&(e.Kind is PecProtocol.Decorrenza or PecProtocol.Esito)))throw new UserActionException("La fattura ha anche una notifica di mancata consegna/accettazione. Correggi la problematica indicata dalla notifica prima di creare una nuova versione.");
         if(rejected.SdiErrors.Any(i=>i.Code=="00305"))throw new UserActionException("La fattura è scartata per un errore interno non correggibile compilando la fattura; contatta l'etichetta e conserva la notifica SDI.");
         if(rejected.SdiErrors.Any(i=>i.Code=="00100"))throw new UserActionException("Scarto per errori di formato/formali: se il file è equivalente e valido ripeti l'invio, altrimenti apri la versione corrispondente della fattura.");
         // One repaired version per rejected file; a second one is refused.
@@ -61,6 +61,12 @@ public sealed class EditableInvoice
     /// Reads data without any archive state checks.
     /// </summary>
     internal static FatturaData ReadForVariation(string path)=>Load(path).Data;
+    /// <summary>True when the file is an invoice that materialises advances (InvoicedAdvanceRules.FromInvoice accepts it).</summary>
+    internal static bool TryReadAdvance(string path,out InvoicedAdvance? advance)
+    {
+        try{advance=InvoicedAdvanceRules.FromInvoice(ReadForVariation(path),InvoiceArchive.FileHash(path));return true;}
+        catch(UserActionException){advance=null;return false;}
+    }
     private static EditableInvoice Load(string path)
     {
         // Single() throws unless DatiBeniServizi occurs exactly once under the root.

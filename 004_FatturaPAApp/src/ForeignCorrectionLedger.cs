@@ -56,10 +56,10 @@ public static partial class ForeignCorrectionLedger
 		}
 
 		List<PecEvent> events = archive.Events();
-		PecEvent? document = events.LastOrDefault(value => value.Hash == hash && value.DocumentKind == PecDocumentKind.FatturaPa);
+		PecEvent? document = events.LastOrDefault(value => value.XmlHash == hash && value.SdiId.Length > 0);
 		// Only the latest FatturaPA event for this exact file hash counts, and any certificate
 		// error linked to its SdI id means it was not delivered.
-		if (document == null || events.Any(value => value.RelatedSdiId == document.SdiId && value.Kind == PecEventKind.CertificateError))
+		if (document == null || events.Any(value => value.SdiId == document.SdiId && value.Kind == PecEventKind.CertificateError))
 		{
 			throw new UserActionException("La correzione non risulta consegnata allo SdI: export, invio o dispatch mancano.");
 		}
@@ -79,9 +79,9 @@ public static partial class ForeignCorrectionLedger
 			{
 				data = ForeignIntegrationDocuments.Read(invoice.XmlPath);
 			}
-			catch (UserActionException exception) when (invoice.Status == FatturaPaStatus.Problematic && invoice.Warning.StartsWith("Compatibilità SdI: Variazione FX estera ", StringComparison.Ordinal))
+			catch (UserActionException exception) when (invoice.Status == FatturaPaStatus.Problematic && invoice.Note.StartsWith("Compatibilità SdI: Variazione FX estera ", StringComparison.Ordinal))
 			{
-				throw new UserActionException($"Integrazione {invoice.FileName} incoerente; corregga o annulli l'integrazione rifiutata prima di gestire correzioni. {exception.Message}", exception);
+				throw new UserActionException($"Integrazione {Path.GetFileName(invoice.XmlPath)} incoerente; corregga o annulli l'integrazione rifiutata prima di gestire correzioni. {exception.Message}", exception);
 			}
 			if (data.ForeignIntegration.Correction != null)
 			{
@@ -260,7 +260,7 @@ public static partial class ForeignCorrectionLedger
     /// </summary>
     private static IEnumerable<(ArchivedInvoice Source, FatturaData Data)> Documents(InvoiceArchive archive)
     {
-        foreach (var source in LoadOrThrow(archive).Where(document => document.InvoiceType is Cfg.SS_s647037158))
+        foreach (var source in LoadOrThrow(archive).Where(document => document.DocumentType is Cfg.SS_s647037158))
         {
             // The XML is parsed here only to decide inclusion; ForeignIntegrationDocuments.Read
             // then parses the same file again for the data.

@@ -19,7 +19,7 @@ public static class ForeignVariationLedger {
     // With conversion date basis "InvoiceDate" the original invoice date is used for rates; otherwise,
     // including when there is no conversion, the operation date is used.
     var date=integration.CurrencyConversion?.DateBasis=="InvoiceDate"?integration.OriginalDate:integration.OperationAt;
-    return new ForeignVariation{TargetPath=original.XmlPath,TargetHash=InvoiceArchive.FileHash(original!.XmlPath).ToLowerInvariant(),IntegrationNumber=data.Documento.Numero,IntegrationDate=data.Documento.Data,InvoiceNumber=integration.OriginalNumber,InvoiceDate=integration.OriginalDate,OriginalRateBasisDate=date,IntegrationSdiId=archive.Events().LastOrDefault(pec=>pec.InvoiceId==original.Id&&pec.Kind==FatturaPA.Storage.PecKind.InvoiceReceived)?.SdiId??string.Empty};
+    return new ForeignVariation{TargetPath=original.XmlPath,TargetHash=InvoiceArchive.FileHash(original!.XmlPath).ToLowerInvariant(),IntegrationNumber=data.Documento.Numero,IntegrationDate=data.Documento.Data,InvoiceNumber=integration.OriginalNumber,InvoiceDate=integration.OriginalDate,OriginalRateBasisDate=date,IntegrationSdiId=archive.Events().LastOrDefault(pec=>pec.InvoiceId==original.Id&&pec.SdiId.Length>0)?.SdiId??string.Empty};
   }
   public static void Validate(InvoiceArchive archive,FatturaData f,string? excludePath=null){
     if(f.ForeignIntegration?.Correction!=null){ForeignCorrectionLedger.Validate(archive,f,excludePath);return;}

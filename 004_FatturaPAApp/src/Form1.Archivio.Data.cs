@@ -33,5 +33,12 @@ public sealed class ArchivedInvoice
     public bool IsSimulation { get => isSimulation; set => isSimulation = value; }
     public bool SimulationRemoved { get => simulationRemoved; set => simulationRemoved = value; }
     public string CorrectionOfId { get => correctionOfId; set => correctionOfId = value; }
+    /// <summary>For a correction, the XML of the document it corrects.</summary>
+    public string? TargetFile { get; set; }
+    /// <summary>The simulated XML this record stands for; empty outside simulations.</summary>
+    public string SimulationParentPath { get; set; } = string.Empty;
+    public string ClientTaxId { get; set; } = string.Empty;
+    public string? SupplierKey { get; set; }
+    public DateTime ArchivedAt { get; set; }
     public string Status { get => status; set => status = value; }
 }

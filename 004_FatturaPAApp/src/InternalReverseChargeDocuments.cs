@@ -137,7 +137,7 @@ namespace FatturaPA.App
         private static Dictionary<(string Key, decimal Aliquota), (decimal Imponibile, decimal Iva)> AccumulateResiduals(InvoiceArchive archive, FatturaData original, string originalPath, string? sdiId)
         {
             var result = GroupTotals(original); var records = LoadArchiveChecked(archive); var ids = CorrectionChainIds(records, sdiId);
-            foreach (var record in records.Where(v => v.Metadata is "migration" or "accepted-supplier" or "accepted-standard"))
+            foreach (var record in records.Where(v => v.Status is "migration" or "accepted-supplier" or "accepted-standard"))
             {
                 // Records without a snapshot can't be added as notes. If one looks like a N6.7
                 // self-invoice between the same parties, it stops the computation rather than
@@ -354,7 +354,7 @@ namespace FatturaPA.App
 
     private static IEnumerable<(ArchivedInvoice Source, FatturaData Data)> Documents(InvoiceArchive archive)
     {
-        foreach (var source in LoadArchiveChecked(archive).Where(document => document.InvoiceType is Cfg.SS_s622128113))
+        foreach (var source in LoadArchiveChecked(archive).Where(document => document.DocumentType is Cfg.SS_s622128113))
         {
             // A listed document whose XML file is missing aborts the whole enumeration rather than
             // being skipped.

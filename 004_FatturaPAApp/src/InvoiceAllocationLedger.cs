@@ -92,7 +92,7 @@ public static class InvoiceAllocationLedger
         var generatedXml = XmlGenerator.CreateFatturaPA12(fattura, "PLACEHOLDER", true, true, true, false);
         foreach (var selected in fattura.InvoicedAdvances)
         {
-            var matches = validatedCandidates.Where(item => HasReference(item.Xml, selected.SourceInvoice)).ToList();
+            var matches = validatedCandidates.Where(item => ImportoDoc(item.Xml, "Numero") == selected.Number && ImportoDoc(item.Xml, "Data") == selected.Date.ToString("yyyy-MM-dd")).ToList();
             // Both zero and several matches are rejected; the advance must resolve to exactly one
             // source.
             if (matches.Count != 1) throw new UserActionException("Un acconto previsto non è univocamente collegato a una singola fattura validata: " + selected.Number);

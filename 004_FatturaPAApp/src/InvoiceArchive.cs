@@ -81,7 +81,8 @@ public sealed partial class InvoiceArchive {
         // This runs after the AUTOFATTURA label, so it overrides it.
         if(ForeignIntegration.Supported(FindElementValue(body,"TipoDocumento"))){var cEu=document.Descendants().FirstOrDefault(e=>e.Name.LocalName=="CessionarioCommittente");var cEst=document.Descendants().FirstOrDefault(e=>e.Name.LocalName=="CedentePrestatore");var i=document.Descendants().FirstOrDefault(e=>e.Name.LocalName=="IdFiscaleIVA");customer=(i!=null?(FindElementValue(i,"IdPaese")=="XI"?"NORDIRELAND - ":"EU - "):cEst==null?"NON-UE - ":FindElementValue(cEst,"IdPaese")=="SM"?"SAN MARINO - ":"EXTRA-UE - ")+(cEu==null?"":FindElementValue(cEu,"Denominazione"));}
         // When the Data element does not parse, the file's last write time is used instead.
-        var archived=new ArchivedInvoice{Id=Identity(xmlPath),XmlPath=Path.GetFullPath(xmlPath),Number=FindElementValue(body,"Numero"),DocumentType=FindElementValue(body,"TipoDocumento"),Customer=customer,Date=DateTime.TryParse(FindElementValue(body,"Data"),CultureInfo.InvariantCulture,DateTimeStyles.None,out var date)?date:File.GetLastWriteTime(xmlPath),Total=total.Length>0?ParseAmount(total):fallbackTotal};
+        var archived=new ArchivedInvoice{Id=Identity(xmlPath),XmlPath=Path.GetFullPath(xmlPath),Number=FindElementValue(body,"Numero"),DocumentType=FindElementValue(body,"TipoDocumento"),Customer=customer,Date=DateTime.TryParse(FindElementValue(body,"Data"),CultureInfo.InvariantCulture,DateTimeStyles.None,out var date)?date:File.GetLastWriteTime(xmlPath),Total=total.Length>0?ParseAmount(total):fallbackTotal,ClientTaxId=counterparty==null?string.Empty:FindElementValue(counterparty,"IdCodice")};
+        var supplier=document.Descendants().FirstOrDefault(e=>e.Name.LocalName=="CedentePrestatore");if(supplier!=null)archived.SupplierKey=FindElementValue(supplier,"IdCodice").Trim().ToUpperInvariant()+"\n"+FindElementValue(supplier,"Nazione").Trim().ToUpperInvariant();
         var actualPdf=pdfPath??Path.ChangeExtension(xmlPath,".pdf");
         // For example, progressive "00012" and number "A-15/B" give
         // "Fattura_Emessa_00012_A15B.pdf".
@@ -90,6 +91,7 @@ public sealed partial class InvoiceArchive {
         // A re-registered invoice keeps its stored SimulationRemoved and CorrectionOfId unless a
         // correction Id is passed explicitly.
         var existingInvoice=Load(true).FirstOrDefault(x=>x.Id==archived.Id);archived.SimulationRemoved=existingInvoice?.SimulationRemoved??false;archived.CorrectionOfId=correctionOfId??existingInvoice?.CorrectionOfId??string.Empty;
+        archived.TargetFile=correctionOfId==null?existingInvoice?.TargetFile:Load(true).FirstOrDefault(x=>x.Id==correctionOfId)?.XmlPath;archived.SimulationParentPath=isSimulation?archived.XmlPath:existingInvoice?.SimulationParentPath??string.Empty;archived.ArchivedAt=existingInvoice?.ArchivedAt??DateTime.Now;
         // The simulation flag is sticky. It stays set once stored, and it is also set when another
         // record names this XML as its SimulationParentPath.
         archived.IsSimulation=isSimulation||existingInvoice?.IsSimulation==true||Load(false).Any(x=>!string.IsNullOrEmpty(x.SimulationParentPath)&&Identity(x.SimulationParentPath)==archived.Id);SaveInvoice(archived);return archived;

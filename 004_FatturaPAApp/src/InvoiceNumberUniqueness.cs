@@ -37,11 +37,11 @@ public static class InvoiceNumberUniqueness
         // excluded. visitedIds.Add returns false on a repeat, so a cyclic chain stops.
         var currentCorrectionId = updatingPath == null ? null : InvoiceArchive.Identity(updatingPath);
         while (!string.IsNullOrEmpty(currentCorrectionId) && visitedIds.Add(currentCorrectionId))
-            currentCorrectionId = existing.FirstOrDefault(x => x.Identity == currentCorrectionId)?.CorrectionOfId;
+            currentCorrectionId = existing.FirstOrDefault(x => x.Id == currentCorrectionId)?.CorrectionOfId;
         // Candidates share the year and number plus either the client, or, for TD24/TD25, the
         // SupplierKey built as normalized VAT, a newline, then normalized country.
-        foreach (var x in existing.Where(x => x.Identity is not null
-            && !visitedIds.Contains(x.Identity)
+        foreach (var x in existing.Where(x => x.Id is not null
+            && !visitedIds.Contains(x.Id)
             && x.Date.Year == data.Documento.Data.Year
             && (
                 (x.Number == data.Documento.Numero && x.ClientTaxId == data.Cessionario.PartitaIva)

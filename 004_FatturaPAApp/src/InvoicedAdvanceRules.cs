@@ -29,7 +29,7 @@ public static partial class InvoicedAdvanceRules
             throw new UserActionException("Il bollo fatturato come anticipazione non può rientrare anche nella forfetizzazione o nella base di contributi.");
         // Validate matches stored withholdings back by type, reason and amount, so two identical
         // entries could not be told apart.
-        if (source.Withholdings.GroupBy(w => (w.Type, w.Reason.Trim(), w.Amount)).Any(g => g.Count() > 1))
+        if (source.Withholdings.GroupBy(w => (w.Type, w.Reason.Trim(), w.Amount(source))).Any(g => g.Count() > 1))
             throw new UserActionException("Una fattura che materializza anticipazioni non può contenere ritenute identiche nello stesso tipo, causale e importo.");
 
         var invoice = new InvoicedAdvance
@@ -53,8 +53,8 @@ public static partial class InvoicedAdvanceRules
             {
                 Rate = c.VatRate,
                 Nature = c.Nature ?? string.Empty,
-                Withholding = c.WithholdingTax > 0,
-                Net = c.Amount
+                Withholding = c.SubjectToWithholding,
+                Net = c.Amount(source)
             }))
             .GroupBy(a => (a.Rate, a.Nature, a.Reference, a.Withholding))
             .Select(a => new AdvanceTaxAmount
@@ -103,16 +103,16 @@ public static partial class InvoicedAdvanceRules
         }
         invoice.Withholdings = source.Withholdings.Select(w => new AdvanceWithholding
         {
-            Type = w.Type, Reason = w.Reason, Amount = w.Amount, Payment = w.Payment
+            Type = w.Type, Reason = w.Reason, Amount = w.Amount(source), Rate = w.Rate
         }).ToList();
         // SourceIndex is the position in Contributions before entries without a nature are
         // filtered out, so indices can skip.
         if (source.Contributions.Count > 0)
             invoice.Pensions = source.Contributions.Select((c, i) => new AdvancePension
             {
-                Rate = c.VatRate, Nature = c.Nature ?? string.Empty, Net = c.Amount,
-                Withholding = c.WithholdingTax, Reference = references.GetValueOrDefault(
-                    (c.VatRate, c.Nature ?? string.Empty, c.WithholdingTax > 0), string.Empty),
+                Type = c.Type, Rate = c.VatRate, Nature = c.Nature ?? string.Empty, Net = c.Amount(source),
+                Withholding = c.SubjectToWithholding, Reference = references.GetValueOrDefault(
+                    (c.VatRate, c.Nature ?? string.Empty, c.SubjectToWithholding), string.Empty),
                 SourceIndex = i
             }).Where(p => p.Nature.Length > 0).ToList();
         return invoice;
@@ -142,8 +142,8 @@ public static partial class InvoicedAdvanceRules
             // Number of 1 to 20 characters, a set date not after this document, and never this
             // document itself.
             if (n < 1 || n > 20 || a.Date == default || a.Date.Date > f.Documento.Data.Date || (a.Number == f.Documento.Numero && a.Date.Date == f.Documento.Data.Date)) throw new UserActionException("Ogni riferimento in anticipazione richiede numero documento e data validi.");
-            // Exactly 64 lowercase hex characters; uppercase fails.
-            if (!Regex.IsMatch(a.SourceHash, "^[a-f0-9]{64}$")) throw new UserActionException("L'hash di SdI e il canale del documento sorgente sono obbligatori.");
+            // Exactly 64 uppercase hex characters, as InvoiceArchive.FileHash writes them.
+            if (!Regex.IsMatch(a.SourceHash, "^[A-F0-9]{64}$")) throw new UserActionException("L'hash di SdI e il canale del documento sorgente sono obbligatori.");
             // Identity fields compare trimmed and case-insensitively, while currency and VAT
             // payment code below must match exactly.
             if (!Same(a.SellerVat, f.Cedente.PartitaIva) || !Same(a.BuyerCountry, f.Cessionario.Nazione) ||
@@ -159,14 +159,14 @@ public static partial class InvoicedAdvanceRules
             {
                 // The reason is compared untrimmed here, unlike the duplicate check in
                 // FromInvoice.
-                if (w.Amount <= 0 || !f.Withholdings.Any(x => x.Type == w.Type && x.Reason == w.Reason && x.Amount == w.Amount))
+                if (w.Amount <= 0 || !f.Withholdings.Any(x => x.Type == w.Type && x.Reason == w.Reason && x.Amount(f) == w.Amount))
                     throw new UserActionException("Ogni ritenuta storica deve conservare tipo e causale di un dettaglio effettivo della fattura sorgente.");
             }
         }
         // Available net per rate and nature, ignoring reference and withholding. Advances
         // totalling 120 at 22% against lines of 100 at 22% are rejected.
         var planned = f.CommercialLines().Select(l => (Rate: l.Tax.Rate, Nature: l.Tax.Nature, Net: l.Tax.Net))
-            .Concat(f.Contributions.Select(c => (Rate: c.VatRate, Nature: c.Nature ?? string.Empty, Net: c.Amount)))
+            .Concat(f.Contributions.Select(c => (Rate: c.VatRate, Nature: c.Nature ?? string.Empty, Net: c.Amount(f))))
             .GroupBy(x => (x.Rate, x.Nature))
             .ToDictionary(g => g.Key, g => g.Sum(x => x.Net));
         foreach (var g in f.InvoicedAdvances.SelectMany(a => a.Amounts)
@@ -179,11 +179,12 @@ public static partial class InvoicedAdvanceRules
         if (!internalCoverage && f.NetPayable <= 0) throw new UserActionException("La liquidazione della coperta deve riferirsi a un netto a pagare residuo positivo.");
     }
 
+    static readonly string MetadataType = Cfg.__S(624687482);
     public static IEnumerable<XElement> Metadata(FatturaData f) => Chunks(f);
     public static List<InvoicedAdvance> ReadMetadata(XElement body)
     {
-        var chunks = body.Descendants("Informazioni").Where(e => e.Attribute("Tipo")?.Value == MetadataType)
-            .Select(e => e.Value).ToList();
+        var chunks = body.Descendants(Cfg.__N(624593330)).Where(e => e.Element(Cfg.__N(624595898))?.Value == MetadataType)
+            .Select(e => e.Element(Cfg.__N(624595849))?.Value ?? string.Empty).ToList();
         if (chunks.Count == 0) return new();
         // The size limit applies to the concatenated Base64 text, before decoding.
         if (chunks.Sum(s => s.Length) > 200000) throw new UserActionException("Il metadato di anticipazioni è troppo esteso per il relativo campo di contenitore.");
@@ -196,7 +197,7 @@ public static partial class InvoicedAdvanceRules
     /// Encodes all advances as Base64 of UTF-8 JSON, one element per 60-character chunk; for
     /// example, 130 characters give chunks of 60, 60 and 10.
     /// </summary>
-    private static IEnumerable<XElement> AdvanceChildren(FatturaData data)
+    private static IEnumerable<XElement> Chunks(FatturaData data)
     {
         var encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(
             data.InvoicedAdvances)));

@@ -44,11 +44,7 @@ internal sealed class LicenseRenewalRequest
         Validate(config, body);
         if (Attempted) throw new UserActionException("La richiesta è già stata inviata da questa sessione; per un nuovo invio riapri la schermata.");
         using MimeMessage message = BuildMessage(config, body);
-        // The GUID suffix keeps two requests started in the same millisecond from sharing a
-        // folder.
-        string dir = Path.Combine(outputDirectory, DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + "_" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir); message.WriteTo(Path.Combine(dir, "richiesta.eml"));
-        string logFile = Path.Combine(dir, "riepilogo.txt"); System.IO.File.WriteAllText(logFile, "Tentativo richiesta rinnovo " + message.MessageId);
+        string logFile = Persist(message);
         // The once-per-session flag is set only after the local copy and log exist, so a failed
         // folder or file write leaves the session free to retry. Once set, it stays set even if
         // delivery fails.
@@ -60,6 +56,22 @@ internal sealed class LicenseRenewalRequest
         // A log write failure here is ignored so that an accepted message is not reported to the
         // caller as failed.
         try { System.IO.File.AppendAllText(logFile, "ESITO: accettata dal server SMTP\r\n"); } catch { }
+    }
+    /// <summary>Writes the request without sending it: richiesta.eml and riepilogo.txt in a new folder.</summary>
+    internal void Save(string body)
+    {
+        Validate(config, body);
+        using MimeMessage message = BuildMessage(config, body);
+        Persist(message);
+    }
+    private string Persist(MimeMessage message)
+    {
+        // The GUID suffix keeps two requests started in the same millisecond from sharing a
+        // folder.
+        string dir = Path.Combine(outputDirectory, DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + "_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir); message.WriteTo(Path.Combine(dir, "richiesta.eml"));
+        string logFile = Path.Combine(dir, "riepilogo.txt"); System.IO.File.WriteAllText(logFile, "Tentativo richiesta rinnovo " + message.MessageId);
+        return logFile;
     }
     private static async System.Threading.Tasks.Task Deliver(SdiConfig settings, MimeMessage message)
     {

@@ -351,7 +351,7 @@ public partial class MainForm : Form
         public Panel Panel = null!;
     }
 
-    private sealed class DateCorrectionDialog
+    private sealed partial class DateCorrectionDialog
     {
         public TextBox InputBox = null!;
         public DateTimePicker DatePicker = null!;
@@ -366,7 +366,7 @@ public partial class MainForm : Form
         public CancellationTokenSource Cts = null!;
     }
 
-    private sealed class CellClickClosure
+    private sealed partial class CellClickClosure
     {
         public DataGridViewCellEventArgs CellArgs = null!;
         public MainForm Owner = null!;

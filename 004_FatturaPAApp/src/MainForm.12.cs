@@ -99,11 +99,11 @@ public partial class MainForm : Form
         invoiceNumberBox.Text = (prefix.Length > 0 ? prefix + "-" : string.Empty) + InvoiceNumberManager.PeekNext(date.Year, prefix) + "/" + date.Year;
     }
 
-    private async Task RefreshAsync()
+    private Task RefreshAsync()
     {
         RefreshCompanyLabel();
-        if (license != null) await license.RefreshAsync();
         RefreshLicenseStatus();
+        return Task.CompletedTask;
     }
 
     private static Control? FindControl(Control root, string name) => root.Controls.Find(name, true).FirstOrDefault();
@@ -422,4 +422,249 @@ public partial class MainForm : Form
     private void OnAsyncCommandClick(object? sender, EventArgs e) => throw new NotImplementedException();
     private Task RunActionWithArgsAsync(Button button, string[] paths) => throw new NotImplementedException();
     private string previousLicenseEmail(string name) => throw new NotImplementedException();
+}
+
+public partial class MainForm
+{
+    private sealed class DelegateCache
+    {
+        public static readonly DelegateCache Instance = new();
+        public readonly Action InvokeActionE = () => { };
+        public readonly Action InvokeActionF = () => { };
+        public readonly Action InvokeActionG = () => { };
+        public readonly Func<PurchaseInvoice, string> SelectTextA = invoice => invoice.Supplier;
+        public readonly Func<PurchaseInvoice, string> SelectTextB = invoice => invoice.Number;
+        public readonly Func<PurchaseInvoice, string> SelectTextC = invoice => invoice.Type;
+        public readonly Func<PurchaseInvoice, string> SelectTextD = invoice => invoice.SignatureSummary;
+        public readonly Func<PurchaseInvoice, string> SelectTextE = invoice => invoice.Number;
+        public readonly Func<PurchaseInvoice, string> SelectTextF = invoice => invoice.Key;
+        public readonly Func<PurchaseInvoice, decimal?> SelectAmount = invoice => invoice.Total;
+        public readonly Func<PurchaseInvoice, DateTime> SelectDateA = invoice => invoice.Date;
+        public readonly Func<PurchaseInvoice, DateTime> SelectDateB = invoice => invoice.Date;
+        // A send that went out (or was confirmed) blocks a second one; an unconfirmed attempt only
+        // adds a notice to the confirmation.
+        public readonly Func<PecEvent, bool> IsBlockingEvent = e => e.Kind is "Inviata" or "Accettata" or "Consegnata";
+        public readonly Func<PecEvent, bool> RequiresNotice = e => e.Kind is "DestinatoAccettato" or "NonCertificata";
+        public readonly Action OpenSupportMail = () => OpenFile(SupportReport.Default.CreateDraft(SupportReport.Default.BuildText()));
+    }
+
+    private sealed class ExportContext
+    {
+        public MainForm owner = null!;
+        public string? message;
+        public string fileName = string.Empty;
+        public string? filePath;
+        public List<ArchivedInvoice> invoices = new();
+
+        internal bool Matches(ArchivedInvoice invoice) =>
+            (filePath == null || filePath == StringDecoder.Decode(624469530) || invoice.Date.Year.ToString() == filePath)
+            && (fileName.Length == 0 || new[] { invoice.Number, invoice.Customer, invoice.DocumentType, invoice.Status }
+                .Any(text => text?.IndexOf(fileName, StringComparison.CurrentCultureIgnoreCase) >= 0));
+
+        internal IOrderedEnumerable<ArchivedInvoice> OrderInvoices<T>(Func<ArchivedInvoice, T> key, IComparer<T>? comparer) =>
+            owner.SortDescending ? invoices.OrderByDescending(key, comparer) : invoices.OrderBy(key, comparer);
+
+        internal bool IsSelected(ArchivedInvoice invoice) => invoice.Id == message;
+    }
+
+    private sealed class InvoiceListCapture
+    {
+        public MainForm Owner = null!;
+        public string Path = string.Empty;
+        public string? Label;
+        public List<PurchaseInvoice> Invoices = new();
+
+        internal bool MatchesSearch(PurchaseInvoice invoice) =>
+            Path.Length == 0 || new[] { invoice.Supplier, invoice.SupplierId, invoice.Number, invoice.Type, invoice.Details }
+                .Any(text => text?.IndexOf(Path, StringComparison.CurrentCultureIgnoreCase) >= 0);
+
+        internal IOrderedEnumerable<PurchaseInvoice> Order<T>(Func<PurchaseInvoice, T> key, IComparer<T>? comparer) =>
+            Owner.isPurchaseEnabled ? Invoices.OrderByDescending(key, comparer) : Invoices.OrderBy(key, comparer);
+
+        internal bool IsSelected(PurchaseInvoice invoice) => invoice.Key == Label;
+    }
+
+    private sealed class ArchivedInvoiceCapture
+    {
+        public ArchivedInvoice Invoice = null!;
+
+        internal bool MatchesInvoice(PecEvent e) => e.InvoiceId == Invoice.Id;
+    }
+
+    private sealed class ClientLookupState
+    {
+        public MainForm Owner = null!;
+        public Dictionary<string, string> Values = new();
+
+        internal string GetValue(string key) => Values.TryGetValue(key, out var name) ? Owner.GetFieldText(name) : string.Empty;
+
+        internal void SetValue(string key, string value)
+        {
+            if (Values.TryGetValue(key, out var name) && FindControl(Owner, name) is { } control) control.Text = value;
+        }
+    }
+
+    private sealed class BusyIndicatorContext
+    {
+        public bool isBusy;
+        public MainForm owner = null!;
+        public Button button = null!;
+        public System.Windows.Forms.Timer timer = null!;
+
+        // Keeps the button last in its panel, below anything added after it.
+        internal void Place() => button.Parent?.Controls.SetChildIndex(button, button.Parent.Controls.Count - 1);
+        internal void Place(object? sender, EventArgs e) => Place();
+        internal void OnOwnerDisposed(object? sender, EventArgs e)
+        {
+            timer.Tick -= Place;
+            timer.Dispose();
+        }
+        internal void OnButtonClick(object? sender, EventArgs e) => owner.RunSafely(owner.ShowSupportReport);
+    }
+
+    private sealed class PecTestDialogContext
+    {
+        public Form dialog = null!;
+        public TextBox addressBox = null!;
+        public Label statusLabel = null!;
+        public FlowLayoutPanel buttonPanel = null!;
+        public Button closeButton = null!;
+        public bool isSending;
+        public bool isBusy;
+
+        internal void OnDialogClosing(object? sender, FormClosingEventArgs e) => e.Cancel = isSending || isBusy;
+        internal void OnOpenReportClick(object? sender, EventArgs e) => OpenFile(SupportReport.Default.CreateDraft(addressBox.Text));
+        internal void CopyReport() => Clipboard.SetText(addressBox.Text);
+    }
+
+    private sealed class DocumentTypeContext
+    {
+        public string Text = string.Empty;
+
+        internal bool MatchesType(object item) => item is DocType kind && kind.Code == Text;
+    }
+
+    private sealed class PecSendContext
+    {
+        public MainForm owner = null!;
+        public PreparedInvoiceAttachment attachment = null!;
+        public SdiConfig config = null!;
+        public string subject = string.Empty;
+        public string body = string.Empty;
+        public ArchivedInvoice invoice = null!;
+        public string recipient = string.Empty;
+        public string fileName = string.Empty;
+
+        internal bool IsForInvoice(PecEvent e) => e.InvoiceId == invoice.Id;
+        internal void OnDeadlineAction() => owner.OpenInvoiceFile(true);
+        internal Task ReportProgressAsync(string messageId) =>
+            MailSender.SendAsync(config, attachment.Bytes, null, subject, body, fileName, messageId, null, attachment.FileName);
+    }
+
+    private sealed partial class AsyncWorkflows
+    {
+        public MainForm owner = null!;
+        public TableLayoutPanel tablePanel = null!;
+        public FlowLayoutPanel flowPanel = null!;
+        public TableLayoutPanel innerTablePanel = null!;
+        public Label infoLabel = null!;
+        public Button buttonA = null!, buttonB = null!, buttonC = null!, buttonD = null!, buttonE = null!, buttonF = null!;
+
+        private PurchaseInvoice? Current => owner.purchasesGrid.CurrentRow?.DataBoundItem as PurchaseInvoice;
+
+        internal void OnTableSizeChanged(object? sender, EventArgs e) => flowPanel.MaximumSize = new Size(tablePanel.ClientSize.Width, 0);
+        internal void OnBannerSizeChanged(object? sender, EventArgs e) => UpdateBanner();
+        internal void UpdateBanner() => infoLabel.MaximumSize = new Size(Math.Max(250, tablePanel.ClientSize.Width - buttonC.Width - 40), 0);
+        internal void OnSearchTextChanged(object? sender, EventArgs e) => owner.RefreshPurchaseGrid();
+        internal void OnColumnHeaderClick(object? sender, DataGridViewCellMouseEventArgs e)
+        {
+            var property = owner.purchasesGrid.Columns[e.ColumnIndex].DataPropertyName;
+            // A second click on the sorted column flips the direction; a new column starts descending.
+            owner.isPurchaseEnabled = property != owner.purchaseSearchText || !owner.isPurchaseEnabled;
+            owner.purchaseSearchText = property;
+            owner.RefreshPurchaseGrid();
+        }
+        internal void OnCurrentCellChanged(object? sender, EventArgs e) => owner.notesBox.Text = Current?.Details ?? string.Empty;
+        internal void OnOpenSelectionChanged(object? sender, EventArgs e) => buttonD.Enabled = Current != null;
+        internal void OnDetailSelectionChanged(object? sender, EventArgs e) => buttonE.Enabled = Current != null;
+        internal void RunOpenAction() => OpenFile(Current?.XmlPath ?? string.Empty);
+        internal void RunDetailAction() => MessageBox.Show(owner, Current?.Details ?? string.Empty, Current?.Supplier);
+        internal void OnFormClosing(object? sender, FormClosingEventArgs e) => owner.cancellationSource?.Cancel();
+        internal void OnSecondButtonClick(object? sender, EventArgs e) => throw new NotImplementedException();
+        internal void RunRefresh() => throw new NotImplementedException();
+        internal void RunFirstAction() => throw new NotImplementedException();
+        internal void RunSecondAction() => throw new NotImplementedException();
+        internal void RunSearchAction() => throw new NotImplementedException();
+        internal void RunBannerAction() => throw new NotImplementedException();
+    }
+
+    private sealed partial class TimeoutClosure
+    {
+        internal string Run() => throw new NotImplementedException();
+    }
+
+    private sealed partial class ValidationDialogState
+    {
+        internal void OnReportShown(object? sender, EventArgs e) => ReportTextBox.Select(0, 0);
+        internal void OnPrimaryClick(object? sender, EventArgs e) => Clipboard.SetText(ReportTextBox.Text);
+        internal void OnDialogShownFocus(object? sender, EventArgs e) => CloseButton.Focus();
+    }
+}
+
+public partial class MainForm
+{
+    private sealed partial class FolderActions
+    {
+        internal void OnSearchTextChanged(object? sender, EventArgs e) => Owner.ReloadInvoices();
+        internal void OnSearchFieldChanged(object? sender, EventArgs e) => Owner.ReloadInvoices();
+        internal void ApplySearch() => Owner.ReloadInvoices();
+        internal void OnArchiveCellFormatting(object? sender, DataGridViewCellFormattingEventArgs e)
+        {
+            // Simulations are greyed out so they are not mistaken for real invoices.
+            if (e.RowIndex >= 0 && Owner.archiveGrid.Rows[e.RowIndex].DataBoundItem is ArchivedInvoice { IsSimulation: true })
+                e.CellStyle.ForeColor = Color.Gray;
+        }
+        internal void OnArchiveHeaderClick(object? sender, DataGridViewCellMouseEventArgs e)
+        {
+            var property = Owner.archiveGrid.Columns[e.ColumnIndex].DataPropertyName;
+            Owner.SortDescending = property != Owner.SortColumn || !Owner.SortDescending;
+            Owner.SortColumn = property;
+            Owner.ReloadInvoices();
+        }
+        internal void OnArchiveCurrentCellChanged(object? sender, EventArgs e)
+        {
+            if (!Owner.IsRefreshing) Owner.RefreshSummary();
+        }
+        internal void OnRootLayoutSizeChanged(object? sender, EventArgs e) => ButtonLayout.MaximumSize = new Size(RootLayout.ClientSize.Width, 0);
+        internal void OpenSelected() => Owner.OpenInvoiceFile(false);
+        internal void RunPrimaryAction() => Owner.OpenInvoiceFile(false);
+        internal void RunLayoutAction() => Owner.OpenInvoiceFile(true);
+        internal void RunFirstFilterAction() => Owner.StartVariation("TD16");
+        internal void RunSecondFilterAction() => Owner.StartVariation("TD17");
+        internal void RunSelectionAction() => Owner.ShowRavvedimentoDialog(null!);
+        internal void RunExtraAction() => Owner.SignInvoice(true);
+    }
+
+    private sealed partial class DateCorrectionDialog
+    {
+        internal void OnCreateClick(object? sender, EventArgs e)
+        {
+            Owner.invoiceReference = new InvoiceReference(InputBox.Text.Trim(), DatePicker.Value.Date);
+            Owner.UpdateTotals();
+            Owner.ClearSelection();
+            Dialog.DialogResult = DialogResult.OK;
+        }
+    }
+
+    private sealed partial class CellClickClosure
+    {
+        internal void OpenDescriptionEditor()
+        {
+            var cell = Owner.linesGrid.Rows[CellArgs.RowIndex].Cells[CellArgs.ColumnIndex];
+            if (cell.ReadOnly) return;
+            using var dialog = new DescriptionEditorDialog(Convert.ToString(cell.Value) ?? string.Empty);
+            if (dialog.ShowDialog(Owner) != DialogResult.OK) return;
+            cell.Value = dialog.Description;
+        }
+    }
 }

@@ -156,7 +156,7 @@ namespace FatturaPA.App {
       form.ShowDialog(this);
     }
     /// <summary>
-    /// send is passed unchanged to SendRenewalAsync; callers here pass null.
+    /// send is passed unchanged to LicenseRenewalRequest.SendAsync; callers here pass null.
     /// </summary>
     internal Form CreateLicenseRenewalDialog(SdiConfig settings, string paymentDir, Func<SdiConfig, MimeKit.MimeMessage, Task>? send = null) {
       var form = new Form {Name = "LicenseRenewalDialog", Text = "Premium: rinnovo", Size = new Size(790, 650), MinimumSize = new Size(680, 570), StartPosition = FormStartPosition.CenterParent, Font = Font};
@@ -183,11 +183,10 @@ namespace FatturaPA.App {
         try {
           // Empty or blank text is rejected before anything is saved.
           if (string.IsNullOrWhiteSpace(renewInvoice.Text)) throw new UserActionException("Incollare almeno la fattura di reinoltro");
-          // Saving always comes first, so both the save-only path and the send path persist the
-          // request.
-          request.Save();
-          if (saveOnly) {renewNotice.Text="Metodo di pagamento salvato con backup."; return;}
-          await request.SendRenewalAsync(send);
+          // Saving always comes first: the save-only path persists the request, and SendAsync
+          // persists it before sending.
+          if (saveOnly) {request.Save(renewInvoice.Text); renewNotice.Text="Metodo di pagamento salvato con backup."; return;}
+          await request.SendAsync(renewInvoice.Text, send);
           renewNotice.Text="Comunicazione inviata alla casella Premium.";
         }
         catch (UserActionException error){renewNotice.Text=error.Message;} catch (Exception error){SupportReport.Default.Record(error,ErrorArea.Interface); renewNotice.Text="Errore durante la comunicazione/scaricamento: " + error.Message + "; è possibile riprovare senza cambiare dati.";}

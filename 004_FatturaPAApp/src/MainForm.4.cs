@@ -333,24 +333,24 @@ public partial class MainForm : Form
         // comparer means the default ordering for the key type.
         IOrderedEnumerable<ArchivedInvoice> ordered;
         if (SortColumn == StringDecoder.Decode(624560135))
-            ordered = context.OrderInvoices(invoice => invoice.ClientName, StringComparer.CurrentCultureIgnoreCase);
+            ordered = context.OrderInvoices(invoice => invoice.Customer, StringComparer.CurrentCultureIgnoreCase);
         else if (SortColumn == StringDecoder.Decode(624599969))
             ordered = context.OrderInvoices(invoice => invoice.Number, StringComparer.CurrentCultureIgnoreCase);
         else if (SortColumn == StringDecoder.Decode(624449757))
             ordered = context.OrderInvoices(invoice => invoice.DocumentType, StringComparer.CurrentCultureIgnoreCase);
         else if (SortColumn == StringDecoder.Decode(624449671))
-            ordered = context.OrderInvoices(invoice => invoice.TotalAmount, null);
+            ordered = context.OrderInvoices(invoice => invoice.Total, null);
         else if (SortColumn == StringDecoder.Decode(624569188))
             ordered = context.OrderInvoices(invoice => invoice.Status, StringComparer.CurrentCultureIgnoreCase);
         else
-            ordered = context.OrderInvoices(invoice => invoice.IssueDate, null);
+            ordered = context.OrderInvoices(invoice => invoice.Date, null);
 
         // The tie-breakers are always descending for archive time and number, whatever the primary
         // direction. The ordinal file-name step makes equal rows keep a stable order.
         context.invoices = ordered
             .ThenByDescending(invoice => invoice.ArchivedAt)
             .ThenByDescending(invoice => invoice.Number, StringComparer.CurrentCultureIgnoreCase)
-            .ThenBy(invoice => invoice.FileName, StringComparer.Ordinal)
+            .ThenBy(invoice => Path.GetFileName(invoice.XmlPath), StringComparer.Ordinal)
             .ToList();
         archiveGrid.DataSource = context.invoices;
         foreach (DataGridViewColumn column in archiveGrid.Columns)

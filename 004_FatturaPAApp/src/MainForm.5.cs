@@ -130,7 +130,7 @@ public partial class MainForm
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
 
         // Cloned so the stored references do not share objects with the dialog's result.
-        documentReferences = dialog.Result.Select(reference => reference.Clone()).ToList();
+        documentReferences = dialog.Result.Select(reference => reference.Copy()).ToList();
         ClearSelection();
     }
 
@@ -175,14 +175,14 @@ public partial class MainForm
         if (row.Cells[StringDecoder.aph(624467045)].Tag is not List<PriceAdjustment> adjustments)
             return new List<PriceAdjustment>();
         // Returns copies, so changing the result does not alter the adjustments stored on the row.
-        return adjustments.Select(adjustment => adjustment.Clone()).ToList();
+        return adjustments.Select(adjustment => adjustment.Copy()).ToList();
     }
 
     void SetRowAdjustments(DataGridViewRow row, List<PriceAdjustment> adjustments)
     {
         var cell = row.Cells[StringDecoder.aph(624467045)];
         // Stores copies, so the caller's list and the row never share instances.
-        cell.Tag = adjustments.Select(adjustment => adjustment.Clone()).ToList();
+        cell.Tag = adjustments.Select(adjustment => adjustment.Copy()).ToList();
         cell.Style.BackColor = adjustments.Count > 0 ? Color.FromArgb(255, 246, 211) : Color.Empty;
         cell.ToolTipText = adjustments.Count > 0
             ? StringDecoder.aph(624448246) + string.Join(StringDecoder.aph(624637280), adjustments.Select(adjustment => adjustment.ToString()))

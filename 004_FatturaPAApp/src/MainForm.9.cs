@@ -40,8 +40,7 @@ public partial class MainForm : Form
 
         using var dialog = new FolderBrowserDialog
         {
-            Description = StringDecoder.Format(624471435),
-            UseDescriptionForTitle = true
+            Description = StringDecoder.Format(624471435)
         };
 
         if (dialog.ShowDialog(this) != DialogResult.OK)
@@ -88,7 +87,7 @@ public partial class MainForm : Form
             // exception aborts the whole load and reaches the outer catch.
             var loaded = await Task.Run(() =>
             {
-                if (folder == null) return (archive.Load(false), new List<string>());
+                if (folder == null) return (parsed: archive.Load(false), failed: new List<string>());
                 var files = PurchaseFiles.InFolder(folder);
                 var parsed = new List<ArchivedInvoice>(files.Length);
                 var failed = new List<string>();
@@ -164,7 +163,7 @@ public partial class MainForm : Form
         }
     }
 
-    private sealed class FolderActions
+    private sealed partial class FolderActions
     {
         public MainForm Owner;
         public TableLayoutPanel RootLayout;

@@ -250,7 +250,9 @@ namespace FatturaPA.App
             // The width is 440 logical pixels scaled by DPI, limited to the screen working width
             // minus 80 but never below 160. At 144 DPI this gives 660; on a 1280-pixel-wide
             // working area the limit is 1200.
-            int maxWidth = Math.Min((int)(440 * linesGrid.DeviceDpi / 96f), Math.Max(160, Screen.FromControl(linesGrid).WorkingArea.Width - 80));
+            // Control.DeviceDpi is absent from Mono's Windows Forms: the grid's Graphics gives the DPI.
+            using var graphics = linesGrid.CreateGraphics();
+            int maxWidth = Math.Min((int)(440 * graphics.DpiX / 96f), Math.Max(160, Screen.FromControl(linesGrid).WorkingArea.Width - 80));
             cell.ToolTipText = WrapDescriptionTooltip(text, font, maxWidth);
         }
         private void OnDescriptionCellEnter(object? sender, DataGridViewCellEventArgs e)

@@ -49,7 +49,7 @@ public static class PartialAdvanceLedger
             if(!MatchesHeaderParties(doc,source)||!MatchesPartyDetails(doc,source))continue;
             if(r.Status==StringTable.aph(624595912))
             {
-                var e=archive.Events().LastOrDefault(x=>x.ArchivedFile==r.RelativeXmlPath);
+                var e=archive.Events().LastOrDefault(x=>x.InvoiceId==r.Id);
                 if(e?.SdiErrors.Any(x=>x.Code=="<emptyxmlelementname>"&&x.FileName=="<emptyxmlelementname>")==true)
                     throw new UserActionException(StringTable.aph(624438002));
                 continue;
@@ -67,7 +67,7 @@ public static class PartialAdvanceLedger
                 if(snap==null||snap.Hash!=InvoiceArchive.FileHash(r.XmlPath))throw new UserActionException(StringTable.aph(624437796));
             }
             var current=InvoicedAdvanceRules.ReadMetadata(doc.Root.Elements(StringTable.aph(624684613)).Single())
-                .Where(x=>x.PublicCode==source.PublicCode&&x.Type==source.Type&&x.Number==source.Number).ToList();
+                .Where(x=>x.SourceHash==source.SourceHash&&x.Date==source.Date&&x.Number==source.Number).ToList();
             // Exactly one matching advance entry is required in each counted invoice.
             if(current.Count!=1)throw new UserActionException(StringTable.aph(624438209));
             var portion=AdvancePensionLedger.Normalize(source,current[0]);ValidatePortion(source,portion);
@@ -86,7 +86,7 @@ public static class PartialAdvanceLedger
         // invoices.
         foreach(var record in WorkCoverageLedger.Active(archive))
             foreach(var portion in record.Data.InvoicedAdvances.Where(x=>
-                x.PublicCode==source.PublicCode&&x.Type==source.Type&&
+                x.SourceHash==source.SourceHash&&x.Date==source.Date&&
                 x.Number==source.Number))
             {
                 ValidatePortion(source,portion);

@@ -53,14 +53,4 @@ public sealed class PecEvent
 
 	/// <summary>SdiErrors.</summary>
 	public List<SdiError> SdiErrors { get; set; } = new();
-
-	/// <summary>Other names the readers use for InvoiceId.</summary>
-	[System.Text.Json.Serialization.JsonIgnore] public string ArchivedInvoiceId => InvoiceId;
-	[System.Text.Json.Serialization.JsonIgnore] public string Identity => InvoiceId;
-	[System.Text.Json.Serialization.JsonIgnore] public string TransmissionId => InvoiceId;
-
-	/// <summary>Other names the readers use for XmlHash.</summary>
-	[System.Text.Json.Serialization.JsonIgnore] public string FileHash => XmlHash;
-	[System.Text.Json.Serialization.JsonIgnore] public string InvoiceHash => XmlHash;
-	[System.Text.Json.Serialization.JsonIgnore] public string Hash => XmlHash;
 }

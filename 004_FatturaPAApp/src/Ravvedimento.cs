@@ -104,7 +104,7 @@ public static class RavvedimentoDossier
         string originalHash = InvoiceArchive.FileHash(invoice.XmlPath);
         // Only receipts recorded against the current hash of the XML file are kept. They are
         // sorted by time, which fixes the manifest order and the receipt numbering.
-        var orderedEvents = events.Where(e => e.InvoiceHash == originalHash).OrderBy(e => e.At).ToList();
+        var orderedEvents = events.Where(e => e.XmlHash == originalHash).OrderBy(e => e.At).ToList();
         var paths = new[] { invoice.XmlPath, invoice.PdfPath }.Concat(orderedEvents.Select(e => e.EvidencePath));
         // Refuses a destination that resolves to any source file, compared case-insensitively, so
         // writing the zip cannot overwrite the invoice or a receipt being read. Null or empty

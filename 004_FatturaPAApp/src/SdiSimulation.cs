@@ -64,7 +64,7 @@ public static class SdiSimulation
     public static void RequireSendable(InvoiceArchive archive, string path)
     {
         // Paths are compared without regard to case.
-        if (archive.Load(true).Any(item => item.XmlPath.Equals(path, StringComparison.OrdinalIgnoreCase))) throw new UserActionException("This invoice has already been sent through PEC. Select the next invoice.");
+        if (archive.Load(true).Any(item => item.SimulationParentPath.Equals(path, StringComparison.OrdinalIgnoreCase))) throw new UserActionException("This invoice has already been sent through PEC. Select the next invoice.");
     }
 }
 

@@ -92,7 +92,7 @@ public static class WorkProgressLedger
             // whole computation and is reused as its message.
             if (reference.Status == StringTable.aph(624595912))
             {
-                var lastEvent = archive.Events().LastOrDefault(e => e.Identity == reference.Id);
+                var lastEvent = archive.Events().LastOrDefault(e => e.InvoiceId == reference.Id);
                 if (lastEvent != null && lastEvent.SdiErrors.Any(e => e.Code == StringTable.aph(624507799))) throw new UserActionException(StringTable.aph(624507799));
                 continue;
             }
@@ -250,7 +250,7 @@ public static class WorkProgressLedger
         var reference = LoadInvoicesStrict(archive).SingleOrDefault(r => r.XmlPath == path);
         if (reference?.Status == StringTable.aph(624595912))
         {
-            var lastEvent = archive.Events().LastOrDefault(e => e.Identity == reference.Id);
+            var lastEvent = archive.Events().LastOrDefault(e => e.InvoiceId == reference.Id);
             if (lastEvent != null && lastEvent.SdiErrors.Any(e => e.Code == StringTable.aph(624507799))) throw new UserActionException(StringTable.aph(624505149));
         }
         // The file's own path is passed as exclude.
