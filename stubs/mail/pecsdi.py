@@ -276,7 +276,7 @@ def sdi_receive(sdi, sender, original, msgid):
 def authenticate(server, session, envelope, mechanism, auth_data):
     login, password = auth_data.login.decode(), auth_data.password.decode()
     account = accounts().get(login.lower())
-    return AuthResult(success=account is not None and account[0] == password, auth_data=login.lower())
+    return AuthResult(success=account is not None and account[0] == password, handled=False, auth_data=login.lower())
 
 
 class Handler:

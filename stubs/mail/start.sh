@@ -2,8 +2,9 @@
 # Stand-in for the PEC provider and the SdI: a test CA and a certificate for localhost, Debian's
 # dovecot for IMAP (993 TLS, 143 STARTTLS) and pecsdi.py for SMTP (465 TLS, 587 STARTTLS), which
 # files each message and writes the PEC receipts and the SdI notifications into the mailboxes.
-# Needs (Debian): openssl ca-certificates dovecot-imapd python3-aiosmtpd mono-complete (cert-sync).
-# Run as root. Idempotent: what is already made or running is kept. State: $FATTURAPA_MAIL_DIR.
+# Debian packages (installed here when missing): openssl ca-certificates ca-certificates-mono
+# (cert-sync) dovecot-imapd python3-aiosmtpd. Run as root. Idempotent: what is already made or
+# running is kept. State folder: $FATTURAPA_MAIL_DIR (default /tmp/fatturapa-mail).
 set -euo pipefail
 HERE=$(cd "$(dirname "$0")" && pwd)
 STATE=${FATTURAPA_MAIL_DIR:-/tmp/fatturapa-mail}
@@ -11,6 +12,10 @@ IMAPS_PORT=${FATTURAPA_IMAPS_PORT:-993} IMAP_PORT=${FATTURAPA_IMAP_PORT:-143}
 SMTPS_PORT=${FATTURAPA_SMTPS_PORT:-465} SUBMISSION_PORT=${FATTURAPA_SUBMISSION_PORT:-587}
 USERS="fatture@pec.localhost:fatture-pec cliente@pec.localhost:cliente-pec sdi01@pec.fatturapa.it:sdi-pec"
 CA="$STATE/ca" DC="$STATE/dovecot"
+PACKAGES="openssl ca-certificates ca-certificates-mono dovecot-imapd python3-aiosmtpd"
+if ! dpkg -s $PACKAGES >/dev/null 2>&1; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $PACKAGES >/dev/null
+fi
 mkdir -p "$CA" "$DC/run" "$DC/state" "$STATE/mail"
 chmod 755 "$STATE" "$STATE/mail"
 
@@ -41,7 +46,7 @@ if ! cmp -s "$CA/ca.crt" /usr/local/share/ca-certificates/fatturapa-test-ca.crt;
   update-ca-certificates >/dev/null 2>&1
   rm -f "$STATE/mono-synced"
 fi
-if [ ! -e "$STATE/mono-synced" ] && command -v cert-sync >/dev/null; then
+if [ ! -e "$STATE/mono-synced" ]; then
   cert-sync --quiet /etc/ssl/certs/ca-certificates.crt && touch "$STATE/mono-synced"
 fi
 
@@ -56,7 +61,7 @@ mv "$DC/passwd.new" "$DC/passwd"
 chown -R mail:mail "$STATE/mail"
 
 LISTEN="127.0.0.1"
-ip -6 addr show dev lo 2>/dev/null | grep -q '::1/128' && LISTEN="127.0.0.1, ::1"
+grep -q '^0\{31\}1 ' /proc/net/if_inet6 2>/dev/null && LISTEN="127.0.0.1, ::1"
 cat > "$DC/dovecot.conf" <<EOF
 base_dir = $DC/run
 state_dir = $DC/state
@@ -113,6 +118,7 @@ for port in $IMAPS_PORT $IMAP_PORT $SMTPS_PORT $SUBMISSION_PORT; do
   done
   echo "port $port does not answer; see $DC/dovecot.log and $STATE/smtp.log" >&2; exit 1
 done
+alive "$STATE/smtp.pid" || { echo "the SMTP server stopped; see $STATE/smtp.log" >&2; exit 1; }
 
 cat > "$STATE/env" <<EOF
 FATTURAPA_MAIL_DIR=$STATE
