@@ -14,9 +14,9 @@ public class MainWindowTests
     internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     /// <summary>Runs the main window, closing the other windows, and calls <paramref name="act"/> once none is left.</summary>
-    internal static void Run(Action<MainForm> act)
+    internal static void Run(Action<MainForm> act, bool interactive = true)
     {
-        using var form = new MainForm();
+        using var form = interactive ? new MainForm() : (MainForm)Activator.CreateInstance(typeof(MainForm), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { false }, null)!;
         Exception? failure = null;
         var started = DateTime.Now;
         var shown = false;

@@ -104,7 +104,7 @@ public sealed class ForeignIntegration
         // The trimmed length is only used for the size check. A number made only of whitespace
         // counts as empty.
         var original = i.OriginalNumber.Trim().Length;
-        Require(original > 0 && original <= 20 && Regex.IsMatch(f.Documento.Numero, "^[A-Za-z0-9]+$") && f.Documento.Numero.Length <= 20, "Numero nativo deve avere al massimo 20 caratteri e non vuoto");
+        Require(original > 0 && original <= 20 && Regex.IsMatch(f.Documento.Numero, "^[A-Za-z0-9](?:[A-Za-z0-9/._-]*[A-Za-z0-9])?$") && f.Documento.Numero.Length <= 20, "Numero nativo deve avere al massimo 20 caratteri e non vuoto");
         // An empty SdI id is allowed. Otherwise it must be exactly 16 digits.
         Require(i.OriginalSdiId.Length == 0 || Regex.IsMatch(i.OriginalSdiId, @"^\d{16}$"), "SdI TD18/TD19 deve avere 16 cifre");
         // The original date and the operation date must be set and must not be in the future. The
@@ -117,12 +117,12 @@ public sealed class ForeignIntegration
         i.Correction?.Validate(f);
         // With no variation the sign is +1. Kind 18.3 gives -1.
         var sign = i.Variation?.Sign ?? 1;
-        // Since the rate must equal sign*|rate|, rates are ≤ 0 for 18.3 and ≥ 0 otherwise.
-        Require(f.Linee.Count > 0 && f.Linee.All(l => l.PrezzoUnitario % 1m == 0 && l.AliquotaIva == sign * Math.Abs(l.AliquotaIva)), "Percorso Euro: ogni riga deve restare 0 o avere la stessa aliquota con segno ammesso");
-        Require(f.Linee.All(l => l.PrezzoUnitario == 0) && f.DocumentRounding == 0, "Percorso Euro richiede TotalePrezzi ZERO e ArrotondamentoTotaleDocumento 0.00000000");
+        // Since the price must equal sign*|price|, prices are ≤ 0 for 18.3 and ≥ 0 otherwise.
+        Require(f.Linee.Count > 0 && f.Linee.All(l => decimal.Round(l.PrezzoUnitario, 8) == l.PrezzoUnitario && l.PrezzoUnitario == sign * Math.Abs(l.PrezzoUnitario)), "Percorso Euro: ogni riga deve restare 0 o avere la stessa aliquota con segno ammesso");
+        Require(f.Linee.Any(l => l.PrezzoUnitario != 0) && f.DocumentRounding == 0, "Percorso Euro richiede TotalePrezzi ZERO e ArrotondamentoTotaleDocumento 0.00000000");
         Require(f.Withholdings.Count == 0 && f.Contributions.Count == 0 && f.DocumentAdjustments.Count == 0 &&
             f.InvoicedAdvances.Count == 0 && f.RelatedInvoice is null &&
-            f.VatPayment.Code == "NI" && f.Stamp.Mode != StampMode.Apply && !f.HasStamp,
+            f.VatPayment.Code == "I" && f.Stamp.Mode != StampMode.Apply && !f.HasStamp,
             "Percorso Euro: non usare ritenute, contributi, rettifiche, acconti fatturati, collegamenti documenti, esigibilità IVA o bollo da questa funzione");
     }
 
@@ -219,9 +219,9 @@ public sealed partial class ForeignVariation
 
     static bool HasNoControlChars(string? s)=>s?.Any(char.IsControl)==false;
     /// <summary>
-    /// Rates are fractions, so 22% is 0.22m. Decimal equality means 0.220m also matches.
+    /// Rates are percentages, so 22% is 22m. Decimal equality means 22.0m also matches.
     /// </summary>
-    static bool ValidRate(decimal value) => value is 0 or 0.01m or 0.02m or 0.04m or 0.05m or 0.08m or 0.10m or 0.22m or 0.24m or 0.50m;
+    static bool ValidRate(decimal value) => value / 100m is 0 or 0.01m or 0.02m or 0.04m or 0.05m or 0.08m or 0.10m or 0.22m or 0.24m or 0.50m;
 }
 
 /// <summary>

@@ -158,7 +158,7 @@ public sealed partial class ForeignCorrection
         {
             // Until approval, the stored variation must still point at the same file, fingerprint,
             // number and SdI id as the reviewed original.
-            var v = i.Variation; if (v is not { Kind: "VariazioneScritture" } || v.TargetHash != o.TargetHash || v.TargetPath != o.TargetPath || v.IntegrationNumber != o.IntegrationNumber || v.IntegrationSdiId != o.IntegrationSdiId) throw new InvalidOperationException("The reviewed original must exactly remain the reversed foreign Fattura.");
+            var v = i.Variation; if (v is not { Kind: "18.3" } || v.TargetHash != o.TargetHash || v.TargetPath != o.TargetPath || v.IntegrationNumber != o.IntegrationNumber || v.IntegrationSdiId != o.IntegrationSdiId) throw new InvalidOperationException("The reviewed original must exactly remain the reversed foreign Fattura.");
             // Reversal data may only be set in the Approved phase.
             if (ReversalPath.Length > 0 || ReversalHash.Length > 0) throw new InvalidOperationException("A revision can be added only after the reversal is approved.");
         }
@@ -200,8 +200,8 @@ public sealed partial class ForeignCurrencyConversion
         if (Lines.Count is 0 or > 1000) throw new InvalidOperationException("Foreign currency lines must contain 1 to the schema maximum of 1000 lines.");
         // Every line except the last is rounded to cents. The last keeps 8 decimals to absorb the
         // difference. At 1.1 units per euro, 100 becomes 90.91 on an earlier line but 90.90909091
-        // on the last. The sign is applied to both quantity and price.
-        return Lines.Select((l, n) => new Linea { Descrizione = l.Description, Quantita = sign * l.Quantity, PrezzoUnitario = sign * decimal.Round(l.UnitPrice / UnitsPerEuro, n == Lines.Count - 1 ? 8 : 2, MidpointRounding.AwayFromZero), AliquotaIva = l.VatRate }).ToList();
+        // on the last. The sign is applied to the price.
+        return Lines.Select((l, n) => new Linea { Descrizione = l.Description, Quantita = l.Quantity, PrezzoUnitario = sign * decimal.Round(l.UnitPrice / UnitsPerEuro, n == Lines.Count - 1 ? 8 : 2, MidpointRounding.AwayFromZero), AliquotaIva = l.VatRate }).ToList();
     }
     public void Validate(FatturaData invoice, DateTime today)
     {

@@ -26,7 +26,7 @@ public sealed partial class ForeignCurrencyConversion
   {
     string currency = document.ForeignIntegration.SourceCurrency;
     yield return "[t]Cambio " + currency + " " + F8(this.OriginalNet) + (this.OriginalTotal.HasValue ? "[t] (imponibile), [/t]" + F8(this.OriginalTotal.Value) : string.Empty) + "[t]Pari a Eur 1 [/t]";
-    yield return F8(this.UnitsPerEuro) + "[t] [/t]" + currency + "[t] per Eur 1 alla data del [/t]" + this.RateDate.ToString("d/M/yyyy") + (this.DateBasis == "operazione" ? "[t] di effettuazione dell'operazione [/t]" : this.DateBasis == "fattura" ? "[t] di emissione della fattura soggetta a registrazione [/t]" : "[t] per il [/t]") + "[t].[/t]";
+    yield return F8(this.UnitsPerEuro) + "[t] [/t]" + currency + "[t] per Eur 1 alla data del [/t]" + this.RateDate.ToString("d/M/yyyy") + (this.DateBasis == "OperationDate" ? "[t] di effettuazione dell'operazione [/t]" : this.DateBasis == "InvoiceDate" ? "[t] di emissione della fattura soggetta a registrazione [/t]" : "[t] per il [/t]") + "[t].[/t]";
     yield return "[t]Tasso di cambio del giorno rilevato [/t]" + this.RateSource + "[t].[/t]";
     // PreviousDateReason is read through Length, so it must be non-null; an empty reason skips the
     // note.

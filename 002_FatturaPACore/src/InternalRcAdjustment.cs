@@ -33,9 +33,9 @@ namespace FatturaPA.Core {
         }
 
         internal static void ValidateLink(InternalRcLink? link) {
-            // Hash is "sha256:" plus 64 lowercase hex digits. Number is 1 to 20 characters, Date
+            // Hash is 64 hex digits. Number is 1 to 20 characters, Date
             // is set, and SdiId is one or more digits.
-            if (link == null || string.IsNullOrWhiteSpace(link.Path) || !Regex.IsMatch(link.Hash, @"^sha256:[0-9a-f]{64}$") || link.Number.Length is 0 or > 20
+            if (link == null || string.IsNullOrWhiteSpace(link.Path) || !Regex.IsMatch(link.Hash, @"^[0-9A-Fa-f]{64}$") || link.Number.Length is 0 or > 20
                 || link.Date == default || !Regex.IsMatch(link.SdiId, "^[0-9]+$"))
                 throw new System.InvalidOperationException("Collegamento documentale della rettifica RC non valido.");
         }
@@ -59,7 +59,7 @@ namespace FatturaPA.Core {
         public Company Issuer { get; set; } = new();
         /// <summary>Fattura Ricevuta di origine: obbligatoria per TD19.</summary>
         public string SourcePath { get; set; } = string.Empty;
-        /// <summary>SHA-256 della Fattura Ricevuta di origine con prefisso sha256:.</summary>
+        /// <summary>SHA-256 della Fattura Ricevuta di origine.</summary>
         public string SourceHash { get; set; } = string.Empty;
         public string SourceKey { get; set; } = string.Empty;
         public string OriginalNumber { get; set; } = string.Empty;
@@ -74,8 +74,8 @@ namespace FatturaPA.Core {
 
         public static void Validate(FatturaData f, System.DateTime? today = null) {
             // Non-TD19 documents must carry no RC data and skip every other check.
-            if (f.Documento.TipoDocumento != "TD19") { if (f.InternalReverseCharge != null) throw new System.InvalidOperationException("La fattura RC interna e' solo TD19."); return; }
-            var rc = f.InternalReverseCharge ?? throw new System.InvalidOperationException("TD19 richiede i requisiti della fattura RC interna.");
+            if (f.Documento.TipoDocumento != "TD27") { if (f.InternalReverseCharge != null) throw new System.InvalidOperationException("La fattura RC interna e' solo TD27."); return; }
+            var rc = f.InternalReverseCharge ?? throw new System.InvalidOperationException("TD27 richiede i requisiti della fattura RC interna.");
             var now = (today ?? System.DateTime.Today).Date;
             // The adjustment is validated before its Sign is used. Without an adjustment, prices
             // stay positive.
@@ -97,7 +97,7 @@ namespace FatturaPA.Core {
             var acceptedOriginal = (rc.Adjustment?.IsNote ?? false)
                 ? (rc.Adjustment.Kind == "creditNote" ? rc.OriginalType == "TD16" : rc.OriginalType == "TD17")
                 : rc.OriginalType is "TD01" or "TD06" or "TD07" or "TD04" or "TD27" or "TD28";
-            Check(rc.SourcePath.Length > 0 && Regex.IsMatch(rc.SourceHash, @"^sha256:[0-9a-f]{64}$") && rc.SourceKey.Length > 0 &&
+            Check(rc.SourcePath.Length > 0 && Regex.IsMatch(rc.SourceHash, @"^[0-9A-Fa-f]{64}$") && rc.SourceKey.Length > 0 &&
                 rc.OriginalNumber.Length is > 0 and <= 20 && acceptedOriginal, "Nota TD16/TD17 priva del documento originale RC.");
             Check(Regex.IsMatch(rc.OriginalSdiId, "^[0-9]+$"), "IdentificativoSdI originale non numerico.");
             // Required order: original date, then receipt, then today. The document must fall in
@@ -107,9 +107,9 @@ namespace FatturaPA.Core {
             // Numero is 1 to 20 characters with at least one digit.
             Check(f.Documento.Numero.Length is > 0 and <= 20 && f.Documento.Numero.Any(char.IsDigit), "Numero interno RC non valido.");
             Check(rc.Rows.Count is > 0 and <= 1000 && f.Linee.Count is > 0 and <= 1000, "La rettifica deve restare nei limiti: 1000 righe, 1000 linee.");
-            // Natura is N1 to N6, or N7 with optional -IVA, -VB or -SM. Net is positive with at
+            // Natura is N1 to N6 with an optional subcode such as N6.3, or N7 with optional -IVA, -VB or -SM. Net is positive with at
             // most two decimals.
-            foreach (var row in rc.Rows) Check(Regex.IsMatch(row.Nature, "^(N(1|2|3|4|5|6)|N7(?:-(?:IVA|VB|SM))?)$") && row.Net > 0m && decimal.Round(row.Net, 2) == row.Net, "Natura RC non ammessa.");
+            foreach (var row in rc.Rows) Check(Regex.IsMatch(row.Nature, "^(N(1|2|3|4|5|6)(\\.\\d+)?|N7(?:-(?:IVA|VB|SM))?)$") && row.Net > 0m && decimal.Round(row.Net, 2) == row.Net, "Natura RC non ammessa.");
             for (var i = 0; i < f.Linee.Count; i++) {
                 var l = f.Linee[i];
                 // Lines are numbered 1..n with quantity 1, and each price is some row's net times
@@ -122,7 +122,7 @@ namespace FatturaPA.Core {
             // an N3 row of 100.00.
             foreach (var r in rc.Rows)
                 Check(f.Linee.Where(l => l.Natura == r.Nature).Sum(l => l.PrezzoUnitario) == sign * r.Net, "Riga TD19 non corrispondente.");
-            Check(f.Linee.All(l => l.AliquotaIva == 0m) && f.Withholdings.Count == 0 && f.Contributions.Count == 0 && f.DocumentAdjustments.Count == 0 &&
+            Check(f.Withholdings.Count == 0 && f.Contributions.Count == 0 && f.DocumentAdjustments.Count == 0 &&
                 f.DocumentRounding == 0m && f.InvoicedAdvances.Count == 0 && f.RelatedInvoice == null && f.DocumentReferences.Count == 0 && f.DeliveryNotes.Count == 0 &&
                 f.WorkProgressPhases.Count == 0 && f.VatPayment.Code == "I" && !f.HasStamp && f.Stamp.Mode != StampMode.Apply, "TD19 non supporta dati vietati.");
         }

@@ -28,5 +28,28 @@ public static class AdeDownloadHost
 /// <summary>Dialog listing the prepared requests and cleaning them up.</summary>
 internal sealed class AdeRequestBrokerDialog : Form
 {
-    public AdeRequestBrokerDialog() => throw new NotImplementedException();
+    public AdeRequestBrokerDialog()
+    {
+        Text = "Richieste ADE preparate";
+        Size = new Size(640, 420);
+        StartPosition = FormStartPosition.CenterParent;
+        // The same folder AdePurchasesForm prepares its requests in by default.
+        var root = Path.Combine(FatturaPA.Storage.Paths.BaseDir, "ADE_Acquisti");
+        var list = new ListBox { Name = "AdeRequestBrokerList", Dock = DockStyle.Fill, DisplayMember = "Value" };
+        void Reload()
+        {
+            list.Items.Clear();
+            if (!Directory.Exists(root)) return;
+            foreach (var dir in Directory.EnumerateDirectories(root).Where(d => File.Exists(Path.Combine(d, ".fatturapec-plan.json"))))
+            {
+                var plan = System.Text.Json.JsonSerializer.Deserialize<AdeDownloadPlan>(File.ReadAllText(Path.Combine(dir, ".fatturapec-plan.json")))!;
+                list.Items.Add(new KeyValuePair<string, string>(dir, $"{plan.From:dd/MM/yyyy} - {plan.To:dd/MM/yyyy}{(plan.ByReceipt ? " (data ricezione)" : " (data emissione)")} · {Directory.EnumerateFiles(dir, "*.xml").Count()} richieste"));
+            }
+        }
+        var remove = new Button { Name = "AdeRequestBrokerDelete", Text = "Elimina richiesta", AutoSize = true, Dock = DockStyle.Bottom };
+        remove.Click += (_, _) => { if (list.SelectedItem is KeyValuePair<string, string> item) { Directory.Delete(item.Key, true); Reload(); } };
+        Controls.Add(list);
+        Controls.Add(remove);
+        Reload();
+    }
 }

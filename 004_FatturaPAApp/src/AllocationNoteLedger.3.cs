@@ -285,7 +285,7 @@ public static partial class AllocationNoteLedger
 		var previous = FindByHash(archive, hash);
 		Require(Issued(archive, previous), "Fattura esistente nel flusso");
 		var previousData = EditableInvoice.ReadForVariation(previous.XmlPath);
-		Require(previousData.AllocationNote is not null || previousData.WorkAllocations?.Count > 0 || previousData.Documento.TipoDocumento == "TD16" || previousData.Documento.TipoDocumento == "TD17", "Change the allocation for an intermediate variation");
+		Require(previousData.AllocationNote is not null || previousData.WorkAllocations?.Count > 0 || previousData.Documento.TipoDocumento == "TD26" || previousData.Documento.TipoDocumento == "TD27", "Change the allocation for an intermediate variation");
 		Require(previousData.Documento.Divisa == "EUR", "EUR linea withholding");
 		// Within one withholding key, the contribution flag must agree across all entries.
 		Require(previousData.Withholdings.GroupBy(w => (w.Nature, w.Reference, w.Rate)).All(g => g.All(w => w.IncludeContributions) || g.All(w => !w.IncludeContributions)), "Homogeneous retention contribution flag");

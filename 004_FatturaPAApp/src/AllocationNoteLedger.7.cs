@@ -52,7 +52,7 @@ public static partial class AllocationNoteLedger
 	private static FatturaData? BuildAllocationData(InvoiceArchive archive, string path, string kind, decimal amount, string edit, string excluded, DateTime date, string sourceHash)
 	{
 		var checkedInvoice = ResolveCheckedInvoice(archive, path, kind, sourceHash);
-		var baseHash = kind == "Advance" ? InvoiceArchive.FileHash(path) : checkedInvoice.AllocationNote?.BaseHash;
+		var baseHash = kind == "TD04" ? InvoiceArchive.FileHash(path) : checkedInvoice.AllocationNote?.BaseHash;
 		// No note data is built when the base needs no advance match, has no adjustments or
 		// advances, has no row already allocated and is referenced by no other note.
 		if (!RequiresAdvanceMatch(Base(archive, baseHash ?? "")) && !HasAdjustmentsOrAdvances(Base(archive, baseHash ?? "")) && !BuildAllocationRows(archive, Base(archive, baseHash ?? ""), baseHash ?? "").Any(r => r.AlreadyAllocated) && !Entries(archive, null).Any(e => e.Data.AllocationNote?.BaseHash == baseHash)) return null;

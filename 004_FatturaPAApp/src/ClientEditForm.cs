@@ -11,8 +11,8 @@ public sealed partial class ClientEditForm : Form
     /// </summary>
     private readonly TextBoxHighlighter validation;
     /// <summary>
-    /// Keyed by Client property name, not label; the lookup get/set delegates index it directly and
-    /// throw KeyNotFoundException for any name missing from fields.
+    /// Keyed by Client property name, not label; the lookup get delegate reads a name missing from
+    /// fields as empty, and set indexes it directly.
     /// </summary>
     private readonly Dictionary<string, TextBox> boxes = new();
 
@@ -74,7 +74,7 @@ public sealed partial class ClientEditForm : Form
         saveButton.Click += (_, _) => Save(client, pa.Checked, save);
         autofillPanel.Controls.Add(search); autofillPanel.Controls.Add(paLookup); autofillPanel.Controls.Add(saveButton); autofillPanel.Controls.Add(cancel);
         // Lookup results are written straight into the boxes by property name.
-        ClientLookupActions.Add(autofillPanel, this, n => boxes[n].Text, (n, v) => boxes[n].Text = v);
+        ClientLookupActions.Add(autofillPanel, this, n => boxes.TryGetValue(n, out var box) ? box.Text : string.Empty, (n, v) => boxes[n].Text = v);
         root.Controls.Add(autofillPanel, 0, 8); root.SetColumnSpan(autofillPanel, 2);
         // Enter starts the online search.
         Controls.Add(root); AcceptButton = search; CancelButton = cancel;
@@ -105,5 +105,11 @@ public sealed partial class ClientEditForm : Form
         catch (Exception error) when (!IsDisposed) { ClientModuleOperation.Fail(this, new[] { "Verifica la connessione internet." }, error); }
     }
 
-    private Task PaLookupAsync() => throw new NotImplementedException();
+    /// <summary>Opens the public index of the public administrations (IPA), where their office codes are listed.</summary>
+    private Task PaLookupAsync()
+    {
+        try { ClientSearchForm.Open("https://www.indicepa.gov.it/"); }
+        catch (Exception error) { ClientModuleOperation.Fail(this, new[] { "Verifica la connessione internet." }, error); }
+        return Task.CompletedTask;
+    }
 }

@@ -79,5 +79,10 @@ public static partial class ClientLookupActions
         void ShowError(Exception error) => ClientModuleOperation.Fail(owner, new[]{"Configura i certificati e il PIN di firma digitale.","Verifica che la smart card sia inserita.","Verifica la connessione internet."}, error);
     }
 
-    private static void SdiPublicLookup(Form owner, Func<string,string> get) => throw new NotImplementedException();
+    /// <summary>Opens the Agenzia delle Entrate's public VAT number check.</summary>
+    private static void SdiPublicLookup(Form owner, Func<string,string> get)
+    {
+        try { ClientSearchForm.Open(ClientDataSources.AdeUrl); }
+        catch (Exception error) { ClientModuleOperation.Fail(owner, new[] { "Verifica la connessione internet." }, error); }
+    }
 }

@@ -31,7 +31,13 @@ public static class Invoice
             CodiceFiscale = codiceFiscale ?? string.Empty, PartitaIva = partitaIva ?? string.Empty, CodiceDestinatario = string.IsNullOrWhiteSpace(codiceDestinatario) ? "0000000" : codiceDestinatario, Pec = pec };
     }
 
-    public static Form Show(string kind, Form owner, int copies, Client recipient) => throw new NotImplementedException();
+    /// <summary>Starts an invoice for the recipient in the main window and returns that window.</summary>
+    public static Form Show(string kind, Form owner, int copies, Client recipient)
+    {
+        var main = owner as MainForm ?? Application.OpenForms.OfType<MainForm>().First();
+        main.StartInvoice(recipient);
+        return main;
+    }
 }
 
 public static class ClientModuleOperation

@@ -100,6 +100,8 @@ namespace FatturaPA.App
             static void Add(TableLayoutPanel panel, string text, Control control, int row)
             {
                 panel.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, row);
+                // Mono's table layout leaves a control anchored only left 0 pixels wide: it is stretched over the cell.
+                control.Anchor = AnchorStyles.Left | AnchorStyles.Right;
                 panel.Controls.Add(control, 1, row);
                 panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
             }

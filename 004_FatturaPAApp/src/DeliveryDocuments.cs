@@ -28,8 +28,8 @@ public sealed partial class DeliveryDocumentEditor : Form
             Seller = owner,
             Number = store.NextNumber(owner, DateTime.Today.Year)
         } : JsonSerializer.Deserialize<DeliveryDocument>(JsonSerializer.Serialize(existing))!;
-        // An empty Id marks a duplicate: it is saved as a new note with the next number.
-        if (document.Id.Length == 0) { document.Id = Guid.NewGuid().ToString(); document.Number = store.NextNumber(owner, DateTime.Today.Year); document.Date = DateTime.Today; document.Cancelled = false; }
+        // An empty Id marks a duplicate: it is saved as a new note with the next number and new row ids.
+        if (document.Id.Length == 0) { document.Id = Guid.NewGuid().ToString(); document.Number = store.NextNumber(owner, DateTime.Today.Year); document.Date = DateTime.Today; document.Cancelled = false; foreach (var row in document.Rows) row.Id = Guid.NewGuid().ToString(); }
         originalHash = existing is null || existing.Id.Length == 0 ? null : store.Hash(existing.Id);
         Text = locked ? "Consultazione DDT" : "DDT";
         Size = new Size(1160, 820); MinimumSize = new Size(900, 700); StartPosition = FormStartPosition.CenterParent; Font = new Font("Segoe UI", 10);
@@ -129,6 +129,7 @@ public static class DeliveryDocumentPdf
         {
         document.Info.Creator = "FatturaPA imperiale";
         document.Info.Title = "Documento di trasporto " + d.Number;
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new InstalledFontResolver();
         var normal = new XFont("Arial", 10); var bold = new XFont("Arial", 10, XFontStyleEx.Bold); var title = new XFont("Arial", 16, XFontStyleEx.Bold);
         // The page header ends at top = 95 (45 + 25 + 25), and the footer sits at y = 810, below
         // the 775 break limit. The previous page's graphics are disposed before a new page is

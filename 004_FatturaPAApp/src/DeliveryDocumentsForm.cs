@@ -80,7 +80,7 @@ public sealed class DeliveryDocumentsForm : Form
         if (source == null && !_license()) return;
         // The editor learns whether the note is already invoiced. The list reloads however the
         // dialog closes.
-        using var editor = new DeliveryDocumentEditor(_store, _owner, _clients, source, source != null && DeliveryBillingLedger.IsReferenced(_archive, source), _license);
+        using var editor = new DeliveryDocumentEditor(_store, _owner, _clients, source, source is { Id.Length: > 0 } && DeliveryBillingLedger.IsReferenced(_archive, source), _license);
         editor.ShowDialog(this); Reload();
     }
     private void FatturaDaBolle()

@@ -30,7 +30,7 @@ public static class DeliveryInvoiceWriter
             EditableInvoice.WriteSnapshot(tempXml, invoice);
             // The checks run again after generation, just before the files are moved into place.
             ProfessionalWorkRules.RequireReviewed(invoice); InvoiceAllocationLedger.Validate(archive, invoice);
-            foreach (var (from, to) in new[] { (tempXml, path), (Path.ChangeExtension(tempXml, ".pdf"), pdf), (tempXml + ".sha256", path + ".sha256"), (tempXml + ".audit.json", path + ".audit.json") })
+            foreach (var (from, to) in new[] { (tempXml, path), (Path.ChangeExtension(tempXml, ".pdf"), pdf), (tempXml + ".sha256", path + ".sha256"), (tempXml + ".audit.json", path + ".audit.json"), (tempXml + ".data", path + ".data") })
             {
                 // Moved files are tracked so a failure deletes them rather than leaving a partial
                 // set.

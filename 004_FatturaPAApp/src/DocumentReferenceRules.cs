@@ -6,13 +6,13 @@ namespace FatturaPA.App;
 public static class DocumentReferenceRules
 {
     /// <summary>
-    /// Only these four codes are accepted as a reference kind. The dialog's kind column also lists
-    /// them.
+    /// Only these four codes are accepted as a reference kind; each is the name of its XML element.
+    /// The dialog's kind column also lists them.
     /// </summary>
     public static readonly (string tipo, string descrizione)[] Kinds =
     {
-        ("ODA","Ordine di acquisto"), ("CON","Contratto"), ("DDT","Documento di trasporto"),
-        ("SAL","Stato avanzamento lavori")
+        ("DatiOrdineAcquisto","Ordine di acquisto"), ("DatiContratto","Contratto"), ("DatiConvenzione","Convenzione"),
+        ("DatiRicezione","Ricezione")
     };
 
     /// <summary>

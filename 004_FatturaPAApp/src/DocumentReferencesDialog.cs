@@ -19,8 +19,8 @@ public sealed partial class DocumentReferencesDialog : Form
         var Grid = new DataGridView{Name="grid",Dock=DockStyle.Fill,AllowUserToAddRows=true,AllowUserToDeleteRows=true,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,RowHeadersVisible=true,BackgroundColor=Color.White};
         var col=new DataGridViewComboBoxColumn{Name="kind",HeaderText="Tipo",DataSource=DocumentReferenceRules.Kinds.Select(k=>new CodeLabelPair<string,string>(k.tipo,k.tipo+" - "+k.descrizione)).ToArray(),DisplayMember="Label",ValueMember="Code",FillWeight=130}; Grid.Columns.Add(col);
         foreach(var x in new[]{("id","Identificativo",115),("data","Data",100),("item","Codice articolo",60),("project","Progetto",100),("cig","CIG",105),("cup","CUP",130),("righe","Righe",65)}) Grid.Columns.Add(new DataGridViewTextBoxColumn{Name=x.Item1,HeaderText=x.Item2,FillWeight=x.Item3});
-        // New rows start with the ODA kind, so the combo cell is never empty.
-        Grid.DefaultValuesNeeded += (_,e)=> e.Row.Cells["kind"].Value="ODA";
+        // New rows start with the purchase-order kind, so the combo cell is never empty.
+        Grid.DefaultValuesNeeded += (_,e)=> e.Row.Cells["kind"].Value=DocumentReferenceRules.Kinds[0].tipo;
         // Dates are shown as yyyy-MM-dd and line numbers as "1, 2". The OK handler parses both
         // formats back.
         foreach(var r in Result) Grid.Rows.Add(r.Kind,r.Id,r.Date?.ToString("yyyy-MM-dd"),r.Item,r.Project,r.Cig,r.Cup,string.Join(", ",r.LineNumbers));
@@ -43,7 +43,9 @@ public sealed partial class DocumentReferencesDialog : Form
     /// </summary>
     private void Extra_Click(object? sender, EventArgs e)
     {
-        throw new NotImplementedException();
+        // Removes the current reference row; the new-row placeholder stays.
+        var grid = (DataGridView)Controls.Find("grid", true)[0];
+        if (grid.CurrentRow is { IsNewRow: false } row) grid.Rows.Remove(row);
     }
     private static string Cell(string name, DataGridViewRow row) => (Convert.ToString(row.Cells[name].Value) ?? "").Trim();
 }

@@ -74,6 +74,6 @@ public sealed class FiscalCodeDialog : Form
         // With no date, or a foreign birthplace, the grid is bound to an empty list. Clearing the
         // selection and current cell stops the grid from preselecting the first row, which would
         // otherwise be used as the birthplace without being chosen.
-        Reset();placesGrid.DataSource=birthDatePicker.Checked&&!foreignCheckBox.Checked?GeographyCatalog.Search(placeSearchBox.Text,birthDatePicker.Value,searchAreaBox.SelectedIndex==1).ToList():new List<BirthPlace>();placesGrid.ClearSelection();placesGrid.CurrentCell=null;
+        Reset();placesGrid.DataSource=birthDatePicker.Checked&&!foreignCheckBox.Checked?GeographyCatalog.Search(placeSearchBox.Text,birthDatePicker.Value,foreignCheckBox.Checked).ToList():new List<BirthPlace>();placesGrid.ClearSelection();placesGrid.CurrentCell=null;
     }
 }

@@ -187,7 +187,8 @@ public static partial class ForeignCorrectionLedger
 		FatturaData old = ReadVerifiedOriginal(archive, correction);
 		ForeignIntegration integration = DeepCopy(old.ForeignIntegration);
 		ForeignVariation variation = DeepCopy(original);
-		variation.Kind = "VariazioneScritture"; variation.Reason = reason;
+		variation.Kind = ForeignIntegration.VariationKind.Discount; variation.Reason = reason; variation.Reviewed = true;
+		variation.OriginalLines = integration.CurrencyConversion?.Lines ?? old.Linee.Select(line => new ForeignCurrencyLine { Description = line.Descrizione, Quantity = line.Quantita, UnitPrice = line.PrezzoUnitario, VatRate = line.AliquotaIva }).ToList();
 		integration.Variation = variation;
 		integration.Correction = correction;
 		return ForeignIntegrationDocuments.Create(integration.Issuer, old.Cedente, old.Documento.TipoDocumento, ForeignIntegrationDocuments.NextNumber(archive, DateTime.Today.Year), DateTime.Today, integration,

@@ -38,7 +38,7 @@ using System.Text.RegularExpressions;
 			// Lines are renumbered from 1 in document order. A missing numeric field throws from
 			// FirstElementDecimal.
 			var lines=body.Descendants("DettaglioLinee").Select((l,n)=>new Linea{Numero=n+1,Descrizione=FirstElementValue(l,"Descrizione"),Quantita=FirstElementDecimal(l,"Quantita"),PrezzoUnitario=FirstElementDecimal(l,"PrezzoUnitario"),AliquotaIva=FirstElementDecimal(l,"AliquotaIVA"),UnitaMisura=FirstElementValue(l,"UnitaMisura"),Natura=string.Empty}).ToList();
-			return Create(issuer,supplier,"TD27",string.Empty,DateTime.Today,integration,lines);
+			return Create(issuer,supplier,"TD17",string.Empty,DateTime.Today,integration,lines);
 		}
 		public static string NextNumber(InvoiceArchive archive,int year)
 		{

@@ -320,10 +320,10 @@ public sealed partial class ForeignIntegrationForm : Form
          if ( seed?.ForeignIntegration?.ScopeConfirmed != true &&
             ForeignIntegration.Supported(suggestedDocumentType ?? string.Empty) )
          {
-            // Indices 0, 1 and 2 stand for TD16, TD17 and TD18, as in LoadSeed and LinkVariation;
+            // Indices 0, 1 and 2 stand for TD17, TD18 and TD19, as in LoadSeed and LinkVariation;
             // any other supported type falls to index 2.
-            documentType.SelectedIndex = suggestedDocumentType == "TD16" ? 0 :
-               suggestedDocumentType == "TD17" ? 1 : 2;
+            documentType.SelectedIndex = suggestedDocumentType == "TD17" ? 0 :
+               suggestedDocumentType == "TD18" ? 1 : 2;
             documentType.BackColor = Color.LemonChiffon;
          }
          correctionPreview.PreviewTab = new TabPage(StringTable.aph(624667577));
@@ -445,9 +445,9 @@ public sealed partial class ForeignIntegrationForm : Form
    {
       var integration = a.ForeignIntegration;
       foreignCorrection = integration.Correction;
-      // Types other than TD16, TD17 and TD18 give -1 and leave no type selected.
+      // Types other than TD17, TD18 and TD19 give -1 and leave no type selected.
       documentType.SelectedIndex = Array.IndexOf(
-         new[] { "TD16", "TD17", "TD18" },
+         new[] { "TD17", "TD18", "TD19" },
          a.Documento.TipoDocumento);
       supplierName.Text = a.Cedente.Denominazione; supplierCountry.Text = a.Cedente.Nazione;
       supplierVatId.Text = a.Cedente.PartitaIva; supplierAddress.Text = a.Cedente.Indirizzo;
@@ -588,7 +588,7 @@ public sealed partial class ForeignIntegrationForm : Form
          Reviewed = conversionReviewed.Checked, OriginalTotal = ParseOriginalTotal(),
          Lines = a.Select(line => new ForeignCurrencyLine {
             Description = line.Descrizione, Quantity = line.Quantita,
-            UnitPrice = line.PrezzoUnitario }).ToList() };
+            UnitPrice = line.PrezzoUnitario, VatRate = line.AliquotaIva }).ToList() };
    private void LoadConversion(ForeignIntegration a)
    {
       currency.SelectedItem = FatturaPA.Core.ForeignCurrencyConversion.Currencies
@@ -940,7 +940,7 @@ public sealed partial class ForeignIntegrationForm : Form
          supplierVatId.Text = numerica.Cedente.PartitaIva; supplierAddress.Text = numerica.Cedente.Indirizzo;
          supplierCity.Text = numerica.Cedente.Comune;
          supplierPostalCode.Text = numerica.Cedente.CAP; }
-     documentType.SelectedIndex = Array.IndexOf(new[] { "TD16", "TD17", "TD18" },
+     documentType.SelectedIndex = Array.IndexOf(new[] { "TD17", "TD18", "TD19" },
          numerica.Documento.TipoDocumento);
       // Currency is taken from the linked document only when no source is loaded or no currency is
       // chosen.
@@ -977,7 +977,7 @@ public sealed partial class ForeignIntegrationForm : Form
       var v = JsonSerializer.Deserialize<ForeignVariation>(
          JsonSerializer.Serialize(variation))!;
       // These kind strings must match the test in LoadVariation.
-      v.Kind = variationKind.SelectedIndex == 1 ? "Nota credito" : "Nota debito";
+      v.Kind = variationKind.SelectedIndex == 1 ? "18.3" : "18.4";
       v.Reason = variationReason.Text.Trim();
       v.Reviewed = variationReviewed.Checked;
       v.OriginalTotal = ParseOriginalTotal();
@@ -989,8 +989,8 @@ public sealed partial class ForeignIntegrationForm : Form
    private void LoadVariation(ForeignVariation? a)
    {
       if ( a is null ) return;
-      // Any kind other than "Nota credito" loads as a debit note.
-      variationKind.SelectedIndex = a.Kind == "Nota credito" ? 1 : 2;
+      // Any kind other than "18.3" loads as a debit note.
+      variationKind.SelectedIndex = a.Kind == "18.3" ? 1 : 2;
       variation = JsonSerializer.Deserialize<ForeignVariation>(
          JsonSerializer.Serialize(a))!;
       variationReason.Text = a.Reason; originalTotal.Enabled = true;

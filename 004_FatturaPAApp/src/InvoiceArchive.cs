@@ -31,9 +31,10 @@ public sealed partial class InvoiceArchive {
     public void SaveInvoice(ArchivedInvoice item)=>Write(Path.Combine(Root,"Invoices",item.Id+".json"),item,true);
     public void AddEvent(PecEvent item)=>Write(Path.Combine(Root,"Events",item.Id+".json"),item,false);
     /// <summary>
-    /// Records marked as removed simulations are left out unless includeRemoved is set.
+    /// Records marked as removed simulations are left out unless includeRemoved is set. An invoice
+    /// with PEC events shows the status its events give.
     /// </summary>
-    public List<ArchivedInvoice> Load(bool includeRemoved=false)=>List<ArchivedInvoice>(Path.Combine(Root,"Invoices")).Where(x=>includeRemoved||!x.SimulationRemoved).OrderBy(x=>x.Date).ThenBy(x=>x.Number,StringComparer.Ordinal).ToList();
+    public List<ArchivedInvoice> Load(bool includeRemoved=false){var events=Events();var items=List<ArchivedInvoice>(Path.Combine(Root,"Invoices")).Where(x=>includeRemoved||!x.SimulationRemoved).OrderBy(x=>x.Date).ThenBy(x=>x.Number,StringComparer.Ordinal).ToList();foreach(var x in items.Where(x=>events.Any(e=>e.InvoiceId==x.Id)))x.Status=StatusFor(events.Where(e=>e.InvoiceId==x.Id));return items;}
     /// <summary>
     /// All events, oldest first.
     /// </summary>
@@ -61,10 +62,10 @@ public sealed partial class InvoiceArchive {
     public int RemoveSimulationsFromArchive(){var simulations=Load(false).Where(x=>x.IsSimulation).ToList();foreach(var simulation in simulations){simulation.SimulationRemoved=true;SaveInvoice(simulation);}return simulations.Count;}
     /// <summary>
     /// The order of the checks is the priority: the first kind found wins. Only events carrying the
-    /// XmlHash of the latest "Segnatura" count, except "Rifiutata" and "Accettata", which are
-    /// checked across all events. Without any "Segnatura", every event counts.
+    /// XmlHash of the latest sent event count, except a PEC refusal and acceptance, which are
+    /// checked across all events. Without any sent event, every event counts.
     /// </summary>
-    public static string StatusFor(IEnumerable<PecEvent> events){var all=events.OrderBy(x=>x.At).ToList();var latestSignature=all.LastOrDefault(x=>x.Kind=="Segnatura");var current=latestSignature==null?all:all.Where(x=>x.XmlHash==latestSignature.XmlHash).ToList();if(all.Any(x=>x.Kind=="Rifiutata"))return "PEC rifiutata";if(current.Any(x=>x.Kind=="Scartata"))return "Scarto SDI ricevuto";if(current.Any(x=>x.Kind=="MancataConsegna"))return "Mancata consegna ricevuta";if(current.Any(x=>x.Kind=="DecorrenzaTermini"))return "Decorrenza termini ricevuta";if(current.Any(x=>x.Kind=="AttestazioneTrasmissione"))return "Attestazione trasmissione ricevuta";if(current.Any(x=>x.Kind=="NotificaDiScarto"))return "Notifica di scarto ricevuta";if(current.Any(x=>x.Kind=="NotificaDecorrenzaTermini"))return "Notifica decorrenza termini ricevuta";if(current.Any(x=>x.Kind=="ImpossibilitaRecapito"))return "Impossibilità recapito ricevuta";if(current.Any(x=>x.Kind=="AvvenutoRecapito"))return "Avvenuto recapito ricevuto";if(current.Any(x=>x.Kind=="Consegnata"))return "Consegna PEC confermata";if(latestSignature!=null)return "Certificata inviata";return all.Any(x=>x.Kind=="Accettata")?"Accettata dal gestore PEC":"Non ancora inviata";}
+    public static string StatusFor(IEnumerable<PecEvent> events){var all=events.OrderBy(x=>x.At).ToList();var latestSignature=all.LastOrDefault(x=>x.Kind==PecProtocol.Submitted);var current=latestSignature==null?all:all.Where(x=>x.XmlHash==latestSignature.XmlHash).ToList();if(all.Any(x=>x.Kind=="RicevutaPec.Rifiuto"))return "PEC rifiutata";if(current.Any(x=>x.Kind=="Scartata"))return "Scarto SDI ricevuto";if(current.Any(x=>x.Kind=="MancataConsegna"))return "Mancata consegna ricevuta";if(current.Any(x=>x.Kind=="DecorrenzaTermini"))return "Decorrenza termini ricevuta";if(current.Any(x=>x.Kind=="AttestazioneTrasmissione"))return "Attestazione trasmissione ricevuta";if(current.Any(x=>x.Kind=="NotificaDiScarto"))return "Notifica di scarto ricevuta";if(current.Any(x=>x.Kind=="NotificaDecorrenzaTermini"))return "Notifica decorrenza termini ricevuta";if(current.Any(x=>x.Kind=="ImpossibilitaRecapito"))return "Impossibilità recapito ricevuta";if(current.Any(x=>x.Kind=="AvvenutoRecapito"))return "Avvenuto recapito ricevuto";if(current.Any(x=>x.Kind=="RicevutaPec.Consegna"))return "Consegna PEC confermata";if(latestSignature!=null)return "Certificata inviata";return all.Any(x=>x.Kind==PecEventType.Accettazione)?"Accettata dal gestore PEC":"Non ancora inviata";}
 
     public ArchivedInvoice Register(string xmlPath,string? pdfPath=null,string? correctionOfId=null,bool isSimulation=false)
     {

@@ -25,10 +25,11 @@ public sealed class InvoiceSeriesForm : Form
         // even if invalid.
         seriesBox.Items.AddRange(known.Where(value => InvoiceArchive.IsValidSeries(value)).ToArray()); seriesBox.Text = selected;
         layout.Controls.Add(seriesBox);
+        var statusLabel = new Label { Name = "seriesWarning", Dock = DockStyle.Fill };
         var next = new LinkLabel { Name = "nextSeriesNumber", Text = "Calcola il numero successivo", AutoSize = true };
-        next.LinkClicked += (_, _) => seriesBox.Text = peek(seriesBox.Text).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        next.LinkClicked += (_, _) => statusLabel.Text = peek(seriesBox.Text).ToString(System.Globalization.CultureInfo.InvariantCulture);
         layout.Controls.Add(next);
-        var statusLabel = new Label { Name = "seriesWarning", Dock = DockStyle.Fill }; layout.Controls.Add(statusLabel);
+        layout.Controls.Add(statusLabel);
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill };
         var searchButton = ClientSearchForm.CreateButton("Continua", true);
         searchButton.Name = "seriesOk";
@@ -48,7 +49,7 @@ public sealed class InvoiceSeriesForm : Form
         seriesBox.TextChanged += (_, _) => RevalidateSeries();
         // Run once so the initial text already sets the button state.
         RevalidateSeries();
-        searchButton.Click += (_, _) => Prefix = seriesBox.Text.Trim();
+        searchButton.Click += (_, _) => { Prefix = seriesBox.Text.Trim(); DialogResult = DialogResult.OK; };
         // Enter triggers Continua only while it is enabled; Esc cancels.
         buttons.Controls.Add(searchButton); buttons.Controls.Add(cancel); layout.Controls.Add(buttons); Controls.Add(layout); AcceptButton = searchButton; CancelButton = cancel;
     }

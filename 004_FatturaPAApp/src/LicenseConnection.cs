@@ -4,7 +4,7 @@ internal static class LicenseConnection
 {
     internal static System.Net.Http.HttpClient Create(string baseAddress = "https://license.vendor.example")
     {
-        var apiBase = new System.Uri(baseAddress.TrimEnd('/') + "/api/");
+        var apiBase = new System.Uri((System.Environment.GetEnvironmentVariable("FATTURAPEC_LICENSE_URL") ?? baseAddress).TrimEnd('/') + "/api/");
 
         if (apiBase.Scheme != System.Uri.UriSchemeHttps)
         {

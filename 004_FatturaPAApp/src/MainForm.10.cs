@@ -34,7 +34,7 @@ public partial class MainForm : Form
     {
         var context = new PecSendContext();
         context.owner = this;
-        if (IsReadOnly || !EnsureLicensed())
+        if (IsReadOnly || !EnsureLicensed() || !TermsConsent.EnsureAccepted())
         {
             return;
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using FatturaPA.Core;
 using FatturaPA.Storage;
 
@@ -73,9 +74,54 @@ public partial class MainForm : Form
         WireClickHandler(LastButton, OnSaveDraftClick);
         WireClickHandler(clearButton, OnTertiaryActionClick);
         WireClickHandler(exportButton, OnArchiveClick);
+        WireClickHandler(searchButton, (_, _) => RunSafely(SaveCompanyFields));
     }
 
-    private void RepairAutomaticMarketTax() => throw new NotImplementedException();
+    private void LoadCompanyFields()
+    {
+        var company = appStorage.LoadCompany();
+        var boxes = new[] { quantityTextBox, unitPriceTextBox, codeTextBox, vatRateTextBox, discountTextBox, totalTextBox, notesTextBox, paymentTermsTextBox, bankNameTextBox, ibanTextBox };
+        var values = new[] { company.Denominazione, company.PartitaIva, company.CodiceFiscale, company.Indirizzo, company.CAP, company.Comune, company.Provincia, company.Nazione, company.Email, company.Iban };
+        for (var i = 0; i < boxes.Length; i++) boxes[i].Text = values[i] ?? string.Empty;
+        FindControl(this, StringDecoder.Get(624460220))!.Text = company.Pec ?? string.Empty;
+        FindControl(this, StringDecoder.Get(624460172))!.Text = company.CodiceDestinatario ?? string.Empty;
+        includeVatCheckBox.Checked = company.ChargeStampToCustomer;
+    }
+
+    private void SaveCompanyFields()
+    {
+        var company = appStorage.LoadCompany();
+        company.Denominazione = quantityTextBox.Text.Trim();
+        company.PartitaIva = unitPriceTextBox.Text.Trim().ToUpperInvariant();
+        company.CodiceFiscale = string.IsNullOrWhiteSpace(codeTextBox.Text) ? null! : codeTextBox.Text.Trim().ToUpperInvariant();
+        company.Indirizzo = vatRateTextBox.Text.Trim();
+        company.CAP = discountTextBox.Text.Trim();
+        company.Comune = totalTextBox.Text.Trim();
+        company.Provincia = notesTextBox.Text.Trim();
+        company.Nazione = paymentTermsTextBox.Text.Trim();
+        company.Email = string.IsNullOrWhiteSpace(bankNameTextBox.Text) ? null! : bankNameTextBox.Text.Trim();
+        company.Iban = string.IsNullOrWhiteSpace(ibanTextBox.Text) ? null! : ibanTextBox.Text.Trim();
+        company.Pec = GetFieldText(StringDecoder.Get(624460220)).Trim();
+        company.CodiceDestinatario = GetFieldText(StringDecoder.Get(624460172)).Trim();
+        company.RegimeFiscale = Convert.ToString(modeCombo.SelectedItem) ?? company.RegimeFiscale;
+        company.ChargeStampToCustomer = includeVatCheckBox.Checked;
+        var errors = new CompanyValidator().Validate(company);
+        if (FiscalIdentifierValidator.PartitaIvaError(company.PartitaIva) is { } vatError && company.PartitaIva.Length > 0) errors.Add(vatError);
+        if (errors.Count > 0)
+        {
+            MessageBox.Show("Dati azienda non validi:\n\n" + string.Join("\n", errors));
+            return;
+        }
+        appStorage.SaveCompany(company);
+        RefreshCompanyLabel();
+        UpdateStampDutyState();
+    }
+
+    /// <summary>An unset stamp mode goes back to the automatic stamp the editor starts with.</summary>
+    private void RepairAutomaticMarketTax()
+    {
+        if (stampDuty.Mode == StampMode.Unspecified) stampDuty.Mode = StampMode.Automatic;
+    }
 
     private void UpdateStampDutyState()
     {
@@ -404,24 +450,252 @@ public partial class MainForm : Form
     private void StartFetchAsync() => ImportReceiptFiles();
 
     private void ScanDueInvoices() => throw new NotImplementedException();
-    private void ShowStampDutyDialog() => throw new NotImplementedException();
-    private void ShowPercentageAdjustment() => throw new NotImplementedException();
-    private void ShowGrossTotalDialog() => throw new NotImplementedException();
-    private void EditInvoiceCharges() => throw new NotImplementedException();
-    private void ResetTaxDefaults() => throw new NotImplementedException();
-    private void ShowClientOptions() => throw new NotImplementedException();
+    /// <summary>Stamp duty of the draft; OK checks it with InvoiceFiscalRules before it is kept.</summary>
+    private void ShowStampDutyDialog()
+    {
+        using var dialog = new Form();
+        var layout = DisplayClosure.CreateDialogLayout(dialog, "Imposta di bollo", 640, 520);
+        layout.RowCount = 7;
+        for (var i = 0; i < 7; i++) layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        var modes = new[] { StampMode.Automatic, StampMode.Apply, StampMode.Exempt, StampMode.Unspecified };
+        var mode = new ComboBox { Name = "stampMode", DropDownStyle = ComboBoxStyle.DropDownList };
+        mode.Items.AddRange(new object[] { "Automatico (oltre 77,47 €)", "Bollo virtuale", "Nessun bollo (esenzione)", "Non indicato" });
+        mode.SelectedIndex = Math.Max(0, Array.IndexOf(modes, stampDuty.Mode));
+        var charge = new CheckBox { Name = "stampCharge", Text = "Riaddebitato al cliente", Checked = stampDuty.ChargeCustomer, AutoSize = true };
+        TextBox rate = new() { Name = "stampVat", Text = stampDuty.ChargeVatRate.ToString(CultureInfo.CurrentCulture) }, nature = new() { Name = "stampNature", Text = stampDuty.ChargeNature },
+            code = new() { Name = "stampCode", Text = stampDuty.ExemptionCode }, reason = new() { Name = "stampReason", Text = stampDuty.ExemptionReason };
+        layout.Add("Modalità", mode, 0, 0); layout.Add("", charge, 0, 1); layout.Add("IVA % del riaddebito", rate, 0, 2); layout.Add("Natura del riaddebito (IVA 0)", nature, 0, 3);
+        layout.Add("Codice esenzione (8, 9, 10)", code, 0, 4); layout.Add("Ragione dell'esenzione", reason, 0, 5);
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
+        layout.Controls.Add(buttons, 0, 6);
+        buttons.Button("OK", () =>
+        {
+            var stamp = stampDuty.Copy();
+            stamp.Mode = modes[mode.SelectedIndex]; stamp.ChargeCustomer = charge.Checked;
+            stamp.ChargeVatRate = decimal.Parse(rate.Text, NumberStyles.Number, CultureInfo.CurrentCulture); stamp.ChargeNature = nature.Text.Trim();
+            stamp.ExemptionCode = code.Text.Trim(); stamp.ExemptionReason = reason.Text.Trim();
+            var test = BuildFatturaData();
+            test.Stamp = stamp;
+            InvoiceFiscalRules.Validate(test);
+            stampDuty = stamp;
+            UpdateTotals();
+            ClearSelection();
+            dialog.DialogResult = DialogResult.OK;
+        }).Name = "ok";
+        dialog.CancelButton = new Button { Text = Strings.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
+        buttons.Controls.Add((Button)dialog.CancelButton);
+        dialog.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// A credit note (TD04) for a percentage of an archived invoice, preselected when it is the
+    /// linked invoice: PartialVariation scales it and the result replaces the draft.
+    /// </summary>
+    private void ShowPercentageAdjustment()
+    {
+        var state = new PercentageAdjustmentState { Owner = this, Reference = invoiceReference, ParentForm = new Form() };
+        var archived = archive.Load(false).Where(invoice => !invoice.IsSimulation).ToList();
+        if (archived.Count == 0) throw new UserActionException("Nessuna fattura in archivio da rettificare.");
+        using var dialog = state.ParentForm;
+        var layout = DisplayClosure.CreateDialogLayout(dialog, "Rettifica percentuale", 620, 480);
+        layout.RowCount = 3;
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        var list = new ListBox { Name = "invoices", Dock = DockStyle.Fill, Height = 240 };
+        list.Items.AddRange(archived.Select(invoice => $"{invoice.Number} del {invoice.Date:dd/MM/yyyy} - {invoice.Customer}").ToArray<object>());
+        list.SelectedIndex = Math.Max(0, archived.FindIndex(invoice => invoice.Number == state.Reference?.Number && invoice.Date.Date == state.Reference.Date.Date));
+        state.CountInput = new NumericUpDown { Name = "percent", DecimalPlaces = 2, Minimum = 0m, Maximum = 1000m, Value = 100m };
+        layout.Add("Fattura da rettificare", list, 0, 0).Dock = DockStyle.Fill;
+        layout.Add("Percentuale", state.CountInput, 0, 1);
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
+        layout.Controls.Add(buttons, 0, 2);
+        buttons.Button("OK", () =>
+        {
+            state.CurrentInvoice = EditableInvoice.ReadForVariation(archived[list.SelectedIndex].XmlPath);
+            LoadWorkDraft(PartialVariation.Create(state.CurrentInvoice, state.CountInput.Value, "TD04", issueDatePicker.Value.Date, string.Empty));
+            dialog.DialogResult = DialogResult.OK;
+        }).Name = "ok";
+        dialog.CancelButton = new Button { Text = Strings.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
+        buttons.Controls.Add((Button)dialog.CancelButton);
+        dialog.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// Scales the unit prices of the lines so the net payable reaches the gross total asked for
+    /// (GrossTotalCalculator); the cent left over goes into the document rounding.
+    /// </summary>
+    private void ShowGrossTotalDialog()
+    {
+        var data = BuildFatturaData();
+        using var dialog = new Form();
+        var layout = DisplayClosure.CreateDialogLayout(dialog, "Totale lordo", 460, 240);
+        layout.RowCount = 2;
+        for (var i = 0; i < 2; i++) layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+        var target = new TextBox { Name = "grossTotal", Text = data.NetPayable.ToString("0.00", CultureInfo.CurrentCulture) };
+        layout.Add("Totale da incassare", target, 0, 0);
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
+        layout.Controls.Add(buttons, 0, 1);
+        buttons.Button("OK", () =>
+        {
+            var result = GrossTotalCalculator.Calculate(data, decimal.Parse(target.Text, NumberStyles.Number, CultureInfo.CurrentCulture));
+            var rows = LineRows();
+            for (var i = 0; i < rows.Count; i++) rows[i].Cells[StringDecoder.Get(624467045)].Value = result.Linee[i].PrezzoUnitario;
+            documentRounding = result.DocumentRounding;
+            UpdateTotals();
+            ClearSelection();
+            dialog.DialogResult = DialogResult.OK;
+        }).Name = "ok";
+        dialog.CancelButton = new Button { Text = Strings.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
+        buttons.Controls.Add((Button)dialog.CancelButton);
+        dialog.ShowDialog(this);
+    }
+
+    /// <summary>The grid rows that become invoice lines, in the order of Linee.</summary>
+    private List<DataGridViewRow> LineRows() => linesGrid.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow && !string.IsNullOrWhiteSpace(Convert.ToString(row.Cells[0].Value))).ToList();
+
+    private void EditInvoiceCharges()
+    {
+        using var dialog = new InvoiceChargesDialog(BuildFatturaData());
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        withholdings = dialog.Withholdings;
+        pensionContributions = dialog.Contributions;
+        var rows = LineRows();
+        for (var i = 0; i < rows.Count; i++) rows[i].Tag = dialog.SelectedLines[i];
+        UpdateTotals();
+        ClearSelection();
+    }
+
+    /// <summary>Stamp, VAT chargeability, withholdings and contributions go back to a new invoice's.</summary>
+    private void ResetTaxDefaults()
+    {
+        stampDuty = new StampDuty { Mode = StampMode.Automatic };
+        vatPayment = new VatPayment();
+        withholdings = new List<Withholding>();
+        pensionContributions = new List<PensionContribution>();
+        UpdateStampDutyState();
+        ClearSelection();
+    }
+    private ClientLookupState? clientLookup;
+    private void ShowClientOptions()
+    {
+        var menu = new ContextMenuStrip { Name = "clientOptions" };
+        menu.Items.Add("Calcola codice fiscale", null, (_, _) => RunSafely(() => FiscalCodeDialog.Open(this, (TextBox)FindControl(this, StringDecoder.Get(624464508))!, (TextBox)FindControl(this, StringDecoder.Get(624464461))!, TaxCodeBox)));
+        menu.Items.Add("Importa da QR code", null, (_, _) => RunSafely(ImportClientQr));
+        menu.Show(Cursor.Position);
+    }
+    /// <summary>Reads the client's QR code from an image and fills the fields chosen in the import form.</summary>
+    private void ImportClientQr()
+    {
+        using var open = new OpenFileDialog { Filter = "Immagini|*.png;*.jpg;*.jpeg;*.bmp;*.gif" };
+        if (open.ShowDialog(this) != DialogResult.OK) return;
+        ClientLookupResult result;
+        using (var image = new Bitmap(open.FileName)) result = ClientDataSources.ParseQr(ClientDataSources.DecodeQr(image));
+        using var dialog = new ClientImportForm(result, clientLookup!.GetValue);
+        if (dialog.ShowDialog(this) == DialogResult.OK) foreach (var item in dialog.SelectedFields) clientLookup.SetValue(item.Key, item.Value);
+    }
+    /// <summary>Starts an invoice for the client: its data go into the invoice's client fields and the invoice page is shown.</summary>
+    internal void StartInvoice(Client client)
+    {
+        FillClientFields(client);
+        ShowPage(panelsByKey.First(page => page.Value.Contains(linesGrid)).Key);
+    }
     private void RunSecondaryAction() => throw new NotImplementedException();
-    private void RunBackgroundTasks() => throw new NotImplementedException();
+    private void RunBackgroundTasks() => CreateSimulatedInvoice();
     private void ExportInvoices() => throw new NotImplementedException();
     private void PreviewInvoice() => throw new NotImplementedException();
-    private void OverwriteDuplicate(ArchivedInvoice invoice) => throw new NotImplementedException();
-    private void OpenInternalReverseCharge(bool fromArchive, bool rejected) => throw new NotImplementedException();
-    private void OpenInternalReverseFromArchive() => throw new NotImplementedException();
-    private Task OpenPecMessageForSelectedInvoiceAsync(string reference) => throw new NotImplementedException();
-    private string GetLatestMessageReferenceForSelectedInvoice() => throw new NotImplementedException();
+    private void OverwriteDuplicate(ArchivedInvoice invoice) => _ = ProcessInvoiceAsync(DuplicateFileCorrection.Save(archive, invoice));
+    /// <summary>
+    /// fromArchive opens the selected archived self-invoice (its rejected copy when rejected is set);
+    /// otherwise a new one is built from the selected purchase invoice.
+    /// </summary>
+    private void OpenInternalReverseCharge(bool fromArchive, bool rejected)
+    {
+        if (isDraftLocked || IsReadOnly || hasUnsavedLines) throw new UserActionException(StringDecoder.Decode(624466187));
+        var company = appStorage.LoadCompany();
+        FatturaData data;
+        EditableInvoice? editable = null;
+        if (fromArchive)
+        {
+            var invoice = SelectedInvoice ?? throw new UserActionException(StringDecoder.Decode(624466520));
+            RequireInvoiceCompany(invoice.XmlPath, company);
+            editable = rejected ? EditableInvoice.LoadRejected(archive, invoice.XmlPath) : EditableInvoice.Load(archive, invoice.XmlPath);
+            data = editable.Data;
+            if (data.InternalReverseCharge is null) throw new UserActionException("Il documento selezionato non è un'autofattura reverse charge interna.");
+        }
+        else
+        {
+            var purchase = purchasesGrid.CurrentRow?.DataBoundItem as PurchaseInvoice ?? throw new UserActionException(StringDecoder.Decode(624466520));
+            data = InternalReverseChargeDocuments.FromPurchase(purchasesArchive, purchase, company);
+        }
+        using var form = new InternalReverseChargeForm(archive, Path.Combine(FatturaPA.Storage.Paths.BaseDir, StringDecoder.Decode(624487352)), EnsureLicensed, data, editable, rejected);
+        form.ShowDialog(this);
+        if (form.GeneratedPath != null) RunOperationAsync(false, null);
+    }
+
+    private void OpenInternalReverseFromArchive() => OpenInternalReverseCharge(true, false);
+    private Task OpenPecMessageForSelectedInvoiceAsync(string reference)
+    {
+        // A stored receipt of that message is shown; without one the PEC viewer opens on the mailbox.
+        var evidence = archive.Events().LastOrDefault(e => e.MessageId == reference && File.Exists(e.EvidencePath));
+        if (evidence != null) ReceiptPreview.Show(this, evidence.EvidencePath); else OpenReceiptMailbox();
+        return Task.CompletedTask;
+    }
+    private string GetLatestMessageReferenceForSelectedInvoice() => archive.Events().LastOrDefault(e => e.InvoiceId == SelectedInvoice?.Id && !string.IsNullOrWhiteSpace(e.MessageId))?.MessageId ?? string.Empty;
     private void OnAsyncCommandClick(object? sender, EventArgs e) => throw new NotImplementedException();
-    private Task RunActionWithArgsAsync(Button button, string[] paths) => throw new NotImplementedException();
-    private string previousLicenseEmail(string name) => throw new NotImplementedException();
+    private async Task RunActionWithArgsAsync(Button button, string[] paths)
+    {
+        isDraftLocked = true;
+        button.Enabled = false;
+        try
+        {
+            var company = appStorage.LoadCompany();
+            var result = await Task.Run(() =>
+            {
+                var batch = new PurchaseBatchResult();
+                var sdi = new PurchaseSdiMetadata.Batch(purchasesArchive, company);
+                foreach (var path in paths)
+                {
+                    var name = Path.GetFileName(path);
+                    try
+                    {
+                        var bytes = PurchaseFiles.Read(path);
+                        var archived = false;
+                        foreach (var payload in PurchaseFiles.Extract(name, bytes))
+                        {
+                            try
+                            {
+                                if (payload.Error != null) throw new InvalidDataException(payload.Error);
+                                sdi.Observe(payload);
+                                using var reader = System.Xml.XmlReader.Create(new MemoryStream(payload.Xml), new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null });
+                                if (reader.MoveToContent() != System.Xml.XmlNodeType.Element || reader.LocalName != "FatturaElettronica") { batch.OtherXml++; continue; }
+                                var imported = purchasesArchive.ImportBytes(payload.Xml, company);
+                                if (imported == 0) batch.Duplicates++; else batch.Imported += imported;
+                                archived = true;
+                            }
+                            catch (Exception error) when (error is InvalidDataException or System.Xml.XmlException or FormatException or InvalidOperationException)
+                            {
+                                batch.Errors.Add(payload.Name + ": " + error.Message);
+                            }
+                        }
+                        if (archived) PurchaseFiles.PreserveContainer(purchasesArchive, name, bytes);
+                    }
+                    catch (Exception error) when (error is InvalidDataException or IOException or UnauthorizedAccessException)
+                    {
+                        batch.Errors.Add(name + ": " + error.Message);
+                    }
+                }
+                sdi.Commit();
+                return batch;
+            });
+            LoadPurchases();
+            MessageBox.Show(this, result.Describe(), StringDecoder.Format(624472262));
+        }
+        finally
+        {
+            isDraftLocked = false;
+            button.Enabled = true;
+        }
+    }
+    private string previousLicenseEmail(string name) => Environment.GetEnvironmentVariable(name) ?? string.Empty;
 }
 
 public partial class MainForm
@@ -445,7 +719,8 @@ public partial class MainForm
         // adds a notice to the confirmation.
         public readonly Func<PecEvent, bool> IsBlockingEvent = e => e.Kind is "Inviata" or "Accettata" or "Consegnata";
         public readonly Func<PecEvent, bool> RequiresNotice = e => e.Kind is "DestinatoAccettato" or "NonCertificata";
-        public readonly Action OpenSupportMail = () => OpenFile(SupportReport.Default.CreateDraft(SupportReport.Default.BuildText()));
+        // Sends the report by PEC through the configured SMTP account; the draft folder keeps the copy and the outcome.
+        public readonly Action OpenSupportMail = () => MessageBox.Show("Segnalazione inviata. Copia e esito in " + Task.Run(() => SupportReport.Default.SendViaPecAsync(SdiConfigManager.Load(), SupportReport.Default.BuildText())).GetAwaiter().GetResult(), "Aiuto e segnalazioni");
     }
 
     private sealed class ExportContext
@@ -590,17 +865,28 @@ public partial class MainForm
         internal void RunOpenAction() => OpenFile(Current?.XmlPath ?? string.Empty);
         internal void RunDetailAction() => MessageBox.Show(owner, Current?.Details ?? string.Empty, Current?.Supplier);
         internal void OnFormClosing(object? sender, FormClosingEventArgs e) => owner.cancellationSource?.Cancel();
-        internal void OnSecondButtonClick(object? sender, EventArgs e) => throw new NotImplementedException();
+        internal void OnSecondButtonClick(object? sender, EventArgs e) => owner.RunSafely(() =>
+        {
+            using var form = new PurchaseMailboxForm(owner.purchasesArchive, owner.appStorage.LoadCompany(), ReceiptMailbox.Load(), SdiConfigManager.Load());
+            form.ShowDialog(owner);
+            owner.LoadPurchases();
+        });
         internal void RunRefresh() => throw new NotImplementedException();
         internal void RunFirstAction() => throw new NotImplementedException();
         internal void RunSecondAction() => throw new NotImplementedException();
-        internal void RunSearchAction() => throw new NotImplementedException();
-        internal void RunBannerAction() => throw new NotImplementedException();
+        internal void RunSearchAction() => ShowAde(false);
+        internal void RunBannerAction() => ShowAde(true);
+        private void ShowAde(bool recipientRegistration)
+        {
+            using var form = new AdePurchasesForm(owner.purchasesArchive, owner.appStorage.LoadCompany(), recipientRegistration: recipientRegistration);
+            form.ShowDialog(owner);
+            owner.LoadPurchases();
+        }
     }
 
     private sealed partial class TimeoutClosure
     {
-        internal string Run() => throw new NotImplementedException();
+        internal string Run() => PurchaseSignatures.Refresh(Owner.purchasesArchive, Result == DialogResult.Yes, Cts.Token);
     }
 
     private sealed partial class ValidationDialogState

@@ -348,7 +348,7 @@ public partial class MainForm : Form
         }
 
         var selected = SelectedInvoice ?? throw new UserActionException("Seleziona prima una fattura dell'archivio.");
-        var removedFolder = Path.Combine(Paths.BaseDir, "eliminate");
+        var removedFolder = Path.Combine(Paths.BaseDir, "xml");
         // Prepare runs before the prompt, so a failure is raised before the user is asked. The
         // hash it returns is handed to Delete.
         var plan = UnsentInvoiceDeletion.Prepare(archive, selected.Id, removedFolder);
@@ -521,6 +521,8 @@ public partial class MainForm : Form
     private void WireGridEvents()
     {
         linesGrid.CellDoubleClick += OnDescriptionCellClick;
+        // The price cell carries the line's discounts and surcharges: a double-click edits them.
+        linesGrid.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0 && e.ColumnIndex == linesGrid.Columns[StringDecoder.Get(624467045)].Index && !linesGrid.Rows[e.RowIndex].IsNewRow) RunSafely(() => EditPriceAdjustments(false)); };
         linesGrid.CellValueChanged += OnDescriptionCellEnter;
         linesGrid.RowsAdded += OnRowsAddedTooltips;
         for (var i = 0; i < linesGrid.Rows.Count; i++)

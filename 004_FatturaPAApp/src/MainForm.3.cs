@@ -30,9 +30,9 @@ namespace FatturaPA.App {
     void AllocateAdvances() {
       var current = EffectiveInvoiceData();
       var type = current.Documento.TipoDocumento;
-      // Only TD04, TD01 and TD02 may take advances; any other document type is rejected before the
+      // Only TD24, TD25 and TD26 may take advances; any other document type is rejected before the
       // archive is read.
-      if (type is not ("TD04" or "TD01" or "TD02")) throw new UserActionException("L'attingimento simultaneo è usato su acconti, bozze, note di credito o aggiungi, non su nota integrativa o utilizzo");
+      if (type is not ("TD24" or "TD25" or "TD26")) throw new UserActionException("L'attingimento simultaneo è usato su acconti, bozze, note di credito o aggiungi, non su nota integrativa o utilizzo");
       var allGross = new List<(FatturaPA.Core.InvoicedAdvance Advance, FatturaPA.Core.InvoicedAdvance Remaining)>();
       // Simulations are never offered, and archive entries whose XML file no longer exists are
       // skipped without notice.

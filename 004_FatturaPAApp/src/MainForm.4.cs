@@ -75,7 +75,7 @@ public partial class MainForm : Form
         }
         else
         {
-            var lookup = new ClientLookupState { Owner = this };
+            var lookup = clientLookup = new ClientLookupState { Owner = this };
             var importCer = CreateActionButton("Importa dati da logon.cer", OpenClientSearch, false);
             importCer.Name = "menu-logon-importa-cer";
             actions.Controls.Add(importCer);

@@ -184,7 +184,7 @@ public partial class MainForm : Form
         // the TD16/TD17 rejection below, so those invoices never reach that check.
         if (worksSelected || archived.AllocationNote != null)
         {
-            EditAllocationNote(selected, variationType);
+            EditAllocationNote(selected, variationType == "TD16" ? "TD04" : "TD05");
             return;
         }
         if (archived.Documento.TipoDocumento is "TD16" or "TD17")

@@ -316,6 +316,7 @@ partial class MainForm {
             (StringDecoder.Get(624450604), modeCombo),
             (StringDecoder.Get(624450561), includeVatCheckBox)
         ], searchButton, true);
+        LoadCompanyFields();
 
         foreach (Control field in new Control[] { CompanyNameBox, TaxCodeBox, ExtraInfoBox, supplierTaxCodeTextBox, customerNameTextBox, customerAddressTextBox, customerCityTextBox, customerProvinceTextBox, customerPostalCodeTextBox, customerCountryTextBox, descriptionTextBox })
             field.TextChanged += context.OnPartyFieldChanged;
@@ -415,7 +416,33 @@ partial class MainForm {
         internal void RunThirdCommand() => Owner.OpenWorkContracts();
         internal void RunFourthCommand() => Owner.LoadDeliveryDocument();
         internal void RunExtraCommand() => Owner.EditPriceAdjustments(true);
-        internal void RunThirdButtonAction() => throw new NotImplementedException();
+        /// <summary>Instalments of the payment terms; OK checks them with InstallmentPlan as TP01.</summary>
+        internal void RunThirdButtonAction() {
+            var data = Owner.EffectiveInvoiceData();
+            using var dialog = new Form();
+            var layout = DisplayClosure.CreateDialogLayout(dialog, "Rate", 560, 420);
+            layout.RowCount = 2;
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            var grid = DisplayClosure.Grid(("due", "Scadenza"), ("amount", "Importo"));
+            grid.Name = "installments"; grid.AllowUserToAddRows = true; grid.AllowUserToDeleteRows = true;
+            foreach (var installment in Owner.paymentInstallments) grid.Rows.Add(installment.DueDate.ToString("d"), installment.Amount);
+            layout.Controls.Add(grid, 0, 0);
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
+            layout.Controls.Add(buttons, 0, 1);
+            buttons.Button("OK", () => {
+                grid.EndEdit();
+                data.Installments = grid.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow).Select(row => new PaymentInstallment { DueDate = DateTime.Parse(Convert.ToString(row.Cells["due"].Value), System.Globalization.CultureInfo.CurrentCulture), Amount = DisplayClosure.Dec(row, "amount") }).ToList();
+                data.CondizioniPagamento = CondizioniPagamento.Installments;
+                InstallmentPlan.Validate(data);
+                Owner.paymentInstallments = data.Installments;
+                Owner.UpdateTotals();
+                Owner.ClearSelection();
+                dialog.DialogResult = DialogResult.OK;
+            }).Name = "ok";
+            dialog.CancelButton = new Button { Text = Strings.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
+            buttons.Controls.Add((Button)dialog.CancelButton);
+            dialog.ShowDialog(Owner);
+        }
         internal void RunFourthButtonAction() {
             using var dialog = new AdvancePaymentDialog(Owner.EffectiveInvoiceData().NetPayable, Owner.discountOverride);
             if (dialog.ShowDialog(Owner) != DialogResult.OK) return;

@@ -98,7 +98,7 @@ public sealed class PecReceiptReader
         // The event id is the content hash of the raw message, so re-importing the same bytes
         // finds this id and adds no second event.
         if (archive.Events().Any(pecEvent => string.Equals(pecEvent.Id, id, StringComparison.OrdinalIgnoreCase))) return "Ricevuta PEC già acquisita: evidenza identica, nessun evento duplicato.";
-        archive.AddEvent(new PecEvent { Id = id, InvoiceId = target.InvoiceId, Kind = kind, MessageId = target.MessageId, Sender = target.Sender, Recipient = target.Recipient, At = message.Date == default ? DateTimeOffset.Now : message.Date, EvidencePath = path, Detail = "SPC/SIdI." } );
+        archive.AddEvent(new PecEvent { Id = id, InvoiceId = target.InvoiceId, Kind = kind, MessageId = target.MessageId, XmlHash = target.XmlHash, Sender = target.Sender, Recipient = target.Recipient, At = message.Date == default ? DateTimeOffset.Now : message.Date, EvidencePath = path, Detail = "SPC/SIdI." } );
         return "Ricevuta PEC " + kind;
 
         string Text(string name) =>

@@ -30,14 +30,14 @@ public static class PurchaseSdiMetadata
             if (InvoiceArchive.FileHash(f) != Path.GetFileNameWithoutExtension(f)) continue;
             foreach (var p in PurchaseFiles.Extract(Path.GetFileName(f), PurchaseFiles.Read(f))) batch.Observe(p);
         }
-        var cache = Path.Combine(archive.Root, "Email", invoice.Key);
-        if (Directory.Exists(cache)) foreach (var marker in Directory.EnumerateFiles(cache, "*.eml"))
+        var cache = Path.Combine(archive.Root, "evidence", invoice.Key);
+        if (Directory.Exists(cache)) foreach (var marker in Directory.EnumerateFiles(cache, "*.txt"))
         {
             var mail = Path.GetFileNameWithoutExtension(marker);
-            // The marker name must be a lowercase 64-hex hash. The body lives in the shared Email
-            // folder as <hash>.msg.
-            if (!Regex.IsMatch(mail, "^[0-9a-f]{64}$")) continue;
-            var body = Path.Combine(archive.Root, "Email", mail + ".msg");
+            // The marker name must be an uppercase 64-hex hash. The body lives in the shared evidence
+            // folder as <hash>.eml.
+            if (!Regex.IsMatch(mail, "^[0-9A-F]{64}$")) continue;
+            var body = Path.Combine(archive.Root, "evidence", mail + ".eml");
             if (!File.Exists(body)) continue;
             if (++files > 100 || (bytes += new FileInfo(body).Length) > 300_000_000) return new(string.Empty, "index troppo grande");
             // An oversized or mismatched body is skipped but still counts toward the budget.
@@ -98,7 +98,7 @@ public static class PurchaseSdiMetadata
                 var mark = JsonSerializer.Deserialize<MetadataSidecar>(bytes);
                 if (mark is null || mark.Key != invoice.Key || mark.XmlHash != InvoiceArchive.FileHash(invoice.XmlPath)) { bad = true; continue; }
                 var file = Path.Combine(Root(archive), "Envelopes", mark.MetadataHash + ".xml");
-                if (!Regex.IsMatch(mark.MetadataHash, "^[0-9a-f]{64}$") || !File.Exists(file) || InvoiceArchive.FileHash(file) != mark.MetadataHash) { bad = true; continue; }
+                if (!Regex.IsMatch(mark.MetadataHash, "^[0-9A-F]{64}$") || !File.Exists(file) || InvoiceArchive.FileHash(file) != mark.MetadataHash) { bad = true; continue; }
                 if (Metadata(PurchaseFiles.Read(file), mark.File) is not { } m || m.Id != mark.Id || m.File != mark.File || (m.Hash.Length > 0 && m.Hash != mark.WireHash)) { bad = true; continue; }
                 ids.Add(mark.Id);
             }
@@ -179,7 +179,7 @@ public static class PurchaseSdiMetadata
     private sealed record MetadataRecord(byte[] Bytes, string Id, string File, string Hash, string Scope);
     private sealed record MetadataSidecar(string XmlHash, string Key, string Id, string MetadataHash, string WireHash, string File);
     private static string Root(PurchasesArchive a) => Path.Combine(a.Root, "Metadata");
-    private static string Name(string value) => value.Replace('\\', '/').Split('/').Last().Split('/').Last();
+    private static string Name(string value) => value.Replace('\\', '/').Split('/').Last().Split('!').Last();
     private static string Parent(string value) { var v = value.Replace('\\', '/'); var i = v.LastIndexOf('/'); return i < 0 ? string.Empty : v[..i]; }
     private static string One(XDocument x, string name)
     {
@@ -194,15 +194,15 @@ public static class PurchaseSdiMetadata
         using var input = new MemoryStream(bytes);
         using var reader = XmlReader.Create(input, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 1_000_000 });
         var document = XDocument.Load(reader); var kind = document.Root?.Name.LocalName;
-        if (kind is not ("Esito" or "Attestazione")) return null;
+        if (kind is not ("Esito" or "Attestazione" or "FileMetadati")) return null;
         var sdi = document.Root!.Elements().Where(e => e.Name.LocalName is "IdSDI" or "ProgressivoInvio").ToArray();
         // More than one IdSDI/ProgressivoInvio, or one that is nested or blank, rejects the
         // document.
         if (sdi.Length > 1 || (sdi.Length == 1 && (sdi[0].HasElements || string.IsNullOrWhiteSpace(sdi[0].Value)))) return null;
-        var sdiId = One(document, "TipoDocumento"); var file = One(document, "NomeFile"); var rawHash = One(document, "Hash");
+        var sdiId = One(document, "IdentificativoSdI"); var file = One(document, "NomeFile"); var rawHash = One(document, "Hash");
         var hash = rawHash.Length == 0 ? string.Empty : NaturalSdi(rawHash);
         // NomeFile must be 1–100 characters with no folder part, and a present Hash must decode.
-        if (!Regex.IsMatch(sdiId, @"^[A-Z]{3}$") || file.Length is 0 or > 100 || Name(file) != file || (rawHash.Length > 0 && hash.Length == 0)) return null;
+        if (!Regex.IsMatch(sdiId, @"^[0-9]+$") || file.Length is 0 or > 100 || Name(file) != file || (rawHash.Length > 0 && hash.Length == 0)) return null;
         // The scope keeps the folder part of the source name, so "a/b/x.xml" gives "a/b".
         return new(bytes, sdiId, file, hash, Parent(id));
     }

@@ -165,7 +165,7 @@ public sealed class PurchasesArchive
     {
         var result = new List<PurchaseInvoice>();
         if (!Directory.Exists(Root)) return result;
-        foreach (var xmlPath in Directory.EnumerateFiles(Root, "*.zip"))
+        foreach (var xmlPath in Directory.EnumerateFiles(Root, "*.xml"))
         {
             var bytes = ReadArchiveFile(xmlPath);
             // Contratto di integrità: il nome del file deve essere l'hash del
@@ -234,8 +234,8 @@ public sealed class PurchasesArchive
         if (sameDocuments > 0)
             throw new InvalidDataException("Lotto ricevuto incoerente: alcune fatture della stessa chiave esistono già con contenuto diverso.");
         // The name is the content hash that Load verifies. The bytes go to a unique temporary file
-        // first and are renamed only when complete, so a partially written .zip never appears.
-        var finalPath = Path.Combine(Root, Sha256(bytes) + ".zip");
+        // first and are renamed only when complete, so a partially written .xml never appears.
+        var finalPath = Path.Combine(Root, Sha256(bytes) + ".xml");
         var temporaryPath = finalPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {

@@ -84,7 +84,7 @@ public sealed class RavvedimentoDialog : Form
         {
             // The year and the amount are truncated to int, so 123.45 in the amount box is passed
             // as 123.
-            F24DocumentDialog.GeneratePayment(this, invoice, RavvedimentoDossier.CompanyValue(invoice, "IdFiscaleIVA/IdCodice"), 19, (int)year.Value, (int)manual.Value, payerProfile);
+            F24DocumentDialog.GeneratePayment(this, invoice, RavvedimentoDossier.CompanyValue(invoice, "IdCodice"), 19, (int)year.Value, (int)manual.Value, payerProfile);
         };
         // Editing this field discards any payer profile already built.
         progressive.TextChanged += (_, _) => payerProfile = null;

@@ -28,12 +28,8 @@ internal sealed partial class TermsAcceptanceStore
     /// </summary>
     internal static string UserReference => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(CurrentUserSid())));
 
-    /// <summary>Mono has no Windows SID (User throws NotImplementedException): the user name stands in there.</summary>
-    private static string CurrentUserSid()
-    {
-        try { return System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value; }
-        catch (NotImplementedException) { return Environment.UserName; }
-    }
+    /// <summary>Outside Windows there is no SID: the user name stands in there.</summary>
+    private static string CurrentUserSid() => Environment.OSVersion.Platform == PlatformID.Win32NT ? System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value : Environment.UserName;
 
     /// <summary>
     /// Any other area throws ArgumentException.

@@ -45,7 +45,7 @@ public static class UnsentInvoiceDeletion
         // file is refused.
         if(!invoice.MetadataAvailable||!File.Exists(invoice.XmlPath)||!invoice.XmlPath.EndsWith(".xml",StringComparison.OrdinalIgnoreCase)||invoice.Id!=InvoiceArchive.Identity(invoice.XmlPath))throw new UserActionException(Txt.UnsentRequired);
         inside(invoice.XmlPath,outputRoot);
-        inside(Path.Combine(archive.Root,".recovery",id+".lock"),archive.Root);
+        inside(Path.Combine(archive.Root,"Invoices",id+".json"),archive.Root);
         var hash=InvoiceArchive.FileHash(invoice.XmlPath);
         var usedNumbers=invoices.Where(x=>x.Date.Year==invoice.Date.Year).Select(x=>x.Number).ToHashSet();
         if(events.Any(x=>x.InvoiceId==id))throw new UserActionException(Txt.RecordedInvoiceNoDelete);
@@ -56,7 +56,7 @@ public static class UnsentInvoiceDeletion
         {
             if(!File.Exists(other.XmlPath))throw new UserActionException(Txt.ArchiveChanged);
             var doc=InvoiceXmlValidator.Read(other.XmlPath);
-            if(counterparty(doc,"Progressivo")==counterparty(current,"Progressivo")&&counterparty(doc,"")==counterparty(current,""))
+            if(counterparty(doc,"CedentePrestatore")==counterparty(current,"CedentePrestatore")&&counterparty(doc,"CessionarioCommittente")==counterparty(current,"CessionarioCommittente"))
                 if(doc.Descendants().Where(x=>x.Name.LocalName=="IdDocumento").Any(x=>x.Value==id))throw new UserActionException(Txt.LinkedCorrectionKept);
         }
         ForeignCorrectionLedger.RequireNoDependents(archive,invoice.XmlPath);
@@ -87,7 +87,7 @@ public static class UnsentInvoiceDeletion
         // Timestamp plus GUID keeps each tombstone folder unique.
         var folder=Path.Combine(archive.Root,".recovery_tombstones",DateTime.UtcNow.ToString("yyyyMMddHHmmssfff")+"_"+Guid.NewGuid().ToString("N"));
         inside(folder,archive.Root);
-        var targetLock=Path.Combine(archive.Root,".recovery",id+".lock");
+        var targetLock=Path.Combine(archive.Root,"Invoices",id+".json");
         var all=plan.Files.Append(targetLock).ToList();
         var moved=new List<(string From,string To)>();
         var streams=new List<FileStream>();

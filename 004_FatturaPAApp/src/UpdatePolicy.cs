@@ -5,7 +5,7 @@ namespace FatturaPA.App;
 internal static class UpdatePolicy
 {
     internal const string ManifestName="fatturapec-update-v2.json";
-    internal static readonly Uri Origin=new("https://github.com/example-publisher/FatturaPEC/releases/download/v1.0.0");
+    internal static readonly Uri Origin=new(Environment.GetEnvironmentVariable("FATTURAPEC_UPDATE_URL")??"https://github.com/example-publisher/FatturaPEC/releases/download/v1.0.0");
     internal static Version CurrentVersion
     {
         get

@@ -44,7 +44,26 @@ internal static class UpdateService
 /// <summary>Verifies the signed release manifest against the trusted publisher key.</summary>
 internal static class ReleaseAuthorization
 {
-    internal static AuthorizedRelease Verify(string json, string trustedPublicKey, DateTimeOffset now) => throw new NotImplementedException();
+    internal const string TrustedKeyResource = "FatturaPA.update.public.pem";
 
-    internal static string ReadTrustedPublicKey() => throw new NotImplementedException();
+    /// <summary>The manifest is {"payload": base64url JSON of the release, "signature": base64url RS256 of the payload bytes}.</summary>
+    internal static AuthorizedRelease Verify(string json, string trustedPublicKey, DateTimeOffset now)
+    {
+        static byte[] Decode(string p) => Convert.FromBase64String(p.Replace('-', '+').Replace('_', '/') + new string('=', (4 - p.Length % 4) % 4));
+        using var document = System.Text.Json.JsonDocument.Parse(json);
+        var payload = Decode(document.RootElement.GetProperty("payload").GetString()!);
+        using var rsa = RSA.Create(); rsa.ImportFromPem(trustedPublicKey);
+        if (!rsa.VerifyData(payload, Decode(document.RootElement.GetProperty("signature").GetString()!), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) throw new InvalidOperationException("pubblicazione non autorizzata");
+        var release = System.Text.Json.JsonSerializer.Deserialize<AuthorizedRelease>(payload, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+        if (release.Schema != 2 || release.Product != "FatturaPEC" || DateTimeOffset.FromUnixTimeSeconds(release.PublishedUtc) > now.AddMinutes(5) || DateTimeOffset.FromUnixTimeSeconds(release.ExpiresUtc) <= now) throw new InvalidOperationException("pubblicazione non valida o scaduta");
+        return release;
+    }
+
+    /// <summary>The publisher's release key ships embedded; without it no release is authorised.</summary>
+    internal static string ReadTrustedPublicKey()
+    {
+        using var stream = typeof(ReleaseAuthorization).Assembly.GetManifestResourceStream(TrustedKeyResource) ?? throw new InvalidOperationException("pubblicazione non autorizzata: manca la chiave di rilascio attendibile");
+        using var reader = new StreamReader(stream);
+        return reader.ReadToEnd();
+    }
 }

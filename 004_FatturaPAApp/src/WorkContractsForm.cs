@@ -85,7 +85,7 @@ public sealed class WorkContractsForm : Form
             // Only creating a contract needs the licence; editing an existing header does not.
             if (original is null && !license()) return;
             using var form = new WorkContractEditor(store, owner, clients, original, false, license);
-            if (form.ShowDialog(this) == DialogResult.OK) RefreshList();
+            if (form.ShowDialog(this) == DialogResult.OK) Load();
         }
         void Corrective()
         {

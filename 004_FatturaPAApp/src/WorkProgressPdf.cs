@@ -12,6 +12,7 @@ public static class WorkProgressPdf
         using var document = new PdfDocument();
         document.Info.Creator = "FatturaPA VALUTAZIONE";
         document.Info.Title = "SAL " + sal.Number + " - " + contract.Number;
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new InstalledFontResolver();
         var body = new XFont("Segoe UI", 10);
         var bold = new XFont("Segoe UI", 10, XFontStyleEx.Bold);
         var title = new XFont("Segoe UI", 15, XFontStyleEx.Bold);

@@ -148,7 +148,7 @@ public sealed partial class WorkProgressStore
         // the contract date to today, notes up to 500 characters, and reviewed.
         bool bad = !Regex.IsMatch(s.Id, "^[a-fA-F0-9]{8}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{12}$") || s.JobHash != JobHash(owner.Id) || (s.Number.Length is < 1 or > 20) || s.Number.Any(char.IsControl) || s.Phase is < 1 or > 999 || s.Date.Date < owner.Date.Date || s.Date.Date > DateTime.Today || !s.Reviewed || s.Notes.Length > 500;
         if (bad) throw new UserActionException("Dati SAL non validi.");
-        if (others.Any(x => x.Id != s.Id && x.Number == s.Number)) throw new UserActionException("Esiste già un SAL con questo numero.");
+        if (others.Any(x => x.Id != s.Id && x.Number == s.Number && x.Revision == s.Revision)) throw new UserActionException("Esiste già un SAL con questo numero.");
         if (s.Rows.Count == 0 || s.Rows.Select(r => r.RowId).Distinct().Count() != s.Rows.Count || s.Rows.Any(r => r.Net <= 0)) throw new UserActionException("Righe SAL non valide.");
         // Un SAL non fa avanzare una riga oltre il contratto, tenuto conto degli altri SAL
         // (il SAL in correzione esclude sé stesso).

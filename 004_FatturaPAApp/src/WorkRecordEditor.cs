@@ -32,7 +32,7 @@ public sealed class WorkSalEditor : Form
         // The rows shown come from this contract, not from the one passed in.
         job = existing == null ? store.EffectiveJob(job) : store.JobForSal(existing);
         this.job = job;
-        originalHash = existing == null ? null : store.SalHash(existing.Id);
+        originalHash = existing == null || !File.Exists(store.SalPath(existing.Id)) ? null : store.SalHash(existing.Id);
         var form = DisplayClosure.ConfigureDialog(this, locked ? "SAL esportato" : "SAL", 1120, 760);
         form.RowCount = 5;
         foreach (var style in new RowStyle[] { new(SizeType.Absolute, 60), new(SizeType.Absolute, 120), new(SizeType.Percent, 100), new(), new() })
@@ -195,7 +195,7 @@ public sealed partial class WorkVariantEditor : Form
         reason.TextChanged += (_, _) => reviewed.Checked = false;
         date.ValueChanged += (_, _) => reviewed.Checked = false;
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
-        DisplayClosure.Button(buttons, "Applica", () => { if (license != null && !license()) return; store.SaveVariant(master, Build(), baseHash); DialogResult = DialogResult.OK; });
+        DisplayClosure.Button(buttons, "Applica", () => { if (license != null && !license()) return; var variant = Build(); store.SaveVariant(master, variant, baseHash); store.GenerateVariantPdf(master, variant.Sequence); DialogResult = DialogResult.OK; });
         DisplayClosure.Button(buttons, "Esporta estratto", ExportExtract);
         var cancel = new Button { Text = "Annulla", AutoSize = true, DialogResult = DialogResult.Cancel };
         buttons.Controls.Add(cancel);

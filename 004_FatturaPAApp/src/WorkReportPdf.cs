@@ -11,6 +11,7 @@ public static class WorkReportPdf
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         using var document = new PdfDocument();
         document.Info.Creator = "FatturaPEC";
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new InstalledFontResolver();
         var font = new XFont("Arial", 10);
         XGraphics? gfx = null;
         double y = 0;

@@ -1,0 +1,172 @@
+using System.Diagnostics;
+using System.Globalization;
+using FatturaPA.App;
+using FatturaPA.Core;
+using Xunit;
+
+namespace FatturaPA.Tests;
+
+public class ForeignTaxTests
+{
+    public ForeignTaxTests() => _ = TestRoots.Root;
+
+    static readonly Company Issuer = new() { Denominazione = "Acquirente Srl", PartitaIva = "01234567897", CodiceFiscale = "01234567897", Indirizzo = "Via Roma 1", CAP = "00100", Comune = "Roma", Provincia = "RM", Nazione = "IT", RegimeFiscale = "RF01" };
+
+    static InvoiceArchive NewArchive() => new(Path.Combine(TestRoots.Root, "foreign-" + Guid.NewGuid().ToString("N"), "Archivio"));
+
+    static FatturaData Integration(string country = "DE", string type = "TD17", decimal price = 1000m)
+    {
+        var date = DateTime.Today.AddDays(-3);
+        var supplier = new Company { Denominazione = "Lieferant GmbH", PartitaIva = "DE123456789", Nazione = country, Indirizzo = "Hauptstrasse 1", Comune = "Berlin", CAP = "10115", RegimeFiscale = "RF19", CodiceDestinatario = string.Empty };
+        var source = new ForeignIntegration { OriginalNumber = "R-" + Guid.NewGuid().ToString("N")[..8], OriginalDate = date, ReceivedAt = date, OperationAt = date, ScopeConfirmed = true };
+        return ForeignIntegrationDocuments.Create(Issuer, supplier, type, "BOLLO-" + Guid.NewGuid().ToString("N")[..8] + "/" + date.Year, date, source,
+            [new Linea { Numero = 1, Descrizione = "Consulenza", Quantita = 1, PrezzoUnitario = price, AliquotaIva = 22 }]);
+    }
+
+    [Fact]
+    public void J31_SelfInvoiceIsSavedWithXmlPdfAndSnapshotInTheArchive()
+    {
+        var archive = NewArchive();
+        var path = ForeignIntegrationDocuments.Save(archive, Integration(), Path.Combine(archive.Root, "..", "out"));
+        Assert.True(File.Exists(path) && File.Exists(Path.ChangeExtension(path, ".pdf")));
+        Assert.Equal(220m, ForeignIntegrationDocuments.Read(path).TotaleIva);
+        Assert.Single(archive.Load(), i => i.XmlPath == path);
+    }
+
+    [Theory]
+    [InlineData("", "Soggetto estero")]
+    [InlineData("IT", "Soggetto estero")]
+    [InlineData("US", null)]
+    public void J31_SupplierCountryIsRequiredAndForeign(string country, string? refusal)
+    {
+        var error = Record.Exception(() => ForeignIntegration.Validate(Integration(country)));
+        if (refusal is null) Assert.Null(error); else Assert.StartsWith(refusal, error!.Message);
+    }
+
+    static string Accept(InvoiceArchive archive, string path)
+    {
+        var id = archive.Load().Single(i => i.XmlPath == path).Id;
+        archive.AddEvent(new PecEvent { InvoiceId = id, Kind = "RicevutaConsegna", XmlHash = InvoiceArchive.FileHash(path), SdiId = DateTime.Now.Ticks.ToString().PadLeft(16, '1')[..16] });
+        return path;
+    }
+
+    [Fact]
+    public void J35_CorrectionReversesThenReplacesTheAcceptedIntegration()
+    {
+        var archive = NewArchive(); var output = Path.Combine(archive.Root, "..", "out");
+        var original = Accept(archive, ForeignIntegrationDocuments.Save(archive, Integration(), output));
+        var reversal = ForeignCorrectionLedger.Reversal(archive, original, "Cedente errato");
+        reversal.ForeignIntegration.Correction!.Reviewed = true;
+        var reversalPath = Accept(archive, ForeignIntegrationDocuments.Save(archive, reversal, output));
+        Assert.Equal(-1000m, ForeignIntegrationDocuments.Read(reversalPath).TotaleImponibile);
+        var replacement = ForeignCorrectionLedger.Replacement(archive, reversalPath);
+        replacement.ForeignIntegration.Correction!.Reviewed = true;
+        var replacementPath = ForeignIntegrationDocuments.Save(archive, ForeignIntegrationDocuments.Create(Issuer, replacement.Cedente, "TD17",
+            ForeignIntegrationDocuments.NextNumber(archive, DateTime.Today.Year), DateTime.Today, replacement.ForeignIntegration, replacement.Linee), output);
+        Assert.Equal("Approved", ForeignCorrectionLedger.Outcome(replacementPath)!.Phase);
+        Assert.Throws<UserActionException>(() => ForeignCorrectionLedger.Reversal(archive, original, "Seconda"));
+    }
+
+    static string Repository([System.Runtime.CompilerServices.CallerFilePath] string file = "") => Path.GetDirectoryName(Path.GetDirectoryName(file))!;
+
+    [Fact]
+    public void J32_FormFillsTheEcbRateFromTheStandInFeed()
+    {
+        var feed = Path.Combine(TestRoots.Root, "ecb-rates.xml");
+        File.WriteAllText(feed, "<gesmes:Envelope xmlns:gesmes=\"http://www.gesmes.org/xml/2002-08-01\" xmlns=\"" + EcbExchangeRates.SourceUrl + "\"><Cube>" +
+            $"<Cube time=\"{DateTime.Today.AddDays(-1):yyyy-MM-dd}\"><Cube currency=\"HUF\" rate=\"401.25\"/></Cube></Cube></gesmes:Envelope>");
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        using var server = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(Repository(), "stubs", "ecb", "ecb_feed.py")} {port} {feed}") { UseShellExecute = false })!;
+        Environment.SetEnvironmentVariable("FATTURAPEC_ECB_URL", $"http://127.0.0.1:{port}/eurofxref-hist.xml");
+        try
+        {
+            Thread.Sleep(1000);
+            using var form = new ForeignIntegrationForm(Issuer, NewArchive(), TestRoots.Root, () => true);
+            form.CreateControl();
+            ((ComboBox)form.Controls.Find(StringTable.aph(624670699), true).Single()).SelectedItem = "HUF";
+            var rate = (NumericUpDown)form.Controls.Find(StringTable.aph(624670657), true).Single();
+            ((Button)form.Controls.Find("dcmRateoComposto", true).Single()).PerformClick();
+            for (var wait = Stopwatch.StartNew(); rate.Value == 0 && wait.Elapsed.TotalSeconds < 20;) { Application.DoEvents(); Thread.Sleep(50); }
+            Assert.Equal(401.25m, rate.Value);
+        }
+        finally { server.Kill(); Environment.SetEnvironmentVariable("FATTURAPEC_ECB_URL", null); }
+    }
+
+    [Theory]
+    [InlineData(7, true)]
+    [InlineData(8, false)]
+    [InlineData(0, true)]
+    public void J32_RateDateMayBeAtMostSevenDaysOld(int age, bool accepted)
+    {
+        var xml = System.Text.Encoding.UTF8.GetBytes("<gesmes:Envelope xmlns:gesmes=\"http://www.gesmes.org/xml/2002-08-01\" xmlns=\"" + EcbExchangeRates.SourceUrl + "\"><Cube>" +
+            $"<Cube time=\"{DateTime.Today.AddDays(-age):yyyy-MM-dd}\"><Cube currency=\"PLN\" rate=\"4.3\"/></Cube></Cube></gesmes:Envelope>");
+        var error = Record.Exception(() => EcbExchangeRates.Select(xml, "PLN", DateTime.Today, DateTime.Today));
+        Assert.Equal(accepted, error is null);
+    }
+
+    static readonly Company Builder = new() { Denominazione = "Edilizia Srl", PartitaIva = "12345678903", Indirizzo = "Via Po 2", CAP = "10100", Comune = "Torino", Provincia = "TO", Nazione = "IT", RegimeFiscale = "RF01" };
+
+    static Client Buyer(Company c) => new() { Denominazione = c.Denominazione, PartitaIva = c.PartitaIva, Indirizzo = c.Indirizzo, CAP = c.CAP, Comune = c.Comune, Provincia = c.Provincia, Nazione = "IT", CodiceDestinatario = "0000000" };
+
+    static FatturaData ReverseChargePurchase(string nature, bool issued = false) => new()
+    {
+        Cedente = issued ? Issuer : Builder,
+        Cessionario = Buyer(issued ? Builder : Issuer),
+        Documento = new DatiDocumento { TipoDocumento = "TD01", Numero = "E" + Guid.NewGuid().ToString("N")[..6], Data = DateTime.Today, Divisa = "EUR" },
+        Linee = [new Linea { Numero = 1, Descrizione = "Lavori edili", Quantita = 1, PrezzoUnitario = 500m, AliquotaIva = nature.Length > 0 ? 0 : 22, Natura = nature }],
+    };
+
+    static InternalReverseChargeForm ReverseChargeForm(InvoiceArchive archive, string nature)
+    {
+        var purchases = new PurchasesArchive(Path.Combine(archive.Root, "..", "Acquisti"));
+        var xml = XmlGenerator.CreateFatturaPA12(ReverseChargePurchase(nature), "A" + Guid.NewGuid().ToString("N")[..4], true, true, true, true);
+        purchases.ImportBytes(System.Text.Encoding.UTF8.GetBytes(xml.ToString()), Issuer);
+        var form = new InternalReverseChargeForm(archive, Path.Combine(archive.Root, "..", "out"), () => true,
+            InternalReverseChargeDocuments.FromPurchase(purchases, purchases.Load(Issuer).Single(), Issuer));
+        form.Controls.Find("sdi", true).Single().Text = "1234567";
+        var grid = (DataGridView)form.Controls.Find("rows", true).Single();
+        foreach (DataGridViewRow row in grid.Rows) row.Cells["date"].Value = "22";
+        ((CheckBox)form.Controls.Find("rev", true).Single()).Checked = true;
+        return form;
+    }
+
+    [Fact]
+    public void J36_ReverseChargeSelfInvoiceIsBuiltFromThePurchaseAndSaved()
+    {
+        var archive = NewArchive();
+        using var form = ReverseChargeForm(archive, "N6.3");
+        var path = InternalReverseChargeDocuments.Save(archive, form.Build(), Path.Combine(archive.Root, "..", "out"));
+        Assert.True(File.Exists(Path.ChangeExtension(path, ".pdf")));
+        Assert.Equal(110m, InternalReverseChargeDocuments.Read(path).TotaleIva);
+    }
+
+    [Fact]
+    public void J36_PurchaseWithoutReverseChargeIsRefused()
+    {
+        var archive = NewArchive();
+        using var form = ReverseChargeForm(archive, string.Empty);
+        Assert.ThrowsAny<Exception>(() => InternalReverseChargeDocuments.Save(archive, form.Build(), Path.Combine(archive.Root, "..", "out")));
+    }
+
+    [Fact]
+    public void J37_RavvedimentoCreatesTheInvoiceTheF24AndTheDossier()
+    {
+        var archive = NewArchive();
+        var data = ReverseChargePurchase(string.Empty, true);
+        var xmlPath = Path.Combine(archive.Root, "..", "IT01234567897_R" + Guid.NewGuid().ToString("N")[..4] + ".xml");
+        Directory.CreateDirectory(Path.GetDirectoryName(xmlPath)!);
+        XmlGenerator.CreateFatturaPA12(data, "R0001", true, true, true, true).Save(xmlPath);
+        var invoice = archive.Register(xmlPath);
+        var instance = RavvedimentoDossier.Create(archive, invoice, "01234567897", DateTime.Today.Year, DateTime.Today, DateTime.Today, false, false, 110, "Versamento tardivo");
+        Assert.Equal(1, instance.Number);
+        Assert.Contains(instance.Document.Descendants("Causale"), c => c.Value.Contains("Versamento tardivo"));
+        Assert.Equal(110m, RavvedimentoDossier.ResidualTaxes(invoice, DateTime.Today, DateTime.Today, DateTime.Today.Year, false, false));
+        var taxpayer = new F24Taxpayer { Denomination = Issuer.Denominazione, City = "Roma", Province = "RM", Address = "Via Roma 1" };
+        var draft = new RavvedimentoDraft("01234567897", DateTime.Today.AddDays(-10), DateTime.Today, DateTime.Today.Year, 110m, "Versamento tardivo", taxpayer);
+        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(OfficialF24.Create(draft), 0, 4));
+        var zip = Path.Combine(archive.Root, "..", "dossier.zip");
+        RavvedimentoDossier.Export(zip, invoice, archive.Events(), draft);
+        Assert.StartsWith("PK", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(zip), 0, 2));
+    }
+}

@@ -1,0 +1,288 @@
+using System.Diagnostics;
+using FatturaPA.App;
+using FatturaPA.Pec;
+using FatturaPA.Storage;
+using MimeKit;
+using Xunit;
+
+namespace FatturaPA.Tests;
+
+/// <summary>
+/// PEC and SdI jobs against the stand-in provider of stubs/mail (started here): account, wizard,
+/// transport, receipts, viewer, rejection, conservation, simulation, signature and the library client.
+/// </summary>
+public class PecSdiTests
+{
+    const string Company = "fatture@pec.localhost", Password = "fatture-pec", Sdi = "sdi01@pec.fatturapa.it";
+    static readonly string MailDir = Environment.GetEnvironmentVariable("FATTURAPA_MAIL_DIR") ?? "/tmp/fatturapa-mail";
+    static readonly Lazy<bool> Started = new(() =>
+    {
+        var start = Process.Start(new ProcessStartInfo("bash", Path.Combine(Root(), "stubs", "mail", "start.sh")) { UseShellExecute = false })!;
+        start.WaitForExit();
+        return start.ExitCode == 0 ? true : throw new InvalidOperationException("PEC stand-in not started");
+    });
+
+    public PecSdiTests() { _ = TestRoots.Root; _ = Started.Value; }
+
+    static string Root()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
+        return dir;
+    }
+
+    static SdiConfig Account(string password = Password)
+    {
+        var config = new SdiConfig { Host = "localhost", Port = 465, Ssl = true, User = Company, From = Company, PecSdi = Sdi };
+        config.SetPassword(password);
+        return config;
+    }
+
+    static ReceiptMailbox Mailbox() => new() { Host = "localhost", Port = 993, Folder = "INBOX" };
+
+    /// <summary>A FatturaPA file named as the SdI wants; a 6-character code makes the SdI reject it (00311).</summary>
+    static string Invoice(string code = "0000000")
+    {
+        var folder = Path.Combine(TestRoots.Root, "pec", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var progressive = Guid.NewGuid().ToString("N")[..5].ToUpperInvariant();
+        var path = Path.Combine(folder, $"IT01234567890_{progressive}.xml");
+        File.WriteAllText(path, $"""
+            <?xml version="1.0" encoding="UTF-8"?>
+            <p:FatturaElettronica xmlns:p="http://ivaservizi.agenziaentrate.gov.it/docs/xsd/fatture/v1.2" versione="FPR12">
+              <FatturaElettronicaHeader>
+                <DatiTrasmissione><IdTrasmittente><IdPaese>IT</IdPaese><IdCodice>01234567890</IdCodice></IdTrasmittente>
+                  <ProgressivoInvio>{progressive}</ProgressivoInvio><FormatoTrasmissione>FPR12</FormatoTrasmissione><CodiceDestinatario>{code}</CodiceDestinatario></DatiTrasmissione>
+                <CedentePrestatore><DatiAnagrafici><IdFiscaleIVA><IdPaese>IT</IdPaese><IdCodice>01234567890</IdCodice></IdFiscaleIVA><Anagrafica><Denominazione>Fornitore Srl</Denominazione></Anagrafica><RegimeFiscale>RF01</RegimeFiscale></DatiAnagrafici></CedentePrestatore>
+                <CessionarioCommittente><DatiAnagrafici><CodiceFiscale>RSSMRA80A01H501U</CodiceFiscale><Anagrafica><Denominazione>Cliente {progressive}</Denominazione></Anagrafica></DatiAnagrafici></CessionarioCommittente>
+              </FatturaElettronicaHeader>
+              <FatturaElettronicaBody><DatiGenerali><DatiGeneraliDocumento><TipoDocumento>TD01</TipoDocumento><Divisa>EUR</Divisa><Data>{DateTime.Today:yyyy-MM-dd}</Data><Numero>{progressive}</Numero><ImportoTotaleDocumento>122.00</ImportoTotaleDocumento></DatiGeneraliDocumento></DatiGenerali></FatturaElettronicaBody>
+            </p:FatturaElettronica>
+            """);
+        return path;
+    }
+
+    /// <summary>The transport the program's send context calls: MailSender.SendAsync with the invoice bytes.</summary>
+    static Task Transport(SdiConfig config, string xmlPath, string messageId) =>
+        (Task)typeof(InvoiceArchive).Assembly.GetType("MailSender")!.GetMethod("SendAsync")!.Invoke(null,
+            [config, File.ReadAllBytes(xmlPath), null, config.From, config.PecSdi, "Invio fattura", messageId, null, Path.GetFileName(xmlPath)])!;
+
+    /// <summary>
+    /// Sends the invoice to the SdI stand-in and records the two events SendTrackedAsync writes around
+    /// its transport (the send itself stops there at the hidden-string signature check).
+    /// </summary>
+    static async Task<(InvoiceArchive Archive, ArchivedInvoice Invoice, string MessageId)> SendAsync(string xmlPath)
+    {
+        var archive = InvoiceArchive.Default();
+        var invoice = archive.Register(xmlPath);
+        var messageId = MimeKit.Utils.MimeUtils.GenerateMessageId();
+        var hash = InvoiceArchive.FileHash(xmlPath);
+        archive.AddEvent(new PecEvent { InvoiceId = invoice.Id, Kind = "DestinatoAccettato", MessageId = messageId, Sender = Company, Recipient = Sdi, XmlHash = hash, PayloadHash = hash, PayloadName = Path.GetFileName(xmlPath) });
+        await Transport(Account(), xmlPath, messageId);
+        archive.AddEvent(new PecEvent { InvoiceId = invoice.Id, Kind = PecProtocol.Submitted, MessageId = messageId, Sender = Company, Recipient = Sdi, XmlHash = hash, PayloadHash = hash, PayloadName = Path.GetFileName(xmlPath) });
+        return (archive, invoice, messageId);
+    }
+
+    static string[] Stored(string account, string text) =>
+        Directory.EnumerateFiles(Path.Combine(MailDir, "mail", account, "Maildir"), "*", SearchOption.AllDirectories).Where(f => File.ReadAllText(f).Contains(text)).ToArray();
+
+    /// <summary>Shows <paramref name="form"/>, runs <paramref name="act"/> once it is up, closing any message box it opens.</summary>
+    static void Drive(Form form, Func<Form, bool> act)
+    {
+        Exception? failure = null;
+        var started = DateTime.Now;
+        // Mono does not run a timer again while its handler waits in a modal box: a second one closes it.
+        var closer = new System.Windows.Forms.Timer { Interval = 200 };
+        closer.Tick += (_, _) => { foreach (var other in Application.OpenForms.Cast<Form>().Where(f => f != form && f is not MainForm).ToList()) other.Close(); };
+        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            if (!form.Visible) return;
+            try { if (act(form) || DateTime.Now - started > TimeSpan.FromSeconds(60)) { timer.Stop(); form.Close(); } }
+            catch (Exception error) { failure = error; timer.Stop(); form.Close(); }
+        };
+        timer.Start();
+        closer.Start();
+        Application.Run(form);
+        timer.Dispose();
+        closer.Dispose();
+        if (failure != null) throw new Xunit.Sdk.XunitException(failure.ToString());
+    }
+
+    static T Find<T>(Control root, string name) where T : Control => MainWindowTests.All(root).OfType<T>().First(c => c.Name == name);
+
+    [Fact]
+    public void SdiAccountIsSavedAndReloaded()
+    {
+        using var form = new ConfigSdiForm();
+        var step = 0;
+        Drive(form, f =>
+        {
+            if (step++ > 0) return f.DialogResult == DialogResult.OK;
+            Find<TextBox>(f, "sdiHost").Text = "localhost";
+            Find<TextBox>(f, "sdiUser").Text = Company;
+            Find<TextBox>(f, "sdiPass").Text = Password;
+            Find<CheckBox>(f, "sdiTls").Checked = true;
+            Find<Button>(f, "saveButton").PerformClick();
+            return false;
+        });
+        var saved = SdiConfigManager.Load();
+        Assert.Equal(("localhost", 587, false, true, Company, Company, Password), (saved.Host, saved.Port, saved.Ssl, saved.StartTls, saved.User, saved.From, saved.GetPassword()));
+        Assert.DoesNotContain(Password, File.ReadAllText(SdiConfigManager.GetConfigPath()));
+    }
+
+    [Theory]
+    [InlineData(Password, true)]
+    [InlineData("sbagliata", false)]
+    public void PecWizardChecksTheServersAndSavesOnlyVerifiedSettings(string password, bool verified)
+    {
+        File.Delete(ReceiptMailbox.ConfigPath);
+        using var wizard = new PecSetupWizard(new SdiConfig(), new ReceiptMailbox());
+        var status = Find<Label>(wizard, "PecSetupWizard.StatusLabel");
+        var step = 0;
+        Drive(wizard, f =>
+        {
+            if (step++ == 0)
+            {
+                Find<TextBox>(f, "PecSetupWizard.AddressTextBox").Text = Company;
+                Find<TextBox>(f, "PecSetupWizard.PasswordTextBox").Text = password;
+                var provider = Find<ComboBox>(f, "PecSetupWizard.ProviderComboBox");
+                provider.SelectedIndex = provider.Items.Count - 1;
+                Find<TextBox>(f, "PecSetupWizard.HostTextBox").Text = "localhost";
+                Find<TextBox>(f, "PecSetupWizard.ReceiptHostTextBox").Text = "localhost";
+                Find<Button>(f, "PecSetupWizard.VerifyButton").PerformClick();
+                return false;
+            }
+            var connect = Find<Button>(f, "PecSetupWizard.ConnectButton");
+            if (connect.Enabled) connect.PerformClick();
+            return f.DialogResult == DialogResult.OK || status.Text.Contains("rifiutati");
+        });
+        Assert.Equal(verified, wizard.DialogResult == DialogResult.OK);
+        Assert.Equal(verified, File.Exists(ReceiptMailbox.ConfigPath));
+        if (verified) Assert.Equal(("localhost", Password), (SdiConfigManager.Load().Host, SdiConfigManager.Load().GetPassword()));
+        else Assert.StartsWith("smtp: Account o password rifiutati", status.Text);
+    }
+
+    [Fact]
+    public async Task InvoiceTransportDeliversTheXmlToTheSdi()
+    {
+        var xml = Invoice();
+        var messageId = MimeKit.Utils.MimeUtils.GenerateMessageId();
+        await Transport(Account(), xml, messageId);
+        var received = MimeMessage.Load(Stored(Sdi, messageId).Single());
+        var sent = received.BodyParts.OfType<MessagePart>().Single().Message;
+        var attachment = sent.Attachments.OfType<MimePart>().Single();
+        Assert.Equal((Path.GetFileName(xml), "application/xml"), (attachment.FileName, attachment.ContentType.MimeType));
+        Assert.Single(Stored(Company, "ACCETTAZIONE: Invio fattura"), f => File.ReadAllText(f).Contains(messageId));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Transport(Account(string.Empty), xml, messageId));
+    }
+
+    [Fact]
+    public async Task MailboxReceiptsMoveTheArchiveToDelivered()
+    {
+        var (archive, invoice, _) = await SendAsync(Invoice());
+        Assert.Equal("Certificata inviata", archive.Load().Single(i => i.Id == invoice.Id).Status);
+        var summary = await new PecReceiptReader(archive).ReadMailboxAsync(Mailbox(), Account(), DateTime.Today, CancellationToken.None);
+        Assert.StartsWith("Lettura completata", summary);
+        Assert.Equal(["RicevutaPec.Accettazione", "RicevutaPec.Consegna"], archive.Events().Where(e => e.InvoiceId == invoice.Id && e.Kind.StartsWith("RicevutaPec")).Select(e => e.Kind).OrderBy(k => k));
+        Assert.Equal("Consegna PEC confermata", archive.Load().Single(i => i.Id == invoice.Id).Status);
+    }
+
+    [Fact]
+    public async Task SdiRejectionIsImportedFromAFileAndOpensTheCorrection()
+    {
+        var xml = Invoice("ABC123");
+        var (archive, invoice, _) = await SendAsync(xml);
+        var notice = Stored(Company, Path.GetFileNameWithoutExtension(xml) + "_NS_001.xml.p7m").Single();
+        var result = new PecReceiptReader(archive).ImportWithRouting(MimeMessage.Load(notice), Account());
+        Assert.StartsWith("Archived SdI rejection 00311", result);
+        Assert.Equal(FatturaPaStatus.Problematic, archive.Load().Single(i => i.Id == invoice.Id).Status);
+        Assert.Equal("SdI notification already archived", new PecReceiptReader(archive).ImportWithRouting(MimeMessage.Load(notice), Account()).Split('\n')[0]);
+        EditableInvoice.RequireRejected(archive, xml);
+    }
+
+    [Fact]
+    public async Task PecViewerListsTheMailboxAndItsAttachments()
+    {
+        await SendAsync(Invoice());
+        using var viewer = new PecViewerForm(Mailbox(), Account(), Paths.BaseDir, "test");
+        var grid = MainWindowTests.All(viewer).OfType<DataGridView>().Single();
+        var attachments = MainWindowTests.All(viewer).OfType<ListBox>().Single();
+        var step = 0;
+        Drive(viewer, f =>
+        {
+            if (step++ == 0) { MainWindowTests.All(f).OfType<Button>().Single(b => b.Text == "Scarica e Aggiorna").PerformClick(); return false; }
+            if (grid.Rows.Count == 0) return false;
+            grid.CurrentCell = grid.Rows[0].Cells[0];
+            return attachments.Items.Count > 0;
+        });
+        Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => ((string)r.Cells[2].Value).StartsWith("CONSEGNA:"));
+        Assert.Contains(attachments.Items.Cast<object>(), a => a.ToString()!.Contains("daticert.xml"));
+    }
+
+    [Fact]
+    public void ConservationReminderIsSavedFromTheMainWindow()
+    {
+        MainWindowTests.Run(form =>
+        {
+            var button = MainWindowTests.All(form).OfType<Button>().Single(b => b.Name == "menu-campi-cur-esporta-xml");
+            foreach (var nav in MainWindowTests.All(form).OfType<Button>().Where(b => b.Name.StartsWith(StringDecoder.Get(624453161))).TakeWhile(_ => !button.Visible)) nav.PerformClick();
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (_, _) =>
+            {
+                if (Application.OpenForms.OfType<ConservationForm>().FirstOrDefault() is not { } dialog) return;
+                timer.Stop();
+                Find<ComboBox>(dialog, "conservationService").SelectedItem = "Attivo";
+                Find<TextBox>(dialog, "conservationNote").Text = "Contratto 2024";
+                MainWindowTests.All(dialog).OfType<Button>().Single().PerformClick();
+            };
+            timer.Start();
+            button.PerformClick();
+        });
+        var saved = ConservationSettings.Load(Paths.StateDir);
+        Assert.Equal(("Attivo", "Contratto 2024"), (saved.Service, saved.Note));
+        Assert.NotNull(saved.CheckedAt);
+    }
+
+    [Fact]
+    public void SimulatedRejectionShowsInTheArchive()
+    {
+        var archive = InvoiceArchive.Default();
+        var simulated = SdiSimulation.Create(archive, Path.Combine(TestRoots.Root, "simulation"), SimulationScenario.All[1]);
+        Assert.True(simulated.IsSimulation);
+        Assert.Equal(FatturaPaStatus.Problematic, simulated.Status);
+        Assert.Equal(SimulationScenario.All[1].Code, archive.Events().Single(e => e.InvoiceId == simulated.Id && e.Kind == PecProtocol.Scarto).SdiErrors.Single().Code);
+        Assert.Throws<UserActionException>(() => SdiSimulation.RequireSendable(archive, simulated.XmlPath));
+    }
+
+    [Fact]
+    public void SignedInvoiceMustHoldTheCurrentXml()
+    {
+        var xml = Invoice();
+        byte[] Sign(string path)
+        {
+            var ca = Path.Combine(MailDir, "ca");
+            var openssl = Process.Start(new ProcessStartInfo("openssl", $"cms -sign -nodetach -binary -outform DER -in {path} -signer {ca}/sdi.crt -inkey {ca}/sdi.key") { RedirectStandardOutput = true, UseShellExecute = false })!;
+            using var output = new MemoryStream();
+            openssl.StandardOutput.BaseStream.CopyTo(output);
+            openssl.WaitForExit();
+            return output.ToArray();
+        }
+        var signed = Sign(xml);
+        var check = OutgoingSignedInvoice.Inspect(xml, signed);
+        Assert.Equal((InvoiceArchive.FileHash(xml), InvoiceArchive.Hash(signed), "SdI test"), (check.XmlHash, check.PayloadHash, check.Signers));
+        Assert.Throws<UserActionException>(() => OutgoingSignedInvoice.Inspect(xml, Sign(Invoice())));
+        Assert.Throws<UserActionException>(() => OutgoingSignedInvoice.Inspect(xml, File.ReadAllBytes(xml)));
+    }
+
+    [Fact(Skip = "Mono's System.Net.Mail offers TLS 1.0 on STARTTLS; the stand-in accepts TLS 1.2 and up")]
+    public async Task LibraryClientSendsAMessageWithAttachment()
+    {
+        var xml = Invoice();
+        var subject = "Libreria " + Guid.NewGuid().ToString("N");
+        await using (IPecClient client = new SmtpPecClient(new PecSettings("localhost", 587, true, Company, Password, "cliente@pec.localhost")))
+            await client.SendAsync("cliente@pec.localhost", subject, "Fattura allegata", xml);
+        var received = MimeMessage.Load(Stored("cliente@pec.localhost", subject).Single()).BodyParts.OfType<MessagePart>().Single().Message;
+        Assert.Equal(Path.GetFileName(xml), received.Attachments.OfType<MimePart>().Single().FileName);
+    }
+}
