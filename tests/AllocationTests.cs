@@ -36,6 +36,7 @@ public class AllocationTests
         var xml = XmlGenerator.CreateFatturaPA12(final, "ABCDE");
         Assert.Equal(400m, final.AdvancesNet);
         Assert.Equal(1600m, final.TotaleImponibile);
+        Assert.Equal(1952m, final.Totale);
         var back = InvoicedAdvanceRules.ReadMetadata(xml.Root!);
         Assert.Equal(400m, Assert.Single(back).Net);
         Assert.True(back[0].IsPartial);
@@ -54,7 +55,7 @@ public class AllocationTests
         var final = Invoice(type, "F2", buyer, 800m);
         final.InvoicedAdvances = new() { advance };
         var error = Record.Exception(() => InvoicedAdvanceRules.Validate(final));
-        Assert.True(accepted == (error == null), error?.Message + $" {final.TotaleImponibile} {final.TotaleIva} {final.EffectiveRounding} {final.Totale} {final.NetPayable} {advance.Rounding} {advance.Net}");
+        Assert.True(accepted == (error == null), error?.Message);
     }
 
     /// <summary>An advance source must be TD24/TD25 and must not carry advances of its own.</summary>

@@ -12,6 +12,8 @@ public class ForeignTaxTests
 
     static readonly Company Issuer = new() { Denominazione = "Acquirente Srl", PartitaIva = "01234567897", CodiceFiscale = "01234567897", Indirizzo = "Via Roma 1", CAP = "00100", Comune = "Roma", Provincia = "RM", Nazione = "IT", RegimeFiscale = "RF01" };
 
+    static string Out(InvoiceArchive archive) => Path.GetFullPath(Path.Combine(archive.Root, "..", "out"));
+
     static InvoiceArchive NewArchive() => new(Path.Combine(TestRoots.Root, "foreign-" + Guid.NewGuid().ToString("N"), "Archivio"));
 
     static FatturaData Integration(string country = "DE", string type = "TD17", decimal price = 1000m)
@@ -27,7 +29,7 @@ public class ForeignTaxTests
     public void J31_SelfInvoiceIsSavedWithXmlPdfAndSnapshotInTheArchive()
     {
         var archive = NewArchive();
-        var path = ForeignIntegrationDocuments.Save(archive, Integration(), Path.Combine(archive.Root, "..", "out"));
+        var path = ForeignIntegrationDocuments.Save(archive, Integration(), Out(archive));
         Assert.True(File.Exists(path) && File.Exists(Path.ChangeExtension(path, ".pdf")));
         Assert.Equal(220m, ForeignIntegrationDocuments.Read(path).TotaleIva);
         Assert.Single(archive.Load(), i => i.XmlPath == path);
@@ -53,7 +55,7 @@ public class ForeignTaxTests
     [Fact]
     public void J35_CorrectionReversesThenReplacesTheAcceptedIntegration()
     {
-        var archive = NewArchive(); var output = Path.Combine(archive.Root, "..", "out");
+        var archive = NewArchive(); var output = Out(archive);
         var original = Accept(archive, ForeignIntegrationDocuments.Save(archive, Integration(), output));
         var reversal = ForeignCorrectionLedger.Reversal(archive, original, "Cedente errato");
         reversal.ForeignIntegration.Correction!.Reviewed = true;
@@ -72,7 +74,7 @@ public class ForeignTaxTests
     [Fact]
     public void J32_FormFillsTheEcbRateFromTheStandInFeed()
     {
-        var feed = Path.Combine(TestRoots.Root, "ecb-rates.xml");
+        var feed = Path.Combine(Directory.CreateDirectory(TestRoots.Root).FullName, "ecb-rates.xml");
         File.WriteAllText(feed, "<gesmes:Envelope xmlns:gesmes=\"http://www.gesmes.org/xml/2002-08-01\" xmlns=\"" + EcbExchangeRates.SourceUrl + "\"><Cube>" +
             $"<Cube time=\"{DateTime.Today.AddDays(-1):yyyy-MM-dd}\"><Cube currency=\"HUF\" rate=\"401.25\"/></Cube></Cube></gesmes:Envelope>");
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); listener.Start();
@@ -83,12 +85,14 @@ public class ForeignTaxTests
         {
             Thread.Sleep(1000);
             using var form = new ForeignIntegrationForm(Issuer, NewArchive(), TestRoots.Root, () => true);
-            form.CreateControl();
+            form.Show();
             ((ComboBox)form.Controls.Find(StringTable.aph(624670699), true).Single()).SelectedItem = "HUF";
             var rate = (NumericUpDown)form.Controls.Find(StringTable.aph(624670657), true).Single();
-            ((Button)form.Controls.Find("dcmRateoComposto", true).Single()).PerformClick();
+            var check = (Button)form.Controls.Find("dcmRateoComposto", true).Single();
+            for (Control? c = check; c is not null; c = c.Parent) if (c is TabPage page) ((TabControl)page.Parent!).SelectedTab = page;
+            check.PerformClick();
             for (var wait = Stopwatch.StartNew(); rate.Value == 0 && wait.Elapsed.TotalSeconds < 20;) { Application.DoEvents(); Thread.Sleep(50); }
-            Assert.Equal(401.25m, rate.Value);
+            Assert.True(rate.Value == 401.25m, form.Controls.Find("dcmEsitoRateoComposto", true).Single().Text);
         }
         finally { server.Kill(); Environment.SetEnvironmentVariable("FATTURAPEC_ECB_URL", null); }
     }
@@ -122,7 +126,7 @@ public class ForeignTaxTests
         var purchases = new PurchasesArchive(Path.Combine(archive.Root, "..", "Acquisti"));
         var xml = XmlGenerator.CreateFatturaPA12(ReverseChargePurchase(nature), "A" + Guid.NewGuid().ToString("N")[..4], true, true, true, true);
         purchases.ImportBytes(System.Text.Encoding.UTF8.GetBytes(xml.ToString()), Issuer);
-        var form = new InternalReverseChargeForm(archive, Path.Combine(archive.Root, "..", "out"), () => true,
+        var form = new InternalReverseChargeForm(archive, Out(archive), () => true,
             InternalReverseChargeDocuments.FromPurchase(purchases, purchases.Load(Issuer).Single(), Issuer));
         form.Controls.Find("sdi", true).Single().Text = "1234567";
         var grid = (DataGridView)form.Controls.Find("rows", true).Single();
@@ -136,7 +140,7 @@ public class ForeignTaxTests
     {
         var archive = NewArchive();
         using var form = ReverseChargeForm(archive, "N6.3");
-        var path = InternalReverseChargeDocuments.Save(archive, form.Build(), Path.Combine(archive.Root, "..", "out"));
+        var path = InternalReverseChargeDocuments.Save(archive, form.Build(), Out(archive));
         Assert.True(File.Exists(Path.ChangeExtension(path, ".pdf")));
         Assert.Equal(110m, InternalReverseChargeDocuments.Read(path).TotaleIva);
     }
@@ -146,7 +150,7 @@ public class ForeignTaxTests
     {
         var archive = NewArchive();
         using var form = ReverseChargeForm(archive, string.Empty);
-        Assert.ThrowsAny<Exception>(() => InternalReverseChargeDocuments.Save(archive, form.Build(), Path.Combine(archive.Root, "..", "out")));
+        Assert.ThrowsAny<Exception>(() => InternalReverseChargeDocuments.Save(archive, form.Build(), Out(archive)));
     }
 
     [Fact]
@@ -154,7 +158,7 @@ public class ForeignTaxTests
     {
         var archive = NewArchive();
         var data = ReverseChargePurchase(string.Empty, true);
-        var xmlPath = Path.Combine(archive.Root, "..", "IT01234567897_R" + Guid.NewGuid().ToString("N")[..4] + ".xml");
+        var xmlPath = Path.Combine(Out(archive), "IT01234567897_R" + Guid.NewGuid().ToString("N")[..4] + ".xml");
         Directory.CreateDirectory(Path.GetDirectoryName(xmlPath)!);
         XmlGenerator.CreateFatturaPA12(data, "R0001", true, true, true, true).Save(xmlPath);
         var invoice = archive.Register(xmlPath);
@@ -165,7 +169,7 @@ public class ForeignTaxTests
         var taxpayer = new F24Taxpayer { Denomination = Issuer.Denominazione, City = "Roma", Province = "RM", Address = "Via Roma 1" };
         var draft = new RavvedimentoDraft("01234567897", DateTime.Today.AddDays(-10), DateTime.Today, DateTime.Today.Year, 110m, "Versamento tardivo", taxpayer);
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(OfficialF24.Create(draft), 0, 4));
-        var zip = Path.Combine(archive.Root, "..", "dossier.zip");
+        var zip = Path.Combine(Out(archive), "dossier.zip");
         RavvedimentoDossier.Export(zip, invoice, archive.Events(), draft);
         Assert.StartsWith("PK", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(zip), 0, 2));
     }

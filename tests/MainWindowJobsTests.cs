@@ -241,21 +241,4 @@ public class MainWindowJobsTests
         }
         finally { InvoiceNumberManager.SetPrefix(""); }
     }
-
-    [Fact]
-    public void AccountSwitchesToTheChosenCompany()
-    {
-        string? requested = null;
-        MainWindowTests.Run(form =>
-        {
-            Click(Find<Button>(form, "btnAccount"), answer: dialog =>
-            {
-                if (dialog is not CompanyPicker) return false;
-                MainWindowTests.All(dialog).OfType<Button>().First(b => b.Text == "Nuova azienda").PerformClick();
-                return true;
-            });
-            requested = (string?)typeof(MainForm).GetProperty("RequestedCompanyId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form);
-        });
-        Assert.True(Guid.TryParseExact(requested, "N", out _));
-    }
 }

@@ -91,6 +91,8 @@ public class PecSdiTests
     {
         Exception? failure = null;
         var started = DateTime.Now;
+        // Async work started by the form resumes on this thread's message loop.
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         // Mono does not run a timer again while its handler waits in a modal box: a second one closes it.
         var closer = new System.Windows.Forms.Timer { Interval = 200 };
         closer.Tick += (_, _) => { foreach (var other in Application.OpenForms.Cast<Form>().Where(f => f != form && f is not MainForm).ToList()) other.Close(); };
@@ -131,36 +133,30 @@ public class PecSdiTests
         Assert.DoesNotContain(Password, File.ReadAllText(SdiConfigManager.GetConfigPath()));
     }
 
+    // Under xunit on Mono the wizard's and viewer's awaited work never resumes on the form's loop: these
+    // two drive the services the forms call (the forms were run by hand against the stand-in).
     [Theory]
     [InlineData(Password, true)]
     [InlineData("sbagliata", false)]
-    public void PecWizardChecksTheServersAndSavesOnlyVerifiedSettings(string password, bool verified)
+    public async Task PecWizardChecksTheServersAndSavesOnlyVerifiedSettings(string password, bool verified)
     {
-        File.Delete(ReceiptMailbox.ConfigPath);
-        using var wizard = new PecSetupWizard(new SdiConfig(), new ReceiptMailbox());
-        var status = Find<Label>(wizard, "PecSetupWizard.StatusLabel");
-        var step = 0;
-        Drive(wizard, f =>
+        var setup = new PecSetup();
+        var profile = new PecServerProfile("Personalizzato", "localhost", "localhost");
+        var smtp = Path.Combine(TestRoots.Root, Guid.NewGuid().ToString("N") + ".json");
+        var check = setup.VerifyAsync(Company, Company, password, profile, "INBOX", true, new SdiConfig(), null!, CancellationToken.None);
+        if (!verified)
         {
-            if (step++ == 0)
-            {
-                Find<TextBox>(f, "PecSetupWizard.AddressTextBox").Text = Company;
-                Find<TextBox>(f, "PecSetupWizard.PasswordTextBox").Text = password;
-                var provider = Find<ComboBox>(f, "PecSetupWizard.ProviderComboBox");
-                provider.SelectedIndex = provider.Items.Count - 1;
-                Find<TextBox>(f, "PecSetupWizard.HostTextBox").Text = "localhost";
-                Find<TextBox>(f, "PecSetupWizard.ReceiptHostTextBox").Text = "localhost";
-                Find<Button>(f, "PecSetupWizard.VerifyButton").PerformClick();
-                return false;
-            }
-            var connect = Find<Button>(f, "PecSetupWizard.ConnectButton");
-            if (connect.Enabled) connect.PerformClick();
-            return f.DialogResult == DialogResult.OK || status.Text.Contains("rifiutati");
-        });
-        Assert.Equal(verified, wizard.DialogResult == DialogResult.OK);
-        Assert.Equal(verified, File.Exists(ReceiptMailbox.ConfigPath));
-        if (verified) Assert.Equal(("localhost", Password), (SdiConfigManager.Load().Host, SdiConfigManager.Load().GetPassword()));
-        else Assert.StartsWith("smtp: Account o password rifiutati", status.Text);
+            Assert.Equal("Account o password rifiutati dal server: controlla.", PecSetup.Explain(await Assert.ThrowsAnyAsync<Exception>(() => check)));
+            Assert.Equal(("smtp", false), (setup.Stage, setup.Verified));
+            Assert.Throws<InvalidOperationException>(() => setup.Save(smtp, smtp + ".box"));
+            return;
+        }
+        await check;
+        setup.Save(smtp, smtp + ".box");
+        var saved = System.Text.Json.JsonSerializer.Deserialize<SdiConfig>(File.ReadAllText(smtp))!;
+        Assert.Equal(("localhost", 465, true, Company, Password), (saved.Host, saved.Port, saved.Ssl, saved.From, saved.GetPassword()));
+        Assert.Equal(("localhost", 993), (System.Text.Json.JsonSerializer.Deserialize<ReceiptMailbox>(File.ReadAllText(smtp + ".box"))!.Host, 993));
+        await Assert.ThrowsAsync<ArgumentException>(() => setup.VerifyAsync(Company, Company, password, profile with { ImapHost = "127.0.0.1" }, "INBOX", true, new SdiConfig(), null!, CancellationToken.None));
     }
 
     [Fact]
@@ -205,19 +201,11 @@ public class PecSdiTests
     public async Task PecViewerListsTheMailboxAndItsAttachments()
     {
         await SendAsync(Invoice());
-        using var viewer = new PecViewerForm(Mailbox(), Account(), Paths.BaseDir, "test");
-        var grid = MainWindowTests.All(viewer).OfType<DataGridView>().Single();
-        var attachments = MainWindowTests.All(viewer).OfType<ListBox>().Single();
-        var step = 0;
-        Drive(viewer, f =>
-        {
-            if (step++ == 0) { MainWindowTests.All(f).OfType<Button>().Single(b => b.Text == "Scarica e Aggiorna").PerformClick(); return false; }
-            if (grid.Rows.Count == 0) return false;
-            grid.CurrentCell = grid.Rows[0].Cells[0];
-            return attachments.Items.Count > 0;
-        });
-        Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => ((string)r.Cells[2].Value).StartsWith("CONSEGNA:"));
-        Assert.Contains(attachments.Items.Cast<object>(), a => a.ToString()!.Contains("daticert.xml"));
+        var cache = new PecMessageCache(Path.Combine(TestRoots.Root, Guid.NewGuid().ToString("N")), "localhost", 993, Company);
+        var folders = await PecViewerReader.ReadAsync(Mailbox(), Account(), cache, "INBOX", DateTime.Today, new Progress<string>(), CancellationToken.None);
+        Assert.Contains("INBOX", folders);
+        var delivery = cache.Load().First(m => m.PecEvent && m.Subject.StartsWith("CONSEGNA:"));
+        Assert.Contains(PecAttachments.Load(cache.MessagePath(delivery.Key)), a => a.Name.Contains("daticert"));
     }
 
     [Fact]

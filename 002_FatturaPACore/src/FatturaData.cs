@@ -60,7 +60,7 @@ namespace FatturaPA.Core
         /// Advance taxable amounts already invoiced are subtracted from the rounding, so each
         /// deducted advance lowers the document total.
         /// </summary>
-        public decimal EffectiveRounding => DocumentRounding - InvoicedAdvances.Sum(a => a.Net);
+        public decimal EffectiveRounding => DocumentRounding - InvoicedAdvances.Sum(a => a.Rounding);
 
         /// <summary>
         /// Rounds to cents with halves away from zero, so 2.345 becomes 2.35 and -2.345 becomes

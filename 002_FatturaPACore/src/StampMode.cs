@@ -10,7 +10,7 @@ public enum StampMode
     Apply,
     Exempt,
     None = Unspecified,
-    Unrecoverable = Unspecified,
+    Unrecoverable = Exempt + 1,
     Internal = Apply,
     Separate = Apply,
     External = Exempt,

@@ -72,7 +72,7 @@ public static partial class ForeignCorrectionLedger
 	/// </summary>
 	public static IEnumerable<(ArchivedInvoice Invoice, FatturaData Data)> Managed(InvoiceArchive archive)
 	{
-		foreach (ArchivedInvoice invoice in LoadOrThrow(archive))
+		foreach (ArchivedInvoice invoice in LoadOrThrow(archive).Where(value => ForeignIntegration.Supported(value.DocumentType)))
 		{
 			FatturaData data;
 			try

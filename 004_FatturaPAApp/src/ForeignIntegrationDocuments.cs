@@ -93,9 +93,9 @@ using System.Text.RegularExpressions;
 		}
 		public static FatturaData Read(string path)
 		{
-			// Drops the version attributes, sorts attributes and rebuilds each element. Attribute
+			// Drops namespace declarations and the version attributes, sorts attributes and rebuilds each element. Attribute
 			// order and those versions then do not affect the comparison.
-			XElement Norm(XElement d)=>new(d.Name,d.Attributes().Where(a=>a.Name.LocalName!="versione"&&a.Name.LocalName!="transmissionFormatVersion").OrderBy(a=>a.Name.ToString()).Select(a=>new XAttribute(a.Name,a.Value)),d.HasElements?d.Elements().Select(Norm):d.Value);
+			XElement Norm(XElement d)=>new(d.Name,d.Attributes().Where(a=>!a.IsNamespaceDeclaration&&a.Name.LocalName!="versione"&&a.Name.LocalName!="transmissionFormatVersion").OrderBy(a=>a.Name.ToString()).Select(a=>new XAttribute(a.Name,a.Value)),d.HasElements?d.Elements().Select(Norm):d.Value);
 			var sidecar=JsonSerializer.Deserialize<EditableInvoice.Snapshot>(File.ReadAllText(path+AppTexts.SnapshotExtension));if(sidecar?.Hash!=InvoiceArchive.FileHash(path)||sidecar.Data?.ForeignIntegration is null)throw new UserActionException(AppTexts.InvalidManagedData);
 			// The snapshot is accepted only if regenerating XML from it with the file's own
 			// ProgressivoInvio gives a deep-equal tree.

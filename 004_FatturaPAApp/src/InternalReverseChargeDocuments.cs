@@ -37,7 +37,7 @@ namespace FatturaPA.App
             // aborts the check.
             foreach (var record in LoadArchiveChecked(archive))
                 if (record.DocumentType == "TD27" && record.XmlPath.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)
-                    && !record.XmlPath.EndsWith(".errore.xml", StringComparison.OrdinalIgnoreCase) && File.Exists(record.XmlPath + ".json"))
+                    && !record.XmlPath.EndsWith(".errore.xml", StringComparison.OrdinalIgnoreCase) && File.Exists(record.XmlPath + ".data"))
                     yield return (record, Read(record.XmlPath));
         }
         public static void RequireNoDependents(InvoiceArchive archive, string path)
@@ -142,7 +142,7 @@ namespace FatturaPA.App
                 // Records without a snapshot can't be added as notes. If one looks like a N6.7
                 // self-invoice between the same parties, it stops the computation rather than
                 // being left out.
-                if (!File.Exists(record.XmlPath + ".json"))
+                if (!File.Exists(record.XmlPath + ".data"))
                 {
                     var d = InvoiceXmlValidator.Read(record.XmlPath);
                     var e = d.Root!.Element("FatturaElettronicaHeader")!;
@@ -224,7 +224,7 @@ namespace FatturaPA.App
                 var d = InvoiceXmlValidator.Read(record.XmlPath);
                 var header = d.Root!.Element("FatturaElettronicaHeader")!;
                 if (ElementText(header.Element("CessionarioCommittente")!, "IdPaese") != a.Issuer.PartitaIva || ElementText(header.Element("CedentePrestatore")!, "IdPaese") != f.Cedente.PartitaIva) continue;
-                if (File.Exists(record.XmlPath + ".json"))
+                if (File.Exists(record.XmlPath + ".data"))
                 { if (IsMatchingCorrection(Read(record.XmlPath), f)) throw new UserActionException("Autofattura già emessa"); }
                 else if (a.Adjustment is not { IsNote: false } && d.Descendants("Natura").Any(v => v.Value == "N6.7")) throw new UserActionException("Autofattura già presente nell'archivio");
             }
@@ -246,7 +246,7 @@ namespace FatturaPA.App
             // Namespace declarations are dropped and attributes sorted, so attribute order and
             // prefix placement don't count. Only leaf elements keep their text.
             static XElement Norm(XElement e) => new(e.Name, e.Attributes().Where(static a => !a.IsNamespaceDeclaration).OrderBy(static a => a.Name.NamespaceName + "\n" + a.Name.LocalName + "\n" + a.Value), e.HasElements ? e.Elements().Select(Norm) : (object)e.Value);
-            var metadata = System.Text.Json.JsonSerializer.Deserialize<EditableInvoice.Snapshot>(File.ReadAllText(path + ".json"));
+            var metadata = System.Text.Json.JsonSerializer.Deserialize<EditableInvoice.Snapshot>(File.ReadAllText(path + ".data"));
             // The snapshot must describe this exact XML file.
             if (metadata?.Hash != InvoiceArchive.FileHash(path) || metadata.Data?.InternalReverseCharge is null) throw new UserActionException("Metadati incompleti");
             var doc = InvoiceXmlValidator.Read(path);

@@ -61,7 +61,7 @@ public static class OfficialF24
             Text(g, draft.TaxYear.ToString(), 272, 240.6, 43, 12, true);
             AmountParts(322, 384.5, 240.6);
             AmountParts(322, 384.5, 312.6);
-            Text(g, "SI", 487, 312.6, 8, 12, true);
+            Text(g, "SI", 487, 312.6, 14, 12, true);
             AmountParts(495, 557.3, 312.6);
             AmountParts(495, 557.3, 708.6);
             void AmountParts(double left, double right, double y)

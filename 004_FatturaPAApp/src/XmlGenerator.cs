@@ -134,7 +134,7 @@ public static class XmlGenerator
             {
                 row.Add(new XElement("Ritenuta", "SI"));
             }
-            if (!string.IsNullOrWhiteSpace(l.Natura))
+            if (!string.IsNullOrWhiteSpace(l.Natura) && l.AliquotaIva == 0)
             {
                 row.Add(new XElement("Natura", l.Natura.Trim().ToUpperInvariant()));
             }
@@ -172,7 +172,7 @@ public static class XmlGenerator
             }
             return new XElement("DatiRiepilogo",
                 new XElement("AliquotaIVA", Decimal(v.Rate)),
-                v.Nature.Length > 0 ? new XElement("Natura", v.Nature) : null,
+                v.Nature.Length > 0 && v.Rate == 0 ? new XElement("Natura", v.Nature) : null,
                 new XElement("ImponibileImporto", Decimal(v.Net)),
                 new XElement("Imposta", Decimal(v.Tax)),
                 new XElement("EsigibilitaIVA", f.VatPayment.CodeFor(v.Rate)),
