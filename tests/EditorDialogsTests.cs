@@ -204,9 +204,12 @@ public class EditorDialogsTests
             var refused = Open(Find<Button>(dialog, "ok"));
             Assert.Contains("va indicata la ragione dell'esenzione", string.Join("\n", refused));
             mode.SelectedIndex = 1;
+            Find<CheckBox>(dialog, "stampCharge").Checked = true;
+            Set(dialog, "stampNature", "N1");
             Ok(dialog);
         }));
         Assert.Equal("2.00", Value(xml, "ImportoBollo"));
+        Assert.Contains("Imposta di bollo", Value(xml, "Descrizione"));
     }
 
     [Fact]
