@@ -168,24 +168,7 @@ public partial class MainForm : Form
 
     private void SaveClientFromForm()
     {
-        editState = new ClientComboItem(new Client
-        {
-            Denominazione = GetTextValue("txtDenominazioneCessionario"),
-            IsPublicAdministration = publicAdministrationCheck.Checked,
-            Nome = GetTextValue("txtNome"),
-            Cognome = GetTextValue("txtCognome"),
-            CodiceFiscale = GetTextValue("txtCFCessionario").ToUpperInvariant(),
-            PartitaIva = GetTextValue("txtPIVACessionario").ToUpperInvariant(),
-            Indirizzo = GetTextValue("txtIndirizzoCessionario"),
-            CAP = GetTextValue("txtCAPCessionario"),
-            Comune = GetTextValue("txtComuneCessionario"),
-            Provincia = GetTextValue("txtProvinciaCessionario"),
-            Nazione = string.IsNullOrWhiteSpace(GetTextValue("txtNazioneCessionario")) ? "IT" : GetTextValue("txtNazioneCessionario"),
-            Telefono = string.IsNullOrWhiteSpace(GetTextValue("txtTelefono")) ? null : GetTextValue("txtTelefono"),
-            Pec = string.IsNullOrWhiteSpace(GetTextValue("txtPECCessionario")) ? null : GetTextValue("txtPECCessionario"),
-            Iban = string.IsNullOrWhiteSpace(GetTextValue("txtIBANCessionario")) ? null : GetTextValue("txtIBANCessionario"),
-            CodiceDestinatario = string.IsNullOrWhiteSpace(GetTextValue("txtCodiceDestinatario")) ? "0000000" : GetTextValue("txtCodiceDestinatario")
-        });
+        editState = new ClientComboItem(ClientFromPage());
     }
 
     private void SafeRefreshState()

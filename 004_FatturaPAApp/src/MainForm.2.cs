@@ -197,27 +197,30 @@ public partial class MainForm : Form
         RefreshClientSummary();
     }
 
+    /// <summary>The client as the client page's fields give it.</summary>
+    private FatturaPA.Core.Client ClientFromPage() => new FatturaPA.Core.Client
+    {
+        Denominazione = GetTextValue("txtDenominazioneCessionario"),
+        IsPublicAdministration = publicAdministrationCheck.Checked,
+        Nome = GetTextValue("txtNome"),
+        Cognome = GetTextValue("txtCognome"),
+        CodiceFiscale = GetTextValue("txtCFCessionario").ToUpperInvariant(),
+        PartitaIva = GetTextValue("txtPIVACessionario").ToUpperInvariant(),
+        Indirizzo = GetTextValue("txtIndirizzoCessionario"),
+        CAP = GetTextValue("txtCAPCessionario"),
+        Comune = GetTextValue("txtComuneCessionario"),
+        Provincia = GetTextValue("txtProvinciaCessionario"),
+        Nazione = string.IsNullOrWhiteSpace(GetTextValue("txtNazioneCessionario")) ? "IT" : GetTextValue("txtNazioneCessionario"),
+        Telefono = string.IsNullOrWhiteSpace(GetTextValue("txtTelefono")) ? null : GetTextValue("txtTelefono"),
+        Pec = string.IsNullOrWhiteSpace(GetTextValue("txtPECCessionario")) ? null : GetTextValue("txtPECCessionario"),
+        Iban = string.IsNullOrWhiteSpace(GetTextValue("txtIBANCessionario")) ? null : GetTextValue("txtIBANCessionario"),
+        CodiceDestinatario = string.IsNullOrWhiteSpace(GetTextValue("txtCodiceDestinatario")) ? "0000000" : GetTextValue("txtCodiceDestinatario")
+    };
+
     private void SaveClient()
     {
         changeTracker?.Refresh();
-        var client = new FatturaPA.Core.Client
-        {
-            Denominazione = GetTextValue("txtDenominazioneCessionario"),
-            IsPublicAdministration = publicAdministrationCheck.Checked,
-            Nome = GetTextValue("txtNome"),
-            Cognome = GetTextValue("txtCognome"),
-            CodiceFiscale = GetTextValue("txtCFCessionario").ToUpperInvariant(),
-            PartitaIva = GetTextValue("txtPIVACessionario").ToUpperInvariant(),
-            Indirizzo = GetTextValue("txtIndirizzoCessionario"),
-            CAP = GetTextValue("txtCAPCessionario"),
-            Comune = GetTextValue("txtComuneCessionario"),
-            Provincia = GetTextValue("txtProvinciaCessionario"),
-            Nazione = string.IsNullOrWhiteSpace(GetTextValue("txtNazioneCessionario")) ? "IT" : GetTextValue("txtNazioneCessionario"),
-            Telefono = string.IsNullOrWhiteSpace(GetTextValue("txtTelefono")) ? null : GetTextValue("txtTelefono"),
-            Pec = string.IsNullOrWhiteSpace(GetTextValue("txtPECCessionario")) ? null : GetTextValue("txtPECCessionario"),
-            Iban = string.IsNullOrWhiteSpace(GetTextValue("txtIBANCessionario")) ? null : GetTextValue("txtIBANCessionario"),
-            CodiceDestinatario = string.IsNullOrWhiteSpace(GetTextValue("txtCodiceDestinatario")) ? "0000000" : GetTextValue("txtCodiceDestinatario")
-        };
+        var client = ClientFromPage();
 
         var validator = new ClientValidator();
         var errors = validator.Validate(client);
