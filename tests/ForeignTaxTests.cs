@@ -83,7 +83,8 @@ public class ForeignTaxTests
         Environment.SetEnvironmentVariable("FATTURAPEC_ECB_URL", $"http://127.0.0.1:{port}/eurofxref-hist.xml");
         try
         {
-            Thread.Sleep(1000);
+            for (var wait = Stopwatch.StartNew(); wait.Elapsed.TotalSeconds < 15; Thread.Sleep(100))
+                try { using var probe = new System.Net.Sockets.TcpClient("127.0.0.1", port); break; } catch (System.Net.Sockets.SocketException) { }
             using var form = new ForeignIntegrationForm(Issuer, NewArchive(), TestRoots.Root, () => true);
             form.Show();
             ((ComboBox)form.Controls.Find(StringTable.aph(624670699), true).Single()).SelectedItem = "HUF";
@@ -91,7 +92,7 @@ public class ForeignTaxTests
             var check = (Button)form.Controls.Find("dcmRateoComposto", true).Single();
             for (Control? c = check; c is not null; c = c.Parent) if (c is TabPage page) ((TabControl)page.Parent!).SelectedTab = page;
             check.PerformClick();
-            for (var wait = Stopwatch.StartNew(); rate.Value == 0 && wait.Elapsed.TotalSeconds < 20;) { Application.DoEvents(); Thread.Sleep(50); }
+            for (var wait = Stopwatch.StartNew(); rate.Value == 0 && wait.Elapsed.TotalSeconds < 30;) { Application.DoEvents(); Thread.Sleep(50); }
             Assert.True(rate.Value == 401.25m, form.Controls.Find("dcmEsitoRateoComposto", true).Single().Text);
         }
         finally { server.Kill(); Environment.SetEnvironmentVariable("FATTURAPEC_ECB_URL", null); }

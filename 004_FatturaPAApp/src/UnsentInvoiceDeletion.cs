@@ -9,7 +9,7 @@ namespace FatturaPA.App;
 public static class UnsentInvoiceDeletion
 {
     public sealed record Plan(ArchivedInvoice Invoice, string XmlHash, List<string> Files);
-    static bool same(string a, string b) => string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
+    static bool same(string a, string b) => a.Length > 0 && string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Throws unless the path lies under root and no existing element on the way up to the drive
     /// root is a reparse point.
