@@ -133,7 +133,7 @@ public class DeliveryWorkTests
 
     static void Check(Form form, string name) => All(form).OfType<CheckBox>().First(c => c.Name == name).Checked = true;
 
-    [Fact(Skip = "Stops at EditableInvoice.Load (J9, issue 4): it refuses the invoices the generator writes")]
+    [Fact]
     public void WorkContractWithSalCorrectiveDraftVariantAndHistory()
     {
         var archive = InvoiceArchive.Default();

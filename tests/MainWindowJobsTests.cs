@@ -217,6 +217,31 @@ public class MainWindowJobsTests
     }
 
     [Fact]
+    public void ArchivedInvoiceIsEditedAndSavedUnderItsNumber()
+    {
+        SaveCompany();
+        var name = "Cliente J9 " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        SaveClient(name);
+        MainWindowTests.Run(form =>
+        {
+            Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
+            var xml = SaveNewInvoice(form, name);
+            var number = XDocument.Load(xml).Descendants("Numero").First().Value;
+            SelectArchived(form, xml);
+            var seen = Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == Field(624450001)), answer: Yes);
+            var grid = Find<DataGridView>(form, "linesGrid");
+            Assert.True(grid.Rows.Cast<DataGridViewRow>().Any(r => (string?)r.Cells[0].Value == "Libro"), string.Join("\n", seen));
+            grid.Rows[0].Cells[3].Value = "120";
+            seen = Click(Find<Button>(form, "actionButton"), () => XDocument.Load(xml).Descendants("ImportoTotaleDocumento").Single().Value != "296.00");
+            var doc = XDocument.Load(xml);
+            Assert.True("344.80" == doc.Descendants("ImportoTotaleDocumento").Single().Value, string.Join("\n", seen));
+            Assert.Equal(number, doc.Descendants("Numero").First().Value);
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.ChangeExtension(xml, ".pdf"));
+            Assert.Contains("Totale documento: 344,80", string.Join(" ", pdf.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text)));
+        }, interactive: false);
+    }
+
+    [Fact]
     public void NumberSeriesBStartsFromOneBesideThePlainSeries()
     {
         var year = DateTime.Today.Year;

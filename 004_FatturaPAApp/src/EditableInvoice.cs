@@ -138,19 +138,19 @@ public sealed class EditableInvoice
         // Only corrections lock the date; the number is locked for every invoice.
         if(IsCorrection&&data.Documento.Data!=Data.Documento.Data)throw new InvalidOperationException("La data delle correzioni è bloccata dalla data della prima versione.");
         var transactionDirectory=Path+".saving-"+Guid.NewGuid().ToString("N");Directory.CreateDirectory(transactionDirectory);
-        var candidate=System.IO.Path.Combine(transactionDirectory,"fattura.xml");var receipt=System.IO.Path.ChangeExtension(Path,".ricevuta.json");var pdf=System.IO.Path.Combine(transactionDirectory,"fattura.pdf");
+        var candidate=System.IO.Path.Combine(transactionDirectory,"fattura.xml");var receipt=System.IO.Path.ChangeExtension(Path,".pdf");var pdf=System.IO.Path.Combine(transactionDirectory,"fattura.pdf");
         ValidatedInvoiceWriter.Save(XmlGenerator.CreateFatturaPA12(data,Progress,true,true,true,true),candidate);PdfGenerator.Generate(data,pdf);
         // Index i of this array matches the backup name i + ".artifact", and existed[i] decides
         // between restore and delete on failure.
-        var artifacts=new[]{Path,receipt,Path+".pec.xml",Path+".data"};var existed=artifacts.Select(System.IO.File.Exists).ToArray();
+        var artifacts=new[]{Path,receipt,Path+".sha256",Path+".audit.json",Path+".data"};var existed=artifacts.Select(System.IO.File.Exists).ToArray();
         for(int i=0;i<artifacts.Length;i++)if(existed[i])System.IO.File.Copy(artifacts[i],System.IO.Path.Combine(transactionDirectory,i+".artifact"));
         // Checks are repeated after generating and backing up, because the archive or file may
         // have changed while that work ran.
         RequireUnsent(archive,Path);ProfessionalWorkRules.RequireReviewed(data);InvoiceAllocationLedger.Validate(archive,data,Path);
         if(InvoiceArchive.FileHash(Path)!=Hash)throw new InvalidOperationException("La fattura è stata cambiata da un'altra procedura. Ricaricarla prima di salvare.");
-        // File.Move throws if the candidate's .pec.xml sidecar is absent, which triggers the
+        // A failed move (e.g. of a sidecar the writer left beside the candidate) triggers the
         // rollback below.
-        try{File.Move(candidate,Path,true);File.Move(pdf,receipt,true);File.Move(candidate+".pec.xml",Path+".pec.xml",true);WriteSnapshot(Path,data);}
+        try{File.Move(candidate,Path,true);File.Move(pdf,receipt,true);File.Move(candidate+".sha256",Path+".sha256",true);File.Move(candidate+".audit.json",Path+".audit.json",true);WriteSnapshot(Path,data);}
         catch{for(int i=0;i<artifacts.Length;i++)if(existed[i])System.IO.File.Copy(System.IO.Path.Combine(transactionDirectory,i+".artifact"),artifacts[i],true);else if(System.IO.File.Exists(artifacts[i]))System.IO.File.Delete(artifacts[i]);throw;}
         // Refreshing the hash lets a later Save on this instance pass the unchanged-file check.
         Hash=InvoiceArchive.FileHash(Path);
@@ -163,11 +163,12 @@ public sealed class EditableInvoice
     /// </summary>
     internal static string ReadText(XContainer container,string name)=>container.Descendants(name).FirstOrDefault()?.Value??"";internal static decimal ReadDecimal(XContainer container,string name)=>decimal.Parse(ReadText(container,name),System.Globalization.CultureInfo.InvariantCulture);
     /// <summary>
-    /// Builds a comparison copy: attributes named "id" are dropped and the rest are sorted, so
-    /// attribute order does not count. An element with child elements keeps only those children, so
+    /// Builds a comparison copy: attributes named "id" and namespace declarations (they only say how
+    /// names are written) are dropped and the rest are sorted, so attribute order does not count. An
+    /// element with child elements keeps only those children, so
     /// any text mixed between them is not compared.
     /// </summary>
-    internal static XElement CopyCanonical(XElement element)=>new(element.Name,element.Attributes().Where(i=>i.Name.LocalName!="id").OrderBy(i=>i.ToString()).Select(a=>a.IsNamespaceDeclaration?a:new XAttribute(a.Name,a.Value)),element.HasElements?(object)element.Elements().Select(CopyCanonical):element.Value);
+    internal static XElement CopyCanonical(XElement element)=>new(element.Name,element.Attributes().Where(i=>i.Name.LocalName!="id"&&!i.IsNamespaceDeclaration).OrderBy(i=>i.ToString()).Select(a=>new XAttribute(a.Name,a.Value)),element.HasElements?(object)element.Elements().Select(CopyCanonical):element.Value);
     /// <summary>
     /// Header and body elements carry no namespace; only the root element is qualified.
     /// </summary>

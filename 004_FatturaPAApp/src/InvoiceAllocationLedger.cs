@@ -23,20 +23,6 @@ public static class InvoiceAllocationLedger
     /// </summary>
     static string ImportoDoc(XContainer c, string name) => c.Descendants(name).FirstOrDefault()?.Value ?? string.Empty;
 
-    static string DatiFatture(XElement allocation, string name)
-    {
-        var item = allocation.Element(name).Element("IdDocumento");
-        return ImportoDoc(item, "NumeroDoc") + "/" + ImportoDoc(item, "Data") + "/" + ImportoDoc(item, "IdentificativoSdI");
-    }
-
-    static bool HasReference(XDocument document, XDocument reference)
-    {
-        var documento = document.Root!.Element("DatiGeneraliDocumento");
-        var referenceDocumento = reference.Root!.Element("DatiGeneraliDocumento");
-        return DatiFatture(documento!, "TipoDocumento") == DatiFatture(referenceDocumento!, "TipoDocumento")
-               && DatiFatture(documento!, "Numero") == DatiFatture(referenceDocumento!, "Numero");
-    }
-
     /// <summary>
     /// Matches on NumeroDoc and an exact yyyy-MM-dd date; any other date format throws.
     /// </summary>
@@ -68,7 +54,7 @@ public static class InvoiceAllocationLedger
             {
                 if (!File.Exists(item.XmlPath)) continue;
                 var xml = InvoiceXmlValidator.Read(item.XmlPath);
-                if (HasReference(currentXml, xml) && HasRelatedReference(xml, ImportoDoc(currentXml, "Numero"), DateTime.ParseExact(ImportoDoc(currentXml, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)))
+                if (HasRelatedReference(xml, ImportoDoc(currentXml, "Numero"), DateTime.ParseExact(ImportoDoc(currentXml, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)))
                     throw new UserActionException("La fattura salvata è indicata in una nota di variazione.");
             }
         }
