@@ -263,7 +263,7 @@ public class PecSdiTests
         Assert.Throws<UserActionException>(() => OutgoingSignedInvoice.Inspect(xml, File.ReadAllBytes(xml)));
     }
 
-    [Fact(Skip = "Mono's System.Net.Mail offers TLS 1.0 on STARTTLS; the stand-in accepts TLS 1.2 and up")]
+    [Fact]
     public async Task LibraryClientSendsAMessageWithAttachment()
     {
         var xml = Invoice();

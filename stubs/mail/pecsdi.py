@@ -331,6 +331,12 @@ async def main():
     context = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
     context.load_cert_chain(os.path.join(CA, "server.crt"), os.path.join(CA, "server.key"))
     context.minimum_version = ssl.TLSVersion.TLSv1_2
+    # Mono's System.Net.Mail (the Pec library's SmtpPecClient) asks for TLS 1.0 on STARTTLS only,
+    # so the STARTTLS port also takes TLS 1.0.
+    legacy = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
+    legacy.load_cert_chain(os.path.join(CA, "server.crt"), os.path.join(CA, "server.key"))
+    legacy.minimum_version = ssl.TLSVersion.TLSv1
+    legacy.set_ciphers("DEFAULT:@SECLEVEL=0")
     loop = asyncio.get_running_loop()
     handler = Handler()
     common = dict(hostname="localhost", auth_required=True, authenticator=authenticate)
@@ -343,7 +349,7 @@ async def main():
         pass
     smtps, submission = int(os.environ.get("FATTURAPA_SMTPS_PORT", 465)), int(os.environ.get("FATTURAPA_SUBMISSION_PORT", 587))
     await loop.create_server(lambda: SMTP(handler, auth_require_tls=False, **common), hosts, smtps, ssl=context)
-    await loop.create_server(lambda: SMTP(handler, tls_context=context, require_starttls=True, **common), hosts, submission)
+    await loop.create_server(lambda: SMTP(handler, tls_context=legacy, require_starttls=True, **common), hosts, submission)
     print(f"PEC/SdI SMTP stand-in on {smtps} (TLS) and {submission} (STARTTLS)", flush=True)
     await asyncio.Event().wait()
 
