@@ -105,6 +105,7 @@ public class LicenceClientsTests
 
     static SdiConfig MailConfig()
     {
+        _ = PecSdiTests.Started.Value;
         var config = new SdiConfig { Host = "localhost", Port = 465, Ssl = true, StartTls = false, User = "fatture@pec.localhost", From = "fatture@pec.localhost" };
         config.SetPassword("fatture-pec");
         return config;

@@ -15,7 +15,7 @@ public class PecSdiTests
 {
     const string Company = "fatture@pec.localhost", Password = "fatture-pec", Sdi = "sdi01@pec.fatturapa.it";
     static readonly string MailDir = Environment.GetEnvironmentVariable("FATTURAPA_MAIL_DIR") ?? "/tmp/fatturapa-mail";
-    static readonly Lazy<bool> Started = new(() =>
+    internal static readonly Lazy<bool> Started = new(() =>
     {
         var start = Process.Start(new ProcessStartInfo("bash", Path.Combine(Root(), "stubs", "mail", "start.sh")) { UseShellExecute = false })!;
         start.WaitForExit();

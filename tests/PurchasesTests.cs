@@ -152,8 +152,7 @@ public class PurchasesTests
     [Fact]
     public void J23_MailboxFormImportsAnSdiDeliveryAndAZipWithTheirMetadata()
     {
-        var start = Process.Start(new ProcessStartInfo("bash", Path.Combine(AppContext.BaseDirectory.Substring(0, AppContext.BaseDirectory.IndexOf("/tests/")), "stubs", "mail", "start.sh")) { UseShellExecute = false })!;
-        start.WaitForExit();
+        _ = PecSdiTests.Started.Value;
         string a = Number(), b = Number();
         byte[] xml = Invoice(a, description: "Consegna SdI"), zipped = Invoice(b, description: "Lotto zip");
         var sdiId = new Random().Next(10000000, 99999999).ToString();
