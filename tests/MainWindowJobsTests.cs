@@ -11,19 +11,19 @@ public class MainWindowJobsTests
 {
     public MainWindowJobsTests() => _ = TestRoots.Root;
 
-    static T Find<T>(Control root, string name) where T : Control => MainWindowTests.All(root).OfType<T>().First(c => c.Name == name);
+    internal static T Find<T>(Control root, string name) where T : Control => MainWindowTests.All(root).OfType<T>().First(c => c.Name == name);
 
     static string Field(int id) => StringDecoder.Get(id);
 
     /// <summary>Shows the page of the side-menu button with that key, as a click on it does.</summary>
-    static void Show(MainForm form, int key)
+    internal static void Show(MainForm form, int key)
     {
         Find<Button>(form, StringDecoder.Get(624453161) + StringDecoder.Get(key)).PerformClick();
         Application.DoEvents();
     }
 
     /// <summary>Clicks, closing (and recording the texts of) every window that opens, until <paramref name="done"/> holds.</summary>
-    static List<string> Click(Control button, Func<bool>? done = null, Func<Form, bool>? answer = null)
+    internal static List<string> Click(Control button, Func<bool>? done = null, Func<Form, bool>? answer = null)
     {
         var seen = new List<string>();
         var timer = new System.Windows.Forms.Timer { Interval = 150 };
@@ -61,7 +61,7 @@ public class MainWindowJobsTests
     }
 
     /// <summary>Fills the editor for the client and two lines (22% and 4%) and saves; returns the XML written.</summary>
-    static string SaveNewInvoice(MainForm form, string clientName)
+    internal static string SaveNewInvoice(MainForm form, string clientName)
     {
         Show(form, 624474070);
         var picker = Find<ComboBox>(form, "clientPicker");
@@ -171,7 +171,7 @@ public class MainWindowJobsTests
         }, interactive: false);
     }
 
-    static bool Yes(Form dialog)
+    internal static bool Yes(Form dialog)
     {
         var yes = MainWindowTests.All(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") is "Yes" or "Sì");
         yes?.PerformClick();
@@ -179,7 +179,7 @@ public class MainWindowJobsTests
     }
 
     /// <summary>Shows the archive page, reloads it and selects the invoice of that XML.</summary>
-    static DataGridView SelectArchived(MainForm form, string xml)
+    internal static DataGridView SelectArchived(MainForm form, string xml)
     {
         Show(form, 624627011);
         var page = Find<Panel>(form, "page-" + Field(624627011));

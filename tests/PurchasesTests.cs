@@ -190,7 +190,8 @@ public class PurchasesTests
             Assert.Contains($"fatture_{b}.zip!IT11111111115_{b}.xml: 1 nuove", log);
             var received = Rows(form).Single(r => r.Number == a);
             Assert.Contains(Rows(form), r => r.Number == b);
-            Assert.Equal(sdiId, PurchaseSdiMetadata.Resolve(PurchasesArchive.Default(), received, new JsonAppStorage().LoadCompany()).Id);
+            var resolution = PurchaseSdiMetadata.Resolve(PurchasesArchive.Default(), received, new JsonAppStorage().LoadCompany());
+            Assert.True(sdiId == resolution.Id, resolution.Message);
             Assert.NotNull(PurchaseMailboxReader.Evidence(PurchasesArchive.Default(), received));
         });
     }

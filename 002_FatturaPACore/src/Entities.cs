@@ -61,7 +61,6 @@ public class Linea
     public decimal AliquotaIva { get; init; }
     public string? Natura { get; init; }
     public string? Riferimento { get; init; }
-    public decimal Sconto { get; init; }
     public string? CodiceMaterialeIncorporato { get; init; }
     public string? CodiceTrattamentoFiscale { get; init; }
     public List<int> RiferimentoNumeroLinea { get; init; } = new List<int>();

@@ -16,6 +16,10 @@ public static class AdjustmentXml
         new XElement("Tipo", a.Type),
         a.IsPercent ? new XElement("Percentuale", a.Value.ToString("0.00", CultureInfo.InvariantCulture)) : new XElement("Importo", a.Value.ToString("0.00######", CultureInfo.InvariantCulture))));
 
+    public static List<PriceAdjustment> Read(XElement line) => line.Elements("ScontoMaggiorazione")
+        .Select(e => new PriceAdjustment((string?)e.Element("Tipo") ?? string.Empty, e.Element("Percentuale") is not null, decimal.Parse((string?)e.Element("Percentuale") ?? (string?)e.Element("Importo") ?? "0", CultureInfo.InvariantCulture)))
+        .ToList();
+
     public static IEnumerable<XElement> For(FatturaData f) => f.DocumentAdjustments.Select(a => new XElement("AltriDatiGestionali",
         new XElement("TipoDato", DocumentTag),
         new XElement("RiferimentoTesto", a.Type + (a.IsPercent ? "%" : string.Empty)),

@@ -300,7 +300,7 @@ public static partial class AllocationNoteLedger
 			// retryable="false".
 			if (!previousXml.Descendants("SchemaValidationErrors").Any(e => e.Attribute("retryable")?.Value != "false"))
 			{
-				var destination = previousXml.Root.Element("FatturaElettronicaBody");
+				var destination = previousXml.Root.Element("FatturaElettronicaHeader");
 				if (ReadElementText(destination.Element("CedentePrestatore"), "IdCodice") == previousData.Cedente.PartitaIva &&
 					ReadElementText(destination.Element("CessionarioCommittente"), "IdCodice") == previousData.Cessionario.PartitaIva &&
 					ReadElementText(destination.Element("CessionarioCommittente"), "CodiceFiscale") == previousData.Cessionario.EffectiveCodiceFiscale)

@@ -17,7 +17,7 @@ public sealed class ForeignPdfDraft
     public string Text { get; set; } = string.Empty;
     public int OcrPages { get; set; }
     public double? OcrConfidence { get; set; }
-    public string Reading => OcrPages <= 0 ? "testo nativo" : $"OCR pagine {OcrPages}, confidenza {OcrConfidence:0.0}%";
+    public string Reading => OcrPages <= 0 ? "testo nativo" : $"OCR pagine {OcrPages}, confidenza {OcrConfidence:0.0%}";
     public ForeignPdfProposal Proposal { get; set; } = new();
     public string ApprovedHash { get; set; } = string.Empty;
     public bool Excluded { get; set; }

@@ -153,7 +153,7 @@ public sealed class ForeignPdfFormatMemory
         var profiles = new List<ForeignPdfFormatProfile>();
         if (!Directory.Exists(profileDirectory)) return profiles;
         // A real app maintains about one card per supplier/layout. Cap scan of hostile folder contents and resource.
-        foreach (string f in Directory.EnumerateFiles(profileDirectory, "*.v1.json").Take(1001))
+        foreach (string f in Directory.EnumerateFiles(profileDirectory, "*.v1.json").Where(f => f != GetEnabledFlagPath()).Take(1001))
         {
             // Taking 1001 files lets a 1001st trip the count check instead of being silently
             // ignored.
@@ -164,7 +164,7 @@ public sealed class ForeignPdfFormatMemory
             // Because the file name is derived from the key fields, a folder holds at most one
             // valid profile per key, which the SingleOrDefault lookups in Remember and Apply rely
             // on.
-            if (Path.GetFileNameWithoutExtension(f) != ComputeProfileId(p)) throw new InvalidDataException("Format key mismatch.");
+            if (f != GetProfilePath(p)) throw new InvalidDataException("Format key mismatch.");
             profiles.Add(p);
         }
         return profiles.OrderBy(p => p.Display).ToList();

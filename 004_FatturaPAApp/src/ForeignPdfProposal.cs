@@ -23,7 +23,7 @@ public sealed class ForeignPdfProposal
         var result = new ForeignPdfProposal();
         var supplier = new Company { RegimeFiscale = AppTexts.ForeignIntegrationRegime, CodiceDestinatario = string.Empty };
         // The supplier id is the first labelled VAT/tax id that is not the company's own.
-        foreach (Match m in Regex.Matches(text, @"(?:VAT|UID|USt|MwSt|TVA|IVA|NIF|CIF|BTW|NIP|Tax)[^\n:#]{0,25}[:#]?\s*([A-Z]{2})\s?([0-9A-Z][0-9A-Z .]{1,16}[0-9A-Z])", RegexOptions.IgnoreCase, TimeSpan.FromSeconds(1)))
+        foreach (Match m in Regex.Matches(text, @"\b(?:VAT|UID|USt|MwSt|TVA|IVA|NIF|CIF|BTW|NIP|Tax)\b[^\n:#]{0,25}[:#]?[ \t]*([A-Z]{2})[ \t]?([0-9A-Z][0-9A-Z .]{1,16}[0-9A-Z])", RegexOptions.IgnoreCase, TimeSpan.FromSeconds(1)))
         {
             var country = m.Groups[1].Value.ToUpperInvariant(); var id = Regex.Replace(m.Groups[2].Value, @"[\s.]", string.Empty).ToUpperInvariant();
             if (country == "IT" && id == company.PartitaIva) continue;

@@ -17,8 +17,5 @@ public enum InvoiceDocumentReferenceType { DatiFattureCollegate, DatiOrdineAcqui
 
 public static class Logic
 {
-    public static string? TourismProviderId(string? provider)
-    {
-        throw new NotImplementedException();
-    }
+    public static string? TourismProviderId(string? provider) => string.IsNullOrWhiteSpace(provider) ? null : provider!.Trim();
 }

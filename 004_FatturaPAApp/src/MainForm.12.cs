@@ -432,7 +432,7 @@ public partial class MainForm : Form
 
     private void StartFetchAsync() => ImportReceiptFiles();
 
-    private void ScanDueInvoices() => throw new NotImplementedException();
+    private void ScanDueInvoices() => RunSafely(LoadPurchases);
     /// <summary>Stamp duty of the draft; OK checks it with InvoiceFiscalRules before it is kept.</summary>
     private void ShowStampDutyDialog()
     {
@@ -581,10 +581,21 @@ public partial class MainForm : Form
         FillClientFields(client);
         ShowPage(panelsByKey.First(page => page.Value.Contains(linesGrid)).Key);
     }
-    private void RunSecondaryAction() => throw new NotImplementedException();
+    private void RunSecondaryAction() => _ = SaveAsync();
     private void RunBackgroundTasks() => CreateSimulatedInvoice();
-    private void ExportInvoices() => throw new NotImplementedException();
-    private void PreviewInvoice() => throw new NotImplementedException();
+    private void ExportInvoices()
+    {
+        using var dialog = new FolderBrowserDialog();
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        foreach (var invoice in archiveGrid.Rows.Cast<DataGridViewRow>().Select(row => row.DataBoundItem).OfType<ArchivedInvoice>())
+            foreach (var file in new[] { invoice.XmlPath, invoice.PdfPath }.Where(File.Exists)) File.Copy(file, Path.Combine(dialog.SelectedPath, Path.GetFileName(file)), true);
+    }
+    private void PreviewInvoice()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "anteprima-fattura.pdf");
+        pdfGenerator.Generate(BuildFatturaData(), path);
+        OpenFile(path);
+    }
     private void OverwriteDuplicate(ArchivedInvoice invoice) => _ = ProcessInvoiceAsync(DuplicateFileCorrection.Save(archive, invoice));
     /// <summary>
     /// fromArchive opens the selected archived self-invoice (its rejected copy when rejected is set);
@@ -623,7 +634,7 @@ public partial class MainForm : Form
         return Task.CompletedTask;
     }
     private string GetLatestMessageReferenceForSelectedInvoice() => archive.Events().LastOrDefault(e => e.InvoiceId == SelectedInvoice?.Id && !string.IsNullOrWhiteSpace(e.MessageId))?.MessageId ?? string.Empty;
-    private void OnAsyncCommandClick(object? sender, EventArgs e) => throw new NotImplementedException();
+    private void OnAsyncCommandClick(object? sender, EventArgs e) => OnRefreshClick(sender, e);
     private async Task RunActionWithArgsAsync(Button button, string[] paths)
     {
         isDraftLocked = true;
@@ -854,9 +865,9 @@ public partial class MainForm
             form.ShowDialog(owner);
             owner.LoadPurchases();
         });
-        internal void RunRefresh() => throw new NotImplementedException();
-        internal void RunFirstAction() => throw new NotImplementedException();
-        internal void RunSecondAction() => throw new NotImplementedException();
+        internal void RunRefresh() => owner.OpenReceiptMailbox();
+        internal void RunFirstAction() => owner.OpenInvoiceEditor(false, false);
+        internal void RunSecondAction() => owner.OpenInternalReverseCharge(false, false);
         internal void RunSearchAction() => ShowAde(false);
         internal void RunBannerAction() => ShowAde(true);
         private void ShowAde(bool recipientRegistration)

@@ -42,10 +42,10 @@ namespace FatturaPA.App {
         // The sender is matched on VAT number ignoring case; the customer must pass
         // MatchesTaxIdentity. Both must match or the invoice is skipped.
         if (!string.Equals(previous.Cedente.PartitaIva, current.Cedente.PartitaIva, StringComparison.OrdinalIgnoreCase) || !previous.Cessionario.MatchesTaxIdentity(current.Cessionario)) continue;
-        var advance = InvoicedAdvanceRules.FromInvoice(previous, InvoiceArchive.FileHash(archived.XmlPath));
+        if (!EditableInvoice.TryReadAdvance(archived.XmlPath, out var advance)) continue;
         // Passes the path of the invoice being edited, or null when there is none. CreateVariation
         // always passes null here.
-        allGross.Add((advance, PartialAdvanceLedger.Remaining(archive, advance, editableInvoice?.Path)));
+        allGross.Add((advance!, PartialAdvanceLedger.Remaining(archive, advance!, editableInvoice?.Path)));
       }
       // The callback applies each change from the dialog straight away, so the totals follow the
       // selection while the dialog is open.
