@@ -56,6 +56,20 @@ public static class DisplayClosure
         return button;
     }
 
+    /// <summary>
+    /// Adds the OK/Cancel row at <paramref name="row"/> and shows the dialog: OK runs the action and
+    /// closes it, a refused input (an exception) leaves it open.
+    /// </summary>
+    public static void ShowWithOkCancel(this Form dialog, TableLayoutPanel layout, int row, IWin32Window owner, Action ok)
+    {
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
+        layout.Controls.Add(buttons, 0, row);
+        buttons.Button("OK", () => { ok(); dialog.DialogResult = DialogResult.OK; }).Name = "ok";
+        dialog.CancelButton = new System.Windows.Forms.Button { Text = FatturaPA.App.Strings.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
+        buttons.Controls.Add((System.Windows.Forms.Button)dialog.CancelButton);
+        dialog.ShowDialog(owner);
+    }
+
     public static Control afk(TableLayoutPanel table, string label, Control control, int column, int row) => Add(table, label, control, column, row);
     public static Control Label(TableLayoutPanel table, string label, Control control, int column, int row) => Add(table, label, control, column, row);
     public static Control FormRow(TableLayoutPanel table, string label, Control control, int column, int row) => Add(table, label, control, column, row);

@@ -449,9 +449,7 @@ public partial class MainForm : Form
             code = new() { Name = "stampCode", Text = stampDuty.ExemptionCode }, reason = new() { Name = "stampReason", Text = stampDuty.ExemptionReason };
         layout.Add("Modalità", mode, 0, 0); layout.Add("", charge, 0, 1); layout.Add("IVA % del riaddebito", rate, 0, 2); layout.Add("Natura del riaddebito (IVA 0)", nature, 0, 3);
         layout.Add("Codice esenzione (8, 9, 10)", code, 0, 4); layout.Add("Ragione dell'esenzione", reason, 0, 5);
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
-        layout.Controls.Add(buttons, 0, 6);
-        buttons.Button("OK", () =>
+        dialog.ShowWithOkCancel(layout, 6, this, () =>
         {
             var stamp = stampDuty.Copy();
             stamp.Mode = modes[mode.SelectedIndex]; stamp.ChargeCustomer = charge.Checked;
@@ -463,11 +461,7 @@ public partial class MainForm : Form
             stampDuty = stamp;
             UpdateTotals();
             ClearSelection();
-            dialog.DialogResult = DialogResult.OK;
-        }).Name = "ok";
-        dialog.CancelButton = new Button { Text = Strings.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
-        buttons.Controls.Add((Button)dialog.CancelButton);
-        dialog.ShowDialog(this);
+        });
     }
 
     /// <summary>
@@ -489,17 +483,11 @@ public partial class MainForm : Form
         state.CountInput = new NumericUpDown { Name = "percent", DecimalPlaces = 2, Minimum = 0m, Maximum = 1000m, Value = 100m };
         layout.Add("Fattura da rettificare", list, 0, 0).Dock = DockStyle.Fill;
         layout.Add("Percentuale", state.CountInput, 0, 1);
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
-        layout.Controls.Add(buttons, 0, 2);
-        buttons.Button("OK", () =>
+        dialog.ShowWithOkCancel(layout, 2, this, () =>
         {
             state.CurrentInvoice = EditableInvoice.ReadForVariation(archived[list.SelectedIndex].XmlPath);
             LoadWorkDraft(PartialVariation.Create(state.CurrentInvoice, state.CountInput.Value, "TD04", issueDatePicker.Value.Date, string.Empty));
-            dialog.DialogResult = DialogResult.OK;
-        }).Name = "ok";
-        dialog.CancelButton = new Button { Text = Strings.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
-        buttons.Controls.Add((Button)dialog.CancelButton);
-        dialog.ShowDialog(this);
+        });
     }
 
     /// <summary>
@@ -515,9 +503,7 @@ public partial class MainForm : Form
         for (var i = 0; i < 2; i++) layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         var target = new TextBox { Name = "grossTotal", Text = data.NetPayable.ToString("0.00", CultureInfo.CurrentCulture) };
         layout.Add("Totale da incassare", target, 0, 0);
-        var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
-        layout.Controls.Add(buttons, 0, 1);
-        buttons.Button("OK", () =>
+        dialog.ShowWithOkCancel(layout, 1, this, () =>
         {
             var result = GrossTotalCalculator.Calculate(data, decimal.Parse(target.Text, NumberStyles.Number, CultureInfo.CurrentCulture));
             var rows = LineRows();
@@ -525,11 +511,7 @@ public partial class MainForm : Form
             documentRounding = result.DocumentRounding;
             UpdateTotals();
             ClearSelection();
-            dialog.DialogResult = DialogResult.OK;
-        }).Name = "ok";
-        dialog.CancelButton = new Button { Text = Strings.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
-        buttons.Controls.Add((Button)dialog.CancelButton);
-        dialog.ShowDialog(this);
+        });
     }
 
     /// <summary>The grid rows that become invoice lines, in the order of Linee.</summary>

@@ -427,9 +427,8 @@ partial class MainForm {
             grid.Name = "installments"; grid.AllowUserToAddRows = true; grid.AllowUserToDeleteRows = true;
             foreach (var installment in Owner.paymentInstallments) grid.Rows.Add(installment.DueDate.ToString("d"), installment.Amount);
             layout.Controls.Add(grid, 0, 0);
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
-            layout.Controls.Add(buttons, 0, 1);
-            buttons.Button("OK", () => {
+            dialog.ShowWithOkCancel(layout, 1, Owner, () =>
+            {
                 grid.EndEdit();
                 data.Installments = grid.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow).Select(row => new PaymentInstallment { DueDate = DateTime.Parse(Convert.ToString(row.Cells["due"].Value), System.Globalization.CultureInfo.CurrentCulture), Amount = DisplayClosure.Dec(row, "amount") }).ToList();
                 data.CondizioniPagamento = CondizioniPagamento.Installments;
@@ -437,11 +436,7 @@ partial class MainForm {
                 Owner.paymentInstallments = data.Installments;
                 Owner.UpdateTotals();
                 Owner.ClearSelection();
-                dialog.DialogResult = DialogResult.OK;
-            }).Name = "ok";
-            dialog.CancelButton = new Button { Text = Strings.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
-            buttons.Controls.Add((Button)dialog.CancelButton);
-            dialog.ShowDialog(Owner);
+            });
         }
         internal void RunFourthButtonAction() {
             using var dialog = new AdvancePaymentDialog(Owner.EffectiveInvoiceData().NetPayable, Owner.discountOverride);
