@@ -122,7 +122,7 @@ public class AllocationTests
     static Button Archive(MainForm form, int caption) => MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Get(caption));
 
     /// <summary>J25: from the archive, the note on a delivered TD26 opens the note dialog, which reads the source's budget; a TD26 that deducts no advance has none and is refused.</summary>
-    [Fact(Skip = "Hangs under Mono (a dialog left open); the job stops at hidden note kinds, see README")]
+    [Fact]
     public void AllocationNoteOnATD26WithoutAdvancesIsRefused()
     {
         var name = NewClient("J25");
@@ -150,7 +150,7 @@ public class AllocationTests
     }
 
     /// <summary>J26: the archive's cumulative credit button offers the client's other invoices; the variation of a plain invoice is refused (the note kind and type compared are hidden strings).</summary>
-    [Fact(Skip = "Hangs under Mono (a dialog left open); the job stops at hidden note kinds, see README")]
+    [Fact]
     public void CumulativeCreditOfTheArchiveOffersTheClientsInvoices()
     {
         var name = NewClient("J26");
@@ -168,7 +168,8 @@ public class AllocationTests
                 var grid = MainWindowTests.All(credit).OfType<DataGridView>().Single();
                 offered = grid.Rows.Count;
                 foreach (DataGridViewRow row in grid.Rows) row.Cells["Selected"].Value = true;
-                MainWindowTests.All(credit).OfType<Button>().First(b => b.Text == "OK").PerformClick();
+                // Posted: a refusal shown inside this tick would wait for a tick Mono does not re-enter.
+                credit.BeginInvoke(new Action(MainWindowTests.All(credit).OfType<Button>().First(b => b.Text == "OK").PerformClick));
                 return true;
             });
             Assert.Equal(2, offered);

@@ -270,10 +270,13 @@ public class EditorDialogsTests
             Open(Command(form, 624451996), dialog =>
             {
                 Assert.Contains(number, Find<ListBox>(dialog, "invoices").SelectedItem!.ToString());
-                dialog.Close();
+                Find<NumericUpDown>(dialog, "percent").Value = 50m;
+                Ok(dialog);
             });
         });
         Assert.Equal(number, xml.Descendants("DatiFattureCollegate").Single().Element("IdDocumento")!.Value);
+        // Half of the linked 2 x 100 at 22%, as a credit note.
+        Assert.Equal(("TD04", "122.00"), (Value(xml, "TipoDocumento"), Value(xml, "ImportoTotaleDocumento")));
     }
 
     [Fact]

@@ -24,10 +24,10 @@ public static class InvoiceAllocationLedger
     static string ImportoDoc(XContainer c, string name) => c.Descendants(name).FirstOrDefault()?.Value ?? string.Empty;
 
     /// <summary>
-    /// Matches on NumeroDoc and an exact yyyy-MM-dd date; any other date format throws.
+    /// Matches on IdDocumento and an exact yyyy-MM-dd date; any other date format throws.
     /// </summary>
     static bool HasRelatedReference(XDocument document, string numero, DateTime data) =>
-        document.Descendants("DatiFattureCollegate").Any(item => ImportoDoc(item, "NumeroDoc") == numero && DateTime.ParseExact(ImportoDoc(item, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) == data);
+        document.Descendants("DatiFattureCollegate").Any(item => ImportoDoc(item, "IdDocumento") == numero && DateTime.ParseExact(ImportoDoc(item, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) == data);
 
     /// <summary>
     /// Rates are parsed to decimal, so "22.00" and "22" fall in one group. A missing Natura becomes
@@ -64,7 +64,7 @@ public static class InvoiceAllocationLedger
         var relatedAllocation = fattura.InvoicedAdvances.Count > 0 || fattura.Documento.TipoDocumento is "TD04" or "TD05";
         if (!relatedAllocation) return;
         // The edited file is left out so it is not counted against itself.
-        var candidates = archive.Load(false).Where(item => string.Equals(item.Status, "validated", StringComparison.Ordinal) && !string.Equals(item.XmlPath, excludePath, StringComparison.OrdinalIgnoreCase)).ToList();
+        var candidates = archive.Load(false).Where(item => !string.Equals(item.XmlPath, excludePath, StringComparison.OrdinalIgnoreCase)).ToList();
         var validatedCandidates = new List<(ArchivedInvoice Info, XDocument Xml)>();
         foreach (var candidate in candidates)
         {
