@@ -104,7 +104,7 @@ public class ForeignPdfTests
             for (var end = DateTime.Now.AddSeconds(60); drafts.Load().Any(d => d.GeneratedPath.Length == 0) && DateTime.Now < end;) { Application.DoEvents(); Thread.Sleep(20); }
         });
         Assert.True(form.Generated, form.Controls.Find("CVWI0IBDlNZN4xL4n7ySlHjVg_O4DMgIu93UbvmppjEjthQWqeunUBPki2QJQ5lp", true).Single().Text);
-        Assert.Contains(drafts.Load(), d => File.Exists(d.GeneratedPath) && archive.Load().Any(i => i.XmlPath == d.GeneratedPath));
+        Assert.All(drafts.Load(), d => Assert.True(File.Exists(d.GeneratedPath) && archive.Load().Any(i => i.XmlPath == d.GeneratedPath), d.FileName + ": " + d.LastError));
     }
 
     [Fact]
@@ -124,12 +124,13 @@ public class ForeignPdfTests
         drafts.LearnApproved(Reviewed(first, archive, DateTime.Today.AddDays(-9)), first.Proposal.Data, FatturaPdfFingerprint.Sha256Hex(first.FileBytes));
         var second = Import("RE-2", DateTime.Today.AddDays(-1));
         Assert.Equal("Berlin", second.Proposal.Data.Cedente.Comune);
+        Assert.Equal(DateTime.Today.AddDays(-1), second.OriginalDate);
 
         using (var formats = new ForeignPdfFormatMemoryForm(drafts))
         {
             formats.Show();
             var list = (ListBox)formats.Controls.Find("ForeignFormats", true).Single();
-            if (list.Items.Count > 0) { list.SelectedIndex = 0; ((Button)formats.Controls.Find("ForeignFormatBlock", true).Single()).PerformClick(); }
+            list.SelectedIndex = 0; ((Button)formats.Controls.Find("ForeignFormatBlock", true).Single()).PerformClick();
         }
         using (var suppliers = new ForeignSupplierMemoryForm(drafts, second))
         {
@@ -140,6 +141,7 @@ public class ForeignPdfTests
         Wait(drafts.RereadAsync(second.Id, false, default));
         second = drafts.Load().Single(d => d.Id == second.Id);
         Assert.Equal("", second.Proposal.Data.Cedente.Comune);
+        Assert.Equal(DateTime.Today, second.OriginalDate);
         Assert.Empty(drafts.Suppliers.Load());
     }
 }

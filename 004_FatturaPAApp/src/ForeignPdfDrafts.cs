@@ -247,7 +247,7 @@ public sealed class ForeignPdfDrafts
         // Without the supplier's country, VAT number and original number there is no identity to
         // compare, so no duplicate is reported.
         if (!(data.Cedente.Nazione.Length > 0 && data.Cedente.PartitaIva.Length > 0 && fx.OriginalNumber.Length > 0)) return string.Empty;
-        try { ForeignIntegrationDocuments.RequireUnique(invoiceArchive, data); }
+        try { ForeignIntegrationDocuments.RequireUnique(invoiceArchive, data, checkNumber: false); }
         catch (UserActionException ex) { return ex.Message; }
         // A caller can pass the queue it already holds to avoid reloading. Drafts that are the
         // same one, excluded or blocked never count as duplicates.
