@@ -266,4 +266,94 @@ public class MainWindowJobsTests
         }
         finally { InvoiceNumberManager.SetPrefix(""); }
     }
+
+    /// <summary>Answers Mono's open-file dialog with <paramref name="path"/>.</summary>
+    internal static bool OpenFile(Form dialog, string path)
+    {
+        var name = MainWindowTests.All(dialog).OfType<ComboBox>().FirstOrDefault(c => c.Parent != null && !c.DroppedDown && c.Enabled && c.DropDownStyle == ComboBoxStyle.DropDown);
+        var open = MainWindowTests.All(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") is "Open" or "Apri");
+        if (name == null || open == null) return false;
+        name.Text = path;
+        open.PerformClick();
+        return true;
+    }
+
+    [Theory]
+    [InlineData(true, "Fattura valida")]
+    [InlineData(false, "Fattura non valida")]
+    public void AnXmlFilePickedFromTheArchivePageIsValidatedAndReported(bool valid, string heading)
+    {
+        SaveCompany();
+        var name = "Cliente J7 " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        SaveClient(name);
+        MainWindowTests.Run(form =>
+        {
+            Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
+            var doc = XDocument.Load(SaveNewInvoice(form, name));
+            if (!valid) doc.Descendants("CessionarioCommittente").Descendants("IdFiscaleIVA").Remove();
+            var path = Path.Combine(Path.GetTempPath(), "j7-" + Guid.NewGuid().ToString("N") + ".xml");
+            doc.Save(path);
+            Show(form, 624627011);
+            var report = "";
+            Click(MainWindowTests.All(Find<Panel>(form, "page-" + Field(624627011))).OfType<Button>().First(b => b.Text == Field(624451837)), answer: dialog =>
+            {
+                if (!MainWindowTests.All(dialog).OfType<TextBox>().Any(box => box.ReadOnly && box.Multiline)) return OpenFile(dialog, path);
+                report = string.Join("\n", MainWindowTests.All(dialog).Select(c => c.Text));
+                return false;
+            });
+            Assert.Contains(heading + "\n", report);
+            if (!valid) Assert.Contains("Il cessionario deve avere partita IVA o codice fiscale.", report);
+        }, interactive: false);
+    }
+
+    [Fact]
+    public void ArchivePageSortsFiltersByYearAndShowsDetails()
+    {
+        SaveCompany();
+        var name = "Cliente J8 " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        SaveClient(name);
+        MainWindowTests.Run(form =>
+        {
+            Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddYears(-1);
+            var old = SaveNewInvoice(form, name);
+            Find<DataGridView>(form, "linesGrid").Rows.Clear();
+            Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
+            var recent = SaveNewInvoice(form, name);
+            var grid = SelectArchived(form, recent);
+            var page = Find<Panel>(form, "page-" + Field(624627011));
+            MainWindowTests.All(page).OfType<TextBox>().First().Text = name;
+            Application.DoEvents();
+            List<string> Numbers() => grid.Rows.Cast<DataGridViewRow>().Select(r => ((ArchivedInvoice)r.DataBoundItem).Number).ToList();
+            var header = typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+            var column = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == Field(624599969)).Index;
+            void ClickHeader() => header.Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(column, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)) });
+            ClickHeader();
+            var descending = Numbers();
+            Assert.Equal(descending.OrderByDescending(n => n, StringComparer.CurrentCultureIgnoreCase), descending);
+            ClickHeader();
+            Assert.Equal(descending.AsEnumerable().Reverse(), Numbers());
+            var years = MainWindowTests.All(page).OfType<ComboBox>().First();
+            years.SelectedItem = DateTime.Today.AddYears(-1).Year.ToString();
+            Application.DoEvents();
+            Assert.Equal(new[] { old }, grid.Rows.Cast<DataGridViewRow>().Select(r => ((ArchivedInvoice)r.DataBoundItem).XmlPath));
+            Assert.Contains("XML: " + Path.GetFileName(old), MainWindowTests.All(page).OfType<TextBox>().Last().Text);
+        }, interactive: false);
+    }
+
+    [Fact]
+    public void AccountPicksANewCompanyAndTheWindowClosesAskingToStartOnIt()
+    {
+        MainWindowTests.Run(form =>
+        {
+            // Not through Click: its last DoEvents would take the quit message of the closed window, and Run would wait forever.
+            var timer = new System.Windows.Forms.Timer { Interval = 150 };
+            timer.Tick += (_, _) => Application.OpenForms.OfType<CompanyPicker>().FirstOrDefault()?.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().First(b => b.Text == "Nuova azienda").PerformClick();
+            timer.Start();
+            Find<Button>(form, "btnAccount").PerformClick();
+            timer.Stop();
+            Assert.True(form.IsDisposed);
+            var requested = (string?)typeof(MainForm).GetProperty("RequestedCompanyId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form);
+            Assert.True(Guid.TryParseExact(requested, "N", out _), requested);
+        });
+    }
 }
