@@ -199,18 +199,31 @@ public class PurchasesTests
     [Fact]
     public void J24_AdeFormPreparesSchemaValidRequestsKeepsTheirHistoryAndImportsADelivery()
     {
+        // A delivered zip of the AdE: an invoice with its metadata and a signed one.
+        string a = Number(), b = Number();
+        var xml = Invoice(a);
+        var delivery = Path.Combine(Folder(("consegna.zip", Zip(($"IT11111111115_{a}.xml", xml), ($"IT11111111115_{a}_MT_001.xml", Metadata("7700001", $"IT11111111115_{a}.xml", xml)),
+            ($"IT11111111115_{b}.xml.p7m", Signed(Invoice(b)))))), "consegna.zip");
         string? prepared = null;
         var logs = new List<string>();
         OnPurchasesPage(form =>
         {
-            // The search button opens the form; the first preparation writes the requests, the second finds them in the history.
+            // The search button opens the form; the first preparation writes the requests, the second finds them in
+            // the history, then the delivery is imported through the form's own file dialog.
             var prepares = 0;
+            var importing = false;
             WithWindows(() => Find<Button>(form, StringDecoder.Get(624446627)).PerformClick(), f =>
             {
-                if (f is not AdePurchasesForm ade) { logs.Add(Texts(f)); return true; }
+                if (f is not AdePurchasesForm ade) { if (importing && MainWindowJobsTests.OpenFile(f, delivery)) return false; logs.Add(Texts(f)); return true; }
                 var activity = Find<TextBox>(ade, "adeActivity").Text;
-                if (activity.Contains("Nessuna nuova richiesta preparata.")) { prepared = ade.PreparedDirectory; logs.Add(activity); return true; }
-                // Clicked from the message loop, so the history dialog it opens is handed here too.
+                if (activity.Contains("Importate:")) { logs.Add(activity); return true; }
+                if (activity.Contains("Nessuna nuova richiesta preparata.") && !importing)
+                {
+                    prepared = ade.PreparedDirectory;
+                    importing = true;
+                    ade.BeginInvoke(new Action(MainWindowTests.All(ade).OfType<Button>().Single(x => x.Text == "Importa consegnati…").PerformClick));
+                }
+                // Clicked from the message loop, so the dialogs it opens are handed here too.
                 if (prepares == 0 || (prepares == 1 && activity.Contains("Spezzate in")))
                 {
                     prepares++;
@@ -223,6 +236,8 @@ public class PurchasesTests
                 if (f is AdePurchasesForm) logs.Add(f.Text + "|" + Find<Label>(f, "recipientSummary").Text);
                 return true;
             });
+            Assert.Equal("7700001", PurchaseSdiMetadata.Resolve(PurchasesArchive.Default(), Rows(form).Single(i => i.Number == a), Company()).Id);
+            Assert.Equal("verificata", Rows(form).Single(i => i.Number == b).SignatureSummary);
         });
         Assert.NotNull(prepared);
         var schemas = new XmlSchemaSet();
@@ -236,21 +251,9 @@ public class PurchasesTests
             Assert.Empty(errors);
         }
         Assert.Contains(logs, l => l.Contains("Ricerche abilitate (broker)"));
-        Assert.Contains(logs, l => l.Contains("Nessuna nuova richiesta preparata."));
+        // Three files read: the invoice, its metadata and the signed invoice.
+        Assert.Contains(logs, l => l.Contains("Nessuna nuova richiesta preparata.") && l.Contains("Importate: 3"));
         Assert.Contains(logs, l => l.StartsWith("Invio registrazione indirizzo telematico|") && l.Contains(Buyer));
-
-        // A delivered zip of the AdE: an invoice with its metadata and a signed one.
-        string a = Number(), b = Number();
-        var xml = Invoice(a);
-        var delivery = Path.Combine(Folder(("consegna.zip", Zip(($"IT11111111115_{a}.xml", xml), ($"IT11111111115_{a}_MT_001.xml", Metadata("7700001", $"IT11111111115_{a}.xml", xml)),
-            ($"IT11111111115_{b}.xml.p7m", Signed(Invoice(b)))))), "consegna.zip");
-        var archive = new PurchasesArchive(Path.Combine(Work, "ade-" + Guid.NewGuid().ToString("N")));
-        var result = AdePurchaseImport.Import(delivery, archive, Company(), new AdeDownloadPlan(Buyer, DateTime.Today.AddDays(-10), DateTime.Today, false));
-        Assert.Empty(result.Errors);
-        var invoices = archive.Load(Company());
-        Assert.Equal(new[] { a, b }.OrderBy(n => n), invoices.Select(i => i.Number).OrderBy(n => n));
-        Assert.Equal("7700001", PurchaseSdiMetadata.Resolve(archive, invoices.Single(i => i.Number == a), Company()).Id);
-        Assert.Equal("verificata", invoices.Single(i => i.Number == b).SignatureSummary);
     }
 
     /// <summary>Import rules: another buyer's invoice and a changed resend are refused; an identical resend adds nothing.</summary>
