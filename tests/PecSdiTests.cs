@@ -73,7 +73,8 @@ public class PecSdiTests
     /// </summary>
     static async Task<(InvoiceArchive Archive, ArchivedInvoice Invoice, string MessageId)> SendAsync(string xmlPath)
     {
-        var archive = InvoiceArchive.Default();
+        // An archive of its own: the hand-made file is not one the editor of the program's archive can read back.
+        var archive = new InvoiceArchive(Path.Combine(Path.GetDirectoryName(xmlPath)!, "Archivio"));
         var invoice = archive.Register(xmlPath);
         var messageId = MimeKit.Utils.MimeUtils.GenerateMessageId();
         var hash = InvoiceArchive.FileHash(xmlPath);
