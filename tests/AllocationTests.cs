@@ -108,24 +108,13 @@ public class AllocationTests
 
     static int saves;
 
-    static string NewClient(string job)
-    {
-        Jobs.SaveCompany();
-        var name = "Cliente " + job + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
-        // A VAT number of its own, so the archive holds no other invoice of this client.
-        var digits = Rng.Next(100000000, 999999999).ToString() + "1";
-        var sum = digits.Select((c, i) => i % 2 == 0 ? c - '0' : (c - '0') * 2 % 10 + (c - '0') * 2 / 10).Sum();
-        Jobs.SaveClient(name, digits + (10 - sum % 10) % 10);
-        return name;
-    }
-
     static Button Archive(MainForm form, int caption) => MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Get(caption));
 
     /// <summary>J25: from the archive, the note on a delivered TD26 opens the note dialog, which reads the source's budget; a TD26 that deducts no advance has none and is refused.</summary>
     [Fact]
     public void AllocationNoteOnATD26WithoutAdvancesIsRefused()
     {
-        var name = NewClient("J25");
+        var name = Jobs.NewClient("J25");
         MainWindowTests.Run(form =>
         {
             var source = SaveArchived(form, "TD26", name);
@@ -153,7 +142,7 @@ public class AllocationTests
     [Fact]
     public void CumulativeCreditOfTheArchiveOffersTheClientsInvoices()
     {
-        var name = NewClient("J26");
+        var name = Jobs.NewClient("J26");
         MainWindowTests.Run(form =>
         {
             var first = SaveArchived(form, "TD01", name);

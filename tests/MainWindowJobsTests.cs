@@ -60,6 +60,34 @@ public class MainWindowJobsTests
         return client;
     }
 
+    static readonly Random Rng = new();
+
+    /// <summary>Saves the company and a client named after the job, with a VAT number of its own so the archive holds no other invoice of it; returns the name.</summary>
+    internal static string NewClient(string job)
+    {
+        SaveCompany();
+        var name = "Cliente " + job + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var digits = Rng.Next(100000000, 999999999).ToString() + "1";
+        var sum = digits.Select((c, i) => i % 2 == 0 ? c - '0' : (c - '0') * 2 % 10 + (c - '0') * 2 / 10).Sum();
+        SaveClient(name, digits + (10 - sum % 10) % 10);
+        return name;
+    }
+
+    /// <summary>Saves two invoices for the client, dated <paramref name="first"/> and <paramref name="second"/>; returns their XML.</summary>
+    static (string First, string Second) SaveTwoInvoices(MainForm form, string clientName, DateTime first, DateTime second)
+    {
+        Find<DateTimePicker>(form, "issueDatePicker").Value = first;
+        var firstXml = SaveNewInvoice(form, clientName);
+        Find<DataGridView>(form, "linesGrid").Rows.Clear();
+        Find<DateTimePicker>(form, "issueDatePicker").Value = second;
+        return (firstXml, SaveNewInvoice(form, clientName));
+    }
+
+    /// <summary>Clicks the header of the grid's column bound to <paramref name="property"/>, as the user sorts by it.</summary>
+    internal static void ClickHeader(DataGridView grid, string property) =>
+        typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(grid,
+            [new DataGridViewCellMouseEventArgs(grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == property).Index, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0))]);
+
     /// <summary>Fills the editor for the client and two lines (22% and 4%) and saves; returns the XML written.</summary>
     internal static string SaveNewInvoice(MainForm form, string clientName)
     {
@@ -78,9 +106,7 @@ public class MainWindowJobsTests
     [Fact]
     public void NewInvoiceWritesXmlAndPdfCommitsTheNumberAndArchivesIt()
     {
-        SaveCompany();
-        var name = "Cliente J5 " + Guid.NewGuid().ToString("N").Substring(0, 6);
-        SaveClient(name);
+        var name = NewClient("J5");
         MainWindowTests.Run(form =>
         {
             var year = DateTime.Today.Year;
@@ -193,16 +219,10 @@ public class MainWindowJobsTests
     [Fact]
     public void ArchivePageListsSavedInvoicesFiltersAndDeletesAnUnsentOne()
     {
-        SaveCompany();
-        var name = "Cliente J10 " + Guid.NewGuid().ToString("N").Substring(0, 6);
-        SaveClient(name);
+        var name = NewClient("J10");
         MainWindowTests.Run(form =>
         {
-            Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
-            var first = SaveNewInvoice(form, name);
-            Find<DataGridView>(form, "linesGrid").Rows.Clear();
-            Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(2);
-            var second = SaveNewInvoice(form, name);
+            var (first, second) = SaveTwoInvoices(form, name, DateTime.Today.AddHours(1), DateTime.Today.AddHours(2));
             var grid = SelectArchived(form, second);
             var search = MainWindowTests.All(Find<Panel>(form, "page-" + Field(624627011))).OfType<TextBox>().First();
             search.Text = name;
@@ -219,9 +239,7 @@ public class MainWindowJobsTests
     [Fact]
     public void ArchivedInvoiceIsEditedAndSavedUnderItsNumber()
     {
-        SaveCompany();
-        var name = "Cliente J9 " + Guid.NewGuid().ToString("N").Substring(0, 6);
-        SaveClient(name);
+        var name = NewClient("J9");
         MainWindowTests.Run(form =>
         {
             Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
@@ -283,9 +301,7 @@ public class MainWindowJobsTests
     [InlineData(false, "Fattura non valida")]
     public void AnXmlFilePickedFromTheArchivePageIsValidatedAndReported(bool valid, string heading)
     {
-        SaveCompany();
-        var name = "Cliente J7 " + Guid.NewGuid().ToString("N").Substring(0, 6);
-        SaveClient(name);
+        var name = NewClient("J7");
         MainWindowTests.Run(form =>
         {
             Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
@@ -309,28 +325,19 @@ public class MainWindowJobsTests
     [Fact]
     public void ArchivePageSortsFiltersByYearAndShowsDetails()
     {
-        SaveCompany();
-        var name = "Cliente J8 " + Guid.NewGuid().ToString("N").Substring(0, 6);
-        SaveClient(name);
+        var name = NewClient("J8");
         MainWindowTests.Run(form =>
         {
-            Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddYears(-1);
-            var old = SaveNewInvoice(form, name);
-            Find<DataGridView>(form, "linesGrid").Rows.Clear();
-            Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
-            var recent = SaveNewInvoice(form, name);
+            var (old, recent) = SaveTwoInvoices(form, name, DateTime.Today.AddYears(-1), DateTime.Today.AddHours(1));
             var grid = SelectArchived(form, recent);
             var page = Find<Panel>(form, "page-" + Field(624627011));
             MainWindowTests.All(page).OfType<TextBox>().First().Text = name;
             Application.DoEvents();
             List<string> Numbers() => grid.Rows.Cast<DataGridViewRow>().Select(r => ((ArchivedInvoice)r.DataBoundItem).Number).ToList();
-            var header = typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
-            var column = grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == Field(624599969)).Index;
-            void ClickHeader() => header.Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(column, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)) });
-            ClickHeader();
+            ClickHeader(grid, Field(624599969));
             var descending = Numbers();
             Assert.Equal(descending.OrderByDescending(n => n, StringComparer.CurrentCultureIgnoreCase), descending);
-            ClickHeader();
+            ClickHeader(grid, Field(624599969));
             Assert.Equal(descending.AsEnumerable().Reverse(), Numbers());
             var years = MainWindowTests.All(page).OfType<ComboBox>().First();
             years.SelectedItem = DateTime.Today.AddYears(-1).Year.ToString();

@@ -138,9 +138,7 @@ public class PurchasesTests
             Assert.Equal("verificata", Rows(form).Single(r => r.Number == b).SignatureSummary);
 
             var grid = Find<DataGridView>(form, StringDecoder.Get(624446729));
-            var numberColumn = grid.Columns.Cast<DataGridViewColumn>().Single(col => col.DataPropertyName == StringDecoder.Get(624599969));
-            typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.Instance | BindingFlags.NonPublic)!
-                .Invoke(grid, [new DataGridViewCellMouseEventArgs(numberColumn.Index, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0))]);
+            MainWindowJobsTests.ClickHeader(grid, StringDecoder.Get(624599969));
             Assert.Equal(new[] { a, b, c }.OrderByDescending(n => n, StringComparer.CurrentCultureIgnoreCase), Rows(form).Select(r => r.Number));
 
             Find<Button>(form, StringDecoder.Get(624446627)).Parent!.Controls.OfType<TextBox>().Single().Text = b;
