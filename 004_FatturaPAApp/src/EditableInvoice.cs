@@ -118,7 +118,7 @@ public sealed class EditableInvoice
         // current file's hash. A snapshot left over from an older file content is ignored.
         if(System.IO.File.Exists(path+".data")){var snapshot=JsonSerializer.Deserialize<Snapshot>(System.IO.File.ReadAllText(path+".data"));if(snapshot?.Hash==currentHash)data=snapshot.Data;}
         AllocationNoteLedger.ReadCumulativeFields(data);data.Cedente.Email=company.Element("Contatti")?.Element("Email")?.Value;
-        if(pays.FirstOrDefault()?.Element("IBAN") is {} iban)data.Cedente.Iban=iban.Value;var rebuilt=XmlGenerator.CreateFatturaPA12(data,progress,dg.Descendants("RiferimentoNormativo").Any(),doc1.Elements("Causale").Any()||dg.Descendants("RiferimentoNormativo").Any(),pays.Any(p=>p.Elements("ModalitaPagamento").Skip(1).Any()),false);
+        if(pays.FirstOrDefault()?.Element("IBAN") is {} iban)data.Cedente.Iban=iban.Value;var normative=dg.Descendants("RiferimentoNormativo").Any();var rebuilt=XmlGenerator.CreateFatturaPA12(data,progress,normative,doc1.Elements("Causale").Any()||normative,pays.Any(p=>p.Elements("ModalitaPagamento").Skip(1).Any()),false);
         // Editing is allowed only when regenerating the XML from the parsed data gives the same
         // tree as the file on disk. Otherwise anything the editor cannot represent would be
         // silently lost on save.
