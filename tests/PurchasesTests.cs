@@ -19,7 +19,7 @@ public class PurchasesTests
 
     const string Buyer = "01234567897";
     static readonly string Work = Path.Combine(TestRoots.Root, "purchases-" + Guid.NewGuid().ToString("N"));
-    static int sequence = new Random().Next(100, 900);
+    static int sequence = new Random().Next(1000, 9000);
 
     static string Number() => "P" + Interlocked.Increment(ref sequence);
 
