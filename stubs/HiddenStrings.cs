@@ -2,14 +2,15 @@
 // Cfg alias FatturaPA.App.CommandLine.AppConfiguration). The real tables hide the program's own texts
 // and are not part of the source; this stand-in decodes nothing. Every numeric id gives the same
 // placeholder "s" + id in every helper, so keys, comparisons and XML names stay consistent; a hidden
-// Base64 argument and a Localization key come back as given.
+// Base64 argument gives "s" + a stable hash of its characters (a valid XML and file name), and a
+// Localization key comes back as given.
 namespace FatturaPA.App
 {
     public static class StringTable
     {
         public static string aph(int id) => "s" + id;
         public static string Get(int id) => aph(id);
-        public static string Get(string hidden) => hidden;
+        public static string Get(string hidden) => "s" + (uint)hidden.Aggregate(17, (hash, c) => unchecked(hash * 31 + c));
     }
 
     public static class StringDecoder
