@@ -1,6 +1,7 @@
 using System.Xml.Linq;
 using FatturaPA.App;
 using FatturaPA.Core;
+using FatturaPA.Storage;
 using Xunit;
 
 namespace FatturaPA.Tests;
@@ -36,7 +37,7 @@ public class DeliveryWorkTests
         timer.Tick += (_, _) =>
         {
             if (DateTime.Now - started > TimeSpan.FromSeconds(30)) { messages.Add("timeout"); foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f != host).ToList()) open.Close(); }
-            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f != host && f.Visible && handled.Add(f)).ToList())
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f != host && f is not MainForm && f.Visible && handled.Add(f)).ToList())
             {
                 var ok = All(form).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK || b.Text == "OK");
                 if (form.GetType().Name.Contains("MessageBox")) { messages.Add(string.Join("|", form.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(form)))); if (ok != null) ok.PerformClick(); else form.Close(); }
@@ -106,26 +107,43 @@ public class DeliveryWorkTests
         var cancelled = ((DeliveryDocument)grid.CurrentRow!.Tag!).Id;
         Assert.Single(Click(form, "Annulla"));
         Assert.True(store.Read(cancelled).Cancelled);
-        // Bill the two valid notes: a TD24 draft with the delivery allocations.
-        var valid = grid.Rows.Cast<DataGridViewRow>().Where(r => !((DeliveryDocument)r.Tag!).Cancelled).Select(r => r.Index).ToArray();
-        Select(grid, valid);
-        Assert.Empty(Click(form, "Fattura selezionate", billing => Button(billing, "Crea bozza")));
-        var draft = form.Prepared!;
-        Assert.Equal("TD24", draft.Documento.TipoDocumento);
-        Assert.Equal(4, draft.DeliveryAllocations.Count);
-        draft = Numbered(draft);
-        Directory.CreateDirectory(archive.Root);
-        var path = Path.Combine(archive.Root, "IT01234567897_" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant() + ".xml");
-        DeliveryInvoiceWriter.Save(archive, draft, path);
-        var ddt = XDocument.Load(path).Descendants("DatiGenerali").Elements("DatiDDT").ToList();
+        // Bill the two valid notes from the editor's delivery command: a TD24 draft with the delivery allocations, saved under the previewed number.
+        form.Close();
+        new JsonAppStorage().SaveCompany(Owner);
+        string path = "", preview = "";
+        MainWindowTests.Run(main =>
+        {
+            MainWindowJobsTests.Show(main, 624474070);
+            preview = InvoiceNumberManager.PeekNext(DateTime.Today.Year) + "/" + DateTime.Today.Year;
+            Assert.Empty(Click(main, StringDecoder.Get(624451729), notes =>
+            {
+                if (notes is not DeliveryDocumentsForm) return;
+                All(notes).OfType<TextBox>().First(t => t.AccessibleDescription == "Cerca bolla o cessionaria").Text = customer.Denominazione;
+                var rows = All(notes).OfType<DataGridView>().First();
+                Select(rows, rows.Rows.Cast<DataGridViewRow>().Where(r => !((DeliveryDocument)r.Tag!).Cancelled).Select(r => r.Index).ToArray());
+                Assert.Empty(Click(notes, "Fattura selezionate", billing => Button(billing, "Crea bozza")));
+            }));
+            var before = archive.Load().Count;
+            var seen = MainWindowJobsTests.Click(All(main).OfType<Button>().Single(b => b.Name == "actionButton"), () => archive.Load().Count > before);
+            Assert.True(archive.Load().Count > before, string.Join("\n", seen));
+            path = archive.Load().OrderBy(i => File.GetLastWriteTime(i.XmlPath)).Last().XmlPath;
+        }, interactive: false);
+        var saved = XDocument.Load(path);
+        Assert.Equal("TD24", saved.Descendants("TipoDocumento").Single().Value);
+        Assert.Equal(preview, saved.Descendants("DatiGeneraliDocumento").Elements("Numero").Single().Value);
+        var ddt = saved.Descendants("DatiGenerali").Elements("DatiDDT").ToList();
         Assert.Equal(2, ddt.Count);
         // The billed rows are no longer offered, and a billed note opens read-only while its duplicate does not.
         foreach (var note in store.Load(Owner).Where(d => d.Customer.Denominazione == customer.Denominazione && !d.Cancelled))
             Assert.All(DeliveryBillingLedger.Remaining(archive, note).Values, left => Assert.Equal(0m, left));
         Assert.True(DeliveryBillingLedger.IsReferenced(archive, first));
+        using var again = new DeliveryDocumentsForm(archive, Owner, [customer], () => true);
+        again.Show();
+        grid = All(again).OfType<DataGridView>().First();
+        All(again).OfType<TextBox>().First(t => t.AccessibleDescription == "Cerca bolla o cessionaria").Text = customer.Denominazione;
         Select(grid, grid.Rows.Cast<DataGridViewRow>().First(r => ((DeliveryDocument)r.Tag!).Id == first.Id).Index);
         var captions = new List<string>();
-        Click(form, "Duplica", editor => { captions.Add(editor.Text); editor.Close(); });
+        Click(again, "Duplica", editor => { captions.Add(editor.Text); editor.Close(); });
         Assert.Equal(["DDT"], captions);
     }
 

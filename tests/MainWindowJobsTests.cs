@@ -129,7 +129,11 @@ public class MainWindowJobsTests
             Assert.Contains("imponibile 200,00 imposta 44,00", text);
             Assert.Contains("imponibile 50,00 imposta 2,00", text);
             Assert.Contains("Totale documento: 296,00", text);
-        }, interactive: false);
+            // The new-invoice button leaves the saved invoice: a blank editor with the next number.
+            Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == "Nuova fattura"), answer: Yes);
+            Assert.Equal(0, Find<DataGridView>(form, "linesGrid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
+            Assert.Equal(number + 1 + "/" + year, Find<TextBox>(form, "invoiceNumberBox").Text);
+        });
     }
 
     [Fact]
@@ -256,7 +260,7 @@ public class MainWindowJobsTests
             Assert.Equal(number, doc.Descendants("Numero").First().Value);
             using var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.ChangeExtension(xml, ".pdf"));
             Assert.Contains("Totale documento: 344,80", string.Join(" ", pdf.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text)));
-        }, interactive: false);
+        });
     }
 
     [Fact]

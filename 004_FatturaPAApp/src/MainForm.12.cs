@@ -280,7 +280,7 @@ public partial class MainForm : Form
                 UnitaMisura = Convert.ToString(row.Cells[2].Value),
                 PrezzoUnitario = ParseLineAmount(row, StringDecoder.Get(624467045)),
                 AliquotaIva = ParseLineAmount(row, StringDecoder.Get(624467061)),
-                Natura = string.IsNullOrWhiteSpace(Convert.ToString(row.Cells[5].Value)) ? null : Convert.ToString(row.Cells[5].Value),
+                Natura = VatNatureOptions.CodeOf(row.Cells[5].Value),
                 Riferimento = string.IsNullOrWhiteSpace(Convert.ToString(row.Cells[6].Value)) ? null : Convert.ToString(row.Cells[6].Value),
                 Withholding = row.Tag is true,
                 Adjustments = GetRowAdjustments(row)
@@ -359,7 +359,8 @@ public partial class MainForm : Form
         MarkWorkAllocationRows(data);
         ApplyDeliveryAllocations(data);
         RefreshInvoiceNumberPreview(issueDatePicker.Value.Date);
-        if (!string.IsNullOrWhiteSpace(data.Documento.Numero)) invoiceNumberBox.Text = data.Documento.Numero;
+        // A draft's placeholder number keeps the previewed one.
+        if (!string.IsNullOrWhiteSpace(data.Documento.Numero) && data.Documento.Numero != "PROVVISORIO") invoiceNumberBox.Text = data.Documento.Numero;
         UpdateTotals();
         ClearSelection();
         ShowPage(StringDecoder.Get(624474070));
@@ -384,7 +385,7 @@ public partial class MainForm : Form
 
     private async Task SaveAsync()
     {
-        if (IsReadOnly || !EnsureLicensed()) return;
+        if (IsReadOnly) return;
         try
         {
             var data = BuildFatturaData();
@@ -560,6 +561,10 @@ public partial class MainForm : Form
     /// <summary>Starts an invoice for the client: its data go into the invoice's client fields and the invoice page is shown.</summary>
     internal void StartInvoice(Client client)
     {
+        // What the recipient does not carry (the address, phone, IBAN, PA flag) stays as the client page holds it.
+        var page = ClientFromPage();
+        (client.Indirizzo, client.CAP, client.Comune, client.Provincia, client.Nazione) = (page.Indirizzo, page.CAP, page.Comune, page.Provincia, page.Nazione);
+        (client.Telefono, client.Iban, client.IsPublicAdministration) = (page.Telefono, page.Iban, page.IsPublicAdministration);
         FillClientFields(client);
         ShowPage(panelsByKey.First(page => page.Value.Contains(linesGrid)).Key);
     }
@@ -592,7 +597,6 @@ public partial class MainForm : Form
         if (fromArchive)
         {
             var invoice = SelectedInvoice ?? throw new UserActionException(StringDecoder.Decode(624466520));
-            RequireInvoiceCompany(invoice.XmlPath, company);
             editable = rejected ? EditableInvoice.LoadRejected(archive, invoice.XmlPath) : EditableInvoice.Load(archive, invoice.XmlPath);
             data = editable.Data;
             if (data.InternalReverseCharge is null) throw new UserActionException("Il documento selezionato non è un'autofattura reverse charge interna.");
@@ -775,6 +779,7 @@ public partial class MainForm
 
     private sealed class PecTestDialogContext
     {
+        public MainForm Owner = null!;
         public Form dialog = null!;
         public TextBox addressBox = null!;
         public Label statusLabel = null!;
@@ -784,7 +789,7 @@ public partial class MainForm
         public bool isBusy;
 
         internal void OnDialogClosing(object? sender, FormClosingEventArgs e) => e.Cancel = isSending || isBusy;
-        internal void OnOpenReportClick(object? sender, EventArgs e) => OpenFile(SupportReport.Default.CreateDraft(addressBox.Text));
+        internal void OnOpenReportClick(object? sender, EventArgs e) => Owner.RunSafely(() => OpenFile(SupportReport.Default.CreateDraft(addressBox.Text)));
         internal void CopyReport() => Clipboard.SetText(addressBox.Text);
     }
 
@@ -924,6 +929,8 @@ public partial class MainForm
         {
             var cell = Owner.linesGrid.Rows[CellArgs.RowIndex].Cells[CellArgs.ColumnIndex];
             if (cell.ReadOnly) return;
+            // The double-click began an edit of the cell: it is ended first, so it cannot write the old text back later.
+            Owner.linesGrid.EndEdit();
             using var dialog = new DescriptionEditorDialog(Convert.ToString(cell.Value) ?? string.Empty);
             if (dialog.ShowDialog(Owner) != DialogResult.OK) return;
             cell.Value = dialog.Description;

@@ -302,6 +302,10 @@ public partial class MainForm : Form
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624450194), RunBackgroundTasks, false));
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624450153), page.RunExtraAction, false));
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624463170), ShowPecEvents, false));
+        var exportArchiveButton = new Button { Text = "Esporta fatture" };
+        StyleButton(exportArchiveButton, false);
+        exportArchiveButton.Click += OnExportClick;
+        page.ButtonLayout.Controls.Add(exportArchiveButton);
         page.RootLayout.Controls.Add(page.ButtonLayout, 0, 3);
 
         DetailBox.Dock = DockStyle.Fill;

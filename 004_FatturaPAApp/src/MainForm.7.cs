@@ -115,7 +115,7 @@ public partial class MainForm : Form
 
     private Form CreateSupportReportForm()
     {
-        var context = new PecTestDialogContext();
+        var context = new PecTestDialogContext { Owner = this };
         context.dialog = new Form { Text = "Aiuto e segnalazioni", Size = new Size(780, 580), MinimumSize = new Size(620, 440), StartPosition = FormStartPosition.CenterParent, Font = Font };
         context.addressBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill, Text = SupportReport.Default.BuildText() };
         context.statusLabel = new Label { Dock = DockStyle.Top, Height = 75, Padding = new Padding(10), Text = "Per assistenza o proposte, copia i dati tecnici necessari. Non inserire password o dati riservati, e allega solo export o backup fidati." };

@@ -264,6 +264,12 @@ partial class MainForm {
         Button deliveryButton = CreateActionButton(StringDecoder.Get(624452440), EditDeliveryReferences, false);
         deliveryButton.Name = StringDecoder.Get(624452363);
         commands.Controls.Add(deliveryButton);
+        foreach (var (text, handler) in new (string, EventHandler)[] { ("Nuova fattura", OnPrimaryActionClick), ("Anteprima PDF", OnPreviewClick), ("Verifica fattura", OnHelpClick) }) {
+            Button button = new() { Text = text };
+            StyleButton(button, false);
+            button.Click += handler;
+            commands.Controls.Add(button);
+        }
         main.Controls.Add(commands, 0, 4);
 
         TextBox pivaSolo = new() { Name = StringDecoder.Get(624464485), CharacterCasing = CharacterCasing.Upper };

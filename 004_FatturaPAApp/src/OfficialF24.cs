@@ -33,6 +33,7 @@ public static class OfficialF24
     public static byte[] Create(RavvedimentoDraft draft)
     {
         Validate(draft);
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new InstalledFontResolver();
         // Non-null here because Validate throws when Taxpayer is missing.
         F24Taxpayer taxpayer = draft.Taxpayer!;
         using Stream source = typeof(OfficialF24).Assembly.GetManifestResourceStream("FatturaPA.App.modello_F24.pdf") ?? throw new InvalidOperationException("Official PDF template missing from the build.");

@@ -86,6 +86,7 @@ public static class RavvedimentoDossier
         // The fiscal code is 16 uppercase characters or 11 digits. The basis must be non-blank and
         // at most 400 characters.
         if (draft.Amount <= 0 || draft.Amount != decimal.Round(draft.Amount, 2) || draft.TaxYear < 2000 || draft.TaxYear > draft.PaymentDate.Year || draft.PaymentDate.Date <= draft.Deadline.Date || !Regex.IsMatch(draft.FiscalCode, "^([A-Z]{6}[0-9]{2}[A-Z][0-9]{2}[A-Z][0-9]{3}[A-Z]|[0-9]{11})$") || string.IsNullOrWhiteSpace(draft.Basis) || draft.Basis.Length > 400) throw new UserActionException("Dati del ravvedimento non validi");
+        PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new InstalledFontResolver();
         using var document = new PdfDocument(); var page = document.AddPage(); page.Size = PdfSharp.PageSize.A4; using var gfx = XGraphics.FromPdfPage(page);
         var regular = new XFont("DejaVu Sans", 10); var bold = new XFont("DejaVu Sans", 12, XFontStyleEx.Bold);
         void Text(string s, double y, double h = 45, bool b = false) => new XTextFormatter(gfx).DrawString(s, b ? bold : regular, XBrushes.Black, new XRect(40, y, 515, h));

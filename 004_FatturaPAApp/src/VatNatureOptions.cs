@@ -36,4 +36,12 @@ public static class VatNatureOptions
         new("N6.9", "Inversione contabile - altri casi"),
         new("N7", "IVA assolta in altro stato UE (vendite a distanza ex art. 40 c. 3 e 4 e art. 41 c. 1 lett. b D.L. 331/93; prestazione di servizi di telecomunicazioni, tele-radiodiffusione ed elettronici ex art. 7-octies lett. a, b, art. 74-sexies D.P.R. 633/72)")
     ];
+
+    /// <summary>The code of the option a nature cell holds (the option's text or its code); null for a taxable line.</summary>
+    public static string? CodeOf(object? cell)
+    {
+        var text = Convert.ToString(cell);
+        var code = All.FirstOrDefault(option => option.ToString() == text)?.Code ?? text;
+        return string.IsNullOrWhiteSpace(code) ? null : code;
+    }
 }
