@@ -188,10 +188,26 @@ public class EditorDialogsTests
         {
             var invoke = typeof(DataGridView).GetMethod("OnCellDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
             var open = new Button();
-            open.Click += (_, _) => invoke.Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) });
+            // As a real double-click does: the first click puts the cell into edit mode with the old text.
+            open.Click += (_, _) => { grid.CurrentCell = grid.Rows[0].Cells[0]; grid.BeginEdit(false); invoke.Invoke(grid, new object[] { new DataGridViewCellEventArgs(0, 0) }); };
             Open(open, dialog => { Set(dialog, StringTable.Get(624688362), "Consulenza tecnica del mese di marzo"); Find<Button>(dialog, StringTable.Get(624688325)).PerformClick(); });
         });
         Assert.Equal("Consulenza tecnica del mese di marzo", Value(xml, "Descrizione"));
+    }
+
+    [Fact]
+    public void ANatureChosenInTheLinesGridIsSavedAsItsCode()
+    {
+        var xml = Edit((form, grid) =>
+        {
+            grid.Rows[0].Cells[4].Value = "0";
+            grid.CurrentCell = grid.Rows[0].Cells[5];
+            grid.BeginEdit(false);
+            ((ComboBox)grid.EditingControl).SelectedItem = VatNatureOptions.N22;
+            grid.EndEdit();
+        });
+        // The line and its VAT summary.
+        Assert.Equal("N2.2,N2.2", Value(xml, "Natura"));
     }
 
     [Fact]

@@ -147,6 +147,22 @@ public class ForeignTaxTests
     }
 
     [Fact]
+    public void J36_SavedSelfInvoiceOpensAgainFromTheArchivePage()
+    {
+        MainWindowJobsTests.SaveCompany();
+        var archive = InvoiceArchive.Default();
+        using var form = ReverseChargeForm(archive, "N6.3");
+        var path = InternalReverseChargeDocuments.Save(archive, form.Build(), Out(archive));
+        var seen = new List<string>();
+        MainWindowTests.Run(main =>
+        {
+            MainWindowJobsTests.SelectArchived(main, path);
+            seen = MainWindowJobsTests.Click(MainWindowTests.All(main).OfType<Button>().First(b => b.Text == StringDecoder.Decode(624450275)));
+        }, interactive: false);
+        Assert.Single(seen, text => text.StartsWith("Verifica Reverse Charge interno prima della firma|"));
+    }
+
+    [Fact]
     public void J36_PurchaseWithoutReverseChargeIsRefused()
     {
         var archive = NewArchive();

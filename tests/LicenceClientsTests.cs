@@ -185,8 +185,20 @@ public class LicenceClientsTests
     {
         SupportReport.Default.Record(new InvalidDataException("prova"), ErrorArea.Archive);
         string? report = null;
-        MainWindowTests.Run(form => WhileOpen(() => Click(Find<Button>(form, "ReportButton")), dialog => { report = MainWindowTests.All(dialog).OfType<TextBox>().First().Text; dialog.Close(); }));
+        var shown = new List<string>();
+        var drafts = Path.Combine(SupportReport.Default.Folder, "drafts");
+        var before = Directory.Exists(drafts) ? Directory.GetDirectories(drafts).Length : 0;
+        // "Apri segnalazione" writes the draft and opens it; where no program opens it, the error is shown and the window stays.
+        MainWindowTests.Run(form => WhileOpen(() => Click(Find<Button>(form, "ReportButton")), dialog =>
+        {
+            shown.Add(dialog.Text);
+            if (dialog.Text != "Aiuto e segnalazioni") { dialog.Close(); return; }
+            report = MainWindowTests.All(dialog).OfType<TextBox>().First().Text;
+            dialog.BeginInvoke(new Action(() => { Click(Find<Button>(dialog, b => b.Text == "Apri segnalazione")); dialog.Close(); }));
+        }));
         Assert.Contains("| Archive | System.IO.InvalidDataException |", report);
+        Assert.Equal(before + 1, Directory.GetDirectories(drafts).Count(d => File.Exists(Path.Combine(d, "Segnalazione.eml"))));
+        Assert.Equal(["Aiuto e segnalazioni", "Errore"], shown);
         var send = Task.Run(() => SupportReport.Default.SendViaPecAsync(MailConfig(), report!));
         Until(() => send.IsCompleted);
         var folder = send.Result;

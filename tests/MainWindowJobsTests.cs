@@ -201,6 +201,37 @@ public class MainWindowJobsTests
         }, interactive: false);
     }
 
+    [Fact]
+    public void InvoiceStartedFromTheClientFormKeepsThePageAddressAndIsSaved()
+    {
+        var name = NewClient("J43");
+        MainWindowTests.Run(form =>
+        {
+            Show(form, 624474070);
+            // The client is picked onto the page, then opened again in the client form to start the invoice.
+            var invoiced = false;
+            foreach (var button in new[] { "btnSelectClient", "btnEditClient" })
+                Click(Find<Button>(form, "exportButton"), () => Application.OpenForms.Count == 1, dialog =>
+                {
+                    if (dialog is ClientEditForm) { Find<Button>(dialog, "btnInvoiceFromClient").PerformClick(); invoiced = true; return false; }
+                    // The search stays open while its button works, and is closed once the invoice is started.
+                    if (dialog is not ClientSearchForm || dialog.Tag != null) return dialog is ClientSearchForm && !invoiced;
+                    Find<TextBox>(dialog, "txtClientSearch").Text = name;
+                    dialog.Tag = button;
+                    dialog.BeginInvoke(new Action(() => Find<Button>(dialog, button).PerformClick()));
+                    return true;
+                });
+            Assert.True(invoiced);
+            Find<DataGridView>(form, "linesGrid").Rows.Add("Consulenza", "1", "h", "100", "22");
+            var before = InvoiceArchive.Default().Load().Count;
+            var seen = Click(Find<Button>(form, "actionButton"), () => InvoiceArchive.Default().Load().Count > before);
+            Assert.True(InvoiceArchive.Default().Load().Count > before, string.Join("\n", seen));
+            var buyer = XDocument.Load(InvoiceArchive.Default().Load().OrderBy(i => File.GetLastWriteTime(i.XmlPath)).Last().XmlPath).Descendants("CessionarioCommittente").Single();
+            Assert.Equal(name, buyer.Descendants("Denominazione").Single().Value);
+            Assert.Equal("Via Po 2", buyer.Descendants("Indirizzo").Single().Value);
+        });
+    }
+
     internal static bool Yes(Form dialog)
     {
         var yes = MainWindowTests.All(dialog).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") is "Yes" or "Sì");
