@@ -35,6 +35,21 @@ public class ForeignTaxTests
         Assert.Single(archive.Load(), i => i.XmlPath == path);
     }
 
+    [Fact]
+    public void J31_SelfInvoiceFromTheArchiveOpensInTheIntegrationForm()
+    {
+        MainWindowJobsTests.SaveCompany();
+        var archive = InvoiceArchive.Default();
+        var path = ForeignIntegrationDocuments.Save(archive, Integration(), Out(archive));
+        MainWindowTests.Run(form =>
+        {
+            MainWindowJobsTests.SelectArchived(form, path);
+            var opened = false;
+            var seen = MainWindowJobsTests.Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Get(624450001)), answer: f => { opened |= f is ForeignIntegrationForm; return false; });
+            Assert.True(opened, string.Join("\n", seen));
+        }, interactive: false);
+    }
+
     [Theory]
     [InlineData("", "Soggetto estero")]
     [InlineData("IT", "Soggetto estero")]

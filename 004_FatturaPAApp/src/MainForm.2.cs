@@ -76,10 +76,11 @@ public partial class MainForm : Form
         using var reader = XmlReader.Create(xmlPath, settings);
         var doc = XDocument.Load(reader);
         var versione = doc.Descendants().FirstOrDefault(element => element.Name.LocalName == "FormatoTrasmissione")?.Value ?? string.Empty;
-        var isEstera = versione == "FPA12" || ForeignIntegration.Supported(versione);
-        // For FPA12 and for formats that ForeignIntegration supports, the active company is
-        // matched as the CessionarioCommittente; for all other formats it is matched as the
-        // CedentePrestatore.
+        var tipo = doc.Descendants().FirstOrDefault(element => element.Name.LocalName == "TipoDocumento")?.Value ?? string.Empty;
+        var isEstera = versione == "FPA12" || ForeignIntegration.Supported(tipo);
+        // For FPA12 and for the self-invoice document types that ForeignIntegration supports, the
+        // active company is matched as the CessionarioCommittente; for all others it is matched
+        // as the CedentePrestatore.
         var cedente = doc.Descendants().FirstOrDefault(element => element.Name.LocalName == (isEstera ? "CessionarioCommittente" : "CedentePrestatore"));
         var idFiscale = cedente?.Descendants().FirstOrDefault(element => element.Name.LocalName == "IdFiscaleIVA")
             ?.Elements().FirstOrDefault(element => element.Name.LocalName == "IdPaese")?.Value;
