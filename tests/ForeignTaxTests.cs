@@ -89,12 +89,9 @@ public class ForeignTaxTests
     [Fact]
     public void J32_FormFillsTheEcbRateFromTheStandInFeed()
     {
-        var feed = Path.Combine(Directory.CreateDirectory(TestRoots.Root).FullName, "ecb-rates.xml");
-        File.WriteAllText(feed, "<gesmes:Envelope xmlns:gesmes=\"http://www.gesmes.org/xml/2002-08-01\" xmlns=\"" + EcbExchangeRates.SourceUrl + "\"><Cube>" +
-            $"<Cube time=\"{DateTime.Today.AddDays(-1):yyyy-MM-dd}\"><Cube currency=\"HUF\" rate=\"401.25\"/></Cube></Cube></gesmes:Envelope>");
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); listener.Start();
         var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-        using var server = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(Repository(), "stubs", "ecb", "ecb_feed.py")} {port} {feed}") { UseShellExecute = false })!;
+        using var server = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(Repository(), "stubs", "ecb", "ecb_feed.py")} {port}") { UseShellExecute = false })!;
         Environment.SetEnvironmentVariable("FATTURAPEC_ECB_URL", $"http://127.0.0.1:{port}/eurofxref-hist.xml");
         try
         {
@@ -108,7 +105,7 @@ public class ForeignTaxTests
             for (Control? c = check; c is not null; c = c.Parent) if (c is TabPage page) ((TabControl)page.Parent!).SelectedTab = page;
             check.PerformClick();
             for (var wait = Stopwatch.StartNew(); rate.Value == 0 && wait.Elapsed.TotalSeconds < 30;) { Application.DoEvents(); Thread.Sleep(50); }
-            Assert.True(rate.Value == 401.25m, form.Controls.Find("dcmEsitoRateoComposto", true).Single().Text);
+            Assert.True(rate.Value == 395.12m, form.Controls.Find("dcmEsitoRateoComposto", true).Single().Text);
         }
         finally { server.Kill(); Environment.SetEnvironmentVariable("FATTURAPEC_ECB_URL", null); }
     }
@@ -119,7 +116,7 @@ public class ForeignTaxTests
     [InlineData(0, true)]
     public void J32_RateDateMayBeAtMostSevenDaysOld(int age, bool accepted)
     {
-        var xml = System.Text.Encoding.UTF8.GetBytes("<gesmes:Envelope xmlns:gesmes=\"http://www.gesmes.org/xml/2002-08-01\" xmlns=\"" + EcbExchangeRates.SourceUrl + "\"><Cube>" +
+        var xml = System.Text.Encoding.UTF8.GetBytes("<gesmes:Envelope xmlns:gesmes=\"http://www.gesmes.org/xml/2002-08-01\" xmlns=\"http://www.ecb.int/vocabulary/2002-08-01/eurofxref\"><Cube>" +
             $"<Cube time=\"{DateTime.Today.AddDays(-age):yyyy-MM-dd}\"><Cube currency=\"PLN\" rate=\"4.3\"/></Cube></Cube></gesmes:Envelope>");
         var error = Record.Exception(() => EcbExchangeRates.Select(xml, "PLN", DateTime.Today, DateTime.Today));
         Assert.Equal(accepted, error is null);

@@ -28,7 +28,7 @@ public static class EcbExchangeRates
         if(xml.Length>20_000_000) throw new InvalidDataException("Oversized ECB XML.");
         using var stream=new MemoryStream(xml);
         using var reader=XmlReader.Create(stream,new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=20_000_000});
-        var doc=XDocument.Load(reader); XNamespace ns=SourceUrl;
+        var doc=XDocument.Load(reader); XNamespace ns="http://www.ecb.int/vocabulary/2002-08-01/eurofxref";
         if(doc.Root?.Name!=XName.Get("Envelope","http://www.gesmes.org/xml/2002-08-01")) throw new InvalidDataException("Not ECB gesmes.");
         // Rows whose time is not yyyy-MM-dd are skipped rather than failing the parse.
         var dates=doc.Root.Elements(ns+"Cube").Elements(ns+"Cube").Select(c=>new{Raw=(string?)c.Attribute((XName)"time"),Row=c}).Where(x=>DateTime.TryParseExact(x.Raw,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out _)).Select(x=>(Date:DateTime.ParseExact(x.Raw!,"yyyy-MM-dd",CultureInfo.InvariantCulture),Row:x.Row)).Where(x=>x.Date<=requested).OrderByDescending(x=>x.Date).ToList();

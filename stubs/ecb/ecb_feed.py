@@ -11,7 +11,7 @@ import sys
 
 PORT = int(sys.argv[1]) if len(sys.argv) > 1 else 8765
 FILE = sys.argv[2] if len(sys.argv) > 2 else None
-NS = "https://www.ecb.europa.eu/stats/eurofxref/eurofxref-hist.xml"
+NS = "http://www.ecb.int/vocabulary/2002-08-01/eurofxref"
 
 
 def made_up_feed():
