@@ -14,6 +14,8 @@ public static class PecProtocol
     public const string Esito = "Esito";
     public const string Decorrenza = "DecorrenzaTermini";
     public const string Trasmissione = "AttestazioneTrasmissione";
+    public const string Recapito = "AvvenutoRecapito";
+    public const string MancataConsegna = "MancataConsegna";
 }
 
 /// <summary>One Errore of an SdI rejection.</summary>

@@ -55,6 +55,8 @@ public sealed class SdiRejectionReader
             "RicevutaScarto" when isEsito => PecProtocol.Scarto,
             "NotificaEsito" when isNotification || isEsito => PecProtocol.Esito,
             "NotificaDecorrenzaTermini" when isNotification => PecProtocol.Decorrenza,
+            "RicevutaConsegna" when isNotification => PecProtocol.Recapito,
+            "NotificaMancataConsegna" when isNotification => PecProtocol.MancataConsegna,
             "AttestazioneTrasmissioneFattura" when isEsito => PecProtocol.Trasmissione,
             _ => string.Empty
         };
