@@ -68,20 +68,31 @@ public class PecSdiTests
             [config, File.ReadAllBytes(xmlPath), null, config.From, config.PecSdi, "Invio fattura", messageId, null, Path.GetFileName(xmlPath)])!;
 
     /// <summary>
-    /// Sends the invoice to the SdI stand-in and records the two events SendTrackedAsync writes around
-    /// its transport (the send itself stops there at the hidden-string signature check).
+    /// J14 as the user goes behind the gate: the SdI account and a client saved, an invoice saved in the
+    /// editor and sent with its send button (terms accepted, send confirmed); returns the XML sent.
     /// </summary>
-    static async Task<(InvoiceArchive Archive, ArchivedInvoice Invoice, string MessageId)> SendAsync(string xmlPath)
+    internal static string SaveAndSend(string job)
     {
-        // An archive of its own: the hand-made file is not one the editor of the program's archive can read back.
-        var archive = new InvoiceArchive(Path.Combine(Path.GetDirectoryName(xmlPath)!, "Archivio"));
-        var invoice = archive.Register(xmlPath);
-        var messageId = MimeKit.Utils.MimeUtils.GenerateMessageId();
-        var hash = InvoiceArchive.FileHash(xmlPath);
-        archive.AddEvent(new PecEvent { InvoiceId = invoice.Id, Kind = "DestinatoAccettato", MessageId = messageId, Sender = Company, Recipient = Sdi, XmlHash = hash, PayloadHash = hash, PayloadName = Path.GetFileName(xmlPath) });
-        await Transport(Account(), xmlPath, messageId);
-        archive.AddEvent(new PecEvent { InvoiceId = invoice.Id, Kind = PecProtocol.Submitted, MessageId = messageId, Sender = Company, Recipient = Sdi, XmlHash = hash, PayloadHash = hash, PayloadName = Path.GetFileName(xmlPath) });
-        return (archive, invoice, messageId);
+        SdiConfigManager.Save(Account());
+        var client = MainWindowJobsTests.NewClient(job);
+        string xml = null!;
+        bool Sent() => InvoiceArchive.Default().Load().SingleOrDefault(i => i.XmlPath == xml) is { } invoice && InvoiceArchive.Default().Events().Any(e => e.InvoiceId == invoice.Id && e.Kind == PecProtocol.Submitted);
+        MainWindowTests.Run(form =>
+        {
+            MainWindowJobsTests.Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
+            xml = MainWindowJobsTests.SaveNewInvoice(form, client);
+            // The editor's page is disabled from the confirmation until the send has ended.
+            var page = MainWindowJobsTests.Find<Panel>(form, "page-" + StringDecoder.Get(624474070));
+            var seen = MainWindowJobsTests.Click(MainWindowJobsTests.Find<Button>(form, "DeleteButton"), () => Sent() && page.Enabled, dialog =>
+            {
+                if (dialog.GetType().Name != "TermsAcceptanceForm") return MainWindowJobsTests.Yes(dialog);
+                Find<CheckBox>(dialog, "TermsConsent").Checked = Find<CheckBox>(dialog, "PrivacyConsent").Checked = true;
+                Find<Button>(dialog, "ConfirmButton").PerformClick();
+                return true;
+            });
+            Assert.True(Sent(), string.Join("\n", seen));
+        }, interactive: false);
+        return xml;
     }
 
     static string[] Stored(string account, string text) =>
@@ -134,8 +145,8 @@ public class PecSdiTests
         Assert.DoesNotContain(Password, File.ReadAllText(SdiConfigManager.GetConfigPath()));
     }
 
-    // Under xunit on Mono the wizard's and viewer's awaited work never resumes on the form's loop: these
-    // two drive the services the forms call (the forms were run by hand against the stand-in).
+    // Under xunit on Mono the wizard's awaited work never resumes on the form's loop: this drives the
+    // services the form calls (the form was run by hand against the stand-in).
     [Theory]
     [InlineData(Password, true)]
     [InlineData("sbagliata", false)]
@@ -175,21 +186,42 @@ public class PecSdiTests
     }
 
     [Fact]
+    public void InvoiceSavedInTheEditorIsSentToTheSdiAndDeliveredByPec()
+    {
+        var xml = SaveAndSend("J14");
+        var archive = InvoiceArchive.Default();
+        var invoice = archive.Load().Single(i => i.XmlPath == xml);
+        var events = archive.Events().Where(e => e.InvoiceId == invoice.Id).ToList();
+        Assert.Equal(["DestinatoAccettato", PecProtocol.Submitted], events.Select(e => e.Kind));
+        var sent = events[1];
+        Assert.Equal((Company, Sdi, File.ReadAllText(xml), "Certificata inviata"), (sent.Sender, sent.Recipient, File.ReadAllText(sent.PayloadPath), invoice.Status));
+        var received = MimeMessage.Load(Stored(Sdi, sent.MessageId).Single()).BodyParts.OfType<MessagePart>().Single().Message;
+        Assert.Equal(Path.GetFileName(xml), received.Attachments.OfType<MimePart>().Single().FileName);
+        var delivery = Stored(Company, "X-Ricevuta: avvenuta-consegna").Single(f => File.ReadAllText(f).Contains(sent.MessageId));
+        new PecReceiptReader(archive).Import(MimeMessage.Load(delivery));
+        Assert.Equal("Consegna PEC confermata", archive.Load().Single(i => i.Id == invoice.Id).Status);
+    }
+
+    [Fact]
     public async Task MailboxReceiptsMoveTheArchiveToDelivered()
     {
-        var (archive, invoice, _) = await SendAsync(Invoice());
-        Assert.Equal("Certificata inviata", archive.Load().Single(i => i.Id == invoice.Id).Status);
+        var xml = SaveAndSend("J15");
+        var archive = InvoiceArchive.Default();
         var summary = await new PecReceiptReader(archive).ReadMailboxAsync(Mailbox(), Account(), DateTime.Today, CancellationToken.None);
         Assert.StartsWith("Lettura completata", summary);
-        Assert.Equal(["RicevutaPec.Accettazione", "RicevutaPec.Consegna"], archive.Events().Where(e => e.InvoiceId == invoice.Id && e.Kind.StartsWith("RicevutaPec")).Select(e => e.Kind).OrderBy(k => k));
-        Assert.Equal("Consegna PEC confermata", archive.Load().Single(i => i.Id == invoice.Id).Status);
+        var invoice = archive.Load().Single(i => i.XmlPath == xml);
+        Assert.Equal([PecProtocol.Recapito, "RicevutaPec.Accettazione", "RicevutaPec.Consegna"], archive.Events().Where(e => e.InvoiceId == invoice.Id && e.Kind is not ("DestinatoAccettato" or PecProtocol.Submitted)).Select(e => e.Kind).OrderBy(k => k));
+        Assert.Equal("Avvenuto recapito ricevuto", invoice.Status);
     }
 
     [Fact]
     public async Task SdiRejectionIsImportedFromAFileAndOpensTheCorrection()
     {
         var xml = Invoice("ABC123");
-        var (archive, invoice, _) = await SendAsync(xml);
+        // An archive of its own: the hand-made file is not one the editor of the program's archive can read back.
+        var archive = new InvoiceArchive(Path.Combine(Path.GetDirectoryName(xml)!, "Archivio"));
+        var invoice = archive.Register(xml);
+        await archive.SendTrackedAsync(invoice, Company, Sdi, messageId => Transport(Account(), xml, messageId));
         var notice = Stored(Company, Path.GetFileNameWithoutExtension(xml) + "_NS_001.xml.p7m").Single();
         var result = new PecReceiptReader(archive).ImportWithRouting(MimeMessage.Load(notice), Account());
         Assert.StartsWith("Archived SdI rejection 00311", result);
@@ -199,12 +231,23 @@ public class PecSdiTests
     }
 
     [Fact]
-    public async Task PecViewerListsTheMailboxAndItsAttachments()
+    public void PecViewerListsTheMailboxAndTheSdiMessages()
     {
-        await SendAsync(Invoice());
-        var cache = new PecMessageCache(Path.Combine(TestRoots.Root, Guid.NewGuid().ToString("N")), "localhost", 993, Company);
-        var folders = await PecViewerReader.ReadAsync(Mailbox(), Account(), cache, "INBOX", DateTime.Today, new Progress<string>(), CancellationToken.None);
-        Assert.Contains("INBOX", folders);
+        var xml = SaveAndSend("J16");
+        var root = Path.Combine(TestRoots.Root, Guid.NewGuid().ToString("N"));
+        using var form = new PecViewerForm(Mailbox(), Account(), root, "Ditta Prova");
+        var cache = new PecMessageCache(root, "localhost", 993, Company);
+        var step = 0;
+        Drive(form, f =>
+        {
+            var fetch = MainWindowTests.All(f).OfType<Button>().Single(b => b.Text == "Scarica e Aggiorna");
+            if (step++ == 0) { fetch.PerformClick(); return false; }
+            if (!fetch.Enabled) return false;
+            MainWindowTests.All(f).OfType<ComboBox>().Single(b => b.Items.Contains("Solo messaggi SDI")).SelectedItem = "Solo messaggi SDI";
+            var rows = MainWindowTests.All(f).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Select(r => (PecMessageItem)r.DataBoundItem).ToList();
+            Assert.Contains(rows, m => PecAttachments.Load(cache.MessagePath(m.Key)).Any(a => a.Name == Path.GetFileNameWithoutExtension(xml) + "_RC_001.xml.p7m"));
+            return true;
+        });
         var delivery = cache.Load().First(m => m.PecEvent && m.Subject.StartsWith("CONSEGNA:"));
         Assert.Contains(PecAttachments.Load(cache.MessagePath(delivery.Key)), a => a.Name.Contains("daticert"));
     }
