@@ -396,16 +396,19 @@ public partial class MainForm : Form
             }
             if (!ConfirmProfessionalWork(data)) return;
             var editing = editableInvoice;
-            var xmlPath = editing?.Path ?? appStorage.GetXmlOutputPath(data.Documento.Numero, data.Documento.Data);
+            // A rejected invoice opened for correction is saved as a new transmission (new
+            // ProgressivoInvio and file name) beside the original, which stays as it was.
+            var xmlPath = editing != null && !editingInvoice ? editing.Path : appStorage.GetXmlOutputPath(data.Documento.Numero, data.Documento.Data);
             IsReadOnly = true;
             try
             {
-                if (editing != null) await Task.Run(() => editing.Save(archive, data));
+                if (editing != null && editingInvoice) await Task.Run(() => RejectedInvoiceCorrection.Save(archive, editing, data, xmlPath, Path.GetFileNameWithoutExtension(xmlPath).Split('_').Last()));
+                else if (editing != null) await Task.Run(() => editing.Save(archive, data));
                 else await Task.Run(() => DeliveryInvoiceWriter.Save(archive, data, xmlPath));
             }
             finally { IsReadOnly = false; }
             if (editing == null) CommitInvoiceNumber2();
-            else editableInvoice = EditableInvoice.Load(archive, xmlPath);
+            else { editableInvoice = EditableInvoice.Load(archive, xmlPath); editingInvoice = false; }
             archivedInvoices = archive.Load(false);
             ReloadInvoices();
             SelectedFileName = xmlPath;

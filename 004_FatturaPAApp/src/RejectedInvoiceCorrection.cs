@@ -31,7 +31,7 @@ public static class RejectedInvoiceCorrection
             throw new InvalidOperationException("La variazione deve cambiare progressivo invio e nome file rispetto all'originale.");
         var pdfPath = Path.ChangeExtension(path, ".pdf");
         // Refuses if any destination already exists, so another transmission is never overwritten.
-        if (new[] { path, pdfPath, path + ".processato", path + ".comunicazione-operatore.json" }
+        if (new[] { path, pdfPath, path + ".sha256", path + ".audit.json" }
             .Any(File.Exists))
             throw new InvalidOperationException("Questo progressivo invio è già usato.");
         var document = XmlGenerator.CreateFatturaPA12(data, progress, true,
@@ -54,13 +54,13 @@ public static class RejectedInvoiceCorrection
         var published = new List<string>();
         try
         {
-            // All four staged files must exist. A missing one throws and rolls back the files
-            // already moved.
+            // The staged XML, PDF, the writer's .sha256 and .audit.json and the snapshot must all
+            // exist. A missing one throws and rolls back the files already moved.
             foreach (var (source, destination) in new[]
             {
                 (temporary, path), (temporaryPdf, pdfPath),
-                (temporary + ".processato", path + ".processato"),
-                (temporary + ".comunicazione-operatore.json", path + ".comunicazione-operatore.json")
+                (temporary + ".sha256", path + ".sha256"), (temporary + ".audit.json", path + ".audit.json"),
+                (temporary + ".data", path + ".data")
             })
             { File.Move(source, destination); published.Add(destination); }
             // Registration comes last. If it throws, every moved file is deleted.
