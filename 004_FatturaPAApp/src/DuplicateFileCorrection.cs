@@ -37,29 +37,29 @@ public static class DuplicateFileCorrection
         DeliveryBillingLedger.RequireSendable(archive,item.XmlPath); WorkProgressLedger.RequireSendable(archive,item.XmlPath);
         if(doc.Descendants("DatiGeneraliDocumento").Any(r=>!r.Elements().Any()))InvoiceAllocationLedger.Validate(archive,EditableInvoice.ReadForVariation(item.XmlPath),item.XmlPath);
         // Only the file's stem changes. "IT" plus 11 letters or digits is kept, and the part after
-        // "_" becomes the next sequence value, which is also written into NomeFile.
-        var name=doc.Descendants().Where(x=>x.Name.LocalName=="NomeFile").Single();
+        // "_" becomes the next sequence value, which is also written into ProgressivoInvio.
+        var name=doc.Descendants().Where(x=>x.Name.LocalName=="ProgressivoInvio").Single();
         var part=Path.GetFileNameWithoutExtension(item.XmlPath).Split('_');
         if(part.Length!=2||!Regex.IsMatch(part[0],@"^IT[0-9A-Za-z]{11}$"))throw new UserActionException("Identificativo trasmissione originale non riconoscibile.");
         var next=FatturaPA.Storage.TransmissionFileSequence.Next(); name.Value=next;
         var oldXml=Path.Combine(Path.GetDirectoryName(item.XmlPath)!,part[0]+"_"+next+".xml");
         var oldP7=Path.ChangeExtension(oldXml,".pdf");
         // Refuses to overwrite any target file.
-        if(new[]{oldXml,oldP7,oldXml+".edit.json",oldXml+".validation.txt"}.Any(File.Exists))throw new IOException("Un file destinazione con questo nome esiste già.");
+        if(new[]{oldXml,oldP7,oldXml+".sha256",oldXml+".audit.json",oldXml+".data"}.Any(File.Exists))throw new IOException("Un file destinazione con questo nome esiste già.");
         // Files are staged in a hidden GUID-named folder beside the targets and moved only after
         // every step succeeds.
         var parent=Path.Combine(Path.GetDirectoryName(oldXml)!,"."+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(parent);
         var xml=Path.Combine(parent,"nuovo.xml");var moved=new List<string>();
         try{
         ValidatedInvoiceWriter.Save(doc,xml);
-        var pairs=new List<(string Source,string Target)>{(xml,oldXml),(xml+".validation.txt",oldXml+".validation.txt")};
+        var pairs=new List<(string Source,string Target)>{(xml,oldXml),(xml+".sha256",oldXml+".sha256"),(xml+".audit.json",oldXml+".audit.json")};
         if(File.Exists(item.PdfPath)){File.Copy(item.PdfPath,xml+".pdf");pairs.Add((xml+".pdf",oldP7));}
-        var sidecar=item.XmlPath+ ".edit.json";
+        var sidecar=item.XmlPath+ ".data";
         if(File.Exists(sidecar)){
             var snapshot=JsonSerializer.Deserialize<EditableInvoice.Snapshot>(File.ReadAllText(sidecar))??throw new InvalidDataException("Edit baseline corrotto.");
             // The edit baseline must match the hash of the file being replaced.
             if(snapshot.Hash!=oldHash)throw new InvalidDataException("Edit baseline non corrispondente all'invio originale.");
-            EditableInvoice.WriteSnapshot(xml,snapshot.Data);pairs.Add((xml+sidecar.Substring(item.XmlPath.Length),oldXml+".edit.json"));
+            EditableInvoice.WriteSnapshot(xml,snapshot.Data);pairs.Add((xml+sidecar.Substring(item.XmlPath.Length),oldXml+".data"));
         }
         // Checks are repeated just before the moves, so a change made while staging aborts the
         // re-issue.
