@@ -18,9 +18,20 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
+    def body(self):
+        # HttpClient's PostAsJsonAsync sends its JSON chunked, with no Content-Length.
+        if "chunked" not in self.headers.get("Transfer-Encoding", "").lower():
+            return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        data = b""
+        while size := int(self.rfile.readline().split(b";")[0], 16):
+            data += self.rfile.read(size)
+            self.rfile.readline()
+        while self.rfile.readline() not in (b"\r\n", b"\n", b""):
+            pass
+        return data
+
     def do_POST(self):
-        length = int(self.headers.get("Content-Length") or 0)
-        request = json.loads(self.rfile.read(length) or b"{}") if length else {}
+        request = json.loads(self.body() or b"{}")
         path = self.path.rstrip("/")
         if path == "/api/activate":
             return self.reply(403, {"code": "code_inactive"})
