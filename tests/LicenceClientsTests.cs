@@ -36,7 +36,7 @@ public class LicenceClientsTests
     }
 
     /// <summary>Pumps messages until <paramref name="done"/> holds.</summary>
-    static void Until(Func<bool> done)
+    internal static void Until(Func<bool> done)
     {
         var end = DateTime.Now.AddSeconds(20);
         while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }

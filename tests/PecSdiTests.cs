@@ -84,6 +84,28 @@ public class PecSdiTests
         return (archive, invoice, messageId);
     }
 
+    /// <summary>
+    /// Runs <paramref name="save"/> (the main window saving an invoice) and sends the XML it returns as the
+    /// program's send does once confirmed: registered, then InvoiceArchive.SendTrackedAsync with the transport
+    /// the program's send context hands it (PecSendContext.ReportProgressAsync, which calls MailSender.SendAsync).
+    /// </summary>
+    static (string Xml, ArchivedInvoice Invoice) SaveAndSend(Func<string> save)
+    {
+        var xml = save();
+        var archive = InvoiceArchive.Default();
+        var invoice = archive.Register(xml, Path.ChangeExtension(xml, ".pdf"), null, false);
+        var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+        var type = typeof(MainForm).GetNestedType("PecSendContext", System.Reflection.BindingFlags.NonPublic)!;
+        var context = Activator.CreateInstance(type, true)!;
+        var attachment = OutgoingSignedInvoice.Prepare(xml);
+        foreach (var (field, value) in new (string, object)[] { ("config", Account()), ("attachment", attachment), ("subject", Company), ("body", Sdi), ("fileName", "Invio fattura " + invoice.Number) })
+            type.GetField(field, flags)!.SetValue(context, value);
+        var send = archive.SendTrackedAsync(invoice, Company, Sdi, (Func<string, Task>)type.GetMethod("ReportProgressAsync", flags)!.CreateDelegate(typeof(Func<string, Task>), context), attachment);
+        LicenceClientsTests.Until(() => send.IsCompleted);
+        send.GetAwaiter().GetResult();
+        return (xml, invoice);
+    }
+
     static string[] Stored(string account, string text) =>
         Directory.EnumerateFiles(Path.Combine(MailDir, "mail", account, "Maildir"), "*", SearchOption.AllDirectories).Where(f => File.ReadAllText(f).Contains(text)).ToArray();
 
@@ -196,6 +218,72 @@ public class PecSdiTests
         Assert.Equal(FatturaPaStatus.Problematic, archive.Load().Single(i => i.Id == invoice.Id).Status);
         Assert.Equal("SdI notification already archived", new PecReceiptReader(archive).ImportWithRouting(MimeMessage.Load(notice), Account()).Split('\n')[0]);
         EditableInvoice.RequireRejected(archive, xml);
+    }
+
+    [Fact]
+    public void RejectedFileNameIsCorrectedAndSentAgain()
+    {
+        var name = MainWindowJobsTests.NewClient("J17");
+        MainWindowTests.Run(form =>
+        {
+            MainWindowJobsTests.Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
+            var (xml, invoice) = SaveAndSend(() =>
+            {
+                var saved = MainWindowJobsTests.SaveNewInvoice(form, name);
+                // The SdI already received a file of this name (from another installation): it rejects this one (00002).
+                var other = Invoice();
+                var taken = Path.Combine(Path.GetDirectoryName(other)!, Path.GetFileName(saved));
+                File.Move(other, taken);
+                var sent = Transport(Account(), taken, MimeKit.Utils.MimeUtils.GenerateMessageId());
+                LicenceClientsTests.Until(() => sent.IsCompleted);
+                return saved;
+            });
+            var archive = InvoiceArchive.Default();
+            var notice = Stored(Company, Path.GetFileNameWithoutExtension(xml) + "_NS_001.xml.p7m").Single();
+            Assert.StartsWith("Archived SdI rejection 00002", new PecReceiptReader(archive).ImportWithRouting(MimeMessage.Load(notice), Account()));
+            MainWindowJobsTests.SelectArchived(form, xml);
+            var seen = MainWindowJobsTests.Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Decode(624463282)), () => archive.Load().Any(i => i.CorrectionOfId == invoice.Id));
+            var correction = archive.Load().SingleOrDefault(i => i.CorrectionOfId == invoice.Id);
+            Assert.True(correction != null, string.Join("\n", seen));
+            var progressive = System.Xml.Linq.XDocument.Load(correction!.XmlPath).Descendants("ProgressivoInvio").Single().Value;
+            Assert.Equal(Path.GetFileNameWithoutExtension(correction.XmlPath).Split('_')[1], progressive);
+            Assert.NotEqual(System.Xml.Linq.XDocument.Load(xml).Descendants("ProgressivoInvio").Single().Value, progressive);
+            SaveAndSend(() => correction.XmlPath);
+            Assert.Single(Stored(Company, Path.GetFileNameWithoutExtension(correction.XmlPath) + "_RC_001.xml.p7m"));
+        }, interactive: false);
+    }
+
+    [Fact]
+    public void RejectedInvoiceIsCorrectedInTheEditorAsANewTransmission()
+    {
+        var name = MainWindowJobsTests.NewClient("J17");
+        MainWindowTests.Run(form =>
+        {
+            MainWindowJobsTests.Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
+            var (xml, invoice) = SaveAndSend(() => MainWindowJobsTests.SaveNewInvoice(form, name));
+            var archive = InvoiceArchive.Default();
+            // The stand-in SdI rejects only file names and formats the program does not write: a rejection of the content, as the SdI words it.
+            var notice = Path.Combine(TestRoots.Root, Path.GetFileNameWithoutExtension(xml) + "_NS_001.xml");
+            File.WriteAllText(notice, $"""
+                <types:NotificaScarto xmlns:types="{WebServiceSubmitter.SdiNamespace}" versione="1.0"><IdentificativoSdI>{Guid.NewGuid():N}</IdentificativoSdI><NomeFile>{Path.GetFileName(xml)}</NomeFile>
+                <HashFile>{archive.Events().Single(e => e.InvoiceId == invoice.Id && e.Kind == PecProtocol.Submitted).PayloadHash}</HashFile>
+                <ListaErrori><Errore><Codice>00423</Codice><Descrizione>2.2.1.11 PrezzoTotale non calcolato secondo le specifiche</Descrizione></Errore></ListaErrori></types:NotificaScarto>
+                """);
+            Assert.Equal("Archived SdI rejection 00423", new SdiRejectionReader(archive).ImportFile(notice));
+            MainWindowJobsTests.SelectArchived(form, xml);
+            var seen = MainWindowJobsTests.Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Decode(624463282)), answer: MainWindowJobsTests.Yes);
+            MainWindowJobsTests.Find<DataGridView>(form, "linesGrid").Rows[0].Cells[3].Value = "120";
+            seen.AddRange(MainWindowJobsTests.Click(MainWindowJobsTests.Find<Button>(form, "actionButton"), () => archive.Load().Any(i => i.CorrectionOfId == invoice.Id)));
+            var correction = archive.Load().SingleOrDefault(i => i.CorrectionOfId == invoice.Id);
+            Assert.True(correction != null, string.Join("\n", seen));
+            var (before, after) = (System.Xml.Linq.XDocument.Load(xml), System.Xml.Linq.XDocument.Load(correction!.XmlPath));
+            Assert.Equal(("296.00", "344.80"), (before.Descendants("ImportoTotaleDocumento").Single().Value, after.Descendants("ImportoTotaleDocumento").Single().Value));
+            Assert.Equal(before.Descendants("Numero").First().Value, after.Descendants("Numero").First().Value);
+            Assert.Equal(Path.GetFileNameWithoutExtension(correction.XmlPath).Split('_')[1], after.Descendants("ProgressivoInvio").Single().Value);
+            Assert.NotEqual(before.Descendants("ProgressivoInvio").Single().Value, after.Descendants("ProgressivoInvio").Single().Value);
+            SaveAndSend(() => correction.XmlPath);
+            Assert.Single(Stored(Company, Path.GetFileNameWithoutExtension(correction.XmlPath) + "_RC_001.xml.p7m"));
+        }, interactive: false);
     }
 
     [Fact]
