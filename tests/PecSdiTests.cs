@@ -67,30 +67,44 @@ public class PecSdiTests
         (Task)typeof(InvoiceArchive).Assembly.GetType("MailSender")!.GetMethod("SendAsync")!.Invoke(null,
             [config, File.ReadAllBytes(xmlPath), null, config.From, config.PecSdi, "Invio fattura", messageId, null, Path.GetFileName(xmlPath)])!;
 
+    /// <summary>The program wrote the send event of the invoice of that XML.</summary>
+    static bool Sent(string xml) => InvoiceArchive.Default().Load().SingleOrDefault(i => i.XmlPath == xml) is { } invoice && InvoiceArchive.Default().Events().Any(e => e.InvoiceId == invoice.Id && e.Kind == PecProtocol.Submitted);
+
+    /// <summary>Answers the send's windows as the user: the terms accepted the first time, the send confirmed.</summary>
+    static bool ConfirmSend(Form dialog)
+    {
+        if (dialog.GetType().Name != "TermsAcceptanceForm") return MainWindowJobsTests.Yes(dialog);
+        Find<CheckBox>(dialog, "TermsConsent").Checked = Find<CheckBox>(dialog, "PrivacyConsent").Checked = true;
+        Find<Button>(dialog, "ConfirmButton").PerformClick();
+        return true;
+    }
+
+    /// <summary>Clicks <paramref name="button"/>, answering the send's windows, until the XML is sent and the editor's page is enabled again.</summary>
+    static void Send(MainForm form, Button button, Func<string> xml)
+    {
+        // The editor's page is disabled from the confirmation until the send has ended.
+        var page = MainWindowJobsTests.Find<Panel>(form, "page-" + StringDecoder.Get(624474070));
+        var seen = MainWindowJobsTests.Click(button, () => xml() is { } path && Sent(path) && page.Enabled, ConfirmSend);
+        Assert.True(xml() is { } path && Sent(path), string.Join("\n", seen));
+    }
+
     /// <summary>
     /// J14 as the user goes behind the gate: the SdI account and a client saved, an invoice saved in the
-    /// editor and sent with its send button (terms accepted, send confirmed); returns the XML sent.
+    /// editor and sent with its send button (<paramref name="beforeSend"/> runs on the saved XML first),
+    /// then <paramref name="then"/> in the same window; returns the XML sent.
     /// </summary>
-    internal static string SaveAndSend(string job)
+    internal static string SaveAndSend(string job, Action<MainForm, string>? then = null, Action<string>? beforeSend = null)
     {
         SdiConfigManager.Save(Account());
         var client = MainWindowJobsTests.NewClient(job);
         string xml = null!;
-        bool Sent() => InvoiceArchive.Default().Load().SingleOrDefault(i => i.XmlPath == xml) is { } invoice && InvoiceArchive.Default().Events().Any(e => e.InvoiceId == invoice.Id && e.Kind == PecProtocol.Submitted);
         MainWindowTests.Run(form =>
         {
             MainWindowJobsTests.Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
             xml = MainWindowJobsTests.SaveNewInvoice(form, client);
-            // The editor's page is disabled from the confirmation until the send has ended.
-            var page = MainWindowJobsTests.Find<Panel>(form, "page-" + StringDecoder.Get(624474070));
-            var seen = MainWindowJobsTests.Click(MainWindowJobsTests.Find<Button>(form, "DeleteButton"), () => Sent() && page.Enabled, dialog =>
-            {
-                if (dialog.GetType().Name != "TermsAcceptanceForm") return MainWindowJobsTests.Yes(dialog);
-                Find<CheckBox>(dialog, "TermsConsent").Checked = Find<CheckBox>(dialog, "PrivacyConsent").Checked = true;
-                Find<Button>(dialog, "ConfirmButton").PerformClick();
-                return true;
-            });
-            Assert.True(Sent(), string.Join("\n", seen));
+            beforeSend?.Invoke(xml);
+            Send(form, MainWindowJobsTests.Find<Button>(form, "DeleteButton"), () => xml);
+            then?.Invoke(form, xml);
         }, interactive: false);
         return xml;
     }
@@ -228,6 +242,65 @@ public class PecSdiTests
         Assert.Equal(FatturaPaStatus.Problematic, archive.Load().Single(i => i.Id == invoice.Id).Status);
         Assert.Equal("SdI notification already archived", new PecReceiptReader(archive).ImportWithRouting(MimeMessage.Load(notice), Account()).Split('\n')[0]);
         EditableInvoice.RequireRejected(archive, xml);
+    }
+
+    [Fact]
+    public void RejectedFileNameIsCorrectedAndSentAgain()
+    {
+        SaveAndSend("J17", (form, xml) =>
+        {
+            var archive = InvoiceArchive.Default();
+            var invoice = archive.Load().Single(i => i.XmlPath == xml);
+            var notice = Stored(Company, Path.GetFileNameWithoutExtension(xml) + "_NS_001.xml.p7m").Single();
+            Assert.StartsWith("Archived SdI rejection 00002", new PecReceiptReader(archive).ImportWithRouting(MimeMessage.Load(notice), Account()));
+            MainWindowJobsTests.SelectArchived(form, xml);
+            // The correction takes the next file name and is sent at once.
+            Send(form, MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Decode(624463282)), () => archive.Load().SingleOrDefault(i => i.CorrectionOfId == invoice.Id)?.XmlPath!);
+            var correction = archive.Load().Single(i => i.CorrectionOfId == invoice.Id);
+            var progressive = System.Xml.Linq.XDocument.Load(correction.XmlPath).Descendants("ProgressivoInvio").Single().Value;
+            Assert.Equal(Path.GetFileNameWithoutExtension(correction.XmlPath).Split('_')[1], progressive);
+            Assert.NotEqual(System.Xml.Linq.XDocument.Load(xml).Descendants("ProgressivoInvio").Single().Value, progressive);
+            Assert.Single(Stored(Company, Path.GetFileNameWithoutExtension(correction.XmlPath) + "_RC_001.xml.p7m"));
+        }, beforeSend: xml =>
+        {
+            // The SdI already received a file of this name (from another installation): it rejects this one (00002).
+            var other = Invoice();
+            var taken = Path.Combine(Path.GetDirectoryName(other)!, Path.GetFileName(xml));
+            File.Move(other, taken);
+            var sent = Transport(Account(), taken, MimeKit.Utils.MimeUtils.GenerateMessageId());
+            LicenceClientsTests.Until(() => sent.IsCompleted);
+        });
+    }
+
+    [Fact]
+    public void RejectedInvoiceIsCorrectedInTheEditorAsANewTransmission()
+    {
+        SaveAndSend("J17", (form, xml) =>
+        {
+            var archive = InvoiceArchive.Default();
+            var invoice = archive.Load().Single(i => i.XmlPath == xml);
+            // The stand-in SdI rejects only file names and formats the program does not write: a rejection of the content, as the SdI words it.
+            var notice = Path.Combine(TestRoots.Root, Path.GetFileNameWithoutExtension(xml) + "_NS_001.xml");
+            File.WriteAllText(notice, $"""
+                <types:NotificaScarto xmlns:types="{WebServiceSubmitter.SdiNamespace}" versione="1.0"><IdentificativoSdI>{Guid.NewGuid():N}</IdentificativoSdI><NomeFile>{Path.GetFileName(xml)}</NomeFile>
+                <HashFile>{archive.Events().Single(e => e.InvoiceId == invoice.Id && e.Kind == PecProtocol.Submitted).PayloadHash}</HashFile>
+                <ListaErrori><Errore><Codice>00423</Codice><Descrizione>2.2.1.11 PrezzoTotale non calcolato secondo le specifiche</Descrizione></Errore></ListaErrori></types:NotificaScarto>
+                """);
+            Assert.Equal("Archived SdI rejection 00423", new SdiRejectionReader(archive).ImportFile(notice));
+            MainWindowJobsTests.SelectArchived(form, xml);
+            var seen = MainWindowJobsTests.Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Decode(624463282)), answer: MainWindowJobsTests.Yes);
+            MainWindowJobsTests.Find<DataGridView>(form, "linesGrid").Rows[0].Cells[3].Value = "120";
+            seen.AddRange(MainWindowJobsTests.Click(MainWindowJobsTests.Find<Button>(form, "actionButton"), () => archive.Load().Any(i => i.CorrectionOfId == invoice.Id)));
+            var correction = archive.Load().SingleOrDefault(i => i.CorrectionOfId == invoice.Id);
+            Assert.True(correction != null, string.Join("\n", seen));
+            var (before, after) = (System.Xml.Linq.XDocument.Load(xml), System.Xml.Linq.XDocument.Load(correction!.XmlPath));
+            Assert.Equal(("296.00", "344.80"), (before.Descendants("ImportoTotaleDocumento").Single().Value, after.Descendants("ImportoTotaleDocumento").Single().Value));
+            Assert.Equal(before.Descendants("Numero").First().Value, after.Descendants("Numero").First().Value);
+            Assert.Equal(Path.GetFileNameWithoutExtension(correction.XmlPath).Split('_')[1], after.Descendants("ProgressivoInvio").Single().Value);
+            Assert.NotEqual(before.Descendants("ProgressivoInvio").Single().Value, after.Descendants("ProgressivoInvio").Single().Value);
+            Send(form, MainWindowJobsTests.Find<Button>(form, "DeleteButton"), () => correction.XmlPath);
+            Assert.Single(Stored(Company, Path.GetFileNameWithoutExtension(correction.XmlPath) + "_RC_001.xml.p7m"));
+        });
     }
 
     [Fact]
