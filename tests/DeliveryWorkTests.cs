@@ -52,6 +52,9 @@ public class DeliveryWorkTests
         return messages;
     }
 
+    /// <summary>The delivery documents form's search box.</summary>
+    static TextBox Search(Form form) => All(form).OfType<TextBox>().First(t => t.AccessibleDescription == "Cerca bolla o cessionaria");
+
     static void Button(Form form, string caption) => All(form).OfType<Button>().First(b => b.Text == caption).PerformClick();
 
     static void Select(DataGridView grid, params int[] rows)
@@ -78,7 +81,7 @@ public class DeliveryWorkTests
         using var form = new DeliveryDocumentsForm(archive, Owner, [customer], () => true);
         form.Show();
         var grid = All(form).OfType<DataGridView>().First();
-        var search = All(form).OfType<TextBox>().First(t => t.AccessibleDescription == "Cerca bolla o cessionaria");
+        var search = Search(form);
         search.Text = customer.Denominazione;
         // New note with two rows, saved with its PDF.
         Assert.Empty(Click(form, "Nuova bolla", editor =>
@@ -118,7 +121,7 @@ public class DeliveryWorkTests
             Assert.Empty(Click(main, StringDecoder.Get(624451729), notes =>
             {
                 if (notes is not DeliveryDocumentsForm) return;
-                All(notes).OfType<TextBox>().First(t => t.AccessibleDescription == "Cerca bolla o cessionaria").Text = customer.Denominazione;
+                Search(notes).Text = customer.Denominazione;
                 var rows = All(notes).OfType<DataGridView>().First();
                 Select(rows, rows.Rows.Cast<DataGridViewRow>().Where(r => !((DeliveryDocument)r.Tag!).Cancelled).Select(r => r.Index).ToArray());
                 Assert.Empty(Click(notes, "Fattura selezionate", billing => Button(billing, "Crea bozza")));
@@ -140,7 +143,7 @@ public class DeliveryWorkTests
         using var again = new DeliveryDocumentsForm(archive, Owner, [customer], () => true);
         again.Show();
         grid = All(again).OfType<DataGridView>().First();
-        All(again).OfType<TextBox>().First(t => t.AccessibleDescription == "Cerca bolla o cessionaria").Text = customer.Denominazione;
+        Search(again).Text = customer.Denominazione;
         Select(grid, grid.Rows.Cast<DataGridViewRow>().First(r => ((DeliveryDocument)r.Tag!).Id == first.Id).Index);
         var captions = new List<string>();
         Click(again, "Duplica", editor => { captions.Add(editor.Text); editor.Close(); });

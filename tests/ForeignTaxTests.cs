@@ -40,15 +40,17 @@ public class ForeignTaxTests
     {
         MainWindowJobsTests.SaveCompany();
         var archive = InvoiceArchive.Default();
-        var path = ForeignIntegrationDocuments.Save(archive, Integration(), Out(archive));
-        MainWindowTests.Run(form =>
-        {
-            MainWindowJobsTests.SelectArchived(form, path);
-            var opened = false;
-            var seen = MainWindowJobsTests.Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Get(624450001)), answer: f => { opened |= f is ForeignIntegrationForm; return false; });
-            Assert.True(opened, string.Join("\n", seen));
-        }, interactive: false);
+        OpensFromTheArchivePage<ForeignIntegrationForm>(ForeignIntegrationDocuments.Save(archive, Integration(), Out(archive)), 624450001);
     }
+
+    /// <summary>Selects the saved document on the main window's archive page and clicks the button captioned <paramref name="caption"/>: a <typeparamref name="T"/> opens.</summary>
+    static void OpensFromTheArchivePage<T>(string path, int caption) where T : Form => MainWindowTests.Run(form =>
+    {
+        MainWindowJobsTests.SelectArchived(form, path);
+        var opened = 0;
+        var seen = MainWindowJobsTests.Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Get(caption)), answer: f => { opened += f is T ? 1 : 0; return false; });
+        Assert.True(opened == 1, string.Join("\n", seen));
+    }, interactive: false);
 
     [Theory]
     [InlineData("", "Soggetto estero")]
@@ -164,14 +166,7 @@ public class ForeignTaxTests
         MainWindowJobsTests.SaveCompany();
         var archive = InvoiceArchive.Default();
         using var form = ReverseChargeForm(archive, "N6.3");
-        var path = InternalReverseChargeDocuments.Save(archive, form.Build(), Out(archive));
-        var seen = new List<string>();
-        MainWindowTests.Run(main =>
-        {
-            MainWindowJobsTests.SelectArchived(main, path);
-            seen = MainWindowJobsTests.Click(MainWindowTests.All(main).OfType<Button>().First(b => b.Text == StringDecoder.Decode(624450275)));
-        }, interactive: false);
-        Assert.Single(seen, text => text.StartsWith("Verifica Reverse Charge interno prima della firma|"));
+        OpensFromTheArchivePage<InternalReverseChargeForm>(InternalReverseChargeDocuments.Save(archive, form.Build(), Out(archive)), 624450275);
     }
 
     [Fact]

@@ -88,17 +88,18 @@ public class MainWindowJobsTests
         typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(grid,
             [new DataGridViewCellMouseEventArgs(grid.Columns.Cast<DataGridViewColumn>().Single(c => c.DataPropertyName == property).Index, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0))]);
 
-    /// <summary>Fills the editor for the client and two lines (22% and 4%) and saves; returns the XML written.</summary>
-    internal static string SaveNewInvoice(MainForm form, string clientName)
+    /// <summary>Fills the editor for the client (null: the client the page holds) and two lines (22% and 4%) and saves; returns the XML written.</summary>
+    internal static string SaveNewInvoice(MainForm form, string? clientName)
     {
         Show(form, 624474070);
         var picker = Find<ComboBox>(form, "clientPicker");
-        picker.SelectedItem = picker.Items.Cast<object>().First(item => item.ToString()!.Contains(clientName));
+        if (clientName != null) picker.SelectedItem = picker.Items.Cast<object>().First(item => item.ToString()!.Contains(clientName));
         var grid = Find<DataGridView>(form, "linesGrid");
         grid.Rows.Add("Consulenza", "2", "h", "100", "22");
         grid.Rows.Add("Libro", "1", "pz", "50", "4");
         var before = new InvoiceArchive(InvoiceArchive.Default().Root).Load().Count;
-        var seen = Click(Find<Button>(form, "actionButton"), () => InvoiceArchive.Default().Load().Count > before);
+        // The save has ended when the send button is enabled for the saved file.
+        var seen = Click(Find<Button>(form, "actionButton"), () => InvoiceArchive.Default().Load().Count > before && Find<Button>(form, "DeleteButton").Enabled);
         Assert.True(InvoiceArchive.Default().Load().Count > before, string.Join("\n", seen));
         return InvoiceArchive.Default().Load().OrderBy(i => File.GetLastWriteTime(i.XmlPath)).Last().XmlPath;
     }
@@ -222,11 +223,7 @@ public class MainWindowJobsTests
                     return true;
                 });
             Assert.True(invoiced);
-            Find<DataGridView>(form, "linesGrid").Rows.Add("Consulenza", "1", "h", "100", "22");
-            var before = InvoiceArchive.Default().Load().Count;
-            var seen = Click(Find<Button>(form, "actionButton"), () => InvoiceArchive.Default().Load().Count > before);
-            Assert.True(InvoiceArchive.Default().Load().Count > before, string.Join("\n", seen));
-            var buyer = XDocument.Load(InvoiceArchive.Default().Load().OrderBy(i => File.GetLastWriteTime(i.XmlPath)).Last().XmlPath).Descendants("CessionarioCommittente").Single();
+            var buyer = XDocument.Load(SaveNewInvoice(form, null)).Descendants("CessionarioCommittente").Single();
             Assert.Equal(name, buyer.Descendants("Denominazione").Single().Value);
             Assert.Equal("Via Po 2", buyer.Descendants("Indirizzo").Single().Value);
         });
