@@ -57,17 +57,21 @@ public class StorageTests
         Assert.Matches("^W[0-9A-Z]{4}$", first);
         Assert.Equal(Base36(first) + 1, Base36(second));
 
-        // With the state lost, an output file named IT<vat>_<value> still holds its value.
-        File.Delete(Path.Combine(Paths.StateDir, "transmission_sequence.json"));
-        Directory.Delete(Path.Combine(Paths.StateDir, "transmission-sequence-backups"), true);
+        // With the state lost, an output file named IT<vat>_<value> still holds its value. The state is set aside and
+        // put back after, so the program's later files (foreign and reverse-charge ones too) never take a used name.
+        var (state, guards, aside) = (Path.Combine(Paths.StateDir, "transmission_sequence.json"), Path.Combine(Paths.StateDir, "transmission-sequence-backups"), Path.Combine(TestRoots.Root, "sequence-" + Guid.NewGuid().ToString("N")));
+        File.Move(state, aside + ".json");
+        Directory.Move(guards, aside);
         var written = Path.Combine(Paths.OutDir(2024), "IT01234567897_WZZZY.xml");
         Directory.CreateDirectory(Path.GetDirectoryName(written)!);
         File.WriteAllText(written, "<x/>");
         Assert.Equal("WZZZZ", TransmissionFileSequence.Next());
         Assert.Throws<InvalidOperationException>(() => TransmissionFileSequence.Next());
         File.Delete(written);
-        File.Delete(Path.Combine(Paths.StateDir, "transmission_sequence.json"));
-        Directory.Delete(Path.Combine(Paths.StateDir, "transmission-sequence-backups"), true);
+        File.Delete(state);
+        Directory.Delete(guards, true);
+        File.Move(aside + ".json", state);
+        Directory.Move(aside, guards);
     }
 
     private static int Base36(string value) => value.Aggregate(0, (n, c) => n * 36 + "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ".IndexOf(c));

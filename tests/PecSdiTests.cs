@@ -290,7 +290,8 @@ public class PecSdiTests
             MainWindowJobsTests.SelectArchived(form, xml);
             var seen = MainWindowJobsTests.Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Decode(624463282)), answer: MainWindowJobsTests.Yes);
             MainWindowJobsTests.Find<DataGridView>(form, "linesGrid").Rows[0].Cells[3].Value = "120";
-            seen.AddRange(MainWindowJobsTests.Click(MainWindowJobsTests.Find<Button>(form, "actionButton"), () => archive.Load().Any(i => i.CorrectionOfId == invoice.Id)));
+            // The save has ended when the send button is enabled again for the saved file.
+            seen.AddRange(MainWindowJobsTests.Click(MainWindowJobsTests.Find<Button>(form, "actionButton"), () => archive.Load().Any(i => i.CorrectionOfId == invoice.Id) && MainWindowJobsTests.Find<Button>(form, "DeleteButton").Enabled));
             var correction = archive.Load().SingleOrDefault(i => i.CorrectionOfId == invoice.Id);
             Assert.True(correction != null, string.Join("\n", seen));
             var (before, after) = (System.Xml.Linq.XDocument.Load(xml), System.Xml.Linq.XDocument.Load(correction!.XmlPath));
