@@ -32,7 +32,7 @@ public sealed record DeliveryDocument
         Ensure(!(Seller.Nazione == "IT" && Customer.Nazione == "IT" && Seller.PartitaIva == Customer.PartitaIva), "Mittente e destinatario non possono essere lo stesso soggetto.");
         // A null text fails the length pattern and is rejected.
         foreach (var value in new[] { Destination, Carrier, Packages, Notes }) Ensure(value is { Length: <= 500 } && !value.Any(char.IsControl), "Testo documento troppo lungo o non valido.");
-        Ensure(!string.IsNullOrWhiteSpace(Destination) && !string.IsNullOrWhiteSpace(Carrier), "Destinazione e vettore devono essere entrambi indicati oppure entrambi assenti.");
+        Ensure(string.IsNullOrWhiteSpace(Destination) == string.IsNullOrWhiteSpace(Carrier), "Destinazione e vettore devono essere entrambi indicati oppure entrambi assenti.");
         // From 1 to 500 rows, with no repeated row Id.
         Ensure(Rows is { Count: > 0 and <= 500 } && Rows.Select(x => x.Id).Distinct().Count() == Rows.Count, "Righe documento non valide.");
         foreach (var row in Rows)
