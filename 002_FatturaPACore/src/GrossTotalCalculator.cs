@@ -13,7 +13,7 @@ public static class GrossTotalCalculator
     {
         if (target <= 0 || target > 999999999m || target != FatturaData.RoundAmount(target))
             throw new InvalidOperationException("Inserire una cifra numerica corretta");
-        if (source.Documento.Divisa != "EUR" || source.Documento.TipoDocumento is not ("TD18" or "TD24" or "TD25" or "TD27" or "TD29" or "TD28"))
+        if (source.Documento.Divisa != "EUR" || source.Documento.TipoDocumento is ("TD18" or "TD27" or "TD29" or "TD28"))
             throw new InvalidOperationException("Conversione automatica disponibile solo per documenti attivi in euro");
         if (source.Linee.Count == 0 || source.Linee.Any(l => l.PrezzoUnitario <= 0))
             throw new InvalidOperationException("Inserire prima righe con prezzo unitario positivo");
