@@ -121,7 +121,7 @@ namespace FatturaPA.Core {
             // Per nature, line prices must add up to the row total. Lines of 60.00 and 40.00 match
             // an N3 row of 100.00.
             foreach (var r in rc.Rows)
-                Check(f.Linee.Where(l => l.Natura == r.Nature).Sum(l => l.PrezzoUnitario) == sign * r.Net, "Riga TD19 non corrispondente.");
+                Check(f.Linee.Where(l => l.Natura == r.Nature).Sum(l => l.PrezzoUnitario) == sign * rc.Rows.Where(x => x.Nature == r.Nature).Sum(x => x.Net), "Riga TD19 non corrispondente.");
             Check(f.Withholdings.Count == 0 && f.Contributions.Count == 0 && f.DocumentAdjustments.Count == 0 &&
                 f.DocumentRounding == 0m && f.InvoicedAdvances.Count == 0 && f.RelatedInvoice == null && f.DocumentReferences.Count == 0 && f.DeliveryNotes.Count == 0 &&
                 f.WorkProgressPhases.Count == 0 && f.VatPayment.Code == "I" && !f.HasStamp && f.Stamp.Mode != StampMode.Apply, "TD19 non supporta dati vietati.");
