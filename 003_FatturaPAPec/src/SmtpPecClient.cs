@@ -20,14 +20,14 @@ namespace FatturaPA.Pec
             };
         }
 
-        public Task SendAsync(string to, string subject, string body, string attachmentPath)
+        public async Task SendAsync(string to, string subject, string body, string attachmentPath)
         {
-            var message = new MailMessage(sender, to, subject, body);
+            using var message = new MailMessage(sender, to, subject, body);
 
             // A null or blank path sends the message with no attachment.
             if (!string.IsNullOrWhiteSpace(attachmentPath)) message.Attachments.Add(new Attachment(attachmentPath));
 
-            return client.SendMailAsync(message);
+            await client.SendMailAsync(message);
         }
 
         /// <summary>
