@@ -53,9 +53,9 @@ internal sealed class AdeRequestHistoryDialog : Form
         {
             // Cell values follow the column order Period, Kind, Files. Kind is "Periodo identico"
             // only for exact matches.
-            _ = origini.Rows.Add(match.Plan.From.ToString("dd/MM/yyyy") + " - " +
+            origini.Rows[origini.Rows.Add(match.Plan.From.ToString("dd/MM/yyyy") + " - " +
                 match.Plan.To.ToString("dd/MM/yyyy"), match.Exact ? "Periodo identico" : "Intervallo compatibile",
-                match.AvailableFiles);
+                match.AvailableFiles)].Tag = match;
         }
         root.Controls.Add(origini, 0, 1);
 
@@ -80,9 +80,9 @@ internal sealed class AdeRequestHistoryDialog : Form
         conferma.Click += (_, _) => { Choice = MessageBox.Show(this, "Richiedere ad AdE i nuovi riepiloghi per questo periodo? Le ricerche precedenti non vengono cancellate.",
             "Conferma nuove richieste", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) == DialogResult.OK
             ? HistoryChoice.Create : HistoryChoice.None; if (Choice != HistoryChoice.None) { DialogResult = DialogResult.OK; Close(); } };
-        // With no matches the click does nothing. Otherwise the first match in the list becomes
-        // the Selection.
-        apri.Click += (_, _) => { if (matches.Count > 0) { Selection = matches[0]; Choice = HistoryChoice.OpenExisting;
+        // With no matches the click does nothing. Otherwise the match of the selected row (or the
+        // first match if no row is selected) becomes the Selection.
+        apri.Click += (_, _) => { if (matches.Count > 0) { Selection = origini.CurrentRow is { Tag: AdePreparedRequestMatch scelta } ? scelta : matches[0]; Choice = HistoryChoice.OpenExisting;
             DialogResult = DialogResult.OK; Close(); } };
         vedi.Click += (_, _) =>
         {
