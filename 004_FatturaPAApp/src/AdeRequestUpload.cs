@@ -15,7 +15,7 @@ public static class AdeRequestUpload
     public static string Prepare(string vat, AdePreparedUpload request) =>
         "(async()=>{const" + " vat=" + JsonSerializer.Serialize(vat) + "," +
         AdeWaitScript.ReadyFunction + @"
-const bytes=Uint8Array.from(atob(""@B""),c=>c.charCodeAt(0));
+const bytes=Uint8Array.from(atob(@B),c=>c.charCodeAt(0));
 const file=new File([bytes],@N,{type:""application/zip""});
 const fileInput=await wait(()=>document.querySelector(""#upload-input-file""));
 const fileTransfer=new DataTransfer();fileTransfer.items.add(file);
@@ -27,7 +27,7 @@ return wait(search);};
 const toggle=await byKey(""tooltip-riepilogoRicevuti1"");
 if(toggle.getAttribute(""aria-checked"")!==""true"")toggle.click();
 const detail=await byKey(""tooltip-modalitaRiepilogoRicevuti2"");
-if(detail.getAttribute(""aria-checked"")!==@K)(await byKey(@K)).click();
+if(detail.getAttribute(""aria-checked"")!==""true"")detail.click();
 await wait(()=>document.querySelector(""#requestId"")?.value&&document.querySelector(""#requestId"").value===@K?1:null,5000);
 })()" .Replace("@B", JsonSerializer.Serialize(Convert.ToBase64String(request.Bytes)))
       .Replace("@N", JsonSerializer.Serialize(request.Name))
