@@ -23,7 +23,7 @@ public static class AdeResponseScripts
     /// </summary>
     public static string Detail(string vat, string token, string id) => Call(vat, token,
         "const id=" + Lit(id) + ",b=await invokeResponse(vat,sessionKey,\"/richieste/risposte/\"+encodeURIComponent(id),null);if(b.status!==200)return{status:b.status};const p=JSON.parse(b.body),i=p?.dettaglioRispostaFile;" +
-        "return{status:200,id:p?.identificativoRichiesta||i?.identificativoRichiesta||null,state:p?.stato||null,files:Array.isArray(i?.nomiFili)?i.nomiFili:[]}};");
+        "return{status:200,id:p?.identificativoRichiesta||i?.identificativoRichiesta||null,state:p?.stato||null,files:Array.isArray(i?.nomiFili)?i.nomiFili:[]};");
     /// <summary>
     /// The id and file name are URL-encoded before they are placed in the path and query.
     /// </summary>
