@@ -62,7 +62,7 @@ public sealed partial class AllocationNoteDialog : Form
         // Committing a dirty cell at once makes CellValueChanged fire as soon as a combo value is
         // picked, without leaving the cell. The empty DataError handler keeps the grid from
         // showing its default error dialog.
-        SizeChanged+=Add;bio.CheckedChanged+=(_,_)=>{bip.Visible=bio.Checked;};bip.CellValueChanged+=Add;bip.CurrentCellDirtyStateChanged+=(_,_)=>{if(bip.IsCurrentCellDirty)bip.CommitEdit(DataGridViewDataErrorContexts.Commit);};bip.DataError+=(_,_)=>{};
+        SizeChanged+=Add;bio.CheckedChanged+=(_,_)=>{bip.Visible=bio.Checked;layout.RowStyles[3].SizeType=bio.Checked?SizeType.Percent:SizeType.Absolute;layout.RowStyles[3].Height=bio.Checked?60:0;layout.RowStyles[5].Height=bio.Checked?40:100;};bip.CellValueChanged+=Add;bip.CurrentCellDirtyStateChanged+=(_,_)=>{if(bip.IsCurrentCellDirty)bip.CommitEdit(DataGridViewDataErrorContexts.Commit);};bip.DataError+=(_,_)=>{};
         bih.ValueChanged+=Clear;bii.TextChanged+=Clear;bij.ValueChanged+=Clear;
         var actionButtons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true};DisplayClosure.afk(actionButtons,StringTable.aph(624596749),Clear);var cancel=new Button{Text=StringTable.aph(624609029),AutoSize=true,DialogResult=DialogResult.Cancel};actionButtons.Controls.Add(cancel);layout.Controls.Add(actionButtons,0,7);CancelButton=cancel;Clear();
     }
