@@ -205,7 +205,7 @@ public static partial class AllocationNoteLedger
       Reference = invoice.IsSmallBusinessExempt && invoice.Stamp.ChargeNature == "N2.2" ? invoice.SmallBusinessReference : invoice.Stamp.ChargeReference,
       Withholding = invoice.Stamp.SubjectToWithholding, FullNet = 2, Net = 2, FullQuantity = 1, Quantity = 1
     });
-    foreach (var component in BuildComponents(invoice, baseHash).Where(j => j.Amount != 0))
+    foreach (var component in BuildComponents(invoice, baseHash).Where(j => j.Amount != 0 && (j.Id == "HFDocumentRounding" || j.Id.StartsWith("Advance"))))
     {
       decimal rounding = component.Id == "HFDocumentRounding" ? invoice.DocumentRounding :
         component.Id == "Advance" + baseHash ? invoice.EffectiveRounding : invoice.InvoicedAdvances.Single(j => j.SourceHash == component.Id["Advance".Length..]).Rounding;
@@ -240,7 +240,7 @@ public static partial class AllocationNoteLedger
     decimal total = 0;
     foreach (var component in note.Components ?? [])
     {
-      if (component.Id.StartsWith("Advance"))
+      if (component.Id.StartsWith("Advance") || component.Id == "HFDocumentRounding")
       {
         decimal rounding = component.Id == "HFDocumentRounding" ? invoice.DocumentRounding : component.Id == "Advance" + note.BaseHash ? invoice.EffectiveRounding :
           invoice.InvoicedAdvances.Single(j => j.SourceHash == component.Id["Advance".Length..]).Rounding;
