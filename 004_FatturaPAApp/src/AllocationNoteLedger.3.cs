@@ -191,7 +191,7 @@ public static partial class AllocationNoteLedger
 				yield return invoice.AmountDue > 0
 					? $"Imponibile rettificato: EUR {FormatMoney(invoice.TaxableAmount)} - Imposta rettificata: EUR {FormatMoney(invoice.TaxAmount)}"
 					: $"Importo dovuto rettificato: EUR {FormatMoney(invoice.AmountDue)} - Imponibile rettificato: EUR {FormatMoney(invoice.TaxableAmount)} - Imposta rettificata: EUR {FormatMoney(invoice.TaxAmount)}";
-				foreach (var row in note.Rows) yield return $"{row.No}: - [{row.Reason}]: {FormatMoney(row.Net)}";
+				if (note.Rows is not null) foreach (var row in note.Rows) yield return $"{row.No}: - [{row.Reason}]: {FormatMoney(row.Net)}";
 				yield break;
 			}
 			foreach (var work in note.Work) yield return $"{work.SalNumber}: {work.SalDate:yyyy-MM-dd} - [{work.JobNumber}]: {FormatMoney(work.Net)}";
