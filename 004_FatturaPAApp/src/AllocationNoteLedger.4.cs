@@ -73,7 +73,7 @@ public static partial class AllocationNoteLedger {
         }
         Require(c.Work.Select(WorkAllocationKey).Distinct().Count()
             == c.Work.Count
-            && c.Advances.Select(x => x.Number).Distinct().Count()
+            && c.Advances.Select(x => (x.Number, x.Date.Date)).Distinct().Count()
             == c.Advances.Count, "ambito o anticipo ripetuto");
         foreach (var cc in c.Work) {
             var p = o.Work.SingleOrDefault(x => WorkAllocationKey(x) == WorkAllocationKey(cc));

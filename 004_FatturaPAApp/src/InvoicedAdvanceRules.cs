@@ -128,9 +128,7 @@ public static partial class InvoicedAdvanceRules
         if (f.InvoicedAdvances.Count == 0) return;
         if (f.Documento.TipoDocumento is not ("TD24" or "TD25" or "TD26")) throw new UserActionException("Le anticipazioni sono ammesse solo in TD24, TD25 o TD26.");
         if (f.InvoicedAdvances.Count > 20) throw new UserActionException("Una fattura può riportare al massimo venti fatture anticipate.");
-        // The distinct-number test also rejects one number reused with different dates.
-        if (f.InvoicedAdvances.GroupBy(a => (a.Number, a.Date)).Any(g => g.Count() > 1)
-            || f.InvoicedAdvances.Select(a => a.Number).Distinct().Count() != f.InvoicedAdvances.Count)
+        if (f.InvoicedAdvances.GroupBy(a => (a.Number, a.Date)).Any(g => g.Count() > 1))
             throw new UserActionException("Non sono ammesse anticipazioni duplicate.");
         foreach (var a in f.InvoicedAdvances)
         {
