@@ -205,12 +205,14 @@ public static partial class AllocationNoteLedger
             .Select(x => x.Parent?.Element(Invoice + "itcilla_doc_content_document_invoice")?.Value
                          ?? string.Empty).ToList();
         if (value.Count == 0) return null;
-        Require(value.Sum(x => x.Length) <= 200000,
-            "Partecipazioni contabili non consistenti nel file.");
         try
         {
+            // Each part encodes up to 200000 bytes on its own, so the parts are decoded one by one.
+            var parts = value.Select(Convert.FromBase64String).ToList();
+            Require(parts.All(x => x.Length <= 200000),
+                "Partecipazioni contabili non consistenti nel file.");
             return JsonSerializer.Deserialize<AllocationNote>(
-                       Convert.FromBase64String(string.Concat(value)))
+                       parts.SelectMany(x => x).ToArray())
                    ?? throw new JsonException();
         }
         catch (Exception ex) when (ex is JsonException or FormatException)
@@ -249,8 +251,8 @@ public static partial class AllocationNoteLedger
         int cents = decimal.ToInt32((value - result.Sum()) * 100m);
         foreach (int i in Enumerable.Range(0, result.Length)
             .OrderByDescending(x => weights[x]).ThenBy(x => x)
-            .Take(cents))
-            result[i] += .01m;
+            .Take(Math.Abs(cents)))
+            result[i] += Math.Sign(cents) * .01m;
         return result;
     }
 }
