@@ -95,12 +95,12 @@ public static partial class AllocationNoteLedger
                 // and totalAdvance 1000 give 5.00. A zero total is allowed only when the target is
                 // also zero.
                 for (int i = 0; i < local.Count; i++) if (local[i].Id.StartsWith("advterm:")) { Require(totalAdvance > 0 || target == 0, "Impossibile assegnare il contributo."); alternatives[i] = totalAdvance == 0 ? 0 : FatturaData.RoundAmount(local[i].FullNet * target / totalAdvance); }
-                // Fiscal-term rows are left out of the residual. Only the amounts already placed
-                // on line and contribution rows are subtracted from the target.
-                var residual = target - Enumerable.Range(0, local.Count).Where(i => !local[i].Id.StartsWith("advterm:")).Sum(i => alternatives[i]);
-                var editable = Enumerable.Range(0, local.Count).Where(i => !local[i].Id.StartsWith("advterm:")).ToArray();
-                // The residual overwrites every non-term share, contribution rows included. It is
-                // spread in proportion to each row's FullNet.
+                // The fiscal-term shares are subtracted from the target. Contribution amounts were
+                // already taken out of the target above.
+                var residual = target - Enumerable.Range(0, local.Count).Where(i => local[i].Id.StartsWith("advterm:")).Sum(i => alternatives[i]);
+                var editable = Enumerable.Range(0, local.Count).Where(i => !local[i].Id.StartsWith("advterm:") && alternatives[i] == 0).ToArray();
+                // The residual goes to the line rows and to the contribution rows with no recorded
+                // amount; recorded amounts stay. It is spread in proportion to each row's FullNet.
                 if (residual > 0) { Require(editable.Length > 0, "Contributo anticipo non assegnabile."); var adjusted = SplitProportionally(residual, editable.Select(i => local[i].FullNet).ToArray()); for (int j = 0; j < editable.Length; j++) alternatives[editable[j]] = adjusted[j]; }
                 // Rows whose share is zero are dropped from the options.
                 for (int i = 0; i < local.Count; i++) if (alternatives[i] != 0)
