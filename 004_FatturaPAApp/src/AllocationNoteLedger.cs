@@ -111,7 +111,11 @@ public static partial class AllocationNoteLedger
             {
                 Kind = StringTable.aph(624595545), SourceHash = creditHash,
                 SourceNumber = credit.Documento.Numero, SourceDate = credit.Documento.Data,
-                Credits = [.. restores.Select(r => r.AllocationNote)], Reason = reason.Trim(), ReviewedDate = date.Date,
+                Credits = [.. restores.Select(r => new FatturaPA.Core.AllocationNote
+                {
+                    Kind = AllocationNoteKind.CumulativeOriginal, SourceNumber = r.Documento.Numero, SourceDate = r.Documento.Data,
+                    SourceHash = ArchivedHash(archive, r.Documento.Numero, r.Documento.Data)!
+                })], Reason = reason.Trim(), ReviewedDate = date.Date,
                 NoteStamp = (stamp ?? new() { Mode = FatturaPA.Core.StampMode.Automatic }).Copy(),
                 CumulativeOriginals = [.. restores.Select(r => new FatturaPA.Core.InvoiceReference(
                     r.Documento.Numero, r.Documento.Data, ArchivedHash(archive, r.Documento.Numero, r.Documento.Data)!))]
