@@ -79,7 +79,7 @@ public sealed class DeliveryDocumentStore(InvoiceArchive archive)
         else if (expectedHash != null) throw new UserActionException("La bolla non esiste più. Ricaricare l'elenco prima di salvare.");
         // The PDF and JSON are written to temporary files first, so a failing PDF generation
         // leaves the stored note untouched.
-        var temp = target + ".tmp-" + Guid.NewGuid().ToString("N") + ".json";
+        var temp = target + ".tmp-" + Guid.NewGuid().ToString("N");
         var tempPdf = temp + ".pdf";
         try
         {
