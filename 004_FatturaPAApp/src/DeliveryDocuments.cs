@@ -52,7 +52,7 @@ public sealed partial class DeliveryDocumentEditor : Form
         if (existing is not null) { customer.SelectedIndex = 0; destination.Text = document.Destination; }
         foreach (var (name, header) in new[] { ("description", "Descrizione"), ("quantity", "Quantità"), ("unit", "UM"), ("price", "Prezzo"), ("vat", "IVA %"), ("nature", "Natura"), ("reference", "Riferimento") }) rows.Columns.Add(name, header);
         rows.Columns["description"]!.FillWeight = 280; rows.Columns["unit"]!.FillWeight = 45; rows.Columns["nature"]!.ToolTipText = "Richiesta per addebiti non imponibili, ad es. N4";
-        GridStyler.ConfigureAccessibility(rows); layout.Controls.Add(rows); rows.DefaultValuesNeeded += (_, e) => { e.Row.Cells["quantity"].Value = 1m; e.Row.Cells["vat"].Value = owner.ClientRegime == DefaultClientRegime.ExemptionN3_4_or_N3_5 ? 0m : 20m; };
+        GridStyler.ConfigureAccessibility(rows); layout.Controls.Add(rows); rows.DefaultValuesNeeded += (_, e) => { e.Row.Cells["quantity"].Value = 1m; e.Row.Cells["vat"].Value = owner.ClientRegime == DefaultClientRegime.ExemptionN3_4_or_N3_5 ? 0m : 22m; };
         // The Tag keeps the row Id so Build reuses it. Rows added in the grid get a new GUID.
         foreach (var row in document.Rows) { var index = rows.Rows.Add(row.Description, row.Quantity, row.Unit, row.UnitPrice, row.VatRate, row.Nature, row.Reference); rows.Rows[index].Tag = row.Id; }
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true }; layout.Controls.Add(actions);
