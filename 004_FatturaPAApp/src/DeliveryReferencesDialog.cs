@@ -120,6 +120,7 @@ public sealed partial class DeliveryReferencesDialog : Form
                 summary.Text = StringTable.aph(624559155) + invoice.Documento.Data.ToString(StringTable.aph(624608723));
             }
             catch (UserActionException exception) { MessageBox.Show(this, exception.Message, Text); }
+            catch (Exception exception) when (exception is FormatException or OverflowException) { MessageBox.Show(this, exception.Message, Text); }
         };
     }
 
