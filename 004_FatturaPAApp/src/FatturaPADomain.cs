@@ -145,7 +145,7 @@ public static class PaymentHelpers
         var match = All.FirstOrDefault(m => m.Code.Equals(cleaned, StringComparison.OrdinalIgnoreCase));
         if (match != null) return match.Code;
         if (cleaned.Equals("RID SEPA", StringComparison.OrdinalIgnoreCase)) return "MP22";
-        if (cleaned.Equals("SEPA", StringComparison.OrdinalIgnoreCase) || cleaned.Equals("RIBA/SEPA", StringComparison.OrdinalIgnoreCase)) return "MP03";
+        if (cleaned.Equals("SEPA", StringComparison.OrdinalIgnoreCase) || cleaned.Equals("RIBA/SEPA", StringComparison.OrdinalIgnoreCase)) return "MP22";
         throw new ArgumentException("Modalità di pagamento non valida, selezionare un valore dall'elenco. Ricevuto: " + cleaned);
     }
 
