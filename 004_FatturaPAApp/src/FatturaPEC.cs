@@ -159,8 +159,8 @@ public sealed class PecRouting {
         if (Regex.IsMatch(fileName, @"^[A-Za-z]{2}[A-Za-z0-9]{1,28}[._-]")) fileName = fileName.Insert(3, "IT");
         var dataOra = ident?.Elements().FirstOrDefault(x => x.Name.LocalName == "DataOraRicezione")?.Value;
         var data = ident?.Elements().FirstOrDefault(x => x.Name.LocalName == "DataOraConsegna")?.Value;
-        if (!DateTimeOffset.TryParseExact($"{dataOra}|{data}|{fileName}", "MM-dd-yyyy|MM-dd-yyyy|'IT'dd'_'fffff",
-            CultureInfo.InvariantCulture, DateTimeStyles.None, out var at) || at > receivedAt.AddDays(1)) return null;
+        if (!DateTimeOffset.TryParse(dataOra, CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
+            || at > receivedAt.AddDays(1)) return null;
         const string vouchers = "http://www.digistamp.com/relataCons/v1.0/";
         var inbound = entities.OfType<MessagePart>().ToList();
         if (inbound.Count != 1) return null;
@@ -170,7 +170,8 @@ public sealed class PecRouting {
         if (!outbound.To.Mailboxes.Any(x => x.Address.Equals(account, StringComparison.OrdinalIgnoreCase))) return null;
         var hasRelata = false;
         foreach (var part in EnumerateEntities(outbound.Body).OfType<MimePart>().Where(x => !x.IsAttachment)) {
-            var xml = ParseXmlPart(part);
+            XElement? xml;
+            try { xml = ParseXmlPart(part); } catch (System.Xml.XmlException) { continue; }
             if (xml != null) {
                 var relata = xml.Name.NamespaceName == vouchers &&
                     (xml.Name.LocalName == "Ricevuta" || xml.Name.LocalName == "RicevutaConsegna" || xml.Name.LocalName == "Ricevuta_Consegna");
@@ -178,13 +179,13 @@ public sealed class PecRouting {
                     (xml.Name.LocalName == "Ricevuta" || xml.Name.LocalName == "RicevutaConsegna" || xml.Name.LocalName == "Ricevuta_Consegna");
                 if ((relata || sdiMessage)
                     && xml.Elements().Any(x => x.Name.LocalName == "Destinatario") &&
-                    xml.Elements().Any(x => x.Name.LocalName == "Nomefile")) hasRelata = true;
+                    xml.Elements().Any(x => x.Name.LocalName == "NomeFile")) hasRelata = true;
             }
         }
         if (!hasRelata) return null;
         var targets = Regex.Matches(
                 string.Join("\n", EnumerateEntities(outbound.Body).OfType<TextPart>().Where(text => !text.IsAttachment).Select(text => text.Text ?? string.Empty)),
-                @"\bSDI\d{2}\b", RegexOptions.IgnoreCase).Cast<Match>().Select(m => m.Value);
+                @"\bSDI\d{2}\b", RegexOptions.IgnoreCase).Cast<Match>().Select(m => m.Value.ToLowerInvariant() + "@pec.fatturapa.it");
         var candidates = targets.Distinct().ToList();
         if (candidates.Count != 1) return null;
         return new(account.ToLowerInvariant(), candidates[0], at, string.Empty);
