@@ -63,13 +63,13 @@ using System.Text.RegularExpressions;
 			foreach(var item in all.Where(item=>!seen.Contains(item.Id)))
 			{
 				if(checkNumber&&item.Number==f.Documento.Numero&&item.Date.Year==f.Documento.Data.Year)throw new UserActionException(AppTexts.ForeignIntegrationDuplicate);
-				var doc=InvoiceXmlValidator.Read(item.XmlPath);var transmission=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CessionarioCommittente")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA")!;var supplier=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CedentePrestatore")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA")!;
+				var doc=InvoiceXmlValidator.Read(item.XmlPath);var transmission=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CessionarioCommittente")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA");var supplier=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CedentePrestatore")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA")!;
 				// Only the first DatiFattureCollegate counts. Documents without one are never
 				// compared by identity.
 				foreach(var scheme in doc.Root!.Element("FatturaElettronicaBody")!.Element("DatiGenerali")!.Elements("DatiFattureCollegate").Take(1))
 				{
-					if(!DateTime.TryParseExact(scheme.Element("Data")?.Value,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out var date))throw new UserActionException(AppTexts.InvalidCorrectedDataXml);
-					var enc=Encoding.UTF8;var value=string.Join(AppTexts.IdSep,transmission.Element("IdCodice")?.Value,supplier.Element("IdPaese")?.Value,supplier.Element("IdCodice")?.Value.Trim().ToUpperInvariant(),date.Year,scheme.Element("Numero")?.Value.Trim().ToUpperInvariant());
+					if(!DateTime.TryParseExact(scheme.Element("Data")?.Value,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out var date))continue;
+					var enc=Encoding.UTF8;var value=string.Join(AppTexts.IdSep,transmission?.Element("IdCodice")?.Value,supplier.Element("IdPaese")?.Value,supplier.Element("IdCodice")?.Value.Trim().ToUpperInvariant(),date.Year,scheme.Element("Numero")?.Value.Trim().ToUpperInvariant());
 					// This recomputes Identity from the stored XML: the same fields, order,
 					// trimming, upper-casing and suffixes. The two must change together, or
 					// duplicates stop matching.
@@ -81,12 +81,12 @@ using System.Text.RegularExpressions;
 						// Fails only when the stored document has no FatturaPrincipale, its first
 						// line price is not the literal "0.00", it matches the natural key field
 						// by field, and it does not descend from the replaced chain.
-						var variation=doc.Descendants("DettaglioLinee").FirstOrDefault();if(!doc.Descendants("FatturaPrincipale").Any()&&variation?.Element("PrezzoUnitario")?.Value!="0.00"&&transmission.Element("IdCodice")?.Value==f.ForeignIntegration.Issuer.PartitaIva&&supplier.Element("IdPaese")?.Value==f.Cedente.Nazione&&supplier.Element("IdCodice")?.Value.Trim().ToUpperInvariant()==f.Cedente.PartitaIva.Trim().ToUpperInvariant()&&date.Year==f.ForeignIntegration.OriginalDate.Year&&scheme.Element("Numero")?.Value.Trim().ToUpperInvariant()==f.ForeignIntegration.OriginalNumber.Trim().ToUpperInvariant()&&!contains)throw new UserActionException(AppTexts.ForeignIntegrationReplaceBeforeTD27);
+						var variation=doc.Descendants("DettaglioLinee").FirstOrDefault();if(!doc.Descendants("FatturaPrincipale").Any()&&variation?.Element("PrezzoUnitario")?.Value!="0.00"&&transmission?.Element("IdCodice")?.Value==f.ForeignIntegration.Issuer.PartitaIva&&supplier.Element("IdPaese")?.Value==f.Cedente.Nazione&&supplier.Element("IdCodice")?.Value.Trim().ToUpperInvariant()==f.Cedente.PartitaIva.Trim().ToUpperInvariant()&&date.Year==f.ForeignIntegration.OriginalDate.Year&&scheme.Element("Numero")?.Value.Trim().ToUpperInvariant()==f.ForeignIntegration.OriginalNumber.Trim().ToUpperInvariant()&&!contains)throw new UserActionException(AppTexts.ForeignIntegrationReplaceBeforeTD27);
 					}
 					// A plain new document is compared against a stored correction by the bare
 					// natural key. This blocks a second plain document for a source that already
 					// has corrections.
-					if(f.ForeignIntegration.Correction==null&&f.ForeignIntegration.Variation==null&&doc.Descendants("DatiFatturaRettificata").Any()){hash=InvoiceArchive.Hash(Encoding.UTF8.GetBytes(string.Join(AppTexts.IdSep,transmission.Element("IdCodice")?.Value,supplier.Element("IdPaese")?.Value,supplier.Element("IdCodice")?.Value.Trim().ToUpperInvariant(),date.Year,scheme.Element("Numero")?.Value.Trim().ToUpperInvariant())));}
+					if(f.ForeignIntegration.Correction==null&&f.ForeignIntegration.Variation==null&&doc.Descendants("DatiFatturaRettificata").Any()){hash=InvoiceArchive.Hash(Encoding.UTF8.GetBytes(string.Join(AppTexts.IdSep,transmission?.Element("IdCodice")?.Value,supplier.Element("IdPaese")?.Value,supplier.Element("IdCodice")?.Value.Trim().ToUpperInvariant(),date.Year,scheme.Element("Numero")?.Value.Trim().ToUpperInvariant())));}
 					if(hash==ForeignIntegrationDocuments.Identity(f))throw new UserActionException(AppTexts.ForeignIntegrationDuplicateDocument);
 				}
 			}
