@@ -223,5 +223,5 @@ public sealed partial class ForeignPdfBatchForm : Form
     private static bool IsPendingDraft(ForeignPdfDraft d) => d.GeneratedPath.Length == 0 && !d.Excluded && d.Proposal.Block.Length == 0 && d.Approved;
     private static bool NeedsReview(ForeignPdfDraft d) => d.Proposal.Warnings.Count > 0 || d.DuplicateHint.Length > 0;
     private string GenerateDraftXml(ForeignPdfDraft d) => drafts.Generate(d, output);
-    private static void safe(Action a) => a();
+    private static void safe(Action a) { try { a(); } catch (ArgumentException) { } catch (InvalidOperationException) { } }
 }
