@@ -201,6 +201,7 @@ public static class ForeignPdfText
                 {
                     linked.Token.ThrowIfCancellationRequested();
                     // Working set is sampled every 200 ms, so short peaks can go unseen.
+                    process.Refresh();
                     if (process.WorkingSet64 > 768_000_000L)
                         throw new InvalidDataException("Memoria del worker PDF eccessiva");
                     await Task.Delay(200, linked.Token);
