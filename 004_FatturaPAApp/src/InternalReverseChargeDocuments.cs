@@ -146,8 +146,8 @@ namespace FatturaPA.App
                 {
                     var d = InvoiceXmlValidator.Read(record.XmlPath);
                     var e = d.Root!.Element("FatturaElettronicaHeader")!;
-                    if (ElementText(e.Element("CedentePrestatore")!, "IdPaese") == original.Cedente.PartitaIva &&
-                        ElementText(e.Element("CessionarioCommittente")!, "IdPaese") == original.Cessionario.PartitaIva &&
+                    if (ElementText(e.Element("CedentePrestatore")!, "IdCodice") == original.Cedente.PartitaIva &&
+                        ElementText(e.Element("CessionarioCommittente")!, "IdCodice") == original.Cessionario.PartitaIva &&
                         d.Descendants("Natura").Any(v => v.Value == "N6.7")) throw new UserActionException("Archivio incompleto: manca il nodo autofattura corrispondente");
                     continue;
                 }
@@ -223,7 +223,7 @@ namespace FatturaPA.App
                 if (record.DocumentType != "TD27") continue;
                 var d = InvoiceXmlValidator.Read(record.XmlPath);
                 var header = d.Root!.Element("FatturaElettronicaHeader")!;
-                if (ElementText(header.Element("CessionarioCommittente")!, "IdPaese") != a.Issuer.PartitaIva || ElementText(header.Element("CedentePrestatore")!, "IdPaese") != f.Cedente.PartitaIva) continue;
+                if (ElementText(header.Element("CessionarioCommittente")!, "IdCodice") != a.Issuer.PartitaIva || ElementText(header.Element("CedentePrestatore")!, "IdCodice") != f.Cedente.PartitaIva) continue;
                 if (File.Exists(record.XmlPath + ".data"))
                 { if (IsMatchingCorrection(Read(record.XmlPath), f)) throw new UserActionException("Autofattura già emessa"); }
                 else if (a.Adjustment is not { IsNote: false } && d.Descendants("Natura").Any(v => v.Value == "N6.7")) throw new UserActionException("Autofattura già presente nell'archivio");
