@@ -87,7 +87,7 @@ public sealed partial class InvoiceArchive {
         var actualPdf=pdfPath??Path.ChangeExtension(xmlPath,".pdf");
         // For example, progressive "00012" and number "A-15/B" give
         // "Fattura_Emessa_00012_A15B.pdf".
-        if(!File.Exists(actualPdf)){var progressive=document.Descendants().FirstOrDefault(e=>e.Name.LocalName=="ProgressivoInvio");var expectedPdfName="Fattura_Emessa_"+(progressive==null?string.Empty:FindElementValue(progressive,"ValoreProgressivoInvio"))+"_"+Regex.Replace(archived.Number,@"[^A-Za-z0-9]+",string.Empty)+".pdf";actualPdf=Path.Combine(Path.GetDirectoryName(xmlPath)!,expectedPdfName);if(File.Exists(actualPdf))archived.Note="Attestazione PDF collegata automaticamente.";}
+        if(!File.Exists(actualPdf)){var progressive=document.Descendants().FirstOrDefault(e=>e.Name.LocalName=="ProgressivoInvio");var expectedPdfName="Fattura_Emessa_"+(progressive==null?string.Empty:progressive.Value.Trim())+"_"+Regex.Replace(archived.Number,@"[^A-Za-z0-9]+",string.Empty)+".pdf";actualPdf=Path.Combine(Path.GetDirectoryName(xmlPath)!,expectedPdfName);if(File.Exists(actualPdf))archived.Note="Attestazione PDF collegata automaticamente.";}
         if(File.Exists(actualPdf))archived.PdfPath=Path.GetFullPath(actualPdf);
         // A re-registered invoice keeps its stored SimulationRemoved and CorrectionOfId unless a
         // correction Id is passed explicitly.
