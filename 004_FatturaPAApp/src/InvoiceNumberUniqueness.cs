@@ -38,17 +38,16 @@ public static class InvoiceNumberUniqueness
         var currentCorrectionId = updatingPath == null ? null : InvoiceArchive.Identity(updatingPath);
         while (!string.IsNullOrEmpty(currentCorrectionId) && visitedIds.Add(currentCorrectionId))
             currentCorrectionId = existing.FirstOrDefault(x => x.Id == currentCorrectionId)?.CorrectionOfId;
-        // Candidates share the year and number plus either the client, or, for TD24/TD25, the
-        // SupplierKey built as normalized VAT, a newline, then normalized country.
+        // Candidates share the year and number plus either the client, or, for any document type,
+        // the SupplierKey built as normalized VAT, a newline, then normalized country.
         foreach (var x in existing.Where(x => x.Id is not null
             && !visitedIds.Contains(x.Id)
             && x.Date.Year == data.Documento.Data.Year
             && (
                 (x.Number == data.Documento.Numero && x.ClientTaxId == data.Cessionario.PartitaIva)
-                // Issuing-regime duplicate: only when the invoice being saved is
-                // a TD24/TD25, matched to the other stored invoices by issuer.
-                || ((data.Documento.TipoDocumento == "TD24" || data.Documento.TipoDocumento == "TD25")
-                    && x.Number == data.Documento.Numero
+                // Issuing-regime duplicate: whatever the type of the invoice being
+                // saved, matched to the other stored invoices by issuer.
+                || (x.Number == data.Documento.Numero
                     && x.SupplierKey is not null && data.Cedente.PartitaIva != string.Empty
                     && x.SupplierKey == NormalizeTaxId(data.Cedente.PartitaIva) + "\n" + NormalizeTaxId(data.Cedente.Nazione)))))
         {
