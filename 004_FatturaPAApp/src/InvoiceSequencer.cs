@@ -80,7 +80,7 @@ public class InvoiceSequencer
     {
         if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return;
 
-        var rx = new System.Text.RegularExpressions.Regex(@">(\d+)_(\d{4})>", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+        var rx = new System.Text.RegularExpressions.Regex(@"(?<!\d)(\d+)_(\d{4})(?!\d)", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
         var files = Directory.GetFiles(folder, "*.p7m", SearchOption.TopDirectoryOnly);
 
         lock (_lock)
