@@ -6,7 +6,7 @@ using System.Linq;
 namespace FatturaPA.App;
 public static class PartialAdvanceLedger
 {
-    private static string FirstValue(System.Xml.Linq.XContainer a,string b){return a.Descendants(b).FirstOrDefault()?.Value??string.Empty;}
+    private static string FirstValue(System.Xml.Linq.XContainer a,string b){return a?.Descendants(b).FirstOrDefault()?.Value??string.Empty;}
     private static(decimal,string,string,bool)TaxAmountKey(FatturaPA.Core.AdvanceTaxAmount a) => (a.Rate,a.Nature,a.Reference,a.Withholding);
     private static(string,string,decimal)WithholdingKey(FatturaPA.Core.AdvanceWithholding a) => (a.Type,a.Reason,a.Rate);
     private static bool MatchesHeaderParties(System.Xml.Linq.XDocument a,FatturaPA.Core.InvoicedAdvance b){var h=a.Root.Element(StringTable.aph(624588687));var sell=h.Element(StringTable.aph(624588629));return FirstValue(h.Element(StringTable.aph(624588654)),StringTable.aph(624588614))==b.SellerVat&&FirstValue(sell,StringTable.aph(624588614))==b.BuyerVat&&FirstValue(sell,StringTable.aph(624588594))==b.BuyerCf&&FirstValue(sell.Element(StringTable.aph(624565813)),StringTable.aph(624601095))==b.BuyerCountry;}
@@ -128,8 +128,8 @@ public static class PartialAdvanceLedger
         // the lower index. For example, net 10.00 over three 10.00 lines gives a factor of 1/3 and
         // 3.33 each, which sums to 9.99, so the first line becomes 3.34.
         int cents=decimal.ToInt32((net-amounts.Sum())*100);
-        foreach(var index in Enumerable.Range(0,amounts.Length).OrderByDescending(i=>amounts[i]).ThenBy(i=>i).Take(cents))
-            amounts[index]+=.01m;
+        foreach(var index in Enumerable.Range(0,amounts.Length).OrderByDescending(i=>amounts[i]).ThenBy(i=>i).Take(Math.Abs(cents)))
+            amounts[index]+=Math.Sign(cents)*.01m;
         return SelectAmounts(source,available,amounts);
     }
     public static FatturaPA.Core.InvoicedAdvance SelectAmounts(FatturaPA.Core.InvoicedAdvance source,
@@ -148,7 +148,7 @@ public static class PartialAdvanceLedger
         // selected of 200 gives 0.25, so a 40.00 withholding becomes 10.00. With no such amounts,
         // the overall factor is used.
         var withholdingFactor=withholdingOriginal>0?result.Amounts.Where(x=>x.Withholding).Sum(x=>x.Net)/withholdingOriginal:factor;
-        result.Withholdings=available.Withholdings.Select(w=>new FatturaPA.Core.AdvanceWithholding{Amount=FatturaPA.Core.FatturaData.RoundAmount(w.Amount*withholdingFactor),IncludePensions=w.IncludePensions,Reason=w.Reason,Type=w.Type}).Where(w=>w.Amount>0).ToList();
+        result.Withholdings=available.Withholdings.Select(w=>new FatturaPA.Core.AdvanceWithholding{Amount=FatturaPA.Core.FatturaData.RoundAmount(w.Amount*withholdingFactor),IncludePensions=w.IncludePensions,Rate=w.Rate,Reason=w.Reason,Type=w.Type}).Where(w=>w.Amount>0).ToList();
         // Taking everything that remains keeps the rounding exact instead of rescaling it.
         result.Rounding=net==available.Net?available.Rounding:FatturaPA.Core.FatturaData.RoundAmount(available.Rounding*factor);
         // Selecting an untouched source in full yields a non-partial portion, so validation takes
