@@ -149,7 +149,7 @@ public static class PecAttachments
 		// without one overwriting the other.
 		var dir = Path.Combine(Path.GetTempPath(), "PecAllegati", Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
-		var path = Path.Combine(dir, attachment.Name);
+		var path = Path.Combine(dir, attachment.Name.Replace(':', '_'));
 		File.WriteAllBytes(path, attachment.Content);
 		return path;
 	}
