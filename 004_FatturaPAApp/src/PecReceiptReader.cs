@@ -145,7 +145,7 @@ public sealed class PecReceiptReader
                     // used as the receipt time.
                     if (it.InternalDate is { } received) RouteAndArchive(message, smtpConfig, received);
                     var outcome = Import(message);
-                    if (outcome.StartsWith("Ricevuta PEC ")) accepted++;
+                    if (outcome.StartsWith("Ricevuta PEC RicevutaPec.", StringComparison.Ordinal)) accepted++;
                     else if (outcome.Contains("non ancora acquisibile")) waiting++;
                 }
                 catch (System.Xml.XmlException) { failed++; }
