@@ -188,7 +188,7 @@ public sealed class PecSetupWizard : Form
                 // If no profile is found, the manual fields are shown and the method returns
                 // without an error. The finally block still re-enables the inputs, and
                 // verification stays invalid.
-                if (profile is null) { connectionLayout.Visible = true; statusLabel.Text = "Inserisci i dati del provider: premi Verifica e salva tra 10 secondi."; return; }
+                if (profile is null) { providerBox.SelectedIndex = providerBox.Items.Count - 1; connectionLayout.Visible = true; statusLabel.Text = "Inserisci i dati del provider: premi Verifica e salva tra 10 secondi."; return; }
                 // This runs during verification, so the resulting ResetConnectionState calls only
                 // invalidate state and leave the status text alone.
                 ApplyServerProfile(profile);
