@@ -102,7 +102,7 @@ public static class RavvedimentoDossier
         var cells = new[] { 40d, 145d, 280d, 385d, 470d, 555d }; for (int row = 0; row < 2; row++) for (int i = 0; i < 5; i++) gfx.DrawRectangle(XPens.Gray, cells[i], 330 + row * 48, cells[i + 1] - cells[i], 48);
         // The amount is formatted for it-IT without grouping, so 1234.5 becomes "1234,50".
         // values[3] is reused for the total below.
-        string[] headers = ["Tributo", "Anno", "Codice atto", "Versato", "Sanzioni/Interessi"], values = ["6550", string.Empty, draft.TaxYear.ToString(), draft.Amount.ToString("0.00", CultureInfo.GetCultureInfo("it-IT")), string.Empty];
+        string[] headers = ["Tributo", "Anno", "Codice atto", "Versato", "Sanzioni/Interessi"], values = ["6550", draft.TaxYear.ToString(), string.Empty, draft.Amount.ToString("0.00", CultureInfo.GetCultureInfo("it-IT")), string.Empty];
         for (int i = 0; i < 5; i++) { new XTextFormatter(gfx).DrawString(headers[i], regular, XBrushes.Black, new XRect(cells[i] + 5, 338, cells[i + 1] - cells[i] - 10, 38)); new XTextFormatter(gfx).DrawString(values[i], regular, XBrushes.Black, new XRect(cells[i] + 5, 390, cells[i + 1] - cells[i] - 10, 28)); }
         Text("Totale da inserire nell'F24 ufficiale: " + values[3], 445, 30, true); Text($"Documento {invoice.Number} ({invoice.Date:dd-MM-yyyy}). Scadenza {draft.Deadline:dd-MM-yyyy}; pagamento {draft.PaymentDate:dd-MM-yyyy}", 490, 70);
         Text("Casistica: " + draft.Basis.Replace('\r', ' ').Replace('\n', ' '), 570, 80);
