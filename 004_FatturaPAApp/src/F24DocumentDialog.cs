@@ -9,7 +9,7 @@ public static class F24DocumentDialog
     /// Without a taxpayer profile the company issuing the invoice is the taxpayer. The official
     /// model is saved as a PDF, or with the whole ravvedimento dossier as a zip.
     /// </summary>
-    public static void GeneratePayment(IWin32Window owner, ArchivedInvoice invoice, string fiscalCode, int section, int taxYear, int amount, F24Taxpayer? taxpayer)
+    public static void GeneratePayment(IWin32Window owner, ArchivedInvoice invoice, string fiscalCode, int section, int taxYear, decimal amount, F24Taxpayer? taxpayer)
     {
         try
         {

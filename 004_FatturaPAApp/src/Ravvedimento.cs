@@ -45,14 +45,14 @@ public static class RavvedimentoDossier
     /// The new invoice is the archived one with the ravvedimento data added as Causale; it is
     /// numbered after the instances of the same invoice already exported to LocalVersions.
     /// </summary>
-    public static RavvedimentoInstance Create(InvoiceArchive archive, ArchivedInvoice invoice, string fiscalCode, int taxYear, DateTime submission, DateTime payment, bool withinSixtyDays, bool linkedVat, int amount, string note)
+    public static RavvedimentoInstance Create(InvoiceArchive archive, ArchivedInvoice invoice, string fiscalCode, int taxYear, DateTime submission, DateTime payment, bool withinSixtyDays, bool linkedVat, decimal amount, string note)
     {
         XDocument document;
         using (var reader = XmlReader.Create(invoice.XmlPath, new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })) document = XDocument.Load(reader);
         var stem = Path.GetFileNameWithoutExtension(invoice.XmlPath);
         int number = Directory.GetFiles(Paths.LocalVersions, stem + "_RAV*.xml").Length + 1;
         var general = document.Descendants().First(e => e.Name.LocalName == "DatiGeneraliDocumento");
-        var text = $"Ravvedimento operoso {number}: CF {fiscalCode}, anno {taxYear}, presentazione {submission:dd/MM/yyyy}, versamento {payment:dd/MM/yyyy}, imposte residue {amount} EUR{(withinSixtyDays ? ", entro 60 giorni" : string.Empty)}{(linkedVat ? ", IVA collegata" : string.Empty)}. {note}".Trim();
+        var text = $"Ravvedimento operoso {number}: CF {fiscalCode}, anno {taxYear}, presentazione {submission:dd/MM/yyyy}, versamento {payment:dd/MM/yyyy}, imposte residue {amount.ToString("0.00", CultureInfo.GetCultureInfo("it-IT"))} EUR{(withinSixtyDays ? ", entro 60 giorni" : string.Empty)}{(linkedVat ? ", IVA collegata" : string.Empty)}. {note}".Trim();
         // Causale holds at most 200 characters, so longer text takes several.
         var causali = Enumerable.Range(0, (text.Length + 199) / 200).Select(i => new XElement(general.Name.Namespace + "Causale", text.Substring(i * 200, Math.Min(200, text.Length - i * 200))));
         var art73 = general.Elements().FirstOrDefault(e => e.Name.LocalName == "Art73");

@@ -82,9 +82,7 @@ public sealed class RavvedimentoDialog : Form
         buttons.Controls.Add(payF24);
         payF24.Click += (_, _) =>
         {
-            // The year and the amount are truncated to int, so 123.45 in the amount box is passed
-            // as 123.
-            F24DocumentDialog.GeneratePayment(this, invoice, RavvedimentoDossier.CompanyValue(invoice, "IdCodice"), 19, (int)year.Value, (int)manual.Value, payerProfile);
+            F24DocumentDialog.GeneratePayment(this, invoice, RavvedimentoDossier.CompanyValue(invoice, "IdCodice"), 19, (int)year.Value, manual.Value, payerProfile);
         };
         // Editing this field discards any payer profile already built.
         progressive.TextChanged += (_, _) => payerProfile = null;
@@ -136,7 +134,9 @@ public sealed class RavvedimentoDialog : Form
             lastFolder = Path.GetDirectoryName(saver.FileName);
             // A copy always lands in LocalVersions under the generated name, replacing any earlier
             // file of that name.
-            File.Copy(saver.FileName, Path.Combine(Paths.LocalVersions, pendingName!), overwrite: true);
+            var copy = Path.Combine(Paths.LocalVersions, pendingName!);
+            if (!string.Equals(Path.GetFullPath(saver.FileName), Path.GetFullPath(copy), StringComparison.OrdinalIgnoreCase))
+                File.Copy(saver.FileName, copy, overwrite: true);
             MessageBox.Show(this, pendingName + " esportato.", Text);
         }
 
@@ -145,7 +145,7 @@ public sealed class RavvedimentoDialog : Form
             try
             {
                 var result = RavvedimentoDossier.Create(archive, invoice, progressive.Text.Trim(), (int)year.Value,
-                    submission.Value, today.Value, sixty.Checked, vat.Checked, (int)manual.Value, note.Text.Trim());
+                    submission.Value, today.Value, sixty.Checked, vat.Checked, manual.Value, note.Text.Trim());
                 pending = result.Document;
                 pendingName = result.FileName;
                 if (MessageBox.Show(this,
