@@ -98,7 +98,7 @@ public static class WorkCoverageLedger
 	public static void RequireNoDependent(InvoiceArchive a,string path){string hash=InvoiceArchive.FileHash(path);if(Active(a).Any(c=>c.Data!.InvoicedAdvances.Any(i=>i.SourceHash==hash)))throw new UserActionException("Questo documento è l'acconto di un SAL attivo. Annullare prima la copertura corrispondente.");}
 	public static void GeneratePdf(InvoiceArchive a,WorkCoverage record)
 	{
-		FatturaData f=record.Data??throw new UserActionException("Registro SAL incompleto");bool cancelled=Active(a).Any(c=>c.Cancels==record.Id);
+		FatturaData f=record.Data??throw new UserActionException("Registro SAL incompleto");Active(a);bool cancelled=History(a).Any(c=>c.Cancels==record.Id);
 		List<string>lines=new(){"SAL o variante collegato ad acconti verificati","Registrazione n. "+record.Sequence+" del "+record.Date.ToString("dd/MM/yyyy")+(cancelled?" — ANNULLATO":""),"Collegamento tra SAL e acconti verificati","Cedente: "+f.Cedente.Denominazione+" "+f.Cedente.PartitaIva,"Cessionario: "+f.Cessionario.DisplayName,"Motivo: "+record.Reason};
 		foreach(WorkAllocation item in f.WorkAllocations)lines.Add("SAL commessa "+item.JobNumber+", n. "+item.SalNumber+" del "+item.SalDate.ToString("dd/MM/yyyy")+", fase "+item.Phase+" — Netto: "+item.Net.ToString("N2")+" euro"+(item.VariantNumber>0?"; variante n. "+item.VariantNumber:string.Empty));
 		foreach(InvoicedAdvance a1 in f.InvoicedAdvances){lines.Add("Acconto verificato "+a1.Number+" del "+a1.Date.ToString("dd/MM/yyyy")+" — Netto: "+a1.Net.ToString("N2")+" euro");foreach(AdvanceTaxAmount t in a1.Amounts)lines.Add(" - Aliquota "+t.Rate.ToString("0.##")+"; "+t.Nature+" — Netto: "+t.Net.ToString("N2")+"; ritenuta non applicabile");}
