@@ -72,13 +72,13 @@ public sealed partial class WorkHistoryForm : Form
         }
         var history = WorkCoverageLedger.History(archive);
         var ledgerCoverages = history.Where(Covers).ToList();
-        // A coverage shows as active when any active entry shares its JobId, otherwise as revoked.
+        // A coverage shows as active when an active entry has its Id, otherwise as revoked.
         var active = WorkCoverageLedger.Active(archive);
         foreach (var coverage in ledgerCoverages)
         {
             // Covers already dropped coverages with null Data or WorkAllocations, so the
             // null-forgiving operators hold.
-            int index = grid.Rows.Add("Copertura " + coverage.Sequence, coverage.Date.ToShortDateString(), coverage.Data!.WorkAllocations!.Sum(row => row.ImportoComplessivo).ToString("N2") + " del " + (active.Any(active => active.JobId == coverage.JobId) ? " attiva" : " revocata"), coverage.Reason);
+            int index = grid.Rows.Add("Copertura " + coverage.Sequence, coverage.Date.ToShortDateString(), coverage.Data!.WorkAllocations!.Sum(row => row.ImportoComplessivo).ToString("N2") + " del " + (active.Any(active => active.Id == coverage.Id) ? " attiva" : " revocata"), coverage.Reason);
             grid.Rows[index].Tag = coverage;
             // Children come from the full history, so replacements without their own allocations
             // still appear under their parent, with the parent's sequence.
