@@ -36,7 +36,12 @@ public sealed class WorkJournal<T> where T : IWorkJournalEntry
         }
         // Any extra .json file fails the count check. .pending temp files do not match.
         var files = Directory.GetFiles(root, "*.json").ToList();
-        if (!File.Exists(index)) throw new UserActionException("Indice del registro mancante");
+        if (!File.Exists(index))
+        {
+            // A folder with no entries and no index is left by a first append that failed.
+            if (files.Count == 0) return [];
+            throw new UserActionException("Indice del registro mancante");
+        }
         var manifest = JsonSerializer.Deserialize<JournalIndex>(File.ReadAllText(index)) ?? throw new UserActionException("Indice non leggibile");
         if (manifest.Count < 1 || files.Count != manifest.Count) throw new UserActionException("Sequenza del registro incompleta");
         string previousHash = string.Empty;
