@@ -84,7 +84,7 @@ public static class WorkProgressLedger
         var remaining = s.Rows.ToDictionary(r => r.WorkContractRowId, r => r.Net); var all = LoadInvoicesStrict(archive);
         var seen = new HashSet<string>(); var currentId = exclude == null ? string.Empty : InvoiceArchive.Identity(exclude);
         while (currentId.Length > 0 && seen.Add(currentId)) currentId = all.FirstOrDefault(a => a.Id == currentId)?.CorrectionOfId ?? string.Empty;
-        foreach (var reference in all.Where(a => a.Status == StringTable.aph(624594029) || a.Status == StringTable.aph(624597841)))
+        foreach (var reference in all.Where(a => !seen.Contains(a.Id) && (a.Status == StringTable.aph(624594029) || a.Status == StringTable.aph(624597841))))
         {
             if (!File.Exists(reference.XmlPath)) throw new UserActionException(StringTable.aph(624507858));
             var document = InvoiceXmlValidator.Read(reference.XmlPath); if (!MatchesContract(document, j) || !ReferencesSal(document, j, s)) continue;
@@ -123,7 +123,7 @@ public static class WorkProgressLedger
             }
         AllocationNoteLedger.ApplyWork(archive, s.Id, remaining, exclude);
         // A negative value means the rows were billed beyond the SAL net.
-        if (remaining.Values.Any(v => v < 0) || remaining.Any(p => p.Value > s.Rows.Single(r => r.Id == p.Key).Net)) throw new UserActionException(StringTable.aph(624506304));
+        if (remaining.Values.Any(v => v < 0) || remaining.Any(p => p.Value > s.Rows.Single(r => r.WorkContractRowId == p.Key).Net)) throw new UserActionException(StringTable.aph(624506304));
         return remaining;
     }
     public static void ValidateShape(FatturaData f)
