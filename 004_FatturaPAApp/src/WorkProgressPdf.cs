@@ -20,7 +20,7 @@ public static class WorkProgressPdf
         var y = 0.0;
         var page = 0;
         PageText();
-        T("SAL n. " + contract.Number + " del " + contract.Date.ToString("dd/MM/yyyy") + "\n" + contract.Title, true);
+        T($"SAL n. {sal.Number} del {sal.Date:dd/MM/yyyy}\n" + contract.Title, true);
         T("EMITTENTE: " + contract.Seller.Denominazione + "\nPIVA " + contract.Seller.PartitaIva);
         T("CLIENTE: " + contract.Customer.DisplayName + "\nPIVA " + contract.Customer.FiscalSummary);
         T(contract.Customer.Indirizzo + " - " + contract.Customer.CAP + " " + contract.Customer.Comune);
