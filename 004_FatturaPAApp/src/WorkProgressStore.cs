@@ -92,7 +92,7 @@ public sealed partial class WorkProgressStore
         // Starts from the contract with every variation applied. Example: a row of 1000 with
         // linked SALs of 300 and 250 leaves 450.
         var left = EffectiveJob(j, null).Rows.ToDictionary(r => r.Id, r => r.Net);
-        foreach (WorkSal s in Sals(j.Id).Where(x => x.Id != excludeSal))
+        foreach (WorkSal s in Sals(j.Id).Where(x => x.Id != excludeSal && !x.Cancelled))
         {
             // Every linked SAL must carry the current contract file hash, be reviewed, and have
             // distinct rows with positive amounts. Any change to the contract file makes this
