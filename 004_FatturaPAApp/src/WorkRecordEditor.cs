@@ -79,11 +79,11 @@ public sealed class WorkSalEditor : Form
         SizeChanged += (_, _) => reviewed.MaximumSize = new(ClientSize.Width - 40, 0);
         // Caps the checkbox width so its label wraps. It is set now and again on every resize.
         reviewed.MaximumSize = new(ClientSize.Width - 40, 0);
-        rows.CellValueChanged += (_, _) => sal.Reviewed = false;
-        notes.TextChanged += (_, _) => sal.Reviewed = false;
-        number.TextChanged += (_, _) => sal.Reviewed = false;
-        date.ValueChanged += (_, _) => sal.Reviewed = false;
-        phase.ValueChanged += (_, _) => sal.Reviewed = false;
+        rows.CellValueChanged += (_, _) => reviewed.Checked = false;
+        notes.TextChanged += (_, _) => reviewed.Checked = false;
+        number.TextChanged += (_, _) => reviewed.Checked = false;
+        date.ValueChanged += (_, _) => reviewed.Checked = false;
+        phase.ValueChanged += (_, _) => reviewed.Checked = false;
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
         DisplayClosure.Button(buttons, "Salva", () => { if (canSave != null && !canSave()) return; store.SaveSal(Build(), originalHash); DialogResult = DialogResult.OK; });
         var cancel = new Button { Text = "Chiudi", AutoSize = true, DialogResult = DialogResult.Cancel };
