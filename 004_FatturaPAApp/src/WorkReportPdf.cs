@@ -37,6 +37,11 @@ public static class WorkReportPdf
             var current = "";
             foreach (var word in paragraph.Replace("—", "").Replace('\n', ' ').Split(' '))
             {
+                if (current.Length > 0 && gfx!.MeasureString(current + word, font).Width > 490)
+                {
+                    Draw(current.TrimEnd());
+                    current = "";
+                }
                 foreach (var character in word)
                 {
                     // Wrapping is per character, so a word wider than 490 points is split across
