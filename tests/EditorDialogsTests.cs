@@ -273,6 +273,17 @@ public class EditorDialogsTests
     }
 
     [Fact]
+    public void GrossTotalScalesAnOrdinaryInvoice()
+    {
+        var xml = Edit((form, grid) => Open(Command(form, 624639302), dialog =>
+        {
+            Set(dialog, "grossTotal", 300m.ToString("0.00"));
+            Assert.Empty(Open(Find<Button>(dialog, "ok")));
+        }));
+        Assert.Equal(("TD01", "300.00"), (Value(xml, "TipoDocumento"), Value(xml, "ImportoTotaleDocumento")));
+    }
+
+    [Fact]
     public void LinkedInvoiceIsWrittenAndOfferedForThePercentageAdjustment()
     {
         var number = Edit((form, grid) => { }).Descendants("Numero").First().Value;
