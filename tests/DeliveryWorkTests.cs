@@ -150,6 +150,24 @@ public class DeliveryWorkTests
         Assert.Equal(["DDT"], captions);
     }
 
+    [Fact]
+    public void DeliveryNoteIsSavedWithNeitherDestinationNorCarrier()
+    {
+        var archive = InvoiceArchive.Default();
+        var customer = Customer();
+        using var form = new DeliveryDocumentsForm(archive, Owner, [customer], () => true);
+        form.Show();
+        Assert.Empty(Click(form, "Nuova bolla", editor =>
+        {
+            Input<ComboBox>(editor, "Cliente").SelectedIndex = 0;
+            Input<TextBox>(editor, "Destinazione").Text = "";
+            All(editor).OfType<DataGridView>().Single(g => g.Name == "delivery_rows").Rows.Add("Mattoni", "10", "pz", "2", "22", "", "");
+            Button(editor, "Genera PDF");
+        }));
+        var saved = Assert.Single(new DeliveryDocumentStore(archive).Load(Owner), d => d.Customer.Denominazione == customer.Denominazione);
+        Assert.Equal(("", ""), (saved.Destination, saved.Carrier));
+    }
+
     static DataGridView Grid(Form form, string name) => All(form).OfType<DataGridView>().Single(g => g.Name == name);
 
     static void Check(Form form, string name) => All(form).OfType<CheckBox>().First(c => c.Name == name).Checked = true;
