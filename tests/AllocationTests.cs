@@ -44,6 +44,19 @@ public class AllocationTests
         Assert.True(back[0].IsPartial);
     }
 
+    /// <summary>J27: an advance with a withholding taken in full is the whole advance, its withholding rate kept.</summary>
+    [Fact]
+    public void AdvanceWithAWithholdingIsTakenInFull()
+    {
+        var source = Invoice("TD24", "A7", Buyer(Vat()), 1000m);
+        source.Linee[0].Withholding = true;
+        source.Withholdings.Add(new Withholding { Type = "RT01", Reason = "A", Rate = 20m });
+        var advance = InvoicedAdvanceRules.FromInvoice(source, new string('1', 64));
+        var portion = PartialAdvanceLedger.Select(advance, advance, advance.Net);
+        Assert.False(portion.IsPartial);
+        Assert.Equal(20m, Assert.Single(portion.Withholdings).Rate);
+    }
+
     /// <summary>Advances are deducted only on TD24/TD25/TD26, the types AllocateAdvances offers them on.</summary>
     [Theory]
     [InlineData("TD24", true)]
