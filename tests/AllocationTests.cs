@@ -57,6 +57,17 @@ public class AllocationTests
         Assert.Equal(20m, Assert.Single(portion.Withholdings).Rate);
     }
 
+    /// <summary>J27: a portion whose per-rate shares round up still deducts exactly the net asked for.</summary>
+    [Fact]
+    public void AdvancePortionKeepsTheNetAskedFor()
+    {
+        var source = Invoice("TD24", "A8", Buyer(Vat()), 100m);
+        source.Linee.Add(new Linea { Numero = 2, Descrizione = "Libri", Quantita = 1, PrezzoUnitario = 100m, AliquotaIva = 4 });
+        source.Linee.Add(new Linea { Numero = 3, Descrizione = "Vitto", Quantita = 1, PrezzoUnitario = 100m, AliquotaIva = 10 });
+        var advance = InvoicedAdvanceRules.FromInvoice(source, new string('2', 64));
+        Assert.Equal(200m, PartialAdvanceLedger.Select(advance, advance, 200m).Net);
+    }
+
     /// <summary>Advances are deducted only on TD24/TD25/TD26, the types AllocateAdvances offers them on.</summary>
     [Theory]
     [InlineData("TD24", true)]
