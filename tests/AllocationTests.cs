@@ -68,6 +68,18 @@ public class AllocationTests
         Assert.Equal(200m, PartialAdvanceLedger.Select(advance, advance, 200m).Net);
     }
 
+    /// <summary>J27: advances with the same number from different years (numbering restarts) are both deducted.</summary>
+    [Fact]
+    public void AdvancesWithTheSameNumberFromDifferentYearsAreTaken()
+    {
+        var buyer = Buyer(Vat());
+        var lastYear = Invoice("TD24", "1", buyer, 100m);
+        lastYear.Documento.Data = DateTime.Today.AddYears(-1);
+        var final = Invoice("TD24", "F3", buyer, 800m);
+        final.InvoicedAdvances = new() { InvoicedAdvanceRules.FromInvoice(lastYear, new string('3', 64)), InvoicedAdvanceRules.FromInvoice(Invoice("TD24", "1", buyer, 100m), new string('4', 64)) };
+        InvoicedAdvanceRules.Validate(final);
+    }
+
     /// <summary>Advances are deducted only on TD24/TD25/TD26, the types AllocateAdvances offers them on.</summary>
     [Theory]
     [InlineData("TD24", true)]
