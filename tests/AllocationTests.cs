@@ -127,6 +127,16 @@ public class AllocationTests
         Assert.Throws<UserActionException>(() => AllocationNoteLedger.PrepareCumulative(InvoiceArchive.Default(), new[] { credit }, "", DateTime.Today, "Storno"));
     }
 
+    /// <summary>J25: the note's data written into the XML in several parts (over 200000 bytes) read back whole.</summary>
+    [Fact]
+    public void LargeNoteDataIsReadBack()
+    {
+        var credit = Invoice("TD04", "N2", Buyer(Vat()), 100m);
+        credit.AllocationNote = new AllocationNote { Kind = AllocationNote.CommissionAllocation, Reason = "Storno", RowDescriptions = [.. Enumerable.Range(1, 300).Select(i => new AllocationNoteRowDescription { Id = "work:" + i, Description = new string('x', 1000) })] };
+        var xml = XmlGenerator.CreateFatturaPA12(credit, "ABCDE");
+        Assert.Equal(300, AllocationNoteLedger.ReadMetadata(xml.Root!)!.RowDescriptions!.Count);
+    }
+
     /// <summary>Saves a <paramref name="type"/> invoice for a new client from the editor page; returns its XML path.</summary>
     static string SaveArchived(MainForm form, string type, string name)
     {
