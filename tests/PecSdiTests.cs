@@ -186,6 +186,33 @@ public class PecSdiTests
     }
 
     [Fact]
+    public void PecWizardChecksTheManualSettingsWhenNoProviderIsFound()
+    {
+        var detections = 0;
+        PecSetup? saved = null;
+        using var wizard = new PecSetupWizard(new SdiConfig(), new ReceiptMailbox(), detector: (_, _) => { detections++; return Task.FromResult<PecServerProfile>(null!); }, persistence: setup => saved = setup);
+        var step = 0;
+        Drive(wizard, f =>
+        {
+            var verify = Find<Button>(f, "PecSetupWizard.VerifyButton");
+            if (step++ == 0)
+            {
+                Find<TextBox>(f, "PecSetupWizard.AddressTextBox").Text = Company;
+                Find<TextBox>(f, "PecSetupWizard.PasswordTextBox").Text = Password;
+                verify.PerformClick();
+                // No provider found: the manual fields are shown, the user fills them and verifies again.
+                Find<TextBox>(f, "PecSetupWizard.HostTextBox").Text = Find<TextBox>(f, "PecSetupWizard.ReceiptHostTextBox").Text = "localhost";
+                verify.PerformClick();
+                return false;
+            }
+            var connect = MainWindowTests.All(f).OfType<Button>().Single(b => b.Text == "Apri la ricezione");
+            if (connect.Enabled) connect.PerformClick();
+            return saved != null;
+        });
+        Assert.Equal((1, true), (detections, saved?.Verified));
+    }
+
+    [Fact]
     public async Task InvoiceTransportDeliversTheXmlToTheSdi()
     {
         var xml = Invoice();
