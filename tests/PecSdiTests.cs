@@ -332,6 +332,34 @@ public class PecSdiTests
     }
 
     [Fact]
+    public void ChosenPecNotificationOfAnInvoiceIsShown()
+    {
+        SaveAndSend("J8", (form, xml) =>
+        {
+            var archive = InvoiceArchive.Default();
+            var sent = archive.Events().Single(e => e.InvoiceId == archive.Load().Single(i => i.XmlPath == xml).Id && e.Kind == PecProtocol.Submitted);
+            foreach (var receipt in new[] { "accettazione", "avvenuta-consegna" })
+                new PecReceiptReader(archive).Import(MimeMessage.Load(Stored(Company, "X-Ricevuta: " + receipt).Single(f => File.ReadAllText(f).Contains(sent.MessageId))));
+            // The receipt chosen is the one that is not the latest of the message.
+            var (kind, text) = archive.Events().Last(e => e.MessageId == sent.MessageId && File.Exists(e.EvidencePath)).Kind == "RicevutaPec.Consegna"
+                ? ("RicevutaPec.Accettazione", "Ricevuta di accettazione") : ("RicevutaPec.Consegna", "Ricevuta di avvenuta consegna");
+            MainWindowJobsTests.SelectArchived(form, xml);
+            var (chosen, shown) = (false, "");
+            MainWindowJobsTests.Click(MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Decode(624463170)), () => shown.Length > 0, dialog =>
+            {
+                if (dialog is ReceiptPreviewForm) { shown = string.Join("|", MainWindowTests.All(dialog).Select(c => c.Text)); return false; }
+                if (chosen) return false;
+                var list = MainWindowTests.All(dialog).OfType<ListBox>().Single();
+                list.SelectedIndex = list.Items.Cast<string>().ToList().FindIndex(item => item.Contains(" - " + kind + " - "));
+                chosen = true;
+                dialog.BeginInvoke(new Action(MainWindowTests.All(dialog).OfType<Button>().Single().PerformClick));
+                return true;
+            });
+            Assert.Contains(text, shown);
+        });
+    }
+
+    [Fact]
     public void PecViewerListsTheMailboxAndTheSdiMessages()
     {
         var xml = SaveAndSend("J16");
