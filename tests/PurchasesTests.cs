@@ -254,6 +254,41 @@ public class PurchasesTests
         Assert.Contains(logs, l => l.StartsWith("Invio registrazione indirizzo telematico|") && l.Contains(Buyer));
     }
 
+    [Fact]
+    public void J24_RequestChosenInTheHistoryIsTheOneReused()
+    {
+        string? first = null, reused = null;
+        var step = 0;
+        static void Press(Form owner, string name) => owner.BeginInvoke(new Action(Find<Button>(owner, name).PerformClick));
+        OnPurchasesPage(form => WithWindows(() => Find<Button>(form, StringDecoder.Get(624446627)).PerformClick(), f =>
+        {
+            switch (f)
+            {
+                case AdePurchasesForm ade when step == 0: step = 1; Press(ade, "prepareAdeRequests"); break;
+                case { Name: "AdeRequestHistoryDialog" } history when step == 1: Press(history, "AdeRequestHistoryOpen"); break;
+                // Then an overlapping shorter period: the history offers the first request and a new one is created beside it.
+                case AdePurchasesForm ade when step == 1 && ade.PreparedDirectory != null:
+                    (first, step) = (ade.PreparedDirectory, 2);
+                    Find<DateTimePicker>(ade, "adePeriodStart").Value = DateTime.Today.AddDays(-1);
+                    Press(ade, "prepareAdeRequests");
+                    break;
+                case { Name: "AdeRequestHistoryDialog" } history when step == 2: step = 3; Press(history, "AdeRequestHistoryConfirm"); break;
+                case not (AdePurchasesForm or { Name: "AdeRequestHistoryDialog" }) when step == 3: step = 4; MainWindowTests.All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == "OK").PerformClick(); break;
+                // Prepared once more: the history lists the new request first and the first one second, which the user picks.
+                case AdePurchasesForm ade when step == 4 && ade.PreparedDirectory != first: step = 5; Press(ade, "prepareAdeRequests"); break;
+                case { Name: "AdeRequestHistoryDialog" } history when step == 5:
+                    step = 6;
+                    var grid = Find<DataGridView>(history, "AdeRequestHistoryGrid");
+                    grid.CurrentCell = grid.Rows[1].Cells[0];
+                    Press(history, "AdeRequestHistoryOpen");
+                    break;
+                case AdePurchasesForm ade when step == 6 && Find<TextBox>(ade, "adeActivity").Text.Contains("verrà riutilizzata"): reused = ade.PreparedDirectory; return true;
+            }
+            return false;
+        }));
+        Assert.Equal(first, reused);
+    }
+
     /// <summary>Import rules: another buyer's invoice and a changed resend are refused; an identical resend adds nothing.</summary>
     [Theory]
     [InlineData("other buyer")]
