@@ -197,4 +197,21 @@ public class ForeignTaxTests
         RavvedimentoDossier.Export(zip, invoice, archive.Events(), draft);
         Assert.StartsWith("PK", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(zip), 0, 2));
     }
+    [Fact]
+    public void J37_NewInvoiceKeepsTheCentsAndIsExportedToTheOfferedPlace()
+    {
+        var archive = NewArchive();
+        var xmlPath = Path.Combine(Out(archive), "IT01234567897_R" + Guid.NewGuid().ToString("N")[..4] + ".xml");
+        Directory.CreateDirectory(Path.GetDirectoryName(xmlPath)!);
+        XmlGenerator.CreateFatturaPA12(ReverseChargePurchase(string.Empty, true), "R0001", true, true, true, true).Save(xmlPath);
+        using var dialog = new RavvedimentoDialog(archive.Register(xmlPath), archive);
+        dialog.Show();
+        MainWindowTests.All(dialog).OfType<NumericUpDown>().Single(n => n.DecimalPlaces == 2).Value = 110.55m;
+        var exported = Path.Combine(FatturaPA.Storage.Paths.LocalVersions, Path.GetFileNameWithoutExtension(xmlPath) + "_RAV001.xml");
+        // Each message box and the save dialog (at the place it offers) are answered with OK or Save.
+        var seen = MainWindowJobsTests.Click(MainWindowTests.All(dialog).OfType<Button>().Single(b => b.Text == "Crea nuova fattura"), () => !Application.OpenForms.Cast<Form>().Any(f => f != dialog),
+            answer: f => { if (f == dialog) return true; var ok = MainWindowTests.All(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") is "OK" or "Save" or "Salva"); f.BeginInvoke(new Action(() => ok?.PerformClick())); return ok != null; });
+        Assert.True(seen.Any(s => s.Contains("esportato")), string.Join("\n", seen));
+        Assert.Contains(System.Xml.Linq.XDocument.Load(exported).Descendants("Causale"), c => c.Value.Contains("imposte residue 110,55 EUR"));
+    }
 }
