@@ -36,6 +36,20 @@ public class ForeignTaxTests
     }
 
     [Fact]
+    public void J31_SelfInvoiceIsSavedBesideACreditNoteToAConsumer()
+    {
+        var archive = NewArchive();
+        var consumer = new Client { Nome = "Mario", Cognome = "Rossi", CodiceFiscale = "RSSMRA85T10A562S", Indirizzo = "Via Po 2", CAP = "10100", Comune = "Torino", Provincia = "TO", Nazione = "IT", CodiceDestinatario = "0000000" };
+        var credit = new FatturaData { Cedente = Issuer, Cessionario = consumer, Documento = new DatiDocumento { TipoDocumento = "TD04", Numero = "NC" + Guid.NewGuid().ToString("N")[..6], Data = DateTime.Today, Divisa = "EUR" },
+            Linee = [new Linea { Numero = 1, Descrizione = "Reso", Quantita = 1, PrezzoUnitario = 50m, AliquotaIva = 22 }], RelatedInvoice = new InvoiceReference("F1", DateTime.Today.AddDays(-5)) };
+        var xmlPath = Path.Combine(Out(archive), "IT01234567897_C0001.xml");
+        Directory.CreateDirectory(Path.GetDirectoryName(xmlPath)!);
+        XmlGenerator.CreateFatturaPA12(credit, "C0001", true, true, true, true).Save(xmlPath);
+        archive.Register(xmlPath);
+        Assert.True(File.Exists(ForeignIntegrationDocuments.Save(archive, Integration(), Out(archive))));
+    }
+
+    [Fact]
     public void J31_SelfInvoiceFromTheArchiveOpensInTheIntegrationForm()
     {
         MainWindowJobsTests.SaveCompany();
