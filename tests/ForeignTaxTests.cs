@@ -150,11 +150,12 @@ public class ForeignTaxTests
         Linee = [new Linea { Numero = 1, Descrizione = "Lavori edili", Quantita = 1, PrezzoUnitario = 500m, AliquotaIva = nature.Length > 0 ? 0 : 22, Natura = nature }],
     };
 
-    static InternalReverseChargeForm ReverseChargeForm(InvoiceArchive archive, string nature)
+    /// <summary>The form for a new self-invoice; unless <paramref name="imported"/>, from the purchase already imported.</summary>
+    static InternalReverseChargeForm ReverseChargeForm(InvoiceArchive archive, string nature, bool imported = true)
     {
         var purchases = new PurchasesArchive(Path.Combine(archive.Root, "..", "Acquisti"));
         var xml = XmlGenerator.CreateFatturaPA12(ReverseChargePurchase(nature), "A" + Guid.NewGuid().ToString("N")[..4], true, true, true, true);
-        purchases.ImportBytes(System.Text.Encoding.UTF8.GetBytes(xml.ToString()), Issuer);
+        if (imported) purchases.ImportBytes(System.Text.Encoding.UTF8.GetBytes(xml.ToString()), Issuer);
         var form = new InternalReverseChargeForm(archive, Out(archive), () => true,
             InternalReverseChargeDocuments.FromPurchase(purchases, purchases.Load(Issuer).Single(), Issuer));
         form.Controls.Find("sdi", true).Single().Text = "1234567";
@@ -172,6 +173,17 @@ public class ForeignTaxTests
         var path = InternalReverseChargeDocuments.Save(archive, form.Build(), Out(archive));
         Assert.True(File.Exists(Path.ChangeExtension(path, ".pdf")));
         Assert.Equal(110m, InternalReverseChargeDocuments.Read(path).TotaleIva);
+    }
+
+    [Fact]
+    public void J36_SecondSelfInvoiceForTheSamePurchaseIsRefused()
+    {
+        var archive = NewArchive();
+        using var form = ReverseChargeForm(archive, "N6.3");
+        InternalReverseChargeDocuments.Save(archive, form.Build(), Out(archive));
+        using var again = ReverseChargeForm(archive, "N6.3", false);
+        var error = Assert.Throws<UserActionException>(() => InternalReverseChargeDocuments.Save(archive, again.Build(), Out(archive)));
+        Assert.Contains("Autofattura", error.Message);
     }
 
     [Fact]
