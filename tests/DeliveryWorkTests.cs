@@ -232,6 +232,33 @@ public class DeliveryWorkTests
     }
 
     [Fact]
+    public void SalEditedAfterItsReviewIsNotSaved()
+    {
+        var archive = new InvoiceArchive(Path.Combine(TestRoots.Root, "work-" + Guid.NewGuid().ToString("N"), "Archivio"));
+        var customer = Customer();
+        using var form = new WorkContractsForm(archive, Owner, [customer], () => true);
+        form.Show();
+        Assert.Empty(Click(form, "Nuovo cantiere", editor =>
+        {
+            Input<ComboBox>(editor, "Cliente fatturabile").SelectedIndex = 0;
+            Input<TextBox>(editor, "Titolo opera").Text = "Scuola";
+            Grid(editor, "WorkRows").Rows.Add("Muratura", 1000m, 22m, "", "");
+            Button(editor, "Salva appalto");
+        }));
+        var job = (WorkContract)All(form).OfType<DataGridView>().First().Rows[0].Tag!;
+        // The review is ticked, then an amount changes: saving asks for a new review.
+        var messages = Click(form, "Nuovo sal", editor =>
+        {
+            Check(editor, "salReviewed");
+            Grid(editor, "salItems").Rows[0].Cells["Net"].Value = 400m;
+            Button(editor, "Salva");
+            editor.Close();
+        });
+        Assert.Contains(messages, m => m.Contains("Verificare lavori e percentuali prima di salvare."));
+        Assert.Empty(new WorkProgressStore(archive).Sals(job.Id));
+    }
+
+    [Fact]
     public void ProfessionalWorkIsRefusedUntilItsFiscalReviewIsConfirmed()
     {
         var data = new FatturaData
