@@ -35,14 +35,14 @@ public sealed partial class AllocationNoteDialog : Form
         // The hash of the source file is taken when the dialog opens, so Build can refuse a note
         // if that file changed while the dialog was open.
         sourceHashAtOpen=InvoiceArchive.FileHash(path);
-        var layout=DisplayClosure.afk(this,type==StringTable.aph(624597883)?StringTable.aph(624597817):StringTable.aph(624597830),1180,880);
+        var layout=DisplayClosure.CreateDialogLayout(this,type==StringTable.aph(624597883)?StringTable.aph(624597817):StringTable.aph(624597830),1180,880);
         layout.RowCount=8;foreach(var row in new[]{new RowStyle(SizeType.Absolute,125),new RowStyle(SizeType.Absolute,125),new RowStyle(SizeType.AutoSize),new RowStyle(SizeType.Percent,60),new RowStyle(SizeType.AutoSize),new RowStyle(SizeType.Percent,40),new RowStyle(SizeType.AutoSize),new RowStyle(SizeType.AutoSize)})layout.RowStyles.Add(row);
         // With a cumulative base hash the header comes from the ledger base rather than from the
         // file at path.
         var source=cumulativeBaseHash==null?EditableInvoice.ReadForVariation(path):AllocationNoteLedger.Base(archive,cumulativeBaseHash);
         layout.Controls.Add(new Label{Text=$"{StringTable.aph(624596201)}{source.Documento.Numero}{StringTable.aph(624596215)}{source.Documento.Data.ToString(StringTable.aph(624598246))}{StringTable.aph(624608676)}{source.Cessionario.DisplayName}{StringTable.aph(624596163)}",Dock=DockStyle.Fill},0,0);
         var controls=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=2,RowCount=2};controls.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));controls.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,50));controls.RowStyles.Add(new RowStyle(SizeType.Percent,50));controls.RowStyles.Add(new RowStyle(SizeType.Percent,50));
-        DisplayClosure.afk(controls,StringTable.aph(624596229),percentBox,0,0);DisplayClosure.afk(controls,StringTable.aph(624596722),noteDatePicker,1,0);DisplayClosure.afk(controls,StringTable.aph(624596680),reasonBox,0,1);controls.SetColumnSpan(reasonBox.Parent!,2);
+        DisplayClosure.Add(controls,StringTable.aph(624596229),percentBox,0,0);DisplayClosure.Add(controls,StringTable.aph(624596722),noteDatePicker,1,0);DisplayClosure.Add(controls,StringTable.aph(624596680),reasonBox,0,1);controls.SetColumnSpan(reasonBox.Parent!,2);
         layout.Controls.Add(controls,0,1);layout.Controls.Add(byRowsCheck,0,2);layout.Controls.Add(rowsGrid,0,3);
         // The grid row starts at zero height. The preview text row then takes the whole remaining
         // percentage share.
@@ -56,7 +56,7 @@ public sealed partial class AllocationNoteDialog : Form
         rowsGrid.Columns.Add(new DataGridViewComboBoxColumn{Name=StringTable.aph(624596951),HeaderText=StringTable.aph(624596898),DataSource=new[]{StringTable.aph(624597249),StringTable.aph(624596918)},FillWeight=75});
         rowsGrid.Columns.Add(new DataGridViewTextBoxColumn{Name=StringTable.aph(624596870),HeaderText=StringTable.aph(624596882),FillWeight=115});
         // The Add button is left out when the dialog edits a cumulative part.
-        var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true};DisplayClosure.afk(buttons,StringTable.aph(624596859),Preview);if(!cumulativePart)DisplayClosure.afk(buttons,StringTable.aph(624596824),Add);layout.Controls.Add(buttons,0,4);layout.Controls.Add(previewBox,0,5);layout.Controls.Add(reviewedCheck,0,6);
+        var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true};DisplayClosure.Button(buttons,StringTable.aph(624596859),Preview);if(!cumulativePart)DisplayClosure.Button(buttons,StringTable.aph(624596824),Add);layout.Controls.Add(buttons,0,4);layout.Controls.Add(previewBox,0,5);layout.Controls.Add(reviewedCheck,0,6);
         // Capping the width makes the long confirmation text wrap inside the form.
         reviewedCheck.MaximumSize=new Size(ClientSize.Width-40,0);
         // Committing a dirty cell at once makes CellValueChanged fire as soon as a combo value is
@@ -64,7 +64,7 @@ public sealed partial class AllocationNoteDialog : Form
         // showing its default error dialog.
         SizeChanged+=Add;byRowsCheck.CheckedChanged+=(_,_)=>{rowsGrid.Visible=byRowsCheck.Checked;layout.RowStyles[3].SizeType=byRowsCheck.Checked?SizeType.Percent:SizeType.Absolute;layout.RowStyles[3].Height=byRowsCheck.Checked?60:0;layout.RowStyles[5].Height=byRowsCheck.Checked?40:100;};rowsGrid.CellValueChanged+=Add;rowsGrid.CurrentCellDirtyStateChanged+=(_,_)=>{if(rowsGrid.IsCurrentCellDirty)rowsGrid.CommitEdit(DataGridViewDataErrorContexts.Commit);};rowsGrid.DataError+=(_,_)=>{};
         percentBox.ValueChanged+=Clear;reasonBox.TextChanged+=Clear;noteDatePicker.ValueChanged+=Clear;
-        var actionButtons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true};DisplayClosure.afk(actionButtons,StringTable.aph(624596749),Clear);var cancel=new Button{Text=StringTable.aph(624609029),AutoSize=true,DialogResult=DialogResult.Cancel};actionButtons.Controls.Add(cancel);layout.Controls.Add(actionButtons,0,7);CancelButton=cancel;Clear();
+        var actionButtons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true};DisplayClosure.Button(actionButtons,StringTable.aph(624596749),Clear);var cancel=new Button{Text=StringTable.aph(624609029),AutoSize=true,DialogResult=DialogResult.Cancel};actionButtons.Controls.Add(cancel);layout.Controls.Add(actionButtons,0,7);CancelButton=cancel;Clear();
     }
     public FatturaData Result { get=>result; private set=>result=value; }
     public void Preview()

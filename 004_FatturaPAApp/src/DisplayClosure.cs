@@ -6,7 +6,6 @@ using System.Globalization;
 /// </summary>
 public static class DisplayClosure
 {
-    public static TableLayoutPanel afk(Form form, string title, int width, int height) => CreateDialogLayout(form, title, width, height);
     public static TableLayoutPanel Form(Form form, string title, int width, int height) => CreateDialogLayout(form, title, width, height);
     public static TableLayoutPanel Frm(Form form, string title, int width, int height) => CreateDialogLayout(form, title, width, height);
     public static TableLayoutPanel Content(Form form, string title, int width, int height) => CreateDialogLayout(form, title, width, height);
@@ -26,7 +25,6 @@ public static class DisplayClosure
         return layout;
     }
 
-    public static DataGridView afk(params (string Name, string Header)[] columns) => Grid(columns);
     public static DataGridView Factory(params (string Name, string Header)[] columns) => Grid(columns);
     public static DataGridView ConfiguredGrid(params (string Name, string Header)[] columns) => Grid(columns);
 
@@ -37,7 +35,6 @@ public static class DisplayClosure
         return grid;
     }
 
-    public static System.Windows.Forms.Button afk(FlowLayoutPanel panel, string text, Action action) => Button(panel, text, action);
     public static System.Windows.Forms.Button Command(FlowLayoutPanel panel, string text, Action action) => Button(panel, text, action);
 
     /// <summary>
@@ -70,7 +67,6 @@ public static class DisplayClosure
         dialog.ShowDialog(owner);
     }
 
-    public static Control afk(TableLayoutPanel table, string label, Control control, int column, int row) => Add(table, label, control, column, row);
     public static Control Label(TableLayoutPanel table, string label, Control control, int column, int row) => Add(table, label, control, column, row);
     public static Control FormRow(TableLayoutPanel table, string label, Control control, int column, int row) => Add(table, label, control, column, row);
 

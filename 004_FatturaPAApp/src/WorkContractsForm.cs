@@ -23,12 +23,12 @@ public sealed class WorkContractsForm : Form
         this.clients = clients;
         this.license = license;
         store = new WorkProgressStore(archive);
-        contracts = DisplayClosure.afk(("Numero", "Numero"), ("Data", "Data"), ("Committente", "Committente"), ("Oggetto", "Oggetto"), ("Imponibile finale", "Importo"));
-        sals = DisplayClosure.afk(("Fase", "Fase"), ("Numero", "Numero"), ("Data", "Data"), ("Imponibile finale", "Maturato"), ("Stato", "Stato"));
+        contracts = DisplayClosure.Grid(("Numero", "Numero"), ("Data", "Data"), ("Committente", "Committente"), ("Oggetto", "Oggetto"), ("Imponibile finale", "Importo"));
+        sals = DisplayClosure.Grid(("Fase", "Fase"), ("Numero", "Numero"), ("Data", "Data"), ("Imponibile finale", "Maturato"), ("Stato", "Stato"));
         detail = new TextBox { Dock = DockStyle.Fill, ReadOnly = true, Multiline = true, ScrollBars = ScrollBars.Vertical };
         filter = new TextBox { Width = 260, AccessibleDescription = "Cerca per numero, oggetto o committente" };
 
-        var layout = DisplayClosure.afk(this, "Cantieri", 1200, 840);
+        var layout = DisplayClosure.CreateDialogLayout(this, "Cantieri", 1200, 840);
         layout.RowCount = 7;
         foreach (var row in new[]
         {
@@ -44,17 +44,17 @@ public sealed class WorkContractsForm : Form
         });
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true };
         layout.Controls.Add(actions);
-        DisplayClosure.afk(actions, "Nuovo cantiere", () => EditContract(null));
-        DisplayClosure.afk(actions, "Modifica testata", () => EditContract(SelectedContract()));
-        DisplayClosure.afk(actions, "Nuovo sal", () => EditSal());
-        DisplayClosure.afk(actions, "Correttivo", Corrective);
-        DisplayClosure.afk(actions, "Crea fattura", Bill);
-        DisplayClosure.afk(actions, "Storico pagamenti", Payment);
-        DisplayClosure.afk(actions, "Giustificativi", Evidence);
-        DisplayClosure.afk(actions, "Compensazioni", Coverage);
-        DisplayClosure.afk(actions, "Nuova variante", Variant);
-        DisplayClosure.afk(actions, "Esporta", Prepare);
-        DisplayClosure.afk(actions, "Aggiorna", Load);
+        DisplayClosure.Button(actions, "Nuovo cantiere", () => EditContract(null));
+        DisplayClosure.Button(actions, "Modifica testata", () => EditContract(SelectedContract()));
+        DisplayClosure.Button(actions, "Nuovo sal", () => EditSal());
+        DisplayClosure.Button(actions, "Correttivo", Corrective);
+        DisplayClosure.Button(actions, "Crea fattura", Bill);
+        DisplayClosure.Button(actions, "Storico pagamenti", Payment);
+        DisplayClosure.Button(actions, "Giustificativi", Evidence);
+        DisplayClosure.Button(actions, "Compensazioni", Coverage);
+        DisplayClosure.Button(actions, "Nuova variante", Variant);
+        DisplayClosure.Button(actions, "Esporta", Prepare);
+        DisplayClosure.Button(actions, "Aggiorna", Load);
         actions.Controls.Add(filter);
         // Every keystroke reloads all jobs from the store and rebuilds both grids.
         filter.TextChanged += (_, _) => Load();
@@ -330,7 +330,7 @@ public sealed class WorkCoverageCancelDialog : Form
 
     public WorkCoverageCancelDialog()
     {
-        var layout = DisplayClosure.afk(this, "Annulla copertura SAL", 900, 650);
+        var layout = DisplayClosure.CreateDialogLayout(this, "Annulla copertura SAL", 900, 650);
         layout.RowCount = 4;
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 80));
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 65));
@@ -347,7 +347,7 @@ public sealed class WorkCoverageCancelDialog : Form
         // text.
         detail.TextChanged += (_, _) => confirmation.Checked = false;
         var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
-        DisplayClosure.afk(buttons, "Conferma annullamento", Confirm);
+        DisplayClosure.Button(buttons, "Conferma annullamento", Confirm);
         buttons.Controls.Add(new Button { Text = "Chiudi", AutoSize = true, DialogResult = DialogResult.Cancel });
         layout.Controls.Add(buttons);
         void Confirm()
