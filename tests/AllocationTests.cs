@@ -123,7 +123,7 @@ public class AllocationTests
     public void CumulativeCreditNeedsTwoCreditNotes()
     {
         var credit = Invoice("TD04", "N1", Buyer(Vat()), 100m);
-        credit.AllocationNote = new AllocationNote { Kind = AllocationNote.CommissionAllocation };
+        credit.AllocationNote = new AllocationNote { Kind = AllocationNote.CreditNote };
         Assert.Throws<UserActionException>(() => AllocationNoteLedger.PrepareCumulative(InvoiceArchive.Default(), new[] { credit }, "", DateTime.Today, "Storno"));
     }
 
@@ -132,7 +132,7 @@ public class AllocationTests
     public void LargeNoteDataIsReadBack()
     {
         var credit = Invoice("TD04", "N2", Buyer(Vat()), 100m);
-        credit.AllocationNote = new AllocationNote { Kind = AllocationNote.CommissionAllocation, Reason = "Storno", RowDescriptions = [.. Enumerable.Range(1, 300).Select(i => new AllocationNoteRowDescription { Id = "work:" + i, Description = new string('x', 1000) })] };
+        credit.AllocationNote = new AllocationNote { Kind = AllocationNote.CreditNote, Reason = "Storno", RowDescriptions = [.. Enumerable.Range(1, 300).Select(i => new AllocationNoteRowDescription { Id = "work:" + i, Description = new string('x', 1000) })] };
         var xml = XmlGenerator.CreateFatturaPA12(credit, "ABCDE");
         Assert.Equal(300, AllocationNoteLedger.ReadMetadata(xml.Root!)!.RowDescriptions!.Count);
     }

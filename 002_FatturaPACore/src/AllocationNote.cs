@@ -12,9 +12,9 @@ namespace FatturaPA.Core;
 public sealed class AllocationNote
 {
     /// <summary>Kind of a credit note: it gives back what the source took.</summary>
-    public const string CommissionAllocation = "creditNote";
+    public const string CreditNote = "creditNote";
     /// <summary>Kind of a debit note: it takes more from what the source left.</summary>
-    public const string WorkFinalStatement = "debitNote";
+    public const string DebitNote = "debitNote";
 
     public string Kind { get; set; } = string.Empty;
     public string BaseHash { get; set; } = string.Empty;

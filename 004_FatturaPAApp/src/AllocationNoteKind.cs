@@ -8,9 +8,9 @@ namespace FatturaPA.App;
 /// </summary>
 public static class AllocationNoteKind
 {
-    public const string CumulativeOriginal = AllocationNote.CommissionAllocation;
-    public const string PartialCumulativeBranch = AllocationNote.CommissionAllocation;
-    public const string Partial = AllocationNote.CommissionAllocation;
+    public const string CumulativeOriginal = AllocationNote.CreditNote;
+    public const string PartialCumulativeBranch = AllocationNote.CreditNote;
+    public const string Partial = AllocationNote.CreditNote;
 }
 
 /// <summary>Kind of the cumulative note that varies an issued settlement.</summary>

@@ -15,9 +15,9 @@ public static partial class AllocationNoteLedger
         CheckShape(a, d, true);
         AllocationNote n = d.AllocationNote;
         ArchivedInvoice source = FindByHash(a, n.SourceHash);
-        // A work final statement on a cumulative source passes only in a complete validation.
+        // A debit note on a cumulative source passes only in a complete validation.
         Require(complete
-            || n.Kind != AllocationNote.WorkFinalStatement
+            || n.Kind != AllocationNote.DebitNote
             || !IsCumulative(EditableInvoice.ReadForVariation(source.XmlPath)),
             "L'SAL del Supporto con avanzamenti cumulativi deve riportare ogni SAL precedente.");
         Budget op = Available(a, source.XmlPath, d.Documento.TipoDocumento,
@@ -32,9 +32,9 @@ public static partial class AllocationNoteLedger
         List<Entry> existing = Entries(a, exclude)
             .Where(e => e.Data.AllocationNote.SourceHash == n.SourceHash
                      && e.Data.AllocationNote.Kind == n.Kind).ToList();
-        // For commission allocations, unissued earlier notes count as voided; other kinds check
+        // For credit notes, unissued earlier notes count as voided; other kinds check
         // only issued notes against the restore base.
-        if (n.Kind == AllocationNote.CommissionAllocation)
+        if (n.Kind == AllocationNote.CreditNote)
             RequireTotalsAndVat(Base(a, n.BaseHash),
                 existing.Where(e => e.Issued).Select(e => e.Data).Append(d),
                 existing.Where(e => !e.Issued).Select(e => e.Data));
@@ -43,7 +43,7 @@ public static partial class AllocationNoteLedger
                 ResolveRestoreBase(a, n.SourceHash, n.BaseHash),
                 existing.Where(e => e.Issued).Select(e => e.Data).Append(d),
                 Enumerable.Empty<FatturaPA.Core.FatturaData>());
-        if (n.Kind == AllocationNote.WorkFinalStatement)
+        if (n.Kind == AllocationNote.DebitNote)
         {
             foreach (WorkAllocation item in n.Work)
             {
@@ -53,7 +53,7 @@ public static partial class AllocationNoteLedger
                     a, store.Job(item.JobId), sal, exclude)[item.RowId],
                     "Progressivo maggiore della quota del SAL disponibile.");
             }
-            // Advances are checked for work final statements only when the note uses a work
+            // Advances are checked for debit notes only when the note uses a work
             // source, and for other kinds only when it does not.
             if (UsesWorkSource(n))
                 foreach (InvoicedAdvance advance in n.Advances)
@@ -114,14 +114,14 @@ public static partial class AllocationNoteLedger
         {
             AllocationNote n = e.Data.AllocationNote;
             if (n.Work.Count == 0
-                || n.Kind == AllocationNote.CommissionAllocation && !e.Issued)
+                || n.Kind == AllocationNote.CreditNote && !e.Issued)
                 continue;
             foreach (WorkAllocation w in n.Work.Where(x => x.SalId == salId))
             {
                 Require(available.ContainsKey(w.RowId), "Riga del SAL non trovata.");
-                // Commission allocations give the row back only once issued; other kinds draw it
+                // Credit notes give the row back only once issued; other kinds draw it
                 // down even before issue.
-                available[w.RowId] += (n.Kind == AllocationNote.CommissionAllocation ?
+                available[w.RowId] += (n.Kind == AllocationNote.CreditNote ?
                     1m : -1m) * w.Net;
             }
         }
@@ -133,11 +133,11 @@ public static partial class AllocationNoteLedger
         foreach (Entry e in Entries(a, exclude))
         {
             AllocationNote n = e.Data.AllocationNote;
-            // Which kind gives back depends on the source: commission allocations on work-sourced
-            // notes, work final statements otherwise. Give-backs count only once issued.
+            // Which kind gives back depends on the source: credit notes on work-sourced
+            // notes, debit notes otherwise. Give-backs count only once issued.
             bool increase = UsesWorkSource(n)
-                ? n.Kind == AllocationNote.CommissionAllocation
-                : n.Kind == AllocationNote.WorkFinalStatement;
+                ? n.Kind == AllocationNote.CreditNote
+                : n.Kind == AllocationNote.DebitNote;
             if (increase && !e.Issued)
                 continue;
             decimal factor = increase ? 1m : -1m;

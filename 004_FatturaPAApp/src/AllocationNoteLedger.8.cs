@@ -54,7 +54,7 @@ public static partial class AllocationNoteLedger
     public sealed record Entry(ArchivedInvoice Item, FatturaPA.Core.FatturaData Data, bool Issued);
 
     /// <summary>A settlement groups single credit notes, so it shares their kind.</summary>
-    const string NoteCreditSettlement = AllocationNote.CommissionAllocation;
+    const string NoteCreditSettlement = AllocationNote.CreditNote;
     const string NoteCreditVariation = AllocationNoteKinds.Cumulative;
     static readonly XNamespace Invoice = XNamespace.None;
 
@@ -108,7 +108,7 @@ public static partial class AllocationNoteLedger
         var baseHash = NoteBase(ResolveCheckedInvoice(archive, sourcePath, type, cumulativeBaseHash), sourcePath, type);
         var budget = CreateBudget(Base(archive, baseHash), baseHash);
         foreach (var entry in Entries(archive, exclude).Where(e => e.Data.AllocationNote!.BaseHash == baseHash && e.Data.AllocationNote.Credits is null))
-            ApplyScaled(budget, NoteBudget(entry.Data.AllocationNote!), entry.Data.AllocationNote!.Kind == AllocationNote.CommissionAllocation ? -1 : 1);
+            ApplyScaled(budget, NoteBudget(entry.Data.AllocationNote!), entry.Data.AllocationNote!.Kind == AllocationNote.CreditNote ? -1 : 1);
         return budget;
     }
 
@@ -120,7 +120,7 @@ public static partial class AllocationNoteLedger
         foreach (var entry in Entries(archive, exclude).Where(e => e.Data.AllocationNote!.BaseHash == baseHash && e.Data.AllocationNote.Rows is not null))
         {
             var rows = MatchNoteRows(entry.Data.AllocationNote!, options);
-            AccumulateRowAmounts(options, rows, entry.Data.AllocationNote!.Kind == AllocationNote.CommissionAllocation ? -1 : 1);
+            AccumulateRowAmounts(options, rows, entry.Data.AllocationNote!.Kind == AllocationNote.CreditNote ? -1 : 1);
             foreach (var option in options.Where(o => rows.Any(r => r.Target == o.Id))) option.AlreadyAllocated = true;
         }
         return options;
@@ -136,7 +136,7 @@ public static partial class AllocationNoteLedger
         stamp.ChargeCustomer = false;
         var result = new FatturaData
         {
-            Documento = new DatiDocumento { TipoDocumento = note.Kind == AllocationNote.CommissionAllocation ? "TD04" : "TD05", Divisa = o.Documento.Divisa, Data = date, Numero = number },
+            Documento = new DatiDocumento { TipoDocumento = note.Kind == AllocationNote.CreditNote ? "TD04" : "TD05", Divisa = o.Documento.Divisa, Data = date, Numero = number },
             Cedente = o.Cedente, Cessionario = o.Cessionario, Linee = BuildNoteLines(o, note),
             RelatedInvoice = new InvoiceReference(note.SourceNumber, note.SourceDate), VatPayment = o.VatPayment.Copy(), Stamp = stamp,
             DocumentReferences = o.DocumentReferences, WorkProgressPhases = o.WorkProgressPhases,
@@ -158,7 +158,7 @@ public static partial class AllocationNoteLedger
         var note = new AllocationNote
         {
             BaseHash = baseHash, SourceHash = InvoiceArchive.FileHash(path), SourceNumber = original.Documento.Numero,
-            SourceDate = original.Documento.Data, Kind = type == "TD04" ? AllocationNote.CommissionAllocation : AllocationNote.WorkFinalStatement,
+            SourceDate = original.Documento.Data, Kind = type == "TD04" ? AllocationNote.CreditNote : AllocationNote.DebitNote,
             Reason = reason.Trim(), Rows = rows, RowDescriptions = BuildRowDescriptions(options, rows), Work = budget.Work,
             Advances = budget.Advances, Components = budget.Components.Count > 0 ? budget.Components : null, ReviewedDate = date.Date
         };
