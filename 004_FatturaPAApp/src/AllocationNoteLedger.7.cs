@@ -120,7 +120,7 @@ public static partial class AllocationNoteLedger
 	/// <summary>
 	/// Zero values add no component; the sign is kept apart from the absolute amount.
 	/// </summary>
-	private static void AddComponent(string id, decimal v, ComponentBuffer c) { if (v != 0) c.components.Add(new AllocationNoteComponent { Id = id, Amount = Math.Abs(v), Direction = Math.Sign(v) }); }
+	private static void AddComponent(string id, decimal v, List<AllocationNoteComponent> components) { if (v != 0) components.Add(new AllocationNoteComponent { Id = id, Amount = Math.Abs(v), Direction = Math.Sign(v) }); }
 
 	/// <summary>
 	/// Ticks of the date part only, so time of day is ignored.
