@@ -71,14 +71,14 @@ public static partial class AllocationNoteLedger
   }
 
   /// <summary>Validates a cumulative note, each grouped credit and the resulting ledger</summary>
-  private static void ValidateNoteSeries(InvoiceArchive archive, FatturaData invoice, string series)
+  private static void ValidateNoteSeries(InvoiceArchive archive, FatturaData invoice, string exclude)
   {
     // The note is checked first, then each credit within the series, then the ledger across all
     // credits.
     ValidateAllocationNote(archive, invoice, true);
     var credits = ExpandCumulativeCredits(archive, invoice);
-    foreach (var credit in credits) ValidateAllocationNote(archive, credit, series, true);
-    ValidateAllocationLedger(archive, credits, series);
+    foreach (var credit in credits) ValidateAllocationNote(archive, credit, exclude, true);
+    ValidateAllocationLedger(archive, credits, exclude);
   }
 
   /// <summary>Restores line and contribution references of a cumulative note from its credit ledger</summary>

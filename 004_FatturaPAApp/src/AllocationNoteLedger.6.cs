@@ -8,10 +8,10 @@ namespace FatturaPA.App;
 
 public static partial class AllocationNoteLedger
 {
-    private static List<RowOption> BuildAllocationRows(InvoiceArchive archive, FatturaData invoice, string prefix)
+    private static List<RowOption> BuildAllocationRows(InvoiceArchive archive, FatturaData invoice, string baseHash)
     {
         var options = new List<RowOption>();
-        var budget = CreateBudget(invoice, prefix);
+        var budget = CreateBudget(invoice, baseHash);
         foreach (var row in budget.Work) {
             var line = invoice.Linee.Single(i => i.Numero == row.InvoiceLine);
             Require(line.NetAmount > 0 && line.Quantita > 0, "La voce di avanzamento non può variare.");
@@ -118,7 +118,7 @@ public static partial class AllocationNoteLedger
                 }
             }
         }
-        FillRowOptions(invoice, prefix, options);
+        FillRowOptions(invoice, baseHash, options);
         Require(options.Select(o => o.Description).Distinct().Count() == options.Count, "Descrizioni righe di destinazione duplicate.");
         // The effect is negative, an abbuono, for hash-prefixed rows and for root contributions
         // other than index 0, but only when the invoice has work allocations. FiscalSign can flip
@@ -157,11 +157,11 @@ public static partial class AllocationNoteLedger
             Require(Math.Abs(row.Quantity * option.FullNet / option.FullQuantity - row.Net) <= .01000001m, "Quantità e importo non sono proporzionali.");
         }
     }
-    private static Budget BuildBudget(InvoiceArchive archive, FatturaData previous, string prefix, List<RowOption> options, IReadOnlyList<AllocationNoteRow> rows)
+    private static Budget BuildBudget(InvoiceArchive archive, FatturaData previous, string baseHash, List<RowOption> options, IReadOnlyList<AllocationNoteRow> rows)
     {
-        var budget = new Budget { Components = SelectComponentsForRows(previous, prefix, rows) ?? [] };
+        var budget = new Budget { Components = SelectComponentsForRows(previous, baseHash, rows) ?? [] };
         foreach (var row in rows) { var option = options.Single(original => original.Id == row.Target); if (option.Work != null) { var copy = option.Work.Copy(); copy.Net = row.Net; budget.Work.Add(copy); } }
-        foreach (var old in CreateBudget(previous, prefix).Advances)
+        foreach (var old in CreateBudget(previous, baseHash).Advances)
         {
             var values = old.Amounts.Select(a => a.Net).ToArray();
             Require(values.All(v => v >= 0), "Importo anticipo quadro non valido.");

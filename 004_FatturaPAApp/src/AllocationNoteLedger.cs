@@ -80,15 +80,15 @@ public static partial class AllocationNoteLedger
         return restores[0];
     }
 
-    static FatturaPA.Core.FatturaData ResolveCheckedInvoice(InvoiceArchive archive, string xmlPath, string? baseHash, string purpose)
+    static FatturaPA.Core.FatturaData ResolveCheckedInvoice(InvoiceArchive archive, string xmlPath, string? type, string cumulativeBaseHash)
     {
         var invoice = EditableInvoice.ReadForVariation(xmlPath);
         if (!IsCumulative(invoice))
             return invoice;
-        // Cumulative invoices need a specific baseHash value and a non-blank purpose. The purpose
+        // Cumulative invoices need a specific type value and a non-blank cumulativeBaseHash, which
         // is then used as the base hash for resolving.
-        Require(baseHash == StringTable.aph(624595934) && invoice.AllocationNote!.Kind == StringTable.aph(624595495) && !string.IsNullOrWhiteSpace(purpose), StringTable.aph(624592428));
-        return ResolveRestoreBase(archive, InvoiceArchive.FileHash(xmlPath), purpose);
+        Require(type == StringTable.aph(624595934) && invoice.AllocationNote!.Kind == StringTable.aph(624595495) && !string.IsNullOrWhiteSpace(cumulativeBaseHash), StringTable.aph(624592428));
+        return ResolveRestoreBase(archive, InvoiceArchive.FileHash(xmlPath), cumulativeBaseHash);
     }
 
     public static FatturaPA.Core.FatturaData PrepareCumulativeRestore(
