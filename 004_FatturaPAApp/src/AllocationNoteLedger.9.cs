@@ -8,7 +8,7 @@ namespace FatturaPA.App;
 
 public static partial class AllocationNoteLedger
 {
-    private static IEnumerable<string> EnumerateComponentIds(FatturaData invoice)
+    private static IEnumerable<string> CumulativeNoteLines(FatturaData invoice)
     {
         var note = invoice.AllocationNote;
         yield return note.Kind == AllocationNoteKinds.Cumulative
@@ -51,7 +51,7 @@ public static partial class AllocationNoteLedger
         // this path.
         if (note.Credits is not null)
         {
-            foreach (var line in EnumerateComponentIds(invoice))
+            foreach (var line in CumulativeNoteLines(invoice))
                 yield return line;
             yield break;
         }
@@ -80,7 +80,7 @@ public static partial class AllocationNoteLedger
             yield break;
         if (note.Credits is not null)
         {
-            foreach (var line in EnumerateComponentIds(invoice))
+            foreach (var line in CumulativeNoteLines(invoice))
                 yield return line;
             yield break;
         }
