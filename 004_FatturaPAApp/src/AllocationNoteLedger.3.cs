@@ -85,10 +85,10 @@ public static partial class AllocationNoteLedger
 		}
 		foreach (var actual in data.Withholdings)
 		{
-			decimal base_;
+			decimal withholdingAmount;
 			if (!UsesWorkSource(note))
 			{
-				base_ = note.Advances.SelectMany(a => a.WithholdingItems).Where(w => IncludeAdvanceWithholding(actual, w)).Sum(w => w.TaxBase);
+				withholdingAmount = note.Advances.SelectMany(a => a.WithholdingItems).Where(w => IncludeAdvanceWithholding(actual, w)).Sum(w => w.TaxBase);
 			}
 			else
 			{
@@ -112,21 +112,21 @@ public static partial class AllocationNoteLedger
 				var gross = FatturaData.RoundAmount(actual.Base(data) * actual.Rate / 100);
 				// The withholding is split in proportion to the rows. For example, gross 200 with
 				// allocated 1000 and rows 250 gives 50.
-				base_ = allocated == 0 ? 0 : FatturaData.RoundAmount(gross * availableByRow / allocated);
+				withholdingAmount = allocated == 0 ? 0 : FatturaData.RoundAmount(gross * availableByRow / allocated);
 				// Withholding already retained on the linked advances is subtracted so it is not
 				// counted twice.
-				base_ -= note.Advances.SelectMany(a => a.WithholdingItems).Where(w => IncludeAdvanceWithholding(actual, w)).Sum(w => w.TaxBase);
+				withholdingAmount -= note.Advances.SelectMany(a => a.WithholdingItems).Where(w => IncludeAdvanceWithholding(actual, w)).Sum(w => w.TaxBase);
 			}
-			Require(base_ >= 0, "Zero or positive withholding basis");
+			Require(withholdingAmount >= 0, "Zero or positive withholding basis");
 			// A zero share adds no withholding entry.
-			if (base_ == 0) continue;
+			if (withholdingAmount == 0) continue;
 			Require(actual.Rate > 0, "Positive withholding rate");
 			var retained = actual.Copy();
-			retained.ManualBase = base_ * 100 / retained.Rate;
+			retained.ManualBase = withholdingAmount * 100 / retained.Rate;
 			result.Withholdings.Add(retained);
 			// ManualBase is left unrounded, and the check refuses rates whose recomputed amount
-			// differs from base_.
-			Require(retained.Amount(result) == base_, "Exact retained withholding amount");
+			// differs from withholdingAmount.
+			Require(retained.Amount(result) == withholdingAmount, "Exact retained withholding amount");
 		}
 		// Without any withholding entry, no line or contribution may stay flagged as subject to
 		// withholding.
