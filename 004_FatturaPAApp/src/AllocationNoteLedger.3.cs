@@ -66,8 +66,7 @@ public static partial class AllocationNoteLedger
 			// data.Contributions.
 			foreach (var r in note.Rows.Where(r => r.Id.StartsWith("C:", StringComparison.Ordinal)))
 			{
-				var r_ = r.Id;
-				var i = int.Parse(r_.Substring(2, r_.Length - 2), CultureInfo.InvariantCulture);
+				var i = int.Parse(r.Id.Substring(2, r.Id.Length - 2), CultureInfo.InvariantCulture);
 				result.Contributions.Add(CopyContributionForNet(data.Contributions[i], r.Net));
 			}
 		}
