@@ -172,7 +172,6 @@ public static partial class AllocationNoteLedger
     public static IEnumerable<XElement> Metadata(FatturaPA.Core.FatturaData d, int line)
     {
         if (d.AllocationNote is null || line != 1) yield break;
-        if (d.AllocationNote is null || line != 1) yield break;
         const int max = 200000;
         string json = DocumentAccounting.JsonValue(d);
         byte[] bytes = Encoding.UTF8.GetBytes(json);
