@@ -186,7 +186,7 @@ public static partial class AllocationNoteLedger {
         var note = new AllocationNote { BaseHash = baseHash,
             SourceHash = sourceHash, SourceNumber = original.Documento.Numero,
             SourceDate = original.Documento.Data,
-            Kind = type == "TD04" ? "creditNote" : "debitNote",
+            Kind = type == "TD04" ? AllocationNote.CreditNote : AllocationNote.DebitNote,
             Reason = reason.Trim() };
         foreach (var w in p.Work) {
             var x = w.Copy();
@@ -238,7 +238,7 @@ public static partial class AllocationNoteLedger {
         if (n.NoteStamp is { } sp) Require(Enum.IsDefined(sp.Mode)
             && !sp.ChargeCustomer && !sp.SubjectToWithholding
             && !sp.IncludeInContributionBase, "bollo di nota non riconosciuto da scheda tecnica");
-        Require((n.Kind == "creditNote" || n.Kind == "debitNote")
+        Require((n.Kind == AllocationNote.CreditNote || n.Kind == AllocationNote.DebitNote)
             && (!requireReviewed || (n.Reviewed && n.ReviewedDate.Date
             == f.Documento.Data.Date)) && n.Reason.Trim().Length is > 0 and <= 120,
             "nota non revisionata o causale non valida");
@@ -249,13 +249,13 @@ public static partial class AllocationNoteLedger {
             && f.Documento.Data.Date >= n.SourceDate.Date
             && f.Documento.Data.Date <= DateTime.Today,
             "fattura sorgente o data nota non coerenti");
-        var baseOriginal = n.Kind == "debitNote" ? ResolveRestoreBase(a, n.SourceHash, n.BaseHash)
+        var baseOriginal = n.Kind == AllocationNote.DebitNote ? ResolveRestoreBase(a, n.SourceHash, n.BaseHash)
             : null;
         // A credit note must be based on its own source. A debit note must restore from a TD04
         // credit note that shares its base.
-        Require(n.Kind == "creditNote" ? n.SourceHash == n.BaseHash
+        Require(n.Kind == AllocationNote.CreditNote ? n.SourceHash == n.BaseHash
             : baseOriginal?.AllocationNote?.BaseHash == n.BaseHash
-            && baseOriginal.AllocationNote.Kind == "creditNote"
+            && baseOriginal.AllocationNote.Kind == AllocationNote.CreditNote
             && baseOriginal.Documento.TipoDocumento == "TD04",
             "fonte di addebito non canonica");
         // The note must use work scopes exactly when the original had work allocations.
