@@ -62,8 +62,8 @@ public sealed partial class AllocationNoteDialog : Form
         // Committing a dirty cell at once makes CellValueChanged fire as soon as a combo value is
         // picked, without leaving the cell. The empty DataError handler keeps the grid from
         // showing its default error dialog.
-        SizeChanged+=Add;byRowsCheck.CheckedChanged+=(_,_)=>{rowsGrid.Visible=byRowsCheck.Checked;layout.RowStyles[3].SizeType=byRowsCheck.Checked?SizeType.Percent:SizeType.Absolute;layout.RowStyles[3].Height=byRowsCheck.Checked?60:0;layout.RowStyles[5].Height=byRowsCheck.Checked?40:100;};rowsGrid.CellValueChanged+=Add;rowsGrid.CurrentCellDirtyStateChanged+=(_,_)=>{if(rowsGrid.IsCurrentCellDirty)rowsGrid.CommitEdit(DataGridViewDataErrorContexts.Commit);};rowsGrid.DataError+=(_,_)=>{};
-        percentBox.ValueChanged+=Clear;reasonBox.TextChanged+=Clear;noteDatePicker.ValueChanged+=Clear;
+        SizeChanged+=OnSizeOrCellChanged;byRowsCheck.CheckedChanged+=(_,_)=>{rowsGrid.Visible=byRowsCheck.Checked;layout.RowStyles[3].SizeType=byRowsCheck.Checked?SizeType.Percent:SizeType.Absolute;layout.RowStyles[3].Height=byRowsCheck.Checked?60:0;layout.RowStyles[5].Height=byRowsCheck.Checked?40:100;};rowsGrid.CellValueChanged+=OnSizeOrCellChanged;rowsGrid.CurrentCellDirtyStateChanged+=(_,_)=>{if(rowsGrid.IsCurrentCellDirty)rowsGrid.CommitEdit(DataGridViewDataErrorContexts.Commit);};rowsGrid.DataError+=(_,_)=>{};
+        percentBox.ValueChanged+=DiscardPreview;reasonBox.TextChanged+=DiscardPreview;noteDatePicker.ValueChanged+=DiscardPreview;
         var actionButtons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true};DisplayClosure.Button(actionButtons,StringTable.aph(624596749),Clear);var cancel=new Button{Text=StringTable.aph(624609029),AutoSize=true,DialogResult=DialogResult.Cancel};actionButtons.Controls.Add(cancel);layout.Controls.Add(actionButtons,0,7);CancelButton=cancel;Clear();
     }
     public FatturaData Result { get=>result; private set=>result=value; }
@@ -100,13 +100,13 @@ public sealed partial class AllocationNoteDialog : Form
     /// A resize keeps the review text wrapped inside the form; a changed grid value discards the
     /// preview.
     /// </summary>
-    private void Add(object? sender,EventArgs e){reviewedCheck.MaximumSize=new Size(ClientSize.Width-40,0);if(sender==rowsGrid)Clear(sender,e);}
+    private void OnSizeOrCellChanged(object? sender,EventArgs e){reviewedCheck.MaximumSize=new Size(ClientSize.Width-40,0);if(sender==rowsGrid)DiscardPreview(sender,e);}
     /// <summary>Discards the preview and reloads the rows still available on the source.</summary>
     public void Clear()
     {
-        Clear(this,EventArgs.Empty);rowOptions=AllocationNoteLedger.AvailableRows(archive,sourcePath,noteType,null,cumulativeBaseHash);rowsGrid.Rows.Clear();
+        DiscardPreview(this,EventArgs.Empty);rowOptions=AllocationNoteLedger.AvailableRows(archive,sourcePath,noteType,null,cumulativeBaseHash);rowsGrid.Rows.Clear();
         for(int i=0;i<rowOptions.Count;i++){var option=rowOptions[i];var index=rowsGrid.Rows.Add(option.Description,option.Unit,option.Nature.Length>0?option.Nature:option.Rate.ToString("0.##",CultureInfo.CurrentCulture)+"%",option.Effect,option.Quantity,option.Net,StringTable.aph(624597249),0m.ToString(CultureInfo.CurrentCulture));rowsGrid.Rows[index].Tag=i.ToString(CultureInfo.InvariantCulture);}
     }
     /// <summary>A changed percentage, reason, date or row discards the preview and its review.</summary>
-    private void Clear(object? sender,EventArgs e){preview=null;reviewedCheck.Checked=false;previewBox.Text=string.Empty;}
+    private void DiscardPreview(object? sender,EventArgs e){preview=null;reviewedCheck.Checked=false;previewBox.Text=string.Empty;}
 }
