@@ -18,12 +18,12 @@ public static partial class AllocationNoteLedger {
     }
 
     /// <summary>
-    /// Adds sign times every note amount into f. Each component, scope, advance, rate and
-    /// withholding of the note must already exist in f, or Require throws.
+    /// Adds sign times every note amount into budget. Each component, scope, advance, rate and
+    /// withholding of the note must already exist in budget, or Require throws.
     /// </summary>
-    static void ApplyScaled(Budget f, Budget c, decimal sign) {
-        foreach (var cc in c.Components) {
-            var p = f.Components.SingleOrDefault(x => x.Id == cc.Id
+    static void ApplyScaled(Budget budget, Budget note, decimal sign) {
+        foreach (var cc in note.Components) {
+            var p = budget.Components.SingleOrDefault(x => x.Id == cc.Id
                 && x.Direction == cc.Direction);
             Require(p != null, "componente estraneo alla nota");
             p.Amount += sign * cc.Amount;
@@ -31,18 +31,18 @@ public static partial class AllocationNoteLedger {
             // advance whose Line equals Main. If no such advance exists, only the component amount
             // changes.
             if (cc.Id.StartsWith("Advance:") && cc.Id != AdvancePensionLedger.Id) {
-                var a = f.Advances.SingleOrDefault(i => i.SourceHash == cc.Main);
+                var a = budget.Advances.SingleOrDefault(i => i.SourceHash == cc.Main);
                 if (a != null)
                     a.Rounding += sign * cc.Direction * cc.Amount;
             }
         }
-        foreach (var ca in c.Work) {
-            var p = f.Work.SingleOrDefault(x => WorkAllocationKey(x) == WorkAllocationKey(ca));
+        foreach (var ca in note.Work) {
+            var p = budget.Work.SingleOrDefault(x => WorkAllocationKey(x) == WorkAllocationKey(ca));
             Require(p != null, "ambito lavori estraneo alla nota");
             p.Net += sign * ca.Net;
         }
-        foreach (var ca in c.Advances) {
-            var p = f.Advances.SingleOrDefault(x => x.Number == ca.Number
+        foreach (var ca in note.Advances) {
+            var p = budget.Advances.SingleOrDefault(x => x.Number == ca.Number
                 && x.Date.Date == ca.Date.Date);
             Require(p != null, "anticipo fatturato esatto non trovato");
             foreach (var at in ca.Amounts) {
