@@ -69,8 +69,8 @@ public static partial class AllocationNoteLedger
 	{
 		var note = data.AllocationNote!;
 		var rows = BuildAllocationRows(archive, Base(archive, note.BaseHash), note.BaseHash);
-		var kinds = Entries(archive, excluded);
-		if (note.Rows == null && !kinds.Any(e => e.Data.AllocationNote?.BaseHash == note.BaseHash)) return;
+		var entries = Entries(archive, excluded);
+		if (note.Rows == null && !entries.Any(e => e.Data.AllocationNote?.BaseHash == note.BaseHash)) return;
 		ValidateRowsAgainstNotes(AvailableRows(archive, path, data.Documento.TipoDocumento, excluded, note.BaseHash), MatchNoteRows(note, rows));
 	}
 
