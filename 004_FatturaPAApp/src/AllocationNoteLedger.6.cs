@@ -39,8 +39,8 @@ public static partial class AllocationNoteLedger
         {
             var archived = FindByHash(archive, advance.SourceHash);
             var prior = EditableInvoice.ReadForVariation(archived.XmlPath);
-            var priorBudget = InvoicedAdvanceRules.FromInvoice(prior, advance.SourceHash);
-            var action = AdvancePensionLedger.Normalize(priorBudget, advance);
+            var priorAdvance = InvoicedAdvanceRules.FromInvoice(prior, advance.SourceHash);
+            var portion = AdvancePensionLedger.Normalize(priorAdvance, advance);
             var terms = prior.DocumentAdjustmentLines();
             foreach (var tax in advance.Amounts)
             {
@@ -80,37 +80,37 @@ public static partial class AllocationNoteLedger
                 }
                 // Every tax bucket of the advance must map to at least one archived row.
                 Require(local.Count > 0, "Riga anticipo non trovata nell'archivio.");
-                var alternatives = new decimal[local.Count];
+                var shares = new decimal[local.Count];
                 for (int i = 0; i < local.Count; i++)
-                if (local[i].ContributionIndex >= 0) alternatives[i] = action.Pensions?.SingleOrDefault(p => p.Type == prior.Contributions[local[i].ContributionIndex].Type && p.Rate == prior.Contributions[local[i].ContributionIndex].VatRate)?.Amount ?? 0;
+                if (local[i].ContributionIndex >= 0) shares[i] = portion.Pensions?.SingleOrDefault(p => p.Type == prior.Contributions[local[i].ContributionIndex].Type && p.Rate == prior.Contributions[local[i].ContributionIndex].VatRate)?.Amount ?? 0;
                 // The target is what remains of this tax bucket after the contribution amounts
                 // already recorded for the advance.
-                var target = tax.Net - alternatives.Sum();
+                var target = tax.Net - shares.Sum();
                 Require(target >= 0, "Contributo anticipo non valido.");
-                var totalAdvanceTaxable = priorBudget.Amounts.Single(a => a.Rate == tax.Rate && (a.Nature ?? "") == tax.Nature && SameText(a.Reference, tax.Reference) && a.Withholding == tax.Withholding).Net;
-                var totalPension = priorBudget.Pensions?.Where(p => p.Rate == tax.Rate && p.SubjectToVat && SameText(p.Reference, tax.Reference)).Sum(p => p.Amount) ?? 0m;
+                var totalAdvanceTaxable = priorAdvance.Amounts.Single(a => a.Rate == tax.Rate && (a.Nature ?? "") == tax.Nature && SameText(a.Reference, tax.Reference) && a.Withholding == tax.Withholding).Net;
+                var totalPension = priorAdvance.Pensions?.Where(p => p.Rate == tax.Rate && p.SubjectToVat && SameText(p.Reference, tax.Reference)).Sum(p => p.Amount) ?? 0m;
                 var totalAdvance = totalAdvanceTaxable - totalPension;
                 // Each fiscal-term row gets a share of the target in proportion to its size within
                 // the advance, net of VAT-subject pensions. For example, FullNet 10, target 500
                 // and totalAdvance 1000 give 5.00. A zero total is allowed only when the target is
                 // also zero.
-                for (int i = 0; i < local.Count; i++) if (local[i].Id.StartsWith("advterm:")) { Require(totalAdvance > 0 || target == 0, "Impossibile assegnare il contributo."); alternatives[i] = totalAdvance == 0 ? 0 : FatturaData.RoundAmount(local[i].FullNet * target / totalAdvance); }
+                for (int i = 0; i < local.Count; i++) if (local[i].Id.StartsWith("advterm:")) { Require(totalAdvance > 0 || target == 0, "Impossibile assegnare il contributo."); shares[i] = totalAdvance == 0 ? 0 : FatturaData.RoundAmount(local[i].FullNet * target / totalAdvance); }
                 // The fiscal-term shares are subtracted from the target. Contribution amounts were
                 // already taken out of the target above.
-                var residual = target - Enumerable.Range(0, local.Count).Where(i => local[i].Id.StartsWith("advterm:")).Sum(i => alternatives[i]);
-                var editable = Enumerable.Range(0, local.Count).Where(i => !local[i].Id.StartsWith("advterm:") && alternatives[i] == 0).ToArray();
+                var residual = target - Enumerable.Range(0, local.Count).Where(i => local[i].Id.StartsWith("advterm:")).Sum(i => shares[i]);
+                var editable = Enumerable.Range(0, local.Count).Where(i => !local[i].Id.StartsWith("advterm:") && shares[i] == 0).ToArray();
                 // The residual goes to the line rows and to the contribution rows with no recorded
                 // amount; recorded amounts stay. It is spread in proportion to each row's FullNet.
-                if (residual > 0) { Require(editable.Length > 0, "Contributo anticipo non assegnabile."); var adjusted = SplitProportionally(residual, editable.Select(i => local[i].FullNet).ToArray()); for (int j = 0; j < editable.Length; j++) alternatives[editable[j]] = adjusted[j]; }
+                if (residual > 0) { Require(editable.Length > 0, "Contributo anticipo non assegnabile."); var adjusted = SplitProportionally(residual, editable.Select(i => local[i].FullNet).ToArray()); for (int j = 0; j < editable.Length; j++) shares[editable[j]] = adjusted[j]; }
                 // Rows whose share is zero are dropped from the options.
-                for (int i = 0; i < local.Count; i++) if (alternatives[i] != 0)
+                for (int i = 0; i < local.Count; i++) if (shares[i] != 0)
                 {
                     var old = local[i];
                     // Quantity must be rescaled before FullNet is overwritten so the unit price
                     // stays the same. For example, FullNet 200, quantity 4 and a share of 50 give
                     // quantity 1.
-                    old.FullQuantity *= alternatives[i] / old.FullNet;
-                    old.FullNet = alternatives[i]; old.Net = old.FullNet; old.Quantity = old.FullQuantity;
+                    old.FullQuantity *= shares[i] / old.FullNet;
+                    old.FullNet = shares[i]; old.Net = old.FullNet; old.Quantity = old.FullQuantity;
                     // The suffix keeps advance descriptions apart from work rows, because
                     // descriptions must be unique.
                     if (budget.Work.Count > 0) old.Description += " · origine fatture";
