@@ -32,7 +32,7 @@ public static partial class InvoicedAdvanceRules
         if (source.Withholdings.GroupBy(w => (w.Type, w.Reason.Trim(), w.Amount(source))).Any(g => g.Count() > 1))
             throw new UserActionException("Una fattura che materializza anticipazioni non può contenere ritenute identiche nello stesso tipo, causale e importo.");
 
-        var invoice = new InvoicedAdvance
+        var advance = new InvoicedAdvance
         {
             Number = source.Documento.Numero,
             Date = source.Documento.Data,
@@ -48,7 +48,7 @@ public static partial class InvoicedAdvanceRules
         // Contributions are folded in with the commercial lines. Lines merge only when rate,
         // nature, reference and withholding flag all match, so net 100 and 50 at 22% with one
         // reference become a single 150.
-        invoice.Amounts = source.CommercialLines().Select(l => l.Tax)
+        advance.Amounts = source.CommercialLines().Select(l => l.Tax)
             .Concat(source.Contributions.Select(c => new AdvanceTaxAmount
             {
                 Rate = c.VatRate,
@@ -70,10 +70,10 @@ public static partial class InvoicedAdvanceRules
         var references = new Dictionary<(decimal Rate, string Nature, bool Withholding), string>();
         // The second pass runs only with document adjustments and at least one N1, N2, N3 or N6
         // amount. It drops the reference from the key.
-        if (source.DocumentAdjustments.Count > 0 && invoice.Amounts.Any(a => a.Nature is "N1" or "N2" or "N3" or "N6"))
+        if (source.DocumentAdjustments.Count > 0 && advance.Amounts.Any(a => a.Nature is "N1" or "N2" or "N3" or "N6"))
         {
             var coalesced = new List<AdvanceTaxAmount>();
-            foreach (var groupedByTax in invoice.Amounts.GroupBy(a => (a.Rate, a.Nature, a.Withholding)))
+            foreach (var groupedByTax in advance.Amounts.GroupBy(a => (a.Rate, a.Nature, a.Withholding)))
             {
                 // Groups with no reference at all pass through unmerged.
                 if (groupedByTax.All(a => string.IsNullOrWhiteSpace(a.Reference)))
@@ -99,23 +99,23 @@ public static partial class InvoicedAdvanceRules
                     Net = groupedByTax.Sum(a => a.Net)
                 });
             }
-            invoice.Amounts = coalesced;
+            advance.Amounts = coalesced;
         }
-        invoice.Withholdings = source.Withholdings.Select(w => new AdvanceWithholding
+        advance.Withholdings = source.Withholdings.Select(w => new AdvanceWithholding
         {
             Type = w.Type, Reason = w.Reason, Amount = w.Amount(source), Rate = w.Rate
         }).ToList();
         // SourceIndex is the position in Contributions before entries without a nature are
         // filtered out, so indices can skip.
         if (source.Contributions.Count > 0)
-            invoice.Pensions = source.Contributions.Select((c, i) => new AdvancePension
+            advance.Pensions = source.Contributions.Select((c, i) => new AdvancePension
             {
                 Type = c.Type, Rate = c.VatRate, Nature = c.Nature ?? string.Empty, Net = c.Amount(source),
                 Withholding = c.SubjectToWithholding, Reference = references.GetValueOrDefault(
                     (c.VatRate, c.Nature ?? string.Empty, c.SubjectToWithholding), string.Empty),
                 SourceIndex = i
             }).Where(p => p.Nature.Length > 0).ToList();
-        return invoice;
+        return advance;
     }
 
     /// <summary>
