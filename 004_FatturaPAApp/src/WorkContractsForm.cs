@@ -318,7 +318,7 @@ public sealed class WorkCoverage : IWorkJournalEntry
 /// <summary>Explicit, required statement for cancelling active sal coverage.</summary>
 public sealed class WorkCoverageCancelDialog : Form
 {
-    readonly TextBox detail = new() { Dock = DockStyle.Top, MaxLength = 500 };
+    readonly TextBox reasonBox = new() { Dock = DockStyle.Top, MaxLength = 500 };
     readonly CheckBox confirmation = new()
     {
         AutoSize = true,
@@ -326,7 +326,7 @@ public sealed class WorkCoverageCancelDialog : Form
         Text = "Confermo la motivazione ed esamino l'originale prima della sostituzione"
     };
 
-    public string Reason => detail.Text.Trim();
+    public string Reason => reasonBox.Text.Trim();
 
     public WorkCoverageCancelDialog()
     {
@@ -341,11 +341,11 @@ public sealed class WorkCoverageCancelDialog : Form
             Dock = DockStyle.Fill,
             Text = "L'originale non viene cancellato: viene sostituito da un annullamento collegato."
         });
-        layout.Controls.Add(detail);
+        layout.Controls.Add(reasonBox);
         layout.Controls.Add(confirmation);
         // Any edit to the reason unticks the confirmation, so the tick always refers to the final
         // text.
-        detail.TextChanged += (_, _) => confirmation.Checked = false;
+        reasonBox.TextChanged += (_, _) => confirmation.Checked = false;
         var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill };
         DisplayClosure.Button(buttons, "Conferma annullamento", Confirm);
         buttons.Controls.Add(new Button { Text = "Chiudi", AutoSize = true, DialogResult = DialogResult.Cancel });
