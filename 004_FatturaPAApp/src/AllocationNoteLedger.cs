@@ -5,10 +5,10 @@ public static partial class AllocationNoteLedger
 {
     /// <summary>
     /// Sums the quantities of every note in the list per work allocation key, so that one row
-    /// cannot be over-credited by several notes added together. The invoice with excludeHash is
+    /// cannot be over-credited by several notes added together. The invoice at exclude is
     /// left out of the remaining totals.
     /// </summary>
-    static void ValidateAllocationLedger(InvoiceArchive archive, IReadOnlyList<FatturaPA.Core.FatturaData> invoices, string excludeHash)
+    static void ValidateAllocationLedger(InvoiceArchive archive, IReadOnlyList<FatturaPA.Core.FatturaData> invoices, string exclude)
     {
         foreach (var group in invoices.Where(i => i.AllocationNote?.Allocations is not null)
             .SelectMany(i => i.AllocationNote!.Allocations!)
@@ -17,7 +17,7 @@ public static partial class AllocationNoteLedger
             var first = group.First();
             var store = new WorkProgressStore(archive);
             var sal = store.Sal(first.SalId);
-            var limits = WorkProgressLedger.Remaining(archive, store.Job(first.JobId), sal, excludeHash);
+            var limits = WorkProgressLedger.Remaining(archive, store.Job(first.JobId), sal, exclude);
             // The combined quantity for a progress row must not exceed what remains on that row.
             // For example, with 10 remaining, notes of 6 and 5 fail together even though each
             // passes alone.
@@ -28,7 +28,7 @@ public static partial class AllocationNoteLedger
             .GroupBy(a => a.SourceHash))
         {
             var baseAdvance = ResolveInvoicedAdvance(archive, group.First());
-            var remaining = PartialAdvanceLedger.Remaining(archive, baseAdvance, excludeHash);
+            var remaining = PartialAdvanceLedger.Remaining(archive, baseAdvance, exclude);
             var advances = group.Select(a => a.Copy()).ToList();
             // Single throws if no remaining amount matches the rate, nature, tax nature and
             // cumulative flag, or if more than one does. A tax line must therefore match exactly
