@@ -49,16 +49,16 @@ public static partial class AllocationNoteLedger
 	}
 
 	/// <summary>Prepares allocation data from the rows still available for the base.</summary>
-	private static FatturaData? BuildAllocationData(InvoiceArchive archive, string path, string kind, decimal percent, string reason, string number, DateTime date, string cumulativeBaseHash)
+	private static FatturaData? BuildAllocationData(InvoiceArchive archive, string path, string type, decimal percent, string reason, string number, DateTime date, string cumulativeBaseHash)
 	{
-		var checkedInvoice = ResolveCheckedInvoice(archive, path, kind, cumulativeBaseHash);
-		var baseHash = kind == "TD04" ? InvoiceArchive.FileHash(path) : checkedInvoice.AllocationNote?.BaseHash;
+		var checkedInvoice = ResolveCheckedInvoice(archive, path, type, cumulativeBaseHash);
+		var baseHash = type == "TD04" ? InvoiceArchive.FileHash(path) : checkedInvoice.AllocationNote?.BaseHash;
 		// No note data is built when the base needs no advance match, has no adjustments or
 		// advances, has no row already allocated and is referenced by no other note.
 		if (!RequiresAdvanceMatch(Base(archive, baseHash ?? "")) && !HasAdjustmentsOrAdvances(Base(archive, baseHash ?? "")) && !BuildAllocationRows(archive, Base(archive, baseHash ?? ""), baseHash ?? "").Any(r => r.AlreadyAllocated) && !Entries(archive, null).Any(e => e.Data.AllocationNote?.BaseHash == baseHash)) return null;
 		// Zero amounts are dropped before SelectRow, which rejects values that are not positive.
-		var rows = AvailableRows(archive, path, kind, null, cumulativeBaseHash).Where(r => !r.Id.StartsWith("advance:")).Select(r => (r, amount: r.Quantity == percent ? r.Net : FatturaData.RoundAmount(r.Net * percent / r.Quantity))).Where(x => x.amount > 0).Select(x => SelectRow(x.r, "ImportoPartita", x.amount)).ToList();
-		return PrepareRows(archive, path, kind, rows, reason, number, date, cumulativeBaseHash);
+		var rows = AvailableRows(archive, path, type, null, cumulativeBaseHash).Where(r => !r.Id.StartsWith("advance:")).Select(r => (r, amount: r.Quantity == percent ? r.Net : FatturaData.RoundAmount(r.Net * percent / r.Quantity))).Where(x => x.amount > 0).Select(x => SelectRow(x.r, "ImportoPartita", x.amount)).ToList();
+		return PrepareRows(archive, path, type, rows, reason, number, date, cumulativeBaseHash);
 	}
 
 	private static List<AllocationNoteRowDescription> BuildRowDescriptions(List<RowOption> options, IReadOnlyList<AllocationNoteRow> rows)
