@@ -29,10 +29,10 @@ public static partial class AllocationNoteLedger
 		actual.DocumentReferences.Select(ReferenceKey).SequenceEqual(base_.DocumentReferences.Select(ReferenceKey));
 
 	static bool SameWithholdingsAndContributions(FatturaData actual, FatturaData base_) =>
-		actual.Withholdings.Select(w => (object)(w.Nature, w.Reference, w.Rate, w.Amount(actual)))
-			.SequenceEqual(base_.Withholdings.Select(w => (object)(w.Nature, w.Reference, w.Rate, w.Amount(base_)))) &&
-		actual.Contributions.Select(c => (object)(c.Rate, c.SubjectToWithholding, SalLedger.PensionContributionBase(actual, c)))
-			.SequenceEqual(base_.Contributions.Select(c => (object)(c.Rate, c.SubjectToWithholding, SalLedger.PensionContributionBase(base_, c))));
+		actual.Withholdings.Select(w => (w.Nature, w.Reference, w.Rate, w.Amount(actual)))
+			.SequenceEqual(base_.Withholdings.Select(w => (w.Nature, w.Reference, w.Rate, w.Amount(base_)))) &&
+		actual.Contributions.Select(c => (c.Rate, c.SubjectToWithholding, SalLedger.PensionContributionBase(actual, c)))
+			.SequenceEqual(base_.Contributions.Select(c => (c.Rate, c.SubjectToWithholding, SalLedger.PensionContributionBase(base_, c))));
 
 	static void ApplyBudgetToInvoice(FatturaData data, Budget budget)
 	{
