@@ -107,7 +107,7 @@ public sealed partial class ForeignIntegrationForm
       /// Adds a labelled field in the next cell of the two-column data layout, label first so
       /// AssociatedLabel finds it.
       /// </summary>
-      public void dmp(string label, Control control)
+      public void AddField(string label, Control control)
       {
          var cell = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true,
             FlowDirection = FlowDirection.TopDown, WrapContents = false };
@@ -118,12 +118,12 @@ public sealed partial class ForeignIntegrationForm
          nextRow++;
       }
 
-      public void dmp(object? sender, EventArgs e) => conversionLayout.PerformLayout();
+      public void OnMainLayoutResized(object? sender, EventArgs e) => conversionLayout.PerformLayout();
    }
 
    private sealed partial class ConversionPanel
    {
-      public void dmc(string label, Control control)
+      public void AddField(string label, Control control)
       {
          layout.Controls.Add(new Label { Text = label, AutoSize = true });
          layout.Controls.Add(control);
@@ -132,7 +132,7 @@ public sealed partial class ForeignIntegrationForm
       /// <summary>
       /// Loads an original PDF as the source and shows its text for review.
       /// </summary>
-      public void dmc(object? sender, EventArgs e)
+      public void OnLoadOriginalPdfClick(object? sender, EventArgs e)
       {
          try
          {
@@ -148,7 +148,7 @@ public sealed partial class ForeignIntegrationForm
       /// <summary>
       /// The rate fields only apply to a currency other than EUR.
       /// </summary>
-      public void dmc()
+      public void UpdateRateFieldsEnabled()
       {
          var foreign = form.currency.Text.Length > 0 && form.currency.Text != "EUR";
          foreach ( var control in new Control[] { form.rate, form.rateDate, form.dateBasis,
@@ -161,7 +161,7 @@ public sealed partial class ForeignIntegrationForm
       /// </summary>
       private void Changed() => form.conversionReviewed.Checked = false;
 
-      public void OnCurrencyChanged(object? sender, EventArgs e) { Changed(); dmc(); }
+      public void OnCurrencyChanged(object? sender, EventArgs e) { Changed(); UpdateRateFieldsEnabled(); }
       public void OnUnitsChanged(object? sender, EventArgs e) => Changed();
       public void OnRateDateChanged(object? sender, EventArgs e) => Changed();
       public void OnDateBasisChanged(object? sender, EventArgs e) => Changed();
@@ -176,7 +176,7 @@ public sealed partial class ForeignIntegrationForm
       /// New grid rows start at quantity 1 and 22%; from the "apply" button the text of the loaded
       /// original is applied to its form.
       /// </summary>
-      public void dng(object? sender, EventArgs e)
+      public void OnRowDefaultsOrApplyOriginal(object? sender, EventArgs e)
       {
          if ( e is DataGridViewRowEventArgs row )
          {
@@ -196,7 +196,7 @@ public sealed partial class ForeignIntegrationForm
       /// chosen, otherwise the operation date). On request the rate fields are filled; the
       /// automatic check fills them only while no rate is entered and otherwise compares.
       /// </summary>
-      public async Task dno(bool automatic)
+      public async Task CheckEcbRateAsync(bool automatic)
       {
          var key = form.RateKey();
          if ( form.rateCheckRunning || (automatic && form.checkedRateKey == key) ) return;
@@ -224,7 +224,7 @@ public sealed partial class ForeignIntegrationForm
 
       private void Changed() => form.rateCheckPassed = false;
 
-      public async void OnShown(object? sender, EventArgs e) => await dno(true);
+      public async void OnShown(object? sender, EventArgs e) => await CheckEcbRateAsync(true);
       public void OnCurrencySelected(object? sender, EventArgs e) => Changed();
       public void OnOriginalDateChanged(object? sender, EventArgs e) => Changed();
       public void OnOperationDateChanged(object? sender, EventArgs e) => Changed();
@@ -237,7 +237,7 @@ public sealed partial class ForeignIntegrationForm
 
    private sealed partial class VariationPanel
    {
-      public void dms(string label, Control control)
+      public void AddField(string label, Control control)
       {
          layout.Controls.Add(new Label { Text = label, AutoSize = true });
          layout.Controls.Add(control);
@@ -246,7 +246,7 @@ public sealed partial class ForeignIntegrationForm
       /// <summary>
       /// Lists the archived foreign integrations a variation can refer to.
       /// </summary>
-      public void dms(object? sender, EventArgs e)
+      public void OnListTargetsClick(object? sender, EventArgs e)
       {
          try
          {

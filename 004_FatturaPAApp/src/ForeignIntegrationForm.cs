@@ -192,20 +192,20 @@ public sealed partial class ForeignIntegrationForm : Form
          StringTable.aph(624669681), StringTable.aph(624669600) });
       // A default type is selected here; review mode may clear it again so the user has to choose.
       documentType.SelectedIndex = 0;
-      host.dmp(StringTable.aph(624669536), documentType);
-      host.dmp(StringTable.aph(624669513), numberBox);
-      host.dmp(StringTable.aph(624669486), supplierName);
-      host.dmp(StringTable.aph(624669445), supplierCountry);
-      host.dmp(StringTable.aph(624667881), supplierVatId);
-      host.dmp(StringTable.aph(624667867), supplierAddress);
-      host.dmp(StringTable.aph(624667825), supplierCity);
-      host.dmp(StringTable.aph(624667780), supplierPostalCode);
-      host.dmp(StringTable.aph(624667760), originalNumber);
-      host.dmp(StringTable.aph(624667694), originalDate);
-      host.dmp(StringTable.aph(624667665), receivedDate);
-      host.dmp(StringTable.aph(624668142), operationDate);
-      host.dmp(StringTable.aph(624668114), documentDate);
-      host.dmp(StringTable.aph(624668079), originalSdiId);
+      host.AddField(StringTable.aph(624669536), documentType);
+      host.AddField(StringTable.aph(624669513), numberBox);
+      host.AddField(StringTable.aph(624669486), supplierName);
+      host.AddField(StringTable.aph(624669445), supplierCountry);
+      host.AddField(StringTable.aph(624667881), supplierVatId);
+      host.AddField(StringTable.aph(624667867), supplierAddress);
+      host.AddField(StringTable.aph(624667825), supplierCity);
+      host.AddField(StringTable.aph(624667780), supplierPostalCode);
+      host.AddField(StringTable.aph(624667760), originalNumber);
+      host.AddField(StringTable.aph(624667694), originalDate);
+      host.AddField(StringTable.aph(624667665), receivedDate);
+      host.AddField(StringTable.aph(624668142), operationDate);
+      host.AddField(StringTable.aph(624668114), documentDate);
+      host.AddField(StringTable.aph(624668079), originalSdiId);
       var refreshLines = new Button { Text = StringTable.aph(624668002),
          AutoSize = true };
       refreshLines.Click += state.OnLinesChanged;
@@ -230,7 +230,7 @@ public sealed partial class ForeignIntegrationForm : Form
          ("Aliquota IVA", StringTable.aph(624666857), 80) } )
          lines.Columns.Add(new DataGridViewTextBoxColumn { Name = name,
             HeaderText = header, FillWeight = weight });
-      lines.DefaultValuesNeeded += Callbacks.Shared.dng;
+      lines.DefaultValuesNeeded += Callbacks.Shared.OnRowDefaultsOrApplyOriginal;
       linesLayout.Controls.Add(lines, 0, 1);
       var addLine = new Button { Text = StringTable.aph(624666878),
          AutoSize = true, Dock = DockStyle.Left };
@@ -245,7 +245,7 @@ public sealed partial class ForeignIntegrationForm : Form
       browse.Click += state.OnBrowseClick;
       actions.Controls.Add(browse);
       actions.Controls.Add(generateButton);
-      host.mainLayout.SizeChanged += host.dmp;
+      host.mainLayout.SizeChanged += host.OnMainLayoutResized;
       var primary = new Button { Text = state.ReviewText != null ?
          StringTable.aph(624666806) : StringTable.aph(624560255),
          AutoSize = true };
@@ -526,13 +526,13 @@ public sealed partial class ForeignIntegrationForm : Form
       dateBasis.Items.AddRange(["data della consegna al cedente",
          "data della scadenza della fattura", "data del documento"]);
       dateBasis.SelectedIndex = 0;
-      panel.dmc("Valuta del documento originale", currency);
-      panel.dmc("EUR per 1 unità", rate);
-      panel.dmc("Data del documento", dateBasis);
-      panel.dmc("Data del tasso", rateDate);
-      panel.dmc("Fonte del tasso", rateSource);
-      panel.dmc("Data non riportata", previousDateReason);
-      panel.dmc("Totale originale", originalTotal);
+      panel.AddField("Valuta del documento originale", currency);
+      panel.AddField("EUR per 1 unità", rate);
+      panel.AddField("Data del documento", dateBasis);
+      panel.AddField("Data del tasso", rateDate);
+      panel.AddField("Fonte del tasso", rateSource);
+      panel.AddField("Data non riportata", previousDateReason);
+      panel.AddField("Totale originale", originalTotal);
       panel.layout.Controls.Add(conversionReviewed);
       panel.notesBox = new TextBox
       { Name = "reviewed-original", Multiline = true, ReadOnly = true,
@@ -540,10 +540,10 @@ public sealed partial class ForeignIntegrationForm : Form
         Dock = DockStyle.Top };
       var model = new Button { Name = "load-original-pdf", Text =
          "Importa documento originale PDF", AutoSize = true };
-      model.Click += panel.dmc;
+      model.Click += panel.OnLoadOriginalPdfClick;
       panel.layout.Controls.Add(model); panel.layout.Controls.Add(panel.notesBox);
       var app = new Button { Text = "Applica al modulo", AutoSize = true };
-      app.Click += Callbacks.Shared.dng;
+      app.Click += Callbacks.Shared.OnRowDefaultsOrApplyOriginal;
       panel.layout.Controls.Add(app);
       AddRateCheck(panel.layout);
       panel.layout.Controls.Add(new Label { AutoSize = true, MaximumSize =
@@ -555,7 +555,7 @@ public sealed partial class ForeignIntegrationForm : Form
       rateSource.TextChanged += panel.OnRateSourceChanged;
       previousDateReason.TextChanged += panel.OnPreviousReasonChanged;
       originalTotal.TextChanged += panel.OnOriginalTotalChanged;
-      panel.dmc();
+      panel.UpdateRateFieldsEnabled();
    }
    /// <summary>
    /// A blank total gives null; other text must parse as a number in the current culture or a
@@ -914,12 +914,12 @@ public sealed partial class ForeignIntegrationForm : Form
          "il TD16 aggiunge IVA, TD17/TD18 la riducono in segno negativo. Tipo documento è ed ed è\r\nsempre archiviato " +
          "in local_app_data/variazioni_estere." });
       variationKind.Items.AddRange(new object[] { "Nessuna", "Nota credito", "Nota debito" }); variationKind.SelectedIndex = 0;
-      panel.dms("Variazione", variationKind); panel.dms(StringTable.aph(624660542), variationTarget);
+      panel.AddField("Variazione", variationKind); panel.AddField(StringTable.aph(624660542), variationTarget);
       var reconcile = new Button
       { Name = "dcmFattureInArchivio", Text = "Documenti archiviati e mancati integrazioni", AutoSize = true };
-      reconcile.Click += panel.dms;
+      reconcile.Click += panel.OnListTargetsClick;
       panel.layout.Controls.Add(reconcile); panel.layout.Controls.Add(variationOutcome);
-      panel.dms("Motivo", variationReason); panel.layout.Controls.Add(variationReviewed);
+      panel.AddField("Motivo", variationReason); panel.layout.Controls.Add(variationReviewed);
       panel.layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(950, 0),
          Text = StringTable.aph(624660848) });
       variationTarget.SelectedIndexChanged += panel.OnVariationTargetChanged;
@@ -1120,7 +1120,7 @@ public sealed partial class ForeignIntegrationForm : Form
       public Label noteLabel = null!;
 
       public async void OnRefreshClick(object? sender, EventArgs e)
-         => await dno(false);
+         => await CheckEcbRateAsync(false);
    }
 
    private sealed partial class ControlWatcher
