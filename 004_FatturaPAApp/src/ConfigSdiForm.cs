@@ -29,7 +29,7 @@ namespace FatturaPA.App
         CheckBox sslBox, tlsBox, testBox = new CheckBox { Name = "sdiTest", Text = "Prova gratuita: pagamenti sulla PEC mittente", AutoSize = true };
         TextBox addressField = new TextBox { Name = "sdiAddress" };
         Button evidenceButton = new Button { Text = "Apri prova SdI", AutoSize = true };
-        string _evidengo = string.Empty;
+        string evidencePath = string.Empty;
         Label routerHelp = new Label { Dock = DockStyle.Fill };
         SdiConfig _edit = new SdiConfig();
         /// <summary>
@@ -89,7 +89,7 @@ namespace FatturaPA.App
             grid.Controls.Add(buttons, 0, 9);
             grid.SetColumnSpan(buttons, 2);
             grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
-            evidenceButton.Click += (_, _) => Process.Start(new ProcessStartInfo(_evidengo) { UseShellExecute = true });
+            evidenceButton.Click += (_, _) => Process.Start(new ProcessStartInfo(evidencePath) { UseShellExecute = true });
             Controls.Add(grid);
             testBox.CheckedChanged += (_, _) => Resolve();
             userBox.TextChanged += (_, _) => Resolve();
@@ -119,8 +119,8 @@ namespace FatturaPA.App
                 addressField.Text = _routes.RealAddress(_edit);
                 var last = _routes.Latest(PecRouting.Sender(_edit));
                 // With no remembered route the path is empty, and the proof button stays disabled.
-                _evidengo = last?.EvidencePath ?? string.Empty;
-                evidenceButton.Enabled = System.IO.File.Exists(_evidengo);
+                evidencePath = last?.EvidencePath ?? string.Empty;
+                evidenceButton.Enabled = System.IO.File.Exists(evidencePath);
                 // Shows one of three states: not resolved, confirmed with a date, or confirmed
                 // without proof.
                 routerHelp.Text = (testBox.Checked ? "Test" : "Indirizzo reale pubblico") + (last == null ? " non risolto." : last.EvidencePath.Length != 0 ? $" confermato {last.At.LocalDateTime:g}." : " confermato, prova non disponibile.");
