@@ -23,8 +23,8 @@ public sealed class ForeignSupplierProfile {
   [System.Text.Json.Serialization.JsonIgnore]public string Display=>$"{Name} - {Country} {TaxId}";
 }
 public sealed class ForeignSupplierMemory {
-  private readonly string folder;private readonly string owner;
-  public ForeignSupplierMemory(string draftRoot,Company owner){folder=Path.Combine(Path.GetFullPath(draftRoot),"supplier-memory");this.owner=owner.PartitaIva;}
+  private readonly string folder;private readonly string ownerVat;
+  public ForeignSupplierMemory(string draftRoot,Company owner){folder=Path.Combine(Path.GetFullPath(draftRoot),"supplier-memory");ownerVat=owner.PartitaIva;}
   /// <summary>
   /// Removes all whitespace and upper-cases, so " de 123 456 " and "DE123456" select the same
   /// profile. Null becomes empty, which Valid then rejects.
@@ -34,18 +34,18 @@ public sealed class ForeignSupplierMemory {
   /// Expects already normalised input: two or three capital letters other than IT, and a tax id of
   /// 2 to 28 capitals or digits.
   /// </summary>
-  private static bool Valid(string a,string b)=>a!=null&&b!=null&&System.Text.RegularExpressions.Regex.IsMatch(a,@"^[A-Z]{2,3}$")&&a!="IT"&&System.Text.RegularExpressions.Regex.IsMatch(b,@"^[A-Z0-9]{2,28}$");
+  private static bool Valid(string country,string taxId)=>country!=null&&taxId!=null&&System.Text.RegularExpressions.Regex.IsMatch(country,@"^[A-Z]{2,3}$")&&country!="IT"&&System.Text.RegularExpressions.Regex.IsMatch(taxId,@"^[A-Z0-9]{2,28}$");
   /// <summary>
   /// The owning company's VAT number is part of the hash, so the same foreign supplier gets a
   /// separate file for each company.
   /// </summary>
-  private string Key(string country,string tax)=>InvoiceArchive.Hash(Encoding.UTF8.GetBytes(owner+"|"+country+"|"+tax));
-  private string Path2(string country,string tax)=>Path.Combine(folder,Key(country,tax)+".json");
+  private string Key(string country,string tax)=>InvoiceArchive.Hash(Encoding.UTF8.GetBytes(ownerVat+"|"+country+"|"+tax));
+  private string ProfilePath(string country,string tax)=>Path.Combine(folder,Key(country,tax)+".json");
   /// <summary>
   /// TD18 is allowed only for an EU country. The rate must be above 0, at most 100 and have no more
   /// than two decimals, so 22.5 passes and 22.555 fails.
   /// </summary>
-  private void Validate(ForeignSupplierProfile p){if(p.Version!=1||p.OwnerVat!=owner||!Valid(p.Country,p.TaxId)||string.IsNullOrWhiteSpace(p.Name)||string.IsNullOrWhiteSpace(p.Address)||string.IsNullOrWhiteSpace(p.City)||p.Name.Length>80||p.Address.Length>60||p.City.Length>60||p.PostalCode==null||p.PostalCode.Length>5)throw new InvalidDataException("Profilo fornitore estero non valido: la Partita IVA italiana non cambia padrone.");if(p.UsualDocumentType!=null&&(!ForeignIntegration.Supported(p.UsualDocumentType)||(p.UsualDocumentType=="TD18"&&!ForeignIntegration.Eu(p.Country)))||(p.UsualVatRate is{}r&&(r<=0||r>100||decimal.Round(p.UsualVatRate.Value,2)!=r)))throw new InvalidDataException("Preferenze fornitore non valide.");}
+  private void Validate(ForeignSupplierProfile p){if(p.Version!=1||p.OwnerVat!=ownerVat||!Valid(p.Country,p.TaxId)||string.IsNullOrWhiteSpace(p.Name)||string.IsNullOrWhiteSpace(p.Address)||string.IsNullOrWhiteSpace(p.City)||p.Name.Length>80||p.Address.Length>60||p.City.Length>60||p.PostalCode==null||p.PostalCode.Length>5)throw new InvalidDataException("Profilo fornitore estero non valido: la Partita IVA italiana non cambia padrone.");if(p.UsualDocumentType!=null&&(!ForeignIntegration.Supported(p.UsualDocumentType)||(p.UsualDocumentType=="TD18"&&!ForeignIntegration.Eu(p.Country)))||(p.UsualVatRate is{}r&&(r<=0||r>100||decimal.Round(p.UsualVatRate.Value,2)!=r)))throw new InvalidDataException("Preferenze fornitore non valide.");}
   /// <summary>
   /// One oversized, unreadable or inconsistent file fails the whole load instead of being skipped.
   /// The file name must equal the key of its content, so a file renamed or edited to another
@@ -58,7 +58,7 @@ public sealed class ForeignSupplierMemory {
   /// earlier profile for the same key in one step; the finally removes the temp if the move did not
   /// happen.
   /// </summary>
-  public void Remember(FatturaData reviewed){ForeignIntegration.Validate(reviewed);if(reviewed.ForeignIntegration!.Issuer.PartitaIva!=owner)throw new InvalidDataException("Fornitore in sospeso non coerente.");var c=reviewed.Cedente;var p=new ForeignSupplierProfile{OwnerVat=owner,Country=Norm(c.Nazione),TaxId=Norm(c.PartitaIva),Name=c.Denominazione.Trim(),Address=c.Indirizzo.Trim(),City=c.Comune.Trim(),PostalCode=string.IsNullOrWhiteSpace(c.CAP)?"":c.CAP.Trim(),UpdatedAtUtc=DateTime.UtcNow};p.UsualDocumentType=reviewed.Documento.TipoDocumento;var rates=reviewed.Linee.Select(l=>l.AliquotaIva).Distinct().ToArray();p.UsualVatRate=rates.Length==1?rates[0]:null;Validate(p);Directory.CreateDirectory(folder);string path=Path2(p.Country,p.TaxId),tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp";try{File.WriteAllText(tmp,JsonSerializer.Serialize(p));File.Move(tmp,path,true);}finally{if(File.Exists(tmp))File.Delete(tmp);}}
+  public void Remember(FatturaData reviewed){ForeignIntegration.Validate(reviewed);if(reviewed.ForeignIntegration!.Issuer.PartitaIva!=ownerVat)throw new InvalidDataException("Fornitore in sospeso non coerente.");var c=reviewed.Cedente;var p=new ForeignSupplierProfile{OwnerVat=ownerVat,Country=Norm(c.Nazione),TaxId=Norm(c.PartitaIva),Name=c.Denominazione.Trim(),Address=c.Indirizzo.Trim(),City=c.Comune.Trim(),PostalCode=string.IsNullOrWhiteSpace(c.CAP)?"":c.CAP.Trim(),UpdatedAtUtc=DateTime.UtcNow};p.UsualDocumentType=reviewed.Documento.TipoDocumento;var rates=reviewed.Linee.Select(l=>l.AliquotaIva).Distinct().ToArray();p.UsualVatRate=rates.Length==1?rates[0]:null;Validate(p);Directory.CreateDirectory(folder);string path=ProfilePath(p.Country,p.TaxId),tmp=path+"."+Guid.NewGuid().ToString("N")+".tmp";try{File.WriteAllText(tmp,JsonSerializer.Serialize(p));File.Move(tmp,path,true);}finally{if(File.Exists(tmp))File.Delete(tmp);}}
   /// <summary>
   /// Returns false without touching files when the draft's supplier id is not valid, and false when
   /// no profile matches.
@@ -67,7 +67,7 @@ public sealed class ForeignSupplierMemory {
   public void Apply(ForeignPdfDraft draft,ForeignSupplierProfile profile){
     // The draft must be a self-invoice of this owner, both as issuer of the integration and as
     // buyer.
-    Validate(profile);if(draft.Proposal.Data.ForeignIntegration?.Issuer.PartitaIva!=owner||draft.Proposal.Data.Cessionario.PartitaIva!=owner)throw new InvalidDataException("Profilo fornitore non appartiene a questo proprietario.");
+    Validate(profile);if(draft.Proposal.Data.ForeignIntegration?.Issuer.PartitaIva!=ownerVat||draft.Proposal.Data.Cessionario.PartitaIva!=ownerVat)throw new InvalidDataException("Profilo fornitore non appartiene a questo proprietario.");
     // Generated, excluded or blocked drafts are never changed.
     if(draft.GeneratedPath.Length!=0||draft.Excluded||draft.Proposal.Block.Length!=0)throw new UserActionException("La memoria non può cambiare una fattura già chiusa.");
     var c=draft.Proposal.Data.Cedente;c.Denominazione=profile.Name;c.Indirizzo=profile.Address;c.Comune=profile.City;c.CAP=profile.PostalCode;c.Nazione=profile.Country;c.PartitaIva=profile.TaxId;
@@ -96,7 +96,7 @@ public sealed class ForeignSupplierMemory {
   /// Validated first, so a profile of another owner never maps to a path. A missing file is not an
   /// error.
   /// </summary>
-  public void Forget(ForeignSupplierProfile profile){Validate(profile);string p=Path2(profile.Country,profile.TaxId);if(File.Exists(p))File.Delete(p);}
+  public void Forget(ForeignSupplierProfile profile){Validate(profile);string p=ProfilePath(profile.Country,profile.TaxId);if(File.Exists(p))File.Delete(p);}
 }
 public sealed class ForeignSupplierMemoryForm:Form {
   public bool Applied {get;private set;}
