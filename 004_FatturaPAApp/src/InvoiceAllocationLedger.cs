@@ -21,24 +21,24 @@ public static class InvoiceAllocationLedger
     /// Returns an empty string when the element is absent, so the numeric and date parses that use
     /// it then throw instead of reading zero.
     /// </summary>
-    static string ImportoDoc(XContainer c, string name) => c.Descendants(name).FirstOrDefault()?.Value ?? string.Empty;
+    static string ElementText(XContainer c, string name) => c.Descendants(name).FirstOrDefault()?.Value ?? string.Empty;
 
     /// <summary>
     /// Matches on IdDocumento and an exact yyyy-MM-dd date; any other date format throws.
     /// </summary>
     static bool HasRelatedReference(XDocument document, string numero, DateTime data) =>
-        document.Descendants("DatiFattureCollegate").Any(item => ImportoDoc(item, "IdDocumento") == numero && DateTime.ParseExact(ImportoDoc(item, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) == data);
+        document.Descendants("DatiFattureCollegate").Any(item => ElementText(item, "IdDocumento") == numero && DateTime.ParseExact(ElementText(item, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) == data);
 
     /// <summary>
     /// Rates are parsed to decimal, so "22.00" and "22" fall in one group. A missing Natura becomes
     /// an empty-string key.
     /// </summary>
     static Dictionary<(decimal Aliquota, string Natura), (decimal Imponibile, decimal Imposta)> Aggregate(XDocument document) =>
-        document.Descendants("DatiRiepilogo").GroupBy(item => (decimal.Parse(ImportoDoc(item, "AliquotaIVA"), System.Globalization.CultureInfo.InvariantCulture), ImportoDoc(item, "Natura"))).ToDictionary(group => group.Key, group => (group.Sum(item => decimal.Parse(ImportoDoc(item, "ImponibileImporto"), System.Globalization.CultureInfo.InvariantCulture)), group.Sum(item => decimal.Parse(ImportoDoc(item, "Imposta"), System.Globalization.CultureInfo.InvariantCulture))));
+        document.Descendants("DatiRiepilogo").GroupBy(item => (decimal.Parse(ElementText(item, "AliquotaIVA"), System.Globalization.CultureInfo.InvariantCulture), ElementText(item, "Natura"))).ToDictionary(group => group.Key, group => (group.Sum(item => decimal.Parse(ElementText(item, "ImponibileImporto"), System.Globalization.CultureInfo.InvariantCulture)), group.Sum(item => decimal.Parse(ElementText(item, "Imposta"), System.Globalization.CultureInfo.InvariantCulture))));
 
     public static void Validate(InvoiceArchive archive, FatturaData fattura, string? excludePath = null)
     {
-        decimal Total(XDocument invoice) => decimal.Parse(ImportoDoc(invoice, "ImportoTotaleDocumento"), System.Globalization.CultureInfo.InvariantCulture);
+        decimal Total(XDocument invoice) => decimal.Parse(ElementText(invoice, "ImportoTotaleDocumento"), System.Globalization.CultureInfo.InvariantCulture);
         InvoicedAdvanceRules.Validate(fattura, false);
         ProfessionalWorkRules.ValidateSources(archive, fattura);
         AllocationNoteLedger.Validate(archive, fattura, excludePath);
@@ -54,7 +54,7 @@ public static class InvoiceAllocationLedger
             {
                 if (!File.Exists(item.XmlPath)) continue;
                 var xml = InvoiceXmlValidator.Read(item.XmlPath);
-                if (HasRelatedReference(xml, ImportoDoc(currentXml, "Numero"), DateTime.ParseExact(ImportoDoc(currentXml, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)))
+                if (HasRelatedReference(xml, ElementText(currentXml, "Numero"), DateTime.ParseExact(ElementText(currentXml, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)))
                     throw new UserActionException("La fattura salvata è indicata in una nota di variazione.");
             }
         }
@@ -78,7 +78,7 @@ public static class InvoiceAllocationLedger
         var generatedXml = XmlGenerator.CreateFatturaPA12(fattura, "PLACEHOLDER", true, true, true, false);
         foreach (var selected in fattura.InvoicedAdvances)
         {
-            var matches = validatedCandidates.Where(item => ImportoDoc(item.Xml, "Numero") == selected.Number && ImportoDoc(item.Xml, "Data") == selected.Date.ToString("yyyy-MM-dd")).ToList();
+            var matches = validatedCandidates.Where(item => ElementText(item.Xml, "Numero") == selected.Number && ElementText(item.Xml, "Data") == selected.Date.ToString("yyyy-MM-dd")).ToList();
             // Both zero and several matches are rejected; the advance must resolve to exactly one
             // source.
             if (matches.Count != 1) throw new UserActionException("Un acconto previsto non è univocamente collegato a una singola fattura validata: " + selected.Number);
@@ -90,7 +90,7 @@ public static class InvoiceAllocationLedger
         }
         if (fattura.Documento.TipoDocumento == "TD04" && fattura.RelatedInvoice is not null)
         {
-            var relatedMatches = validatedCandidates.Where(item => HasRelatedReference(generatedXml, ImportoDoc(item.Xml, "Numero"), DateTime.ParseExact(ImportoDoc(item.Xml, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))).ToList();
+            var relatedMatches = validatedCandidates.Where(item => HasRelatedReference(generatedXml, ElementText(item.Xml, "Numero"), DateTime.ParseExact(ElementText(item.Xml, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))).ToList();
             if (relatedMatches.Count == 0) throw new UserActionException("La fattura originale collegata è stata archiviata?");
             if (relatedMatches.Count != 1) throw new UserActionException("Più di una fattura validata corrisponde alla fattura collegata indicata.");
             var related = relatedMatches[0];
@@ -104,9 +104,9 @@ public static class InvoiceAllocationLedger
             // note.
             if (Variato(relatedFattura)) throw new UserActionException("La fattura originale/collegata non è esposta allo SdI: salda eventuali note collegate prima del riparto.");
             WorkCoverageLedger.RequireNoDependent(archive, related.Info.XmlPath);
-            if (ImportoDoc(related.Xml, "TipoDocumento") is "TD04" or "TD05") throw new UserActionException("Una fattura collegata non può essere la fattura madre del riparto.");
-            var relatedNumber = ImportoDoc(related.Xml, "Numero");
-            var relatedDate = DateTime.ParseExact(ImportoDoc(related.Xml, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            if (ElementText(related.Xml, "TipoDocumento") is "TD04" or "TD05") throw new UserActionException("Una fattura collegata non può essere la fattura madre del riparto.");
+            var relatedNumber = ElementText(related.Xml, "Numero");
+            var relatedDate = DateTime.ParseExact(ElementText(related.Xml, "Data"), "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             // The draft is appended so the caps cover earlier notes plus this one.
             var candidate = validatedCandidates.Where(item => HasRelatedReference(item.Xml, relatedNumber, relatedDate)).Select(item => item.Xml).Append(generatedXml).ToList();
             var open = Aggregate(related.Xml);
@@ -122,12 +122,12 @@ public static class InvoiceAllocationLedger
             if (candidate.Sum(Total) > Total(related.Xml)) throw new UserActionException("Le note collegate superano il totale della fattura collegata.");
             // Lines are keyed by number and description, so a renumbered or reworded line in a
             // note finds no match and is rejected.
-            var relatedLines = related.Xml.Descendants("DettaglioLinee").GroupBy(line => (ImportoDoc(line, "NumeroLinea"), ImportoDoc(line, "Descrizione"))).ToDictionary(group => group.Key, group => group.Sum(line => decimal.Parse(ImportoDoc(line, "Quantita"), System.Globalization.CultureInfo.InvariantCulture)));
-            foreach (var group in candidate.SelectMany(item => item.Descendants("DettaglioLinee")).GroupBy(line => (ImportoDoc(line, "NumeroLinea"), ImportoDoc(line, "Descrizione"))))
+            var relatedLines = related.Xml.Descendants("DettaglioLinee").GroupBy(line => (ElementText(line, "NumeroLinea"), ElementText(line, "Descrizione"))).ToDictionary(group => group.Key, group => group.Sum(line => decimal.Parse(ElementText(line, "Quantita"), System.Globalization.CultureInfo.InvariantCulture)));
+            foreach (var group in candidate.SelectMany(item => item.Descendants("DettaglioLinee")).GroupBy(line => (ElementText(line, "NumeroLinea"), ElementText(line, "Descrizione"))))
             {
-                if (!relatedLines.TryGetValue(group.Key, out var originalQuantity) || group.Sum(line => decimal.Parse(ImportoDoc(line, "Quantita"), System.Globalization.CultureInfo.InvariantCulture)) > originalQuantity) throw new UserActionException("Una nota collegata supera o non riconosce le quantità della fattura collegata.");
+                if (!relatedLines.TryGetValue(group.Key, out var originalQuantity) || group.Sum(line => decimal.Parse(ElementText(line, "Quantita"), System.Globalization.CultureInfo.InvariantCulture)) > originalQuantity) throw new UserActionException("Una nota collegata supera o non riconosce le quantità della fattura collegata.");
             }
-            if (ImportoDoc(related.Xml, "TipoDocumento") is "TD04" or "TD05" && validatedCandidates.Any(item => HasRelatedReference(item.Xml, relatedNumber, relatedDate))) throw new UserActionException("Una nota di variazione non può modificare un'altra nota già variata.");
+            if (ElementText(related.Xml, "TipoDocumento") is "TD04" or "TD05" && validatedCandidates.Any(item => HasRelatedReference(item.Xml, relatedNumber, relatedDate))) throw new UserActionException("Una nota di variazione non può modificare un'altra nota già variata.");
         }
     }
 }
