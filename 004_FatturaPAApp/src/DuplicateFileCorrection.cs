@@ -38,28 +38,28 @@ public static class DuplicateFileCorrection
         if(doc.Descendants("DatiGeneraliDocumento").Any(r=>!r.Elements().Any()))InvoiceAllocationLedger.Validate(archive,EditableInvoice.ReadForVariation(item.XmlPath),item.XmlPath);
         // Only the file's stem changes. "IT" plus 11 letters or digits is kept, and the part after
         // "_" becomes the next sequence value, which is also written into ProgressivoInvio.
-        var name=doc.Descendants().Where(x=>x.Name.LocalName=="ProgressivoInvio").Single();
+        var progressivoInvio=doc.Descendants().Where(x=>x.Name.LocalName=="ProgressivoInvio").Single();
         var part=Path.GetFileNameWithoutExtension(item.XmlPath).Split('_');
         if(part.Length!=2||!Regex.IsMatch(part[0],@"^IT[0-9A-Za-z]{11}$"))throw new UserActionException("Identificativo trasmissione originale non riconoscibile.");
-        var next=FatturaPA.Storage.TransmissionFileSequence.Next(); name.Value=next;
-        var oldXml=Path.Combine(Path.GetDirectoryName(item.XmlPath)!,part[0]+"_"+next+".xml");
-        var oldP7=Path.ChangeExtension(oldXml,".pdf");
+        var next=FatturaPA.Storage.TransmissionFileSequence.Next(); progressivoInvio.Value=next;
+        var newXml=Path.Combine(Path.GetDirectoryName(item.XmlPath)!,part[0]+"_"+next+".xml");
+        var newPdf=Path.ChangeExtension(newXml,".pdf");
         // Refuses to overwrite any target file.
-        if(new[]{oldXml,oldP7,oldXml+".sha256",oldXml+".audit.json",oldXml+".data"}.Any(File.Exists))throw new IOException("Un file destinazione con questo nome esiste già.");
+        if(new[]{newXml,newPdf,newXml+".sha256",newXml+".audit.json",newXml+".data"}.Any(File.Exists))throw new IOException("Un file destinazione con questo nome esiste già.");
         // Files are staged in a hidden GUID-named folder beside the targets and moved only after
         // every step succeeds.
-        var parent=Path.Combine(Path.GetDirectoryName(oldXml)!,"."+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(parent);
-        var xml=Path.Combine(parent,"nuovo.xml");var moved=new List<string>();
+        var stagingFolder=Path.Combine(Path.GetDirectoryName(newXml)!,"."+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(stagingFolder);
+        var xml=Path.Combine(stagingFolder,"nuovo.xml");var moved=new List<string>();
         try{
         ValidatedInvoiceWriter.Save(doc,xml);
-        var pairs=new List<(string Source,string Target)>{(xml,oldXml),(xml+".sha256",oldXml+".sha256"),(xml+".audit.json",oldXml+".audit.json")};
-        if(File.Exists(item.PdfPath)){File.Copy(item.PdfPath,xml+".pdf");pairs.Add((xml+".pdf",oldP7));}
+        var pairs=new List<(string Source,string Target)>{(xml,newXml),(xml+".sha256",newXml+".sha256"),(xml+".audit.json",newXml+".audit.json")};
+        if(File.Exists(item.PdfPath)){File.Copy(item.PdfPath,xml+".pdf");pairs.Add((xml+".pdf",newPdf));}
         var sidecar=item.XmlPath+ ".data";
         if(File.Exists(sidecar)){
             var snapshot=JsonSerializer.Deserialize<EditableInvoice.Snapshot>(File.ReadAllText(sidecar))??throw new InvalidDataException("Edit baseline corrotto.");
             // The edit baseline must match the hash of the file being replaced.
             if(snapshot.Hash!=oldHash)throw new InvalidDataException("Edit baseline non corrispondente all'invio originale.");
-            EditableInvoice.WriteSnapshot(xml,snapshot.Data);pairs.Add((xml+sidecar.Substring(item.XmlPath.Length),oldXml+".data"));
+            EditableInvoice.WriteSnapshot(xml,snapshot.Data);pairs.Add((xml+sidecar.Substring(item.XmlPath.Length),newXml+".data"));
         }
         // Checks are repeated just before the moves, so a change made while staging aborts the
         // re-issue.
@@ -67,8 +67,8 @@ public static class DuplicateFileCorrection
         // Moved targets are recorded so that a failure deletes them. The staging folder is always
         // removed.
         foreach(var p in pairs){File.Move(p.Source,p.Target);moved.Add(p.Target);}
-        return archive.Register(oldXml,File.Exists(oldP7)?oldP7:null,item.Id,item.IsSimulation);
+        return archive.Register(newXml,File.Exists(newPdf)?newPdf:null,item.Id,item.IsSimulation);
         }catch{foreach(var f in moved)File.Delete(f);throw;}
-        finally{foreach(var f in Directory.EnumerateFiles(parent))File.Delete(f);Directory.Delete(parent);}
+        finally{foreach(var f in Directory.EnumerateFiles(stagingFolder))File.Delete(f);Directory.Delete(stagingFolder);}
     }
 }
