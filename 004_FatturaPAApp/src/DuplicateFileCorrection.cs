@@ -33,7 +33,6 @@ public static class DuplicateFileCorrection
         var oldHash=InvoiceArchive.FileHash(item.XmlPath); var doc=InvoiceXmlValidator.Read(item.XmlPath);
         if(doc.Descendants("TipoDocumento").Single().Value=="TD18")InternalReverseChargeDocuments.Validate(archive,InternalReverseChargeDocuments.Read(item.XmlPath),item.XmlPath);
         if(doc.Descendants("DatiGeneraliDocumento").Any(r=>!r.Elements().Any()))ForeignVariationLedger.Validate(archive,ForeignIntegrationDocuments.Read(item.XmlPath),item.XmlPath);
-        if(doc.Descendants("TipoDocumento").Single().Value=="TD18")InternalReverseChargeDocuments.Validate(archive,InternalReverseChargeDocuments.Read(item.XmlPath),item.XmlPath);
         DeliveryBillingLedger.RequireSendable(archive,item.XmlPath); WorkProgressLedger.RequireSendable(archive,item.XmlPath);
         if(doc.Descendants("DatiGeneraliDocumento").Any(r=>!r.Elements().Any()))InvoiceAllocationLedger.Validate(archive,EditableInvoice.ReadForVariation(item.XmlPath),item.XmlPath);
         // Only the file's stem changes. "IT" plus 11 letters or digits is kept, and the part after
