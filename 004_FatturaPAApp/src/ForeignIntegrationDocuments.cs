@@ -23,8 +23,8 @@ using System.Text.RegularExpressions;
 		public static FatturaData FromPurchase(PurchaseInvoice item,Company issuer)
 		{
 			var doc=InvoiceXmlValidator.Read(item.XmlPath);
-			var transmission=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CessionarioCommittente")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA");
-			if(transmission?.Element("IdPaese")?.Value!=AppTexts.Italy||transmission.Element("IdCodice")?.Value!=issuer.PartitaIva)throw new UserActionException(AppTexts.ForeignIntegrationLocalWithholding);
+			var buyerVatId=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CessionarioCommittente")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA");
+			if(buyerVatId?.Element("IdPaese")?.Value!=AppTexts.Italy||buyerVatId.Element("IdCodice")?.Value!=issuer.PartitaIva)throw new UserActionException(AppTexts.ForeignIntegrationLocalWithholding);
 			// Single throws unless exactly one body's first Numero matches the purchase number.
 			var supplierElement=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CedentePrestatore")!;var supplierData=supplierElement.Element("DatiAnagrafici")!;var supplierAddress=supplierElement.Element("Sede")!;var body=doc.Root!.Elements("FatturaElettronicaBody").Single(candidate=>FirstElementValue(candidate,"Numero")==item.Number);
 			if(ForeignIntegration.Supported(item.Type)||item.Type=="TD01"||item.Type=="TD04")throw new UserActionException(AppTexts.ForeignIntegrationEntry);
@@ -47,13 +47,13 @@ using System.Text.RegularExpressions;
 			int next=archive.Load().Select(item=>new{Invoice=item,Match=Regex.Match(item.Number,@"^BOLLO-(\d+)/"+year.ToString(CultureInfo.InvariantCulture)+"$")}).Where(item=>item.Match.Success).Select(item=>int.Parse(item.Match.Groups[1].Value,CultureInfo.InvariantCulture)).DefaultIfEmpty(0).Max()+1;
 			return $"BOLLO-{next}/{year}";
 		}
-		public static string Identity(FatturaData f){var encoding=Encoding.UTF8;
+		public static string Identity(FatturaData f){
 			// Natural key: issuer VAT, supplier country, supplier VAT, original year, original
 			// number. Text parts are trimmed and upper-cased, so "ab12 " and "AB12" collide.
 			var natural=string.Join(AppTexts.IdSep,f.ForeignIntegration.Issuer.PartitaIva,f.Cedente.Nazione,f.Cedente.PartitaIva.Trim().ToUpperInvariant(),f.ForeignIntegration.OriginalDate.Year,f.ForeignIntegration.OriginalNumber.Trim().ToUpperInvariant());
 			// Corrections add their phase and SDI id, and variations a domain marker, so they
 			// never share an identity with the plain document.
-			var correction=f.ForeignIntegration.Correction;return InvoiceArchive.Hash(encoding.GetBytes(natural+(correction!=null?AppTexts.IdCorrectionDomain+correction.Phase+AppTexts.IdSep+correction.Original.IntegrationSdiId:f.ForeignIntegration.Variation!=null?AppTexts.IdVariationDomain:string.Empty)));}
+			var correction=f.ForeignIntegration.Correction;return InvoiceArchive.Hash(Encoding.UTF8.GetBytes(natural+(correction!=null?AppTexts.IdCorrectionDomain+correction.Phase+AppTexts.IdSep+correction.Original.IntegrationSdiId:f.ForeignIntegration.Variation!=null?AppTexts.IdVariationDomain:string.Empty)));}
 		public static void RequireUnique(InvoiceArchive archive,FatturaData f,string? excluded=null,bool checkNumber=true)
 		{var id=excluded==null?string.Empty:InvoiceArchive.Identity(excluded);var all=archive.Load();
 			// Follows CorrectionOfId upward from the edited document. The edited document and
@@ -63,17 +63,17 @@ using System.Text.RegularExpressions;
 			foreach(var item in all.Where(item=>!seen.Contains(item.Id)))
 			{
 				if(checkNumber&&item.Number==f.Documento.Numero&&item.Date.Year==f.Documento.Data.Year)throw new UserActionException(AppTexts.ForeignIntegrationDuplicate);
-				var doc=InvoiceXmlValidator.Read(item.XmlPath);var transmission=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CessionarioCommittente")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA");var supplier=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CedentePrestatore")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA")!;
+				var doc=InvoiceXmlValidator.Read(item.XmlPath);var buyerVatId=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CessionarioCommittente")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA");var supplierVatId=doc.Root!.Element("FatturaElettronicaHeader")!.Element("CedentePrestatore")!.Element("DatiAnagrafici")!.Element("IdFiscaleIVA")!;
 				// Only the first DatiFattureCollegate counts. Documents without one are never
 				// compared by identity.
-				foreach(var scheme in doc.Root!.Element("FatturaElettronicaBody")!.Element("DatiGenerali")!.Elements("DatiFattureCollegate").Take(1))
+				foreach(var linkedInvoice in doc.Root!.Element("FatturaElettronicaBody")!.Element("DatiGenerali")!.Elements("DatiFattureCollegate").Take(1))
 				{
-					if(!DateTime.TryParseExact(scheme.Element("Data")?.Value,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out var date))continue;
-					var enc=Encoding.UTF8;var value=string.Join(AppTexts.IdSep,transmission?.Element("IdCodice")?.Value,supplier.Element("IdPaese")?.Value,supplier.Element("IdCodice")?.Value.Trim().ToUpperInvariant(),date.Year,scheme.Element("Numero")?.Value.Trim().ToUpperInvariant());
+					if(!DateTime.TryParseExact(linkedInvoice.Element("Data")?.Value,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out var date))continue;
+					var value=string.Join(AppTexts.IdSep,buyerVatId?.Element("IdCodice")?.Value,supplierVatId.Element("IdPaese")?.Value,supplierVatId.Element("IdCodice")?.Value.Trim().ToUpperInvariant(),date.Year,linkedInvoice.Element("Numero")?.Value.Trim().ToUpperInvariant());
 					// This recomputes Identity from the stored XML: the same fields, order,
 					// trimming, upper-casing and suffixes. The two must change together, or
 					// duplicates stop matching.
-					var integration=doc.Descendants("DatiFatturaRettificata").FirstOrDefault();var hash=InvoiceArchive.Hash(enc.GetBytes(value+(integration!=null?AppTexts.IdCorrectionDomain+integration.Element("TipologiaRettificazione").Value+AppTexts.IdSep+doc.Descendants("IdentificativoFatturaAListaChiusa").Single().Element("CodiceIntegrazioneSDI").Value:doc.Descendants("DatiFatturaVariata").Any()?AppTexts.IdVariationDomain:string.Empty)));
+					var correctionData=doc.Descendants("DatiFatturaRettificata").FirstOrDefault();var hash=InvoiceArchive.Hash(Encoding.UTF8.GetBytes(value+(correctionData!=null?AppTexts.IdCorrectionDomain+correctionData.Element("TipologiaRettificazione").Value+AppTexts.IdSep+doc.Descendants("IdentificativoFatturaAListaChiusa").Single().Element("CodiceIntegrazioneSDI").Value:doc.Descendants("DatiFatturaVariata").Any()?AppTexts.IdVariationDomain:string.Empty)));
 					var replace=f.ForeignIntegration.Correction;
 					if(replace?.Phase=="Replace")
 					{var chain=new HashSet<string>();for(var old=replace.Original.TargetPath;old.Length>0&&chain.Add(InvoiceArchive.Identity(old));old=Read(old).ForeignIntegration.Correction?.Original.TargetPath??string.Empty);var current=item.Id;var contains=false;var walk=new HashSet<string>();
@@ -81,12 +81,12 @@ using System.Text.RegularExpressions;
 						// Fails only when the stored document has no FatturaPrincipale, its first
 						// line price is not the literal "0.00", it matches the natural key field
 						// by field, and it does not descend from the replaced chain.
-						var variation=doc.Descendants("DettaglioLinee").FirstOrDefault();if(!doc.Descendants("FatturaPrincipale").Any()&&variation?.Element("PrezzoUnitario")?.Value!="0.00"&&transmission?.Element("IdCodice")?.Value==f.ForeignIntegration.Issuer.PartitaIva&&supplier.Element("IdPaese")?.Value==f.Cedente.Nazione&&supplier.Element("IdCodice")?.Value.Trim().ToUpperInvariant()==f.Cedente.PartitaIva.Trim().ToUpperInvariant()&&date.Year==f.ForeignIntegration.OriginalDate.Year&&scheme.Element("Numero")?.Value.Trim().ToUpperInvariant()==f.ForeignIntegration.OriginalNumber.Trim().ToUpperInvariant()&&!contains)throw new UserActionException(AppTexts.ForeignIntegrationReplaceBeforeTD27);
+						var firstLine=doc.Descendants("DettaglioLinee").FirstOrDefault();if(!doc.Descendants("FatturaPrincipale").Any()&&firstLine?.Element("PrezzoUnitario")?.Value!="0.00"&&buyerVatId?.Element("IdCodice")?.Value==f.ForeignIntegration.Issuer.PartitaIva&&supplierVatId.Element("IdPaese")?.Value==f.Cedente.Nazione&&supplierVatId.Element("IdCodice")?.Value.Trim().ToUpperInvariant()==f.Cedente.PartitaIva.Trim().ToUpperInvariant()&&date.Year==f.ForeignIntegration.OriginalDate.Year&&linkedInvoice.Element("Numero")?.Value.Trim().ToUpperInvariant()==f.ForeignIntegration.OriginalNumber.Trim().ToUpperInvariant()&&!contains)throw new UserActionException(AppTexts.ForeignIntegrationReplaceBeforeTD27);
 					}
 					// A plain new document is compared against a stored correction by the bare
 					// natural key. This blocks a second plain document for a source that already
 					// has corrections.
-					if(f.ForeignIntegration.Correction==null&&f.ForeignIntegration.Variation==null&&doc.Descendants("DatiFatturaRettificata").Any()){hash=InvoiceArchive.Hash(Encoding.UTF8.GetBytes(string.Join(AppTexts.IdSep,transmission?.Element("IdCodice")?.Value,supplier.Element("IdPaese")?.Value,supplier.Element("IdCodice")?.Value.Trim().ToUpperInvariant(),date.Year,scheme.Element("Numero")?.Value.Trim().ToUpperInvariant())));}
+					if(f.ForeignIntegration.Correction==null&&f.ForeignIntegration.Variation==null&&doc.Descendants("DatiFatturaRettificata").Any()){hash=InvoiceArchive.Hash(Encoding.UTF8.GetBytes(string.Join(AppTexts.IdSep,buyerVatId?.Element("IdCodice")?.Value,supplierVatId.Element("IdPaese")?.Value,supplierVatId.Element("IdCodice")?.Value.Trim().ToUpperInvariant(),date.Year,linkedInvoice.Element("Numero")?.Value.Trim().ToUpperInvariant())));}
 					if(hash==ForeignIntegrationDocuments.Identity(f))throw new UserActionException(AppTexts.ForeignIntegrationDuplicateDocument);
 				}
 			}
