@@ -195,8 +195,8 @@ public sealed class ForeignPdfFormatMemory
         // wins, so reordering that array changes which format is learned.
         return DateFormats.FirstOrDefault(f => TryParseDate(raw, f, out DateTime d) && d > prior - TimeSpan.FromDays(14) + TimeSpan.FromHours(12) && d <= prior + TimeSpan.FromHours(12));
     }
-    private static bool TryParseDate(string a, string b, out DateTime d)
-        => DateTime.TryParseExact(NormalizeDateText(a), b, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out d);
+    private static bool TryParseDate(string text, string format, out DateTime date)
+        => DateTime.TryParseExact(NormalizeDateText(text), format, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces, out date);
     /// <summary>
     /// Regex.Escape turns each space into "\ ". Each run of these is widened to any run of spaces
     /// or separator punctuation, so "Grand Total " also matches "Grand-Total: ". Tabs stay literal.
