@@ -83,7 +83,7 @@ namespace FatturaPA.App
             if (JsonSerializer.Serialize(Link(archive, link.Path)) != JsonSerializer.Serialize(link)) throw new UserActionException(StringTable.aph(624635956));
             return Read(link.Path);
         }
-        private static FatturaData WithSourcePath(FatturaData data, string value)
+        private static FatturaData WithNumber(FatturaData data, string value)
         {
             // Round-trips through JSON to set one property. The input object is left unchanged.
             var n = (JsonObject)JsonNode.Parse(JsonSerializer.Serialize(data), null, default)!;
@@ -122,7 +122,7 @@ namespace FatturaPA.App
             data.InternalReverseCharge.OriginalSdiId = PurchaseSdiMetadata.Resolve(purchases, p, owner).Id;
             data.InternalReverseCharge.Adjustment = new InternalRcAdjustment { Kind = p.Type == StringTable.aph(624597883) ? StringTable.aph(624595495) : StringTable.aph(624659612), Original = Link(archive, target), Reason = reason };
             data = ScaleLineAmounts(data, data.InternalReverseCharge.Adjustment.Sign);
-            return WithSourcePath(data, NextNumber(archive, data.Documento.Data.Year));
+            return WithNumber(data, NextNumber(archive, data.Documento.Data.Year));
         }
         public static string Residuals(InvoiceArchive archive, string original)
         {
