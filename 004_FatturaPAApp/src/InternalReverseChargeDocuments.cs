@@ -105,14 +105,14 @@ namespace FatturaPA.App
         private static string ReversalKey(FatturaData d) => ReversalKeyParts(d) + "|" + d.InternalReverseCharge.OriginalType;
         private static bool IsMatchingCorrection(FatturaData stored, FatturaData candidate)
         {
-            var a = stored.InternalReverseCharge.Adjustment; var b = candidate.InternalReverseCharge.Adjustment;
+            var storedAdjustment = stored.InternalReverseCharge.Adjustment; var candidateAdjustment = candidate.InternalReverseCharge.Adjustment;
             // Correction and standard adjustments match only their own kind pointing at the same
             // original.
-            if (b?.Kind is "correction" or "standard") return a?.Kind == b.Kind && SameInvoiceIdentity(a.Original.Path, b.Original.Path);
+            if (candidateAdjustment?.Kind is "correction" or "standard") return storedAdjustment?.Kind == candidateAdjustment.Kind && SameInvoiceIdentity(storedAdjustment.Original.Path, candidateAdjustment.Original.Path);
             // A note matches an earlier note on the same reversal key or source key.
-            if (b?.IsNote == true) return a?.IsNote == true && (ReversalKey(stored) == ReversalKey(candidate) || stored.InternalReverseCharge.SourceKey == candidate.InternalReverseCharge.SourceKey);
+            if (candidateAdjustment?.IsNote == true) return storedAdjustment?.IsNote == true && (ReversalKey(stored) == ReversalKey(candidate) || stored.InternalReverseCharge.SourceKey == candidate.InternalReverseCharge.SourceKey);
             // Plain self-invoices and standard adjustments match each other by the same keys.
-            return (a == null || a.Kind == "standard") && (ReversalKey(stored) == ReversalKey(candidate) || stored.InternalReverseCharge.SourceKey == candidate.InternalReverseCharge.SourceKey);
+            return (storedAdjustment == null || storedAdjustment.Kind == "standard") && (ReversalKey(stored) == ReversalKey(candidate) || stored.InternalReverseCharge.SourceKey == candidate.InternalReverseCharge.SourceKey);
         }
         public static FatturaData FromNote(PurchasesArchive purchases, PurchaseInvoice selected, Company owner, InvoiceArchive archive, string target, string reason)
         {
