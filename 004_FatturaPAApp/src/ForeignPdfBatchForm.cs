@@ -40,7 +40,7 @@ public sealed partial class ForeignPdfBatchForm : Form
         // 360 through the Max.
         Shown += (_, _) => split.SplitterDistance = Math.Max(360, split.Height - 360); root.SizeChanged += (_, _) => safe(() => split.SplitterDistance = Math.Max(360, split.Height - 360));
         var upper = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 }; upper.ColumnStyles.Add(new(SizeType.Percent, 100)); upper.RowStyles.Add(new(SizeType.Percent, 55)); upper.RowStyles.Add(new(SizeType.Percent, 45)); split.Panel1.Controls.Add(upper); upper.Controls.Add(grid, 0, 0); upper.Controls.Add(details, 0, 1);
-        foreach (var (p,h,w) in new (string,string,int)[] { (nameof(ForeignPdfDraft.FileName),"File",140),(nameof(ForeignPdfDraft.State),"Esito",150),(nameof(ForeignPdfDraft.Number),"Documento",105),(nameof(ForeignPdfDraft.DisplayNet),"Totale",90),(nameof(ForeignPdfDraft.OriginalDate),"Data",95),(nameof(ForeignPdfDraft.Supplier),"Controparte",105),(nameof(ForeignPdfDraft.Reading),"Affidab.",90) }) grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName=p,HeaderText=h,AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill,FillWeight=w,SortMode=DataGridViewColumnSortMode.NotSortable });
+        foreach (var (property,header,weight) in new (string,string,int)[] { (nameof(ForeignPdfDraft.FileName),"File",140),(nameof(ForeignPdfDraft.State),"Esito",150),(nameof(ForeignPdfDraft.Number),"Documento",105),(nameof(ForeignPdfDraft.DisplayNet),"Totale",90),(nameof(ForeignPdfDraft.OriginalDate),"Data",95),(nameof(ForeignPdfDraft.Supplier),"Controparte",105),(nameof(ForeignPdfDraft.Reading),"Affidab.",90) }) grid.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName=property,HeaderText=header,AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill,FillWeight=weight,SortMode=DataGridViewColumnSortMode.NotSortable });
         preview = new(Path.Combine(draftRoot, "anteprime-pdf")) { Dock = DockStyle.Fill }; split.Panel2.Controls.Add(preview);
         // These async handlers catch everything and show it in the status bar, because an
         // exception escaping an event handler would not be observed. A double-click on the header
@@ -74,7 +74,7 @@ public sealed partial class ForeignPdfBatchForm : Form
         // instead of propagating out of the selection handler.
         try { if (File.Exists(item.SourcePath) && new FileInfo(item.SourcePath).Length <= 20_000_000) await preview.ShowPdfAsync(new(item.FileName, File.ReadAllBytes(item.SourcePath))); } catch { status.Text = "PDF illeggibile o protetto: l'anteprima non è disponibile."; }
     }
-    private void Actions(bool busy)
+    private void SetBusy(bool busy)
     {
         // The loop disables every action including cancel, so cancel is set afterwards on its own.
         // The grid is locked so the selection cannot change mid-run.
@@ -119,12 +119,12 @@ public sealed partial class ForeignPdfBatchForm : Form
             // The default button is No, because re-reading recalculates manual corrections from
             // the text.
             if (MessageBox.Show(this, "Rileggere il PDF evidenziato? Le correzioni manuali vengono ricalcolate dal testo.", reread ? "Verifica da PDF" : "Inquadra PDF", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-            cts = new(); Actions(true); status.Text = reread ? "Verifica del PDF in corso." : "Inquadramento del PDF in corso.";
+            cts = new(); SetBusy(true); status.Text = reread ? "Verifica del PDF in corso." : "Inquadramento del PDF in corso.";
             try
             {
                 await drafts.RereadAsync(item.Id, reread, cts.Token); status.Text = "Bozza aggiornata. Apertura editor dati.";
             }
-            finally { cts.Dispose(); cts = null; Actions(false); Load(item.Id); }
+            finally { cts.Dispose(); cts = null; SetBusy(false); Load(item.Id); }
         }
         catch (OperationCanceledException) { status.Text = "Operazione interrotta; nessun PDF cambiato."; }
         catch (Exception ex) { status.Text = ex.Message; }
@@ -137,18 +137,18 @@ public sealed partial class ForeignPdfBatchForm : Form
         // The total size is checked before anything is read. For example, 200 files of 3 MB make
         // 600 MB, so the batch is refused.
         if (files.Sum(p => new FileInfo(p).Length) > 500_000_000) { status.Text = "Lotto troppo grande: massimo 500 MB complessivi."; return; }
-        cts = new(); Actions(true); int done = 0, saved = 0; var failures = new List<string>();
+        cts = new(); SetBusy(true); int alreadyListed = 0, saved = 0; var failures = new List<string>();
         try
         {
             // ImportAsync returning false counts as already in the list. Cancellation is rethrown
             // to end the whole batch, while any other error is recorded and the loop moves on to
             // the next file.
-            for (int i = 0; i < files.Length; i++) { cts.Token.ThrowIfCancellationRequested(); status.Text = $"Leggo {i + 1}/{files.Length}: {Path.GetFileName(files[i])}"; try { if (await drafts.ImportAsync(files[i], cts.Token)) saved++; else done++; } catch (OperationCanceledException) { throw; } catch (Exception ex) { failures.Add(Path.GetFileName(files[i]) + ": " + ex.Message); } }
-            status.Text = $"Lettura completata: {saved} nuove, {done} già in elenco, {failures.Count} da controllare.";
+            for (int i = 0; i < files.Length; i++) { cts.Token.ThrowIfCancellationRequested(); status.Text = $"Leggo {i + 1}/{files.Length}: {Path.GetFileName(files[i])}"; try { if (await drafts.ImportAsync(files[i], cts.Token)) saved++; else alreadyListed++; } catch (OperationCanceledException) { throw; } catch (Exception ex) { failures.Add(Path.GetFileName(files[i]) + ": " + ex.Message); } }
+            status.Text = $"Lettura completata: {saved} nuove, {alreadyListed} già in elenco, {failures.Count} da controllare.";
         }
         catch (OperationCanceledException) { status.Text = $"Lettura interrotta: {saved} bozze salvate prima dello stop."; }
         catch (Exception ex) { status.Text = ex.Message; }
-        finally { cts.Dispose(); cts = null; Actions(false); Load(); if (failures.Count > 0) details.Text = string.Join("\r\n", failures); }
+        finally { cts.Dispose(); cts = null; SetBusy(false); Load(); if (failures.Count > 0) details.Text = string.Join("\r\n", failures); }
     }
     private void Prepare()
     {
@@ -191,7 +191,7 @@ public sealed partial class ForeignPdfBatchForm : Form
             var toCheck = pending.Count(NeedsReview);
             var message = $"Preparare l'XML PA per {pending.Count} bozze?" + (toCheck > 0 ? $"\r\n{toCheck} bozze hanno avvisi da controllare." : string.Empty);
             if (MessageBox.Show(this, message, "Prepara XML PA", MessageBoxButtons.YesNo, toCheck > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
-            cts = new(); Actions(true); int generated = 0; var failures = new List<string>();
+            cts = new(); SetBusy(true); int generated = 0; var failures = new List<string>();
             try
             {
                 foreach (var item in pending)
@@ -209,7 +209,7 @@ public sealed partial class ForeignPdfBatchForm : Form
                 // break.
                 status.Text = $"XML PA preparati: {generated}, non preparati: {pending.Count - generated}.";
             }
-            finally { cts.Dispose(); cts = null; Actions(false); Load(); if (failures.Count > 0) details.Text = string.Join("\r\n", failures); }
+            finally { cts.Dispose(); cts = null; SetBusy(false); Load(); if (failures.Count > 0) details.Text = string.Join("\r\n", failures); }
         }
         catch (Exception ex) { status.Text = ex.Message; }
     }
