@@ -89,11 +89,11 @@ public sealed class ForeignPdfDrafts
         }
         return result;
     }
-    private void Validate(ForeignPdfDraft a)
+    private void Validate(ForeignPdfDraft draft)
     {
         // Both the issuer of the integration and the cessionario must be the active company.
-        if (a.Proposal.Data.ForeignIntegration?.Issuer.PartitaIva != company.PartitaIva ||
-            a.Proposal.Data.Cessionario.PartitaIva != company.PartitaIva)
+        if (draft.Proposal.Data.ForeignIntegration?.Issuer.PartitaIva != company.PartitaIva ||
+            draft.Proposal.Data.Cessionario.PartitaIva != company.PartitaIva)
             throw new UserActionException("Una rilettura estero PDF non appartiene all'azienda locale attiva.");
     }
     public void Save(ForeignPdfDraft d)
@@ -115,16 +115,16 @@ public sealed class ForeignPdfDrafts
         // The size is checked again on the bytes actually read, since the file can change after
         // the first check.
         if (bytes.Length > 20_000_000 || !PecPdfPreview.HasPdfHeader(bytes)) throw new InvalidDataException("Il file indicato non è un PDF valido.");
-        var imported = InvoiceArchive.Hash(bytes);
+        var sourceHash = InvoiceArchive.Hash(bytes);
         // A PDF whose exact bytes are already queued returns false without creating a second
         // draft.
-        if (Load().Any(f => f.SourceHash == imported))
+        if (Load().Any(f => f.SourceHash == sourceHash))
             return false;
         var input = Path.Combine(Root, "_input"); Directory.CreateDirectory(input);
         string? partial = null;
         // The stored copy is named by content hash, so identical bytes share one file and an
         // existing copy is reused.
-        var source = Path.Combine(input, imported + ".pdf");
+        var source = Path.Combine(input, sourceHash + ".pdf");
         if (!File.Exists(source))
         {
             partial = source + ".write-" + Guid.NewGuid().ToString("N") + ".tmp";
@@ -135,8 +135,8 @@ public sealed class ForeignPdfDrafts
         }
         // This also checks a copy that was already on disk, which may not match the imported
         // bytes.
-        if (InvoiceArchive.FileHash(source) != imported) throw new IOException("Il PDF sorgente non corrisponde all'impronta risultante.");
-        var draft = new ForeignPdfDraft { FileName = Path.GetFileName(file), SourceHash = imported, SourcePath = source };
+        if (InvoiceArchive.FileHash(source) != sourceHash) throw new IOException("Il PDF sorgente non corrisponde all'impronta risultante.");
+        var draft = new ForeignPdfDraft { FileName = Path.GetFileName(file), SourceHash = sourceHash, SourcePath = source };
         try
         {
             var read = await ForeignPdfText.ReadResultAsync(source, Root, cancel);
@@ -150,7 +150,7 @@ public sealed class ForeignPdfDrafts
             // saves nothing.
             draft.Proposal = new ForeignPdfProposal { Block = ex is InvalidDataException ? ex.Message : "Questo PDF non è un estero/variazione trattabile.",
                 Data = ForeignIntegrationDocuments.Create(company, new Company { RegimeFiscale = "RF01" }, "TD01", string.Empty, DateTime.Today,
-                    new ForeignIntegration { SourcePath = source, SourceHash = imported, OriginalDate = DateTime.Today, ReceivedAt = DateTime.Today, OperationAt = DateTime.Today }, [])
+                    new ForeignIntegration { SourcePath = source, SourceHash = sourceHash, OriginalDate = DateTime.Today, ReceivedAt = DateTime.Today, OperationAt = DateTime.Today }, [])
             };
         }
         Save(draft);
