@@ -156,22 +156,22 @@ public sealed class ForeignPdfDrafts
         Save(draft);
         return true;
     }
-    private void ApplyReading(ForeignPdfDraft a, ForeignPdfReadResult b)
+    private void ApplyReading(ForeignPdfDraft draft, ForeignPdfReadResult read)
     {
-        a.Text = b.Text;
-        a.OcrPages = b.OcrPages;
-        a.OcrConfidence = b.OcrConfidence;
-        a.Proposal = ForeignPdfProposal.Parse(a.Text, company, a.SourcePath, a.SourceHash);
-        a.Proposal.Warnings.InsertRange(0, b.Warnings);
-        a.ApprovedHash = string.Empty;
-        a.LastError = string.Empty;
-        if (a.Proposal.Block.Length == 0)
+        draft.Text = read.Text;
+        draft.OcrPages = read.OcrPages;
+        draft.OcrConfidence = read.OcrConfidence;
+        draft.Proposal = ForeignPdfProposal.Parse(draft.Text, company, draft.SourcePath, draft.SourceHash);
+        draft.Proposal.Warnings.InsertRange(0, read.Warnings);
+        draft.ApprovedHash = string.Empty;
+        draft.LastError = string.Empty;
+        if (draft.Proposal.Block.Length == 0)
         {
-            Recall(a);
-            try { Formats.Apply(a); }
+            Recall(draft);
+            try { Formats.Apply(draft); }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or JsonException or RegexMatchTimeoutException)
             {
-                a.Proposal.Warnings.Add("Il formato salvato non è leggibile o è troppo lento per questa rilettura.");
+                draft.Proposal.Warnings.Add("Il formato salvato non è leggibile o è troppo lento per questa rilettura.");
             }
         }
     }
