@@ -386,8 +386,8 @@ public sealed partial class ForeignIntegrationForm : Form
    /// result is empty.
    /// </summary>
    private string SelectedDocumentType()
-      { var a = documentType.SelectedItem; var b = a?.ToString();
-        return b?.Substring(0, 4) ?? string.Empty; }
+      { var selected = documentType.SelectedItem; var text = selected?.ToString();
+        return text?.Substring(0, 4) ?? string.Empty; }
    /// <summary>
    /// Builds the document from the form as it stands and throws UserActionException on the first
    /// missing choice or unreadable cell.
@@ -408,7 +408,7 @@ public sealed partial class ForeignIntegrationForm : Form
           SourcePath = sourcePath, SourceHash = sourceHash,
           SourceCurrency = currency.Text,
           ScopeConfirmed = scopeConfirmed.Checked };
-      var a = new Company { Denominazione = supplierName.Text.Trim(),
+      var supplier = new Company { Denominazione = supplierName.Text.Trim(),
           PartitaIva = supplierVatId.Text.Trim().ToUpperInvariant(),
           Nazione = supplierCountry.Text.Trim().ToUpperInvariant(),
           Indirizzo = supplierAddress.Text.Trim(), Comune = supplierCity.Text.Trim(),
@@ -417,11 +417,11 @@ public sealed partial class ForeignIntegrationForm : Form
           CodiceDestinatario = string.Empty };
       // The grid's placeholder new row is skipped; line numbers count only real rows, starting at
       // 1.
-      var b = lines.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow)
+      var invoiceLines = lines.Rows.Cast<DataGridViewRow>().Where(row => !row.IsNewRow)
          .Select((row, i) => ReadLine(row, i)).ToList();
       // The variation is built before conversion, so its OriginalLines keep the amounts as typed
       // in the original currency.
-      integration.Variation = BuildVariation(b);
+      integration.Variation = BuildVariation(invoiceLines);
       if ( foreignCorrection is not null )
       { integration.Correction = JsonSerializer.Deserialize<ForeignCorrection>
            (JsonSerializer.Serialize(foreignCorrection))!;
@@ -429,39 +429,39 @@ public sealed partial class ForeignIntegrationForm : Form
       // Outside EUR the typed lines are kept in the conversion and replaced by converted lines; a
       // variation's Sign is passed on, defaulting to 1.
       if ( integration.SourceCurrency != "EUR" )
-      { integration.CurrencyConversion = BuildConversion(b);
-        b = integration.CurrencyConversion.ConvertLines
+      { integration.CurrencyConversion = BuildConversion(invoiceLines);
+        invoiceLines = integration.CurrencyConversion.ConvertLines
            (integration.Variation?.Sign ?? 1); }
       else if ( integration.Variation is not null )
-         b = integration.Variation.EuroLines();
-      return ForeignIntegrationDocuments.Create (issuer, a, SelectedDocumentType(),
-         numberBox.Text.Trim(), documentDate.Value.Date, integration, b);
+         invoiceLines = integration.Variation.EuroLines();
+      return ForeignIntegrationDocuments.Create (issuer, supplier, SelectedDocumentType(),
+         numberBox.Text.Trim(), documentDate.Value.Date, integration, invoiceLines);
    }
    /// <summary>
    /// Fills the form from saved data; conversion and variation are loaded before the grid because
    /// the grid source depends on them.
    /// </summary>
-   private void LoadSeed(FatturaData a)
+   private void LoadSeed(FatturaData seed)
    {
-      var integration = a.ForeignIntegration;
+      var integration = seed.ForeignIntegration;
       foreignCorrection = integration.Correction;
       // Types other than TD17, TD18 and TD19 give -1 and leave no type selected.
       documentType.SelectedIndex = Array.IndexOf(
          new[] { "TD17", "TD18", "TD19" },
-         a.Documento.TipoDocumento);
-      supplierName.Text = a.Cedente.Denominazione; supplierCountry.Text = a.Cedente.Nazione;
-      supplierVatId.Text = a.Cedente.PartitaIva; supplierAddress.Text = a.Cedente.Indirizzo;
-      supplierCity.Text = a.Cedente.Comune; supplierPostalCode.Text = a.Cedente.CAP;
+         seed.Documento.TipoDocumento);
+      supplierName.Text = seed.Cedente.Denominazione; supplierCountry.Text = seed.Cedente.Nazione;
+      supplierVatId.Text = seed.Cedente.PartitaIva; supplierAddress.Text = seed.Cedente.Indirizzo;
+      supplierCity.Text = seed.Cedente.Comune; supplierPostalCode.Text = seed.Cedente.CAP;
       originalNumber.Text = integration.OriginalNumber;
       originalDate.Value = integration.OriginalDate;
       receivedDate.Value = integration.ReceivedAt;
       operationDate.Value = integration.OperationAt;
-      documentDate.Value = a.Documento.Data;
+      documentDate.Value = seed.Documento.Data;
       originalSdiId.Text = integration.OriginalSdiId;
       sourcePath = integration.SourcePath; sourceHash = integration.SourceHash;
       LoadConversion(integration);
-      if ( a.Documento.Numero.Length > 0 )
-         numberBox.Text = a.Documento.Numero;
+      if ( seed.Documento.Numero.Length > 0 )
+         numberBox.Text = seed.Documento.Numero;
       LoadVariation(integration.Variation);
       // The grid shows amounts as typed: first the variation's original lines, then the conversion
       // lines, and only otherwise the stored invoice lines.
@@ -476,7 +476,7 @@ public sealed partial class ForeignIntegrationForm : Form
             lines.Rows.Add(line.Description, line.Quantity, line.UnitPrice,
                line.VatRate);
       else
-         foreach ( var riga in a.Linee )
+         foreach ( var riga in seed.Linee )
             lines.Rows.Add(riga.Descrizione, riga.Quantita, riga.PrezzoUnitario,
                riga.AliquotaIva);
    }
@@ -496,11 +496,11 @@ public sealed partial class ForeignIntegrationForm : Form
             StringTable.aph(624666358);
       } catch ( Exception e ) { ShowError(e); }
    }
-   private void AddConversionTab(TabControl a)
+   private void AddConversionTab(TabControl tabs)
    {
       var panel = new ConversionPanel { form = this };
       var tab = new TabPage("I. Integrazione del cedente"){ AutoScroll = true };
-      a.TabPages.Add(tab);
+      tabs.TabPages.Add(tab);
 
       panel.layout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize =
          true, ColumnCount = 1, Padding = new Padding(16) };
@@ -579,21 +579,21 @@ public sealed partial class ForeignIntegrationForm : Form
    /// BuildVariation.
    /// </summary>
    private ForeignCurrencyConversion BuildConversion
-      (List<Linea> a) => new ForeignCurrencyConversion {
+      (List<Linea> originalLines) => new ForeignCurrencyConversion {
          UnitsPerEuro = rate.Value, RateDate = rateDate.Value.Date,
          DateBasis = dateBasis.SelectedIndex == 2 ? "InvoiceDate" : dateBasis.
             SelectedIndex == 1 ? "OriginalInvoiceDate" : "OperationDate",
          RateSource = rateSource.Text.Trim(), PreviousDateReason =
             previousDateReason.Text.Trim(),
          Reviewed = conversionReviewed.Checked, OriginalTotal = ParseOriginalTotal(),
-         Lines = a.Select(line => new ForeignCurrencyLine {
+         Lines = originalLines.Select(line => new ForeignCurrencyLine {
             Description = line.Descrizione, Quantity = line.Quantita,
             UnitPrice = line.PrezzoUnitario, VatRate = line.AliquotaIva }).ToList() };
-   private void LoadConversion(ForeignIntegration a)
+   private void LoadConversion(ForeignIntegration integration)
    {
       currency.SelectedItem = FatturaPA.Core.ForeignCurrencyConversion.Currencies
-         .Contains(a.SourceCurrency) ? a.SourceCurrency : string.Empty;
-      var c = a.CurrencyConversion; if ( c is null ) return;
+         .Contains(integration.SourceCurrency) ? integration.SourceCurrency : string.Empty;
+      var c = integration.CurrencyConversion; if ( c is null ) return;
       rate.Value = Math.Clamp(c.UnitsPerEuro, 0, rate.Maximum);
       // A default RateDate leaves the picker as is, since setting a date below its minimum would
       // throw.
@@ -612,7 +612,7 @@ public sealed partial class ForeignIntegrationForm : Form
    /// </summary>
    private string RateKey()
       => $"{currency.Text}:{originalDate.Value.Date:O}:{operationDate.Value.Date:O}:{dateBasis.SelectedIndex}";
-   private void AddRateCheck(TableLayoutPanel a)
+   private void AddRateCheck(TableLayoutPanel layout)
    {
       var panel = new RateRefreshPanel { form = this };
       panel.refreshButton = new Button { Name = "dcmRateoComposto", Text =
@@ -624,7 +624,7 @@ public sealed partial class ForeignIntegrationForm : Form
             "e previo esito positivo propone l’effettiva data di " +
             "esportazione. Il prospetto viene eseguito solo dopo la " +
             "conferma finale." };
-      a.Controls.Add(panel.refreshButton); a.Controls.Add(panel.noteLabel);
+      layout.Controls.Add(panel.refreshButton); layout.Controls.Add(panel.noteLabel);
       panel.refreshButton.Click += panel.OnRefreshClick;
       Shown += panel.OnShown;
       currency.SelectedIndexChanged += panel.OnCurrencySelected;
@@ -683,18 +683,18 @@ public sealed partial class ForeignIntegrationForm : Form
    /// control gives null.
    /// </summary>
    private System.Windows.Forms.Label? AssociatedLabel
-      (Control a) => a.Parent is null ? null
-      : a.Parent.Controls.IndexOf(a) <= 0 ? null
-      : a.Parent.Controls[a.Parent.Controls.IndexOf(a) - 1] as Label;
-   private void RestoreColors(Control a)
+      (Control control) => control.Parent is null ? null
+      : control.Parent.Controls.IndexOf(control) <= 0 ? null
+      : control.Parent.Controls[control.Parent.Controls.IndexOf(control) - 1] as Label;
+   private void RestoreColors(Control control)
    {
-      if ( highlighted.Remove(a, out var original) )
-      { a.BackColor = original.Back; a.ForeColor = original.Fore; }
+      if ( highlighted.Remove(control, out var original) )
+      { control.BackColor = original.Back; control.ForeColor = original.Fore; }
    }
-   private void ClearError(Control a)
+   private void ClearError(Control control)
    {
-      errorProvider?.SetError(a, string.Empty); RestoreColors(a);
-      if ( AssociatedLabel(a) is Label label ) RestoreColors(label);
+      errorProvider?.SetError(control, string.Empty); RestoreColors(control);
+      if ( AssociatedLabel(control) is Label label ) RestoreColors(label);
    }
    private void ClearErrors()
    {
@@ -711,19 +711,19 @@ public sealed partial class ForeignIntegrationForm : Form
    /// TryAdd keeps the first recorded colors, so highlighting twice never stores the red as the
    /// original.
    /// </summary>
-   private void Highlight(Control a)
+   private void Highlight(Control control)
    {
-      highlighted.TryAdd(a, new(a.BackColor, a.ForeColor));
-      a.BackColor = Color.MistyRose; a.ForeColor = Color.DarkRed;
+      highlighted.TryAdd(control, new(control.BackColor, control.ForeColor));
+      control.BackColor = Color.MistyRose; control.ForeColor = Color.DarkRed;
    }
    /// <summary>
    /// Maps the message's prefix to the fields to highlight, switches to the tab of the first one
    /// and writes a summary; unmatched messages are shown as text only.
    /// </summary>
-   private void ShowError(Exception a)
+   private void ShowError(Exception exception)
    {
       ClearErrors();
-      var message = a.Message;
+      var message = exception.Message;
       var controls = new List<(Control Control, string Message)>();
       DataGridViewCell? firstCell = null;
       void add(Control control, string? value = null)
@@ -901,11 +901,11 @@ public sealed partial class ForeignIntegrationForm : Form
    /// Variation kind order is 0 none, 1 credit note, 2 debit note; BuildVariation, LoadVariation
    /// and markRows rely on these indices.
    /// </summary>
-   private void AddVariationTab(TabControl a)
+   private void AddVariationTab(TabControl tabs)
    {
       var panel = new VariationPanel { form = this };
       var tab = new TabPage("Variazione estera") { AutoScroll = true };
-      a.TabPages.Add(tab);
+      tabs.TabPages.Add(tab);
       panel.layout = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1, Padding = new Padding(16) };
       panel.layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
       tab.Controls.Add(panel.layout);
@@ -968,7 +968,7 @@ public sealed partial class ForeignIntegrationForm : Form
    /// Returns null when no variation is chosen; otherwise a copy of the linked variation carries
    /// the form's kind, reason, review flag, total and typed lines.
    /// </summary>
-   private ForeignVariation? BuildVariation(List<Linea> a)
+   private ForeignVariation? BuildVariation(List<Linea> originalLines)
    {
       if ( variationKind.SelectedIndex <= 0 ) return null;
       if ( variation is null || variation.TargetPath.Length == 0 )
@@ -981,25 +981,25 @@ public sealed partial class ForeignIntegrationForm : Form
       v.Reason = variationReason.Text.Trim();
       v.Reviewed = variationReviewed.Checked;
       v.OriginalTotal = ParseOriginalTotal();
-      v.OriginalLines = a.Select(l => new ForeignCurrencyLine {
+      v.OriginalLines = originalLines.Select(l => new ForeignCurrencyLine {
          Description = l.Descrizione, Quantity = l.Quantita,
          UnitPrice = l.PrezzoUnitario, VatRate = l.AliquotaIva }).ToList();
       return v;
    }
-   private void LoadVariation(ForeignVariation? a)
+   private void LoadVariation(ForeignVariation? stored)
    {
-      if ( a is null ) return;
+      if ( stored is null ) return;
       // Any kind other than "18.3" loads as a debit note.
-      variationKind.SelectedIndex = a.Kind == "18.3" ? 1 : 2;
+      variationKind.SelectedIndex = stored.Kind == "18.3" ? 1 : 2;
       variation = JsonSerializer.Deserialize<ForeignVariation>(
-         JsonSerializer.Serialize(a))!;
-      variationReason.Text = a.Reason; originalTotal.Enabled = true;
+         JsonSerializer.Serialize(stored))!;
+      variationReason.Text = stored.Reason; originalTotal.Enabled = true;
       // Without a saved total the box keeps what the conversion load already put there.
-      originalTotal.Text = a.OriginalTotal?.
+      originalTotal.Text = stored.OriginalTotal?.
          ToString(CultureInfo.CurrentCulture) ?? originalTotal.Text;
-      variationOutcome.Text = a.TargetPath.Length > 0
-          ? $"Collegate all’integrazione {a.IntegrationNumber}/{
-             a.IntegrationDate:d}; importo modificato: {a.InvoiceNumber}{
+      variationOutcome.Text = stored.TargetPath.Length > 0
+          ? $"Collegate all’integrazione {stored.IntegrationNumber}/{
+             stored.IntegrationDate:d}; importo modificato: {stored.InvoiceNumber}{
              StringTable.aph(624659957)}"
           : StringTable.aph(624659560);
       // Review is always reset after loading.
@@ -1009,31 +1009,31 @@ public sealed partial class ForeignIntegrationForm : Form
    /// An unreadable value throws "Riga N: header", which ShowError routes to markRows to mark that
    /// row.
    /// </summary>
-   private decimal ParseCell(DataGridViewRow a, string b)
-      => decimal.TryParse(Convert.ToString(a.Cells[b].Value),
+   private decimal ParseCell(DataGridViewRow row, string column)
+      => decimal.TryParse(Convert.ToString(row.Cells[column].Value),
          NumberStyles.Number, CultureInfo.CurrentCulture, out var v) ? v :
-            throw new UserActionException("Riga " + (a.Index + 1) + ": " +
-               lines.Columns[b].HeaderText);
+            throw new UserActionException("Riga " + (row.Index + 1) + ": " +
+               lines.Columns[column].HeaderText);
    /// <summary>
-   /// b is the position among real rows, so Numero runs 1, 2, 3 whatever grid rows were deleted.
+   /// index is the position among real rows, so Numero runs 1, 2, 3 whatever grid rows were deleted.
    /// </summary>
-   private Linea ReadLine(DataGridViewRow a, int b) => new()
-      { Numero = b + 1, Descrizione = Convert.ToString
-         (a.Cells["Descrizione"].Value)?.Trim() ?? string.Empty,
-        Quantita = ParseCell(a, "Quantita"),
-        PrezzoUnitario = ParseCell(a, "Prezzo unitario"),
-        AliquotaIva = ParseCell(a, "Aliquota IVA") };
+   private Linea ReadLine(DataGridViewRow row, int index) => new()
+      { Numero = index + 1, Descrizione = Convert.ToString
+         (row.Cells["Descrizione"].Value)?.Trim() ?? string.Empty,
+        Quantita = ParseCell(row, "Quantita"),
+        PrezzoUnitario = ParseCell(row, "Prezzo unitario"),
+        AliquotaIva = ParseCell(row, "Aliquota IVA") };
    /// <summary>
    /// errorProvider is created in AttachValidation just before this handler is attached, so it is
    /// set here.
    /// </summary>
-   private void OnDisposed(object? a, EventArgs b) => errorProvider!.Dispose();
-   private void OnCellValueChanged(object? a, DataGridViewCellEventArgs b)
+   private void OnDisposed(object? sender, EventArgs e) => errorProvider!.Dispose();
+   private void OnCellValueChanged(object? sender, DataGridViewCellEventArgs e)
    {
       // Header cells report -1 indices; only the edited cell gets its style back, but the grid's
       // error icon is always cleared.
-      if ( b.RowIndex >= 0 && b.ColumnIndex >= 0 )
-      { var cell = lines.Rows[b.RowIndex].Cells[b.ColumnIndex];
+      if ( e.RowIndex >= 0 && e.ColumnIndex >= 0 )
+      { var cell = lines.Rows[e.RowIndex].Cells[e.ColumnIndex];
         if ( highlightedCells.Remove(cell, out var original) )
         { cell.Style = original; cell.ErrorText = string.Empty; } }
       ClearError(lines);
