@@ -933,23 +933,23 @@ public sealed partial class ForeignIntegrationForm : Form
    private void LinkVariation(string file)
    {
       variation = ForeignVariationLedger.Link(invoiceArchive, file, false);
-      var numerica = ForeignIntegrationDocuments.Read(file);
+      var linkedInvoice = ForeignIntegrationDocuments.Read(file);
       // Supplier fields are copied only while the name is blank.
       if ( string.IsNullOrWhiteSpace(supplierName.Text) )
-      { supplierName.Text = numerica.Cedente.Denominazione; supplierCountry.Text = numerica.Cedente.Nazione;
-         supplierVatId.Text = numerica.Cedente.PartitaIva; supplierAddress.Text = numerica.Cedente.Indirizzo;
-         supplierCity.Text = numerica.Cedente.Comune;
-         supplierPostalCode.Text = numerica.Cedente.CAP; }
+      { supplierName.Text = linkedInvoice.Cedente.Denominazione; supplierCountry.Text = linkedInvoice.Cedente.Nazione;
+         supplierVatId.Text = linkedInvoice.Cedente.PartitaIva; supplierAddress.Text = linkedInvoice.Cedente.Indirizzo;
+         supplierCity.Text = linkedInvoice.Cedente.Comune;
+         supplierPostalCode.Text = linkedInvoice.Cedente.CAP; }
      documentType.SelectedIndex = Array.IndexOf(new[] { "TD17", "TD18", "TD19" },
-         numerica.Documento.TipoDocumento);
+         linkedInvoice.Documento.TipoDocumento);
       // Currency is taken from the linked document only when no source is loaded or no currency is
       // chosen.
       if ( sourcePath.Length == 0 || currency.Text.Length == 0 )
-         currency.SelectedItem = numerica.ForeignIntegration.SourceCurrency;
-      var c = numerica.ForeignIntegration.CurrencyConversion;
+         currency.SelectedItem = linkedInvoice.ForeignIntegration.SourceCurrency;
+      var c = linkedInvoice.ForeignIntegration.CurrencyConversion;
       // The linked rate is copied only for the same currency and while no rate has been entered;
       // the date basis then becomes "InvoiceDate".
-      if ( c is not null && currency.Text == numerica.ForeignIntegration.SourceCurrency
+      if ( c is not null && currency.Text == linkedInvoice.ForeignIntegration.SourceCurrency
          && rate.Value == 0 )
       { rate.Value = c.UnitsPerEuro; rateDate.Value = c.RateDate;
         rateSource.Text = c.RateSource; previousDateReason.Text = c.PreviousDateReason;
@@ -957,10 +957,10 @@ public sealed partial class ForeignIntegrationForm : Form
       variationOutcome.Text = $"Variazioni estere esistenti: {variation.InvoiceNumber}/{
          variation.InvoiceDate:d}{StringTable.aph(624661295)}{
          variation.IntegrationNumber}/{variation.IntegrationDate:d}.\r\nImponibile originale: {
-         numerica.TotaleImponibile:N2}; imposta originale: {
-         numerica.TotaleIva:N2}. Tipo documento: {
-         numerica.Documento.TipoDocumento}. Denominazione cedente: {
-         numerica.Cedente.Denominazione}. Archiviazione: PDF + ID SDI " +
+         linkedInvoice.TotaleImponibile:N2}; imposta originale: {
+         linkedInvoice.TotaleIva:N2}. Tipo documento: {
+         linkedInvoice.Documento.TipoDocumento}. Denominazione cedente: {
+         linkedInvoice.Cedente.Denominazione}. Archiviazione: PDF + ID SDI " +
          variation.IntegrationSdiId;
    }
 
