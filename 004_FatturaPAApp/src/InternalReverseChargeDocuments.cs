@@ -346,7 +346,7 @@ namespace FatturaPA.App
             return data;
         }
 
-        internal static bool MatchesNumberPattern(string location)
+        internal static bool HasDevicePathPrefix(string location)
         {
             return Regex.IsMatch(location, @"^\\\\(\?|\.)\\(UNC\\)?[^\\]");
         }
