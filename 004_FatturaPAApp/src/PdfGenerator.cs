@@ -17,9 +17,8 @@ public static class PdfGenerator
     /// All rule checks run before the output directory or the PDF document is created, so nothing
     /// is written to disk until every check has been called.
     /// </summary>
-    public static void Generate(FatturaData fatt, string pdfPath)
+    public static void Generate(FatturaData f, string pdfPath)
     {
-        FatturaData f = fatt;
         ForeignIntegration.Validate(f, null);
         f.ValidateAdjustments();
         VatPaymentRules.Validate(f);
@@ -123,7 +122,7 @@ public static class PdfGenerator
                     ForeignCurrencyLine line = fx.Lines[i];
                     // Conversion lines are paired by index with f.Linee, so both lists must be in
                     // the same order and f.Linee must have at least fx.Lines.Count entries.
-                    WrapText($"{Ui.Riga} {i + 1}: {Quantity(line.Quantity)} x {Quantity(line.UnitPrice)} {f.ForeignIntegration.SourceCurrency} {Ui.Arr} {Quantity(line.OriginalNet)} {f.ForeignIntegration.SourceCurrency} {Ui.Obl} {Money((decimal)f.Linee[i].NetAmount)} {Divise.Default}");
+                    WrapText($"{Ui.Riga} {i + 1}: {Quantity(line.Quantity)} x {Quantity(line.UnitPrice)} {f.ForeignIntegration.SourceCurrency} {Ui.Arr} {Quantity(line.OriginalNet)} {f.ForeignIntegration.SourceCurrency} {Ui.Obl} {Money(f.Linee[i].NetAmount)} {Divise.Default}");
                 }
                 y += 10;
             }
@@ -148,7 +147,7 @@ public static class PdfGenerator
                     for (int i = 0; i < foreignVariation2.OriginalLines.Count; i++)
                     {
                         WrapText(
-                            $"{Ui.DaprimaRiga} {i + 1}: {foreignVariation2.OriginalLines[i].OriginalNet:0.00######} EUR {Ui.Arr} {Money((decimal)f.Linee[i].NetAmount)} EUR");
+                            $"{Ui.DaprimaRiga} {i + 1}: {foreignVariation2.OriginalLines[i].OriginalNet:0.00######} EUR {Ui.Arr} {Money(f.Linee[i].NetAmount)} EUR");
                     }
                 }
                 y += 10;
@@ -211,7 +210,7 @@ public static class PdfGenerator
             if (f.InvoicedAdvances.Count > 0)
             {
                 WrapText(Ui.ScorpAnticipo, boldFont);
-                WrapText($"{Ui.ImponibileScorp}{Money((decimal)f.AdvancesNet)} {Ui.IvaScorp}{Money((decimal)f.AdvancesTax)} {Ui.Obl} {Divise.Default}");
+                WrapText($"{Ui.ImponibileScorp}{Money(f.AdvancesNet)} {Ui.IvaScorp}{Money(f.AdvancesTax)} {Ui.Obl} {Divise.Default}");
                 if (advanceRecovery)
                 {
                     WrapText(Ui.RecuperoStraordinario);
@@ -231,11 +230,11 @@ public static class PdfGenerator
                 WrapText($"{paymentConditions}{Ui.Spazio}{(paymentConditions == CondizioniPagamento.Installments ? Ui.PagamentoRateale : paymentConditions == CondizioniPagamento.Advance ? Ui.PagamentoAcconto : Ui.Rimessa)}");
                 if (paymentConditions == CondizioniPagamento.Advance)
                 {
-                    WrapText($"{Ui.Acconto}{Money((decimal)f.AdvanceAmount!.Value)}{Ui.AVista}", boldFont);
+                    WrapText($"{Ui.Acconto}{Money(f.AdvanceAmount!.Value)}{Ui.AVista}", boldFont);
                     // The balance is the net payable minus the advance, for example 1000.00
                     // payable with a 300.00 advance gives 700.00. AdvanceAmount must be set
                     // whenever the conditions normalize to Advance.
-                    WrapText($"{Ui.Saldo}{Money((decimal)f.NetPayable - f.AdvanceAmount.Value)}{Ui.AVista}", boldFont);
+                    WrapText($"{Ui.Saldo}{Money(f.NetPayable - f.AdvanceAmount.Value)}{Ui.AVista}", boldFont);
                     WrapText(Ui.NotaAcconto);
                 }
                 if (paymentConditions == CondizioniPagamento.Installments)
@@ -244,7 +243,7 @@ public static class PdfGenerator
                     for (int i = 0; i < f.Installments.Count; i++)
                     {
                         PaymentInstallment installment = f.Installments[i];
-                        WrapText($"{Ui.Rata} {i + 1}{Ui.Al} {installment.DueDate:dd/MM/yyyy}{Ui.Spazio}{Money((decimal)installment.Amount)}{Ui.Di}");
+                        WrapText($"{Ui.Rata} {i + 1}{Ui.Al} {installment.DueDate:dd/MM/yyyy}{Ui.Spazio}{Money(installment.Amount)}{Ui.Di}");
                     }
                 }
             }
@@ -297,7 +296,7 @@ public static class PdfGenerator
                 foreach (var sal in f.WorkAllocations!.GroupBy(a => a.SalNumber))
                 {
                     WorkAllocation first = sal.First();
-                    WrapText($"{Ui.Sal}{first.SalNumber}{Ui.Del}{first.SalDate:dd/MM/yyyy}{Ui.PhaseSal}{first.Phase}{Ui.SuImponibileDi}{Money((decimal)sal.Sum(a => a.Net))}{Ui.Detratti}", boldFont);
+                    WrapText($"{Ui.Sal}{first.SalNumber}{Ui.Del}{first.SalDate:dd/MM/yyyy}{Ui.PhaseSal}{first.Phase}{Ui.SuImponibileDi}{Money(sal.Sum(a => a.Net))}{Ui.Detratti}", boldFont);
                 }
             }
             else
@@ -368,7 +367,7 @@ public static class PdfGenerator
             foreach (Linea riga in f.EffectiveLines().OrderBy(l => l.Numero))
             {
                 string description = riga.Descrizione +
-                    (riga.Adjustments.Count > 0 ? $"{Ui.Sep}" + string.Join(Ui.CapoPunto, riga.Adjustments.Select(a => a.Type == PriceAdjustmentSign.Discount ? $"{Ui.Sgr}{Money((decimal)a.Value)}{Ui.Percent}" : $"{Ui.Mag}{Money((decimal)a.Value)}{Ui.Percent}")) : string.Empty) +
+                    (riga.Adjustments.Count > 0 ? $"{Ui.Sep}" + string.Join(Ui.CapoPunto, riga.Adjustments.Select(a => a.Type == PriceAdjustmentSign.Discount ? $"{Ui.Sgr}{Money(a.Value)}{Ui.Percent}" : $"{Ui.Mag}{Money(a.Value)}{Ui.Percent}")) : string.Empty) +
                     (riga.Withholding ? Ui.SpSogg : string.Empty);
                 if (!string.IsNullOrWhiteSpace(riga.Natura)) { description += $"{Ui.AEsenteIva}{riga.Natura}{Ui.F}"; }
                 if (!string.IsNullOrWhiteSpace(riga.Riferimento)) { description += $"{Ui.Cfr}{riga.Riferimento}"; }
@@ -399,7 +398,7 @@ public static class PdfGenerator
                         ItemCell(riga.UnitaMisura ?? string.Empty, 3);
                         ItemCell(riga.PrezzoUnitario.ToString("0.00##", culture), 4, alignRight: true);
                         ItemCell(riga.AliquotaIva.ToString("0.00", culture) + Ui.Percent, 5, alignRight: true);
-                        ItemCell(Money((decimal)riga.NetAmount), 6, alignRight: true);
+                        ItemCell(Money(riga.NetAmount), 6, alignRight: true);
                     }
                     y += rowHeight;
                 }
@@ -412,26 +411,26 @@ public static class PdfGenerator
             WrapText(Ui.Corpo, boldFont);
             foreach (VatSummary vat in f.VatSummaries(true))
             {
-                WrapText($"{vat.Rate:0.00}{Ui.Percent}{Ui.SpzNat}{vat.Nature}{Ui.SpzImp}{Money((decimal)vat.Net)}{Ui.SpzOss}{Money((decimal)vat.Tax)}");
+                WrapText($"{vat.Rate:0.00}{Ui.Percent}{Ui.SpzNat}{vat.Nature}{Ui.SpzImp}{Money(vat.Net)}{Ui.SpzOss}{Money(vat.Tax)}");
             }
             foreach (PensionContribution contribution in f.Contributions)
             {
-                WrapText($"{Ui.ContrScalItaliaViva}{contribution.Type}{Ui.Spaziatrattino}{contribution.Rate:0.00}{Ui.SpzImp}{Money((decimal)contribution.Base(f))}{Ui.SpzOss}{Money((decimal)contribution.Amount(f))}{Ui.DiIvaVir}{contribution.VatRate:0.00}{Ui.SpzNat}{contribution.Nature}{(contribution.SubjectToWithholding ? Ui.SoggRit : string.Empty)}");
+                WrapText($"{Ui.ContrScalItaliaViva}{contribution.Type}{Ui.Spaziatrattino}{contribution.Rate:0.00}{Ui.SpzImp}{Money(contribution.Base(f))}{Ui.SpzOss}{Money(contribution.Amount(f))}{Ui.DiIvaVir}{contribution.VatRate:0.00}{Ui.SpzNat}{contribution.Nature}{(contribution.SubjectToWithholding ? Ui.SoggRit : string.Empty)}");
             }
             foreach (Withholding withholding in f.Withholdings)
             {
                 // The taxable base is recomputed from the withheld amount, so 200.00 withheld at
                 // 20.00 gives 1000.00. Rate must be non-zero, because decimal division by zero
                 // throws.
-                WrapText($"{Ui.Ritenuta}{withholding.Type}{Ui.Imponibile} {withholding.Reason}{Ui.Spaziatrattino}{withholding.Rate:0.00}{Ui.SpzImp}{Money(withholding.Amount(f) * 100 / withholding.Rate)}{Ui.SpzOss}{Money((decimal)withholding.Amount(f))}{Ui.AVista}", boldFont);
+                WrapText($"{Ui.Ritenuta}{withholding.Type}{Ui.Imponibile} {withholding.Reason}{Ui.Spaziatrattino}{withholding.Rate:0.00}{Ui.SpzImp}{Money(withholding.Amount(f) * 100 / withholding.Rate)}{Ui.SpzOss}{Money(withholding.Amount(f))}{Ui.AVista}", boldFont);
             }
             if (f.InvoicedAdvances.Count > 0 && f.Withholdings.Count > 0)
             {
-                WrapText(Ui.RecuperoSul + Money((decimal)f.InvoicedAdvances.SelectMany(advance => advance.Withholdings).Sum(withholding => withholding.Amount)) + Ui.CheEsclusoDal);
+                WrapText(Ui.RecuperoSul + Money(f.InvoicedAdvances.SelectMany(advance => advance.Withholdings).Sum(withholding => withholding.Amount)) + Ui.CheEsclusoDal);
             }
             foreach (InvoicedAdvance advance in f.InvoicedAdvances)
             {
-                WrapText($"{Ui.PagAnticRif}{advance.Number}{Ui.Del}{advance.Date:dd/MM/yyyy}{Ui.EsclusoImponibile}{Money((decimal)advance.Net)} {f.Documento.Divisa}" + (advance.IsPartial ? $"{Ui.SuTotale}{Money((decimal)advance.OriginalNet)} {f.Documento.Divisa}" : Ui.Spazio), boldFont);
+                WrapText($"{Ui.PagAnticRif}{advance.Number}{Ui.Del}{advance.Date:dd/MM/yyyy}{Ui.EsclusoImponibile}{Money(advance.Net)} {f.Documento.Divisa}" + (advance.IsPartial ? $"{Ui.SuTotale}{Money(advance.OriginalNet)} {f.Documento.Divisa}" : Ui.Spazio), boldFont);
             }
             foreach (string note in f.FiscalDeclarations())
             {
@@ -439,7 +438,7 @@ public static class PdfGenerator
             }
             if (f.HasStamp)
             {
-                WrapText($"{Ui.Bollo}{Money((decimal)f.StampCharged)} {Ui.EA}", boldFont);
+                WrapText($"{Ui.Bollo}{Money(f.StampCharged)} {Ui.EA}", boldFont);
             }
             y += 12;
 
@@ -468,36 +467,36 @@ public static class PdfGenerator
             // split-payment line and 26 more for the net-payable line. This keeps the block from
             // breaking across pages.
             Need(70 + (f.VatPayment.Code == VatPaymentCode.Split ? 14 : 0) + (netPayableDiffers ? 26 : 0));
-            WrapText($"{Ui.Imponibile} {Money((decimal)f.TotaleImponibile)} {f.Documento.Divisa}", boldFont);
-            WrapText($"{Ui.Iva} {Money((decimal)f.TotaleIva)} {f.Documento.Divisa}", boldFont);
+            WrapText($"{Ui.Imponibile} {Money(f.TotaleImponibile)} {f.Documento.Divisa}", boldFont);
+            WrapText($"{Ui.Iva} {Money(f.TotaleIva)} {f.Documento.Divisa}", boldFont);
             if (f.VatPayment.Code == VatPaymentCode.Split)
             {
-                WrapText($"{Ui.SplitImposta}{Money((decimal)f.SplitVat)} {f.Documento.Divisa}", boldFont);
+                WrapText($"{Ui.SplitImposta}{Money(f.SplitVat)} {f.Documento.Divisa}", boldFont);
             }
             if (f.EffectiveRounding != 0)
             {
-                WrapText($"{Ui.ArR}{Money((decimal)f.EffectiveRounding)} {f.Documento.Divisa}", boldFont);
+                WrapText($"{Ui.ArR}{Money(f.EffectiveRounding)} {f.Documento.Divisa}", boldFont);
             }
             y += 8;
             // The grey band is drawn before the total so that the text lands on top of it.
             gfx!.DrawRectangle(XBrushes.LightGray, 40, y - 12, 515, 28);
-            WrapText($"{Ui.TotaleFattura}{Money((decimal)f.Totale)} {f.Documento.Divisa}", titleFont);
+            WrapText($"{Ui.TotaleFattura}{Money(f.Totale)} {f.Documento.Divisa}", titleFont);
             if (f.InternalReverseCharge is not null)
             {
                 y += 12;
-                WrapText($"{Ui.IvaCaricoCli}{Money((decimal)f.TotaleIva)}{Ui.Cfr2}", boldFont);
+                WrapText($"{Ui.IvaCaricoCli}{Money(f.TotaleIva)}{Ui.Cfr2}", boldFont);
                 WrapText(Ui.SenzaIvaens);
             }
             else if (f.ForeignIntegration is not null)
             {
                 y += 12;
-                WrapText((f.ForeignIntegration.Variation is null ? Ui.SenzaIvaArt72 : Ui.ImportiIvaArt72) + Money((decimal)f.TotaleIva) + Ui.Cfr2, boldFont);
+                WrapText((f.ForeignIntegration.Variation is null ? Ui.SenzaIvaArt72 : Ui.ImportiIvaArt72) + Money(f.TotaleIva) + Ui.Cfr2, boldFont);
                 WrapText(f.ForeignIntegration.Variation is null ? Ui.RequisitoFatturaElettronica : Ui.RequisitoRiferimenti);
             }
             else if (netPayableDiffers)
             {
                 y += 12;
-                WrapText($"{Ui.TotaleCompl} {Money((decimal)f.NetPayable)} {f.Documento.Divisa}", titleFont);
+                WrapText($"{Ui.TotaleCompl} {Money(f.NetPayable)} {f.Documento.Divisa}", titleFont);
             }
             // Disposed and cleared before saving so the last page's drawing is closed and the
             // finally block does not dispose it a second time.
