@@ -134,9 +134,9 @@ public static class PdfGenerator
                 }
                 y += 10;
             }
-            else if (f.ForeignIntegration?.Variation is { } foreignVariation2)
+            else if (f.ForeignIntegration?.Variation is { } variation)
             {
-                foreach (string note in foreignVariation2.Notes(f.ForeignIntegration.SourceCurrency))
+                foreach (string note in variation.Notes(f.ForeignIntegration.SourceCurrency))
                 {
                     WrapText(note);
                 }
@@ -144,10 +144,10 @@ public static class PdfGenerator
                 // default one. The format string prints them with EUR.
                 if (f.ForeignIntegration.SourceCurrency == Divise.Default)
                 {
-                    for (int i = 0; i < foreignVariation2.OriginalLines.Count; i++)
+                    for (int i = 0; i < variation.OriginalLines.Count; i++)
                     {
                         WrapText(
-                            $"{Ui.DaprimaRiga} {i + 1}: {foreignVariation2.OriginalLines[i].OriginalNet:0.00######} EUR {Ui.Arr} {Money(f.Linee[i].NetAmount)} EUR");
+                            $"{Ui.DaprimaRiga} {i + 1}: {variation.OriginalLines[i].OriginalNet:0.00######} EUR {Ui.Arr} {Money(f.Linee[i].NetAmount)} EUR");
                     }
                 }
                 y += 10;
