@@ -6,11 +6,11 @@ using System.Linq;
 namespace FatturaPA.App;
 public static class PartialAdvanceLedger
 {
-    private static string FirstValue(System.Xml.Linq.XContainer a,string b){return a?.Descendants(b).FirstOrDefault()?.Value??string.Empty;}
-    private static(decimal,string,string,bool)TaxAmountKey(FatturaPA.Core.AdvanceTaxAmount a) => (a.Rate,a.Nature,a.Reference,a.Withholding);
-    private static(string,string,decimal)WithholdingKey(FatturaPA.Core.AdvanceWithholding a) => (a.Type,a.Reason,a.Rate);
-    private static bool MatchesHeaderParties(System.Xml.Linq.XDocument a,FatturaPA.Core.InvoicedAdvance b){var h=a.Root.Element(StringTable.aph(624588687));var sell=h.Element(StringTable.aph(624588629));return FirstValue(h.Element(StringTable.aph(624588654)),StringTable.aph(624588614))==b.SellerVat&&FirstValue(sell,StringTable.aph(624588614))==b.BuyerVat&&FirstValue(sell,StringTable.aph(624588594))==b.BuyerCf&&FirstValue(sell.Element(StringTable.aph(624565813)),StringTable.aph(624601095))==b.BuyerCountry;}
-    private static bool MatchesPartyDetails(System.Xml.Linq.XDocument a,FatturaPA.Core.InvoicedAdvance b)=>a.Descendants(StringTable.aph(624594437)).Any(y=>{var c=y.Element(StringTable.aph(624565813));return FirstValue(y.Element(StringTable.aph(624588629)),StringTable.aph(624588614))==b.BuyerVat&&FirstValue(y.Element(StringTable.aph(624588629)),StringTable.aph(624588594))==b.BuyerCf&&FirstValue(c,StringTable.aph(624601095))==b.BuyerCountry&&FirstValue(c,StringTable.aph(624588614))==b.SellerVatCountry&&FirstValue(y.Element(StringTable.aph(624588305)),StringTable.aph(624565163))==b.SellerCountry&&FirstValue(y.Element(StringTable.aph(624574588)),StringTable.aph(624588614))==b.TaxRepresentativeVatCountry;});
+    private static string FirstValue(System.Xml.Linq.XContainer container,string name){return container?.Descendants(name).FirstOrDefault()?.Value??string.Empty;}
+    private static(decimal,string,string,bool)TaxAmountKey(FatturaPA.Core.AdvanceTaxAmount amount) => (amount.Rate,amount.Nature,amount.Reference,amount.Withholding);
+    private static(string,string,decimal)WithholdingKey(FatturaPA.Core.AdvanceWithholding withholding) => (withholding.Type,withholding.Reason,withholding.Rate);
+    private static bool MatchesHeaderParties(System.Xml.Linq.XDocument doc,FatturaPA.Core.InvoicedAdvance advance){var header=doc.Root.Element(StringTable.aph(624588687));var buyer=header.Element(StringTable.aph(624588629));return FirstValue(header.Element(StringTable.aph(624588654)),StringTable.aph(624588614))==advance.SellerVat&&FirstValue(buyer,StringTable.aph(624588614))==advance.BuyerVat&&FirstValue(buyer,StringTable.aph(624588594))==advance.BuyerCf&&FirstValue(buyer.Element(StringTable.aph(624565813)),StringTable.aph(624601095))==advance.BuyerCountry;}
+    private static bool MatchesPartyDetails(System.Xml.Linq.XDocument doc,FatturaPA.Core.InvoicedAdvance advance)=>doc.Descendants(StringTable.aph(624594437)).Any(y=>{var c=y.Element(StringTable.aph(624565813));return FirstValue(y.Element(StringTable.aph(624588629)),StringTable.aph(624588614))==advance.BuyerVat&&FirstValue(y.Element(StringTable.aph(624588629)),StringTable.aph(624588594))==advance.BuyerCf&&FirstValue(c,StringTable.aph(624601095))==advance.BuyerCountry&&FirstValue(c,StringTable.aph(624588614))==advance.SellerVatCountry&&FirstValue(y.Element(StringTable.aph(624588305)),StringTable.aph(624565163))==advance.SellerCountry&&FirstValue(y.Element(StringTable.aph(624574588)),StringTable.aph(624588614))==advance.TaxRepresentativeVatCountry;});
     public static void ValidatePortion(FatturaPA.Core.InvoicedAdvance source,FatturaPA.Core.InvoicedAdvance portion)
     {
         portion=AdvancePensionLedger.Normalize(source,portion);
@@ -56,10 +56,10 @@ public static class PartialAdvanceLedger
             }
             if(doc.Descendants(StringTable.aph(624595898)).Any(x=>x.Value==r.Id))continue;
             if(FirstValue(doc,StringTable.aph(624590101))==StringTable.aph(624597883))throw new UserActionException(StringTable.aph(624437897));
-            var receivingDraft=FirstValue(doc,StringTable.aph(624590101));
-            if(receivingDraft!=StringTable.aph(624569307)&&
-                receivingDraft!=StringTable.aph(624569254)&&
-                receivingDraft!=StringTable.aph(624564498))continue;
+            var documentType=FirstValue(doc,StringTable.aph(624590101));
+            if(documentType!=StringTable.aph(624569307)&&
+                documentType!=StringTable.aph(624569254)&&
+                documentType!=StringTable.aph(624564498))continue;
             if(File.Exists(r.XmlPath+StringTable.aph(624564268)))
             {
                 var snap=System.Text.Json.JsonSerializer.Deserialize<EditableInvoice.Snapshot>(File.ReadAllText(r.XmlPath+StringTable.aph(624564268)));
