@@ -13,21 +13,21 @@ namespace FatturaPA.App;
 
 public static class WorkProgressLedger
 {
-    private static string FirstDescendantText(XContainer e, string n) => e.Descendants(n).FirstOrDefault()?.Value ?? string.Empty;
+    private static string FirstDescendantText(XContainer container, string name) => container.Descendants(name).FirstOrDefault()?.Value ?? string.Empty;
     private static string CustomerKey(Client c) => (c.Nazione + StringTable.aph(624565760) + c.PartitaIva + StringTable.aph(624565760) + c.EffectiveCodiceFiscale).ToUpperInvariant();
-    private static bool MatchesContract(XDocument document, WorkContract j)
+    private static bool MatchesContract(XDocument document, WorkContract job)
     {
-        var seller = document.Root!.Element(StringTable.aph(624588687))!; var customer = seller.Element(StringTable.aph(624588629))!;
+        var header = document.Root!.Element(StringTable.aph(624588687))!; var customer = header.Element(StringTable.aph(624588629))!;
         // The seller must match by VAT number alone, while the customer must match on the full
         // three-part key.
-        return FirstDescendantText(seller.Element(StringTable.aph(624588654))!, StringTable.aph(624588614)) == j.Seller.PartitaIva && (FirstDescendantText(customer.Element(StringTable.aph(624565813))!, StringTable.aph(624601095)) + StringTable.aph(624565760) + FirstDescendantText(customer, StringTable.aph(624588614)) + StringTable.aph(624565760) + FirstDescendantText(customer, StringTable.aph(624588594))).ToUpperInvariant() == CustomerKey(j.Customer);
+        return FirstDescendantText(header.Element(StringTable.aph(624588654))!, StringTable.aph(624588614)) == job.Seller.PartitaIva && (FirstDescendantText(customer.Element(StringTable.aph(624565813))!, StringTable.aph(624601095)) + StringTable.aph(624565760) + FirstDescendantText(customer, StringTable.aph(624588614)) + StringTable.aph(624565760) + FirstDescendantText(customer, StringTable.aph(624588594))).ToUpperInvariant() == CustomerKey(job.Customer);
     }
     /// <summary>
     /// Precedence reads A || (B &amp;&amp; C). A job-id match on any row is enough; otherwise both
     /// the contract number and a phase match are needed. Convert.ToInt32 throws on empty or
     /// non-numeric phase text.
     /// </summary>
-    private static bool ReferencesSal(XDocument document, WorkContract j, WorkSal s) => document.Descendants(StringTable.aph(624593330)).Any(e => FirstDescendantText(e, StringTable.aph(624595849)) == s.JobId) || document.Descendants(StringTable.aph(624594122)).Any(e => FirstDescendantText(e, StringTable.aph(624590705)) == j.Number) && document.Descendants(StringTable.aph(624685334)).Any(e => Convert.ToInt32(FirstDescendantText(e, StringTable.aph(624693895)), CultureInfo.InvariantCulture) == s.Phase);
+    private static bool ReferencesSal(XDocument document, WorkContract job, WorkSal sal) => document.Descendants(StringTable.aph(624593330)).Any(e => FirstDescendantText(e, StringTable.aph(624595849)) == sal.JobId) || document.Descendants(StringTable.aph(624594122)).Any(e => FirstDescendantText(e, StringTable.aph(624590705)) == job.Number) && document.Descendants(StringTable.aph(624685334)).Any(e => Convert.ToInt32(FirstDescendantText(e, StringTable.aph(624693895)), CultureInfo.InvariantCulture) == sal.Phase);
     private static List<ArchivedInvoice> LoadInvoicesStrict(InvoiceArchive archive)
     {
         // Any archive warning aborts, so totals are never computed from a partially read archive.
@@ -48,46 +48,46 @@ public static class WorkProgressLedger
             foreach (var id in document.Descendants(StringTable.aph(624593330)).Where(e => FirstDescendantText(e, StringTable.aph(624595849)) == job.Id).Select(e => FirstDescendantText(e, StringTable.aph(624595925))).Distinct())
             {
                 if (!File.Exists(progress.SalPath(id))) throw new UserActionException(StringTable.aph(624507259));
-                var s = progress.Sal(id);
+                var sal = progress.Sal(id);
                 // Every SAL an invoice points to must still exist, belong to this job, be active,
                 // and have been built from the job's current hash. If the job was edited after
                 // invoicing, this stops here.
-                if (s.JobId != job.Id || s.Cancelled || s.JobHash != progress.JobHash(job.Id)) throw new UserActionException(StringTable.aph(624507142));
+                if (sal.JobId != job.Id || sal.Cancelled || sal.JobHash != progress.JobHash(job.Id)) throw new UserActionException(StringTable.aph(624507142));
                 if (File.Exists(reference.XmlPath + StringTable.aph(624564268)))
                 {
                     var snapshot = JsonSerializer.Deserialize<EditableInvoice.Snapshot>(File.ReadAllText(reference.XmlPath + StringTable.aph(624564268)));
                     // The sidecar snapshot must hash-match the XML, and each of its allocations
                     // for this job must carry the SAL's phase.
-                    if (snapshot == null || snapshot.Hash != InvoiceArchive.FileHash(reference.XmlPath) || snapshot.Data.WorkAllocations == null || snapshot.Data.WorkAllocations.Where(a => a.JobId == job.Id).Any(a => a.Phase != s.Phase)) throw new UserActionException(StringTable.aph(624507562));
+                    if (snapshot == null || snapshot.Hash != InvoiceArchive.FileHash(reference.XmlPath) || snapshot.Data.WorkAllocations == null || snapshot.Data.WorkAllocations.Where(a => a.JobId == job.Id).Any(a => a.Phase != sal.Phase)) throw new UserActionException(StringTable.aph(624507562));
                 }
             }
         }
     }
-    public static bool IsReferenced(InvoiceArchive archive, WorkContract j, WorkSal s)
+    public static bool IsReferenced(InvoiceArchive archive, WorkContract job, WorkSal sal)
     {
         // Coverage allocations count as references before any archive scan.
-        if (WorkCoverageLedger.Active(archive).Any(c => c.Data.WorkAllocations.Any(a => a.SalId == s.Id))) return true;
+        if (WorkCoverageLedger.Active(archive).Any(c => c.Data.WorkAllocations.Any(a => a.SalId == sal.Id))) return true;
         foreach (var reference in LoadInvoicesStrict(archive).Where(i => i.Status == StringTable.aph(624594029) || i.Status == StringTable.aph(624597841)))
         {
             if (!File.Exists(reference.XmlPath)) throw new UserActionException(StringTable.aph(624507470));
             var document = InvoiceXmlValidator.Read(reference.XmlPath);
-            if (MatchesContract(document, j) && ReferencesSal(document, j, s)) return true;
+            if (MatchesContract(document, job) && ReferencesSal(document, job, sal)) return true;
         }
         return false;
     }
-    public static Dictionary<string, decimal> Remaining(InvoiceArchive archive, WorkContract j, WorkSal s, string? exclude = null)
+    public static Dictionary<string, decimal> Remaining(InvoiceArchive archive, WorkContract job, WorkSal sal, string? exclude = null)
     {
         var progress = new WorkProgressStore(archive);
         // A SAL built from another version of the job cannot be billed.
-        if (progress.JobHash(j.Id) != s.JobHash) throw new UserActionException(StringTable.aph(624507405));
+        if (progress.JobHash(job.Id) != sal.JobHash) throw new UserActionException(StringTable.aph(624507405));
         // Keys are contract-row ids. Example: net 1000, invoiced 400, covered 250, so 350 remains.
-        var remaining = s.Rows.ToDictionary(r => r.WorkContractRowId, r => r.Net); var all = LoadInvoicesStrict(archive);
+        var remaining = sal.Rows.ToDictionary(r => r.WorkContractRowId, r => r.Net); var all = LoadInvoicesStrict(archive);
         var seen = new HashSet<string>(); var currentId = exclude == null ? string.Empty : InvoiceArchive.Identity(exclude);
         while (currentId.Length > 0 && seen.Add(currentId)) currentId = all.FirstOrDefault(a => a.Id == currentId)?.CorrectionOfId ?? string.Empty;
         foreach (var reference in all.Where(a => !seen.Contains(a.Id) && (a.Status == StringTable.aph(624594029) || a.Status == StringTable.aph(624597841))))
         {
             if (!File.Exists(reference.XmlPath)) throw new UserActionException(StringTable.aph(624507858));
-            var document = InvoiceXmlValidator.Read(reference.XmlPath); if (!MatchesContract(document, j) || !ReferencesSal(document, j, s)) continue;
+            var document = InvoiceXmlValidator.Read(reference.XmlPath); if (!MatchesContract(document, job) || !ReferencesSal(document, job, sal)) continue;
             // For this status nothing is subtracted. The one error code checked here blocks the
             // whole computation and is reused as its message.
             if (reference.Status == StringTable.aph(624595912))
@@ -98,13 +98,13 @@ public static class WorkProgressLedger
             }
             // These two document-type values consume nothing. Validate skips its open-job check
             // for the same pair.
-            var choice = FirstDescendantText(document.Root!, StringTable.aph(624590101)); if (choice == StringTable.aph(624597883) || choice == StringTable.aph(624595934)) continue;
+            var documentType = FirstDescendantText(document.Root!, StringTable.aph(624590101)); if (documentType == StringTable.aph(624597883) || documentType == StringTable.aph(624595934)) continue;
             var composed = document.Descendants(StringTable.aph(624590440)).Where(e => e.Parent?.Name.LocalName == StringTable.aph(624590079)).ToList();
             if (composed.Count == 0) throw new UserActionException(StringTable.aph(624507648));
             if (File.Exists(reference.XmlPath + StringTable.aph(624564268)))
             {
                 var snapshot = JsonSerializer.Deserialize<EditableInvoice.Snapshot>(File.ReadAllText(reference.XmlPath + StringTable.aph(624564268)));
-                if (snapshot?.Hash != InvoiceArchive.FileHash(reference.XmlPath) || snapshot.Data.WorkAllocations == null || snapshot.Data.WorkAllocations.Where(a => a.JobId == j.Id).Any(a => a.SalId != s.Id)) throw new UserActionException(StringTable.aph(624506046));
+                if (snapshot?.Hash != InvoiceArchive.FileHash(reference.XmlPath) || snapshot.Data.WorkAllocations == null || snapshot.Data.WorkAllocations.Where(a => a.JobId == job.Id).Any(a => a.SalId != sal.Id)) throw new UserActionException(StringTable.aph(624506046));
             }
             foreach (var e in composed)
             {
@@ -116,24 +116,24 @@ public static class WorkProgressLedger
             }
         }
         foreach (var coverage in WorkCoverageLedger.Active(archive))
-            foreach (var coveredAllocation in coverage.Data.WorkAllocations.Where(a => a.JobId == j.Id && a.SalId == s.Id))
+            foreach (var coveredAllocation in coverage.Data.WorkAllocations.Where(a => a.JobId == job.Id && a.SalId == sal.Id))
             {
                 if (!remaining.ContainsKey(coveredAllocation.RowId)) throw new UserActionException(StringTable.aph(624505876));
                 remaining[coveredAllocation.RowId] -= coveredAllocation.Net;
             }
-        AllocationNoteLedger.ApplyWork(archive, s.Id, remaining, exclude);
+        AllocationNoteLedger.ApplyWork(archive, sal.Id, remaining, exclude);
         // A negative value means the rows were billed beyond the SAL net.
-        if (remaining.Values.Any(v => v < 0) || remaining.Any(p => p.Value > s.Rows.Single(r => r.WorkContractRowId == p.Key).Net)) throw new UserActionException(StringTable.aph(624506304));
+        if (remaining.Values.Any(v => v < 0) || remaining.Any(p => p.Value > sal.Rows.Single(r => r.WorkContractRowId == p.Key).Net)) throw new UserActionException(StringTable.aph(624506304));
         return remaining;
     }
     public static void ValidateShape(FatturaData f)
     {
         if (f.WorkAllocations is not { Count: > 0 }) return;
         var allocations = f.WorkAllocations!;
-        var source = f.Documento.TipoDocumento;
+        var documentType = f.Documento.TipoDocumento;
         // Only two document types and one currency are allowed. Work billing cannot be combined
         // with delivery allocations, foreign integration or internal reverse charge.
-        if (!(source == StringTable.aph(624569307) || source == StringTable.aph(624569254)) || f.Documento.Divisa != StringTable.aph(624594112) || f.DeliveryAllocations?.Count > 0 || f.ForeignIntegration != null || f.InternalReverseCharge != null) throw new UserActionException(StringTable.aph(624506261));
+        if (!(documentType == StringTable.aph(624569307) || documentType == StringTable.aph(624569254)) || f.Documento.Divisa != StringTable.aph(624594112) || f.DeliveryAllocations?.Count > 0 || f.ForeignIntegration != null || f.InternalReverseCharge != null) throw new UserActionException(StringTable.aph(624506261));
         // One job per invoice and one allocation per line. Each line and each (SAL, row) pair may
         // appear once, but two different SALs may bill the same row.
         if (allocations.Select(a => a.JobId ?? string.Empty).Distinct().Count() != 1 || allocations.Count != f.Linee.Count || allocations.Select(a => a.InvoiceLine).Distinct().Count() != allocations.Count || allocations.Select(a => (a.SalId ?? string.Empty, a.RowId)).Distinct().Count() != allocations.Count) throw new UserActionException(StringTable.aph(624506117));
@@ -196,7 +196,7 @@ public static class WorkProgressLedger
     /// Validate compares line text with this output. Any format change makes previously prepared
     /// invoices fail when re-validated.
     /// </summary>
-    public static string Description(WorkContract j, WorkSal s, WorkContractRow r) => $"{StringTable.aph(624593630)}{j.Number}{StringTable.aph(624509685)}{s.Number}{StringTable.aph(624593595)}{s.Phase}{StringTable.aph(624621484)}{r.Description}";
+    public static string Description(WorkContract job, WorkSal sal, WorkContractRow row) => $"{StringTable.aph(624593630)}{job.Number}{StringTable.aph(624509685)}{sal.Number}{StringTable.aph(624593595)}{sal.Phase}{StringTable.aph(624621484)}{row.Description}";
     public static FatturaData Prepare(InvoiceArchive archive, Company owner, IEnumerable<(string salId, string rowId, decimal amount)> selections, string number)
     {
         // An empty selection is rejected before anything is loaded.
