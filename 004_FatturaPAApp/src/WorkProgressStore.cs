@@ -100,10 +100,10 @@ public sealed partial class WorkProgressStore
             if (s.JobHash != JobHash(j.Id) || !s.Reviewed || s.Rows.Count == 0
                 || s.Rows.Select(r => r.RowId).Distinct().Count() != s.Rows.Count || s.Rows.Any(r => r.Net <= 0))
                 throw new UserActionException("Un SAL collegato non è integro.");
-            WorkContract sc = JobForSal(s);
+            WorkContract revision = JobForSal(s);
             // Rows are checked against the contract revision the SAL recorded, then against the
             // current effective rows below.
-            if (s.Rows.Any(r => sc.Rows.All(cr => cr.Id != r.RowId)))
+            if (s.Rows.Any(r => revision.Rows.All(cr => cr.Id != r.RowId)))
                 throw new UserActionException("Un SAL collegato fa riferimento a righe inesistenti.");
             foreach (WorkSalRow sr in s.Rows)
             {
@@ -131,28 +131,28 @@ public sealed partial class WorkProgressStore
     public void SaveSal(WorkSal s, string? expectedHash = null)
     {
         using var _ = new InvoiceAllocationLock(archive);
-        WorkContract owner = Job(s.JobId);
-        owner.Validate();
-        WorkContract sc = JobForSal(s);
+        WorkContract job = Job(s.JobId);
+        job.Validate();
+        WorkContract revision = JobForSal(s);
         string path = SalPath(s.Id);
         // A new SAL must have been opened on the current variation head. Existing SALs are checked
         // further down.
-        if (!File.Exists(path) && (s.ContractRevisionHash ?? string.Empty) != VariantHead(owner.Id))
+        if (!File.Exists(path) && (s.ContractRevisionHash ?? string.Empty) != VariantHead(job.Id))
             throw new UserActionException("Le variazioni contrattuali sono cambiate: riapri il SAL da VP-01 prima di salvarlo.");
         // The SAL cannot predate the last variation in its revision, and it cannot use rows that
         // revision lacks.
-        if ((sc.VariantDate is { } vd && s.Date.Date < vd.Date) || s.Rows.Any(r => sc.Rows.All(x => x.Id != r.RowId)))
+        if ((revision.VariantDate is { } vd && s.Date.Date < vd.Date) || s.Rows.Any(r => revision.Rows.All(x => x.Id != r.RowId)))
             throw new UserActionException("Contratto o variazioni modificati da un'altra sessione: ricarica prima di salvare il SAL.");
-        List<WorkSal> others = Sals(owner.Id);
+        List<WorkSal> others = Sals(job.Id);
         // Limits: Number 1 to 20 characters with no control characters, Phase 1 to 999, date from
         // the contract date to today, notes up to 500 characters, and reviewed.
-        bool bad = !Regex.IsMatch(s.Id, "^[a-fA-F0-9]{8}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{12}$") || s.JobHash != JobHash(owner.Id) || (s.Number.Length is < 1 or > 20) || s.Number.Any(char.IsControl) || s.Phase is < 1 or > 999 || s.Date.Date < owner.Date.Date || s.Date.Date > DateTime.Today || !s.Reviewed || s.Notes.Length > 500;
+        bool bad = !Regex.IsMatch(s.Id, "^[a-fA-F0-9]{8}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{4}-[a-fA-F0-9]{12}$") || s.JobHash != JobHash(job.Id) || (s.Number.Length is < 1 or > 20) || s.Number.Any(char.IsControl) || s.Phase is < 1 or > 999 || s.Date.Date < job.Date.Date || s.Date.Date > DateTime.Today || !s.Reviewed || s.Notes.Length > 500;
         if (bad) throw new UserActionException("Dati SAL non validi.");
         if (others.Any(x => x.Id != s.Id && x.Number == s.Number && x.Revision == s.Revision)) throw new UserActionException("Esiste già un SAL con questo numero.");
         if (s.Rows.Count == 0 || s.Rows.Select(r => r.RowId).Distinct().Count() != s.Rows.Count || s.Rows.Any(r => r.Net <= 0)) throw new UserActionException("Righe SAL non valide.");
         // Un SAL non fa avanzare una riga oltre il contratto, tenuto conto degli altri SAL
         // (il SAL in correzione esclude sé stesso).
-        var remaining = JobRemaining(owner, s.Id);
+        var remaining = JobRemaining(job, s.Id);
         // Example: with this SAL excluded, a row has 400 left, so raising this SAL's row to 450 is
         // refused.
         foreach (WorkSalRow r in s.Rows)
@@ -164,7 +164,7 @@ public sealed partial class WorkProgressStore
             // Number, date, phase and revision are frozen. A SAL whose revision is no longer the
             // head can only be saved as cancelled, a cancellation cannot be undone, and a
             // referenced SAL is refused.
-            if (prev.ContractRevisionHash != s.ContractRevisionHash || ((prev.ContractRevisionHash ?? string.Empty) != VariantHead(owner.Id) && !s.Cancelled) || prev.JobId != s.JobId || prev.Number != s.Number || prev.Date.Date != s.Date.Date || prev.Phase != s.Phase || (prev.Cancelled && !s.Cancelled) || WorkProgressLedger.IsReferenced(archive, owner, prev)) throw new UserActionException("Il SAL ha già un'emissione collegata: numero, data e fase non sono modificabili.");
+            if (prev.ContractRevisionHash != s.ContractRevisionHash || ((prev.ContractRevisionHash ?? string.Empty) != VariantHead(job.Id) && !s.Cancelled) || prev.JobId != s.JobId || prev.Number != s.Number || prev.Date.Date != s.Date.Date || prev.Phase != s.Phase || (prev.Cancelled && !s.Cancelled) || WorkProgressLedger.IsReferenced(archive, job, prev)) throw new UserActionException("Il SAL ha già un'emissione collegata: numero, data e fase non sono modificabili.");
         }
         else if (expectedHash != null) throw new UserActionException("Il SAL indicato non esiste più." );
         string staging = path + "." + Guid.NewGuid().ToString("N") + ".pdf";
@@ -173,14 +173,14 @@ public sealed partial class WorkProgressStore
         {
             // The PDF is rendered first, so a rendering failure leaves the JSON and the old PDF as
             // they were.
-            WorkProgressPdf.Generate(EffectiveJob(owner, null), s, JobRemaining(owner, s.Id).Values.Sum(), staging);
+            WorkProgressPdf.Generate(EffectiveJob(job, null), s, JobRemaining(job, s.Id).Values.Sum(), staging);
             // The current JSON bytes are kept so a failed write or move can restore them.
-            byte[]? oldPdf = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            if (oldPdf != null) { string backupDir = Path.Combine(Root, "copie", s.Id, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(backupDir); File.Copy(path, Path.Combine(backupDir, "pdf.bin")); if (File.Exists(Path.ChangeExtension(path, ".pdf"))) File.Copy(Path.ChangeExtension(path, ".pdf"), Path.Combine(backupDir, "xml.bin")); }
+            byte[]? oldJson = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            if (oldJson != null) { string backupDir = Path.Combine(Root, "copie", s.Id, Guid.NewGuid().ToString("N")); Directory.CreateDirectory(backupDir); File.Copy(path, Path.Combine(backupDir, "pdf.bin")); if (File.Exists(Path.ChangeExtension(path, ".pdf"))) File.Copy(Path.ChangeExtension(path, ".pdf"), Path.Combine(backupDir, "xml.bin")); }
             // If the JSON write or the PDF move fails, the previous JSON is put back, or a new
             // record is deleted.
             try { WriteJson(path, s); File.Move(staging, Path.ChangeExtension(path, ".pdf"), true); }
-            catch { if (oldPdf != null) File.WriteAllBytes(path, oldPdf); else if (File.Exists(path)) File.Delete(path); throw; }
+            catch { if (oldJson != null) File.WriteAllBytes(path, oldJson); else if (File.Exists(path)) File.Delete(path); throw; }
         }
         finally { if (File.Exists(staging)) File.Delete(staging); }
     }
@@ -190,8 +190,8 @@ public sealed partial class WorkProgressStore
     {
         // This goes through SaveSal, so every check, the backup and PDF regeneration apply. The
         // hash must be that of the file on screen.
-        WorkSal t = Sal(id);
-        t.Cancelled = true;
-        SaveSal(t, hash);
+        WorkSal sal = Sal(id);
+        sal.Cancelled = true;
+        SaveSal(sal, hash);
     }
 }
