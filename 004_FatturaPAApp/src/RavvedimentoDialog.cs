@@ -75,7 +75,7 @@ public sealed class RavvedimentoDialog : Form
         buttons.Controls.AddRange(new Control[] { create, export, cancel });
         CancelButton = cancel;
 
-        // Paga imposte (#56): genera un F24 ELIDE dai dati della nuova
+        // Paga imposte: genera un F24 ELIDE dai dati della nuova
         // istanza, senza inviarlo.
         F24Taxpayer? payerProfile = null;
         var payF24 = new Button { Text = "Paga imposte (F24 ELIDE)", AutoSize = true };

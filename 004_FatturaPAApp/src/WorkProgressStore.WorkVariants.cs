@@ -1,4 +1,4 @@
-// Variazioni di importo su un contratto (VP-01): un giornale per contratto, in cui ogni
+// Variazioni di importo su un contratto: un giornale per contratto, in cui ogni
 // variazione sostituisce interamente le righe della precedente.
 using System;
 using System.Collections.Generic;
