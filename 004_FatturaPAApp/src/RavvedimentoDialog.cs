@@ -38,14 +38,14 @@ public sealed class RavvedimentoDialog : Form
         layout.SetColumnSpan(notice, 2);
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 75));
 
-        var progressive = new TextBox { Text = RavvedimentoDossier.CompanyValue(invoice, "CodiceFiscale") };
-        Row("IdSistema (19, esp. 5)", progressive, 1);
+        var fiscalCode = new TextBox { Text = RavvedimentoDossier.CompanyValue(invoice, "CodiceFiscale") };
+        Row("IdSistema (19, esp. 5)", fiscalCode, 1);
 
         // The default is the invoice date plus 12 days, for example 3 March → 15 March.
         var submission = new DateTimePicker { Format = DateTimePickerFormat.Short, Value = invoice.Date.AddDays(12) };
         Row("Data presentazione dichiarazione IVA", submission, 2);
-        var today = new DateTimePicker { Format = DateTimePickerFormat.Short, Value = DateTime.Today };
-        Row("Data effettivo versamento", today, 3);
+        var payment = new DateTimePicker { Format = DateTimePickerFormat.Short, Value = DateTime.Today };
+        Row("Data effettivo versamento", payment, 3);
         var year = new NumericUpDown { Minimum = 2000, Maximum = 2099, Value = invoice.Date.Year };
         Row("Anno di competenza", year, 4);
 
@@ -85,7 +85,7 @@ public sealed class RavvedimentoDialog : Form
             F24DocumentDialog.GeneratePayment(this, invoice, RavvedimentoDossier.CompanyValue(invoice, "IdCodice"), 19, (int)year.Value, manual.Value, payerProfile);
         };
         // Editing this field discards any payer profile already built.
-        progressive.TextChanged += (_, _) => payerProfile = null;
+        fiscalCode.TextChanged += (_, _) => payerProfile = null;
 
         // L'importo si ricalcola al variare di date e opzioni; una modifica
         // manuale resta invariata.
@@ -98,12 +98,12 @@ public sealed class RavvedimentoDialog : Form
             if (manualEdited) return;
             suppress = true;
             // NumericUpDown throws if the computed value falls outside 0–10,000,000.
-            manual.Value = RavvedimentoDossier.ResidualTaxes(invoice, submission.Value, today.Value,
+            manual.Value = RavvedimentoDossier.ResidualTaxes(invoice, submission.Value, payment.Value,
                 (int)year.Value, sixty.Checked, vat.Checked);
             suppress = false;
         }
         submission.ValueChanged += (_, _) => AutoFill();
-        today.ValueChanged += (_, _) => AutoFill();
+        payment.ValueChanged += (_, _) => AutoFill();
         sixty.CheckedChanged += (_, _) => AutoFill();
         vat.CheckedChanged += (_, _) => AutoFill();
         manual.ValueChanged += (_, _) => { if (!suppress) manualEdited = true; };
@@ -144,8 +144,8 @@ public sealed class RavvedimentoDialog : Form
         {
             try
             {
-                var result = RavvedimentoDossier.Create(archive, invoice, progressive.Text.Trim(), (int)year.Value,
-                    submission.Value, today.Value, sixty.Checked, vat.Checked, manual.Value, note.Text.Trim());
+                var result = RavvedimentoDossier.Create(archive, invoice, fiscalCode.Text.Trim(), (int)year.Value,
+                    submission.Value, payment.Value, sixty.Checked, vat.Checked, manual.Value, note.Text.Trim());
                 pending = result.Document;
                 pendingName = result.FileName;
                 if (MessageBox.Show(this,
