@@ -61,7 +61,7 @@ public static class WorkCoverageLedger
 	{
 		// The allocation lock is held from validation through the append. The finally block
 		// releases it even when a check throws.
-		InvoiceAllocationLock inventory=new(a);
+		InvoiceAllocationLock allocationLock=new(a);
 		try
 		{
 			FatturaData f=JsonSerializer.Deserialize<FatturaData>(JsonSerializer.Serialize(data))!;
@@ -75,12 +75,12 @@ public static class WorkCoverageLedger
 			foreach(InvoicedAdvance portion in f.InvoicedAdvances)PartialAdvanceLedger.RequireAvailable(a,Source(a,portion),portion,null);
 			WorkCoverage c=new(){Data=f,Reason=reason.Trim(),Reviewed=true};Journal(a).Append(c,expectedHead);return c;
 		}
-		finally{inventory.Dispose();}
+		finally{allocationLock.Dispose();}
 	}
 	// Appends a cancellation record instead of rewriting the journal.
 	public static WorkCoverage Cancel(InvoiceArchive a,string id,string reason,bool reviewed,string expectedHead)
 	{
-		InvoiceAllocationLock inventory=new(a);
+		InvoiceAllocationLock allocationLock=new(a);
 		try
 		{
 			if(!reviewed||reason.Trim().Length is<1 or>500)throw new UserActionException("Verificare il registro e inserire la motivazione prima dell'annullamento");
@@ -89,7 +89,7 @@ public static class WorkCoverageLedger
 			if(Active(a).All(c=>c.Id!=id))throw new UserActionException("Il SAL indicato non è attivo");
 			WorkCoverage c=new(){Cancels=id,Reason=reason.Trim(),Reviewed=true};Journal(a).Append(c,expectedHead);return c;
 		}
-		finally{inventory.Dispose();}
+		finally{allocationLock.Dispose();}
 	}
 	/// <summary>
 	/// Throws when any active coverage deducts an advance whose source hash equals this file's
@@ -101,7 +101,7 @@ public static class WorkCoverageLedger
 		FatturaData f=record.Data??throw new UserActionException("Registro SAL incompleto");Active(a);bool cancelled=History(a).Any(c=>c.Cancels==record.Id);
 		List<string>lines=new(){"SAL o variante collegato ad acconti verificati","Registrazione n. "+record.Sequence+" del "+record.Date.ToString("dd/MM/yyyy")+(cancelled?" — ANNULLATO":""),"Collegamento tra SAL e acconti verificati","Cedente: "+f.Cedente.Denominazione+" "+f.Cedente.PartitaIva,"Cessionario: "+f.Cessionario.DisplayName,"Motivo: "+record.Reason};
 		foreach(WorkAllocation item in f.WorkAllocations)lines.Add("SAL commessa "+item.JobNumber+", n. "+item.SalNumber+" del "+item.SalDate.ToString("dd/MM/yyyy")+", fase "+item.Phase+" — Netto: "+item.Net.ToString("N2")+" euro"+(item.VariantNumber>0?"; variante n. "+item.VariantNumber:string.Empty));
-		foreach(InvoicedAdvance a1 in f.InvoicedAdvances){lines.Add("Acconto verificato "+a1.Number+" del "+a1.Date.ToString("dd/MM/yyyy")+" — Netto: "+a1.Net.ToString("N2")+" euro");foreach(AdvanceTaxAmount t in a1.Amounts)lines.Add(" - Aliquota "+t.Rate.ToString("0.##")+"; "+t.Nature+" — Netto: "+t.Net.ToString("N2")+"; ritenuta non applicabile");}
+		foreach(InvoicedAdvance advance in f.InvoicedAdvances){lines.Add("Acconto verificato "+advance.Number+" del "+advance.Date.ToString("dd/MM/yyyy")+" — Netto: "+advance.Net.ToString("N2")+" euro");foreach(AdvanceTaxAmount t in advance.Amounts)lines.Add(" - Aliquota "+t.Rate.ToString("0.##")+"; "+t.Nature+" — Netto: "+t.Net.ToString("N2")+"; ritenuta non applicabile");}
 		if(ProfessionalWorkRules.Needs(f))lines.AddRange(ProfessionalWorkRules.Summary(f).Split(Environment.NewLine));
 		lines.Add("Totale SAL: "+f.WorkAllocations.Sum(_=>_.Net).ToString("N2")+". Conservare insieme all'XML e al referto, se presente.");
 		lines.Add("Documento generato dall'archivio dei SAL.");
