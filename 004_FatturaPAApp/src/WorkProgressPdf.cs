@@ -65,9 +65,9 @@ public static class WorkProgressPdf
             graphics.DrawString("FatturaPA VALUTAZIONE", body, XBrushes.Gray, 40, 810);
             graphics.DrawString("Pagina " + page, body, XBrushes.Gray, 480, 810);
         }
-        void T(string text, bool mono = false)
+        void T(string text, bool emphasis = false)
         {
-            var font = mono ? bold : body;
+            var font = emphasis ? bold : body;
             // Removing "\r" lets CRLF text split on "\n" alone.
             foreach (var par in text.Replace("\r", string.Empty).Split('\n'))
             {
