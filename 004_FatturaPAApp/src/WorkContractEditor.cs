@@ -95,9 +95,9 @@ public sealed partial class WorkContractEditor : Form
             // Skips the empty placeholder row used for adding new lines.
             if (r.IsNewRow) continue;
             result.Rows.Add(new() { Id = r.Tag as string ?? Guid.NewGuid().ToString(),
-                Description = Text(r, "Descrizione"), Net = DisplayClosure.Dec(r, "Netto"),
-                Rate = DisplayClosure.Dec(r, "Aliquota"), Nature = Text(r, "Nature").ToUpperInvariant(),
-                Reference = Text(r, "Riferimento") });
+                Description = CellText(r, "Descrizione"), Net = DisplayClosure.Dec(r, "Netto"),
+                Rate = DisplayClosure.Dec(r, "Aliquota"), Nature = CellText(r, "Nature").ToUpperInvariant(),
+                Reference = CellText(r, "Riferimento") });
         }
         result.Validate();
         return result;
@@ -116,6 +116,6 @@ public sealed partial class WorkContractEditor : Form
     /// <summary>
     /// A null cell becomes an empty string, never null.
     /// </summary>
-    static string Text(DataGridViewRow row, string column) =>
+    static string CellText(DataGridViewRow row, string column) =>
         Convert.ToString(row.Cells[column].Value)?.Trim() ?? "";
 }
