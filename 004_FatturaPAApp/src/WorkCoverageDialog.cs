@@ -36,7 +36,7 @@ public sealed class WorkCoverageDialog : Form
 		root.Controls.Add(actions);root.Controls.Add(approve);approve.MaximumSize=new(ClientSize.Width-40,0);SizeChanged+=(_,_)=>approve.MaximumSize=new(ClientSize.Width-40,0);detail.TextChanged+=(_,_)=>approve.Checked=false;
 		// If the license check fails, nothing happens and the dialog stays open. If Save throws,
 		// DialogResult is never set, so the dialog stays open too.
-		FlowLayoutPanel buttons=new(){Dock=DockStyle.Fill,AutoSize=true};DisplayClosure.Button(buttons,"Aggiungi SAL e abbinamenti",()=>{if(!license())return;Result=WorkCoverageLedger.Save(archive,this.proposed,detail.Text,approve.Checked,expectedHead);DialogResult=DialogResult.OK;});buttons.Controls.Add(new Button{Text="Annulla",AutoSize=true,DialogResult=DialogResult.Cancel});root.Controls.Add(buttons);CancelButton=(IButtonControl)buttons.Controls[^1];Refresh_();
+		FlowLayoutPanel buttons=new(){Dock=DockStyle.Fill,AutoSize=true};DisplayClosure.Button(buttons,"Aggiungi SAL e abbinamenti",()=>{if(!license())return;Result=WorkCoverageLedger.Save(archive,this.proposed,detail.Text,approve.Checked,expectedHead);DialogResult=DialogResult.OK;});buttons.Controls.Add(new Button{Text="Annulla",AutoSize=true,DialogResult=DialogResult.Cancel});root.Controls.Add(buttons);CancelButton=(IButtonControl)buttons.Controls[^1];RefreshSummary();
 	}
 	void Charges()
 	{
@@ -47,7 +47,7 @@ public sealed class WorkCoverageDialog : Form
 		proposed.Withholdings=dialog.Withholdings;proposed.Contributions=dialog.Contributions;
 		// SelectedLines must be index-aligned with Linee and have at least as many entries.
 		for(int i=0;i<proposed.Linee.Count;i++)proposed.Linee[i].Withholding=dialog.SelectedLines[i];
-		approve.Checked=false;Refresh_();
+		approve.Checked=false;RefreshSummary();
 	}
 	void Advances()
 	{
@@ -62,9 +62,9 @@ public sealed class WorkCoverageDialog : Form
 		// The VAT payment code follows the first matched advance. An empty allocation leaves the
 		// code unchanged.
 		if(dialog.Result.Count>0)proposed.VatPayment.Code=dialog.Result[0].VatPaymentCode;
-		approve.Checked=false;Refresh_();
+		approve.Checked=false;RefreshSummary();
 	}
-	void Refresh_()=>summary.Text=(ProfessionalWorkRules.Needs(proposed)?ProfessionalWorkRules.Summary(proposed)+Environment.NewLine+Environment.NewLine:string.Empty)+"Cessionario: "+proposed.Cessionario.DisplayName+Environment.NewLine+
+	void RefreshSummary()=>summary.Text=(ProfessionalWorkRules.Needs(proposed)?ProfessionalWorkRules.Summary(proposed)+Environment.NewLine+Environment.NewLine:string.Empty)+"Cessionario: "+proposed.Cessionario.DisplayName+Environment.NewLine+
 		string.Join(Environment.NewLine,WorkProgressLedger.Notes(proposed))+Environment.NewLine+Environment.NewLine+
 		string.Join(Environment.NewLine,proposed.InvoicedAdvances.Select(_=>"Acconto "+_.Number+" del "+_.Date.ToString("dd/MM/yyyy")+" — Netto: "+_.Net.ToString("N2")))+Environment.NewLine+
 		"SAL collegati: "+proposed.WorkAllocations.Sum(_=>_.Net).ToString("N2")+" — "+"Acconti scalati: "+proposed.InvoicedAdvances.Sum(_=>_.Net).ToString("N2")+".";
