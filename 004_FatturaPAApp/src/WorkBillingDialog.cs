@@ -42,13 +42,13 @@ public sealed class WorkBillingDialog : Form
                 throw new UserActionException("Fattura SAL richiesta non valida: come errore l'appalto risulta cambiato dopo la selezione dei SAL.");
             // Holds the open amount for each row id. With net 1000 and 300 still open, the grid
             // shows 700 previous, 300 residual and 300 prefilled to bill.
-            var ledger = WorkProgressLedger.Remaining(archive, job, sal);
+            var remaining = WorkProgressLedger.Remaining(archive, job, sal);
             foreach (var row in sal.Rows)
             {
                 sourceRows.Add((sal.Id, row.RowId));
                 grid.Rows.Add(sal.Number + "-" + sal.Phase, new WorkProgressStore(archive).JobForSal(sal)
                     .Rows.Single(x => x.Id == row.RowId).Description, row.Net,
-                    row.Net - ledger[row.RowId], ledger[row.RowId], ledger[row.RowId]);
+                    row.Net - remaining[row.RowId], remaining[row.RowId], remaining[row.RowId]);
             }
         }
         panel.Controls.Add(grid); panel.Controls.Add(confirm);

@@ -4,7 +4,7 @@ namespace FatturaPA.App;
 
 public sealed partial class WorkHistoryForm : Form
 {
-    private readonly WorkProgressStore progress;
+    private readonly WorkProgressStore store;
     private readonly InvoiceArchive archive;
     private readonly WorkContract job;
     private readonly Func<bool> license;
@@ -16,7 +16,7 @@ public sealed partial class WorkHistoryForm : Form
         this.archive = archive;
         this.job = job;
         this.license = license;
-        progress = new(archive);
+        store = new(archive);
         // Row styles and Controls.Add calls pair up by order: header 50 px, grid 55%, detail 45%,
         // buttons sized to content.
         var layout = DisplayClosure.Form(this, "Storico e stati", 1100, 760);
@@ -65,7 +65,7 @@ public sealed partial class WorkHistoryForm : Form
         grid.Rows.Clear();
         int row = grid.Rows.Add("Documento principale", job.Date.ToShortDateString(), job.Net.ToString("N2"), job.Title);
         grid.Rows[row].Tag = job;
-        foreach (var variant in progress.Variants(job))
+        foreach (var variant in store.Variants(job))
         {
             int index = grid.Rows.Add("Variante " + variant.Sequence, variant.Date.ToShortDateString(), variant.Rows.Sum(row => row.NetTotal).ToString("N2"), variant.Reason);
             grid.Rows[index].Tag = variant;
