@@ -57,7 +57,7 @@ namespace FatturaPA.Core {
         [JsonPropertyName("Adjustment")] [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public InternalRcAdjustment? Adjustment { get; set; }
         public Company Issuer { get; set; } = new();
-        /// <summary>Fattura Ricevuta di origine: obbligatoria per TD19.</summary>
+        /// <summary>Fattura Ricevuta di origine: obbligatoria per TD27.</summary>
         public string SourcePath { get; set; } = string.Empty;
         /// <summary>SHA-256 della Fattura Ricevuta di origine.</summary>
         public string SourceHash { get; set; } = string.Empty;
@@ -73,7 +73,7 @@ namespace FatturaPA.Core {
         public List<InternalReverseChargeRow> Rows { get; set; } = [];
 
         public static void Validate(FatturaData f, System.DateTime? today = null) {
-            // Non-TD19 documents must carry no RC data and skip every other check.
+            // Non-TD27 documents must carry no RC data and skip every other check.
             if (f.Documento.TipoDocumento != "TD27") { if (f.InternalReverseCharge != null) throw new System.InvalidOperationException("La fattura RC interna e' solo TD27."); return; }
             var rc = f.InternalReverseCharge ?? throw new System.InvalidOperationException("TD27 richiede i requisiti della fattura RC interna.");
             var now = (today ?? System.DateTime.Today).Date;
