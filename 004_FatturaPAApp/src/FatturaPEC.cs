@@ -155,10 +155,7 @@ public sealed class PecRouting {
         if (!payload.Descendants().Any(x => x.Name.NamespaceName == "http://www.fatturapa.gov.it/sdi/messaggi/v1.0" || x.Name.NamespaceName == "urn:fatturapa.it:messaggi:v2.0"))
             return null;
         var ident = payload.Descendants().FirstOrDefault(x => x.Name.LocalName == "IdentificativoSdI");
-        var fileName = ident?.Attribute("nomeFile")?.Value ?? string.Empty;
-        if (Regex.IsMatch(fileName, @"^[A-Za-z]{2}[A-Za-z0-9]{1,28}[._-]")) fileName = fileName.Insert(3, "IT");
         var dataOra = ident?.Elements().FirstOrDefault(x => x.Name.LocalName == "DataOraRicezione")?.Value;
-        var data = ident?.Elements().FirstOrDefault(x => x.Name.LocalName == "DataOraConsegna")?.Value;
         if (!DateTimeOffset.TryParse(dataOra, CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
             || at > receivedAt.AddDays(1)) return null;
         const string vouchers = "http://www.digistamp.com/relataCons/v1.0/";

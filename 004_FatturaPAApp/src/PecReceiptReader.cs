@@ -81,8 +81,6 @@ public sealed class PecReceiptReader
                 : "Tipo PEC SDI non gestito.";
         var originalId = TrimAngleBrackets(Text("msgid"));
         if (originalId.Length == 0) return "Ricevuta PEC priva di Message-ID originale.";
-        var result = Text("errore");
-        var recipients = document.Descendants().Where(element => element.Name.LocalName.Contains("destinatari", StringComparison.OrdinalIgnoreCase)).Select(element => (element.Value + " " + element.Attribute("errore")?.Value).Trim()).ToList();
         var events = archive.Events().Where(pecEvent => pecEvent.Kind == PecProtocol.Submitted && string.Equals(TrimAngleBrackets(pecEvent.MessageId), originalId, StringComparison.OrdinalIgnoreCase));
         using var raw = new MemoryStream(); message.WriteTo(raw); var bytes = raw.ToArray();
         var id = InvoiceArchive.Hash(bytes);
