@@ -158,7 +158,7 @@ public sealed class PecRouting {
         var dataOra = ident?.Elements().FirstOrDefault(x => x.Name.LocalName == "DataOraRicezione")?.Value;
         if (!DateTimeOffset.TryParse(dataOra, CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)
             || at > receivedAt.AddDays(1)) return null;
-        const string vouchers = "http://www.digistamp.com/relataCons/v1.0/";
+        const string relataNamespace = "http://www.digistamp.com/relataCons/v1.0/";
         var inbound = entities.OfType<MessagePart>().ToList();
         if (inbound.Count != 1) return null;
         var outbound = inbound[0].Message;
@@ -170,7 +170,7 @@ public sealed class PecRouting {
             XElement? xml;
             try { xml = ParseXmlPart(part); } catch (System.Xml.XmlException) { continue; }
             if (xml != null) {
-                var relata = xml.Name.NamespaceName == vouchers &&
+                var relata = xml.Name.NamespaceName == relataNamespace &&
                     (xml.Name.LocalName == "Ricevuta" || xml.Name.LocalName == "RicevutaConsegna" || xml.Name.LocalName == "Ricevuta_Consegna");
                 var sdiMessage = (xml.Name.NamespaceName == "http://www.fatturapa.gov.it/sdi/messaggi/v1.0" || xml.Name.NamespaceName == "urn:fatturapa.it:messaggi:v2.0") &&
                     (xml.Name.LocalName == "Ricevuta" || xml.Name.LocalName == "RicevutaConsegna" || xml.Name.LocalName == "Ricevuta_Consegna");

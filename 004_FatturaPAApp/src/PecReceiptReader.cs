@@ -103,22 +103,22 @@ public sealed class PecReceiptReader
             document.Descendants().FirstOrDefault(element => element.Name.LocalName == name)?.Value.Trim() ?? string.Empty;
     }
 
-    public async Task<string> ReadMailboxAsync(ReceiptMailbox options, SdiConfig smtpConfig, DateTime since, CancellationToken cancellationToken)
+    public async Task<string> ReadMailboxAsync(ReceiptMailbox options, SdiConfig config, DateTime since, CancellationToken cancellationToken)
     {
         // A zero timeout makes this a non-blocking try, so a second sweep returns at once instead
         // of queuing behind the first. Release runs only after a successful acquire.
         if (!await MailboxGate.WaitAsync(0, cancellationToken))
             return "Altra lettura ricevute PEC SDI già in corso: attesa terminata.";
-        try { return await FetchAndImportAsync(options, smtpConfig, since, cancellationToken); }
+        try { return await FetchAndImportAsync(options, config, since, cancellationToken); }
         finally { MailboxGate.Release(); }
     }
 
-    private async Task<string> FetchAndImportAsync(ReceiptMailbox options, SdiConfig smtpConfig, DateTime since, CancellationToken cancellationToken)
+    private async Task<string> FetchAndImportAsync(ReceiptMailbox options, SdiConfig config, DateTime since, CancellationToken cancellationToken)
     {
         if (string.IsNullOrWhiteSpace(options.Host)) throw new InvalidOperationException("Casella RICEVUTE SDI non configurata.");
         using var client = new MailKit.Net.Imap.ImapClient { Timeout = 30000 };
         await client.ConnectAsync(options.Host, options.Port, options.StartTls ? MailKit.Security.SecureSocketOptions.StartTls : MailKit.Security.SecureSocketOptions.SslOnConnect, cancellationToken);
-        await client.AuthenticateAsync(smtpConfig.User, smtpConfig.GetPassword(), cancellationToken);
+        await client.AuthenticateAsync(config.User, config.GetPassword(), cancellationToken);
         var folder = options.Folder.Equals("INBOX", StringComparison.OrdinalIgnoreCase) ? client.Inbox : await client.GetFolderAsync(options.Folder, cancellationToken);
         // Read-only access leaves server flags such as Seen unchanged.
         await folder.OpenAsync(MailKit.FolderAccess.ReadOnly, cancellationToken);
@@ -141,7 +141,7 @@ public sealed class PecReceiptReader
                 {
                     // Routing is recorded only when the server reports an internal date, which is
                     // used as the receipt time.
-                    if (it.InternalDate is { } received) RouteAndArchive(message, smtpConfig, received);
+                    if (it.InternalDate is { } received) RouteAndArchive(message, config, received);
                     var outcome = Import(message);
                     if (outcome.StartsWith("Ricevuta PEC RicevutaPec.", StringComparison.Ordinal)) accepted++;
                     else if (outcome.Contains("non ancora acquisibile")) waiting++;
@@ -151,10 +151,10 @@ public sealed class PecReceiptReader
             }
         }
         await client.DisconnectAsync(true, cancellationToken);
-        var latest = PecRouting.Default.Latest(PecRouting.Sender(smtpConfig));
+        var latest = PecRouting.Default.Latest(PecRouting.Sender(config));
         var summary = $"Lettura completata: {toFetch.Count} messaggi esaminati su {ids.Count}, {accepted} evidenze PEC accettate, {waiting} in attesa della trasmissione SDI, {failed} rifiuti, {skippedOversized} messaggi oltre 10 MB ignorati.";
         var routing = latest == null ? string.Empty : $"\nInstradamento SDI rilevato: {latest.Address} alle {latest.At.LocalDateTime:G}.";
-        return summary + routing + (PecRouting.IsTest(smtpConfig) ? "; trasmissione di prova." : string.Empty);
+        return summary + routing + (PecRouting.IsTest(config) ? "; trasmissione di prova." : string.Empty);
     }
 
     internal static IEnumerable<MimeKit.MimePart> EnumerateParts(MimeKit.MimeEntity entity)
