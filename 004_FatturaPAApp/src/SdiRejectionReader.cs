@@ -77,14 +77,14 @@ public sealed class SdiRejectionReader
         if (!File.Exists(savedPath)) File.WriteAllBytes(savedPath, original);
         var events = archive.Events();
         // Zero or several archived files with this name both count as no match.
-        var invoice = archive.Load(false).Where(item => Path.GetFileName(item.XmlPath) == fileName).ToList();
-        if (invoice.Count != 1) return "Rejection did not match the archive";
+        var matchingInvoices = archive.Load(false).Where(item => Path.GetFileName(item.XmlPath) == fileName).ToList();
+        if (matchingInvoices.Count != 1) return "Rejection did not match the archive";
         // A repeat is detected by invoice, kind and SdI id before the hash checks run.
-        if (events.Any(item => item.InvoiceId == invoice[0].Id && item.Kind == kind && item.SdiId == sdiId)) return "SdI notification already archived";
-        var matchingEvents = events.Where(item => item.InvoiceId == invoice[0].Id && item.Kind == PecProtocol.Submitted).ToList();
+        if (events.Any(item => item.InvoiceId == matchingInvoices[0].Id && item.Kind == kind && item.SdiId == sdiId)) return "SdI notification already archived";
+        var matchingEvents = events.Where(item => item.InvoiceId == matchingInvoices[0].Id && item.Kind == PecProtocol.Submitted).ToList();
         // There must be exactly one submission, and the file on disk must still hash to what was
         // submitted.
-        if (matchingEvents.Count != 1 || !File.Exists(invoice[0].XmlPath) || matchingEvents[0].XmlHash != InvoiceArchive.FileHash(invoice[0].XmlPath)) return "Rejection did not match the archive";
+        if (matchingEvents.Count != 1 || !File.Exists(matchingInvoices[0].XmlPath) || matchingEvents[0].XmlHash != InvoiceArchive.FileHash(matchingInvoices[0].XmlPath)) return "Rejection did not match the archive";
         var envelopeHash = GetChildValue(root, "HashFile");
         var messageId = GetChildValue(root, "Riferimento").Trim('<', '>');
         var expected = matchingEvents[0].PayloadHash.Length > 0 ? matchingEvents[0].PayloadHash : matchingEvents[0].XmlHash;
@@ -98,10 +98,10 @@ public sealed class SdiRejectionReader
             if (!DateTimeOffset.TryParse(GetChildValue(root, kind == PecProtocol.Esito ? "DataOraConsegna" : "DataOraRicezione"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var at)) throw new FormatException("Invalid SdI notification");
             var label = kind == PecProtocol.Esito ? "accepted" : kind == PecProtocol.Decorrenza ? "expired" : "acknowledged";
             // Addressing fields are copied from the submission so the event links back to it.
-            archive.AddEvent(new PecEvent { Id = signedHash, InvoiceId = invoice[0].Id, Kind = kind, MessageId = matchingEvents[0].MessageId, XmlHash = matchingEvents[0].XmlHash, SdiId = sdiId, At = at, EvidencePath = savedPath, Sender = matchingEvents[0].Sender, Recipient = matchingEvents[0].Recipient, Detail = $"{label} by SdI {sdiId} at {at:yyyy-MM-dd HH:mm:ss zzz}." });
+            archive.AddEvent(new PecEvent { Id = signedHash, InvoiceId = matchingInvoices[0].Id, Kind = kind, MessageId = matchingEvents[0].MessageId, XmlHash = matchingEvents[0].XmlHash, SdiId = sdiId, At = at, EvidencePath = savedPath, Sender = matchingEvents[0].Sender, Recipient = matchingEvents[0].Recipient, Detail = $"{label} by SdI {sdiId} at {at:yyyy-MM-dd HH:mm:ss zzz}." });
             return "Archived SdI " + label;
         }
-        archive.AddEvent(new PecEvent { Id = signedHash, InvoiceId = invoice[0].Id, Kind = PecProtocol.Scarto, MessageId = matchingEvents[0].MessageId, XmlHash = matchingEvents[0].XmlHash, SdiId = sdiId, SdiErrors = errors, EvidencePath = savedPath, Detail = "Rejected by SdI " + sdiId + " with " + string.Join(", ", errors.Select(error => error.Code)) + "." });
+        archive.AddEvent(new PecEvent { Id = signedHash, InvoiceId = matchingInvoices[0].Id, Kind = PecProtocol.Scarto, MessageId = matchingEvents[0].MessageId, XmlHash = matchingEvents[0].XmlHash, SdiId = sdiId, SdiErrors = errors, EvidencePath = savedPath, Detail = "Rejected by SdI " + sdiId + " with " + string.Join(", ", errors.Select(error => error.Code)) + "." });
         return "Archived SdI rejection " + string.Join(", ", errors.Select(error => error.Code));
     }
 
@@ -125,8 +125,8 @@ public sealed class SdiRejectionReader
             using XmlReader reader = XmlReader.Create(bytes, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 1_000_000 });
             XDocument body = XDocument.Load(reader);
             // Takes the first match at any depth.
-            string recipient(string name) => body.Descendants().FirstOrDefault(node => node.Name.LocalName == name)?.Value.Trim() ?? string.Empty;
-            if (NormalizeMessageId(recipient("IdentificativoTrasmissione")) == NormalizeMessageId(submitted.MessageId) && NormalizeMessageId(recipient("IdentificativoSdI")) == messageId && recipient("CodiceDestinatario").Equals(submitted.Sender, StringComparison.OrdinalIgnoreCase)) return true;
+            string FirstValue(string name) => body.Descendants().FirstOrDefault(node => node.Name.LocalName == name)?.Value.Trim() ?? string.Empty;
+            if (NormalizeMessageId(FirstValue("IdentificativoTrasmissione")) == NormalizeMessageId(submitted.MessageId) && NormalizeMessageId(FirstValue("IdentificativoSdI")) == messageId && FirstValue("CodiceDestinatario").Equals(submitted.Sender, StringComparison.OrdinalIgnoreCase)) return true;
         }
         return false;
     }
