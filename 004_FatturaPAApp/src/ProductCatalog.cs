@@ -65,10 +65,10 @@ public sealed class ProductCatalog
     /// reads the catalog again. Members of the stored element that the product does not
     /// write are kept.
     /// </summary>
-    public void Save(int? index, CatalogProduct client)
+    public void Save(int? index, CatalogProduct product)
     {
         EnsureLoaded();
-        client.Validate();
+        product.Validate();
         // A null index fails both comparisons, so it passes this check and means a new product.
         if (index < 0 || index >= Products.Count)
         {
@@ -77,7 +77,7 @@ public sealed class ProductCatalog
 
         // Empty codes may repeat. The product's own slot is skipped, and the comparison is ordinal
         // and case-sensitive.
-        if (client.Code.Length > 0 && Products.Where((_, item) => item != index).Any(item => item.Code == client.Code))
+        if (product.Code.Length > 0 && Products.Where((_, slot) => slot != index).Any(item => item.Code == product.Code))
         {
             throw new InvalidOperationException("Il catalogo prodotto non può avere lo stesso codice su due prodotti.");
         }
@@ -85,7 +85,7 @@ public sealed class ProductCatalog
         // Works on a copy, so the tree as read stays unchanged if the write fails.
         JsonArray tree = (JsonArray)_original.DeepClone();
         var target = index is { } i ? (JsonObject)tree[i]! : [];
-        var incoming = (JsonObject)JsonSerializer.SerializeToNode(client, Options)!;
+        var incoming = (JsonObject)JsonSerializer.SerializeToNode(product, Options)!;
         foreach (var (key, value) in incoming)
         {
             // A stored member whose name differs from an incoming one only in case is dropped, so
