@@ -47,7 +47,6 @@ public static class UnsentInvoiceDeletion
         inside(invoice.XmlPath,outputRoot);
         inside(Path.Combine(archive.Root,"Invoices",id+".json"),archive.Root);
         var hash=InvoiceArchive.FileHash(invoice.XmlPath);
-        var usedNumbers=invoices.Where(x=>x.Date.Year==invoice.Date.Year).Select(x=>x.Number).ToHashSet();
         if(events.Any(x=>x.InvoiceId==id))throw new UserActionException(Txt.RecordedInvoiceNoDelete);
         if(invoice.CorrectionOfId.Length>0||invoices.Any(x=>x.CorrectionOfId==id))throw new UserActionException(Txt.LinkedCorrectionKept);
         WorkCoverageLedger.RequireNoDependent(archive,invoice.XmlPath);
