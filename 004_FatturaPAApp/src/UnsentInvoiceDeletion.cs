@@ -9,12 +9,12 @@ namespace FatturaPA.App;
 public static class UnsentInvoiceDeletion
 {
     public sealed record Plan(ArchivedInvoice Invoice, string XmlHash, List<string> Files);
-    static bool same(string a, string b) => a.Length > 0 && string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
+    static bool SamePath(string a, string b) => a.Length > 0 && string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);
     /// <summary>
     /// Throws unless the path lies under root and no existing element on the way up to the drive
     /// root is a reparse point.
     /// </summary>
-    static void inside(string path, string root)
+    static void RequireInside(string path, string root)
     {
         var file=Path.GetFullPath(path);
         // The appended separator stops a sibling folder like "out2" from passing as inside "out".
@@ -44,8 +44,8 @@ public static class UnsentInvoiceDeletion
         // The id must still equal the identity derived from the XML path, so a renamed or replaced
         // file is refused.
         if(!invoice.MetadataAvailable||!File.Exists(invoice.XmlPath)||!invoice.XmlPath.EndsWith(".xml",StringComparison.OrdinalIgnoreCase)||invoice.Id!=InvoiceArchive.Identity(invoice.XmlPath))throw new UserActionException(Txt.UnsentRequired);
-        inside(invoice.XmlPath,outputRoot);
-        inside(Path.Combine(archive.Root,"Invoices",id+".json"),archive.Root);
+        RequireInside(invoice.XmlPath,outputRoot);
+        RequireInside(Path.Combine(archive.Root,"Invoices",id+".json"),archive.Root);
         var hash=InvoiceArchive.FileHash(invoice.XmlPath);
         if(events.Any(x=>x.InvoiceId==id))throw new UserActionException(Txt.RecordedInvoiceNoDelete);
         if(invoice.CorrectionOfId.Length>0||invoices.Any(x=>x.CorrectionOfId==id))throw new UserActionException(Txt.LinkedCorrectionKept);
@@ -65,12 +65,12 @@ public static class UnsentInvoiceDeletion
         foreach(var suffix in new[]{".reconciliation.json",".reconciliation.reason",".recipient-review.reason",".komp"})
             if(File.Exists(invoice.XmlPath+suffix))files.Add(invoice.XmlPath+suffix);
         // A PDF shared with another invoice stays in place.
-        if(File.Exists(invoice.PdfPath)&&!invoices.Any(x=>x.Id!=id&&same(x.PdfPath,invoice.PdfPath)))
+        if(File.Exists(invoice.PdfPath)&&!invoices.Any(x=>x.Id!=id&&SamePath(x.PdfPath,invoice.PdfPath)))
         {
-            inside(invoice.PdfPath,outputRoot);
+            RequireInside(invoice.PdfPath,outputRoot);
             files.Add(invoice.PdfPath);
         }
-        foreach(var file in files)inside(file,outputRoot);
+        foreach(var file in files)RequireInside(file,outputRoot);
         // Duplicates are dropped case-insensitively, matching Windows path comparison.
         return new Plan(invoice,hash,files.Distinct(StringComparer.OrdinalIgnoreCase).ToList());
     }
@@ -85,7 +85,7 @@ public static class UnsentInvoiceDeletion
         if(plan.XmlHash!=expectedHash)throw new UserActionException(Txt.DeleteChanged);
         // Timestamp plus GUID keeps each tombstone folder unique.
         var folder=Path.Combine(archive.Root,".recovery_tombstones",DateTime.UtcNow.ToString("yyyyMMddHHmmssfff")+"_"+Guid.NewGuid().ToString("N"));
-        inside(folder,archive.Root);
+        RequireInside(folder,archive.Root);
         var targetLock=Path.Combine(archive.Root,"Invoices",id+".json");
         var all=plan.Files.Append(targetLock).ToList();
         var moved=new List<(string From,string To)>();
