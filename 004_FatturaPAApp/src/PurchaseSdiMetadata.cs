@@ -69,7 +69,7 @@ public static class PurchaseSdiMetadata
             foreach (var p in PurchaseFiles.Extract(Path.GetFileName(file), PurchaseFiles.Read(file))) batch.Observe(p);
     }
 
-    private static string NaturalSdi(string v)
+    private static string NormalizedHash(string v)
     {
         // For a base64 value, only one that decodes to 32 bytes is accepted, giving 64 uppercase
         // hex digits. Anything else returns empty, which callers reject.
@@ -181,7 +181,7 @@ public static class PurchaseSdiMetadata
     private static string Root(PurchasesArchive a) => Path.Combine(a.Root, "Metadata");
     private static string Name(string value) => value.Replace('\\', '/').Split('/').Last().Split('!').Last();
     private static string Parent(string value) { var v = value.Replace('\\', '/'); var i = v.LastIndexOf('/'); return i < 0 ? string.Empty : v[..i]; }
-    private static string One(XDocument x, string name)
+    private static string SingleChildValue(XDocument x, string name)
     {
         var v = x.Root!.Elements().Where(e => e.Name.LocalName == name).Select(e => e.Value.Trim()).ToArray();
         // A value is returned only when exactly one direct child has that name and it has no child
@@ -199,8 +199,8 @@ public static class PurchaseSdiMetadata
         // More than one IdSDI/ProgressivoInvio, or one that is nested or blank, rejects the
         // document.
         if (sdi.Length > 1 || (sdi.Length == 1 && (sdi[0].HasElements || string.IsNullOrWhiteSpace(sdi[0].Value)))) return null;
-        var sdiId = One(document, "IdentificativoSdI"); var file = One(document, "NomeFile"); var rawHash = One(document, "Hash");
-        var hash = rawHash.Length == 0 ? string.Empty : NaturalSdi(rawHash);
+        var sdiId = SingleChildValue(document, "IdentificativoSdI"); var file = SingleChildValue(document, "NomeFile"); var rawHash = SingleChildValue(document, "Hash");
+        var hash = rawHash.Length == 0 ? string.Empty : NormalizedHash(rawHash);
         // NomeFile must be 1–100 characters with no folder part, and a present Hash must decode.
         if (!Regex.IsMatch(sdiId, @"^[0-9]+$") || file.Length is 0 or > 100 || Name(file) != file || (rawHash.Length > 0 && hash.Length == 0)) return null;
         // The scope keeps the folder part of the source name, so "a/b/x.xml" gives "a/b".
