@@ -10,7 +10,7 @@ namespace FatturaPA.App;
 public static class RejectedInvoiceCorrection
 {
     public static EditableInvoice Save(InvoiceArchive archive, EditableInvoice original,
-        FatturaData data, string path, string progress)
+        FatturaData data, string path, string progressivoInvio)
     {
         // The same checks run again after generation, just before publishing, because the archive
         // or the original may change while files are being produced.
@@ -27,14 +27,14 @@ public static class RejectedInvoiceCorrection
             throw new InvalidOperationException("La variazione deve mantenere numero e data del documento in rettifica.");
         // Number and date stay the same, while the transmission number and file name must differ
         // from the original.
-        if (progress == original.Progress || Path.GetFileName(path) == Path.GetFileName(original.Path))
+        if (progressivoInvio == original.Progress || Path.GetFileName(path) == Path.GetFileName(original.Path))
             throw new InvalidOperationException("La variazione deve cambiare progressivo invio e nome file rispetto all'originale.");
         var pdfPath = Path.ChangeExtension(path, ".pdf");
         // Refuses if any destination already exists, so another transmission is never overwritten.
         if (new[] { path, pdfPath, path + ".sha256", path + ".audit.json" }
             .Any(File.Exists))
             throw new InvalidOperationException("Questo progressivo invio è già usato.");
-        var document = XmlGenerator.CreateFatturaPA12(data, progress, true,
+        var document = XmlGenerator.CreateFatturaPA12(data, progressivoInvio, true,
             true, true, true);
         // Staging happens in a unique folder beside the destination, so every move stays on the
         // same volume.
