@@ -25,14 +25,14 @@ public static class PecConfigMigrator
 			Directory.CreateDirectory(DataDirectory());
 			// Taken before anything is written, so it tells whether a new configuration already
 			// existed.
-			var assetExistsBefore = File.Exists(SdiConfigManager.GetConfigPath());
+			var configExistedBefore = File.Exists(SdiConfigManager.GetConfigPath());
 			// Without a legacy file nothing is done, whatever the new configuration holds.
 			if (!File.Exists(OldPath()))
 			{
 				return "sdi.config.json keine Migration noetig";
 			}
 
-			if (assetExistsBefore)
+			if (configExistedBefore)
 			{
 				try
 				{
