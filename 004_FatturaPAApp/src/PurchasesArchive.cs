@@ -135,8 +135,8 @@ public sealed class PurchasesArchive
             if (type == "TD16" || ForeignIntegration.Supported(type)) details.AppendLine("Autofattura: documento di riepilogo, non un acquisto originale.");
             foreach (var line in body.Element("DatiBeniServizi")!.Elements("DettaglioLinee"))
                 details.AppendLine($"  {Text(line, "Descrizione")}: {Text(line, "Quantita")} x {Text(line, "PrezzoUnitario")}  IVA {Text(line, "AliquotaIVA")}% {Text(line, "Natura")}");
-            foreach (var resumen in body.Element("DatiBeniServizi")!.Elements("DatiRiepilogo"))
-                details.AppendLine($"  Riepilogo IVA {Text(resumen,"AliquotaIVA")}% {Text(resumen,"Natura")}: imponibile €{Text(resumen,"ImponibileImporto")} IVA €{Text(resumen,"Imposta")}");
+            foreach (var summary in body.Element("DatiBeniServizi")!.Elements("DatiRiepilogo"))
+                details.AppendLine($"  Riepilogo IVA {Text(summary,"AliquotaIVA")}% {Text(summary,"Natura")}: imponibile €{Text(summary,"ImponibileImporto")} IVA €{Text(summary,"Imposta")}");
             foreach (var payment in body.Elements("DatiPagamento").Elements("DettaglioPagamento"))
                 details.AppendLine($"  Pagamento mod. {Text(payment,"ModalitaPagamento")} scadenza {Text(payment,"DataScadenzaPagamento")}: €{Text(payment,"ImportoPagamento")}");
             invoices.Add(new PurchaseInvoice
