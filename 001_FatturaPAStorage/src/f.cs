@@ -164,33 +164,28 @@ namespace FatturaPA.Storage
     public string GetXmlOutputPath(string numero, DateTime data)
     {
       Paths.Ensure();
-      var year = data.Year;
-      var dir = Paths.OutDir(year);
+      var dir = Paths.OutDir(data.Year);
       Directory.CreateDirectory(dir);
       var piva = (LoadCompany()?.PartitaIva ?? string.Empty).Trim();
       // "IT" plus the stored VAT number, or "NoIVA" when none is set.
-      var piePart = string.IsNullOrWhiteSpace(piva) ? "NoIVA" : "IT" + piva;
+      var transmitterId = string.IsNullOrWhiteSpace(piva) ? "NoIVA" : "IT" + piva;
       // Every call consumes a new transmission value, even if the returned path is never written.
-      var thirdPart = ProgressivoInvioManager.Next();
+      var progressive = ProgressivoInvioManager.Next();
 
-      var file = $"{piePart}_{thirdPart}.xml";
-      return Path.Combine(dir, file);
+      return Path.Combine(dir, $"{transmitterId}_{progressive}.xml");
     }
     public string GetPdfOutputPath(string numero, DateTime data)
     {
       Paths.Ensure();
-      var year = data.Year;
-      var dir = Paths.OutDir(year);
+      var dir = Paths.OutDir(data.Year);
       Directory.CreateDirectory(dir);
       var piva = (LoadCompany()?.PartitaIva ?? string.Empty).Trim();
-      var piePart = string.IsNullOrWhiteSpace(piva) ? "NoIVA" : "IT" + piva;
+      var transmitterId = string.IsNullOrWhiteSpace(piva) ? "NoIVA" : "IT" + piva;
       // Removes characters Windows forbids in file names; "12/2024" becomes "122024".
       var numericSource = System.Text.RegularExpressions.Regex.Replace(numero ?? string.Empty, @"[\\/:*?""<>|]", string.Empty);
       // Used when the number is empty; day 100, hour 5 gives 2405, written as "002405".
       if (string.IsNullOrEmpty(numericSource)) numericSource = ((data.DayOfYear * 24 + data.Hour) % 100000).ToString("D6");
-      var thirdPart = numericSource;
-      var file = $"{piePart}_{thirdPart}.pdf";
-      return Path.Combine(dir, file);
+      return Path.Combine(dir, $"{transmitterId}_{numericSource}.pdf");
     }
   }
   public static class Paths
