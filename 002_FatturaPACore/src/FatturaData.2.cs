@@ -26,7 +26,7 @@ public partial class FatturaData
     }
     if (this.StampCharged > 0m)
     {
-      Linea line = new Linea
+      yield return new Linea
       {
         // Numbering continues after the deductions: with 3 Linee, 1 adjustment line and 2
         // deductions, the stamp line is 7. The deductions are enumerated again just to count them.
@@ -41,7 +41,6 @@ public partial class FatturaData
         Withholding = this.Stamp.SubjectToWithholding,
         IsStampCharge = true
       };
-      yield return line;
     }
   }
 
@@ -52,7 +51,6 @@ public partial class FatturaData
     foreach (InvoicedAdvance invoice in this.InvoicedAdvances)
       foreach (AdvanceTaxAmount amount in invoice.Amounts)
       {
-        AdvanceTaxAmount capped = amount;
         // Null Pensions counts as 0, and the withholding text is added only for a positive sum; it
         // repeats on every amount line of the same invoice.
         decimal fiscal = invoice.Pensions?.Where(p => p.Applicable).Sum(p => p.Amount) ?? 0m;
@@ -61,11 +59,11 @@ public partial class FatturaData
           Numero = ++number,
           Descrizione = $"[t]Fatt. {invoice.Number} del {invoice.Date:d/M/yyyy}" + (fiscal > 0 ? $"[/t][t]Rit. fiscale trattenuta dal cli.te Euro {fiscal:0.00}[/t]" : string.Empty),
           Quantita = 1m,
-          PrezzoUnitario = -capped.Net,
-          AliquotaIva = capped.Rate,
-          Natura = capped.Nature,
-          Riferimento = capped.Reference,
-          Withholding = capped.Withholding
+          PrezzoUnitario = -amount.Net,
+          AliquotaIva = amount.Rate,
+          Natura = amount.Nature,
+          Riferimento = amount.Reference,
+          Withholding = amount.Withholding
         };
       }
   }
