@@ -151,7 +151,7 @@ public sealed partial class ForeignCorrection
     {
         var i = f.ForeignIntegration; var o = Original;
         if (!Reviewed || Phase is not ("Original" or "Approved")) throw new InvalidOperationException("A reversed foreign correction must be explicitly reviewed.");
-        if (o.TargetPath.Length == 0 || !Hash(o.TargetHash) || !SdiId(o.IntegrationSdiId) || o.IntegrationNumber.Length is 0 or > 20 || o.IntegrationDate == default || o.IntegrationDate > DateTime.Today
+        if (o.TargetPath.Length == 0 || !IsHash(o.TargetHash) || !IsSdiId(o.IntegrationSdiId) || o.IntegrationNumber.Length is 0 or > 20 || o.IntegrationDate == default || o.IntegrationDate > DateTime.Today
             || o.InvoiceNumber.Length is 0 or > 20 || o.InvoiceDate == default) throw new InvalidOperationException("The reversed invoice and integration TD04 identity must use valid SDI numbers, fingerprints and dates.");
         if (string.IsNullOrWhiteSpace(Reason) || Reason.Length > 180 || Reason.Any(char.IsControl)) throw new InvalidOperationException("A foreign integration reversal reason is required.");
         if (Phase == "Original")
@@ -162,15 +162,15 @@ public sealed partial class ForeignCorrection
             // Reversal data may only be set in the Approved phase.
             if (ReversalPath.Length > 0 || ReversalHash.Length > 0) throw new InvalidOperationException("A revision can be added only after the reversal is approved.");
         }
-        else if (i.Variation != null || ReversalPath.Length == 0 || !Hash(ReversalHash) || !SdiId(ReversalSdiId) || ReversalNumber.Length is 0 or > 20 || ReversalDate == default)
+        else if (i.Variation != null || ReversalPath.Length == 0 || !IsHash(ReversalHash) || !IsSdiId(ReversalSdiId) || ReversalNumber.Length is 0 or > 20 || ReversalDate == default)
             throw new InvalidOperationException("The approved reversal must be saved before a new foreign XML, and its TD04 fingerprint is required.");
     }
 
     /// <summary>
     /// Accepts only a lowercase 64-character hex digest; uppercase hex fails.
     /// </summary>
-    internal static bool Hash(string v) => System.Text.RegularExpressions.Regex.IsMatch(v, "^[0-9a-f]{64}$");
-    internal static bool SdiId(string v) => System.Text.RegularExpressions.Regex.IsMatch(v, "^[0-9A-Za-z]{1,16}$");
+    internal static bool IsHash(string v) => System.Text.RegularExpressions.Regex.IsMatch(v, "^[0-9a-f]{64}$");
+    internal static bool IsSdiId(string v) => System.Text.RegularExpressions.Regex.IsMatch(v, "^[0-9A-Za-z]{1,16}$");
 }
 
 /// <summary>Foreign-currency invoice totals and lines converted by the required SdI Euro contract.</summary>
