@@ -205,23 +205,23 @@ public sealed partial class ForeignCurrencyConversion
     }
     public void Validate(FatturaData invoice, DateTime today)
     {
-        var f = invoice.ForeignIntegration;
-        if (!Currencies.Contains(f.SourceCurrency) || f.SourceCurrency == "EUR") throw new InvalidOperationException("A foreign integration requires a real non-EUR currency.");
+        var integration = invoice.ForeignIntegration;
+        if (!Currencies.Contains(integration.SourceCurrency) || integration.SourceCurrency == "EUR") throw new InvalidOperationException("A foreign integration requires a real non-EUR currency.");
         if (!Reviewed) throw new InvalidOperationException("The currency date, amounts and rate require explicit human review.");
         // OriginalInvoiceDate is allowed only when a variation exists, which makes the ! on the
         // next statement hold.
-        if (DateBasis is not ("OperationDate" or "InvoiceDate" or "OriginalInvoiceDate") || DateBasis == "OriginalInvoiceDate" && f.Variation == null)
+        if (DateBasis is not ("OperationDate" or "InvoiceDate" or "OriginalInvoiceDate") || DateBasis == "OriginalInvoiceDate" && integration.Variation == null)
             throw new InvalidOperationException("A supported conversion date basis is required; original invoice is used only for a variation.");
-        var basis = DateBasis == "OriginalInvoiceDate" ? f.Variation!.OriginalRateBasisDate.Date : DateBasis == "OperationDate" ? f.OperationAt.Date : f.OriginalDate.Date;
+        var basis = DateBasis == "OriginalInvoiceDate" ? integration.Variation!.OriginalRateBasisDate.Date : DateBasis == "OperationDate" ? integration.OperationAt.Date : integration.OriginalDate.Date;
         // The rate may not postdate either the chosen basis date or today.
         if (RateDate == default || RateDate.Date > today.Date || RateDate.Date > basis) throw new InvalidOperationException("The rate date is required and cannot be after the supplied basis date or today.");
         // An earlier rate date needs a reason of at most 120 characters.
         if (RateDate.Date < basis && (string.IsNullOrWhiteSpace(PreviousDateReason) || PreviousDateReason.Length > 120)) throw new InvalidOperationException("A previous rate date requires a concise documented reason.");
         if (string.IsNullOrWhiteSpace(RateSource) || RateSource.Length > 120 || PreviousDateReason.Length > 120 || RateSource.Any(char.IsControl) || PreviousDateReason.Any(char.IsControl)) throw new InvalidOperationException("A concise rate source and optional date reason are required.");
         // A negative total is accepted only when the variation sign is -1.
-        if (OriginalTotal is { } original && (original == 0 || original < 0 && f.Variation?.Sign != -1 || Math.Abs(original) > 9_999_999_999_999m || decimal.Round(original, 8) != original)) throw new InvalidOperationException("The original foreign total must be non-zero, negative only on a reversal, within schema limits and have at most 8 decimals.");
+        if (OriginalTotal is { } original && (original == 0 || original < 0 && integration.Variation?.Sign != -1 || Math.Abs(original) > 9_999_999_999_999m || decimal.Round(original, 8) != original)) throw new InvalidOperationException("The original foreign total must be non-zero, negative only on a reversal, within schema limits and have at most 8 decimals.");
         // The conversion sign follows the variation and defaults to 1.
-        var converted = ConvertLines(f.Variation?.Sign ?? 1);
+        var converted = ConvertLines(integration.Variation?.Sign ?? 1);
         // Lines are compared by position, so both lists must keep the same order. The tolerance is
         // 0.000001 euro.
         if (converted.Count != invoice.Linee.Count || converted.Where((l, n) => Math.Abs(l.NetAmount - invoice.Linee[n].NetAmount) > .000001m).Any()) throw new InvalidOperationException("Converted line totals do not match the discount adjusted invoice amounts.");
