@@ -40,15 +40,15 @@ public static class GrossTotalCalculator
 
         // Base total at factor 1 with DocumentRounding reset. For example, a base of 80 and a
         // target of 100 give a first factor of 1.25.
-        decimal unit = Scale(1).NetPayable;
-        if (unit <= 0) throw new InvalidOperationException("Il totale base da scalare non è positivo");
-        var best = Scale(target / unit);
+        decimal baseTotal = Scale(1).NetPayable;
+        if (baseTotal <= 0) throw new InvalidOperationException("Il totale base da scalare non è positivo");
+        var best = Scale(target / baseTotal);
         decimal bestError = Math.Abs(target - best.NetPayable);
         // Rounding can make the proportional guess miss. Bisection runs only if it is off by more
         // than a cent.
         if (bestError > 0.01m)
         {
-            decimal low = 0, high = Math.Max(1, target/unit);
+            decimal low = 0, high = Math.Max(1, target/baseTotal);
             var zero = Scale(0);
             var upper = Scale(high);
             // Doubles at most 32 times until the upper bound reaches the target.
