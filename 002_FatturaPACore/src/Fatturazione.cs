@@ -103,8 +103,8 @@ public sealed class ForeignIntegration
             Require(i.CurrencyConversion is null, "EURInfo ammesso solo con valuta gemella diversa da EUR");
         // The trimmed length is only used for the size check. A number made only of whitespace
         // counts as empty.
-        var original = i.OriginalNumber.Trim().Length;
-        Require(original > 0 && original <= 20 && Regex.IsMatch(f.Documento.Numero, "^[A-Za-z0-9](?:[A-Za-z0-9/._-]*[A-Za-z0-9])?$") && f.Documento.Numero.Length <= 20, "Numero nativo deve avere al massimo 20 caratteri e non vuoto");
+        var originalLength = i.OriginalNumber.Trim().Length;
+        Require(originalLength > 0 && originalLength <= 20 && Regex.IsMatch(f.Documento.Numero, "^[A-Za-z0-9](?:[A-Za-z0-9/._-]*[A-Za-z0-9])?$") && f.Documento.Numero.Length <= 20, "Numero nativo deve avere al massimo 20 caratteri e non vuoto");
         // An empty SdI id is allowed. Otherwise it must be exactly 16 digits.
         Require(i.OriginalSdiId.Length == 0 || Regex.IsMatch(i.OriginalSdiId, @"^\d{16}$"), "SdI TD18/TD19 deve avere 16 cifre");
         // The original date and the operation date must be set and must not be in the future. The
