@@ -74,11 +74,11 @@ public partial class FatturaData
     {
       yield return reference.Declaration;
     }
-    if (this.VatPayment.Code == "S")
+    if (this.VatPayment.Code == VatPayment.Split)
     {
       yield return "Contrassegno Split Payment: Scissione dei Pagamenti art.17-ter del DPR 633/72 e del decreto MEF 23 gennaio 2015";
     }
-    if (this.VatPayment.Code == "D")
+    if (this.VatPayment.Code == VatPayment.Deferred)
     {
       yield return "Art.50-bis c.6 DL 331/93 - Cessione intracomunitaria effettuata dalla casa speditrice all'estero. IVA assolta dal cessionario." + " " + this.VatPayment.DeferredReference.Trim();
     }

@@ -165,7 +165,7 @@ namespace FatturaPA.Core
         /// With code "S" the whole VAT total is withheld from the net payable and is left for the
         /// customer to pay.
         /// </summary>
-        public decimal SplitVat => VatPayment.Code == "S" ? TotaleIva : 0m;
+        public decimal SplitVat => VatPayment.Code == VatPayment.Split ? TotaleIva : 0m;
 
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string WorkFiscalReview { get; set; }

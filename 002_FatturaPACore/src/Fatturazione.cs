@@ -122,7 +122,7 @@ public sealed class ForeignIntegration
         Require(f.Linee.Any(l => l.PrezzoUnitario != 0) && f.DocumentRounding == 0, "Percorso Euro richiede TotalePrezzi ZERO e ArrotondamentoTotaleDocumento 0.00000000");
         Require(f.Withholdings.Count == 0 && f.Contributions.Count == 0 && f.DocumentAdjustments.Count == 0 &&
             f.InvoicedAdvances.Count == 0 && f.RelatedInvoice is null &&
-            f.VatPayment.Code == "I" && f.Stamp.Mode != StampMode.Apply && !f.HasStamp,
+            f.VatPayment.Code == VatPayment.Immediate && f.Stamp.Mode != StampMode.Apply && !f.HasStamp,
             "Percorso Euro: non usare ritenute, contributi, rettifiche, acconti fatturati, collegamenti documenti, esigibilità IVA o bollo da questa funzione");
     }
 

@@ -124,7 +124,7 @@ namespace FatturaPA.Core {
                 Check(f.Linee.Where(l => l.Natura == r.Nature).Sum(l => l.PrezzoUnitario) == sign * rc.Rows.Where(x => x.Nature == r.Nature).Sum(x => x.Net), "Riga TD19 non corrispondente.");
             Check(f.Withholdings.Count == 0 && f.Contributions.Count == 0 && f.DocumentAdjustments.Count == 0 &&
                 f.DocumentRounding == 0m && f.InvoicedAdvances.Count == 0 && f.RelatedInvoice == null && f.DocumentReferences.Count == 0 && f.DeliveryNotes.Count == 0 &&
-                f.WorkProgressPhases.Count == 0 && f.VatPayment.Code == "I" && !f.HasStamp && f.Stamp.Mode != StampMode.Apply, "TD19 non supporta dati vietati.");
+                f.WorkProgressPhases.Count == 0 && f.VatPayment.Code == VatPayment.Immediate && !f.HasStamp && f.Stamp.Mode != StampMode.Apply, "TD19 non supporta dati vietati.");
         }
 
         /// <summary>
