@@ -46,7 +46,7 @@ public static class XmlGenerator
         // issuer, then the supplier VAT code. Only the last is padded to 11 digits ("123" becomes
         // "00000000123"); longer codes pass unchanged.
         var issuerId = f.InternalReverseCharge?.Issuer.PartitaIva ?? f.ForeignIntegration?.Issuer.PartitaIva ?? ((string.IsNullOrWhiteSpace(supplierCode) ? "00000000000" : supplierCode).PadLeft(11, '0'));
-        var cod = (f.Cessionario?.CodiceDestinatario ?? string.Empty).Trim();
+        var recipientCode = (f.Cessionario?.CodiceDestinatario ?? string.Empty).Trim();
         var pec = (f.Cessionario?.Pec ?? string.Empty).Trim();
         var format = f.Cessionario.IsPublicAdministration ? "FPA12" : "FPR12";
         if (f.Cessionario.IsPublicAdministration)
@@ -57,9 +57,9 @@ public static class XmlGenerator
         // therefore written only when the code is blank or all zeros and the buyer is not a public
         // administration.
         var buyerChannel = "0000000";
-        if (!string.IsNullOrWhiteSpace(cod) && cod != "0000000")
+        if (!string.IsNullOrWhiteSpace(recipientCode) && recipientCode != "0000000")
         {
-            buyerChannel = cod;
+            buyerChannel = recipientCode;
             pec = string.Empty;
         }
         // The empty xmlns puts header and body in no namespace, so only the root element is
@@ -101,23 +101,23 @@ public static class XmlGenerator
         {
             general.Add(ForeignIntegrationXml.Data(foreign.OriginalNumber, foreign.OriginalDate, foreign.OriginalSdiId));
         }
-        if (f.InternalReverseCharge is { } internalRc3)
+        if (f.InternalReverseCharge is { } reverseCharge)
         {
-            general.Add(ForeignIntegrationXml.Data(internalRc3.OriginalNumber, internalRc3.OriginalDate, internalRc3.OriginalSdiId));
-            if (internalRc3.Adjustment is { } adjustment3)
+            general.Add(ForeignIntegrationXml.Data(reverseCharge.OriginalNumber, reverseCharge.OriginalDate, reverseCharge.OriginalSdiId));
+            if (reverseCharge.Adjustment is { } adjustment)
             {
-                general.Add(ForeignIntegrationXml.Data(adjustment3.Original.Number, adjustment3.Original.Date, adjustment3.Original.SdiId));
-                if (adjustment3.IsNote)
+                general.Add(ForeignIntegrationXml.Data(adjustment.Original.Number, adjustment.Original.Date, adjustment.Original.SdiId));
+                if (adjustment.IsNote)
                 {
-                    general.Add(ForeignIntegrationXml.Data(adjustment3.Original.SourceNumber, adjustment3.Original.SourceDate, adjustment3.Original.SourceSdiId));
+                    general.Add(ForeignIntegrationXml.Data(adjustment.Original.SourceNumber, adjustment.Original.SourceDate, adjustment.Original.SourceSdiId));
                 }
-                if (adjustment3.Reversal is { } originalRcTwo)
+                if (adjustment.Reversal is { } reversal)
                 {
-                    general.Add(ForeignIntegrationXml.Data(originalRcTwo.Number, originalRcTwo.Date, originalRcTwo.SdiId));
+                    general.Add(ForeignIntegrationXml.Data(reversal.Number, reversal.Date, reversal.SdiId));
                 }
             }
         }
-        general.Add(f.InvoicedAdvances.Select(a2 => new XElement("DatiFattureCollegate", new XElement("IdDocumento", a2.Number), new XElement("Data", a2.Date.ToString("yyyy-MM-dd")))));
+        general.Add(f.InvoicedAdvances.Select(advance => new XElement("DatiFattureCollegate", new XElement("IdDocumento", advance.Number), new XElement("Data", advance.Date.ToString("yyyy-MM-dd")))));
         general.Add(ForeignIntegrationXml.ReferenceData(f));
         general.Add(f.WorkProgressPhases.Select(phase => new XElement("DatiSAL", new XElement("RiferimentoFase", phase))));
         general.Add(f.DeliveryNotes.Select(n => new XElement("DatiDDT", new XElement("NumeroDDT", n.Number), new XElement("DataDDT", n.Date.ToString("yyyy-MM-dd")), n.LineNumbers.Select(x => new XElement("RiferimentoNumeroLinea", x)))));
@@ -179,17 +179,17 @@ public static class XmlGenerator
                 reference.Length > 0 ? new XElement("RiferimentoNormativo", reference) : null);
         }));
         XElement? payment = null;
-        var m = PaymentHelpers.NormalizeCode(f.ModalitaPagamento);
+        var paymentMode = PaymentHelpers.NormalizeCode(f.ModalitaPagamento);
         // The IBAN is read only for payment mode MP05 and only when bank details are requested.
-        var iban = includeBankAccount && m == "MP05" ? PaymentBank.NormalizeIban(f.Cedente.Iban) : null;
+        var iban = includeBankAccount && paymentMode == "MP05" ? PaymentBank.NormalizeIban(f.Cedente.Iban) : null;
         // A blank payment mode leaves the whole DatiPagamento block out.
-        if (!string.IsNullOrEmpty(m))
+        if (!string.IsNullOrEmpty(paymentMode))
         {
-            var c = PaymentHelpers.NormalizeConditions(f.CondizioniPagamento);
+            var conditions = PaymentHelpers.NormalizeConditions(f.CondizioniPagamento);
             // TP01 writes one detail per installment, using the due date for both date fields. Any
             // other condition writes a single detail. TP03 takes AdvanceAmount, which must hold a
             // value, and the rest take NetPayable.
-            payment = new XElement("DatiPagamento", new XElement("CondizioniPagamento", c), c == "TP01" ? f.Installments.Select(r => new XElement("DettaglioPagamento", new XElement("ModalitaPagamento", m), new XElement("DataRiferimentoTerminiPagamento", r.DueDate.ToString("yyyy-MM-dd")), new XElement("GiorniTerminiPagamento", r.OffsetDays), new XElement("DataScadenzaPagamento", r.DueDate.ToString("yyyy-MM-dd")), new XElement("ImportoPagamento", Decimal(r.Amount)))) : Enumerable.Repeat(new XElement("DettaglioPagamento", new XElement("ModalitaPagamento", m), new XElement("ImportoPagamento", Decimal(c == "TP03" ? f.AdvanceAmount!.Value : f.NetPayable)), iban is null ? null : new XElement("IBAN", iban)), 1));
+            payment = new XElement("DatiPagamento", new XElement("CondizioniPagamento", conditions), conditions == "TP01" ? f.Installments.Select(r => new XElement("DettaglioPagamento", new XElement("ModalitaPagamento", paymentMode), new XElement("DataRiferimentoTerminiPagamento", r.DueDate.ToString("yyyy-MM-dd")), new XElement("GiorniTerminiPagamento", r.OffsetDays), new XElement("DataScadenzaPagamento", r.DueDate.ToString("yyyy-MM-dd")), new XElement("ImportoPagamento", Decimal(r.Amount)))) : Enumerable.Repeat(new XElement("DettaglioPagamento", new XElement("ModalitaPagamento", paymentMode), new XElement("ImportoPagamento", Decimal(conditions == "TP03" ? f.AdvanceAmount!.Value : f.NetPayable)), iban is null ? null : new XElement("IBAN", iban)), 1));
         }
         // Foreign-integration and internal reverse-charge documents never carry payment data, even
         // when a payment block was built above.
