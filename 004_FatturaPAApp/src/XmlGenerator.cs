@@ -56,8 +56,8 @@ public static class XmlGenerator
         // A non-blank code other than "0000000" wins and drops the PEC. PECDestinatario is
         // therefore written only when the code is blank or all zeros and the buyer is not a public
         // administration.
-        var buyerChannel = "0000000";
-        if (!string.IsNullOrWhiteSpace(recipientCode) && recipientCode != "0000000")
+        var buyerChannel = FatturaPaDefaults.ItalyRecipientCode;
+        if (!string.IsNullOrWhiteSpace(recipientCode) && recipientCode != FatturaPaDefaults.ItalyRecipientCode)
         {
             buyerChannel = recipientCode;
             pec = string.Empty;
@@ -189,7 +189,7 @@ public static class XmlGenerator
             // TP01 writes one detail per installment, using the due date for both date fields. Any
             // other condition writes a single detail. TP03 takes AdvanceAmount, which must hold a
             // value, and the rest take NetPayable.
-            payment = new XElement("DatiPagamento", new XElement("CondizioniPagamento", conditions), conditions == "TP01" ? f.Installments.Select(r => new XElement("DettaglioPagamento", new XElement("ModalitaPagamento", paymentMode), new XElement("DataRiferimentoTerminiPagamento", r.DueDate.ToString("yyyy-MM-dd")), new XElement("GiorniTerminiPagamento", r.OffsetDays), new XElement("DataScadenzaPagamento", r.DueDate.ToString("yyyy-MM-dd")), new XElement("ImportoPagamento", Amount(r.Amount)))) : Enumerable.Repeat(new XElement("DettaglioPagamento", new XElement("ModalitaPagamento", paymentMode), new XElement("ImportoPagamento", Amount(conditions == "TP03" ? f.AdvanceAmount!.Value : f.NetPayable)), iban is null ? null : new XElement("IBAN", iban)), 1));
+            payment = new XElement("DatiPagamento", new XElement("CondizioniPagamento", conditions), conditions == CondizioniPagamento.Installments ? f.Installments.Select(r => new XElement("DettaglioPagamento", new XElement("ModalitaPagamento", paymentMode), new XElement("DataRiferimentoTerminiPagamento", r.DueDate.ToString("yyyy-MM-dd")), new XElement("GiorniTerminiPagamento", r.OffsetDays), new XElement("DataScadenzaPagamento", r.DueDate.ToString("yyyy-MM-dd")), new XElement("ImportoPagamento", Amount(r.Amount)))) : Enumerable.Repeat(new XElement("DettaglioPagamento", new XElement("ModalitaPagamento", paymentMode), new XElement("ImportoPagamento", Amount(conditions == CondizioniPagamento.Advance ? f.AdvanceAmount!.Value : f.NetPayable)), iban is null ? null : new XElement("IBAN", iban)), 1));
         }
         // Foreign-integration and internal reverse-charge documents never carry payment data, even
         // when a payment block was built above.
