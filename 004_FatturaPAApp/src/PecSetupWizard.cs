@@ -16,7 +16,7 @@ public sealed class PecSetupWizard : Form
     private readonly ComboBox smtpSecurityBox, imapSecurityBox, providerBox;
     private readonly CheckBox autoCheckBox, readReceiptsBox;
     private readonly Label statusLabel;
-    private readonly Button verifyButton, connectButton, closeButton;
+    private readonly Button verifyButton, saveButton, closeButton;
     private readonly TableLayoutPanel layout, connectionLayout;
     private CancellationTokenSource? verification;
     private bool verifying, loading, accountEdited;
@@ -43,7 +43,7 @@ public sealed class PecSetupWizard : Form
         readReceiptsBox = new() { Name = "PecSetupWizard.ReadReceiptsCheckBox", Text = "Avvisa quando arriva la ricevuta di consegna al destinatario", Checked = true, AutoSize = true };
         statusLabel = new() { Name = "PecSetupWizard.StatusLabel", Dock = DockStyle.Fill, Text = "Compila indirizzo, password e contatto tecnico SdI, poi premi “Verifica e salva”." };
         verifyButton = new() { Name = "PecSetupWizard.VerifyButton", Text = "Verifica e salva", AutoSize = true };
-        connectButton = new() { Name = "PecSetupWizard.ConnectButton", Text = "Apri la ricezione", AutoSize = true, Enabled = false };
+        saveButton = new() { Name = "PecSetupWizard.ConnectButton", Text = "Apri la ricezione", AutoSize = true, Enabled = false };
         closeButton = new() { Text = "Chiudi", AutoSize = true };
         layout = new() { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 1 };
         connectionLayout = new() { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Visible = false };
@@ -93,9 +93,9 @@ public sealed class PecSetupWizard : Form
         AddRow(new Label { Text = "Pannello messaggi e stato" }, 48);
         AddRow(statusLabel, 110);
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill };
-        buttons.Controls.Add(verifyButton); buttons.Controls.Add(connectButton); buttons.Controls.Add(closeButton);
+        buttons.Controls.Add(verifyButton); buttons.Controls.Add(saveButton); buttons.Controls.Add(closeButton);
         AddRow(buttons, 44);
-        foreach (var button in new[] { verifyButton, connectButton, closeButton })
+        foreach (var button in new[] { verifyButton, saveButton, closeButton })
         {
             button.FlatStyle = FlatStyle.Flat;
             button.BackColor = button == closeButton ? Color.White : Color.FromArgb(35, 98, 205);
@@ -105,10 +105,10 @@ public sealed class PecSetupWizard : Form
             button.Margin = new(0, 0, 8, 0);
             button.FlatAppearance.BorderColor = Color.FromArgb(215, 222, 232);
         }
-        connectButton.Font = new(Font, FontStyle.Bold);
+        saveButton.Font = new(Font, FontStyle.Bold);
         // Keeps the connect button's colours in step with its enabled state wherever that state
         // changes.
-        connectButton.EnabledChanged += (_, _) => RefreshButtonStyle();
+        saveButton.EnabledChanged += (_, _) => RefreshButtonStyle();
         RefreshButtonStyle();
         // The handlers are attached only after loading, so filling the fields fires none of them
         // and the stored settings start unverified without resetting the status text.
@@ -137,7 +137,7 @@ public sealed class PecSetupWizard : Form
         foreach (var field in new NumericUpDown[] { smtpPortBox, imapPortBox }) field.ValueChanged += OnWizardChanged;
         smtpSecurityBox.SelectedIndexChanged += OnSmtpSecurityChanged; imapSecurityBox.SelectedIndexChanged += OnImapSecurityChanged;
         autoCheckBox.CheckedChanged += OnWizardChanged; providerBox.SelectedIndexChanged += OnProviderChanged;
-        verifyButton.Click += OnVerifyClick; connectButton.Click += OnConnectClick; closeButton.Click += OnCloseClick;
+        verifyButton.Click += OnVerifyClick; saveButton.Click += OnSaveClick; closeButton.Click += OnCloseClick;
         FormClosing += OnFormClosing;
     }
 
@@ -153,7 +153,7 @@ public sealed class PecSetupWizard : Form
     {
         if (loading) return;
         pecSetup.Invalidate();
-        statusLabel.ForeColor = SystemColors.ControlText; connectButton.Enabled = false;
+        statusLabel.ForeColor = SystemColors.ControlText; saveButton.Enabled = false;
         AcceptButton = null;
         if (!verifying) { verifyButton.Enabled = true; statusLabel.Text = "Indirizzo PEC: clicca “Verifica e salva” per confrontarlo con i profili noti."; }
     }
@@ -172,7 +172,7 @@ public sealed class PecSetupWizard : Form
         // Guards against a second run while one is in progress. The inputs are disabled as well,
         // so the only way out is cancelling with the close button.
         if (verifying) return;
-        verifying = true; connectButton.Enabled = false; pecSetup.Invalidate(); statusLabel.ForeColor = SystemColors.ControlText; AcceptButton = null;
+        verifying = true; saveButton.Enabled = false; pecSetup.Invalidate(); statusLabel.ForeColor = SystemColors.ControlText; AcceptButton = null;
         foreach (var control in new Control[] { addressBox, passwordBox, accountBox, providerBox, connectionLayout, autoCheckBox, verifyButton }) control.Enabled = false;
         // The token cancels itself after 90 seconds. "Annulla" cancels it sooner, and both end in
         // the catch block as a cancellation exception.
@@ -204,8 +204,8 @@ public sealed class PecSetupWizard : Form
             await pecSetup.VerifyAsync(address, accountBox.Text.Trim().Length == 0 ? address : accountBox.Text.Trim(), passwordBox.Text,
                 profile, folderBox.Text.Trim(), autoCheckBox.Checked, sdiConfig, progress, verification.Token);
             statusLabel.Text = $"{profile.Name} verificato.";
-            connectButton.Enabled = pecSetup.Verified;
-            if (pecSetup.Verified) { statusLabel.ForeColor = Color.FromArgb(25, 120, 65); AcceptButton = connectButton; connectButton.Focus(); }
+            saveButton.Enabled = pecSetup.Verified;
+            if (pecSetup.Verified) { statusLabel.ForeColor = Color.FromArgb(25, 120, 65); AcceptButton = saveButton; saveButton.Focus(); }
         }
         catch (Exception ex)
         {
@@ -266,13 +266,13 @@ public sealed class PecSetupWizard : Form
         control.Dock = DockStyle.Fill; connectionLayout.Controls.Add(control, 1, row);
     }
 
-    private void RefreshButtonStyle() => ApplyVerifyButtonStyle();
+    private void RefreshButtonStyle() => ApplySaveButtonStyle();
 
-    private void ApplyVerifyButtonStyle()
+    private void ApplySaveButtonStyle()
     {
-        connectButton.BackColor = connectButton.Enabled ? Color.FromArgb(25, 120, 65) : Color.FromArgb(226, 231, 238);
-        connectButton.ForeColor = connectButton.Enabled ? Color.White : Color.FromArgb(105, 115, 130);
-        connectButton.FlatAppearance.BorderSize = connectButton.Enabled ? 2 : 1;
+        saveButton.BackColor = saveButton.Enabled ? Color.FromArgb(25, 120, 65) : Color.FromArgb(226, 231, 238);
+        saveButton.ForeColor = saveButton.Enabled ? Color.White : Color.FromArgb(105, 115, 130);
+        saveButton.FlatAppearance.BorderSize = saveButton.Enabled ? 2 : 1;
     }
 
     private void OnAddressTextChanged(object? sender, EventArgs e)
@@ -306,7 +306,7 @@ public sealed class PecSetupWizard : Form
 
     private async void OnVerifyClick(object? sender, EventArgs e) => await RunVerificationAsync();
 
-    private void OnConnectClick(object? sender, EventArgs e)
+    private void OnSaveClick(object? sender, EventArgs e)
     {
         // DialogResult is set only after saving returns. If saving throws, the window stays open
         // with the message.
