@@ -33,18 +33,18 @@ public sealed class WorkSalEditor : Form
         job = existing == null ? store.EffectiveJob(job) : store.JobForSal(existing);
         this.job = job;
         originalHash = existing == null || !File.Exists(store.SalPath(existing.Id)) ? null : store.SalHash(existing.Id);
-        var form = DisplayClosure.ConfigureDialog(this, locked ? "SAL esportato" : "SAL", 1120, 760);
-        form.RowCount = 5;
+        var layout = DisplayClosure.ConfigureDialog(this, locked ? "SAL esportato" : "SAL", 1120, 760);
+        layout.RowCount = 5;
         foreach (var style in new RowStyle[] { new(SizeType.Absolute, 60), new(SizeType.Absolute, 120), new(SizeType.Percent, 100), new(), new() })
-            form.RowStyles.Add(style);
-        form.Controls.Add(new Label { Dock = DockStyle.Fill, Text = $"Contratto {job.Number} — {job.Customer.DisplayName}" });
+            layout.RowStyles.Add(style);
+        layout.Controls.Add(new Label { Dock = DockStyle.Fill, Text = $"Contratto {job.Number} — {job.Customer.DisplayName}" });
         var meta = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2 };
         for (int i = 0; i < 2; i++)
         {
             meta.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             meta.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
         }
-        form.Controls.Add(meta);
+        layout.Controls.Add(meta);
         DisplayClosure.FormRow(meta, "Numero SAL", number, 0, 0);
         DisplayClosure.FormRow(meta, "Data", date, 1, 0);
         DisplayClosure.FormRow(meta, "Numero d'ordine", phase, 0, 1);
@@ -74,8 +74,8 @@ public sealed class WorkSalEditor : Form
             // Tag carries the contract row id back to Build.
             rows.Rows[i].Tag = row.Id;
         }
-        form.Controls.Add(rows);
-        form.Controls.Add(reviewed);
+        layout.Controls.Add(rows);
+        layout.Controls.Add(reviewed);
         SizeChanged += (_, _) => reviewed.MaximumSize = new(ClientSize.Width - 40, 0);
         // Caps the checkbox width so its label wraps. It is set now and again on every resize.
         reviewed.MaximumSize = new(ClientSize.Width - 40, 0);
@@ -89,7 +89,7 @@ public sealed class WorkSalEditor : Form
         var cancel = new Button { Text = "Chiudi", AutoSize = true, DialogResult = DialogResult.Cancel };
         buttons.Controls.Add(cancel);
         CancelButton = cancel;
-        form.Controls.Add(buttons);
+        layout.Controls.Add(buttons);
         // Controls[0] is the first button added, Salva. Chiudi stays usable, so a locked or
         // cancelled SAL can still be viewed.
         if (locked || sal.Cancelled)
@@ -158,18 +158,18 @@ public sealed partial class WorkVariantEditor : Form
     {
         // The grid is seeded from current, while the hash in Build comes from master.
         this.store = store; master = store.Job(job.Id); current = store.EffectiveJob(master); baseHash = store.VariantHead(job.Id);
-        var form = DisplayClosure.ConfigureDialog(this, "Variazione contratto", 1150, 760);
-        form.RowCount = 5;
+        var layout = DisplayClosure.ConfigureDialog(this, "Variazione contratto", 1150, 760);
+        layout.RowCount = 5;
         foreach (var style in new RowStyle[] { new(SizeType.Absolute, 65), new(SizeType.Absolute, 70), new(SizeType.Percent, 100), new(), new() })
-            form.RowStyles.Add(style);
-        form.Controls.Add(new Label { Dock = DockStyle.Fill, Text = $"Contratto {job.Number} — {job.Customer.DisplayName}" });
+            layout.RowStyles.Add(style);
+        layout.Controls.Add(new Label { Dock = DockStyle.Fill, Text = $"Contratto {job.Number} — {job.Customer.DisplayName}" });
         var meta = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1 };
         meta.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         meta.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 30));
         meta.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 70));
         DisplayClosure.FormRow(meta, "Data", date, 0, 0);
         DisplayClosure.FormRow(meta, "Motivo obbligatorio", reason, 1, 0);
-        form.Controls.Add(meta);
+        layout.Controls.Add(meta);
         rows.Name = "variantRows";
         rows.AllowUserToAddRows = true;
         rows.Columns["WorkQuantity"].ReadOnly = true;
@@ -185,8 +185,8 @@ public sealed partial class WorkVariantEditor : Form
         rows.CellBeginEdit += (_, e) => { if (e.ColumnIndex == rows.Columns[nameof(WorkContractRow.Rate)].Index && rows.Rows[e.RowIndex].IsNewRow) e.Cancel = true; };
         // Copies rate and nature from the row above the one being added.
         rows.DefaultValuesNeeded += (_, e) => { if (rows.Rows[e.Row.Index - (e.Row.Index > 0 ? 1 : 0)] is DataGridViewRow previous && !previous.IsNewRow) { e.Row.Cells[nameof(WorkContractRow.Rate)].Value = previous.Cells[nameof(WorkContractRow.Rate)].Value; e.Row.Cells[nameof(WorkContractRow.Nature)].Value = previous.Cells[nameof(WorkContractRow.Nature)].Value; } };
-        form.Controls.Add(rows);
-        form.Controls.Add(reviewed);
+        layout.Controls.Add(rows);
+        layout.Controls.Add(reviewed);
         reviewed.MaximumSize = new(ClientSize.Width - 40, 0);
         SizeChanged += (_, _) => reviewed.MaximumSize = new(ClientSize.Width - 40, 0);
         // Any change to rows, reason or date clears the confirmation, so Build needs a fresh check
@@ -200,7 +200,7 @@ public sealed partial class WorkVariantEditor : Form
         var cancel = new Button { Text = "Annulla", AutoSize = true, DialogResult = DialogResult.Cancel };
         buttons.Controls.Add(cancel);
         CancelButton = cancel;
-        form.Controls.Add(buttons);
+        layout.Controls.Add(buttons);
     }
 
     public WorkVariant Build()
