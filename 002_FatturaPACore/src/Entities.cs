@@ -85,7 +85,7 @@ public class Linea
             {
                 adjustment.Validate();
                 decimal delta = adjustment.Delta(value);
-                value += adjustment.Type == "SC" ? -delta : delta;
+                value += adjustment.Type == PriceAdjustment.Discount ? -delta : delta;
                 // The price is checked after every step, so a later surcharge cannot make up for
                 // an earlier step that goes below zero.
                 if (value < 0m)
@@ -129,7 +129,7 @@ public sealed class PriceAdjustment
     public const string DocumentDiscount = Discount, LineDiscount = Discount;
     public PriceAdjustment() { }
     public PriceAdjustment(string type, bool isPercent, decimal value) { Type = type; IsPercent = isPercent; Value = value; }
-    public string Type { get; set; } = "SC"; public bool IsPercent { get; set; } = true; public decimal Value { get; set; }
+    public string Type { get; set; } = Discount; public bool IsPercent { get; set; } = true; public decimal Value { get; set; }
     /// <summary>
     /// Applies the same rules as Validate; an unset percent flag is not valid.
     /// </summary>
@@ -143,7 +143,7 @@ public sealed class PriceAdjustment
     /// <summary>
     /// Uses Italian formatting with at most two decimals, so 12.5 percent reads "Sconto 12,5%".
     /// </summary>
-    public string Description => (Type == "SC" ? "Sconto" : "Maggiorazione") + " " + Value.ToString("0.##", CultureInfo.GetCultureInfo("it-IT")) + (IsPercent ? "%" : " €");
+    public string Description => (Type == Discount ? "Sconto" : "Maggiorazione") + " " + Value.ToString("0.##", CultureInfo.GetCultureInfo("it-IT")) + (IsPercent ? "%" : " €");
     public decimal Delta(decimal basis) => IsPercent ? basis * Value / 100m : Value;
     public void Validate(bool document = false)
     {
@@ -152,7 +152,7 @@ public sealed class PriceAdjustment
         // 100, so one step alone cannot drive a price negative.
         if ((Type is not ("SC" or "MG"))
             || Value <= 0m || Value > 999999999m || decimal.Round(Value, IsPercent || document ? 2 : 8) != Value
-            || (IsPercent && (Value > 999.99m || (Type == "SC" && Value > 100m))))
+            || (IsPercent && (Value > 999.99m || (Type == Discount && Value > 100m))))
             throw new InvalidOperationException("Importo sconto o maggiorazione non valido.");
     }
 }

@@ -67,7 +67,7 @@ public sealed class PriceAdjustmentsDialog : Form
             Name = "type", HeaderText = "Tipo",
             DataSource = new PaymentHelpers.PaymentOption[]
             {
-                new() { Code = "SC", Description = "Sconto" },
+                new() { Code = PriceAdjustment.Discount, Description = "Sconto" },
                 new() { Code = "MG", Description = "Maggiorazione" }
             },
             DisplayMember = nameof(PaymentHelpers.PaymentOption.Description),
@@ -171,7 +171,7 @@ public sealed class PriceAdjustmentsDialog : Form
                 bool? percent = ReadPercent(row.Cells["percent"].Value);
                 decimal value = ReadAmount(row.Cells["amount"].Value);
                 return PriceAdjustment.IsValid(type, percent, value)
-                    && (!percent!.Value || (document || value <= 100 && (type != "SC" || value < 100)));
+                    && (!percent!.Value || (document || value <= 100 && (type != PriceAdjustment.Discount || value < 100)));
             });
             // An invalid row keeps the dialog open without setting DialogResult, leaving Result
             // and Rounding unchanged.
