@@ -17,7 +17,7 @@ public sealed class SupportReport
     public SupportReport(string folder) => this.folder = Path.GetFullPath(folder);
 
     public string Folder => folder;
-    private string File_ => Path.Combine(Folder, "last_errors.json");
+    private string ErrorsFile => Path.Combine(Folder, "last_errors.json");
 
     public void Record(Exception error, ErrorArea area)
     {
@@ -44,9 +44,9 @@ public sealed class SupportReport
                 errors.Add(new SupportError(DateTimeOffset.Now, area, error.GetType().FullName ?? "Exception", error.HResult, methods));
                 // Writing a temp file and then replacing the log means a crash never leaves a
                 // truncated last_errors.json.
-                string temp = File_ + ".tmp";
+                string temp = ErrorsFile + ".tmp";
                 File.WriteAllText(temp, JsonSerializer.Serialize(errors));
-                File.Move(temp, File_, true);
+                File.Move(temp, ErrorsFile, true);
             }
         }
         catch
@@ -63,7 +63,7 @@ public sealed class SupportReport
             {
                 // A missing file or a JSON null gives an empty list. Unreadable content falls into
                 // the catch and also gives an empty list.
-                return File.Exists(File_) ? JsonSerializer.Deserialize<List<SupportError>>(File.ReadAllText(File_)) ?? [] : [];
+                return File.Exists(ErrorsFile) ? JsonSerializer.Deserialize<List<SupportError>>(File.ReadAllText(ErrorsFile)) ?? [] : [];
             }
         }
         catch
