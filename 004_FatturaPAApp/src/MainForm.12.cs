@@ -547,7 +547,7 @@ public partial class MainForm : Form
     private void ShowClientOptions()
     {
         var menu = new ContextMenuStrip { Name = "clientOptions" };
-        menu.Items.Add("Calcola codice fiscale", null, (_, _) => RunSafely(() => FiscalCodeDialog.Open(this, (TextBox)FindControl(this, StringDecoder.Get(624464508))!, (TextBox)FindControl(this, StringDecoder.Get(624464461))!, TaxCodeBox)));
+        menu.Items.Add("Calcola codice fiscale", null, (_, _) => RunSafely(() => FiscalCodeDialog.Open(this, (TextBox)FindControl(this, StringDecoder.Get(624464508))!, (TextBox)FindControl(this, StringDecoder.Get(624464461))!, clientTaxCodeBox)));
         menu.Items.Add("Importa da QR code", null, (_, _) => RunSafely(ImportClientQr));
         menu.Show(Cursor.Position);
     }

@@ -135,10 +135,10 @@ public partial class MainForm : Form
         SaveClientFromForm();
         // Throwaway Client instances are built only to reuse their DisplayName and FiscalSummary
         // formatting.
-        var name = new Client { Denominazione = CompanyNameBox.Text, Nome = GetFieldText(StringDecoder.Decode(624464508)), Cognome = GetFieldText(StringDecoder.Decode(624464461)) }.DisplayName;
+        var name = new Client { Denominazione = clientNameBox.Text, Nome = GetFieldText(StringDecoder.Decode(624464508)), Cognome = GetFieldText(StringDecoder.Decode(624464461)) }.DisplayName;
         ClientSummaryLabel.Text = string.IsNullOrWhiteSpace(name)
             ? StringDecoder.Decode(624451384)
-            : name + Environment.NewLine + new Client { CodiceFiscale = TaxCodeBox.Text, PartitaIva = GetFieldText(StringDecoder.Decode(624464485)) }.FiscalSummary + StringDecoder.Decode(624608686) + ExtraInfoBox.Text;
+            : name + Environment.NewLine + new Client { CodiceFiscale = clientTaxCodeBox.Text, PartitaIva = GetFieldText(StringDecoder.Decode(624464485)) }.FiscalSummary + StringDecoder.Decode(624608686) + clientCityBox.Text;
         // This text is appended even when the name is blank, so it follows the placeholder message
         // too.
         if (publicAdministrationCheck.Checked)

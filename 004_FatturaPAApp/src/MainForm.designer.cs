@@ -273,7 +273,7 @@ partial class MainForm {
         main.Controls.Add(commands, 0, 4);
 
         TextBox pivaSolo = new() { Name = StringDecoder.Get(624464485), CharacterCasing = CharacterCasing.Upper };
-        changeTracker = new(this, TaxCodeBox, pivaSolo, customerCityTextBox);
+        changeTracker = new(this, clientTaxCodeBox, pivaSolo, clientCountryBox);
         pivaSolo.TextChanged += context.OnVatNumberChanged;
         TextBox cognome = new() { Name = StringDecoder.Get(624464461) };
         TextBox nome = new() { Name = StringDecoder.Get(624464508) };
@@ -284,18 +284,18 @@ partial class MainForm {
         BuildSectionPanel(panelsByKey[StringDecoder.Get(624473710)], [
             ("Nome", nome),
             ("Cognome", cognome),
-            (StringDecoder.Get(624573856), CompanyNameBox),
-            (StringDecoder.Get(624450753), LookupTable.WithCopy(descriptionTextBox)),
-            (StringDecoder.Get(624573797), TaxCodeBox),
+            (StringDecoder.Get(624573856), clientNameBox),
+            (StringDecoder.Get(624450753), LookupTable.WithCopy(clientRecipientCodeBox)),
+            (StringDecoder.Get(624573797), clientTaxCodeBox),
             (StringDecoder.Get(624573818), pivaSolo),
-            (StringDecoder.Get(624575761), supplierTaxCodeTextBox),
-            (StringDecoder.Get(624575786), customerNameTextBox),
-            (StringDecoder.Get(624575796), ExtraInfoBox),
-            (StringDecoder.Get(624575745), customerAddressTextBox),
-            (StringDecoder.Get(624601095), DialogCaptures.With(customerCityTextBox)),
-            (StringDecoder.Get(624573772), customerPostalCodeTextBox),
-            (StringDecoder.Get(624573782), customerProvinceTextBox),
-            (StringDecoder.Get(624573744), customerCountryTextBox),
+            (StringDecoder.Get(624575761), clientAddressBox),
+            (StringDecoder.Get(624575786), clientPostalCodeBox),
+            (StringDecoder.Get(624575796), clientCityBox),
+            (StringDecoder.Get(624575745), clientProvinceBox),
+            (StringDecoder.Get(624601095), DialogCaptures.With(clientCountryBox)),
+            (StringDecoder.Get(624573772), clientPhoneBox),
+            (StringDecoder.Get(624573782), clientPecBox),
+            (StringDecoder.Get(624573744), clientIbanBox),
             ("In base ad una ditta", publicAdministrationCheck)
         ], clearButton, false);
 
@@ -324,7 +324,7 @@ partial class MainForm {
         ], searchButton, true);
         LoadCompanyFields();
 
-        foreach (Control field in new Control[] { CompanyNameBox, TaxCodeBox, ExtraInfoBox, supplierTaxCodeTextBox, customerNameTextBox, customerAddressTextBox, customerCityTextBox, customerProvinceTextBox, customerPostalCodeTextBox, customerCountryTextBox, descriptionTextBox })
+        foreach (Control field in new Control[] { clientNameBox, clientTaxCodeBox, clientCityBox, clientAddressBox, clientPostalCodeBox, clientProvinceBox, clientCountryBox, clientPecBox, clientPhoneBox, clientIbanBox, clientRecipientCodeBox })
             field.TextChanged += context.OnPartyFieldChanged;
         foreach (TextBox textBox in previousControls.OfType<TextBox>())
             textBox.TextChanged += context.OnPreviousTextChanged;
@@ -352,17 +352,17 @@ partial class MainForm {
         importButton = new() { Name = "importButton" };
         clearButton = new() { Name = "clearButton", Text = "Salva cliente" };
         searchButton = new() { Name = "searchButton", Text = "Salva azienda" };
-        CompanyNameBox = new() { Name = StringDecoder.Get(624464417) };
-        TaxCodeBox = new() { Name = StringDecoder.Get(624464443), CharacterCasing = CharacterCasing.Upper };
-        supplierTaxCodeTextBox = new() { Name = StringDecoder.Get(624464401) };
-        customerNameTextBox = new() { Name = StringDecoder.Get(624464871) };
-        ExtraInfoBox = new() { Name = StringDecoder.Get(624464887) };
-        customerAddressTextBox = new() { Name = StringDecoder.Get(624464842) };
-        customerCityTextBox = new() { Name = StringDecoder.Get(624464800) };
-        customerPostalCodeTextBox = new() { Name = StringDecoder.Get(624464772) };
-        customerProvinceTextBox = new() { Name = StringDecoder.Get(624464820) };
-        customerCountryTextBox = new() { Name = StringDecoder.Get(624464793) };
-        descriptionTextBox = new() { Name = StringDecoder.Get(624464746) };
+        clientNameBox = new() { Name = StringDecoder.Get(624464417) };
+        clientTaxCodeBox = new() { Name = StringDecoder.Get(624464443), CharacterCasing = CharacterCasing.Upper };
+        clientAddressBox = new() { Name = StringDecoder.Get(624464401) };
+        clientPostalCodeBox = new() { Name = StringDecoder.Get(624464871) };
+        clientCityBox = new() { Name = StringDecoder.Get(624464887) };
+        clientProvinceBox = new() { Name = StringDecoder.Get(624464842) };
+        clientCountryBox = new() { Name = StringDecoder.Get(624464800) };
+        clientPhoneBox = new() { Name = StringDecoder.Get(624464772) };
+        clientPecBox = new() { Name = StringDecoder.Get(624464820) };
+        clientIbanBox = new() { Name = StringDecoder.Get(624464793) };
+        clientRecipientCodeBox = new() { Name = StringDecoder.Get(624464746) };
         quantityTextBox = new();
         unitPriceTextBox = new();
         codeTextBox = new();
