@@ -80,7 +80,7 @@ public partial class MainForm : Form
     private void LoadCompanyFields()
     {
         var company = appStorage.LoadCompany();
-        var boxes = new[] { quantityTextBox, unitPriceTextBox, codeTextBox, vatRateTextBox, discountTextBox, totalTextBox, notesTextBox, paymentTermsTextBox, bankNameTextBox, ibanTextBox };
+        var boxes = new[] { companyNameBox, companyVatBox, companyTaxCodeBox, companyAddressBox, companyPostalCodeBox, companyCityBox, companyProvinceBox, companyCountryBox, companyEmailBox, companyIbanBox };
         var values = new[] { company.Denominazione, company.PartitaIva, company.CodiceFiscale, company.Indirizzo, company.CAP, company.Comune, company.Provincia, company.Nazione, company.Email, company.Iban };
         for (var i = 0; i < boxes.Length; i++) boxes[i].Text = values[i] ?? string.Empty;
         FindControl(this, StringDecoder.Get(624460220))!.Text = company.Pec ?? string.Empty;
@@ -91,16 +91,16 @@ public partial class MainForm : Form
     private void SaveCompanyFields()
     {
         var company = appStorage.LoadCompany();
-        company.Denominazione = quantityTextBox.Text.Trim();
-        company.PartitaIva = unitPriceTextBox.Text.Trim().ToUpperInvariant();
-        company.CodiceFiscale = string.IsNullOrWhiteSpace(codeTextBox.Text) ? null! : codeTextBox.Text.Trim().ToUpperInvariant();
-        company.Indirizzo = vatRateTextBox.Text.Trim();
-        company.CAP = discountTextBox.Text.Trim();
-        company.Comune = totalTextBox.Text.Trim();
-        company.Provincia = notesTextBox.Text.Trim();
-        company.Nazione = paymentTermsTextBox.Text.Trim();
-        company.Email = string.IsNullOrWhiteSpace(bankNameTextBox.Text) ? null! : bankNameTextBox.Text.Trim();
-        company.Iban = string.IsNullOrWhiteSpace(ibanTextBox.Text) ? null! : ibanTextBox.Text.Trim();
+        company.Denominazione = companyNameBox.Text.Trim();
+        company.PartitaIva = companyVatBox.Text.Trim().ToUpperInvariant();
+        company.CodiceFiscale = string.IsNullOrWhiteSpace(companyTaxCodeBox.Text) ? null! : companyTaxCodeBox.Text.Trim().ToUpperInvariant();
+        company.Indirizzo = companyAddressBox.Text.Trim();
+        company.CAP = companyPostalCodeBox.Text.Trim();
+        company.Comune = companyCityBox.Text.Trim();
+        company.Provincia = companyProvinceBox.Text.Trim();
+        company.Nazione = companyCountryBox.Text.Trim();
+        company.Email = string.IsNullOrWhiteSpace(companyEmailBox.Text) ? null! : companyEmailBox.Text.Trim();
+        company.Iban = string.IsNullOrWhiteSpace(companyIbanBox.Text) ? null! : companyIbanBox.Text.Trim();
         company.Pec = GetFieldText(StringDecoder.Get(624460220)).Trim();
         company.CodiceDestinatario = GetFieldText(StringDecoder.Get(624460172)).Trim();
         company.RegimeFiscale = Convert.ToString(modeCombo.SelectedItem) ?? company.RegimeFiscale;

@@ -299,25 +299,25 @@ partial class MainForm {
             ("In base ad una ditta", publicAdministrationCheck)
         ], clearButton, false);
 
-        TextBox referenceBox = new() { Name = StringDecoder.Get(624460220) };
-        TextBox shortCodeBox = new() { Name = StringDecoder.Get(624460172), Text = StringDecoder.Get(624583492), CharacterCasing = CharacterCasing.Upper };
-        shortCodeBox.MaxLength = 7;
-        referenceBox.TextChanged += context.OnReferenceTextChanged;
-        shortCodeBox.TextChanged += context.OnShortCodeChanged;
+        TextBox companyPecBox = new() { Name = StringDecoder.Get(624460220) };
+        TextBox companyRecipientCodeBox = new() { Name = StringDecoder.Get(624460172), Text = StringDecoder.Get(624583492), CharacterCasing = CharacterCasing.Upper };
+        companyRecipientCodeBox.MaxLength = 7;
+        companyPecBox.TextChanged += context.OnCompanyPecChanged;
+        companyRecipientCodeBox.TextChanged += context.OnCompanyRecipientCodeChanged;
         PopulateRegimes();
         BuildSectionPanel(panelsByKey[StringDecoder.Get(624473759)], [
-            (StringDecoder.Get(624601178), quantityTextBox),
-            (StringDecoder.Get(624573818), unitPriceTextBox),
-            (StringDecoder.Get(624573797), codeTextBox),
-            (StringDecoder.Get(624575761), vatRateTextBox),
-            (StringDecoder.Get(624575786), discountTextBox),
-            (StringDecoder.Get(624575796), totalTextBox),
-            (StringDecoder.Get(624575745), notesTextBox),
-            (StringDecoder.Get(624601095), DialogCaptures.With(paymentTermsTextBox)),
-            (StringDecoder.Get(624683264), bankNameTextBox),
-            (StringDecoder.Get(624573744), ibanTextBox),
-            (StringDecoder.Get(624450688), referenceBox),
-            (StringDecoder.Get(624450676), LookupTable.WithCopy(shortCodeBox)),
+            (StringDecoder.Get(624601178), companyNameBox),
+            (StringDecoder.Get(624573818), companyVatBox),
+            (StringDecoder.Get(624573797), companyTaxCodeBox),
+            (StringDecoder.Get(624575761), companyAddressBox),
+            (StringDecoder.Get(624575786), companyPostalCodeBox),
+            (StringDecoder.Get(624575796), companyCityBox),
+            (StringDecoder.Get(624575745), companyProvinceBox),
+            (StringDecoder.Get(624601095), DialogCaptures.With(companyCountryBox)),
+            (StringDecoder.Get(624683264), companyEmailBox),
+            (StringDecoder.Get(624573744), companyIbanBox),
+            (StringDecoder.Get(624450688), companyPecBox),
+            (StringDecoder.Get(624450676), LookupTable.WithCopy(companyRecipientCodeBox)),
             (StringDecoder.Get(624450654), includeStampCheckBox),
             (StringDecoder.Get(624450604), modeCombo),
             (StringDecoder.Get(624450561), includeVatCheckBox)
@@ -363,16 +363,16 @@ partial class MainForm {
         clientPecBox = new() { Name = StringDecoder.Get(624464820) };
         clientIbanBox = new() { Name = StringDecoder.Get(624464793) };
         clientRecipientCodeBox = new() { Name = StringDecoder.Get(624464746) };
-        quantityTextBox = new();
-        unitPriceTextBox = new();
-        codeTextBox = new();
-        vatRateTextBox = new();
-        discountTextBox = new();
-        totalTextBox = new();
-        notesTextBox = new();
-        paymentTermsTextBox = new();
-        bankNameTextBox = new();
-        ibanTextBox = new();
+        companyNameBox = new();
+        companyVatBox = new();
+        companyTaxCodeBox = new();
+        companyAddressBox = new();
+        companyPostalCodeBox = new();
+        companyCityBox = new();
+        companyProvinceBox = new();
+        companyCountryBox = new();
+        companyEmailBox = new();
+        companyIbanBox = new();
         invoiceNumberBox = new() { Name = "invoiceNumberBox" };
         issueDatePicker = new() { Name = "issueDatePicker" };
         currencyPicker = new() { Name = "currencyPicker", DropDownStyle = ComboBoxStyle.DropDownList };
@@ -458,8 +458,8 @@ partial class MainForm {
         internal void OnPartyFieldChanged(object? sender, EventArgs e) {
             if (!Owner.isLoadingInvoices) Owner.RefreshClientSummary();
         }
-        internal void OnReferenceTextChanged(object? sender, EventArgs e) => Owner.RefreshCompanyLabel();
-        internal void OnShortCodeChanged(object? sender, EventArgs e) => Owner.RefreshCompanyLabel();
+        internal void OnCompanyPecChanged(object? sender, EventArgs e) => Owner.RefreshCompanyLabel();
+        internal void OnCompanyRecipientCodeChanged(object? sender, EventArgs e) => Owner.RefreshCompanyLabel();
         internal void OnPreviousTextChanged(object? sender, EventArgs e) => Owner.ClearSelection();
         internal void OnComboChanged(object? sender, EventArgs e) {
             Owner.UpdateTotals();
