@@ -41,7 +41,7 @@ public partial class MainForm : Form
         string xmlPath = invoice?.XmlPath ?? SelectedFileName;
         string pdfPath = invoice?.PdfPath ?? SelectedFileKey;
         IsReadOnly = true;
-        DeleteButton.Enabled = false;
+        sendButton.Enabled = false;
         try
         {
             DiagnosticLogger.Append(StringTable.aph(624471895));
@@ -194,7 +194,7 @@ public partial class MainForm : Form
             }
             // This recomputes the state from the file selected now instead of restoring the
             // earlier state, because a send started from the selected file reloads the form.
-            DeleteButton.Enabled = !string.IsNullOrWhiteSpace(SelectedFileName) && File.Exists(SelectedFileName);
+            sendButton.Enabled = !string.IsNullOrWhiteSpace(SelectedFileName) && File.Exists(SelectedFileName);
         }
     }
 

@@ -69,12 +69,12 @@ public partial class MainForm : Form
     private void WireEventHandlers()
     {
         WireClickHandler(actionButton, OnSaveCommand);
-        WireClickHandler(DeleteButton, OnReviewRequested);
-        WireClickHandler(FirstButton, OnSubmitClick);
-        WireClickHandler(LastButton, OnSaveDraftClick);
-        WireClickHandler(clearButton, OnTertiaryActionClick);
-        WireClickHandler(exportButton, OnArchiveClick);
-        WireClickHandler(searchButton, (_, _) => RunSafely(SaveCompanyFields));
+        WireClickHandler(sendButton, OnReviewRequested);
+        WireClickHandler(openPdfButton, OnSubmitClick);
+        WireClickHandler(openXmlButton, OnSaveDraftClick);
+        WireClickHandler(saveClientButton, OnTertiaryActionClick);
+        WireClickHandler(clientSearchButton, OnArchiveClick);
+        WireClickHandler(saveCompanyButton, (_, _) => RunSafely(SaveCompanyFields));
     }
 
     private void LoadCompanyFields()

@@ -149,18 +149,18 @@ public partial class MainForm : Form
     {
         SelectedFileName = null;
         SelectedFileKey = null;
-        DeleteButton.Enabled = false;
-        FirstButton.Enabled = false;
-        LastButton.Enabled = false;
+        sendButton.Enabled = false;
+        openPdfButton.Enabled = false;
+        openXmlButton.Enabled = false;
         UpdateStatusText();
     }
 
     private void EnableSelectionActions()
     {
-        // Delete stays disabled in read-only mode, while navigation is still allowed.
-        DeleteButton.Enabled = !IsReadOnly;
-        FirstButton.Enabled = true;
-        LastButton.Enabled = true;
+        // Send stays disabled while a save or send is running; the PDF and XML can still be opened.
+        sendButton.Enabled = !IsReadOnly;
+        openPdfButton.Enabled = true;
+        openXmlButton.Enabled = true;
         UpdateStatusText();
     }
 

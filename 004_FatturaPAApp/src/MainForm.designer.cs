@@ -149,15 +149,15 @@ partial class MainForm {
         ClientSummaryLabel.AutoEllipsis = true;
         reference.Controls.Add(ClientSummaryLabel, 1, 0);
         FlowLayoutPanel refActions = new() { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
-        exportButton.Text = "Salta alla chiave mancante";
-        StyleButton(exportButton, false);
+        clientSearchButton.Text = "Salta alla chiave mancante";
+        StyleButton(clientSearchButton, false);
         Button deleteButton = CreateActionButton("Elimina", context.RunReferenceAction, false);
-        foreach (Button b in new[] { exportButton, deleteButton }) {
+        foreach (Button b in new[] { clientSearchButton, deleteButton }) {
             b.AutoSize = false;
             b.Size = new(150, 38);
         }
 
-        refActions.Controls.Add(exportButton);
+        refActions.Controls.Add(clientSearchButton);
         refActions.Controls.Add(deleteButton);
         reference.Controls.Add(refActions, 2, 0);
         main.Controls.Add(reference, 0, 1);
@@ -229,10 +229,10 @@ partial class MainForm {
 
         FlowLayoutPanel commands = new() { Name = StringDecoder.Get(624452266), Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true, Padding = new(0, 0, 0, 8), AutoScroll = false };
         actionButton.Text = StringDecoder.Get(624464571);
-        DeleteButton.Text = StringDecoder.Get(624463244);
-        LastButton.Text = StringDecoder.Get(624560255);
-        FirstButton.Text = StringDecoder.Get(624464655);
-        foreach (Button button in new[] { actionButton, LastButton, FirstButton, DeleteButton }) {
+        sendButton.Text = StringDecoder.Get(624463244);
+        openXmlButton.Text = StringDecoder.Get(624560255);
+        openPdfButton.Text = StringDecoder.Get(624464655);
+        foreach (Button button in new[] { actionButton, openXmlButton, openPdfButton, sendButton }) {
             StyleButton(button, button == actionButton);
             commands.Controls.Add(button);
         }
@@ -297,7 +297,7 @@ partial class MainForm {
             (StringDecoder.Get(624573782), clientPecBox),
             (StringDecoder.Get(624573744), clientIbanBox),
             ("In base ad una ditta", publicAdministrationCheck)
-        ], clearButton, false);
+        ], saveClientButton, false);
 
         TextBox companyPecBox = new() { Name = StringDecoder.Get(624460220) };
         TextBox companyRecipientCodeBox = new() { Name = StringDecoder.Get(624460172), Text = StringDecoder.Get(624583492), CharacterCasing = CharacterCasing.Upper };
@@ -321,7 +321,7 @@ partial class MainForm {
             (StringDecoder.Get(624450654), includeStampCheckBox),
             (StringDecoder.Get(624450604), modeCombo),
             (StringDecoder.Get(624450561), includeVatCheckBox)
-        ], searchButton, true);
+        ], saveCompanyButton, true);
         LoadCompanyFields();
 
         foreach (Control field in new Control[] { clientNameBox, clientTaxCodeBox, clientCityBox, clientAddressBox, clientPostalCodeBox, clientProvinceBox, clientCountryBox, clientPecBox, clientPhoneBox, clientIbanBox, clientRecipientCodeBox })
@@ -348,10 +348,10 @@ partial class MainForm {
     private void InitializeComponent() {
         components = new System.ComponentModel.Container();
         clientPicker = new() { Name = "clientPicker", DropDownStyle = ComboBoxStyle.DropDownList };
-        exportButton = new() { Name = "exportButton" };
+        clientSearchButton = new() { Name = "exportButton" };
         importButton = new() { Name = "importButton" };
-        clearButton = new() { Name = "clearButton", Text = "Salva cliente" };
-        searchButton = new() { Name = "searchButton", Text = "Salva azienda" };
+        saveClientButton = new() { Name = "clearButton", Text = "Salva cliente" };
+        saveCompanyButton = new() { Name = "searchButton", Text = "Salva azienda" };
         clientNameBox = new() { Name = StringDecoder.Get(624464417) };
         clientTaxCodeBox = new() { Name = StringDecoder.Get(624464443), CharacterCasing = CharacterCasing.Upper };
         clientAddressBox = new() { Name = StringDecoder.Get(624464401) };
@@ -379,9 +379,9 @@ partial class MainForm {
         paymentComboBox = new() { Name = "paymentComboBox", DropDownStyle = ComboBoxStyle.DropDownList };
         actionButton = new() { Name = "actionButton" };
         editInvoiceButton = new() { Name = "editInvoiceButton" };
-        FirstButton = new() { Name = "FirstButton" };
-        LastButton = new() { Name = "LastButton" };
-        DeleteButton = new() { Name = "DeleteButton" };
+        openPdfButton = new() { Name = "FirstButton" };
+        openXmlButton = new() { Name = "LastButton" };
+        sendButton = new() { Name = "DeleteButton" };
         ResetButton = new() { Name = "ResetButton" };
         linesGrid = new() { Name = "linesGrid", Location = new(20, 200), Size = new(900, 300) };
         importButton.Click += OnDeliveryDateChanged;
