@@ -69,11 +69,11 @@ public partial class MainForm : Form
     private void WireEventHandlers()
     {
         WireClickHandler(actionButton, OnSaveCommand);
-        WireClickHandler(sendButton, OnReviewRequested);
-        WireClickHandler(openPdfButton, OnSubmitClick);
-        WireClickHandler(openXmlButton, OnSaveDraftClick);
-        WireClickHandler(saveClientButton, OnTertiaryActionClick);
-        WireClickHandler(clientSearchButton, OnArchiveClick);
+        WireClickHandler(sendButton, OnSendClick);
+        WireClickHandler(openPdfButton, OnOpenPdfClick);
+        WireClickHandler(openXmlButton, OnOpenXmlClick);
+        WireClickHandler(saveClientButton, OnSaveClientClick);
+        WireClickHandler(clientSearchButton, OnClientSearchClick);
         WireClickHandler(saveCompanyButton, (_, _) => RunSafely(SaveCompanyFields));
     }
 
@@ -623,7 +623,7 @@ public partial class MainForm : Form
         return Task.CompletedTask;
     }
     private string GetLatestMessageReferenceForSelectedInvoice() => archive.Events().LastOrDefault(e => e.InvoiceId == SelectedInvoice?.Id && !string.IsNullOrWhiteSpace(e.MessageId))?.MessageId ?? string.Empty;
-    private void OnAsyncCommandClick(object? sender, EventArgs e) => OnRefreshClick(sender, e);
+    private void OnAsyncCommandClick(object? sender, EventArgs e) => OnSdiConfigClick(sender, e);
     private async Task RunActionWithArgsAsync(Button button, string[] paths)
     {
         isDraftLocked = true;

@@ -27,7 +27,7 @@ public partial class MainForm : Form
             Name = "btnAccount", Text = "Account", Dock = DockStyle.Right, Width = 205,
             FlatStyle = FlatStyle.Flat
         };
-        accountButton.Click += OnReviewButtonClick;
+        accountButton.Click += OnAccountClick;
         panel.Controls.Add(companyLabel);
         panel.Controls.Add(accountButton);
         RefreshCompanyLabel();

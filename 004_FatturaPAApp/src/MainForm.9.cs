@@ -19,7 +19,7 @@ public partial class MainForm : Form
         }
     }
 
-    private async void OnReviewRequested(object? sender, EventArgs e)
+    private async void OnSendClick(object? sender, EventArgs e)
     {
         await ProcessInvoiceAsync(null);
     }

@@ -264,7 +264,7 @@ partial class MainForm {
         Button deliveryButton = CreateActionButton(StringDecoder.Get(624452440), EditDeliveryReferences, false);
         deliveryButton.Name = StringDecoder.Get(624452363);
         commands.Controls.Add(deliveryButton);
-        foreach (var (text, handler) in new (string, EventHandler)[] { ("Nuova fattura", OnPrimaryActionClick), ("Anteprima PDF", OnPreviewClick), ("Verifica fattura", OnHelpClick) }) {
+        foreach (var (text, handler) in new (string, EventHandler)[] { ("Nuova fattura", OnNewInvoiceClick), ("Anteprima PDF", OnPreviewClick), ("Verifica fattura", OnValidateClick) }) {
             Button button = new() { Text = text };
             StyleButton(button, false);
             button.Click += handler;

@@ -204,17 +204,17 @@ namespace FatturaPA.App
             // empty, and the comparison ignores case.
             return string.Equals(a?.Trim() ?? string.Empty, b?.Trim() ?? string.Empty, StringComparison.OrdinalIgnoreCase);
         }
-        private void OnReviewButtonClick(object? sender, EventArgs e) { RunSafely(SwitchCompany); }
-        private void OnPrimaryActionClick(object? sender, EventArgs e) { StartNewInvoice(); }
+        private void OnAccountClick(object? sender, EventArgs e) { RunSafely(SwitchCompany); }
+        private void OnNewInvoiceClick(object? sender, EventArgs e) { StartNewInvoice(); }
         private void OnSecondaryActionClick(object? sender, EventArgs e) { RunSecondaryAction(); }
-        private void OnTertiaryActionClick(object? sender, EventArgs e) { SaveClient(); }
-        private void OnArchiveClick(object? sender, EventArgs e) { OpenClientSearch(); }
+        private void OnSaveClientClick(object? sender, EventArgs e) { SaveClient(); }
+        private void OnClientSearchClick(object? sender, EventArgs e) { OpenClientSearch(); }
         private void OnExportClick(object? sender, EventArgs e) { ExportInvoices(); }
         private void OnPreviewClick(object? sender, EventArgs e) { RunSafely(PreviewInvoice); }
-        private void OnHelpClick(object? sender, EventArgs e) { RunSafely(ValidateAndPreviewInvoice); }
-        private void OnSaveDraftClick(object? sender, EventArgs e) { OpenInvoiceXml(); }
-        private void OnSubmitClick(object? sender, EventArgs e) { OpenGeneratedFile(); }
-        private void OnRefreshClick(object? sender, EventArgs e) { ShowSdiConfig(); }
+        private void OnValidateClick(object? sender, EventArgs e) { RunSafely(ValidateAndPreviewInvoice); }
+        private void OnOpenXmlClick(object? sender, EventArgs e) { OpenInvoiceXml(); }
+        private void OnOpenPdfClick(object? sender, EventArgs e) { OpenGeneratedFile(); }
+        private void OnSdiConfigClick(object? sender, EventArgs e) { ShowSdiConfig(); }
         private bool MatchesCurrentArchive(ArchivedInvoice archived)
         {
             // Both conditions must hold: the archive entry is a simulation and its Id matches the
