@@ -26,7 +26,7 @@ public partial class MainForm : Form
         {
             // Startup failures are shown in the summary label, not in a dialog.
             searchText = ex.Message;
-            SummaryLabel.Text = StringTable.aph(624471963);
+            receiptCheckLabel.Text = StringTable.aph(624471963);
         }
     }
 

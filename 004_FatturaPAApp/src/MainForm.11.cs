@@ -55,7 +55,7 @@ public partial class MainForm : Form
                 dialog.Selected);
             await RunOperationAsync(false, null);
             SearchBox.Text = string.Empty;
-            SearchFieldCombo.SelectedIndex = 0;
+            archiveYearCombo.SelectedIndex = 0;
             // Rows are matched by Id after the reload; if no row matches, nothing is selected and
             // the message still shows.
             foreach (DataGridViewRow row in archiveGrid.Rows)
@@ -90,37 +90,37 @@ public partial class MainForm : Form
                 ReceiptMailbox box = mailbox ?? ReceiptMailbox.Load();
                 if (!box.AutoCheckOnStartup)
                 {
-                    SummaryLabel.Text = StringDecoder.aph(624469143);
+                    receiptCheckLabel.Text = StringDecoder.aph(624469143);
                     return;
                 }
                 SdiConfig cfg = config ?? SdiConfigManager.Load();
                 if (string.IsNullOrWhiteSpace(box.Host) || string.IsNullOrWhiteSpace(cfg.User) || string.IsNullOrWhiteSpace(cfg.GetPassword()))
                 {
-                    SummaryLabel.Text = StringDecoder.aph(624469028);
+                    receiptCheckLabel.Text = StringDecoder.aph(624469028);
                     return;
                 }
                 // The receipt check is cancelled after three minutes and then ends in the
                 // OperationCanceledException branch.
                 using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
                 cancellationSource = cts;
-                SummaryLabel.Text = StringDecoder.aph(624469019);
+                receiptCheckLabel.Text = StringDecoder.aph(624469019);
                 // Runs on a pool thread so the UI stays responsive; the result is assigned back on
                 // the UI context.
                 searchText = await Task.Run(() => checkReceipts(box, cfg, cts.Token));
                 if (!IsDisposed && !Disposing)
-                    SummaryLabel.Text = StringDecoder.aph(624469410);
+                    receiptCheckLabel.Text = StringDecoder.aph(624469410);
             }
             catch (OperationCanceledException)
             {
                 searchText = StringDecoder.aph(624469399);
                 if (!IsDisposed && !Disposing)
-                    SummaryLabel.Text = StringDecoder.aph(624469276);
+                    receiptCheckLabel.Text = StringDecoder.aph(624469276);
             }
             catch (Exception ex)
             {
                 searchText = StringDecoder.aph(624469713) + ex.Message + StringDecoder.aph(624469691);
                 if (!IsDisposed && !Disposing)
-                    SummaryLabel.Text = StringDecoder.aph(624469608);
+                    receiptCheckLabel.Text = StringDecoder.aph(624469608);
             }
         }
         finally

@@ -36,7 +36,7 @@ public partial class MainForm : Form
 
     private void CreateUi()
     {
-        currencyPicker.Items.AddRange(new object[]
+        documentTypePicker.Items.AddRange(new object[]
         {
             new DocType("TD01", "Fattura"), new DocType("TD02", "Acconto/anticipo su fattura"),
             new DocType("TD03", "Acconto/anticipo su parcella"), new DocType("TD04", "Nota di credito"),
@@ -46,7 +46,7 @@ public partial class MainForm : Form
             new DocType("TD25", "Fattura differita di cui all'art. 21, comma 4, terzo periodo lett. b"), new DocType("TD26", "Cessione di beni ammortizzabili e passaggi interni"),
             new DocType("TD27", "Fattura per autoconsumo o cessioni gratuite senza rivalsa")
         });
-        currencyPicker.SelectedIndex = 0;
+        documentTypePicker.SelectedIndex = 0;
         issueDatePicker.Value = DateTime.Today;
         LoadPaymentOptions();
         clientPicker.SelectedIndexChanged += (_, _) => { if (clientPicker.SelectedItem is ClientComboItem item) FillClientFields(item.Client); };
@@ -61,9 +61,9 @@ public partial class MainForm : Form
 
     private void PopulateRegimes()
     {
-        modeCombo.Items.AddRange(FiscalRegimes.Labels.Keys.OrderBy(code => code, StringComparer.Ordinal).ToArray<object>());
+        regimeCombo.Items.AddRange(FiscalRegimes.Labels.Keys.OrderBy(code => code, StringComparer.Ordinal).ToArray<object>());
         var regime = appStorage.LoadCompany().RegimeFiscale;
-        modeCombo.SelectedItem = modeCombo.Items.Contains(regime) ? regime : modeCombo.Items[0];
+        regimeCombo.SelectedItem = regimeCombo.Items.Contains(regime) ? regime : regimeCombo.Items[0];
     }
 
     private void WireEventHandlers()
@@ -85,7 +85,7 @@ public partial class MainForm : Form
         for (var i = 0; i < boxes.Length; i++) boxes[i].Text = values[i] ?? string.Empty;
         FindControl(this, StringDecoder.Get(624460220))!.Text = company.Pec ?? string.Empty;
         FindControl(this, StringDecoder.Get(624460172))!.Text = company.CodiceDestinatario ?? string.Empty;
-        includeVatCheckBox.Checked = company.ChargeStampToCustomer;
+        chargeStampCheckBox.Checked = company.ChargeStampToCustomer;
     }
 
     private void SaveCompanyFields()
@@ -103,8 +103,8 @@ public partial class MainForm : Form
         company.Iban = string.IsNullOrWhiteSpace(companyIbanBox.Text) ? null! : companyIbanBox.Text.Trim();
         company.Pec = GetFieldText(StringDecoder.Get(624460220)).Trim();
         company.CodiceDestinatario = GetFieldText(StringDecoder.Get(624460172)).Trim();
-        company.RegimeFiscale = Convert.ToString(modeCombo.SelectedItem) ?? company.RegimeFiscale;
-        company.ChargeStampToCustomer = includeVatCheckBox.Checked;
+        company.RegimeFiscale = Convert.ToString(regimeCombo.SelectedItem) ?? company.RegimeFiscale;
+        company.ChargeStampToCustomer = chargeStampCheckBox.Checked;
         var errors = new CompanyValidator().Validate(company);
         if (FiscalIdentifierValidator.PartitaIvaError(company.PartitaIva) is { } vatError && company.PartitaIva.Length > 0) errors.Add(vatError);
         if (errors.Count > 0)
@@ -135,7 +135,7 @@ public partial class MainForm : Form
         UpdateStatusText();
     }
 
-    private void UpdateStatusText() => errorLabel.Text = SelectedFileName == null ? string.Empty : Path.GetFileName(SelectedFileName);
+    private void UpdateStatusText() => generatedFileLabel.Text = SelectedFileName == null ? string.Empty : Path.GetFileName(SelectedFileName);
 
     private void RefreshInvoiceNumberPreview(DateTime date)
     {
@@ -197,7 +197,7 @@ public partial class MainForm : Form
 
     private FatturaData RegimeData() => new()
     {
-        Cedente = new Company { RegimeFiscale = Convert.ToString(modeCombo.SelectedItem) ?? "RF01" },
+        Cedente = new Company { RegimeFiscale = Convert.ToString(regimeCombo.SelectedItem) ?? "RF01" },
         Documento = new DatiDocumento { Data = issueDatePicker.Value.Date }
     };
 
@@ -248,11 +248,11 @@ public partial class MainForm : Form
             {
                 Numero = invoiceNumberBox.Text.Trim(),
                 Data = issueDatePicker.Value.Date,
-                TipoDocumento = (currencyPicker.SelectedItem as DocType)?.Code ?? "TD01",
+                TipoDocumento = (documentTypePicker.SelectedItem as DocType)?.Code ?? "TD01",
                 Divisa = "EUR"
             },
             ModalitaPagamento = paymentComboBox.SelectedValue as string,
-            CondizioniPagamento = installmentComboBox.SelectedValue as string,
+            CondizioniPagamento = paymentConditionsComboBox.SelectedValue as string,
             RelatedInvoice = invoiceReference,
             AdvanceAmount = discountOverride,
             Installments = paymentInstallments,
@@ -336,10 +336,10 @@ public partial class MainForm : Form
     {
         ClearInvoiceFields();
         FillClientFields(data.Cessionario);
-        currencyPicker.SelectedItem = currencyPicker.Items.Cast<object>().FirstOrDefault(item => item is DocType kind && kind.Code == data.Documento.TipoDocumento) ?? currencyPicker.SelectedItem;
+        documentTypePicker.SelectedItem = documentTypePicker.Items.Cast<object>().FirstOrDefault(item => item is DocType kind && kind.Code == data.Documento.TipoDocumento) ?? documentTypePicker.SelectedItem;
         if (data.Documento.Data != default) issueDatePicker.Value = data.Documento.Data;
         if (!string.IsNullOrWhiteSpace(data.ModalitaPagamento)) paymentComboBox.SelectedValue = data.ModalitaPagamento;
-        if (!string.IsNullOrWhiteSpace(data.CondizioniPagamento)) installmentComboBox.SelectedValue = data.CondizioniPagamento;
+        if (!string.IsNullOrWhiteSpace(data.CondizioniPagamento)) paymentConditionsComboBox.SelectedValue = data.CondizioniPagamento;
         invoiceReference = data.RelatedInvoice;
         discountOverride = data.AdvanceAmount;
         paymentInstallments = data.Installments.ToList();

@@ -514,7 +514,7 @@ public partial class MainForm : Form
         {
             // Requires an item whose text starts with TD24. It is selected before the issue date
             // is set to the deferred date.
-            currencyPicker.SelectedItem = currencyPicker.Items.Cast<object>().First(item => Convert.ToString(item)?.StartsWith("TD24", StringComparison.Ordinal) == true);
+            documentTypePicker.SelectedItem = documentTypePicker.Items.Cast<object>().First(item => Convert.ToString(item)?.StartsWith("TD24", StringComparison.Ordinal) == true);
             issueDatePicker.Value = deferredDate;
         }
 

@@ -72,7 +72,7 @@ namespace FatturaPA.App {
       // A new invoice is started for the source customer first; every assignment below fills the
       // fresh form afterwards.
       BeginNewInvoice(data.Cessionario);
-      if (data.Documento.TipoDocumento == "TD01") currencyPicker.SelectedItem = currencyPicker.Items.Cast<object>().First(item => item is DocType kind && kind.Code == "TD01");
+      if (data.Documento.TipoDocumento == "TD01") documentTypePicker.SelectedItem = documentTypePicker.Items.Cast<object>().First(item => item is DocType kind && kind.Code == "TD01");
       // The whole remaining net of the source is allocated as the only advance.
       invoicedAdvances = new List<FatturaPA.Core.InvoicedAdvance> {PartialAdvanceLedger.Select(advance, remaining, remaining.Net)};
       // Copies are taken, so later edits on the form do not change the data read from the source

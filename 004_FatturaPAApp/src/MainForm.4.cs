@@ -180,16 +180,16 @@ public partial class MainForm : Form
         var filterBar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, AutoScroll = true };
         SearchBox.Width = 255;
         SearchBox.Margin = new Padding(0, 5, 12, 0);
-        SearchFieldCombo.Width = 110;
-        SearchFieldCombo.Margin = new Padding(0, 5, 12, 0);
-        SearchFieldCombo.Items.Add(StringDecoder.Decode(624469530));
+        archiveYearCombo.Width = 110;
+        archiveYearCombo.Margin = new Padding(0, 5, 12, 0);
+        archiveYearCombo.Items.Add(StringDecoder.Decode(624469530));
         // The index is set before SelectedIndexChanged is wired, so this initial choice does not
         // reach the page handler.
-        SearchFieldCombo.SelectedIndex = 0;
+        archiveYearCombo.SelectedIndex = 0;
         SearchBox.TextChanged += page.OnSearchTextChanged;
-        SearchFieldCombo.SelectedIndexChanged += page.OnSearchFieldChanged;
+        archiveYearCombo.SelectedIndexChanged += page.OnSearchFieldChanged;
         filterBar.Controls.Add(SearchBox);
-        filterBar.Controls.Add(SearchFieldCombo);
+        filterBar.Controls.Add(archiveYearCombo);
         // The action passed here does nothing. The behaviour comes from the Click handler attached
         // next. The same holds for the second filter button and the primary button.
         var firstFilterButton = CreateActionButton(StringDecoder.Decode(624573300), () => { }, false);
@@ -207,7 +207,7 @@ public partial class MainForm : Form
         summaryRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 45));
         summaryRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 55));
         summaryRow.Controls.Add(CountLabel, 0, 0);
-        summaryRow.Controls.Add(SummaryLabel, 1, 0);
+        summaryRow.Controls.Add(receiptCheckLabel, 1, 0);
         page.RootLayout.Controls.Add(summaryRow, 0, 1);
 
         archiveGrid.Name = StringDecoder.Decode(624449739);
@@ -330,7 +330,7 @@ public partial class MainForm : Form
         // CurrentRow.
         context.message = SelectedInvoice?.Id;
         context.fileName = SearchBox.Text.Trim();
-        context.filePath = SearchFieldCombo.SelectedItem?.ToString();
+        context.filePath = archiveYearCombo.SelectedItem?.ToString();
         context.invoices = archivedInvoices.Where(context.Matches).ToList();
 
         // The issue date is the default key when SortColumn matches none of the branches. A null

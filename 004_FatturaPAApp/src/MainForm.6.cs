@@ -434,7 +434,7 @@ public partial class MainForm
             Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
             Padding = new Padding(12, 4, 12, 8)
         };
-        hintGroup.Controls.Add(hintLabel2);
+        hintGroup.Controls.Add(totalsLabel);
         Controls.Add(hintGroup);
         // The lines grid fills down to 10 px above the group, never less than 100 px; for example,
         // with a client height of 760 and the grid top at 200, the group top is 686 and the grid
@@ -458,19 +458,19 @@ public partial class MainForm
             Left = paymentComboBox.Left,
             Top = 350
         };
-        installmentComboBox.SetBounds(paymentComboBox.Left, 370, paymentComboBox.Width, 26);
+        paymentConditionsComboBox.SetBounds(paymentComboBox.Left, 370, paymentComboBox.Width, 26);
         // Display and value members are set before the data source so the three fixed options bind
         // with them straight away.
-        installmentComboBox.DisplayMember = StringDecoder.Get(624596669);
-        installmentComboBox.ValueMember = StringDecoder.Get(624687165);
-        installmentComboBox.DataSource = new[]
+        paymentConditionsComboBox.DisplayMember = StringDecoder.Get(624596669);
+        paymentConditionsComboBox.ValueMember = StringDecoder.Get(624687165);
+        paymentConditionsComboBox.DataSource = new[]
         {
             new PaymentHelpers.PaymentOption { Code = StringDecoder.Get(624591579), Description = StringDecoder.Get(624446343) },
             new PaymentHelpers.PaymentOption { Code = StringDecoder.Get(624683379), Description = StringDecoder.Get(624446311) },
             new PaymentHelpers.PaymentOption { Code = StringDecoder.Get(624683390), Description = StringDecoder.Get(624446277) }
         };
         Controls.Add(installmentLabel);
-        Controls.Add(installmentComboBox);
+        Controls.Add(paymentConditionsComboBox);
         // Totals are computed once after the layout is built.
         UpdateTotals();
     }

@@ -14,12 +14,12 @@ public partial class MainForm : Form
         {
             var data = new FatturaData
             {
-                Cedente = editableInvoice?.Data.Cedente ?? new Company { RegimeFiscale = Convert.ToString(modeCombo.SelectedItem) ?? "RF01" },
+                Cedente = editableInvoice?.Data.Cedente ?? new Company { RegimeFiscale = Convert.ToString(regimeCombo.SelectedItem) ?? "RF01" },
                 Cessionario = new Client
                 {
                     Nazione = GetTextValue("txtNazioneCessionario")
                 },
-                Documento = new DatiDocumento { Data = issueDatePicker.Value.Date, TipoDocumento = (currencyPicker.SelectedItem?.ToString() ?? "TD01").Split(' ')[0] },
+                Documento = new DatiDocumento { Data = issueDatePicker.Value.Date, TipoDocumento = (documentTypePicker.SelectedItem?.ToString() ?? "TD01").Split(' ')[0] },
                 InvoicedAdvances = invoicedAdvances,
                 DocumentAdjustments = documentAdjustments,
                 DocumentRounding = documentRounding,
@@ -46,44 +46,44 @@ public partial class MainForm : Form
             // The computed difference is added on top of the stored rounding on this local copy,
             // before any total is read.
             data.DocumentRounding += ComputeRoundingDifference(data);
-            hintLabel2.ForeColor = SystemColors.ControlText;
-            hintLabel2.Text = $"Totale righe {data.TotaleImponibile:#,##0.00} EUR - IVA {data.TotaleIva:#,##0.00} EUR - Totale documento {data.Totale:#,##0.00} EUR";
+            totalsLabel.ForeColor = SystemColors.ControlText;
+            totalsLabel.Text = $"Totale righe {data.TotaleImponibile:#,##0.00} EUR - IVA {data.TotaleIva:#,##0.00} EUR - Totale documento {data.Totale:#,##0.00} EUR";
             // The contributions/withholdings/net segment appears only when one of these is
             // present. Otherwise only the three base totals are shown.
             if (data.DocumentAdjustments.Count > 0 || data.Linee.Any(line => line.Adjustments.Count > 0)
                 || data.EffectiveRounding != decimal.Zero || data.Withholdings.Count > 0 || data.Contributions.Count > 0
                 || data.HasStamp || data.IsSmallBusinessExempt || data.VatPayment.Code != VatPayment.Immediate)
-                hintLabel2.Text += $" - Cassa {data.TotalContributions:#,##0.00} EUR - Ritenute {data.TotalWithholding:#,##0.00} EUR - Netto {data.NetPayable:#,##0.00} EUR";
+                totalsLabel.Text += $" - Cassa {data.TotalContributions:#,##0.00} EUR - Ritenute {data.TotalWithholding:#,##0.00} EUR - Netto {data.NetPayable:#,##0.00} EUR";
             if (data.DocumentAdjustments.Count > 0)
-                hintLabel2.Text += " - Adeguamenti prezzo: " + string.Join(", ", data.DocumentAdjustments.Select(item => item.Description));
-            if (data.EffectiveRounding != decimal.Zero) hintLabel2.Text += $" - Arrotondamento {data.EffectiveRounding:#,##0.00}";
+                totalsLabel.Text += " - Adeguamenti prezzo: " + string.Join(", ", data.DocumentAdjustments.Select(item => item.Description));
+            if (data.EffectiveRounding != decimal.Zero) totalsLabel.Text += $" - Arrotondamento {data.EffectiveRounding:#,##0.00}";
             if (data.InvoicedAdvances.Count > 0)
-                hintLabel2.Text += $" - Acconti {data.AdvancesNet:#,##0.00}/{data.AdvancesTax:#,##0.00} da detrarre - Netto {data.NetPayable:#,##0.00}";
+                totalsLabel.Text += $" - Acconti {data.AdvancesNet:#,##0.00}/{data.AdvancesTax:#,##0.00} da detrarre - Netto {data.NetPayable:#,##0.00}";
             if (data.VatPayment.Code == VatPayment.Split)
-                hintLabel2.Text += $" - Split {data.SplitVat:#,##0.00}";
+                totalsLabel.Text += $" - Split {data.SplitVat:#,##0.00}";
             if (data.VatPayment.Code == VatPayment.Deferred)
-                hintLabel2.Text += " - IVA differita";
+                totalsLabel.Text += " - IVA differita";
             if (data.HasStamp)
-                hintLabel2.Text += $" - Bollo {data.StampAmount:#,##0.00} ({(data.Stamp.ChargeCustomer ? "a carico cessionario" : "a carico cedente")})";
+                totalsLabel.Text += $" - Bollo {data.StampAmount:#,##0.00} ({(data.Stamp.ChargeCustomer ? "a carico cessionario" : "a carico cedente")})";
             // With no override the text says the rounding is manual. For example, override 20 on
             // net 1,220 shows "disponibile 20.00 su 1,200.00".
-            if (installmentComboBox.SelectedValue as string == InvoiceDocumentType.PaymentOnAccount)
-                hintLabel2.Text += !discountOverride.HasValue ? " - Arrotondamento acconto manuale" : $" - Arrotondamento disponibile {discountOverride.Value:#,##0.00} su {data.NetPayable - discountOverride.Value:#,##0.00}";
+            if (paymentConditionsComboBox.SelectedValue as string == InvoiceDocumentType.PaymentOnAccount)
+                totalsLabel.Text += !discountOverride.HasValue ? " - Arrotondamento acconto manuale" : $" - Arrotondamento disponibile {discountOverride.Value:#,##0.00} su {data.NetPayable - discountOverride.Value:#,##0.00}";
 
-            var panel = hintLabel2.Parent;
+            var panel = totalsLabel.Parent;
             if (panel?.Parent is TableLayoutPanel containerPanel)
             {
                 // A row outside RowStyles is skipped. Height is max(100, lines*22+38): 1 line
                 // gives 60, so 100 is used; 3 lines give 104.
                 int row = containerPanel.GetRow(panel);
                 if (row >= 0 && row < containerPanel.RowStyles.Count)
-                    containerPanel.RowStyles[row].Height = Math.Max(100, hintLabel2.Text.Split('\n').Length * 22 + 38);
+                    containerPanel.RowStyles[row].Height = Math.Max(100, totalsLabel.Text.Split('\n').Length * 22 + 38);
             }
         }
         catch (Exception exception) when (exception is InvalidOperationException or OverflowException or ArgumentException)
         {
-            hintLabel2.ForeColor = Color.Firebrick;
-            hintLabel2.Text = "Totali non disponibili: " + exception.Message;
+            totalsLabel.ForeColor = Color.Firebrick;
+            totalsLabel.Text = "Totali non disponibili: " + exception.Message;
         }
     }
 
@@ -210,7 +210,7 @@ public partial class MainForm : Form
             throw new UserActionException("Il tipo documento della fattura non ammette questa variazione.");
         BeginNewInvoice(source.Cessionario);
         // First throws InvalidOperationException if no combo item matches the variation type.
-        currencyPicker.SelectedItem = currencyPicker.Items.Cast<object>().First(context.MatchesType);
+        documentTypePicker.SelectedItem = documentTypePicker.Items.Cast<object>().First(context.MatchesType);
         invoiceReference = new InvoiceReference(source.Documento.Numero, source.Documento.Data);
         stampDuty = source.Stamp.Copy();
         // A manually set stamp becomes automatic on the new note. Other stamp modes are kept as in

@@ -115,26 +115,26 @@ public partial class MainForm : Form
             }
 
             archivedInvoices = loaded.parsed;
-            var previousYearSelection = SearchFieldCombo.SelectedItem?.ToString();
+            var previousYearSelection = archiveYearCombo.SelectedItem?.ToString();
             // IsRefreshing stays true while the combo's items and selection are rebuilt. The
             // finally clears it even if the rebuild throws.
             IsRefreshing = true;
             try
             {
-                SearchFieldCombo.Items.Clear();
-                SearchFieldCombo.Items.Add(StringDecoder.Format(624469530));
+                archiveYearCombo.Items.Clear();
+                archiveYearCombo.Items.Add(StringDecoder.Format(624469530));
                 // Each year appears once, newest first, after the fixed first entry.
                 foreach (var year in archivedInvoices.Select(x => x.Date.Year).Distinct().OrderByDescending(x => x))
                 {
-                    SearchFieldCombo.Items.Add(year.ToString());
+                    archiveYearCombo.Items.Add(year.ToString());
                 }
 
                 // If the earlier year is no longer in the list, the assignment leaves
                 // SelectedIndex at -1, so the first entry is chosen instead.
-                SearchFieldCombo.SelectedItem = previousYearSelection;
-                if (SearchFieldCombo.SelectedIndex < 0)
+                archiveYearCombo.SelectedItem = previousYearSelection;
+                if (archiveYearCombo.SelectedIndex < 0)
                 {
-                    SearchFieldCombo.SelectedIndex = 0;
+                    archiveYearCombo.SelectedIndex = 0;
                 }
             }
             finally

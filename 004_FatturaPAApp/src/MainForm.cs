@@ -24,7 +24,7 @@ namespace FatturaPA.App
         private Dictionary<string, Client> clientsByAlias;
         private Dictionary<string, Client> clientsByCode;
         private bool isInitialized;
-        private readonly Label SummaryLabel;
+        private readonly Label receiptCheckLabel;
         private CancellationTokenSource cancellationSource;
         private string searchText;
         private List<Withholding> withholdings;
@@ -82,7 +82,7 @@ namespace FatturaPA.App
         private Button saveCompanyButton;
         private TextBox invoiceNumberBox;
         private DateTimePicker issueDatePicker;
-        private ComboBox currencyPicker;
+        private ComboBox documentTypePicker;
         private ComboBox paymentComboBox;
         private Button actionButton;
         private Button editInvoiceButton;
@@ -98,14 +98,14 @@ namespace FatturaPA.App
         private DataGridViewTextBoxColumn vatColumn;
         private DataGridViewTextBoxColumn statusColumn;
         private DataGridViewTextBoxColumn notesColumn;
-        private readonly Label errorLabel;
+        private readonly Label generatedFileLabel;
         private TextBox activeEditor;
         private bool isCellEditPending;
         private Func<bool> canContinue;
         private StampDuty stampDuty;
-        private readonly CheckBox includeStampCheckBox;
-        private readonly CheckBox includeVatCheckBox;
-        private readonly ComboBox modeCombo;
+        private readonly CheckBox flatRateRegimeCheckBox;
+        private readonly CheckBox chargeStampCheckBox;
+        private readonly ComboBox regimeCombo;
         private bool isFiltering;
         private Action<string, string> reportProgress;
         private List<InvoicedAdvance> invoicedAdvances;
@@ -126,7 +126,7 @@ namespace FatturaPA.App
         private readonly Label ClientSummaryLabel;
         private readonly Label CountLabel;
         private readonly TextBox SearchBox;
-        private readonly ComboBox SearchFieldCombo;
+        private readonly ComboBox archiveYearCombo;
         private readonly DataGridView archiveGrid;
         private readonly TextBox DetailBox;
         private List<ArchivedInvoice> archivedInvoices;
@@ -156,8 +156,8 @@ namespace FatturaPA.App
         private bool autoGenerateNumber;
         private decimal? discountOverride;
         private List<PaymentInstallment> paymentInstallments;
-        private readonly Label hintLabel2;
-        private readonly ComboBox installmentComboBox;
+        private readonly Label totalsLabel;
+        private readonly ComboBox paymentConditionsComboBox;
         private InvoiceReference invoiceReference;
         private VatPayment vatPayment;
         private bool hasWorkAllocations;
@@ -184,7 +184,7 @@ namespace FatturaPA.App
             clientsByAlias = new Dictionary<string, Client>(StringComparer.OrdinalIgnoreCase);
             clientsByCode = new Dictionary<string, Client>(StringComparer.OrdinalIgnoreCase);
 
-            SummaryLabel = new System.Windows.Forms.Label
+            receiptCheckLabel = new System.Windows.Forms.Label
             {
                 Name = "wvPreview",
                 Dock = DockStyle.Fill,
@@ -209,7 +209,7 @@ namespace FatturaPA.App
             deliveryNoteReferences = new List<DeliveryNoteReference>();
             serviceEvidenceReferences = new List<ServiceEvidenceReference>();
             phases = new List<int>();
-            errorLabel = new Label
+            generatedFileLabel = new Label
             {
                 Name = StringDecoder.Decode(624468486),
                 Dock = DockStyle.Fill,
@@ -218,19 +218,19 @@ namespace FatturaPA.App
                 Cursor = Cursors.Hand
             };
             stampDuty = new StampDuty { Mode = StampMode.Automatic };
-            includeStampCheckBox = new CheckBox
+            flatRateRegimeCheckBox = new CheckBox
             {
                 Name = StringDecoder.Decode(624468505),
                 Text = StringDecoder.Decode(624468974),
                 AutoSize = true
             };
-            includeVatCheckBox = new CheckBox
+            chargeStampCheckBox = new CheckBox
             {
                 Name = StringDecoder.Decode(624468942),
                 Text = StringDecoder.Decode(624468907),
                 AutoSize = true
             };
-            modeCombo = new ComboBox
+            regimeCombo = new ComboBox
             {
                 Name = StringDecoder.Decode(624468834),
                 DropDownStyle = ComboBoxStyle.DropDownList
@@ -268,7 +268,7 @@ namespace FatturaPA.App
             ClientSummaryLabel = new Label();
             CountLabel = new Label();
             SearchBox = new TextBox();
-            SearchFieldCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+            archiveYearCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
             archiveGrid = new DataGridView();
             DetailBox = new TextBox
             {
@@ -315,13 +315,13 @@ namespace FatturaPA.App
             isPurchaseEnabled = true;
             autoGenerateNumber = true;
             paymentInstallments = new List<PaymentInstallment>();
-            hintLabel2 = new Label
+            totalsLabel = new Label
             {
                 Name = StringDecoder.Decode(624467158),
                 Dock = DockStyle.Fill,
                 TextAlign = ContentAlignment.MiddleRight
             };
-            installmentComboBox = new ComboBox
+            paymentConditionsComboBox = new ComboBox
             {
                 Name = StringDecoder.Decode(624467119),
                 DropDownStyle = ComboBoxStyle.DropDownList

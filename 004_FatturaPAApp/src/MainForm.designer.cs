@@ -64,7 +64,7 @@ partial class MainForm {
         content.Controls.Add(pagina, 0, 1);
 
         content.RowStyles.Add(new(SizeType.Absolute, 44F));
-        content.Controls.Add(errorLabel, 0, 2);
+        content.Controls.Add(generatedFileLabel, 0, 2);
         WireEventHandlers();
         content.RowStyles.Add(new() { SizeType = SizeType.AutoSize });
         TableLayoutPanel path = new() { Name = "pPercorsoDati", ColumnCount = 1, RowCount = 1, AutoSize = true, Dock = DockStyle.Fill, Margin = Padding.Empty };
@@ -131,9 +131,9 @@ partial class MainForm {
         AddLabeledField(action, "File JSON", fileOpen, 0, 0);
         AddLabeledField(action, "Data invio (facoltativo)", issueDatePicker, 1, 0);
         issueDatePicker.Format = DateTimePickerFormat.Short;
-        AddLabeledField(action, "Ora invio (facoltativo)", currencyPicker, 2, 0);
+        AddLabeledField(action, "Ora invio (facoltativo)", documentTypePicker, 2, 0);
         AddLabeledField(action, "Tipo fattura", paymentComboBox, 3, 0);
-        AddLabeledField(action, "Stato", installmentComboBox, 4, 0);
+        AddLabeledField(action, "Stato", paymentConditionsComboBox, 4, 0);
         main.Controls.Add(action, 0, 0);
 
         TableLayoutPanel reference = CreateColumnLayout(3);
@@ -190,23 +190,23 @@ partial class MainForm {
         lineCommands.Controls.Add(advancesButton);
         context.FirstButton = CreateActionButton(StringDecoder.Get(624452055), ShowDateCorrectionDialog, false);
         context.FirstButton.Name = StringDecoder.Get(624451970);
-        currencyPicker.SelectedIndexChanged += context.OnCurrencyChangedForFirst;
+        documentTypePicker.SelectedIndexChanged += context.OnCurrencyChangedForFirst;
         context.UpdateFirstButton();
         lineCommands.Controls.Add(context.FirstButton);
         context.SecondButton = CreateActionButton(StringDecoder.Get(624451996), ShowPercentageAdjustment, false);
         context.SecondButton.Name = StringDecoder.Get(624451915);
         lineCommands.Controls.Add(context.SecondButton);
-        currencyPicker.SelectedIndexChanged += context.OnCurrencyChangedForSecond;
+        documentTypePicker.SelectedIndexChanged += context.OnCurrencyChangedForSecond;
         context.UpdateSecondButton();
         context.ThirdButton = CreateActionButton(StringDecoder.Get(624451879), context.RunThirdButtonAction, false);
         context.ThirdButton.Name = StringDecoder.Get(624451844);
-        context.ThirdButton.Visible = installmentComboBox.SelectedValue as string == StringDecoder.Get(624683379);
-        installmentComboBox.SelectedValueChanged += context.OnInstallmentChangedForThird;
+        context.ThirdButton.Visible = paymentConditionsComboBox.SelectedValue as string == StringDecoder.Get(624683379);
+        paymentConditionsComboBox.SelectedValueChanged += context.OnInstallmentChangedForThird;
         lineCommands.Controls.Add(context.ThirdButton);
         context.FourthButton = CreateActionButton(StringDecoder.Get(624451863), context.RunFourthButtonAction, false);
         context.FourthButton.Name = StringDecoder.Get(624452336);
-        context.FourthButton.Visible = installmentComboBox.SelectedValue as string == StringDecoder.Get(624683390);
-        installmentComboBox.SelectedValueChanged += context.OnInstallmentChangedForFourth;
+        context.FourthButton.Visible = paymentConditionsComboBox.SelectedValue as string == StringDecoder.Get(624683390);
+        paymentConditionsComboBox.SelectedValueChanged += context.OnInstallmentChangedForFourth;
         lineCommands.Controls.Add(context.FourthButton);
         context.FifthButton = CreateActionButton(StringDecoder.Get(624452290), RemoveSelectedRow, false);
         context.FifthButton.Name = StringDecoder.Get(624452309);
@@ -224,7 +224,7 @@ partial class MainForm {
         summaryHost.Dock = DockStyle.Fill;
         summaryHost.Margin = new(0, 0, 0, 10);
         summaryHost.BackColor = Color.White;
-        hintLabel2.Font = new("Segoe UI", 11F, FontStyle.Bold);
+        totalsLabel.Font = new("Segoe UI", 11F, FontStyle.Bold);
         main.Controls.Add(summaryHost, 0, 3);
 
         FlowLayoutPanel commands = new() { Name = StringDecoder.Get(624452266), Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true, Padding = new(0, 0, 0, 8), AutoScroll = false };
@@ -250,7 +250,7 @@ partial class MainForm {
         Button taxDefaultsButton = CreateActionButton(StringDecoder.Get(624452102), ResetTaxDefaults, false);
         taxDefaultsButton.Name = StringDecoder.Get(624456271);
         taxDefaultsButton.Visible = false;
-        includeStampCheckBox.CheckedChanged += context.OnStampChanged;
+        flatRateRegimeCheckBox.CheckedChanged += context.OnFlatRateRegimeChanged;
         commands.Controls.Add(taxDefaultsButton);
         Button vatPaymentButton = CreateActionButton(StringDecoder.Get(624452580), ShowVatPaymentDialog, false);
         vatPaymentButton.Name = StringDecoder.Get(624452555);
@@ -318,9 +318,9 @@ partial class MainForm {
             (StringDecoder.Get(624573744), companyIbanBox),
             (StringDecoder.Get(624450688), companyPecBox),
             (StringDecoder.Get(624450676), LookupTable.WithCopy(companyRecipientCodeBox)),
-            (StringDecoder.Get(624450654), includeStampCheckBox),
-            (StringDecoder.Get(624450604), modeCombo),
-            (StringDecoder.Get(624450561), includeVatCheckBox)
+            (StringDecoder.Get(624450654), flatRateRegimeCheckBox),
+            (StringDecoder.Get(624450604), regimeCombo),
+            (StringDecoder.Get(624450561), chargeStampCheckBox)
         ], saveCompanyButton, true);
         LoadCompanyFields();
 
@@ -328,7 +328,7 @@ partial class MainForm {
             field.TextChanged += context.OnPartyFieldChanged;
         foreach (TextBox textBox in previousControls.OfType<TextBox>())
             textBox.TextChanged += context.OnPreviousTextChanged;
-        foreach (ComboBox combo in new ComboBox[] { currencyPicker, paymentComboBox, installmentComboBox })
+        foreach (ComboBox combo in new ComboBox[] { documentTypePicker, paymentComboBox, paymentConditionsComboBox })
             combo.SelectedIndexChanged += context.OnComboChanged;
         issueDatePicker.ValueChanged += context.OnIssueDateValueChanged;
         linesGrid.CellValueChanged += context.OnLinesModified;
@@ -343,7 +343,7 @@ partial class MainForm {
             Shown += context.OnShownForTest;
         FormClosed += context.OnFormClosed;
         Disposed += context.OnDisposed;
-        SummaryLabel.Click += context.OnSummaryClick;
+        receiptCheckLabel.Click += context.OnSummaryClick;
     }
     private void InitializeComponent() {
         components = new System.ComponentModel.Container();
@@ -375,7 +375,7 @@ partial class MainForm {
         companyIbanBox = new();
         invoiceNumberBox = new() { Name = "invoiceNumberBox" };
         issueDatePicker = new() { Name = "issueDatePicker" };
-        currencyPicker = new() { Name = "currencyPicker", DropDownStyle = ComboBoxStyle.DropDownList };
+        documentTypePicker = new() { Name = "currencyPicker", DropDownStyle = ComboBoxStyle.DropDownList };
         paymentComboBox = new() { Name = "paymentComboBox", DropDownStyle = ComboBoxStyle.DropDownList };
         actionButton = new() { Name = "actionButton" };
         editInvoiceButton = new() { Name = "editInvoiceButton" };
@@ -386,7 +386,7 @@ partial class MainForm {
         linesGrid = new() { Name = "linesGrid", Location = new(20, 200), Size = new(900, 300) };
         importButton.Click += OnDeliveryDateChanged;
         SuspendLayout();
-        Controls.AddRange(new Control[] { invoiceNumberBox, issueDatePicker, currencyPicker, paymentComboBox, clientPicker, linesGrid });
+        Controls.AddRange(new Control[] { invoiceNumberBox, issueDatePicker, documentTypePicker, paymentComboBox, clientPicker, linesGrid });
         ClientSize = new(1344, 861);
         ResumeLayout(false);
     }
@@ -413,8 +413,8 @@ partial class MainForm {
         internal void UpdateFifthButton() => FifthButton.Enabled = Owner.linesGrid.CurrentRow is { IsNewRow: false };
         internal void OnCurrencyChangedForFirst(object? sender, EventArgs e) => UpdateFirstButton();
         internal void OnCurrencyChangedForSecond(object? sender, EventArgs e) => UpdateSecondButton();
-        internal void OnInstallmentChangedForThird(object? sender, EventArgs e) => ThirdButton.Visible = Owner.installmentComboBox.SelectedValue as string == StringDecoder.Get(624683379);
-        internal void OnInstallmentChangedForFourth(object? sender, EventArgs e) => FourthButton.Visible = Owner.installmentComboBox.SelectedValue as string == StringDecoder.Get(624683390);
+        internal void OnInstallmentChangedForThird(object? sender, EventArgs e) => ThirdButton.Visible = Owner.paymentConditionsComboBox.SelectedValue as string == StringDecoder.Get(624683379);
+        internal void OnInstallmentChangedForFourth(object? sender, EventArgs e) => FourthButton.Visible = Owner.paymentConditionsComboBox.SelectedValue as string == StringDecoder.Get(624683390);
         internal void OnLinesSelectionChanged(object? sender, EventArgs e) => UpdateFifthButton();
         internal void OnLinesEdited(object? sender, EventArgs e) => UpdateFifthButton();
         internal void OnBrowseClick(object? sender, EventArgs e) => Owner.RunSafely(Owner.ConfigureInvoiceSeries);
@@ -451,7 +451,7 @@ partial class MainForm {
             Owner.UpdateTotals();
             Owner.ClearSelection();
         }
-        internal void OnStampChanged(object? sender, EventArgs e) => Owner.OnSimulationCheckChanged(sender, e);
+        internal void OnFlatRateRegimeChanged(object? sender, EventArgs e) => Owner.OnFlatRateRegimeCheckChanged(sender, e);
         internal void OnVatNumberChanged(object? sender, EventArgs e) => OnPartyFieldChanged(sender, e);
         internal void OnNameChanged(object? sender, EventArgs e) => OnPartyFieldChanged(sender, e);
         internal void OnPublicAdministrationChanged(object? sender, EventArgs e) => OnPartyFieldChanged(sender, e);
@@ -472,9 +472,9 @@ partial class MainForm {
         internal void OnLinesModified(object? sender, EventArgs e) => Owner.ClearSelection();
         internal void OnShownForTest(object? sender, EventArgs e) => Owner.RunSafely(Owner.ShowStartupDialog);
         internal void OnFormClosed(object? sender, FormClosedEventArgs e) => Owner.cancellationSource?.Cancel();
-        internal void OnDisposed(object? sender, EventArgs e) => Owner.SummaryLabel.Click -= OnSummaryClick;
+        internal void OnDisposed(object? sender, EventArgs e) => Owner.receiptCheckLabel.Click -= OnSummaryClick;
         internal void OnSummaryClick(object? sender, EventArgs e) {
-            if (!string.IsNullOrWhiteSpace(Owner.searchText)) MessageBox.Show(Owner, Owner.searchText, Owner.SummaryLabel.Text);
+            if (!string.IsNullOrWhiteSpace(Owner.searchText)) MessageBox.Show(Owner, Owner.searchText, Owner.receiptCheckLabel.Text);
         }
     }
 }

@@ -297,23 +297,23 @@ namespace FatturaPA.App
                 ShowPage(StringTable.Get(624474070));
             }
         }
-        private void OnModeComboChanged(object? sender, EventArgs e)
+        private void OnRegimeComboChanged(object? sender, EventArgs e)
         {
             // The combo and checkbox update each other; the flag stops each change from triggering
             // the other handler again.
             if (isFiltering) return;
             isFiltering = true;
-            includeStampCheckBox.Checked = Convert.ToString(modeCombo.SelectedItem) == StringTable.Get(624563786);
+            flatRateRegimeCheckBox.Checked = Convert.ToString(regimeCombo.SelectedItem) == StringTable.Get(624563786);
             isFiltering = false;
             ApplyModeState();
             UpdateTotals();
             ClearSelection();
         }
-        private void OnSimulationCheckChanged(object? sender, EventArgs e)
+        private void OnFlatRateRegimeCheckChanged(object? sender, EventArgs e)
         {
             if (isFiltering) return;
             isFiltering = true;
-            modeCombo.SelectedItem = includeStampCheckBox.Checked ? StringTable.Get(624563786) : StringTable.Get(624583506);
+            regimeCombo.SelectedItem = flatRateRegimeCheckBox.Checked ? StringTable.Get(624563786) : StringTable.Get(624583506);
             isFiltering = false;
             ApplyModeState();
             UpdateTotals();
