@@ -25,7 +25,7 @@ public partial class MainForm : Form
         catch (Exception ex)
         {
             // Startup failures are shown in the summary label, not in a dialog.
-            searchText = ex.Message;
+            receiptCheckReport = ex.Message;
             receiptCheckLabel.Text = StringTable.aph(624471963);
         }
     }
@@ -38,8 +38,8 @@ public partial class MainForm : Form
         {
             return;
         }
-        string xmlPath = invoice?.XmlPath ?? SelectedFileName;
-        string pdfPath = invoice?.PdfPath ?? SelectedFileKey;
+        string xmlPath = invoice?.XmlPath ?? generatedXmlPath;
+        string pdfPath = invoice?.PdfPath ?? generatedPdfPath;
         IsReadOnly = true;
         sendButton.Enabled = false;
         try
@@ -194,7 +194,7 @@ public partial class MainForm : Form
             }
             // This recomputes the state from the file selected now instead of restoring the
             // earlier state, because a send started from the selected file reloads the form.
-            sendButton.Enabled = !string.IsNullOrWhiteSpace(SelectedFileName) && File.Exists(SelectedFileName);
+            sendButton.Enabled = !string.IsNullOrWhiteSpace(generatedXmlPath) && File.Exists(generatedXmlPath);
         }
     }
 

@@ -106,19 +106,19 @@ public partial class MainForm : Form
                 receiptCheckLabel.Text = StringDecoder.aph(624469019);
                 // Runs on a pool thread so the UI stays responsive; the result is assigned back on
                 // the UI context.
-                searchText = await Task.Run(() => checkReceipts(box, cfg, cts.Token));
+                receiptCheckReport = await Task.Run(() => checkReceipts(box, cfg, cts.Token));
                 if (!IsDisposed && !Disposing)
                     receiptCheckLabel.Text = StringDecoder.aph(624469410);
             }
             catch (OperationCanceledException)
             {
-                searchText = StringDecoder.aph(624469399);
+                receiptCheckReport = StringDecoder.aph(624469399);
                 if (!IsDisposed && !Disposing)
                     receiptCheckLabel.Text = StringDecoder.aph(624469276);
             }
             catch (Exception ex)
             {
-                searchText = StringDecoder.aph(624469713) + ex.Message + StringDecoder.aph(624469691);
+                receiptCheckReport = StringDecoder.aph(624469713) + ex.Message + StringDecoder.aph(624469691);
                 if (!IsDisposed && !Disposing)
                     receiptCheckLabel.Text = StringDecoder.aph(624469608);
             }

@@ -135,7 +135,7 @@ public partial class MainForm : Form
         UpdateStatusText();
     }
 
-    private void UpdateStatusText() => generatedFileLabel.Text = SelectedFileName == null ? string.Empty : Path.GetFileName(SelectedFileName);
+    private void UpdateStatusText() => generatedFileLabel.Text = generatedXmlPath == null ? string.Empty : Path.GetFileName(generatedXmlPath);
 
     private void RefreshInvoiceNumberPreview(DateTime date)
     {
@@ -168,7 +168,7 @@ public partial class MainForm : Form
 
     private void SaveClientFromForm()
     {
-        editState = new ClientComboItem(ClientFromPage());
+        pageClient = new ClientComboItem(ClientFromPage());
     }
 
     private void SafeRefreshState()
@@ -193,7 +193,7 @@ public partial class MainForm : Form
         UpdateStatusText();
     }
 
-    private bool IsReadyToSave() => SelectedFileName == null && linesGrid.Rows.Cast<DataGridViewRow>().Any(row => !row.IsNewRow);
+    private bool IsReadyToSave() => generatedXmlPath == null && linesGrid.Rows.Cast<DataGridViewRow>().Any(row => !row.IsNewRow);
 
     private FatturaData RegimeData() => new()
     {
@@ -243,7 +243,7 @@ public partial class MainForm : Form
         var data = new FatturaData
         {
             Cedente = editableInvoice?.Data.Cedente ?? appStorage.LoadCompany(),
-            Cessionario = editState.Client,
+            Cessionario = pageClient.Client,
             Documento = new DatiDocumento
             {
                 Numero = invoiceNumberBox.Text.Trim(),
@@ -254,7 +254,7 @@ public partial class MainForm : Form
             ModalitaPagamento = paymentComboBox.SelectedValue as string,
             CondizioniPagamento = paymentConditionsComboBox.SelectedValue as string,
             RelatedInvoice = invoiceReference,
-            AdvanceAmount = discountOverride,
+            AdvanceAmount = advanceAmount,
             Installments = paymentInstallments,
             InvoicedAdvances = invoicedAdvances,
             DocumentAdjustments = documentAdjustments,
@@ -306,7 +306,7 @@ public partial class MainForm : Form
         actionButton.Text = StringDecoder.Get(624464571);
         allocationNote = null;
         invoiceReference = null;
-        discountOverride = null;
+        advanceAmount = null;
         hasDeliveryAllocations = false;
         hasWorkAllocations = false;
         documentReferences = new List<InvoiceDocumentReference>();
@@ -341,7 +341,7 @@ public partial class MainForm : Form
         if (!string.IsNullOrWhiteSpace(data.ModalitaPagamento)) paymentComboBox.SelectedValue = data.ModalitaPagamento;
         if (!string.IsNullOrWhiteSpace(data.CondizioniPagamento)) paymentConditionsComboBox.SelectedValue = data.CondizioniPagamento;
         invoiceReference = data.RelatedInvoice;
-        discountOverride = data.AdvanceAmount;
+        advanceAmount = data.AdvanceAmount;
         paymentInstallments = data.Installments.ToList();
         invoicedAdvances = data.InvoicedAdvances.ToList();
         documentAdjustments = data.DocumentAdjustments.ToList();
@@ -412,8 +412,8 @@ public partial class MainForm : Form
             else { editableInvoice = EditableInvoice.Load(archive, xmlPath); editingInvoice = false; }
             archivedInvoices = archive.Load(false);
             ReloadInvoices();
-            SelectedFileName = xmlPath;
-            SelectedFileKey = Path.ChangeExtension(xmlPath, ".pdf");
+            generatedXmlPath = xmlPath;
+            generatedPdfPath = Path.ChangeExtension(xmlPath, ".pdf");
             EnableSelectionActions();
         }
         catch (Exception error)
@@ -737,7 +737,7 @@ public partial class MainForm
                 .Any(text => text?.IndexOf(Path, StringComparison.CurrentCultureIgnoreCase) >= 0);
 
         internal IOrderedEnumerable<PurchaseInvoice> Order<T>(Func<PurchaseInvoice, T> key, IComparer<T>? comparer) =>
-            Owner.isPurchaseEnabled ? Invoices.OrderByDescending(key, comparer) : Invoices.OrderBy(key, comparer);
+            Owner.purchaseSortDescending ? Invoices.OrderByDescending(key, comparer) : Invoices.OrderBy(key, comparer);
 
         internal bool IsSelected(PurchaseInvoice invoice) => invoice.Key == Label;
     }
@@ -839,8 +839,8 @@ public partial class MainForm
         {
             var property = owner.purchasesGrid.Columns[e.ColumnIndex].DataPropertyName;
             // A second click on the sorted column flips the direction; a new column starts descending.
-            owner.isPurchaseEnabled = property != owner.purchaseSearchText || !owner.isPurchaseEnabled;
-            owner.purchaseSearchText = property;
+            owner.purchaseSortDescending = property != owner.purchaseSortColumn || !owner.purchaseSortDescending;
+            owner.purchaseSortColumn = property;
             owner.RefreshPurchaseGrid();
         }
         internal void OnCurrentCellChanged(object? sender, EventArgs e) => owner.notesBox.Text = Current?.Details ?? string.Empty;

@@ -173,7 +173,7 @@ public partial class MainForm : Form
     {
         // The flag stays set for every field and is reset in finally even if a setter throws.
         // RefreshClientSummary runs after the reset.
-        isLoadingInvoices = true;
+        isFillingClientFields = true;
         try
         {
             publicAdministrationCheck.Checked = client.IsPublicAdministration;
@@ -194,7 +194,7 @@ public partial class MainForm : Form
             SetTextValue("txtIBANCessionario", client.Iban ?? string.Empty);
             SetTextValue("txtCodiceDestinatario", string.IsNullOrWhiteSpace(client.CodiceDestinatario) ? "0000000" : client.CodiceDestinatario);
         }
-        finally { isLoadingInvoices = false; }
+        finally { isFillingClientFields = false; }
         RefreshClientSummary();
     }
 
@@ -258,7 +258,7 @@ public partial class MainForm : Form
 
     private void OpenGeneratedFile()
     {
-        if (string.IsNullOrWhiteSpace(SelectedFileKey) || !File.Exists(SelectedFileKey))
+        if (string.IsNullOrWhiteSpace(generatedPdfPath) || !File.Exists(generatedPdfPath))
         {
             MessageBox.Show("Genera prima la fattura, poi usa il pulsante Apri.");
             return;
@@ -268,7 +268,7 @@ public partial class MainForm : Form
         {
             Process.Start(new ProcessStartInfo
             {
-                FileName = SelectedFileKey,
+                FileName = generatedPdfPath,
                 UseShellExecute = true
             });
         }
@@ -291,7 +291,7 @@ public partial class MainForm : Form
 
     private void OpenInvoiceXml()
     {
-        var path = SelectedFileName;
+        var path = generatedXmlPath;
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
         {
             var fatturaData = BuildFatturaData();
@@ -369,7 +369,7 @@ public partial class MainForm : Form
         {
             ClearInvoiceFields();
         }
-        else if (SelectedFileName != null && InvoiceArchive.Identity(SelectedFileName) == selected.Id)
+        else if (generatedXmlPath != null && InvoiceArchive.Identity(generatedXmlPath) == selected.Id)
         {
             ClearSelection();
         }

@@ -147,8 +147,8 @@ public partial class MainForm : Form
 
     private void ClearSelection()
     {
-        SelectedFileName = null;
-        SelectedFileKey = null;
+        generatedXmlPath = null;
+        generatedPdfPath = null;
         sendButton.Enabled = false;
         openPdfButton.Enabled = false;
         openXmlButton.Enabled = false;

@@ -141,7 +141,7 @@ public partial class MainForm
 
     void SignInvoice(bool attachXml)
     {
-        var path = attachXml ? SelectedInvoice?.XmlPath : SelectedFileName;
+        var path = attachXml ? SelectedInvoice?.XmlPath : generatedXmlPath;
         // The path must be non-blank and point to an existing file before any other check runs.
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             throw new UserActionException(StringDecoder.aph(624449198));

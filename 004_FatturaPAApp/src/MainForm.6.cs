@@ -182,17 +182,17 @@ public partial class MainForm
         capture.Label = (purchasesGrid.CurrentRow?.DataBoundItem as PurchaseInvoice)?.Key;
 
         IOrderedEnumerable<PurchaseInvoice> ordered;
-        // purchaseSearchText is compared with the column property names, so it holds the sort
+        // purchaseSortColumn is compared with the column property names, so it holds the sort
         // column; any other value, including an unknown one, sorts by date.
-        if (purchaseSearchText == StringDecoder.Get(624656858))
+        if (purchaseSortColumn == StringDecoder.Get(624656858))
             ordered = capture.Order<string>(DelegateCache.Instance.SelectTextA, StringComparer.CurrentCultureIgnoreCase);
-        else if (purchaseSearchText == StringDecoder.Get(624599969))
+        else if (purchaseSortColumn == StringDecoder.Get(624599969))
             ordered = capture.Order<string>(DelegateCache.Instance.SelectTextB, StringComparer.CurrentCultureIgnoreCase);
-        else if (purchaseSearchText == StringDecoder.Get(624449757))
+        else if (purchaseSortColumn == StringDecoder.Get(624449757))
             ordered = capture.Order<string>(DelegateCache.Instance.SelectTextC, StringComparer.CurrentCultureIgnoreCase);
-        else if (purchaseSearchText == StringDecoder.Get(624449671))
+        else if (purchaseSortColumn == StringDecoder.Get(624449671))
             ordered = capture.Order<decimal?>(DelegateCache.Instance.SelectAmount, null);
-        else if (purchaseSearchText == StringDecoder.Get(624447170))
+        else if (purchaseSortColumn == StringDecoder.Get(624447170))
             ordered = capture.Order<string>(DelegateCache.Instance.SelectTextD, StringComparer.CurrentCultureIgnoreCase);
         else
             ordered = capture.Order<DateTime>(DelegateCache.Instance.SelectDateA, null);
@@ -208,10 +208,10 @@ public partial class MainForm
         purchasesGrid.DataSource = capture.Invoices;
         foreach (DataGridViewColumn column in purchasesGrid.Columns)
         {
-            // Only the column whose property matches purchaseSearchText shows a glyph;
-            // isPurchaseEnabled picks descending over ascending.
-            column.HeaderCell.SortGlyphDirection = column.DataPropertyName == purchaseSearchText
-                ? isPurchaseEnabled ? SortOrder.Descending : SortOrder.Ascending
+            // Only the column whose property matches purchaseSortColumn shows a glyph;
+            // purchaseSortDescending picks descending over ascending.
+            column.HeaderCell.SortGlyphDirection = column.DataPropertyName == purchaseSortColumn
+                ? purchaseSortDescending ? SortOrder.Descending : SortOrder.Ascending
                 : SortOrder.None;
         }
 

@@ -68,7 +68,7 @@ public partial class MainForm : Form
             // With no override the text says the rounding is manual. For example, override 20 on
             // net 1,220 shows "disponibile 20.00 su 1,200.00".
             if (paymentConditionsComboBox.SelectedValue as string == InvoiceDocumentType.PaymentOnAccount)
-                totalsLabel.Text += !discountOverride.HasValue ? " - Arrotondamento acconto manuale" : $" - Arrotondamento disponibile {discountOverride.Value:#,##0.00} su {data.NetPayable - discountOverride.Value:#,##0.00}";
+                totalsLabel.Text += !advanceAmount.HasValue ? " - Arrotondamento acconto manuale" : $" - Arrotondamento disponibile {advanceAmount.Value:#,##0.00} su {data.NetPayable - advanceAmount.Value:#,##0.00}";
 
             var panel = totalsLabel.Parent;
             if (panel?.Parent is TableLayoutPanel containerPanel)

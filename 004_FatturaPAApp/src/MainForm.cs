@@ -26,11 +26,11 @@ namespace FatturaPA.App
         private bool isInitialized;
         private readonly Label receiptCheckLabel;
         private CancellationTokenSource cancellationSource;
-        private string searchText;
+        private string receiptCheckReport;
         private List<Withholding> withholdings;
         private List<PensionContribution> pensionContributions;
-        private bool isLoadingInvoices;
-        private ClientComboItem editState;
+        private bool isFillingClientFields;
+        private ClientComboItem pageClient;
         private readonly Label companyLabel;
         private bool requiresCompanyCheck;
         private string requestedCompanyId;
@@ -43,8 +43,8 @@ namespace FatturaPA.App
         private readonly IAppStorage appStorage;
         private readonly IXmlGenerator xmlGenerator;
         private readonly IPdfGenerator pdfGenerator;
-        private string SelectedFileName;
-        private string SelectedFileKey;
+        private string generatedXmlPath;
+        private string generatedPdfPath;
         private bool isSavingClient;
         private bool hasDeliveryAllocations;
         private List<DeliveryNoteReference> deliveryNoteReferences;
@@ -149,19 +149,19 @@ namespace FatturaPA.App
         private readonly Label countLabel;
         private List<PurchaseInvoice> purchaseInvoices;
         private bool isDraftLocked;
-        private string purchaseSearchText;
-        private bool isPurchaseEnabled;
+        private string purchaseSortColumn;
+        private bool purchaseSortDescending;
         private EditableInvoice editableInvoice;
         private bool editingInvoice;
         private bool autoGenerateNumber;
-        private decimal? discountOverride;
+        private decimal? advanceAmount;
         private List<PaymentInstallment> paymentInstallments;
         private readonly Label totalsLabel;
         private readonly ComboBox paymentConditionsComboBox;
         private InvoiceReference invoiceReference;
         private VatPayment vatPayment;
         private bool hasWorkAllocations;
-        private string lastError;
+        private string confirmedWorkReview;
         private ComboBox documentTypeComboBox;
         private Label documentTypeLabel;
 
@@ -192,7 +192,7 @@ namespace FatturaPA.App
                 TextAlign = ContentAlignment.MiddleRight,
                 Cursor = Cursors.Hand
             };
-            searchText = "";
+            receiptCheckReport = "";
             withholdings = new List<Withholding>();
             pensionContributions = new List<PensionContribution>();
             companyLabel = new Label
@@ -311,8 +311,8 @@ namespace FatturaPA.App
                 TextAlign = ContentAlignment.MiddleLeft
             };
             purchaseInvoices = new List<PurchaseInvoice>();
-            purchaseSearchText = StringDecoder.Decode(624568156);
-            isPurchaseEnabled = true;
+            purchaseSortColumn = StringDecoder.Decode(624568156);
+            purchaseSortDescending = true;
             autoGenerateNumber = true;
             paymentInstallments = new List<PaymentInstallment>();
             totalsLabel = new Label

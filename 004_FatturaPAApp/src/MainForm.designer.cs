@@ -445,9 +445,9 @@ partial class MainForm {
             });
         }
         internal void RunFourthButtonAction() {
-            using var dialog = new AdvancePaymentDialog(Owner.EffectiveInvoiceData().NetPayable, Owner.discountOverride);
+            using var dialog = new AdvancePaymentDialog(Owner.EffectiveInvoiceData().NetPayable, Owner.advanceAmount);
             if (dialog.ShowDialog(Owner) != DialogResult.OK) return;
-            Owner.discountOverride = dialog.Amount;
+            Owner.advanceAmount = dialog.Amount;
             Owner.UpdateTotals();
             Owner.ClearSelection();
         }
@@ -456,7 +456,7 @@ partial class MainForm {
         internal void OnNameChanged(object? sender, EventArgs e) => OnPartyFieldChanged(sender, e);
         internal void OnPublicAdministrationChanged(object? sender, EventArgs e) => OnPartyFieldChanged(sender, e);
         internal void OnPartyFieldChanged(object? sender, EventArgs e) {
-            if (!Owner.isLoadingInvoices) Owner.RefreshClientSummary();
+            if (!Owner.isFillingClientFields) Owner.RefreshClientSummary();
         }
         internal void OnCompanyPecChanged(object? sender, EventArgs e) => Owner.RefreshCompanyLabel();
         internal void OnCompanyRecipientCodeChanged(object? sender, EventArgs e) => Owner.RefreshCompanyLabel();
@@ -474,7 +474,7 @@ partial class MainForm {
         internal void OnFormClosed(object? sender, FormClosedEventArgs e) => Owner.cancellationSource?.Cancel();
         internal void OnDisposed(object? sender, EventArgs e) => Owner.receiptCheckLabel.Click -= OnSummaryClick;
         internal void OnSummaryClick(object? sender, EventArgs e) {
-            if (!string.IsNullOrWhiteSpace(Owner.searchText)) MessageBox.Show(Owner, Owner.searchText, Owner.receiptCheckLabel.Text);
+            if (!string.IsNullOrWhiteSpace(Owner.receiptCheckReport)) MessageBox.Show(Owner, Owner.receiptCheckReport, Owner.receiptCheckLabel.Text);
         }
     }
 }

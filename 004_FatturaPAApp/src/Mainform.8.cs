@@ -103,7 +103,7 @@ namespace FatturaPA.App
             if (!ProfessionalWorkRules.Needs(data)) return true;
             // If the stored value equals the current fingerprint, the data is confirmed again
             // without showing the dialog.
-            if (lastError == ProfessionalWorkRules.Fingerprint(data))
+            if (confirmedWorkReview == ProfessionalWorkRules.Fingerprint(data))
             {
                 ProfessionalWorkRules.Confirm(data);
                 return true;
@@ -129,7 +129,7 @@ namespace FatturaPA.App
             // invoice unconfirmed and returns false.
             if (dialog.ShowDialog(this) != DialogResult.OK || !acknowledge.Checked) return false;
             ProfessionalWorkRules.Confirm(data);
-            lastError = data.WorkFiscalReview;
+            confirmedWorkReview = data.WorkFiscalReview;
             return true;
         }
         private void AddRegimeSelector()
