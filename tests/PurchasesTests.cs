@@ -124,7 +124,7 @@ public class PurchasesTests
         OnPurchasesPage(form =>
         {
             // The import button's folder dialog hands the chosen folder's files to this method.
-            var import = typeof(MainForm).GetMethod("RunActionWithArgsAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            var import = typeof(MainForm).GetMethod("ImportPurchaseFilesAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
             WithWindows(() =>
             {
                 var task = (Task)import.Invoke(form, [Find<Button>(form, StringDecoder.Get(624448506)), PurchaseFiles.InFolder(folder)])!;

@@ -19,7 +19,7 @@ public partial class MainForm : Form
             }
             else
             {
-                await SendToSdiAsync(mailbox, config, (box, cfg, token) => new PecReceiptReader(archive).ReadMailboxAsync(box, cfg, DateTime.Today.AddDays(-30), token));
+                await CheckReceiptsAsync(mailbox, config, (box, cfg, token) => new PecReceiptReader(archive).ReadMailboxAsync(box, cfg, DateTime.Today.AddDays(-30), token));
             }
         }
         catch (Exception ex)
@@ -30,7 +30,7 @@ public partial class MainForm : Form
         }
     }
 
-    private async Task ProcessInvoiceAsync(ArchivedInvoice? invoice)
+    private async Task SendInvoiceByPecAsync(ArchivedInvoice? invoice)
     {
         var context = new PecSendContext();
         context.owner = this;
@@ -143,7 +143,7 @@ public partial class MainForm : Form
                 panel.Enabled = false;
             }
             await archive.SendTrackedAsync(context.invoice, context.subject, context.body, context.ReportProgressAsync, context.attachment);
-            await RunOperationAsync(false, null);
+            await LoadArchiveAsync(false, null);
             // Only a send started from the selected file, with invoice null, commits and reloads
             // the form. Archived invoices skip this.
             if (invoice == null)
@@ -230,11 +230,11 @@ public partial class MainForm : Form
             }
         }
         // The refresh runs even when every file failed.
-        await RunOperationAsync(false, null);
+        await LoadArchiveAsync(false, null);
         MessageBox.Show(this, string.Join(StringTable.aph(624649307), results), StringTable.aph(624471944));
     }
 
-    private async Task RunActionAsync(Button button)
+    private async Task RefreshPurchaseSignaturesAsync(Button button)
     {
         var timeout = new TimeoutClosure();
         timeout.Owner = this;
@@ -397,8 +397,8 @@ public partial class MainForm : Form
             try
             {
                 // Exceptions from CopyArchivedInvoice, or from the licence check that runs before
-                // ProcessInvoiceAsync's own try block, only reach this handler.
-                await Owner.ProcessInvoiceAsync(Owner.CopyArchivedInvoice());
+                // SendInvoiceByPecAsync's own try block, only reach this handler.
+                await Owner.SendInvoiceByPecAsync(Owner.CopyArchivedInvoice());
             }
             catch (Exception ex)
             {

@@ -17,7 +17,7 @@ public partial class MainForm : Form
     {
         if (string.IsNullOrWhiteSpace(appStorage.LoadCompany().PartitaIva))
             ShowPage(StringDecoder.aph(624473759));
-        await RunOperationAsync(true, null);
+        await LoadArchiveAsync(true, null);
         // The form can be closed while the operation is awaited; refreshing after that would touch
         // disposed controls.
         if (IsDisposed || Disposing) return;
@@ -53,7 +53,7 @@ public partial class MainForm : Form
                 archive,
                 System.IO.Path.Combine(FatturaPA.Storage.Paths.BaseDir, StringDecoder.aph(624487352), StringDecoder.aph(624471157)),
                 dialog.Selected);
-            await RunOperationAsync(false, null);
+            await LoadArchiveAsync(false, null);
             SearchBox.Text = string.Empty;
             archiveYearCombo.SelectedIndex = 0;
             // Rows are matched by Id after the reload; if no row matches, nothing is selected and
@@ -78,7 +78,7 @@ public partial class MainForm : Form
     /// A null mailbox or config is loaded from storage. The check is skipped with a status message
     /// when auto-check is off or host, user or password is blank.
     /// </summary>
-    private async Task SendToSdiAsync(
+    private async Task CheckReceiptsAsync(
         ReceiptMailbox? mailbox,
         SdiConfig? config,
         Func<ReceiptMailbox, SdiConfig, CancellationToken, Task<string>> checkReceipts)
@@ -128,7 +128,7 @@ public partial class MainForm : Form
             // Cleared on every path, including the early returns, before the final reload.
             cancellationSource = null;
             if (!IsDisposed && !Disposing)
-                await RunOperationAsync(false, null);
+                await LoadArchiveAsync(false, null);
         }
     }
 }

@@ -201,7 +201,7 @@ public partial class MainForm : Form
         Documento = new DatiDocumento { Data = issueDatePicker.Value.Date }
     };
 
-    private bool IsDateAllowed() => RegimeData().IsSmallBusinessExempt;
+    private bool IsSmallBusinessRegime() => RegimeData().IsSmallBusinessExempt;
 
     private string GetDefaultNature() => RegimeData().SmallBusinessReference;
 
@@ -408,7 +408,7 @@ public partial class MainForm : Form
                 else await Task.Run(() => DeliveryInvoiceWriter.Save(archive, data, xmlPath));
             }
             finally { IsReadOnly = false; }
-            if (editing == null) CommitInvoiceNumber2();
+            if (editing == null) CommitInvoiceNumber();
             else { editableInvoice = EditableInvoice.Load(archive, xmlPath); editingInvoice = false; }
             archivedInvoices = archive.Load(false);
             ReloadInvoices();
@@ -432,7 +432,7 @@ public partial class MainForm : Form
         archiveGrid.ContextMenuStrip = menu;
     }
 
-    private async void StartSyncAsync() => await SendToSdiAsync(null, null, (box, cfg, token) => new PecReceiptReader(archive).ReadMailboxAsync(box, cfg, DateTime.Today.AddDays(-30), token));
+    private async void StartSyncAsync() => await CheckReceiptsAsync(null, null, (box, cfg, token) => new PecReceiptReader(archive).ReadMailboxAsync(box, cfg, DateTime.Today.AddDays(-30), token));
 
     private void StartFetchAsync() => ImportReceiptFiles();
 
@@ -586,7 +586,7 @@ public partial class MainForm : Form
         pdfGenerator.Generate(BuildFatturaData(), path);
         OpenFile(path);
     }
-    private void OverwriteDuplicate(ArchivedInvoice invoice) => _ = ProcessInvoiceAsync(DuplicateFileCorrection.Save(archive, invoice));
+    private void OverwriteDuplicate(ArchivedInvoice invoice) => _ = SendInvoiceByPecAsync(DuplicateFileCorrection.Save(archive, invoice));
     /// <summary>
     /// fromArchive opens the selected archived self-invoice (its rejected copy when rejected is set);
     /// otherwise a new one is built from the selected purchase invoice.
@@ -611,7 +611,7 @@ public partial class MainForm : Form
         }
         using var form = new InternalReverseChargeForm(archive, Path.Combine(FatturaPA.Storage.Paths.BaseDir, StringDecoder.Decode(624487352)), EnsureLicensed, data, editable, rejected);
         form.ShowDialog(this);
-        if (form.GeneratedPath != null) RunOperationAsync(false, null);
+        if (form.GeneratedPath != null) LoadArchiveAsync(false, null);
     }
 
     private void OpenInternalReverseFromArchive() => OpenInternalReverseCharge(true, false);
@@ -624,7 +624,7 @@ public partial class MainForm : Form
     }
     private string GetLatestMessageReferenceForSelectedInvoice() => archive.Events().LastOrDefault(e => e.InvoiceId == SelectedInvoice?.Id && !string.IsNullOrWhiteSpace(e.MessageId))?.MessageId ?? string.Empty;
     private void OnAsyncCommandClick(object? sender, EventArgs e) => OnSdiConfigClick(sender, e);
-    private async Task RunActionWithArgsAsync(Button button, string[] paths)
+    private async Task ImportPurchaseFilesAsync(Button button, string[] paths)
     {
         isDraftLocked = true;
         button.Enabled = false;

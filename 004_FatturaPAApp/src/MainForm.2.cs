@@ -251,7 +251,7 @@ public partial class MainForm : Form
         MessageBox.Show("Cliente " + client.DisplayName + " salvato in anagrafica.\n" + client.FiscalSummary + ". La fattura in lavorazione non è stata modificata.");
     }
 
-    private void CommitInvoiceNumber2()
+    private void CommitInvoiceNumber()
     {
         InvoiceNumberManager.TryCommitFromString(invoiceNumberBox?.Text);
     }

@@ -97,7 +97,7 @@ public partial class MainForm
         using var dialog = new ReceiptMailboxForm(archive);
         dialog.ShowDialog(this);
         // Runs after the dialog closes, however it was closed.
-        RunOperationAsync(false, null);
+        LoadArchiveAsync(false, null);
     }
 
     void ConfigureInvoiceSeries()
@@ -300,15 +300,15 @@ public partial class MainForm
         p.Validate();
         // Commits the cell being edited before the new row is appended.
         linesGrid.EndEdit();
-        // When IsDateAllowed holds, the row gets a 0 rate whatever the product's own rate is. The
+        // When IsSmallBusinessRegime holds, the row gets a 0 rate whatever the product's own rate is. The
         // quantity always starts at 1.
         var row = linesGrid.Rows.Add(p.Description, 1m, p.Unit, p.NetPrice,
-            IsDateAllowed() ? 0m : p.Vat,
-            IsDateAllowed() ? StringDecoder.aph(624588978) : p.Nature,
-            IsDateAllowed() ? GetDefaultNature() : string.Empty);
+            IsSmallBusinessRegime() ? 0m : p.Vat,
+            IsSmallBusinessRegime() ? StringDecoder.aph(624588978) : p.Nature,
+            IsSmallBusinessRegime() ? GetDefaultNature() : string.Empty);
         // The gross price is kept alongside the net price, rate and nature only for rows that keep
         // the product's VAT.
-        if (p.PriceIncludesVat && !IsDateAllowed())
+        if (p.PriceIncludesVat && !IsSmallBusinessRegime())
         {
             linesGrid.Rows[row].Cells[StringDecoder.aph(624474632)].Tag = new RowPricingTag(p.Price, p.NetPrice,
                 p.Vat, p.Nature);

@@ -45,7 +45,7 @@ public partial class MainForm
 
         workflows.buttonA = CreateActionButton(StringDecoder.Get(624448025), DelegateCache.Instance.InvokeActionE, true);
         workflows.buttonA.Name = StringDecoder.Get(624448506);
-        workflows.buttonA.Click += workflows.RunAlternateRequest;
+        workflows.buttonA.Click += workflows.RunFolderImport;
         workflows.flowPanel.Controls.Add(workflows.buttonA);
 
         workflows.buttonB = CreateActionButton(StringDecoder.Get(624658368), DelegateCache.Instance.InvokeActionF, false);
@@ -155,7 +155,7 @@ public partial class MainForm
         purchasesGrid.CurrentCellChanged += workflows.OnDetailSelectionChanged;
         buttons.Controls.Add(workflows.buttonE);
         workflows.buttonF = CreateActionButton(StringDecoder.Get(624447132), DelegateCache.Instance.InvokeActionG, false);
-        workflows.buttonF.Click += workflows.RunPanelAction;
+        workflows.buttonF.Click += workflows.RunSignatureRefresh;
         buttons.Controls.Add(workflows.buttonF);
         workflows.tablePanel.Controls.Add(buttons, 0, 4);
         workflows.tablePanel.Controls.Add(notesBox, 0, 5);

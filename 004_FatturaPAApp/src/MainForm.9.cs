@@ -8,20 +8,20 @@ public partial class MainForm : Form
 {
     private sealed partial class AsyncWorkflows
     {
-        internal async void RunPanelAction(object? sender, EventArgs e)
+        internal async void RunSignatureRefresh(object? sender, EventArgs e)
         {
-            await owner.RunActionAsync(buttonF);
+            await owner.RefreshPurchaseSignaturesAsync(buttonF);
         }
 
-        internal async void RunAlternateRequest(object? sender, EventArgs e)
+        internal async void RunFolderImport(object? sender, EventArgs e)
         {
-            await owner.RunOtherActionAsync(buttonA);
+            await owner.ImportPurchaseFolderAsync(buttonA);
         }
     }
 
     private async void OnSendClick(object? sender, EventArgs e)
     {
-        await ProcessInvoiceAsync(null);
+        await SendInvoiceByPecAsync(null);
     }
 
     private sealed class OptionControls
@@ -30,7 +30,7 @@ public partial class MainForm : Form
         public CheckBox OptionCheckBox;
     }
 
-    private async Task RunOtherActionAsync(Button button)
+    private async Task ImportPurchaseFolderAsync(Button button)
     {
         // While isDraftLocked is set, the import is ignored without any message.
         if (isDraftLocked)
@@ -58,7 +58,7 @@ public partial class MainForm : Form
                 return;
             }
 
-            await RunActionWithArgsAsync(button, paths);
+            await ImportPurchaseFilesAsync(button, paths);
         }
         catch (Exception exception)
         {
@@ -71,7 +71,7 @@ public partial class MainForm : Form
     /// hasUnsavedLines serves as the busy flag, so a second call while a load is running returns
     /// without doing anything.
     /// </summary>
-    private async Task RunOperationAsync(bool preserveSelection, string folder)
+    private async Task LoadArchiveAsync(bool preserveSelection, string folder)
     {
         if (hasUnsavedLines)
         {
@@ -181,14 +181,14 @@ public partial class MainForm : Form
                 return;
             }
 
-            await Owner.RunOperationAsync(false, dialog.SelectedPath);
+            await Owner.LoadArchiveAsync(false, dialog.SelectedPath);
         }
 
         internal async void OnProcessCopy(object? sender, EventArgs e)
         {
             try
             {
-                await Owner.ProcessInvoiceAsync(Owner.CopyArchivedInvoice());
+                await Owner.SendInvoiceByPecAsync(Owner.CopyArchivedInvoice());
             }
             catch (Exception exception)
             {
@@ -198,7 +198,7 @@ public partial class MainForm : Form
 
         internal async void OnReload(object? sender, EventArgs e)
         {
-            await Owner.RunOperationAsync(true, null);
+            await Owner.LoadArchiveAsync(true, null);
         }
     }
 

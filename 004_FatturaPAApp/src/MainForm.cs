@@ -572,7 +572,7 @@ namespace FatturaPA.App
                 finally { finestra.Dispose(); }
             }
             // Runs after either window closes, whatever the user did in it.
-            RunOperationAsync(false, null);
+            LoadArchiveAsync(false, null);
         }
 
         /// <summary>
@@ -642,7 +642,7 @@ namespace FatturaPA.App
                     // The archive is refreshed only when a file was actually generated.
                     if (finestra.GeneratedPath != null)
                     {
-                        RunOperationAsync(false, null);
+                        LoadArchiveAsync(false, null);
                     }
                 }
                 finally { finestra.Dispose(); }
@@ -656,7 +656,7 @@ namespace FatturaPA.App
                     finestra.ShowDialog(this);
                     if (finestra.GeneratedPath != null)
                     {
-                        RunOperationAsync(false, null);
+                        LoadArchiveAsync(false, null);
                     }
                 }
                 finally { finestra.Dispose(); }
@@ -684,7 +684,7 @@ namespace FatturaPA.App
                 // Refreshes only when the batch reports that something was generated.
                 if (finestra.Generated)
                 {
-                    RunOperationAsync(false, null);
+                    LoadArchiveAsync(false, null);
                 }
             }
             finally { finestra.Dispose(); }

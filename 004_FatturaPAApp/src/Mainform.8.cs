@@ -324,7 +324,7 @@ namespace FatturaPA.App
         private void OnModeAndSummaryChanged(object? sender, EventArgs e) { ApplyModeState(); UpdateTotals(); }
         private void OnLineRowInitialized(object? sender, DataGridViewRowEventArgs e)
         {
-            if (IsDateAllowed())
+            if (IsSmallBusinessRegime())
             {
                 e.Row.Cells[StringTable.Get(624467061)].Value = decimal.Zero;
                 e.Row.Cells[StringTable.Get(624467010)].Value = StringTable.Get(624588978);
