@@ -84,15 +84,15 @@ public partial class MainForm : Form
                 + StringTable.aph(624470118) + context.config.From
                 + StringTable.aph(624470132) + context.config.PecSdi);
             // The From address is used when it is present, otherwise User.
-            context.subject = string.IsNullOrWhiteSpace(context.config.From) ? context.config.User : context.config.From;
-            context.body = PecRouting.Default.Destination(context.config);
+            context.sender = string.IsNullOrWhiteSpace(context.config.From) ? context.config.User : context.config.From;
+            context.recipient = PecRouting.Default.Destination(context.config);
             // A blank destination throws before the invoice is registered.
-            if (string.IsNullOrWhiteSpace(context.body))
+            if (string.IsNullOrWhiteSpace(context.recipient))
             {
                 throw new InvalidOperationException(StringTable.aph(624470084));
             }
             context.invoice = archive.Register(xmlPath, pdfPath, null, false);
-            context.recipient = InvoiceArchive.FileHash(context.invoice.XmlPath);
+            context.xmlHash = InvoiceArchive.FileHash(context.invoice.XmlPath);
             List<PecEvent> events = archive.Events().Where(context.IsForInvoice).ToList();
             // Any blocking event already recorded for this invoice stops the send. The generic
             // catch reports it.
@@ -111,7 +111,7 @@ public partial class MainForm : Form
                     return;
                 }
             }
-            string confirmation = PecSendConfirmation.Build(context.invoice, context.body, isTest);
+            string confirmation = PecSendConfirmation.Build(context.invoice, context.recipient, isTest);
             confirmation = confirmation + StringTable.aph(624470454) + context.attachment.FileName;
             // The latest-evidence line is added only outside test mode.
             if (!PecRouting.IsTest(context.config))
@@ -135,14 +135,14 @@ public partial class MainForm : Form
             {
                 return;
             }
-            context.fileName = StringTable.aph(624470538) + context.invoice.Number;
+            context.subject = StringTable.aph(624470538) + context.invoice.Number;
             // Panels are disabled only once the user has confirmed. The finally block re-enables
             // them on every path, including a failed send.
             foreach (var panel in panelsByKey.Values)
             {
                 panel.Enabled = false;
             }
-            await archive.SendTrackedAsync(context.invoice, context.subject, context.body, context.ReportProgressAsync, context.attachment);
+            await archive.SendTrackedAsync(context.invoice, context.sender, context.recipient, context.SendAsync, context.attachment);
             await LoadArchiveAsync(false, null);
             // Only a send started from the selected file, with invoice null, commits and reloads
             // the form. Archived invoices skip this.

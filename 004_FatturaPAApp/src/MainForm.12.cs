@@ -808,16 +808,16 @@ public partial class MainForm
         public MainForm owner = null!;
         public PreparedInvoiceAttachment attachment = null!;
         public SdiConfig config = null!;
-        public string subject = string.Empty;
-        public string body = string.Empty;
-        public ArchivedInvoice invoice = null!;
+        public string sender = string.Empty;
         public string recipient = string.Empty;
-        public string fileName = string.Empty;
+        public ArchivedInvoice invoice = null!;
+        public string xmlHash = string.Empty;
+        public string subject = string.Empty;
 
         internal bool IsForInvoice(PecEvent e) => e.InvoiceId == invoice.Id;
         internal void OnDeadlineAction() => owner.OpenInvoiceFile(true);
-        internal Task ReportProgressAsync(string messageId) =>
-            MailSender.SendAsync(config, attachment.Bytes, null, subject, body, fileName, messageId, null, attachment.FileName);
+        internal Task SendAsync(string messageId) =>
+            MailSender.SendAsync(config, attachment.Bytes, null, sender, recipient, subject, messageId, null, attachment.FileName);
     }
 
     private sealed partial class AsyncWorkflows
