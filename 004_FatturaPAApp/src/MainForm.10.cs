@@ -34,13 +34,13 @@ public partial class MainForm : Form
     {
         var context = new PecSendContext();
         context.owner = this;
-        if (IsReadOnly || !EnsureLicensed() || !TermsConsent.EnsureAccepted())
+        if (isSavingOrSending || !EnsureLicensed() || !TermsConsent.EnsureAccepted())
         {
             return;
         }
         string xmlPath = invoice?.XmlPath ?? generatedXmlPath;
         string pdfPath = invoice?.PdfPath ?? generatedPdfPath;
-        IsReadOnly = true;
+        isSavingOrSending = true;
         sendButton.Enabled = false;
         try
         {
@@ -187,7 +187,7 @@ public partial class MainForm : Form
         }
         finally
         {
-            IsReadOnly = false;
+            isSavingOrSending = false;
             foreach (var panel in panelsByKey.Values)
             {
                 panel.Enabled = true;
@@ -240,7 +240,7 @@ public partial class MainForm : Form
         timeout.Owner = this;
         // This guard stops a second run while one is in progress. It is released in the inner
         // finally.
-        if (isDraftLocked)
+        if (isPurchaseJobRunning)
         {
             return;
         }
@@ -251,7 +251,7 @@ public partial class MainForm : Form
         {
             return;
         }
-        isDraftLocked = true;
+        isPurchaseJobRunning = true;
         button.Enabled = false;
         // The token cancels on its own after 5 minutes.
         timeout.Cts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
@@ -278,7 +278,7 @@ public partial class MainForm : Form
             }
             finally
             {
-                isDraftLocked = false;
+                isPurchaseJobRunning = false;
                 button.Enabled = true;
             }
         }

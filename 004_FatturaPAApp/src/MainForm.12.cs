@@ -129,9 +129,9 @@ public partial class MainForm : Form
         UpdateTotals();
     }
 
-    private void SetDraftState(bool locked)
+    private void SetPurchaseJobRunning(bool running)
     {
-        isDraftLocked = locked;
+        isPurchaseJobRunning = running;
         UpdateStatusText();
     }
 
@@ -385,7 +385,7 @@ public partial class MainForm : Form
 
     private async Task SaveAsync()
     {
-        if (IsReadOnly) return;
+        if (isSavingOrSending) return;
         try
         {
             var data = BuildFatturaData();
@@ -400,14 +400,14 @@ public partial class MainForm : Form
             // A rejected invoice opened for correction is saved as a new transmission (new
             // ProgressivoInvio and file name) beside the original, which stays as it was.
             var xmlPath = editing != null && !editingInvoice ? editing.Path : appStorage.GetXmlOutputPath(data.Documento.Numero, data.Documento.Data);
-            IsReadOnly = true;
+            isSavingOrSending = true;
             try
             {
                 if (editing != null && editingInvoice) await Task.Run(() => RejectedInvoiceCorrection.Save(archive, editing, data, xmlPath, Path.GetFileNameWithoutExtension(xmlPath).Split('_').Last()));
                 else if (editing != null) await Task.Run(() => editing.Save(archive, data));
                 else await Task.Run(() => DeliveryInvoiceWriter.Save(archive, data, xmlPath));
             }
-            finally { IsReadOnly = false; }
+            finally { isSavingOrSending = false; }
             if (editing == null) CommitInvoiceNumber();
             else { editableInvoice = EditableInvoice.Load(archive, xmlPath); editingInvoice = false; }
             archivedInvoices = archive.Load(false);
@@ -593,7 +593,7 @@ public partial class MainForm : Form
     /// </summary>
     private void OpenInternalReverseCharge(bool fromArchive, bool rejected)
     {
-        if (isDraftLocked || IsReadOnly || hasUnsavedLines) throw new UserActionException(StringDecoder.Decode(624466187));
+        if (isPurchaseJobRunning || isSavingOrSending || isArchiveLoading) throw new UserActionException(StringDecoder.Decode(624466187));
         var company = appStorage.LoadCompany();
         FatturaData data;
         EditableInvoice? editable = null;
@@ -626,7 +626,7 @@ public partial class MainForm : Form
     private void OnAsyncCommandClick(object? sender, EventArgs e) => OnSdiConfigClick(sender, e);
     private async Task ImportPurchaseFilesAsync(Button button, string[] paths)
     {
-        isDraftLocked = true;
+        isPurchaseJobRunning = true;
         button.Enabled = false;
         try
         {
@@ -674,7 +674,7 @@ public partial class MainForm : Form
         }
         finally
         {
-            isDraftLocked = false;
+            isPurchaseJobRunning = false;
             button.Enabled = true;
         }
     }

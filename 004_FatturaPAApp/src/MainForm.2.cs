@@ -49,7 +49,7 @@ public partial class MainForm : Form
     {
         if (!requiresCompanyCheck) return;
         // Cambiare azienda reinizializza l'istanza: è vietato mentre un'operazione è in corso.
-        if (isDraftLocked || IsReadOnly || hasUnsavedLines || cancellationSource != null)
+        if (isPurchaseJobRunning || isSavingOrSending || isArchiveLoading || cancellationSource != null)
         {
             throw new UserActionException("Completa o annulla l'operazione in corso prima di cambiare azienda.");
         }
@@ -346,7 +346,7 @@ public partial class MainForm : Form
 
     private void DeleteUnsentInvoice()
     {
-        if (IsReadOnly || hasUnsavedLines)
+        if (isSavingOrSending || isArchiveLoading)
         {
             throw new UserActionException("Salva o annulla le modifiche in corso prima di eliminare una fattura.");
         }
@@ -403,7 +403,7 @@ public partial class MainForm : Form
 
     private void LoadDeliveryDocument()
     {
-        if (IsReadOnly || hasUnsavedLines || isDraftLocked)
+        if (isSavingOrSending || isArchiveLoading || isPurchaseJobRunning)
         {
             throw new UserActionException("Completa o annulla la modifica in corso prima di caricare un documento di consegna.");
         }

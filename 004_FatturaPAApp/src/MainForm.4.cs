@@ -158,7 +158,7 @@ public partial class MainForm : Form
     private void EnableSelectionActions()
     {
         // Send stays disabled while a save or send is running; the PDF and XML can still be opened.
-        sendButton.Enabled = !IsReadOnly;
+        sendButton.Enabled = !isSavingOrSending;
         openPdfButton.Enabled = true;
         openXmlButton.Enabled = true;
         UpdateStatusText();

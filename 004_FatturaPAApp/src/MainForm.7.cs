@@ -262,9 +262,9 @@ public partial class MainForm : Form
 
     private void OpenWorkContracts()
     {
-        // Opening contracts is refused while the current invoice is read-only, locked or has
-        // unsaved lines.
-        if (IsReadOnly || hasUnsavedLines || isDraftLocked)
+        // Opening contracts is refused while an invoice is being saved or sent, the archive is
+        // loading or a purchase job runs.
+        if (isSavingOrSending || isArchiveLoading || isPurchaseJobRunning)
             throw new UserActionException("Salva o annulla la fattura corrente prima di aprire i contratti lavori.");
         using var form = new WorkContractsForm(archive, appStorage.LoadCompany(), appStorage.LoadClients(), EnsureLicensed);
         if (form.ShowDialog(this) != DialogResult.OK || form.Prepared is not FatturaData prepared) return;

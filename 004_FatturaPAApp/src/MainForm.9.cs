@@ -32,8 +32,8 @@ public partial class MainForm : Form
 
     private async Task ImportPurchaseFolderAsync(Button button)
     {
-        // While isDraftLocked is set, the import is ignored without any message.
-        if (isDraftLocked)
+        // While isPurchaseJobRunning is set, the import is ignored without any message.
+        if (isPurchaseJobRunning)
         {
             return;
         }
@@ -68,17 +68,17 @@ public partial class MainForm : Form
 
     /// <summary>
     /// Loads the archive from the folder, rebuilds the year filter and reloads the list.
-    /// hasUnsavedLines serves as the busy flag, so a second call while a load is running returns
+    /// isArchiveLoading serves as the busy flag, so a second call while a load is running returns
     /// without doing anything.
     /// </summary>
     private async Task LoadArchiveAsync(bool preserveSelection, string folder)
     {
-        if (hasUnsavedLines)
+        if (isArchiveLoading)
         {
             return;
         }
 
-        hasUnsavedLines = true;
+        isArchiveLoading = true;
         CountLabel.Text = StringDecoder.Format(624469599);
         try
         {
@@ -159,7 +159,7 @@ public partial class MainForm : Form
         finally
         {
             // Cleared on every path, so a failed load does not block later ones.
-            hasUnsavedLines = false;
+            isArchiveLoading = false;
         }
     }
 

@@ -133,8 +133,8 @@ namespace FatturaPA.App
         private string SortColumn;
         private bool SortDescending;
         private bool IsRefreshing;
-        private bool IsReadOnly;
-        private bool hasUnsavedLines;
+        private bool isSavingOrSending;
+        private bool isArchiveLoading;
         private readonly Color InactiveNavColor;
         private readonly Color accentColor;
         private TextBoxHighlighter changeTracker;
@@ -148,7 +148,7 @@ namespace FatturaPA.App
         private readonly TextBox notesBox;
         private readonly Label countLabel;
         private List<PurchaseInvoice> purchaseInvoices;
-        private bool isDraftLocked;
+        private bool isPurchaseJobRunning;
         private string purchaseSortColumn;
         private bool purchaseSortDescending;
         private EditableInvoice editableInvoice;
@@ -365,7 +365,7 @@ namespace FatturaPA.App
                 // Runs only after the layout exists, because these calls read and update the
                 // controls it creates.
                 UpdateStampDutyState();
-                SetDraftState(false);
+                SetPurchaseJobRunning(false);
                 RefreshInvoiceNumberPreview(issueDatePicker.Value.Date);
             }
         }
@@ -534,9 +534,9 @@ namespace FatturaPA.App
         /// </summary>
         private void OpenForeignIntegration()
         {
-            // Refused while a draft is locked, read-only or has unsaved lines, so the window never
-            // runs alongside pending edits.
-            if (isDraftLocked || IsReadOnly || hasUnsavedLines)
+            // Refused while an invoice is being saved or sent, the archive is loading or a purchase
+            // job runs, so the window never runs alongside them.
+            if (isPurchaseJobRunning || isSavingOrSending || isArchiveLoading)
             {
                 throw new UserActionException(StringDecoder.Decode(624466187));
             }
@@ -581,9 +581,9 @@ namespace FatturaPA.App
         /// </summary>
         private void OpenInvoiceEditor(bool fromArchive, bool rejected)
         {
-            // Same guard as OpenForeignIntegration: no editing while a draft is locked, read-only
-            // or has unsaved lines.
-            if (isDraftLocked || IsReadOnly || hasUnsavedLines)
+            // Same guard as OpenForeignIntegration: no editing while a save, send, archive load or
+            // purchase job runs.
+            if (isPurchaseJobRunning || isSavingOrSending || isArchiveLoading)
             {
                 throw new UserActionException(StringDecoder.Decode(624466187));
             }
@@ -669,8 +669,8 @@ namespace FatturaPA.App
         /// </summary>
         private void OpenForeignPdfBatch()
         {
-            // Same pending-edit guard as the other integration entry points, with its own message.
-            if (isDraftLocked || IsReadOnly || hasUnsavedLines)
+            // Same busy guard as the other integration entry points, with its own message.
+            if (isPurchaseJobRunning || isSavingOrSending || isArchiveLoading)
             {
                 throw new UserActionException(StringDecoder.Decode(624466764));
             }
