@@ -709,20 +709,20 @@ public partial class MainForm
     private sealed class ExportContext
     {
         public MainForm owner = null!;
-        public string? message;
-        public string fileName = string.Empty;
-        public string? filePath;
+        public string? selectedId;
+        public string searchText = string.Empty;
+        public string? yearFilter;
         public List<ArchivedInvoice> invoices = new();
 
         internal bool Matches(ArchivedInvoice invoice) =>
-            (filePath == null || filePath == StringDecoder.Decode(624469530) || invoice.Date.Year.ToString() == filePath)
-            && (fileName.Length == 0 || new[] { invoice.Number, invoice.Customer, invoice.DocumentType, invoice.Status }
-                .Any(text => text?.IndexOf(fileName, StringComparison.CurrentCultureIgnoreCase) >= 0));
+            (yearFilter == null || yearFilter == StringDecoder.Decode(624469530) || invoice.Date.Year.ToString() == yearFilter)
+            && (searchText.Length == 0 || new[] { invoice.Number, invoice.Customer, invoice.DocumentType, invoice.Status }
+                .Any(text => text?.IndexOf(searchText, StringComparison.CurrentCultureIgnoreCase) >= 0));
 
         internal IOrderedEnumerable<ArchivedInvoice> OrderInvoices<T>(Func<ArchivedInvoice, T> key, IComparer<T>? comparer) =>
             owner.SortDescending ? invoices.OrderByDescending(key, comparer) : invoices.OrderBy(key, comparer);
 
-        internal bool IsSelected(ArchivedInvoice invoice) => invoice.Id == message;
+        internal bool IsSelected(ArchivedInvoice invoice) => invoice.Id == selectedId;
     }
 
     private sealed class InvoiceListCapture

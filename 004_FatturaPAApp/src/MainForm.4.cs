@@ -328,9 +328,9 @@ public partial class MainForm : Form
         if (IsRefreshing) return;
         // The selected id is captured before the DataSource is replaced, because rebinding changes
         // CurrentRow.
-        context.message = SelectedInvoice?.Id;
-        context.fileName = SearchBox.Text.Trim();
-        context.filePath = archiveYearCombo.SelectedItem?.ToString();
+        context.selectedId = SelectedInvoice?.Id;
+        context.searchText = SearchBox.Text.Trim();
+        context.yearFilter = archiveYearCombo.SelectedItem?.ToString();
         context.invoices = archivedInvoices.Where(context.Matches).ToList();
 
         // The issue date is the default key when SortColumn matches none of the branches. A null
@@ -367,7 +367,7 @@ public partial class MainForm : Form
 
         // The previous selection is restored by id. If it is gone, the first row is selected. With
         // an empty list, no row is selected.
-        var index = context.message == null ? -1 : context.invoices.FindIndex(context.IsSelected);
+        var index = context.selectedId == null ? -1 : context.invoices.FindIndex(context.IsSelected);
         if (index < 0 && context.invoices.Count > 0) index = 0;
         if (index >= 0) SelectGridRow(index);
 
