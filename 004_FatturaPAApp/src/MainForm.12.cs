@@ -728,18 +728,18 @@ public partial class MainForm
     private sealed class InvoiceListCapture
     {
         public MainForm Owner = null!;
-        public string Path = string.Empty;
-        public string? Label;
+        public string SearchText = string.Empty;
+        public string? SelectedKey;
         public List<PurchaseInvoice> Invoices = new();
 
         internal bool MatchesSearch(PurchaseInvoice invoice) =>
-            Path.Length == 0 || new[] { invoice.Supplier, invoice.SupplierId, invoice.Number, invoice.Type, invoice.Details }
-                .Any(text => text?.IndexOf(Path, StringComparison.CurrentCultureIgnoreCase) >= 0);
+            SearchText.Length == 0 || new[] { invoice.Supplier, invoice.SupplierId, invoice.Number, invoice.Type, invoice.Details }
+                .Any(text => text?.IndexOf(SearchText, StringComparison.CurrentCultureIgnoreCase) >= 0);
 
         internal IOrderedEnumerable<PurchaseInvoice> Order<T>(Func<PurchaseInvoice, T> key, IComparer<T>? comparer) =>
             Owner.purchaseSortDescending ? Invoices.OrderByDescending(key, comparer) : Invoices.OrderBy(key, comparer);
 
-        internal bool IsSelected(PurchaseInvoice invoice) => invoice.Key == Label;
+        internal bool IsSelected(PurchaseInvoice invoice) => invoice.Key == SelectedKey;
     }
 
     private sealed class ArchivedInvoiceCapture

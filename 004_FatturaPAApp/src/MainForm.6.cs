@@ -175,11 +175,11 @@ public partial class MainForm
         var capture = new InvoiceListCapture();
         capture.Owner = this;
         // Surrounding spaces are dropped so they do not affect matching.
-        capture.Path = purchaseSearchTextBox.Text.Trim();
+        capture.SearchText = purchaseSearchTextBox.Text.Trim();
         capture.Invoices = purchaseInvoices.Where(capture.MatchesSearch).ToList();
         // Remember the key of the current row before the data source is replaced, so the same
         // invoice can be selected again after filtering or sorting.
-        capture.Label = (purchasesGrid.CurrentRow?.DataBoundItem as PurchaseInvoice)?.Key;
+        capture.SelectedKey = (purchasesGrid.CurrentRow?.DataBoundItem as PurchaseInvoice)?.Key;
 
         IOrderedEnumerable<PurchaseInvoice> ordered;
         // purchaseSortColumn is compared with the column property names, so it holds the sort
@@ -218,7 +218,7 @@ public partial class MainForm
         // Selection rule: reselect the remembered invoice; if none was remembered or it is no
         // longer in the list, fall back to the first row; with an empty list the index stays -1
         // and nothing is selected.
-        var index = capture.Label == null ? -1 : capture.Invoices.FindIndex(capture.IsSelected);
+        var index = capture.SelectedKey == null ? -1 : capture.Invoices.FindIndex(capture.IsSelected);
         if (index < 0 && capture.Invoices.Count > 0)
             index = 0;
         if (index >= 0)
