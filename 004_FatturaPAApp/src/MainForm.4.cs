@@ -61,14 +61,14 @@ public partial class MainForm : Form
             // attached below.
             var actionButton = CreateActionButton("Applica modifiche al Paziente CUR", () => { }, false);
             actionButton.Name = "menu-campi-cur-applica";
-            actionButton.Click += OnAsyncCommandClick;
+            actionButton.Click += OnSdiConfigClick;
             actions.Controls.Add(actionButton);
             // ResetButton is a shared field that is restyled and retitled here. A control has a
             // single parent, so adding it to this panel removes it from any earlier one.
             StyleButton(ResetButton, false);
             ResetButton.Text = "Ripristina XML ereditato";
             actions.Controls.Add(ResetButton);
-            actions.Controls.Add(CreateActionButton("Aggiorna menu CUR", RefreshLines, false));
+            actions.Controls.Add(CreateActionButton("Aggiorna menu CUR", ShowReceiptMailbox, false));
             var exportButton = CreateActionButton("Copia XML CUR", ShowConservationDialog, false);
             exportButton.Name = "menu-campi-cur-esporta-xml";
             actions.Controls.Add(exportButton);
@@ -82,7 +82,7 @@ public partial class MainForm : Form
             actions.WrapContents = true;
             actions.Controls.Add(CreateActionButton(StringDecoder.Decode(624451269), OpenHelpPage, false));
             actions.Controls.Add(CreateActionButton(StringDecoder.Decode(624574133), ShowClientOptions, false));
-            actions.Controls.Add(CreateActionButton(StringDecoder.Decode(624573318), NotifyPendingChanges, false));
+            actions.Controls.Add(CreateActionButton(StringDecoder.Decode(624573318), ShowInvoicePage, false));
             actions.WrapContents = true;
             lookup.Values = new Dictionary<string, string>
             {
@@ -294,12 +294,12 @@ public partial class MainForm : Form
         reverseButton.Name = StringDecoder.Decode(624450248);
         page.ButtonLayout.Controls.Add(reverseButton);
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624450214), page.RunSelectionAction, false));
-        page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624450239), StartFetchAsync, false));
+        page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624450239), ImportReceiptFiles, false));
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624468115), StartSyncAsync, false));
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624560255), page.RunLayoutAction, false));
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624464655), page.RunPrimaryAction, false));
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624451837), PickInvoiceFile, false));
-        page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624450194), RunBackgroundTasks, false));
+        page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624450194), CreateSimulatedInvoice, false));
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624450153), page.RunExtraAction, false));
         page.ButtonLayout.Controls.Add(CreateActionButton(StringDecoder.Decode(624463170), ShowPecEvents, false));
         var exportArchiveButton = new Button { Text = "Esporta fatture" };

@@ -353,7 +353,7 @@ namespace FatturaPA.App
             dialog.ShowDialog(this);
         }
         private void RefreshLines() { ShowReceiptMailbox(); }
-        private void NotifyPendingChanges() { ShowPage(StringTable.Get(624474070)); }
+        private void ShowInvoicePage() { ShowPage(StringTable.Get(624474070)); }
         private bool MatchesArchivedSimulation(ArchivedInvoice archived)
         {
             return archived.IsSimulation && archived.Id == InvoiceArchive.Identity(editableInvoice.Path);
