@@ -3,6 +3,6 @@
 # display). Arguments go to the program (the first one is the company id, "default" when none).
 set -euo pipefail
 cd "$(dirname "$0")"
-exe=004_FatturaPAApp/bin/Debug/net48/FatturaPEC.exe
-[ -f "$exe" ] || dotnet build 004_FatturaPAApp/FatturaPA.App.csproj -nologo -v:q
+exe=FatturaPA.App/bin/Debug/net48/FatturaPEC.exe
+[ -f "$exe" ] || dotnet build FatturaPA.App/FatturaPA.App.csproj -nologo -v:q
 if [ -n "${DISPLAY:-}" ]; then exec mono "$exe" "$@"; else exec xvfb-run -a -s "-screen 0 1400x900x24" mono "$exe" "$@"; fi
