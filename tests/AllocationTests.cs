@@ -25,7 +25,7 @@ public class AllocationTests
 
     static string Vat() => "0" + Rng.Next(100000000, 999999999).ToString() + "0";
 
-    /// <summary>J27: an advance portion on a TD24 invoice is deducted from its totals and its metadata is written into the XML and read back.</summary>
+    /// <summary>An advance portion on a TD24 invoice is deducted from its totals and its metadata is written into the XML and read back.</summary>
     [Fact]
     public void AdvanceDeductionIsWrittenAndReadBack()
     {
@@ -44,7 +44,7 @@ public class AllocationTests
         Assert.True(back[0].IsPartial);
     }
 
-    /// <summary>J27: an advance with a withholding taken in full is the whole advance, its withholding rate kept.</summary>
+    /// <summary>An advance with a withholding taken in full is the whole advance, its withholding rate kept.</summary>
     [Fact]
     public void AdvanceWithAWithholdingIsTakenInFull()
     {
@@ -57,7 +57,7 @@ public class AllocationTests
         Assert.Equal(20m, Assert.Single(portion.Withholdings).Rate);
     }
 
-    /// <summary>J27: a portion whose per-rate shares round up still deducts exactly the net asked for.</summary>
+    /// <summary>A portion whose per-rate shares round up still deducts exactly the net asked for.</summary>
     [Fact]
     public void AdvancePortionKeepsTheNetAskedFor()
     {
@@ -68,7 +68,7 @@ public class AllocationTests
         Assert.Equal(200m, PartialAdvanceLedger.Select(advance, advance, 200m).Net);
     }
 
-    /// <summary>J27: advances with the same number from different years (numbering restarts) are both deducted.</summary>
+    /// <summary>Advances with the same number from different years (numbering restarts) are both deducted.</summary>
     [Fact]
     public void AdvancesWithTheSameNumberFromDifferentYearsAreTaken()
     {
@@ -107,7 +107,7 @@ public class AllocationTests
         Assert.Throws<UserActionException>(() => InvoicedAdvanceRules.FromInvoice(carrying, new string('E', 64)));
     }
 
-    /// <summary>J25: the note percentage must lie in (0, 100] with two decimals; it is refused before any file is read.</summary>
+    /// <summary>The note percentage must lie in (0, 100] with two decimals; it is refused before any file is read.</summary>
     [Theory]
     [InlineData(0)]
     [InlineData(100.01)]
@@ -118,7 +118,7 @@ public class AllocationTests
         Assert.Contains("percentuale", error.Message);
     }
 
-    /// <summary>J26: a cumulative credit note needs at least two credit notes.</summary>
+    /// <summary>A cumulative credit note needs at least two credit notes.</summary>
     [Fact]
     public void CumulativeCreditNeedsTwoCreditNotes()
     {
@@ -127,7 +127,7 @@ public class AllocationTests
         Assert.Throws<UserActionException>(() => AllocationNoteLedger.PrepareCumulative(InvoiceArchive.Default(), new[] { credit }, "", DateTime.Today, "Storno"));
     }
 
-    /// <summary>J25: the note's data written into the XML in several parts (over 200000 bytes) read back whole.</summary>
+    /// <summary>The note's data written into the XML in several parts (over 200000 bytes) read back whole.</summary>
     [Fact]
     public void LargeNoteDataIsReadBack()
     {
@@ -156,11 +156,11 @@ public class AllocationTests
 
     static Button Archive(MainForm form, int caption) => MainWindowTests.All(form).OfType<Button>().First(b => b.Text == StringDecoder.Get(caption));
 
-    /// <summary>J25: from the archive, the note on a delivered TD26 opens the note dialog, which reads the source's budget; a TD26 that deducts no advance has none and is refused.</summary>
+    /// <summary>From the archive, the note on a delivered TD26 opens the note dialog, which reads the source's budget; a TD26 that deducts no advance has none and is refused.</summary>
     [Fact]
     public void AllocationNoteOnATD26WithoutAdvancesIsRefused()
     {
-        var name = Jobs.NewClient("J25");
+        var name = Jobs.NewClient("Note");
         MainWindowTests.Run(form =>
         {
             var source = SaveArchived(form, "TD26", name);
@@ -170,7 +170,7 @@ public class AllocationTests
         }, interactive: false);
     }
 
-    /// <summary>J27: the advances dialog turns the net typed on a row into a partial portion, handed on at once so the totals follow; the per-rate dialog wants its confirmation ticked.</summary>
+    /// <summary>The advances dialog turns the net typed on a row into a partial portion, handed on at once so the totals follow; the per-rate dialog wants its confirmation ticked.</summary>
     [Fact]
     public void AdvanceDialogTakesTheNetTypedOnEachRow()
     {
@@ -184,11 +184,11 @@ public class AllocationTests
         Assert.Throws<UserActionException>(() => components.Build());
     }
 
-    /// <summary>J26: the archive's cumulative credit button offers the client's other invoices; the variation of a plain invoice is refused (the note kind and type compared are hidden strings).</summary>
+    /// <summary>The archive's cumulative credit button offers the client's other invoices; the variation of a plain invoice is refused (the note kind and type compared are hidden strings).</summary>
     [Fact]
     public void CumulativeCreditOfTheArchiveOffersTheClientsInvoices()
     {
-        var name = Jobs.NewClient("J26");
+        var name = Jobs.NewClient("Cumulative");
         MainWindowTests.Run(form =>
         {
             var first = SaveArchived(form, "TD01", name);

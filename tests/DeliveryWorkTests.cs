@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FatturaPA.Tests;
 
-/// <summary>Delivery notes (J28), work contracts and SAL (J29), professional-work review (J30), behind the licence gate.</summary>
+/// <summary>Delivery notes, work contracts and SAL, professional-work review, behind the licence gate.</summary>
 public class DeliveryWorkTests
 {
     public DeliveryWorkTests() => _ = TestRoots.Root;

@@ -6,7 +6,7 @@ using Xunit;
 namespace FatturaPA.Tests;
 
 /// <summary>
-/// J6: the side dialogs of the invoice editor, opened from the editor page's buttons; each one's
+/// The side dialogs of the invoice editor, opened from the editor page's buttons; each one's
 /// effect is read back from the XML the editor page's save button writes.
 /// </summary>
 public class EditorDialogsTests
@@ -71,7 +71,7 @@ public class EditorDialogsTests
     static XDocument Edit(Action<MainForm, DataGridView> act, string type = "TD01", bool save = true)
     {
         MainWindowJobsTests.SaveCompany();
-        var name = "Cliente J6 " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var name = "Cliente dialoghi " + Guid.NewGuid().ToString("N").Substring(0, 6);
         MainWindowJobsTests.SaveClient(name);
         XDocument? xml = null;
         MainWindowTests.Run(form =>

@@ -73,7 +73,7 @@ public class ForeignPdfTests
     }
 
     [Fact]
-    public void J33_BatchReadsATextAndAScannedPdfIntoDraftsAndPreparesTheirXml()
+    public void BatchReadsATextAndAScannedPdfIntoDraftsAndPreparesTheirXml()
     {
         var work = Work(); var archive = new InvoiceArchive(Path.Combine(work, "Archivio"));
         var folder = Directory.CreateDirectory(Path.Combine(work, "pdf")).FullName;
@@ -108,7 +108,7 @@ public class ForeignPdfTests
     }
 
     [Fact]
-    public void J34_ApprovalTeachesSupplierAndFormatUsedOnTheNextPdfUntilForgottenAndBlocked()
+    public void ApprovalTeachesSupplierAndFormatUsedOnTheNextPdfUntilForgottenAndBlocked()
     {
         var work = Work(); var archive = new InvoiceArchive(Path.Combine(work, "Archivio"));
         var drafts = new ForeignPdfDrafts(Path.Combine(work, "bozze"), Issuer, archive);

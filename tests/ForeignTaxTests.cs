@@ -26,7 +26,7 @@ public class ForeignTaxTests
     }
 
     [Fact]
-    public void J31_SelfInvoiceIsSavedWithXmlPdfAndSnapshotInTheArchive()
+    public void SelfInvoiceIsSavedWithXmlPdfAndSnapshotInTheArchive()
     {
         var archive = NewArchive();
         var path = ForeignIntegrationDocuments.Save(archive, Integration(), Out(archive));
@@ -36,7 +36,7 @@ public class ForeignTaxTests
     }
 
     [Fact]
-    public void J31_SelfInvoiceIsSavedBesideACreditNoteToAConsumer()
+    public void SelfInvoiceIsSavedBesideACreditNoteToAConsumer()
     {
         var archive = NewArchive();
         var consumer = new Client { Nome = "Mario", Cognome = "Rossi", CodiceFiscale = "RSSMRA85T10A562S", Indirizzo = "Via Po 2", CAP = "10100", Comune = "Torino", Provincia = "TO", Nazione = "IT", CodiceDestinatario = "0000000" };
@@ -50,7 +50,7 @@ public class ForeignTaxTests
     }
 
     [Fact]
-    public void J31_SelfInvoiceFromTheArchiveOpensInTheIntegrationForm()
+    public void SelfInvoiceFromTheArchiveOpensInTheIntegrationForm()
     {
         MainWindowJobsTests.SaveCompany();
         var archive = InvoiceArchive.Default();
@@ -70,7 +70,7 @@ public class ForeignTaxTests
     [InlineData("", "Soggetto estero")]
     [InlineData("IT", "Soggetto estero")]
     [InlineData("US", null)]
-    public void J31_SupplierCountryIsRequiredAndForeign(string country, string? refusal)
+    public void SupplierCountryIsRequiredAndForeign(string country, string? refusal)
     {
         var error = Record.Exception(() => ForeignIntegration.Validate(Integration(country)));
         if (refusal is null) Assert.Null(error); else Assert.StartsWith(refusal, error!.Message);
@@ -84,7 +84,7 @@ public class ForeignTaxTests
     }
 
     [Fact]
-    public void J35_CorrectionReversesThenReplacesTheAcceptedIntegration()
+    public void CorrectionReversesThenReplacesTheAcceptedIntegration()
     {
         var archive = NewArchive(); var output = Out(archive);
         var original = Accept(archive, ForeignIntegrationDocuments.Save(archive, Integration(), output));
@@ -103,7 +103,7 @@ public class ForeignTaxTests
     static string Repository([System.Runtime.CompilerServices.CallerFilePath] string file = "") => Path.GetDirectoryName(Path.GetDirectoryName(file))!;
 
     [Fact]
-    public void J32_FormFillsTheEcbRateFromTheStandInFeed()
+    public void FormFillsTheEcbRateFromTheStandInFeed()
     {
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); listener.Start();
         var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
@@ -130,7 +130,7 @@ public class ForeignTaxTests
     [InlineData(7, true)]
     [InlineData(8, false)]
     [InlineData(0, true)]
-    public void J32_RateDateMayBeAtMostSevenDaysOld(int age, bool accepted)
+    public void RateDateMayBeAtMostSevenDaysOld(int age, bool accepted)
     {
         var xml = System.Text.Encoding.UTF8.GetBytes("<gesmes:Envelope xmlns:gesmes=\"http://www.gesmes.org/xml/2002-08-01\" xmlns=\"http://www.ecb.int/vocabulary/2002-08-01/eurofxref\"><Cube>" +
             $"<Cube time=\"{DateTime.Today.AddDays(-age):yyyy-MM-dd}\"><Cube currency=\"PLN\" rate=\"4.3\"/></Cube></Cube></gesmes:Envelope>");
@@ -166,7 +166,7 @@ public class ForeignTaxTests
     }
 
     [Fact]
-    public void J36_ReverseChargeSelfInvoiceIsBuiltFromThePurchaseAndSaved()
+    public void ReverseChargeSelfInvoiceIsBuiltFromThePurchaseAndSaved()
     {
         var archive = NewArchive();
         using var form = ReverseChargeForm(archive, "N6.3");
@@ -176,7 +176,7 @@ public class ForeignTaxTests
     }
 
     [Fact]
-    public void J36_SecondSelfInvoiceForTheSamePurchaseIsRefused()
+    public void SecondSelfInvoiceForTheSamePurchaseIsRefused()
     {
         var archive = NewArchive();
         using var form = ReverseChargeForm(archive, "N6.3");
@@ -187,7 +187,7 @@ public class ForeignTaxTests
     }
 
     [Fact]
-    public void J36_SavedSelfInvoiceOpensAgainFromTheArchivePage()
+    public void SavedSelfInvoiceOpensAgainFromTheArchivePage()
     {
         MainWindowJobsTests.SaveCompany();
         var archive = InvoiceArchive.Default();
@@ -196,7 +196,7 @@ public class ForeignTaxTests
     }
 
     [Fact]
-    public void J36_PurchaseWithoutReverseChargeIsRefused()
+    public void PurchaseWithoutReverseChargeIsRefused()
     {
         var archive = NewArchive();
         using var form = ReverseChargeForm(archive, string.Empty);
@@ -204,7 +204,7 @@ public class ForeignTaxTests
     }
 
     [Fact]
-    public void J37_RavvedimentoCreatesTheInvoiceTheF24AndTheDossier()
+    public void RavvedimentoCreatesTheInvoiceTheF24AndTheDossier()
     {
         var archive = NewArchive();
         var data = ReverseChargePurchase(string.Empty, true);
@@ -224,7 +224,7 @@ public class ForeignTaxTests
         Assert.StartsWith("PK", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(zip), 0, 2));
     }
     [Fact]
-    public void J37_NewInvoiceKeepsTheCentsAndIsExportedToTheOfferedPlace()
+    public void NewInvoiceKeepsTheCentsAndIsExportedToTheOfferedPlace()
     {
         var archive = NewArchive();
         var xmlPath = Path.Combine(Out(archive), "IT01234567897_R" + Guid.NewGuid().ToString("N")[..4] + ".xml");

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace FatturaPA.Tests;
 
-/// <summary>Licence (in force), purchase, renewal, updates, legal terms, support report, client lookup and import, fiscal code (J38-J44).</summary>
+/// <summary>Licence (in force), purchase, renewal, updates, legal terms, support report, client lookup and import, fiscal code.</summary>
 public class LicenceClientsTests
 {
     public LicenceClientsTests() => _ = TestRoots.Root;

@@ -62,11 +62,11 @@ public class MainWindowJobsTests
 
     static readonly Random Rng = new();
 
-    /// <summary>Saves the company and a client named after the job, with a VAT number of its own so the archive holds no other invoice of it; returns the name.</summary>
-    internal static string NewClient(string job)
+    /// <summary>Saves the company and a client named after <paramref name="label"/>, with a VAT number of its own so the archive holds no other invoice of it; returns the name.</summary>
+    internal static string NewClient(string label)
     {
         SaveCompany();
-        var name = "Cliente " + job + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
+        var name = "Cliente " + label + " " + Guid.NewGuid().ToString("N").Substring(0, 6);
         var digits = Rng.Next(100000000, 999999999).ToString() + "1";
         var sum = digits.Select((c, i) => i % 2 == 0 ? c - '0' : (c - '0') * 2 % 10 + (c - '0') * 2 / 10).Sum();
         SaveClient(name, digits + (10 - sum % 10) % 10);
@@ -107,7 +107,7 @@ public class MainWindowJobsTests
     [Fact]
     public void NewInvoiceWritesXmlAndPdfCommitsTheNumberAndArchivesIt()
     {
-        var name = NewClient("J5");
+        var name = NewClient("Editor");
         MainWindowTests.Run(form =>
         {
             var year = DateTime.Today.Year;
@@ -205,7 +205,7 @@ public class MainWindowJobsTests
     [Fact]
     public void InvoiceStartedFromTheClientFormKeepsThePageAddressAndIsSaved()
     {
-        var name = NewClient("J43");
+        var name = NewClient("Lookup");
         MainWindowTests.Run(form =>
         {
             Show(form, 624474070);
@@ -251,7 +251,7 @@ public class MainWindowJobsTests
     [Fact]
     public void ArchivePageListsSavedInvoicesFiltersAndDeletesAnUnsentOne()
     {
-        var name = NewClient("J10");
+        var name = NewClient("Delete");
         MainWindowTests.Run(form =>
         {
             var (first, second) = SaveTwoInvoices(form, name, DateTime.Today.AddHours(1), DateTime.Today.AddHours(2));
@@ -271,7 +271,7 @@ public class MainWindowJobsTests
     [Fact]
     public void ArchivedInvoiceIsEditedAndSavedUnderItsNumber()
     {
-        var name = NewClient("J9");
+        var name = NewClient("Edit");
         MainWindowTests.Run(form =>
         {
             Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
@@ -333,7 +333,7 @@ public class MainWindowJobsTests
     [InlineData(false, "Fattura non valida")]
     public void AnXmlFilePickedFromTheArchivePageIsValidatedAndReported(bool valid, string heading)
     {
-        var name = NewClient("J7");
+        var name = NewClient("Validate");
         MainWindowTests.Run(form =>
         {
             Find<DateTimePicker>(form, "issueDatePicker").Value = DateTime.Today.AddHours(1);
@@ -357,7 +357,7 @@ public class MainWindowJobsTests
     [Fact]
     public void ArchivePageSortsFiltersByYearAndShowsDetails()
     {
-        var name = NewClient("J8");
+        var name = NewClient("Archive");
         MainWindowTests.Run(form =>
         {
             var (old, recent) = SaveTwoInvoices(form, name, DateTime.Today.AddYears(-1), DateTime.Today.AddHours(1));

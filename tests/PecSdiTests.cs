@@ -89,14 +89,14 @@ public class PecSdiTests
     }
 
     /// <summary>
-    /// J14 as the user goes behind the gate: the SdI account and a client saved, an invoice saved in the
+    /// An invoice sent as the user sends it, behind the gate: the SdI account and a client saved, an invoice saved in the
     /// editor and sent with its send button (<paramref name="beforeSend"/> runs on the saved XML first),
     /// then <paramref name="then"/> in the same window; returns the XML sent.
     /// </summary>
-    internal static string SaveAndSend(string job, Action<MainForm, string>? then = null, Action<string>? beforeSend = null)
+    internal static string SaveAndSend(string label, Action<MainForm, string>? then = null, Action<string>? beforeSend = null)
     {
         SdiConfigManager.Save(Account());
-        var client = MainWindowJobsTests.NewClient(job);
+        var client = MainWindowJobsTests.NewClient(label);
         string xml = null!;
         MainWindowTests.Run(form =>
         {
@@ -229,7 +229,7 @@ public class PecSdiTests
     [Fact]
     public void InvoiceSavedInTheEditorIsSentToTheSdiAndDeliveredByPec()
     {
-        var xml = SaveAndSend("J14");
+        var xml = SaveAndSend("Send");
         var archive = InvoiceArchive.Default();
         var invoice = archive.Load().Single(i => i.XmlPath == xml);
         var events = archive.Events().Where(e => e.InvoiceId == invoice.Id).ToList();
@@ -246,7 +246,7 @@ public class PecSdiTests
     [Fact]
     public async Task MailboxReceiptsMoveTheArchiveToDelivered()
     {
-        var xml = SaveAndSend("J15");
+        var xml = SaveAndSend("Receipt");
         var archive = InvoiceArchive.Default();
         var summary = await new PecReceiptReader(archive).ReadMailboxAsync(Mailbox(), Account(), DateTime.Today, CancellationToken.None);
         Assert.StartsWith("Lettura completata", summary);
@@ -274,7 +274,7 @@ public class PecSdiTests
     [Fact]
     public void RejectedFileNameIsCorrectedAndSentAgain()
     {
-        SaveAndSend("J17", (form, xml) =>
+        SaveAndSend("Rejection", (form, xml) =>
         {
             var archive = InvoiceArchive.Default();
             var invoice = archive.Load().Single(i => i.XmlPath == xml);
@@ -302,7 +302,7 @@ public class PecSdiTests
     [Fact]
     public void RejectedInvoiceIsCorrectedInTheEditorAsANewTransmission()
     {
-        SaveAndSend("J17", (form, xml) =>
+        SaveAndSend("Rejection", (form, xml) =>
         {
             var archive = InvoiceArchive.Default();
             var invoice = archive.Load().Single(i => i.XmlPath == xml);
@@ -334,7 +334,7 @@ public class PecSdiTests
     [Fact]
     public void ChosenPecNotificationOfAnInvoiceIsShown()
     {
-        SaveAndSend("J8", (form, xml) =>
+        SaveAndSend("Archive", (form, xml) =>
         {
             var archive = InvoiceArchive.Default();
             var sent = archive.Events().Single(e => e.InvoiceId == archive.Load().Single(i => i.XmlPath == xml).Id && e.Kind == PecProtocol.Submitted);
@@ -362,7 +362,7 @@ public class PecSdiTests
     [Fact]
     public void PecViewerListsTheMailboxAndTheSdiMessages()
     {
-        var xml = SaveAndSend("J16");
+        var xml = SaveAndSend("Viewer");
         var root = Path.Combine(TestRoots.Root, Guid.NewGuid().ToString("N"));
         using var form = new PecViewerForm(Mailbox(), Account(), root, "Ditta Prova");
         var cache = new PecMessageCache(root, "localhost", 993, Company);

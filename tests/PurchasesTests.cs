@@ -115,7 +115,7 @@ public class PurchasesTests
         ((IEnumerable<PurchaseInvoice>)Find<DataGridView>(form, StringDecoder.Get(624446729)).DataSource).ToList();
 
     [Fact]
-    public void J22_FolderImportListsSearchesSortsAndReportsABrokenFile()
+    public void FolderImportListsSearchesSortsAndReportsABrokenFile()
     {
         string a = Number(), b = Number(), c = Number();
         var folder = Folder(($"IT11111111115_{a}.xml", Invoice(a)), ($"IT11111111115_{b}.xml.p7m", Signed(Invoice(b))),
@@ -148,7 +148,7 @@ public class PurchasesTests
     }
 
     [Fact]
-    public void J23_MailboxFormImportsAnSdiDeliveryAndAZipWithTheirMetadata()
+    public void MailboxFormImportsAnSdiDeliveryAndAZipWithTheirMetadata()
     {
         _ = PecSdiTests.Started.Value;
         string a = Number(), b = Number();
@@ -195,7 +195,7 @@ public class PurchasesTests
     }
 
     [Fact]
-    public void J24_AdeFormPreparesSchemaValidRequestsKeepsTheirHistoryAndImportsADelivery()
+    public void AdeFormPreparesSchemaValidRequestsKeepsTheirHistoryAndImportsADelivery()
     {
         // A delivered zip of the AdE: an invoice with its metadata and a signed one.
         string a = Number(), b = Number();
@@ -255,7 +255,7 @@ public class PurchasesTests
     }
 
     [Fact]
-    public void J24_RequestChosenInTheHistoryIsTheOneReused()
+    public void RequestChosenInTheHistoryIsTheOneReused()
     {
         string? first = null, reused = null;
         var step = 0;
