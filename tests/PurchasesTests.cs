@@ -286,6 +286,8 @@ public class PurchasesTests
             }
             return false;
         }));
+        // The prepared requests are removed, as another test prepares the same period with none in its history.
+        Directory.Delete(Path.GetDirectoryName(first)!, true);
         Assert.Equal(first, reused);
     }
 
