@@ -85,7 +85,7 @@ public partial class MainForm
         var list = new ListBox { Dock = DockStyle.Fill };
         foreach (var item in events) list.Items.Add($"{item.At:G} - {item.Kind} - {item.Recipient}");
         list.SelectedIndex = 0;
-        var open = CreateActionButton("Apri messaggio", async () => { var chosen = events[Math.Max(list.SelectedIndex, 0)]; if (File.Exists(chosen.EvidencePath)) ReceiptPreview.Show(this, chosen.EvidencePath); else await OpenPecMessageForSelectedInvoiceAsync(chosen.MessageId); }, false);
+        var open = CreateActionButton("Apri messaggio", async () => await OpenPecMessageForSelectedInvoiceAsync(events[Math.Max(list.SelectedIndex, 0)]), false);
         open.Dock = DockStyle.Bottom;
         chooser.Controls.Add(list);
         chooser.Controls.Add(open);

@@ -615,14 +615,14 @@ public partial class MainForm : Form
     }
 
     private void OpenInternalReverseFromArchive() => OpenInternalReverseCharge(true, false);
-    private Task OpenPecMessageForSelectedInvoiceAsync(string reference)
+    private Task OpenPecMessageForSelectedInvoiceAsync(PecEvent chosen)
     {
-        // A stored receipt of that message is shown; without one the PEC viewer opens on the mailbox.
-        var evidence = archive.Events().LastOrDefault(e => e.MessageId == reference && File.Exists(e.EvidencePath));
+        // The chosen event's stored receipt is shown, else the latest stored one of its message; without
+        // one the PEC viewer opens on the mailbox. Every event of one send shares its Message-ID.
+        var evidence = File.Exists(chosen.EvidencePath) ? chosen : archive.Events().LastOrDefault(e => e.MessageId == chosen.MessageId && File.Exists(e.EvidencePath));
         if (evidence != null) ReceiptPreview.Show(this, evidence.EvidencePath); else OpenReceiptMailbox();
         return Task.CompletedTask;
     }
-    private string GetLatestMessageReferenceForSelectedInvoice() => archive.Events().LastOrDefault(e => e.InvoiceId == SelectedInvoice?.Id && !string.IsNullOrWhiteSpace(e.MessageId))?.MessageId ?? string.Empty;
     private void OnAsyncCommandClick(object? sender, EventArgs e) => OnSdiConfigClick(sender, e);
     private async Task ImportPurchaseFilesAsync(Button button, string[] paths)
     {
