@@ -55,10 +55,10 @@ void ShowSelectedMessageSafe()=>Run(ShowSelectedMessage);
 void ApplyFilter(){var q=searchBox.Text.Trim();grid.DataSource=cache.Load().Where(m=>(kindBox.SelectedIndex==0)==m.PecEvent&&(kindBox.SelectedIndex!=1||m.Sdi)&&(folderBox.SelectedIndex==0||m.Folder==(string)folderBox.SelectedItem)&&m.LocalDate>=sinceDate.Value.Date&&(q.Length==0||m.Search.Contains(q,StringComparison.OrdinalIgnoreCase))).OrderByDescending(m=>m.LocalDate).ToList();}
 /// <summary>
 /// The fetch button and folder box stay disabled while reading, so the folder passed in cannot
-/// change mid-run. The folder list is then rebuilt as when the form opens, index 0 first and the
-/// reader's folders after it, and the previous choice reselected (index 0 when it is gone).
+/// change mid-run. The reader's folders then replace those after index 0, which the form set when it
+/// opened, and the previous choice is reselected (index 0 when it is gone).
 /// </summary>
-async Task FetchAsync(){cts=new();fetchButton.Enabled=false;cancelButton.Enabled=true;folderBox.Enabled=false;var selected=(string?)folderBox.SelectedItem;try{var folders=await PecViewerReader.ReadAsync(mailbox,config,cache,selected,sinceDate.Value,new Progress<string>(SetStatus),cts.Token);folderBox.Items.Clear();folderBox.Items.Add(string.IsNullOrWhiteSpace(mailbox.Folder)?"Tutte le cartelle":mailbox.Folder);foreach(var folder in folders)if(!folderBox.Items.Contains(folder))folderBox.Items.Add(folder);folderBox.SelectedItem=selected;if(folderBox.SelectedIndex<0)folderBox.SelectedIndex=0;}catch(OperationCanceledException){statusLabel.Text="Operazione annullata";}catch(Exception e){statusLabel.Text="Errore: "+e.Message;}finally{cts.Dispose();cts=null;fetchButton.Enabled=true;cancelButton.Enabled=false;folderBox.Enabled=true;RefreshList();}}
+async Task FetchAsync(){cts=new();fetchButton.Enabled=false;cancelButton.Enabled=true;folderBox.Enabled=false;var selected=(string?)folderBox.SelectedItem;try{var folders=await PecViewerReader.ReadAsync(mailbox,config,cache,selected,sinceDate.Value,new Progress<string>(SetStatus),cts.Token);while(folderBox.Items.Count>1)folderBox.Items.RemoveAt(1);foreach(var folder in folders)if(!folderBox.Items.Contains(folder))folderBox.Items.Add(folder);folderBox.SelectedItem=selected;if(folderBox.SelectedIndex<0)folderBox.SelectedIndex=0;}catch(OperationCanceledException){statusLabel.Text="Operazione annullata";}catch(Exception e){statusLabel.Text="Errore: "+e.Message;}finally{cts.Dispose();cts=null;fetchButton.Enabled=true;cancelButton.Enabled=false;folderBox.Enabled=true;RefreshList();}}
 /// <summary>
 /// The previous PDF preview is cleared before a new one loads. Non-PDF files or an empty selection
 /// return to the summary tab.
