@@ -118,4 +118,12 @@ public class CoreRuleTests
         Assert.Equal(275.22m, invoice.Totale);
         Assert.Equal(275.22m, invoice.NetPayable);
     }
+
+    [Fact]
+    public void VatOfASummaryIsTakenOnItsTaxableTotal()
+    {
+        var invoice = new FatturaData();
+        for (var n = 1; n <= 6; n++) invoice.Linee.Add(new Linea { Numero = n, Descrizione = "Penna", Quantita = 1, PrezzoUnitario = 1.15m, AliquotaIva = 22m });
+        Assert.Equal(new VatSummary(22m, "", 6.90m, 1.52m, ""), Assert.Single(invoice.VatSummaries()));
+    }
 }

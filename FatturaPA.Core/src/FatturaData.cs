@@ -218,7 +218,7 @@ namespace FatturaPA.Core
                 .Select(g => new VatSummary(
                     g.Key.AliquotaIva, g.Key.Natura,
                     g.Sum(x => x.Imponibile),
-                    g.Sum(x => RoundAmount(x.AliquotaIva * x.Imponibile / 100)),
+                    RoundAmount(g.Key.AliquotaIva * g.Sum(x => x.Imponibile) / 100),
                     g.Key.Natura == "N2.2" && includeAutomaticReferences
                         ? FatturaData.ForfaitReference
                         : g.Select(x => x.Riferimento).FirstOrDefault(reference => !string.IsNullOrWhiteSpace(reference)) ?? string.Empty
