@@ -190,7 +190,7 @@ public sealed partial class ForeignVariation
         if (OriginalLines.Count == 0 || OriginalLines.Count > 1000 ||
             OriginalLines.Any(l => l.Description.Length ==0 || l.Description.Length > 1000 || l.Quantity <= 0 ||
                 l.VatRate < 0 || !ValidRate(l.VatRate) || l.Code?.Any(char.IsControl) == true) ||
-            (OriginalLines.Any(l => l.Unit?.Any(char.IsControl) == true) && OriginalLines.Any(l => l.Code?.Length > 35)))
+            OriginalLines.Any(l => l.Unit?.Any(char.IsControl) == true) || OriginalLines.Any(l => l.Code?.Length > 35))
             throw new InvalidOperationException("Righe originali in valuta non valide");
         // The total is optional. When set, it must be non-zero, negative only for 18.3, and have
         // at most 8 decimals.
