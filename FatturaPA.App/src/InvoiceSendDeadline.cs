@@ -51,7 +51,7 @@ public static class InvoiceSendDeadline
         if (!string.IsNullOrEmpty(invoice.CorrectionOfId))
             return new InvoiceDeadlineNotice(null, $"{baseMessage} È una correzione.");
         // An invoice that already reached SdI is not re-sent.
-        if (prior.Any(e => e.Kind is PecEventType.Accettazione or PecEventType.SdiOk or PecEventType.SdiErrore))
+        if (prior.Any(e => e.Kind is PecEventType.Accettazione or PecEventType.SdiOk))
             return new InvoiceDeadlineNotice(due, $"{baseMessage} È agli atti (confermato da Sdi).");
         if (!due.HasValue)
             return new InvoiceDeadlineNotice(null, $"{baseMessage} Non risultano consegnate al Sistema di Interscambio.");
