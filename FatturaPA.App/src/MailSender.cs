@@ -86,9 +86,9 @@ internal static class MailSender {
         using var client = new SmtpClient(protocolLogger);
         // Milliseconds: 90 seconds per operation.
         client.Timeout = 90_000;
+        await client.ConnectAsync(cfg.Host, cfg.Port, socketOptions);
         client.AuthenticationMechanisms.Remove("NTLM");
         client.AuthenticationMechanisms.Remove("XOAUTH2");
-        await client.ConnectAsync(cfg.Host, cfg.Port, socketOptions);
         DiagnosticLogger.Append($"SMTP connected: IsSecure={client.IsSecure} protocol={client.SslProtocol}");
         await client.AuthenticateAsync(cfg.User, cfg.GetPassword());
         DiagnosticLogger.Append("SMTP authenticated");
