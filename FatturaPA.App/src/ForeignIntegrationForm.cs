@@ -951,7 +951,7 @@ public sealed partial class ForeignIntegrationForm : Form
       // the date basis then becomes "InvoiceDate".
       if ( c is not null && currency.Text == linkedInvoice.ForeignIntegration.SourceCurrency
          && rate.Value == 0 )
-      { rate.Value = c.UnitsPerEuro; rateDate.Value = c.RateDate;
+      { rate.Value = Math.Clamp(c.UnitsPerEuro, 0, rate.Maximum); if ( c.RateDate != default ) rateDate.Value = c.RateDate;
         rateSource.Text = c.RateSource; previousDateReason.Text = c.PreviousDateReason;
         dateBasis.SelectedIndex = 2; }
       variationOutcome.Text = $"Variazioni estere esistenti: {variation.InvoiceNumber}/{
