@@ -76,6 +76,28 @@ public class ForeignTaxTests
         if (refusal is null) Assert.Null(error); else Assert.StartsWith(refusal, error!.Message);
     }
 
+    [Fact]
+    public void SelfInvoiceInChileanPesosIsSaved()
+    {
+        var archive = NewArchive();
+        var data = Integration();
+        data.ForeignIntegration.SourceCurrency = "CLP";
+        data.ForeignIntegration.CurrencyConversion = new ForeignCurrencyConversion { UnitsPerEuro = 1000m, RateDate = data.ForeignIntegration.OperationAt, RateSource = "BCE", Reviewed = true,
+            Lines = [new ForeignCurrencyLine { Description = "Consulenza", UnitPrice = 1_000_000m, VatRate = 22 }] };
+        Assert.True(File.Exists(ForeignIntegrationDocuments.Save(archive, data, Out(archive))));
+    }
+
+    [Theory]
+    [InlineData("pz\t", null)]
+    [InlineData("pz", "CODICE-PIU-LUNGO-DI-TRENTACINQUE-CARATTERI")]
+    public void VariationOriginalLineWithAControlCharacterOrALongCodeIsRefused(string unit, string? code)
+    {
+        var data = Integration();
+        var variation = new ForeignVariation { Reviewed = true, TargetPath = "x.xml", TargetHash = new string('a', 64), IntegrationNumber = "I1", InvoiceNumber = "F1", IntegrationDate = data.Documento.Data,
+            InvoiceDate = data.ForeignIntegration.OriginalDate, Reason = "Reso", OriginalLines = [new ForeignCurrencyLine { Description = "Consulenza", UnitPrice = 1000m, VatRate = 22, Unit = unit, Code = code }] };
+        Assert.Equal("Righe originali in valuta non valide", Assert.Throws<InvalidOperationException>(() => variation.Validate(data, DateTime.Today)).Message);
+    }
+
     static string Accept(InvoiceArchive archive, string path)
     {
         var id = archive.Load().Single(i => i.XmlPath == path).Id;

@@ -406,6 +406,14 @@ public class PecSdiTests
     }
 
     [Fact]
+    public void LateInvoiceRejectedBySdiGetsTheDeadlineWarning()
+    {
+        var invoice = new ArchivedInvoice { Id = "late", Number = "7", DocumentType = DocumentTypes.TD01, Date = DateTime.Today.AddDays(-30) };
+        var notice = InvoiceSendDeadline.Evaluate(invoice, [new PecEvent { InvoiceId = "late", Kind = PecProtocol.Scarto }], DateTime.Today, false);
+        Assert.Contains("superata di 18 giorni", notice!.Message);
+    }
+
+    [Fact]
     public void SimulatedRejectionShowsInTheArchive()
     {
         var archive = InvoiceArchive.Default();
