@@ -184,6 +184,17 @@ public class AllocationTests
         Assert.Throws<UserActionException>(() => components.Build());
     }
 
+    /// <summary>The per-rate dialog starts each row from the selected amount of its own reference, two lines at 22% differing only in it.</summary>
+    [Fact]
+    public void AdvanceComponentsStartFromTheAmountOfTheirReference()
+    {
+        var source = Invoice("TD24", "A9", Buyer(Vat()), 100m);
+        source.Linee.Add(new Linea { Numero = 2, Descrizione = "Servizio", Quantita = 1, PrezzoUnitario = 200m, AliquotaIva = 22, Riferimento = "Contratto 2" });
+        var advance = InvoicedAdvanceRules.FromInvoice(source, new string('5', 64));
+        using var components = new AdvanceComponentsDialog(advance, advance, PartialAdvanceLedger.SelectAmounts(advance, advance, new[] { 40m, 150m }));
+        Assert.Equal(new object[] { 40m, 150m }, MainWindowTests.All(components).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().Select(r => r.Cells["Net"].Value));
+    }
+
     /// <summary>The archive's cumulative credit button offers the client's other invoices; the variation of a plain invoice is refused (the note kind and type compared are hidden strings).</summary>
     [Fact]
     public void CumulativeCreditOfTheArchiveOffersTheClientsInvoices()
