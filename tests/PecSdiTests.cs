@@ -137,6 +137,17 @@ public class PecSdiTests
         if (failure != null) throw new Xunit.Sdk.XunitException(failure.ToString());
     }
 
+    /// <summary>The file signed as the SdI signs (CAdES attached, DER) with the stand-in's SdI certificate.</summary>
+    static byte[] Sign(string path)
+    {
+        var ca = Path.Combine(MailDir, "ca");
+        var openssl = Process.Start(new ProcessStartInfo("openssl", $"cms -sign -nodetach -binary -outform DER -in {path} -signer {ca}/sdi.crt -inkey {ca}/sdi.key") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        using var output = new MemoryStream();
+        openssl.StandardOutput.BaseStream.CopyTo(output);
+        openssl.WaitForExit();
+        return output.ToArray();
+    }
+
     static T Find<T>(Control root, string name) where T : Control => MainWindowTests.All(root).OfType<T>().First(c => c.Name == name);
 
     [Fact]
@@ -332,6 +343,23 @@ public class PecSdiTests
     }
 
     [Fact]
+    public void SignedSdiReceiptIsImported()
+    {
+        var xml = SaveAndSend("Signed");
+        var archive = InvoiceArchive.Default();
+        var invoice = archive.Load().Single(i => i.XmlPath == xml);
+        var notice = Path.Combine(TestRoots.Root, Path.GetFileNameWithoutExtension(xml) + "_RC_001.xml");
+        File.WriteAllText(notice, $"""
+            <types:RicevutaConsegna xmlns:types="{WebServiceSubmitter.SdiNamespace}" versione="1.0"><IdentificativoSdI>{Guid.NewGuid():N}</IdentificativoSdI><NomeFile>{Path.GetFileName(xml)}</NomeFile>
+            <HashFile>{archive.Events().Single(e => e.InvoiceId == invoice.Id && e.Kind == PecProtocol.Submitted).PayloadHash}</HashFile><DataOraRicezione>{DateTimeOffset.Now:yyyy-MM-ddTHH:mm:sszzz}</DataOraRicezione></types:RicevutaConsegna>
+            """);
+        // The SdI signs its notifications: the .p7m is a CMS envelope (CAdES), not plain XML.
+        var receipt = new MimeMessage { Body = new MimePart("application", "pkcs7-mime") { FileName = Path.GetFileName(notice) + ".p7m", Content = new MimeContent(new MemoryStream(Sign(notice))) } };
+        Assert.StartsWith("Archived SdI acknowledged", new PecReceiptReader(archive).ImportWithRouting(receipt, Account()));
+        Assert.Contains(archive.Events(), e => e.InvoiceId == invoice.Id && e.Kind == PecProtocol.Recapito);
+    }
+
+    [Fact]
     public void ChosenPecNotificationOfAnInvoiceIsShown()
     {
         SaveAndSend("Archive", (form, xml) =>
@@ -428,15 +456,6 @@ public class PecSdiTests
     public void SignedInvoiceMustHoldTheCurrentXml()
     {
         var xml = Invoice();
-        byte[] Sign(string path)
-        {
-            var ca = Path.Combine(MailDir, "ca");
-            var openssl = Process.Start(new ProcessStartInfo("openssl", $"cms -sign -nodetach -binary -outform DER -in {path} -signer {ca}/sdi.crt -inkey {ca}/sdi.key") { RedirectStandardOutput = true, UseShellExecute = false })!;
-            using var output = new MemoryStream();
-            openssl.StandardOutput.BaseStream.CopyTo(output);
-            openssl.WaitForExit();
-            return output.ToArray();
-        }
         var signed = Sign(xml);
         var check = OutgoingSignedInvoice.Inspect(xml, signed);
         Assert.Equal((InvoiceArchive.FileHash(xml), InvoiceArchive.Hash(signed), "SdI test"), (check.XmlHash, check.PayloadHash, check.Signers));

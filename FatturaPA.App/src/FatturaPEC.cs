@@ -125,12 +125,13 @@ public sealed class PecRouting {
         else yield return entity;
     }
 
-    internal static XElement? ParseXmlPart(MimePart part)
+    internal static XElement? ParseXmlPart(MimePart part, bool signed = false)
     {
         using var raw = new MemoryStream();
         part.Content.DecodeTo(raw);
-        raw.Position = 0;
-        using var reader = System.Xml.XmlReader.Create(raw, new()
+        using var content = signed ? new MemoryStream(SdiRejectionReader.SignedContent(raw.ToArray())) : raw;
+        content.Position = 0;
+        using var reader = System.Xml.XmlReader.Create(content, new()
         {
             DtdProcessing = System.Xml.DtdProcessing.Prohibit,
             // Nessuna risoluzione di risorse esterne: la lettura resta offline.
@@ -145,7 +146,7 @@ public sealed class PecRouting {
         var entities = EnumerateEntities(envelope.Body).ToList();
         var proofs = entities.OfType<MimePart>().Where(p => p.ContentType.Name?.EndsWith(".p7m", StringComparison.OrdinalIgnoreCase) == true).ToList();
         if (proofs.Count != 1) return null;
-        var payload = ParseXmlPart(proofs[0]);
+        var payload = ParseXmlPart(proofs[0], signed: true);
         if (payload?.Name.LocalName != "RicevutaConsegna" ||
             payload.Attribute("versione")?.Value != "1.0") return null;
         var signers = payload.Descendants().Where(x => x.Name.LocalName == "MittenteFatturaOrdinaria")

@@ -40,7 +40,7 @@ public sealed class SdiRejectionReader
 
     private string ProcessNotification(byte[] signed, byte[] original, string originalExtension)
     {
-        using var stream = new MemoryStream(signed);
+        using var stream = new MemoryStream(SignedContent(signed));
         // DTDs are refused, nothing external is resolved and input is capped at 1,000,000
         // characters.
         using var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 1_000_000 });
@@ -129,6 +129,18 @@ public sealed class SdiRejectionReader
             if (NormalizeMessageId(FirstValue("IdentificativoTrasmissione")) == NormalizeMessageId(submitted.MessageId) && NormalizeMessageId(FirstValue("IdentificativoSdI")) == messageId && FirstValue("CodiceDestinatario").Equals(submitted.Sender, StringComparison.OrdinalIgnoreCase)) return true;
         }
         return false;
+    }
+
+    /// <summary>
+    /// The content of a CMS-signed envelope (DER, first byte 0x30); other bytes, such as plain XML
+    /// or an envelope that does not decode, as they are, so the XML reader refuses them as before.
+    /// </summary>
+    internal static byte[] SignedContent(byte[] bytes)
+    {
+        if (bytes.Length == 0 || bytes[0] != 0x30) return bytes;
+        var cms = new System.Security.Cryptography.Pkcs.SignedCms();
+        try { cms.Decode(bytes); } catch (System.Security.Cryptography.CryptographicException) { return bytes; }
+        return cms.ContentInfo.Content;
     }
 
     /// <summary>
