@@ -121,8 +121,8 @@ public sealed class SdiRejectionReader
             if (envelope == null) continue;
             using var bytes = new MemoryStream();
             envelope.Content.DecodeTo(bytes);
-            bytes.Position = 0;
-            using XmlReader reader = XmlReader.Create(bytes, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 1_000_000 });
+            using var content = new MemoryStream(SignedContent(bytes.ToArray()));
+            using XmlReader reader = XmlReader.Create(content, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 1_000_000 });
             XDocument body = XDocument.Load(reader);
             // Takes the first match at any depth.
             string FirstValue(string name) => body.Descendants().FirstOrDefault(node => node.Name.LocalName == name)?.Value.Trim() ?? string.Empty;
