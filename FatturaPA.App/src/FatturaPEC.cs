@@ -125,12 +125,11 @@ public sealed class PecRouting {
         else yield return entity;
     }
 
-    internal static XElement? ParseXmlPart(MimePart part, bool signed = false)
+    internal static XElement? ParseXmlPart(MimePart part)
     {
         using var raw = new MemoryStream();
         part.Content.DecodeTo(raw);
-        using var content = signed ? new MemoryStream(SdiRejectionReader.SignedContent(raw.ToArray())) : raw;
-        content.Position = 0;
+        using var content = new MemoryStream(SdiRejectionReader.SignedContent(raw.ToArray()));
         using var reader = System.Xml.XmlReader.Create(content, new()
         {
             DtdProcessing = System.Xml.DtdProcessing.Prohibit,
@@ -146,7 +145,7 @@ public sealed class PecRouting {
         var entities = EnumerateEntities(envelope.Body).ToList();
         var proofs = entities.OfType<MimePart>().Where(p => p.ContentType.Name?.EndsWith(".p7m", StringComparison.OrdinalIgnoreCase) == true).ToList();
         if (proofs.Count != 1) return null;
-        var payload = ParseXmlPart(proofs[0], signed: true);
+        var payload = ParseXmlPart(proofs[0]);
         if (payload?.Name.LocalName != "RicevutaConsegna" ||
             payload.Attribute("versione")?.Value != "1.0") return null;
         var signers = payload.Descendants().Where(x => x.Name.LocalName == "MittenteFatturaOrdinaria")
